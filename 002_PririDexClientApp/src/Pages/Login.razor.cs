@@ -1,0 +1,3 @@
+using PririDex.Common.Models.Identity;
+
+namespace PririDex.ClientApp.Pages;

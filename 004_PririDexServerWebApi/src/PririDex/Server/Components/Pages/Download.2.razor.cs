@@ -1,0 +1,7 @@
+using Microsoft.AspNetCore.Components;
+
+namespace PririDex.Server.Components.Pages
+{
+    [Route("/")]
+    public partial class Download : ComponentBase { }
+}

@@ -1,0 +1,12 @@
+namespace PririDex.Common.DisplaySettings.Bridge;
+
+/// <summary>Child-row seed policy of a prepared view state.</summary>
+public enum ViewDialogPreparedChildPolicy
+{
+    /// <summary>
+    /// Zero is the default, for an unset or unknown policy.
+    /// </summary>
+    Unknown = 0,
+    UseExistingOrCopySelected = 1,
+    ReplaceSelectedWithDefault = 2
+}

@@ -1,0 +1,11 @@
+namespace PririDex.Common.Enum
+{
+    /// <summary>Condition connector</summary>
+    public enum ConditionConnector
+    {
+        /// <summary>And</summary>
+        And,
+        /// <summary>Or</summary>
+        Or
+    }
+}

@@ -1,0 +1,15 @@
+namespace PririDex.Common.Enum
+{
+    /// <summary>
+    /// Dialog argument
+    /// </summary>
+    public enum DialogResult
+    {
+        /// <summary>Keine Auswahl getroffen</summary>
+        None,
+        /// <summary>OK</summary>
+        Accept,
+        /// <summary>Abbrechen</summary>
+        Cancel
+    }
+}

@@ -1,0 +1,21 @@
+namespace PririDex.Common.Enum
+{
+    /// <summary>
+    /// OS type
+    /// </summary>
+    public enum OsType
+    {
+        /// <summary>unknown OS</summary>
+        None=-1
+        /// <summary>Web Interface</summary>
+        ,Web
+        /// <summary>Windows client interface</summary>
+        ,Windows
+        /// <summary>Android Smartphone interface</summary>
+        ,Android
+        /// <summary>Mac client interface</summary>
+        ,Mac
+        /// <summary>IOS Smartphone interface</summary>
+        ,iOs = Mac
+    }
+}

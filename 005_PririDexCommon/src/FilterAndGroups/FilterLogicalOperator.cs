@@ -1,0 +1,7 @@
+namespace PririDex.Common.FilterAndGroups
+{
+    /// <summary>
+    /// This enum joins filter conditions in one filter group.
+    /// </summary>
+    public enum FilterLogicalOperator { And, Or }
+}

@@ -1,0 +1,28 @@
+namespace PririDex.Common.Infrastructure;
+
+public enum PasswordPolicyViolation
+{
+    TooShort,
+    MissingUpperCase,
+    MissingDigit,
+    MissingSpecialCharacter
+}
+
+/// <summary>
+/// Every value except Accepted is a rejection; DuplicateDelivery stands apart from AlreadyClaimed.
+/// </summary>
+public enum StandbyClaimDecision
+{
+    Accepted,
+    CapabilityRejected,
+    AlreadyClaimed,
+    DuplicateDelivery
+}
+
+public enum StandbyClaimState
+{
+    Idle,
+    Accepted,
+    Completed,
+    Cancelled
+}

@@ -1,0 +1,14 @@
+namespace PririDex.Common.Requests;
+
+/// <summary>
+/// Selects the RelationView direction: the object's structural children (<see cref="Forward"/>)
+/// or its attached parent objects (<see cref="Parent"/>).
+/// </summary>
+public enum LinkViewDirection
+{
+    /// <summary>
+    /// Forward is 0 and therefore the default direction when none is set.
+    /// </summary>
+    Forward,
+    Parent,
+}

@@ -1,0 +1,6 @@
+namespace PririDex.Common.Requests;
+
+public class SchichtplanSchichtartResponse
+{
+	public List<SchichtplanSchichtart>? Data { get; set; }
+}

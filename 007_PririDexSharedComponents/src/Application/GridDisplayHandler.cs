@@ -1,0 +1,89 @@
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Web;
+using MudBlazor;
+using NCalc.Domain;
+using Sentry;
+using PririDex.Common.Args;
+using PririDex.Common.Logging;
+using PririDex.Common.Objects;
+using PririDex.Common.Objects.Seltavan;
+using PririDex.SharedComponents.Api.Api;
+using PririDex.SharedComponents.Api.Objects;
+using PririDex.SharedComponents.Api.Utils;
+using PririDex.SharedComponents.Application.Basket;
+using PririDex.SharedComponents.Controls;
+using PririDex.SharedComponents.Controls.Components.Grid;
+using PririDex.SharedComponents.DisplaySettings;
+using PririDex.SharedComponents.DisplaySettings.Columns;
+using PririDex.SharedComponents.Loading;
+using PririDex.SharedComponents.Sensors;
+using Schichtplaner.Controls.Service;
+using System;
+using System.Diagnostics.CodeAnalysis;
+using System.Net.Http.Json;
+using System.Text.Json;
+using Telerik.Blazor.Components;
+using Telerik.Blazor.Components.Diagram;
+using Telerik.Blazor.Components.Editor;
+using Telerik.Blazor.Components.Grid;
+using Telerik.Blazor.Components.Notification;
+using static System.Net.WebRequestMethods;
+
+namespace PririDex.SharedComponents.Application
+{
+	/// <summary>
+	/// The numeric values are out of declaration order; keep them stable if they are persisted or
+	/// compared.
+	/// </summary>
+	public enum ColumnDropTarget
+	{
+		None = 0,
+		MainGrid = 2,
+		MainTree = 3,
+		LinkListGrid = 1,
+	}
+
+	/// <summary>
+	/// Flags: modes can be combined, for example ProfileCard | Viewer gives 3.
+	/// </summary>
+	[Flags]
+	public enum ProfileCardMode
+	{
+		None = 0,
+		ProfileCard = 1,
+		Viewer = 2,
+		Scheduler = 4
+	}
+
+	public enum MobileHeaderButtonEnum
+	{
+		Grid = 0,
+		Up = 1,
+		Down = 2,
+		ProfileCard = 3,
+		LinkList = 4,
+		Viewer = 5,
+		Geo = 6,
+		Mandant = 7
+	}
+
+	internal enum MenuScriptTarget
+	{
+		None = 0,
+		ProfileCard,
+		Selection,
+		CurrentUser
+	}
+
+	internal enum GridPrintGuard
+	{
+		None = 0,
+		TrashView,
+		NoProfileCard,
+		ProfileCardUpdating,
+		MobilePlatform,
+		NoClientCore,
+		ExportRunning,
+		CardOutsideSelection
+	}
+}

@@ -1,0 +1,520 @@
+using System.Linq;
+using System.Text.Json;
+using System.Text.Encodings.Web;
+using System.Data.Common;
+using System.Linq.Expressions;
+using System.Collections.ObjectModel;
+using System.Net.Http.Json;
+using Markdig;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.WebUtilities;
+using PririDex.Common.Requests;
+using PririDex.Common.Serialization;
+using Microsoft.JSInterop;
+using Telerik.Blazor.Components;
+using Telerik.Blazor.Components.Border;
+using Telerik.Blazor.Components.TabStrip;
+using Telerik.Blazor.Components.Upload;
+using Telerik.Blazor.Extensions;
+using Telerik.DataSource;
+using Telerik.DataSource.Extensions;
+using System.ComponentModel;
+using Microsoft.Extensions.Primitives;
+using PririDex.Common.Logging;
+using PririDex.SharedComponents.CameraScan.Validation;
+using PririDex.SharedComponents.Core;
+using PririDex.SharedComponents.Splitter;
+using System.Timers;
+using Telerik.Blazor.Components.Splitter;
+using PririDex.Infrastructure.Service;
+using Microsoft.Extensions.Logging;
+using Telerik.Blazor;
+using MudBlazor;
+using PririDex.Common.Application;
+using PririDex.Common.Helper;
+using PririDex.Common.Infrastructure;
+using PririDex.Common.Infrastructure.Authentication.Model;
+using PririDex.Common.Models.Enums;
+using PririDex.Common.Models.View;
+using PririDex.Common.Objects;
+using PririDex.Common.Objects.Mounting;
+using PririDex.Common.Objects.ProfileCard;
+using PririDex.Common.Objects.Seltavan;
+using PririDex.Common.Settings;
+using PririDex.Common.Utilities;
+using PririDex.Common.DevExpress;
+using PririDex.Common;
+using PririDex.Common.DisplaySettings;
+using PririDex.Common.Filter.Model;
+using PririDex.Common.Layouts;
+using PririDex.Common.Objects.Dynamics;
+using PririDex.Common.Objects.Scheduler;
+using PririDex.Common.Report.Comments;
+using PririDex.Common.Report.CVS;
+using PririDex.SharedComponents.CameraScan;
+using PririDex.SharedComponents.Clipboard;
+using PririDex.SharedComponents.Controls.Mudded;
+using PririDex.SharedComponents.DisplaySettings;
+using PririDex.SharedComponents.Grid.Objects;
+using PririDex.SharedComponents.Layouts.Header;
+using PririDex.SharedComponents.Loading;
+using PririDex.SharedComponents.MassenEdit;
+using PririDex.SharedComponents.Menu;
+using PririDex.SharedComponents.Menu.Model;
+using PririDex.SharedComponents.Objects;
+using PririDex.SharedComponents.ProfileCard;
+using PririDex.SharedComponents.ReportDesigner;
+using PririDex.SharedComponents.ReportViewer;
+using PririDex.SharedComponents.Scheduler;
+using PririDex.SharedComponents.Services;
+using PririDex.SharedComponents.Size;
+using PririDex.SharedComponents.Tabs;
+using PririDex.SharedComponents.Wizard;
+using PririDex.SharedComponents.Comments;
+using PririDex.SharedComponents.Grid;
+using PririDex.SharedComponents.Grid.Controller;
+using Telerik.Blazor.Components.Editor;
+using Telerik.SvgIcons;
+using PririDex.SharedComponents.Urana;
+using PririDex.SharedComponents.Viewer;
+using PririDex.Common.Enums;
+using System.ComponentModel.DataAnnotations;
+using static PririDex.Common.Constants.Constants;
+
+namespace PririDex.SharedComponents.Application;
+
+public partial class SeltavanView : SeltavanComponentBase
+{
+	[Inject]
+	private IHelperService HelperService { get; set; }
+	[Inject]
+	private ICameraService CameraService { get; set; }
+
+	[Inject]
+	private SplashScreenHandler Splash { get; set; }
+
+	[Inject]
+	private MemoryLogger Logger { get; set; }
+
+	[Inject]
+	private ThemeFactory ThemesFactory { get; set; }
+
+	[Inject]
+	private MandantSelectionWindowsHandler MandantSelectionWindowsHandling { get; set; }
+
+	[Inject]
+	private OptionsWindowHandler OptionsWindowHandling { get; set; }
+
+	[Inject]
+	private ClipboardService ClipboardService { get; set; }
+
+	[Inject]
+	private BasicObjectManager Bom { get; set; }
+
+	[Inject]
+	private ISeltavanClientClient SeltavanClient { get; set; }
+
+	[Inject]
+	private IJSRuntime Js { get; set; }
+
+	private bool _isVertialSplitter = true;
+	private string _dockKey = Guid.NewGuid().ToString();
+	private System.Timers.Timer _refreshTimer = new(200);
+	private string _mainGrid = Guid.NewGuid().ToString();
+
+	private int CurrentViewType { get; set; } = -1;
+	private string LinkListObjects { get; set; } = string.Empty;
+	private string _profileCardKey = Guid.NewGuid().ToString();
+	private ProfileCardMode _profileCardMode = ProfileCardMode.ProfileCard;
+
+	[Parameter]
+	public string ViewQuery { get; set; } = string.Empty;
+
+	[Parameter]
+	public string ViewName { get; set; } = string.Empty;
+
+	[Parameter]
+	public bool? OpenLinkList { get; set; } = false;
+
+	private ObservableCollection<PririDex.Common.Objects.ProfileCard.ProfileCard> _profileCard = new();
+	private ObservableCollection<ClassManager> _classManagers = new();
+
+	private int ClassId { get; set; } = int.MinValue;
+	private int ObjectId { get; set; } = int.MinValue;
+	private int LinkedClassId { get; set; } = int.MinValue;
+	private int LinkedObjectId { get; set; } = int.MinValue;
+	private bool IsLinkListCollapsed { get; set; } = !_useDocking;
+	private static readonly bool _useDocking = false;
+	private static readonly string[] TabIds = ["TbProfilkarte", "TbViewer", "TbScheduler"];
+	private bool _canLoadSplitterState = true;
+	private List<string> _testList = new();
+	private readonly SemaphoreSlim _selectionLock = new(1, 1);
+	private sealed record QueuedSelection(SeltavanItem Item, Func<bool> IsCurrent);
+
+	private Dictionary<string, List<PcControlRight>> _controlRights = new();
+
+	/// <summary>
+	/// Sends the current and linked row selection to the server.
+	/// </summary>
+	/// <returns>A task that completes after the selection has been sent.</returns>
+	public async Task SendViewSelectionAsync()
+	{
+		// Bumping the generation and cancelling the previous token makes any earlier pending save
+		// see itself as stale, so only the most recent request can win.
+		_savedSelectionGeneration++;
+		_savedSelectionCancellation?.Cancel();
+		_savedSelectionCancellation?.Dispose();
+		_savedSelectionCancellation = null;
+
+		// Nothing is sent while capture is off, when no view is known, or for the trash and
+		// selection views; in those cases the earlier pending save has still been cancelled above.
+		if (!_savedSelectionCanCapture || _savedSelectionView == null || IsTrashView || IsUsedInSelectionView)
+		{
+			return;
+		}
+
+		// The root row prefers the tracked current object and falls back to the first selected
+		// grid row; an empty selection yields null and the method returns without posting.
+		var currentObject = _rootViewCurrentObjects?.FirstOrDefault()
+			?? Grid?.SelectedItems.FirstOrDefault();
+		// Class and object ids must both be positive; the int.MinValue defaults and zero are
+		// treated as no selection.
+		if (currentObject == null || currentObject.GetClassId() <= 0 || currentObject.GetObjectId() <= 0)
+		{
+			return;
+		}
+
+		// A linked row with a non-positive id is sent as a null Linked entry rather than blocking
+		// the save, so the root selection is still stored.
+		var linkedObject = _linkListCurrentObjects?.FirstOrDefault();
+		var selection = new ViewSelectionSnapshot
+		{
+			Root = new ViewSelectionObject { ClassId = currentObject.GetClassId(), ObjectId = currentObject.GetObjectId() },
+			Linked = linkedObject == null || linkedObject.GetClassId() <= 0 || linkedObject.GetObjectId() <= 0
+				? null
+				: new ViewSelectionObject 
+				{ 
+					ClassId = linkedObject.GetClassId(), 
+					ObjectId = linkedObject.GetObjectId() 
+				}
+		};
+
+		try
+		{
+			// The ten second limit bounds the wait during teardown; when it expires an
+			// OperationCanceledException is thrown and handled below.
+			using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+			using var response = await StateProvider.GetHttpClient().PostAsJsonAsync("ViewSelection/Save",
+				new SaveViewSelectionRequest { Token = StateProvider.GetTokenId(), View = _savedSelectionView, RuntimeGridViewKey = Grid?.ChildView?.GetKeyName(), Selection = selection },
+				StandardSerializerOptions.GetOptions(), timeout.Token);
+			// A non-success status throws HttpRequestException, which is logged as a warning like
+			// a timeout instead of reaching the caller.
+			response.EnsureSuccessStatusCode();
+		}
+		catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException)
+		{
+            Log4NetLogger.Warn(typeof(SeltavanView), "Final view selection could not be captured.");
+		}
+	}
+
+
+	/// <summary>
+	/// The timer fires every 200 ms once started; it is stopped on the first tick so each start
+	/// yields one reload.
+	/// </summary>
+	private void RefreshTimerOnElapsedTimer(object? sender, ElapsedEventArgs e)
+	{
+		// Component can be disposed while timer callback is already queued.
+		if (ShouldStopWork())
+		{
+			return;
+		}
+
+		_refreshTimer?.Stop();
+		// A new key for the main grid forces it to be rebuilt on the next render.
+		_mainGrid = Guid.NewGuid().ToString();
+		// Without a stored view call there is nothing to reload, and the tick only re-renders.
+		if (_viewCall.HasValue)
+		{
+			var (q, v, cq, co, oid, loid, runtimeViewKey, viewData) = _viewCall.Value;
+			// The reload is not awaited so the timer thread is not held; it runs without a
+			// cancellation token, so only the dispose checks elsewhere stop it.
+			_ = ShowViewAsync(q, v, cq, co, oid, CancellationToken.None, loid, runtimeViewKey, viewData.Columns, viewData.ViewSettings, _runtimeGridViewKey);
+		}
+        // The timer raises Elapsed on a thread-pool thread, so the render must be marshalled
+        // through InvokeAsync.
+        InvokeAsync(StateHasChanged);
+	}
+
+	protected override async ValueTask DisposeAsyncCore(bool disposing)
+	{
+		// ========================================================================
+		// SECTION 1: IMMEDIATE STOP - Set flag to prevent any new work
+	// ========================================================================
+	// This must be FIRST to stop any new callbacks from being queued
+	_isDisposing = true;
+		// ========================================================================
+		// SECTION 2: IMMEDIATE ALERT CLEANUP (NON-BLOCKING)
+	// ========================================================================
+	// Request all stored alert instances to close themselves immediately without
+	// awaiting completion, which prevents circuit disconnect during cleanup
+	try
+	{
+		// Snapshot task instances and clear collection immediately to prevent multiple tasks
+		// from accessing the same collection during enumeration
+		List<System.Threading.Tasks.Task> taskCollection;
+		
+		// The lock and the clear inside it ensure each alert task is taken by one disposer only,
+		// even if disposal overlaps.
+		lock (_alertInstanceLock)
+		{
+			taskCollection = [.. _alertInstances];
+			_alertInstances.Clear();
+		}
+
+		// Fire-and-forget each alert closure without waiting for completion
+		// This prevents the dispose from waiting on UI interactions or user input
+		foreach (var task in taskCollection)
+		{
+			// Tasks that have already finished need no observer and are skipped.
+			if (task != null && task.IsCompleted == false)
+			{
+				// Intentionally fire-and-forget: don't wait for alert to complete close animation
+				// This prevents blocking dispose() while alert waits for UI confirmation.
+				_ = Task.Run(async () => 
+				{
+					// Awaiting inside Task.Run observes the faults of unfinished alerts so they do
+					// not surface as unobserved exceptions, without delaying disposal.
+					try { await task.ConfigureAwait(false); } 
+					catch { } // Silently ignore any errors during cleanup
+				});
+			}
+		}
+	}
+	catch (Exception ex)
+	{
+		Log4NetLogger.Error(this.GetType(), $"DisposeAsyncCore - Error requesting alert closure: {ex.Message}", ex);
+		// Continue with remaining cleanup even if alert disposal fails
+	}
+	
+	// ========================================================================
+	// SECTION 1A: IMMEDIATE CLEANUP (Graceful Resources)
+	// ========================================================================
+	// Clean up state provider events FIRST so we don't get any new events
+	// during disposal that could queue work
+	if (StateProvider != null)
+	{
+		try
+		{
+			// Detaching before aborting prevents a page transition from starting new work while
+			// teardown is in progress.
+			StateProvider.OnShowPage -= HandleOtpPageTransition;
+		}
+		catch { }
+	}
+	
+	// Signal abort to any in-flight operations
+	try
+	{
+		// Every later step runs inside its own try, so one failing release cannot leave the
+		// remaining resources held.
+		AbortRequest();
+	}
+	catch { }
+	
+	// Clean up resources
+	try
+	{
+		_otpPollingSubscription?.Dispose();
+		_viewNavigationDebounceTimer?.Dispose();
+	}
+	catch { }
+	
+	// Clean up any tab page UI references
+	try
+	{
+		_treePopupSetViewer = null;
+		_classManagers.Clear();
+		_testList.Clear();
+		_controlRights.Clear();
+		_profileCard?.Clear();
+	}
+	catch { }
+	
+	// Dispose semaphore
+	try
+	{
+		// A selection queued after this point fails on the disposed semaphore; the flag set at the
+		// top of disposal is what keeps new work from arriving.
+		_selectionLock?.Dispose();
+	}
+	catch { }
+
+	// ========================================================================
+	// SECTION 2: DISPOSE TIMERS - Stop and dispose before disposing objects
+	// ========================================================================
+	// Timers can queue re-entrant callbacks. Stop and dispose FIRST to ensure
+	// no new work is queued while we're disposing.
+	//
+	// IMPORTANT: Timer disposal MUST happen before disposing collections/objects
+	// that the timer callback might access. This prevents race conditions where
+	// a timer fires while we're disposing objects it depends on.
+	try
+	{
+		// Stopping before Dispose keeps the timer from raising another tick; a tick already queued
+		// is caught by ShouldStopWork in the callback.
+		_refreshTimer?.Stop();
+		_refreshTimer?.Dispose();
+	}
+	catch
+	{
+		// Silently ignore timer dispose errors - we're already being torn down
+	}
+
+	// ========================================================================
+	// SECTION 3: MEMORY LOGGER - Unregister before disposing objects
+	// ========================================================================
+	// Unregister and print diagnostics BEFORE disposing objects so logs capture
+	// the complete lifecycle.
+	if (ViewId != Guid.Empty && Logger != null)
+	{
+		try
+		{
+			Logger.UnregisterInstance(ViewId);
+		}
+		catch (Exception ex)
+		{
+            Log4NetLogger.Warn(this.GetType(), $"MemoryLogger.UnregisterInstance failed: {ex.Message}");
+			// Log error but don't throw - other cleanup must continue
+		}
+	}
+
+	// Print diagnostics before disposal
+	try
+	{
+		StateProvider?.print_report();
+	}
+	catch (Exception ex)
+	{
+      Log4NetLogger.Warn(this.GetType(), $"StateProvider.print_report failed: {ex.Message}");
+	}
+
+	// ========================================================================
+	// SECTION 4: DISPOSE CORE COMPONENTS - After timers and logger are done
+	// ========================================================================
+	// State manager and tab manager depend on alert manager and other components
+	// Dispose in dependency order to avoid cascading disposal failures
+	try
+	{
+		// StateManager is released before the grid so pending state work cannot reach a grid that
+		// has already been disposed.
+		StateManager?.Dispose();
+	}
+	catch (Exception ex)
+	{
+      Log4NetLogger.Error(this.GetType(), "StateManager.Dispose() failed", ex);
+		// Absorb exception to prevent host notification failure
+	}
+
+	try
+	{
+		TabManager?.Dispose();
+	}
+	catch (Exception ex)
+	{
+      Log4NetLogger.Error(this.GetType(), "TabManager.Dispose() failed", ex);
+		// Absorb exception to prevent host notification failure
+	}
+
+	// ========================================================================
+	// SECTION 5: DISPOSE GRID - After state manager is done
+	// ========================================================================
+	// Grid cleanup happens after state manager disposal to ensure no pending
+	// data operations can reference disposed grid objects during cleanup
+	try
+	{
+		// Grid is used without a null check; any exception here, including a null reference, is
+		// swallowed so that base disposal still runs.
+		await Grid.DisposeAsync();
+	}
+	catch
+	{
+		// Silently ignore grid dispose errors - we're already being torn down
+	}
+
+	// The base cleanup runs last so that everything declared in this class is released first.
+	await base.DisposeAsyncCore(disposing);
+}
+
+	/// <summary>
+	/// Aggregates the results of profile card state updates, including lazy tasks
+	/// for switching views, showing profile card data, setting current view, and
+	/// showing link list.
+	/// </summary>
+	private class ProfileCardUpdateResult
+	{
+		/// <summary>
+		/// Gets or sets a value indicating whether the state has changed.
+		/// </summary>
+        public bool StateChanged { get; set; }
+
+		/// <summary>
+		/// Gets or sets the lazy task for switching the profile card view.
+		/// </summary>
+        public Lazy<Task> SwitchProfileCard { get; set; } = null!;
+
+		/// <summary>
+		/// Gets or sets the lazy task for showing profile card data.
+		/// </summary>
+        public Lazy<Task> ShowProfileCardData { get; set; } = null!;
+
+		/// <summary>
+		/// Gets or sets the lazy task for setting the current view.
+		/// </summary>
+        public Lazy<Task> SetCurrentView { get; set; } = null!;
+
+		/// <summary>
+		/// Gets or sets the lazy task for showing the link list.
+		/// </summary>
+        public Lazy<Task> ShowLinkList { get; set; } = null!;
+	}
+
+	/// <summary>
+	/// Aggregates the result of link list state updates, including lazy tasks
+	/// for showing the link list.
+	/// </summary>
+	private class LinkListUpdateResult
+	{
+		/// <summary>
+		/// Gets or sets a value indicating whether the state has changed.
+		/// </summary>
+        public bool StateChanged { get; set; }
+
+		/// <summary>
+		/// Gets or sets the lazy task for showing the link list.
+		/// </summary>
+        public Lazy<Task> ShowLinkList { get; set; } = null!;
+	}
+
+	/// <summary>
+	/// Aggregates the result of viewer state updates, including lazy tasks
+	/// for showing the document.
+	/// </summary>
+	private class ViewerUpdateResult
+	{
+		/// <summary>
+		/// Gets or sets a value indicating whether the state has changed.
+		/// </summary>
+        public bool StateChanged { get; set; }
+
+		/// <summary>
+		/// Gets or sets the lazy task for showing the document.
+		/// </summary>
+        public Lazy<Task> ShowDocument { get; set; } = null!;
+	}
+
+	/// <summary>
+	/// Loading an empty string clears the document shown in the preview.
+	/// </summary>
+	private Task LoadPdfFromBase64() => _PdfViewer.LoadDocument(string.Empty);
+}

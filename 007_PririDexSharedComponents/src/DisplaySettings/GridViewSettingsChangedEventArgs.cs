@@ -1,0 +1,26 @@
+    using Microsoft.AspNetCore.Components;
+    using Microsoft.AspNetCore.Components.Web;
+    using Microsoft.JSInterop;
+    using MudBlazor;
+    using PririDex.Common.DisplaySettings;
+    using PririDex.Common.Enums;
+    using PririDex.Common.Models;
+    using PririDex.Common.Objects;
+    using PririDex.Common.ProgramObjects;
+    using PririDex.Common.Requests;
+    using PririDex.Common.Settings;
+    using PririDex.Infrastructure.BaseComponents;
+    using System.Runtime.CompilerServices;
+
+namespace PririDex.SharedComponents.DisplaySettings;
+
+    /// <summary>
+    /// Event payload carrying the column list after the settings changed.
+    /// </summary>
+    public class GridViewSettingsChangedEventArgs
+    {
+        /// <summary>
+        /// Declared non-null but not initialized, so the sender must assign it.
+        /// </summary>
+        public List<GridViewColumn> ChangedColumns { get; set; } = null!;
+    }

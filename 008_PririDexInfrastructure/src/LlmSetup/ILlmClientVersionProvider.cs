@@ -1,0 +1,6 @@
+namespace PririDex.Infrastructure.LlmSetup;
+
+public interface ILlmClientVersionProvider
+{
+   string CurrentVersion { get; }
+}

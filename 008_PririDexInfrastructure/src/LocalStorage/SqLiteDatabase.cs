@@ -1,0 +1,64 @@
+using Microsoft.Data.Sqlite;
+
+using System;
+using System.IO;
+using System.Threading;
+
+namespace PririDex.Infrastructure.LocalStorage
+{
+    public class SqLiteDatabase
+    {
+        private readonly string _connectionString;
+        private int _schemaEnsured;
+
+        /// <summary>
+        /// An empty file name falls back to the default name in the two-argument constructor.
+        /// </summary>
+        public SqLiteDatabase(string path) : this(path, String.Empty)
+        {
+        }
+
+        public SqLiteDatabase(string path, string fileName)
+        {
+            if (String.IsNullOrWhiteSpace(fileName)) fileName = "SQLiteDB.db";
+
+            // An empty path keeps the database in the working directory; no directory is created.
+            if (!String.IsNullOrEmpty(path))
+            {
+                Directory.CreateDirectory(path);
+            }
+
+            this._connectionString = new SqliteConnectionStringBuilder
+            {
+                DataSource = Path.Combine(path, fileName),
+                Mode = SqliteOpenMode.ReadWriteCreate,
+            }.ToString();
+
+        }
+
+        public SqliteConnection OpenConnection()
+        {
+            var conn = new SqliteConnection(this._connectionString);
+            conn.Open();
+            EnsureSchemaOnce(conn);
+            return (conn);
+        }
+
+        private void EnsureSchemaOnce(SqliteConnection conn)
+        {
+            // Schema creation runs once per instance, on the first connection opened, even across
+            // threads.
+            if (Interlocked.CompareExchange(ref this._schemaEnsured, 1, 0) != 0) return;
+            using var cmd = conn.CreateCommand();
+            // KeyName is indexed but not unique, so duplicate key names are possible at the table
+            // level.
+            cmd.CommandText = @$"CREATE TABLE IF NOT EXISTS KeyStoreItem (
+					Id      INTEGER PRIMARY KEY AUTOINCREMENT,
+					KeyName TEXT NOT NULL,
+					Data    TEXT NOT NULL DEFAULT ''
+				);
+				CREATE INDEX IF NOT EXISTS IX_KeyStoreItem_KeyName ON KeyStoreItem(KeyName);";
+            cmd.ExecuteNonQuery();
+        }
+    }
+}

@@ -1,23 +1,11 @@
 using Microsoft.AspNetCore.Components;
 
 using PririDex.SharedComponents.Application;
-using PririDex.SharedComponents.Application.Helper;
-using PririDex.SharedComponents.ApplicationTasks.SyncConfigurations;
 using PririDex.SharedComponents.Loading;
-using PririDex.SharedComponents.Login;
-using PririDex.SharedComponents.Logs;
 using PririDex.SharedComponents.Menu;
-using PririDex.SharedComponents.Schichtplaner;
-using PririDex.SharedComponents.Documents;
 using PririDex.SharedComponents.Views;
 using PririDex.SharedComponents.Grid;
-using PririDex.SharedComponents.Tables;
-using PririDex.SharedComponents.Todo;
-using PririDex.SharedComponents.Favorites;
-using PririDex.SharedComponents.ReportViewer;
-using PririDex.SharedComponents.ImageDisplay;
 using PririDex.SharedComponents.DisplaySettings;
-using PririDex.SharedComponents.ApplicationTasks.SaveLogoff;
 using PririDex.SharedComponents.Services;
 using PririDex.SharedComponents.Tree;
 using PririDex.Common.Icons;
@@ -25,18 +13,12 @@ using PririDex.Common;
 using PririDex.Common.Logging;
 using PririDex.Common.DisplaySettings;
 using PririDex.Infrastructure.Service;
-using PririDex.Common.Views;
-using PririDex.Common.Printing;
 using PririDex.Common.Objects;
 using PririDex.Common.Objects.Seltavan;
-using PririDex.Infrastructure.Model.Login;
 using PririDex.Common.Identity;
 using PririDex.SharedComponents.Controls;
 using PririDex.SharedComponents.Search;
-using PririDex.Common.Responses;
 using PririDex.SharedComponents.Core;
-using PririDex.SharedComponents.Controls.MessageBox;
-using PririDex.Common.Menu;
 using PririDex.Common.Dialog;
 
 namespace PririDex.SharedComponents.ApiWindows

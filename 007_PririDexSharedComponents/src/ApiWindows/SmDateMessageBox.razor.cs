@@ -29,6 +29,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Telerik.Blazor;
 using Telerik.Blazor.Components;
+using PririDex.Common;
 
 namespace PririDex.SharedComponents.ApiWindows
 {

@@ -14,6 +14,7 @@ using PririDex.SharedComponents.Loading;
 using PririDex.SharedComponents.Services;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using PririDex.Common;
 
 namespace PririDex.SharedComponents.ApiWindows;
 

@@ -16,6 +16,7 @@ using PririDex.SharedComponents.Services;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using PririDex.Common;
 
 namespace PririDex.SharedComponents.ApiWindows;
 

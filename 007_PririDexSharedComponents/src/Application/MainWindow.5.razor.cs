@@ -6,6 +6,7 @@ using PririDex.Common.Dialog;
 using PririDex.Common.Objects;
 using PririDex.Common.Objects.Seltavan;
 using PririDex.SharedComponents.Controls;
+using PririDex.Common.Grid;
 
 namespace PririDex.SharedComponents.Application
 {

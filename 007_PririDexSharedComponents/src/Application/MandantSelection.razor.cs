@@ -11,17 +11,14 @@ using PririDex.Common.Logging;
 using PririDex.Common.Objects;
 using PririDex.Common.Objects.Seltavan;
 using PririDex.Infrastructure.Service;
-using PririDex.SharedComponents.BackgroundActions.BackgroundQueue;
 using PririDex.SharedComponents.Controls;
 using PririDex.SharedComponents.DisplaySettings;
 using PririDex.SharedComponents.Grid;
 using PririDex.SharedComponents.Loading;
 using PririDex.SharedComponents.ProfileCard.Settings;
 using PririDex.SharedComponents.Services;
-using SchichtplanEditorData.Helper;
 using Microsoft.JSInterop;
 using Telerik.Licensing.Models;
-using Schichtplaner.ControlLibary.Controls.DataGridControl;
 
 namespace PririDex.SharedComponents.Application
 {

@@ -15,7 +15,6 @@ using PririDex.Common.Objects.Seltavan;
 using PririDex.SharedComponents.DisplaySettings;
 using PririDex.SharedComponents.Services;
 using PririDex.Infrastructure.Service;
-using SchichtplanEditorData.Helper;
 using static Schichtplaner.ControlLibary.MyControlSettings;
 
 using PririDex.SharedComponents.Controls;

@@ -1,11 +1,7 @@
 using Microsoft.Extensions.Caching.Memory;
 using PririDex.Common.Objects;
 using PririDex.Common.Objects.Seltavan;
-using PririDex.Common.Objects.SeltavanModel;
-using PririDex.Common.Objects.SeltavanModel.Classes;
 using PririDex.Common.Services;
-using PririDex.SharedComponents.AssistantDesign.Enum;
-using PririDex.SharedComponents.Ixvonix;
 using PririDex.SharedComponents.Grid;
 using PririDex.SharedComponents.ProfileCard.Model;
 using Telerik.Blazor.Components;
@@ -16,19 +12,11 @@ using System.Text.Json;
 using System.Threading.Channels;
 using static Schichtplaner.Controls.CustomControls.Dialogs.MessageBox.DialogMessageBox;
 using System.Timers;
-using PririDex.SharedComponents.Dialogs;
 using static PririDex.SharedComponents.Ixvonix.UI.ExecuteScript;
 using static System.Net.Mime.MediaTypeNames;
 using Microsoft.AspNetCore.Components.Routing;
-using PririDex.SharedComponents.Mail;
 using Markdig.Helpers;
-using PririDex.Infrastructure.Helpers;
 using System.Net.NetworkInformation;
-using PririDex.SharedComponents.Common;
-using PririDex.Infrastructure.Services;
-using PririDex.Common.Objects.Seltavan.Base;
-using PririDex.SharedComponents.Ixvonix.Plugins.Material.Adviser;
-using PririDex.SharedComponents.Grids;
 
 namespace PririDex.SharedComponents.Application
 {

@@ -8,7 +8,7 @@ using PririDex.Common.Identity;
 using PririDex.Common.Infrastructure;
 using PririDex.Common.Models.Identity;
 using PririDex.Common.Objects;
-using PririDex.Common.Objects.Delegates;
+using PririDex.Common;
 using PririDex.Common.Objects.Seltavan;
 using PririDex.Common.Requests;
 using PririDex.Common.Serialization;

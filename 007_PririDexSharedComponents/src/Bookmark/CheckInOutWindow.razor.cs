@@ -18,7 +18,6 @@ using PririDex.SharedComponents.ProfileCard.Settings;
 using System;
 using System.Threading.Tasks;
 using Telerik.Blazor.Components;
-using PririDex.SharedComponents.Images;
 using PririDex.Common.DisplaySettings;
 using PririDex.Common.Logging;
 using PririDex.SharedComponents.Services;

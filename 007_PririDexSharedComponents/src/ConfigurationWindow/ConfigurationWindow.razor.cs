@@ -19,7 +19,7 @@ using System.IO;
 using System.Linq.Expressions;
 using System.Threading.Tasks;
 using Telerik.Blazor.Components;
-using PririDex.SharedComponents.Images;
+using PririDex.SharedComponents.Application;
 using PririDex.Common.DisplaySettings;
 using PririDex.Common.Logging;
 using PririDex.SharedComponents.Services;

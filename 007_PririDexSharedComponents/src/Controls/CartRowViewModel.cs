@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using PririDex.Common.Infrastructure;
 using PririDex.Common.Objects;
+using PririDex.Common;
 
 namespace PririDex.SharedComponents.Controls
 {

@@ -1,7 +1,5 @@
 using Microsoft.AspNetCore.Components;
-using PririDex.Common.Forms;
 using PririDex.Common.Icons;
-using PririDex.Common.Interfaces;
 using PririDex.Common.Identity;
 using PririDex.Common.Infrastructure;
 using PririDex.Common.Logging;
@@ -12,7 +10,6 @@ using PririDex.SharedComponents.Loading;
 using PririDex.SharedComponents.Services;
 using PririDex.SharedComponents.Application;
 using PririDex.SharedComponents.DisplaySettings;
-using PririDex.SharedComponents.SVGIcons.Service;
 using Telerik.Blazor;
 using Telerik.Blazor.Components;
 

@@ -19,6 +19,7 @@ using System;
 using System.IO;
 using System.Threading.Tasks;
 using System.Text.Json;
+using PririDex.Common;
 
 namespace PririDex.SharedComponents.Controls
 {

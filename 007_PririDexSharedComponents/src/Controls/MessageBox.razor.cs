@@ -16,6 +16,7 @@ using PririDex.Common.Logging;
 using PririDex.Common.Requests;
 using PririDex.Common.DisplaySettings;
 using PririDex.SharedComponents.ProfileCard.Settings;
+using PririDex.Common;
 
 namespace PririDex.SharedComponents.Controls
 {

@@ -7,7 +7,7 @@ using PririDex.Common.Identity;
 using PririDex.Common.Infrastructure;
 using PririDex.Common.Icons;
 using PririDex.Common.Logging;
-using PririDex.Common.Objects.Delegates;
+using PririDex.Common.Objects;
 using PririDex.Common.Objects.Seltavan;
 using PririDex.Common.DisplaySettings;
 using PririDex.Infrastructure.Service;

@@ -14,6 +14,7 @@ using PririDex.SharedComponents.Application;
 using PririDex.SharedComponents.Loading;
 using PririDex.SharedComponents.Services;
 using Telerik.Blazor.Components;
+using PririDex.Common;
 
 namespace PririDex.SharedComponents.Controls;
 

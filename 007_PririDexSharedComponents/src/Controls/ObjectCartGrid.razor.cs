@@ -8,7 +8,7 @@ using PririDex.SharedComponents.DisplaySettings;
 using PririDex.SharedComponents.Loading;
 using PririDex.Common.Logging;
 using PririDex.Common.DisplaySettings;
-using PririDex.SharedComponents.Hosting.Navigation;
+using PririDex.Common;
 using PririDex.SharedComponents.Services;
 using Telerik.Blazor.Components;
 using Telerik.SvgIcons;

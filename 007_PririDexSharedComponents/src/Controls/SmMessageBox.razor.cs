@@ -18,7 +18,7 @@ using PririDex.Infrastructure.Service;
 using PririDex.SharedComponents.Loading;
 using PririDex.Common.Icons;
 using PririDex.SharedComponents.Application;
-using PririDex.Infrastructure.Display.Style;
+using PririDex.Common;
 using PririDex.SharedComponents.Services;
 using PririDex.Common.Requests;
 using PririDex.SharedComponents.ProfileCard.Settings;

@@ -5,7 +5,6 @@ using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using PririDex.Common.Icons;
 using PririDex.Infrastructure.Service;
-using PririDex.SharedComponents.Inject;
 using PririDex.SharedComponents.Loading;
 using PririDex.SharedComponents.NavBar;
 using PririDex.SharedComponents.Services;

@@ -7,7 +7,6 @@ using PririDex.Common.Infrastructure;
 using PririDex.Common.Icons;
 using PririDex.Infrastructure.Service;
 using PririDex.SharedComponents.Core;
-using PririDex.SharedComponents.Inject;
 using PririDex.SharedComponents.Loading;
 using PririDex.SharedComponents.Services;
 using PririDex.Common.DisplaySettings;

@@ -7,7 +7,6 @@ using PririDex.Common.Icons;
 using PririDex.Common.Infrastructure;
 using PririDex.Common.Logging;
 using PririDex.Common.Objects.Seltavan;
-using PririDex.Common.Protokollieren;
 using PririDex.Infrastructure.Service;
 using PririDex.SharedComponents.Application;
 using PririDex.SharedComponents.DisplaySettings;

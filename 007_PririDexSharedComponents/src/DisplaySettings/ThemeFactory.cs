@@ -1,12 +1,9 @@
 using Microsoft.AspNetCore.Components;
 using QRCoder;
-using PririDex.Common.Args;
 using PririDex.Common.DisplaySettings;
 using PririDex.Common.Objects.Seltavan;
-using PririDex.Common.Optimizer;
 using PririDex.SharedComponents.DisplaySettings;
 using PririDex.SharedComponents.DisplaySettings.Columns;
-using PririDex.SharedComponents.StartPage;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 

@@ -1,5 +1,6 @@
 using PririDex.Common.DisplaySettings;
 using PririDex.Common.Requests;
+using PririDex.SharedComponents.TreeViewDialog;
 
 namespace PririDex.SharedComponents.DisplaySettings;
 

@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
+using PririDex.SharedComponents.TreeViewDialog;
 
 namespace PririDex.SharedComponents.DisplaySettings;
 

@@ -10,7 +10,6 @@ using PririDex.Common.Requests;
 using PririDex.Infrastructure.Data;
 using PririDex.Infrastructure.Service;
 using PririDex.SharedComponents.Core;
-using PririDex.SharedComponents.ViewModel;
 using System;
 using System.Drawing;
 using System.Linq;

@@ -16,7 +16,6 @@ using PririDex.SharedComponents.DisplaySettings;
 using PririDex.SharedComponents.Loading;
 using PririDex.SharedComponents.Scheduler;
 using PririDex.SharedComponents.Services;
-using PririDex.SharedComponents.ViewModel;
 using System;
 using System.Collections.Generic;
 using System.Threading;

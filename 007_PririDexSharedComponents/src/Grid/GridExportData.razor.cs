@@ -14,6 +14,7 @@ using System.Text.Json;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.JSInterop;
+using PririDex.Common;
 
 namespace PririDex.SharedComponents.Grid
 {

@@ -2,6 +2,7 @@ using System;
 using System.Text.Json;
 using PririDex.Common.Infrastructure;
 using PririDex.Common.Serialization;
+using PririDex.Common;
 
 namespace PririDex.SharedComponents.Grid
 {

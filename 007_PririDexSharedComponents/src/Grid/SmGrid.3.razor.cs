@@ -4,9 +4,6 @@ using Api.Utils;
 
 using Common;
 using Common.Enum;
-using Common.Events;
-using Common.Extension;
-using Common.Fields;
 using Common.Logging;
 using Common.Objects;
 using Common.Objects.Seltavan;
@@ -16,9 +13,7 @@ using Core;
 
 using DisplaySettings;
 
-using Fields;
 
-using Infrastructure.Json;
 
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;

@@ -14,6 +14,7 @@ using PririDex.SharedComponents.Api.Utils;
 using PririDex.SharedComponents.Controls;
 using Telerik.Blazor.Components;
 using Log4NetLogger = PririDex.Common.Logging.Log4NetLogger;
+using PririDex.Common.FilterAndGroups;
 
 namespace PririDex.SharedComponents.Grid
 {

@@ -17,6 +17,7 @@ using Telerik.Blazor;
 using Telerik.Blazor.Components;
 using Telerik.DataSource;
 using Telerik.SvgIcons;
+using PririDex.Common.FilterAndGroups;
 
 namespace PririDex.SharedComponents.Grid;
 

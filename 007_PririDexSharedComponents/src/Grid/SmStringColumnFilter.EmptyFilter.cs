@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Telerik.DataSource;
+using PririDex.Common.FilterAndGroups;
 
 namespace PririDex.SharedComponents.Grid;
 

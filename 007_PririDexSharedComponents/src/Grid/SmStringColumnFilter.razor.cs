@@ -34,7 +34,7 @@ using PririDex.SharedComponents.Controls;
 using PririDex.SharedComponents.DisplaySettings;
 using PririDex.SharedComponents.Loading;
 using PririDex.SharedComponents.Services;
-using PririDex.SharedComponents.Utils;
+using PririDex.Common.FilterAndGroups;
 using Telerik.Blazor;
 using Telerik.Blazor.Components;
 using Telerik.Blazor.Components.Common;

@@ -7,10 +7,8 @@ using PririDex.Common.Infrastructure;
 
 using PririDex.Common.Icons;
 using PririDex.Common.Logging;
-using PririDex.Common.Objects.Like;
 using PririDex.Common.Objects.Menu;
 using PririDex.Infrastructure.Service;
-using PririDex.Infrastructure.Service.Navigation;
 using PririDex.SharedComponents.Application;
 using PririDex.SharedComponents.Core;
 using PririDex.SharedComponents.DisplaySettings;

@@ -1,6 +1,5 @@
 using MudBlazor;
 using MudBlazor.State;
-using PririDex.Common.Documents;
 using PririDex.Common.Icons;
 using PririDex.Common.Identity;
 using PririDex.Common.Objects.Menu;

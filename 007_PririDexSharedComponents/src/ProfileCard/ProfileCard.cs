@@ -27,6 +27,7 @@ using System.Globalization;
 using System.Runtime.ExceptionServices;
 using System.Text.Json;
 using Telerik.Blazor.Components;
+using PririDex.Common;
 
 namespace PririDex.SharedComponents.ProfileCard
 {

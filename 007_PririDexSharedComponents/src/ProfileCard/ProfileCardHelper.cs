@@ -8,6 +8,7 @@ using System.Collections.Concurrent;
 using System.Net.Http.Json;
 using System.Web;
 using Sentry;
+using PririDex.Common;
 
 namespace PririDex.SharedComponents.ProfileCard;
 

@@ -1,5 +1,4 @@
 using System.Globalization;
-using PririDex.Common.Logic;
 using PririDex.Common.Objects;
 
 namespace PririDex.SharedComponents.Scheduler

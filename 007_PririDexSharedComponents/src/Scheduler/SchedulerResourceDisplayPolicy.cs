@@ -1,4 +1,3 @@
-using PririDex.Common.Logic;
 using PririDex.Common.Objects.Seltavan;
 
 namespace PririDex.SharedComponents.Scheduler

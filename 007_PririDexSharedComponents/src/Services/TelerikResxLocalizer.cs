@@ -2,7 +2,6 @@ namespace PririDex.SharedComponents.Services;
 
 using System.Globalization;
 using PririDex.Common.Objects.Language;
-using PririDex.SharedComponents.Resources;
 using Telerik.Blazor.Services;
 
 /// <summary>

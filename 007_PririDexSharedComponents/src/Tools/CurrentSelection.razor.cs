@@ -12,7 +12,6 @@ using PririDex.Common.Infrastructure;
 using PririDex.Common.Logging;
 using PririDex.Common.Models.Identity;
 using PririDex.Common.Objects.Seltavan;
-using PririDex.Common.QR;
 using PririDex.Common.Requests;
 using PririDex.Common.Serialization;
 using PririDex.Infrastructure.Service;

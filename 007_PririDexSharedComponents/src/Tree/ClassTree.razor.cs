@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using PririDex.Common.Core;
 using PririDex.Common.DisplaySettings;
-using PririDex.Common.Translation;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
@@ -15,9 +13,7 @@ using PririDex.Common.Logging;
 using PririDex.Common.Objects.Seltavan;
 using PririDex.Infrastructure.Service;
 using PririDex.SharedComponents.Application;
-using PririDex.SharedComponents.Dialogs;
 using PririDex.SharedComponents.DisplaySettings;
-using PririDex.SharedComponents.Extensions;
 using PririDex.SharedComponents.Loading;
 using PririDex.SharedComponents.Services;
 using Telerik.Blazor.Components;
@@ -25,7 +21,6 @@ using PririDex.SharedComponents.Grid;
 using PririDex.SharedComponents.Icons;
 using PririDex.SharedComponents.Core;
 using PririDex.SharedComponents.NavBar;
-using PririDex.SharedComponents.User;
 
 namespace PririDex.SharedComponents.Tree;
 

@@ -1,26 +1,13 @@
 using System.Diagnostics;
 using Microsoft.AspNetCore.Components;
-using PririDex.Common.Controller;
 using PririDex.Common.DisplaySettings;
-using PririDex.Common.Exceptions;
-using PririDex.Common.MenuItems;
 using PririDex.Common.Requests;
-using PririDex.Common.Security;
-using PririDex.Common.Utils;
-using PririDex.Common.Utils.Controls;
-using PririDex.Common.Utils.Properties;
 using PririDex.Infrastructure.Data;
-using PririDex.Infrastructure.Security.Login;
-using PririDex.Infrastructure.Utils;
-using PririDex.SharedComponents.Controls.QueryBuilder;
 using PririDex.SharedComponents.Core;
-using PririDex.SharedComponents.DataView;
 using PririDex.SharedComponents.Grid;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using PririDex.Common.Query;
-using PririDex.SharedComponents.Grid.ViewDialog.Tabs;
-using PririDex.SharedComponents.MSearch;
 
 namespace PririDex.SharedComponents.Tree
 {

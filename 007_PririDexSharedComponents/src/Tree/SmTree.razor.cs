@@ -15,7 +15,6 @@ using PririDex.Common.Serialization;
 using PririDex.SharedComponents.Controls;
 using PririDex.SharedComponents.Core;
 using PririDex.SharedComponents.DisplaySettings;
-using PririDex.SharedComponents.FileManagement;
 using PririDex.SharedComponents.Grid;
 using PririDex.SharedComponents.ProfileCard.Model;
 using System.Drawing;

@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
 using Sentry;
 using PririDex.Common.DisplaySettings;
-using PririDex.Common.Extensions;
 using PririDex.Common.Icons;
 using PririDex.Common.Identity;
 using PririDex.Common.Logging;

@@ -5,7 +5,6 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using System;
 using Telerik.Blazor.Components;
-using PririDex.Common.Messages.V1;
 using Telerik.SvgIcons;
 
 namespace PririDex.SharedComponents.Controls.TOTP

@@ -1,7 +1,6 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;
 using OtpNet;
-using PririDex.Common.Authentication;
 using PririDex.Common.DisplaySettings;
 using PririDex.Common.Icons;
 using PririDex.Common.Infrastructure;

@@ -1,7 +1,6 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;
 using NCalc;
-using Schichtplaner.Controls.Helper;
 using System.ComponentModel.DataAnnotations;
 using Telerik.Blazor;
 using Telerik.Blazor.Components;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
-using PririDex.Common.Objects.Delegates;
+using PririDex.Common.Objects;
 using PririDex.Common.Objects.ProfileCard;
 using PririDex.Common.Objects.Seltavan;
 

@@ -17,7 +17,7 @@ using HandleObject = PririDex.Common.Objects.HandleObject;
 using SeltavanObjectValue = PririDex.Common.Objects.SeltavanObjectValue;
 using PririDex.Common.Enum;
 using NCalc;
-using PririDex.Common.Objects.Delegates;
+using PririDex.Common;
 using System.Web; 
 using PririDex.Common.Logging;
 using PririDex.Common.Objects; 

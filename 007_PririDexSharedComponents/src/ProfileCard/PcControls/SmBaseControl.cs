@@ -1,7 +1,7 @@
 using System.ComponentModel;
 using System.Drawing;
 using PririDex.Common.Objects.ProfileCard;
-using PririDex.Common.Objects.Delegates;
+using PririDex.Common.Objects;
 using PririDex.Common.Identity;
 using Microsoft.AspNetCore.Components;
 using System.Threading.Tasks;

@@ -1,7 +1,7 @@
 using Microsoft.AspNetCore.Components;
 using PririDex.Common.Logging;
 using PririDex.Common.Models.DisplaySettings;
-using PririDex.Common.Objects.Delegates;
+using PririDex.Common.Objects;
 using PririDex.Common.Query;
 using PririDex.SharedComponents.Controls;
 using PririDex.SharedComponents.ProfileCard.Model;

@@ -22,7 +22,6 @@ using static System.Net.WebRequestMethods;
 using System.Drawing;
 using System.Text.RegularExpressions;
 using PririDex.Common.Objects;
-using PririDex.SharedComponents.Authentication;
 using PririDex.SharedComponents.NavBar;
 using PririDex.SharedComponents.Application;
 using PririDex.SharedComponents.Loading;

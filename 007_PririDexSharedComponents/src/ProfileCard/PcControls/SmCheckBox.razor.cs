@@ -2,12 +2,10 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;
 
 using PririDex.Common.DisplaySettings;
-using PririDex.Common.DisplaySettings.Styles;
 using PririDex.Common.Icons;
 using PririDex.Common.Infrastructure;
 using PririDex.Common.Logging;
 using PririDex.Common.Models.DisplaySettings;
-using PririDex.Common.Objects.Delegates;
 using PririDex.Common.Objects.ProfileCard;
 using PririDex.Common.Objects.Seltavan;
 using PririDex.Infrastructure.Service;

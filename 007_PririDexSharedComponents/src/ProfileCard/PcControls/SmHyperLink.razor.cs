@@ -17,6 +17,7 @@ using PririDex.SharedComponents.ProfileCard.Settings;
 using PririDex.SharedComponents.Services;
 using Telerik.Blazor.Components;
 using ProfileCardControlModel = PririDex.SharedComponents.ProfileCard.Model.ProfileCardControlModel;
+using PririDex.Common;
 namespace PririDex.SharedComponents.ProfileCard.PcControls;
 
 public partial class SmHyperLink : IDisposable

@@ -14,10 +14,6 @@ using PririDex.SharedComponents.Services;
 using PririDex.SharedComponents.Controls;
 using Telerik.Blazor.Components;
 using System.Drawing;
-using PririDex.Common.Objects.Delegates;
-using PririDex.Common.Enumeration;
-using PririDex.Common.DisplaySettings.Themes;
-using PririDex.Common.Variables;
 
 namespace PririDex.SharedComponents.ProfileCard.PcControls
 {

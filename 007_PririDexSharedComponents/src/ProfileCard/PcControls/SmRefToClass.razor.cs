@@ -22,6 +22,7 @@ using System.Drawing;
 using System.Linq.Expressions;
 using System.Text.Json;
 using Telerik.Blazor.Components;
+using PririDex.Common;
 
 namespace PririDex.SharedComponents.ProfileCard.PcControls
 {

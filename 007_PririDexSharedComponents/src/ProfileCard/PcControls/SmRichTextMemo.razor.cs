@@ -23,7 +23,7 @@ using PririDex.Common.Requests;
 using PririDex.Infrastructure.Service;
 using PririDex.SharedComponents.Controls;
 using PririDex.SharedComponents.Viewer;
-using PririDex.Telemetry;
+using PririDex.Common;
 using Sentry;
 using Telerik.Blazor.Components;
 

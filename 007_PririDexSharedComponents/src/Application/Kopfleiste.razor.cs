@@ -18,6 +18,7 @@ using PririDex.SharedComponents.Menu;
 using PririDex.SharedComponents.Services;
 using Telerik.Blazor.Components;
 using Telerik.SvgIcons;
+using Exception = System.Exception;
 
 namespace PririDex.SharedComponents.Application;
 

@@ -7,6 +7,7 @@ using PririDex.Common.Logging;
 
 using Telerik.Blazor.Components;
 using Telerik.SvgIcons;
+using Exception = System.Exception;
 
 namespace PririDex.SharedComponents.Application;
 

@@ -20,6 +20,8 @@ using PririDex.SharedComponents.ProfileCard.Model;
 using System.Text.Json;
 using PririDex.SharedComponents.Grid;
 using PririDex.SharedComponents.LinkList;
+using DialogResult = PririDex.Common.Dialog.DialogResult;
+using Exception = System.Exception;
 
 namespace PririDex.SharedComponents.Application
 {

@@ -37,6 +37,7 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices.JavaScript;
 using System.Text.Json;
 using ZXing.Common;
+using DialogResult = PririDex.Common.Dialog.DialogResult;
 using TaskItem = PririDex.Common.Objects.Menu.TaskItem;
 
 namespace PririDex.SharedComponents.Application

@@ -33,6 +33,7 @@ using Telerik.Blazor.Components;
 using System.Threading;
 using Telerik.DataSource;
 using Telerik.Blazor; 
+using DialogResult = PririDex.Common.Dialog.DialogResult;
 using static PririDex.Common.Helpers.StaticMethods;
 using SortDirection = PririDex.Common.Enum.SortDirection;
 namespace PririDex.SharedComponents.Application;

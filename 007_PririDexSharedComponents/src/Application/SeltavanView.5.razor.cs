@@ -25,6 +25,7 @@ using Telerik.Blazor.Components;
 using Telerik.DataSource;
 using Telerik.DataSource.Extensions;
 using Telerik.SvgIcons;
+using DialogResult = PririDex.Common.Dialog.DialogResult;
 using static PririDex.Common.Helpers.HelpersProvider;
 using ColumnDroppedEventArgs = PririDex.SharedComponents.Controls.ColumnDroppedEventArgs;
 using ColumnResizedEventArgs = PririDex.SharedComponents.Controls.ColumnResizedEventArgs;

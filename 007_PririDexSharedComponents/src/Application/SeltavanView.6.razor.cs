@@ -46,6 +46,7 @@ using Telerik.Blazor.Components.Editor;
 using Telerik.SvgIcons;
 using PririDex.SharedComponents.Viewer;
 using System.ComponentModel.DataAnnotations;
+using Exception = System.Exception;
 using static PririDex.Common.Constants.Constants;
 
 namespace PririDex.SharedComponents.Application;

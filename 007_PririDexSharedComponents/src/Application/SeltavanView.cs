@@ -29,6 +29,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Telerik.Blazor.Components;
+using Exception = System.Exception;
 
 namespace PririDex.SharedComponents.Application
 {

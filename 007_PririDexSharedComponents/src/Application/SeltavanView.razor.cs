@@ -14,6 +14,7 @@ using System.Net.Http;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
+using Exception = System.Exception;
 
 namespace PririDex.SharedComponents.Application
 {

@@ -14,6 +14,7 @@ using PririDex.SharedComponents.ProfileCard.Model;
 using System.Text.Json;
 using System.Web;
 using Telerik.Blazor.Components;
+using Exception = System.Exception;
 
 namespace PririDex.SharedComponents.Controls
 {

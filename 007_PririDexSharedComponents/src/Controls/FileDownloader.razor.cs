@@ -20,6 +20,7 @@ using System.IO;
 using System.Threading.Tasks;
 using System.Text.Json;
 using PririDex.Common;
+using Exception = System.Exception;
 
 namespace PririDex.SharedComponents.Controls
 {

@@ -22,6 +22,7 @@ using System.Threading.Tasks;
 using Sentry;
 using PririDex.Common.Logging;
 using System.Net;
+using Exception = System.Exception;
 
 namespace PririDex.SharedComponents.Controls
 {

@@ -9,6 +9,7 @@ using Microsoft.JSInterop;
 using PririDex.Common.Logging;
 using Telerik.Blazor.Components;
 using Telerik.SvgIcons;
+using Exception = System.Exception;
 
 namespace PririDex.SharedComponents.Controls;
 

@@ -16,6 +16,7 @@ using System.Globalization;
 using System.Text.Json;
 using Telerik.Blazor.Components;
 using PririDex.SharedComponents.Loading;
+using Exception = System.Exception;
 using IconPosition = PririDex.SharedComponents.ProfileCard.Settings.IconPosition;
 using TextPosition = PririDex.SharedComponents.ProfileCard.Settings.TextPosition;
 

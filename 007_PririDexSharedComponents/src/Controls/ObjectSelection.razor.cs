@@ -30,6 +30,8 @@ using Telerik.SvgIcons;
 using PririDex.Common.Objects.Seltavan;
 using PririDex.SharedComponents.Application;
 using PririDex.SharedComponents.Grid;
+using DialogResult = PririDex.Common.Enum.DialogResult;
+using Exception = System.Exception;
 
 namespace PririDex.SharedComponents.Controls;
 

@@ -24,6 +24,7 @@ using System.Xml.Linq;
 using Telerik.Blazor;
 using Telerik.Blazor.Components;
 using Telerik.Blazor.Enums;
+using Exception = System.Exception;
 using Environment = System.Environment;
 
 namespace PririDex.SharedComponents.Controls;

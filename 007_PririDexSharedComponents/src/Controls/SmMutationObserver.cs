@@ -15,6 +15,7 @@ using PririDex.SharedComponents.DisplaySettings;
 using PririDex.SharedComponents.Loading;
 using PririDex.SharedComponents.Services;
 using System.Collections.Concurrent;
+using Exception = System.Exception;
 
 #nullable enable
 namespace PririDex.SharedComponents.Controls;

@@ -11,6 +11,7 @@ using PririDex.SharedComponents.DisplaySettings;
 using PririDex.SharedComponents.Loading;
 using PririDex.SharedComponents.Services;
 using System.Globalization;
+using Exception = System.Exception;
 
 namespace PririDex.SharedComponents.Controls
 {

@@ -6,6 +6,7 @@ using System.Net.Http.Headers;
 using PririDex.Common.Identity;
 using PririDex.Common.Logging;
 using Sentry;
+using Exception = System.Exception;
 
 namespace PririDex.SharedComponents.Controls;
 

@@ -12,6 +12,7 @@ using PririDex.SharedComponents.Loading;
 using PririDex.SharedComponents.Services;
 using System;
 using System.Threading.Tasks;
+using Exception = System.Exception;
 
 namespace PririDex.SharedComponents.Controls
 {

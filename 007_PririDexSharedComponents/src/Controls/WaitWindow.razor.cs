@@ -17,6 +17,7 @@ using System.Threading;
 using System.Threading.Tasks;
 
 using Telerik.Blazor.Components;
+using Exception = System.Exception;
 
 namespace PririDex.SharedComponents.Controls;
 

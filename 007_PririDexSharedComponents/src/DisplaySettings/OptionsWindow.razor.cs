@@ -19,6 +19,7 @@ using PririDex.SharedComponents.Services;
 using Telerik.Blazor;
 using PririDex.SharedComponents.ProfileCard.Settings;
 using PririDex.Common.Infrastructure;
+using Exception = System.Exception;
 
 namespace PririDex.SharedComponents.DisplaySettings;
 

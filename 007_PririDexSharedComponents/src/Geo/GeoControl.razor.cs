@@ -21,6 +21,7 @@ using System.Drawing;
 using System.Linq;
 using System.Threading.Tasks;
 using PririDex.SharedComponents.DisplaySettings;
+using Exception = System.Exception;
 using ThemeFactory = PririDex.Common.DisplaySettings.ThemeFactory;
 
 namespace PririDex.SharedComponents.Geo;

@@ -15,6 +15,7 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.JSInterop;
 using PririDex.Common;
+using Exception = System.Exception;
 
 namespace PririDex.SharedComponents.Grid
 {

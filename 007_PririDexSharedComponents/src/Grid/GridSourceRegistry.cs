@@ -4,6 +4,7 @@ using System.Linq;
 using PririDex.Common.Logging;
 using PririDex.Common.Objects;
 using PririDex.Common.Objects.Seltavan;
+using Exception = System.Exception;
 
 namespace PririDex.SharedComponents.Grid;
 

@@ -6,6 +6,7 @@ using PririDex.Common.Objects.Seltavan;
 using PririDex.Common.Requests;
 using PririDex.SharedComponents.Controls;
 using PririDex.SharedComponents.Core;
+using DialogResult = PririDex.Common.Dialog.DialogResult;
 using ClassManager = PririDex.Common.Objects.Seltavan.ClassManager;
 using MessageType = PririDex.Common.Dialog.MessageType;
 

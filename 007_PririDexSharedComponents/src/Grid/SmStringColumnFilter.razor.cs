@@ -43,6 +43,7 @@ using Telerik.Blazor.Components.Common.Grid.State;
 using Telerik.DataSource;
 using Telerik.DataSource.Extensions;
 using Telerik.SvgIcons;
+using Exception = System.Exception;
 
 namespace PririDex.SharedComponents.Grid;
 

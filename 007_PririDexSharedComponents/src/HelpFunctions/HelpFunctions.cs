@@ -12,6 +12,7 @@ using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json;
 using PririDex.Common.Requests.QrLogin;
+using Exception = System.Exception;
 
 namespace PririDex.SharedComponents.HelpFunctions;
 

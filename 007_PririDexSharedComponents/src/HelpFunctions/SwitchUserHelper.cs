@@ -9,6 +9,7 @@ using PririDex.Common.Logging;
 using PririDex.Common.Objects;
 using PririDex.Common.Objects.Seltavan;
 using PririDex.SharedComponents.ProfileCard.Model;
+using Exception = System.Exception;
 
 namespace PririDex.SharedComponents.HelpFunctions
 {

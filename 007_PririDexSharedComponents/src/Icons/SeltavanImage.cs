@@ -5,6 +5,7 @@ using PririDex.Common.Icons;
 using PririDex.Common.Logging;
 using PririDex.SharedComponents.Loading;
 using PririDex.SharedComponents.NavBar;
+using Exception = System.Exception;
 
 namespace PririDex.SharedComponents.Icons;
 

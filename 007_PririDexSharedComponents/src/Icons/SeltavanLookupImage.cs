@@ -9,6 +9,7 @@ using PririDex.SharedComponents.ProfileCard;
 using PririDex.SharedComponents.ProfileCard.Model;
 using System.Net.Http;
 using System.Xml;
+using Exception = System.Exception;
 
 namespace PririDex.SharedComponents.Icons;
 

@@ -2,6 +2,7 @@ using PririDex.Common.Identity;
 using PririDex.Common.Logging;
 using System.Xml;
 using Telerik.SvgIcons;
+using Exception = System.Exception;
 
 namespace PririDex.SharedComponents.Icons
 {

@@ -22,6 +22,7 @@ using PririDex.SharedComponents.ProfileCard.Settings;
 using PririDex.SharedComponents.Services;
 using Telerik.Blazor.Components;
 using Telerik.Blazor.Components.Window;
+using DialogResult = PririDex.Common.Dialog.DialogResult;
 
 namespace PririDex.SharedComponents.LinkList
 {

@@ -28,6 +28,7 @@ using System.Runtime.ExceptionServices;
 using System.Text.Json;
 using Telerik.Blazor.Components;
 using PririDex.Common;
+using Exception = System.Exception;
 
 namespace PririDex.SharedComponents.ProfileCard
 {

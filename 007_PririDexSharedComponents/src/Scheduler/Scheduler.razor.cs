@@ -37,6 +37,7 @@ using PririDex.Infrastructure.Data;
 using PririDex.Infrastructure.Service;
 using PririDex.SharedComponents.Core;
 using PririDex.Common.DisplaySettings;
+using Exception = System.Exception;
 
 namespace PririDex.SharedComponents.Scheduler;
 

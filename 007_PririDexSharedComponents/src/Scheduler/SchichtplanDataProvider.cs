@@ -6,6 +6,7 @@ using PririDex.Common.Logging;
 using PririDex.Common.Requests;
 using PririDex.Common.Serialization;
 using PririDex.Infrastructure.Data;
+using Exception = System.Exception;
 
 namespace PririDex.SharedComponents.Scheduler;
 

@@ -23,6 +23,7 @@ using Microsoft.AspNetCore.Components.Web;
 using Telerik.Blazor.Components;
 using System.Drawing;
 using Sentry;
+using Exception = System.Exception;
 
 namespace PririDex.SharedComponents.SmSchichtplaner;
 

@@ -27,6 +27,7 @@ using Sentry;
 using System.Diagnostics;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using Exception = System.Exception;
 
 namespace PririDex.SharedComponents.SmSchichtplaner;
 

@@ -21,6 +21,7 @@ using PririDex.SharedComponents.ProfileCard;
 using PririDex.SharedComponents.ProfileCard.Model;
 using Telerik.Blazor;
 using Telerik.Blazor.Components;
+using Exception = System.Exception;
 
 namespace PririDex.SharedComponents.SmSchichtplaner;
 

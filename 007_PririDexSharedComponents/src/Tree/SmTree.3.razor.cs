@@ -54,6 +54,7 @@ using PririDex.Common.Objects.Menu;
 using PririDex.Common.Services;
 using PririDex.Infrastructure.Service;
 using PririDex.SharedComponents.Services;
+using Exception = System.Exception;
 
 
 

@@ -11,6 +11,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Threading.Tasks;
 using Telerik.DataSource.Extensions;
+using Exception = System.Exception;
 
 namespace PririDex.SharedComponents.Api.Objects
 {

@@ -14,6 +14,7 @@ using PririDex.SharedComponents.DisplaySettings;
 using PririDex.SharedComponents.HelpFunctions;
 using PririDex.SharedComponents.Loading;
 using PririDex.SharedComponents.Services;
+using Exception = System.Exception;
 
 namespace PririDex.SharedComponents.Controls.Error
 {

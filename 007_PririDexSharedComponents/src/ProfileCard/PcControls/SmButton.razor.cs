@@ -30,6 +30,7 @@ using PririDex.SharedComponents.Services;
 using PririDex.Common.DisplaySettings;
 using PririDex.SharedComponents.DisplaySettings;
 using Telerik.Blazor;
+using Exception = System.Exception;
 
 namespace PririDex.SharedComponents.ProfileCard.PcControls;
 

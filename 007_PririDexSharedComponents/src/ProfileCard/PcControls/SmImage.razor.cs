@@ -17,6 +17,7 @@ using PririDex.Infrastructure.Service;
 using System.IO;
 using System.Text.Json;
 using PririDex.Common.DisplaySettings;
+using Exception = System.Exception;
 
 namespace PririDex.SharedComponents.ProfileCard.PcControls
 {

@@ -25,6 +25,7 @@ using PririDex.SharedComponents.DisplaySettings;
 using PririDex.SharedComponents.Loading;
 using PririDex.SharedComponents.NavBar;
 using PririDex.SharedComponents.ProfileCard.Model;
+using Exception = System.Exception;
 using static PririDex.Common.Objects.ProfileCard.PcHelpFunctions;
 
 namespace PririDex.SharedComponents.ProfileCard.PcControls

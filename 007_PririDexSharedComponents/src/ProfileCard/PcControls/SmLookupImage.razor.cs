@@ -29,6 +29,7 @@ using Telerik.Blazor.Components;
 using Telerik.Blazor.Components.Button;
 using Telerik.Blazor.Components.ComboBox;
 using Telerik.Blazor.Components.FloatingLabel;
+using Exception = System.Exception;
 
 namespace PririDex.SharedComponents.ProfileCard.PcControls;
 

@@ -26,6 +26,7 @@ using PririDex.SharedComponents.Viewer;
 using PririDex.Common;
 using Sentry;
 using Telerik.Blazor.Components;
+using Exception = System.Exception;
 
 namespace PririDex.SharedComponents.ProfileCard.PcControls
 {

@@ -26,18 +26,6 @@ using static System.Net.WebRequestMethods;
 namespace PririDex.SharedComponents.Application
 {
 	/// <summary>
-	/// The numeric values are out of declaration order; keep them stable if they are persisted or
-	/// compared.
-	/// </summary>
-	public enum ColumnDropTarget
-	{
-		None = 0,
-		MainGrid = 2,
-		MainTree = 3,
-		LinkListGrid = 1,
-	}
-
-	/// <summary>
 	/// Flags: modes can be combined, for example ProfileCard | Viewer gives 3.
 	/// </summary>
 	[Flags]

@@ -42,6 +42,7 @@ using Telerik.DataSource;
 using Telerik.DataSource.Extensions;
 using ZXing;
 using ZXing.Common;
+using SeltavanView = PririDex.SharedComponents.Api.Utils.SeltavanView;
 using Exception = System.Exception;
 using Column = Telerik.DataSource.Column;
 using ElementReference = Microsoft.AspNetCore.Components.ElementReference;

@@ -37,6 +37,7 @@ using Telerik.DataSource;
 using Telerik.DataSource.Extensions;
 using PririDex.SharedComponents.Controls;
 using PririDex.SharedComponents.Api;
+using SeltavanView = PririDex.SharedComponents.Api.Utils.SeltavanView;
 
 #pragma warning disable S1481
 

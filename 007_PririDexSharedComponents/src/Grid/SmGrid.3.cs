@@ -41,6 +41,7 @@ using System.Threading;
 using System.ComponentModel.DataAnnotations;
 using CommunityToolkit.Mvvm.Input;
 using PririDex.SharedComponents.Core;
+using SeltavanView = PririDex.SharedComponents.Api.Utils.SeltavanView;
 using Exception = System.Exception;
 
 namespace PririDex.SharedComponents.Grid

@@ -28,6 +28,7 @@ using Telerik.Blazor.Components;
 using Telerik.Blazor.Components.Common.Grid.State;
 using Telerik.DataSource;
 using Telerik.SvgIcons;
+using SeltavanView = PririDex.SharedComponents.Api.Utils.SeltavanView;
 
 using DialogResult = Common.Objects.DialogResult;
 using DialogType = Common.Objects.DialogType;

@@ -29,6 +29,7 @@ using Telerik.DataSource.Extensions;
 using Telerik.Blazor.Components.Common.DropDownList;
 using Telerik.SvgIcons;
 using PririDex.Common.DisplaySettings;
+using SeltavanView = PririDex.SharedComponents.Api.Utils.SeltavanView;
 
 namespace PririDex.SharedComponents.Grid
 {

@@ -166,19 +166,7 @@ public partial class SmTree : SeltavanComponentBase, IAsyncDisposable
     /// </summary>
     private bool _displayFieldAddInProgress;
 
-    /// <summary>
-    /// How <see cref="RefreshAsync"/> refreshed the grid the tree displayed. A file operation animates the
-    /// grid's reload; a drop onto the grid row keeps its selection, scroll position and focus
-    /// (<see cref="SmGrid.RefreshKeepingView"/>); any other caller refreshes for real.
-    /// </summary>
-    private enum RefreshTiming
-    {
-        Default,
-        Animated,
-        KeepView
-    }
-
-    private RefreshTiming _refreshTiming;
+    private RefreshTiming? _refreshTiming;
 
     /// <summary>
     /// Cancels the pending up-down selection wait: the next arrow key cancels the previous wait and the

@@ -1,0 +1,2 @@
+// Stand-in for Telerik.DataSource: usings shared by its files.
+global using System.Collections;

@@ -14,6 +14,8 @@ using System.Text.Json;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.JSInterop;
+using PririDex.Common;
+using Exception = System.Exception;
 
 namespace PririDex.SharedComponents.Grid
 {

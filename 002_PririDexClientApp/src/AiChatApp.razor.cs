@@ -1,7 +1,6 @@
 using System;
 using System.Threading.Tasks;
 
-using App.Constants;
 
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
@@ -12,7 +11,6 @@ using Microsoft.JSInterop;
 
 using Telerik.Blazor.Components;
 
-using PririDex.Buffers;
 using PririDex.Common.Icons;
 using PririDex.Common.Infrastructure;
 using PririDex.Common.Logging;
@@ -22,12 +20,7 @@ using PririDex.Common.Objects.Seltavan;
 using PririDex.ClientApp.Layout;
 using PririDex.Common.DisplaySettings;
 using PririDex.Common.Identity;
-using PririDex.Contracts;
-using PririDex.Extensions.LngResources;
 using PririDex.Infrastructure.Service;
-using PririDex.Infrastructure.StateProvider;
-using PririDex.Options;
-using PririDex.Query;
 using PririDex.SharedComponents.Application;
 using PririDex.SharedComponents.Controls;
 using PririDex.SharedComponents.DisplaySettings;

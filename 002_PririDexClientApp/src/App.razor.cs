@@ -5,7 +5,6 @@ using Microsoft.AspNetCore.Components.Routing;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.Configuration;
 
-using PririDex.Buffers;
 using PririDex.Common.Icons;
 using PririDex.Common.Infrastructure;
 using PririDex.Common.Logging;
@@ -14,8 +13,6 @@ using PririDex.Common.Objects.Seltavan;
 using PririDex.ClientApp.Layout;
 using PririDex.Common.DisplaySettings;
 using PririDex.Common.Identity;
-using PririDex.Contracts;
-using PririDex.Query;
 using PririDex.SharedComponents.Application;
 using PririDex.SharedComponents.DisplaySettings;
 using PririDex.SharedComponents.Services;

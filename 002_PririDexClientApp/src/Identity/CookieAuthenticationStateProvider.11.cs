@@ -7,7 +7,6 @@ using Microsoft.AspNetCore.Authorization;
 using MudBlazor;
 using Sentry;
 using PririDex.Common.Requests;
-using PririDex.Common.Requests.Seltavan;
 using PririDex.Common.Objects.Language;
 using PririDex.Common.Objects.Seltavan;
 using PririDex.Common.Models.Identity;

@@ -5,24 +5,18 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.JSInterop;
 using Sentry;
-using PririDex.Client;
 using PririDex.Common.Constants;
 using PririDex.Common.Http;
 using PririDex.Common.Identity;
 using PririDex.Common.Infrastructure;
-using PririDex.Common.Licenses;
-using PririDex.Common.Localization;
 using PririDex.Common.Logging;
-using PririDex.Common.Middleware;
 using PririDex.Common.Models.Identity;
 using PririDex.Common.Objects;
-using PririDex.Common.Objects.Filters;
 using PririDex.Common.Requests;
 using PririDex.Common.Requests.PasswordReset;
 using PririDex.Common.Requests.QrLogin;
 using PririDex.Common.Serialization;
 using PririDex.ClientApp.Identity;
-using PririDex.Infrastructure.Jwt;
 using PririDex.SharedComponents;
 using System;
 using System.Linq;
@@ -390,7 +384,7 @@ namespace PririDex.ClientApp.Identity
         /// the unauthenticated state.
         /// </summary>
         public override async Task<AuthenticationState> GetAuthenticationStateAsync()
-             => await GetAuthenticationStateAsync(queueOnBusy: false) as AuthenticationState
+             => await GetAuthenticationStateAsync(false) as AuthenticationState
                 ?? new AuthenticationState(Unauthenticated);
     }
 }

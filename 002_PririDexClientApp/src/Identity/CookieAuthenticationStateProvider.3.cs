@@ -25,9 +25,7 @@ using PririDex.Common.Objects.LinkList;
 using PririDex.Common.Objects.Seltavan;
 using PririDex.Common.Requests;
 using PririDex.Common.Serialization;
-using PririDex.Common.Workloads;
 using PririDex.Infrastructure.Data;
-using PririDex.Infrastructure.Jwt;
 using PririDex.SharedComponents.Loading;
 using Sentry;
 using SharedHelpFunctions = PririDex.SharedComponents.HelpFunctions.HelpFunctions;
@@ -37,7 +35,7 @@ namespace PririDex.ClientApp.Identity
     public partial class CookieAuthenticationStateProvider : AuthenticationStateProvider, IAccountManagement
 
     {
-        public async Task<AuthenticationState> GetAuthenticationStateAsync(bool requireMandant)
+        public async Task<object> GetAuthenticationStateAsync(bool requireMandant)
         {
             // The generation is read once up front; every await below re-reads it and gives up
             // with an unauthenticated state if a logout or new login bumped it meanwhile, so a

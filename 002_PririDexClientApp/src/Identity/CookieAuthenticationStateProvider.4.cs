@@ -16,7 +16,6 @@ using PririDex.Common.Requests;
 using PririDex.Common.Serialization;
 using PririDex.Infrastructure;
 using PririDex.Infrastructure.Data;
-using PririDex.Infrastructure.Identity;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -2,15 +2,12 @@ using System.Net.Http.Json;
 using System.Security.Claims;
 using System.Threading.Channels;
 using Microsoft.AspNetCore.Components.Authorization;
-using PririDex.Common.Authorization;
 using PririDex.Common.BaCop;
-using PririDex.Common.Extensions;
 using PririDex.Common.Identity;
 using PririDex.Common.Constants;
 using PririDex.Common.Objects.Language;
 using PririDex.Common.Objects.Seltavan;
 using PririDex.Common.Requests;
-using PririDex.Common.Requests.Form;
 using PririDex.Common.Logging;
 using PririDex.Common.Models.DisplaySettings;
 using PririDex.Infrastructure.Data;
@@ -33,8 +30,7 @@ namespace PririDex.ClientApp.Identity
         /// <returns></returns>
         private async Task StoreFetchDataObject<
             T>(FetchData<
-            T> fetchData, T result, LoginAttempt? telemetry)
-        where T : ModelProperty
+            T> fetchData, SeltavanApiResponse<T> result, LoginAttempt? telemetry)
         {
             // The phase scope is disposed when the method returns, including when the store
             // throws, so the timing spans the whole write. With no telemetry the null-conditional

@@ -11,7 +11,6 @@ using PririDex.Common.Identity;
 using PririDex.Common.Models.Identity;
 using PririDex.Common.Objects;
 using PririDex.Common.Objects.Delegates;
-using PririDex.Common.Objects.Identity;
 using PririDex.SharedComponents.Controls;
 using PririDex.SharedComponents.Menu;
 using Toolbelt.Blazor.HotKeys2;

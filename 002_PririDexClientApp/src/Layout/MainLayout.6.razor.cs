@@ -20,7 +20,7 @@ namespace PririDex.ClientApp.Layout
 {
 	public partial class MainLayout : LayoutComponentBase, IAsyncDisposable
 	{
-		private async Task LoadMenus(bool stateChange)
+		internal async Task LoadMenus(bool stateChange)
 		{
 			Logger.LogDebug("*Menü laden");
 			StateProvider.GetClassManager();

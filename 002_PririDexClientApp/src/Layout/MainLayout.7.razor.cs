@@ -9,17 +9,11 @@ using log4net;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.WebAssembly.Authentication;
 using Microsoft.JSInterop;
-using PririDex.ClientApp.Common.Services;
-using PririDex.ClientApp.Common.Services.DraftBackup;
-using PririDex.ClientApp.Controls.EditForms;
-using PririDex.Common.DeepLinks;
 using PririDex.Common.Generic;
 using PririDex.Common.Infrastructure;
 using PririDex.Common.Objects;
 using PririDex.Common.Objects.Seltavan;
-using PririDex.Common.Security;
 using PririDex.SharedComponents.Controls.TOTP;
-using PririDex.SharedComponents.LayoutBase;
 using TypeConverter = PririDex.Common.Objects.Seltavan.TypeConverter;
 
 namespace PririDex.ClientApp.Layout;
@@ -30,7 +24,7 @@ public partial class MainLayout : LayoutComponentBase, IAsyncDisposable
     /// Opens the object named by a shared link. Links from another server are rejected with a
     /// dialog before any parsing, and links without a class and object id are ignored silently.
     /// </summary>
-    private async Task OnBom(string? data)
+    private async Task OpenLinkAction(string? data)
     {
         if (string.IsNullOrWhiteSpace(data))
             return;
@@ -135,7 +129,7 @@ public partial class MainLayout : LayoutComponentBase, IAsyncDisposable
     /// Shutdown of the idle auto-logoff. The countdown source is swapped out atomically so that
     /// only one caller ever cancels it, and a second call finds null and skips the cancel.
     /// </summary>
-    private async Task DisposeAsyncCore()
+    private async Task StopAutoLogoffSchedulerAsync()
     {
         // Cancel and release the automatic-logoff countdown before
         // closing its dialog.

@@ -7,7 +7,6 @@ using PririDex.Common.Icons;
 using PririDex.Common.Identity;
 using PririDex.Common.Infrastructure;
 using PririDex.Common.Logging;
-using PririDex.Common.Messages;
 using PririDex.Common.Objects.Language;
 using PririDex.Common.Objects.Seltavan;
 using PririDex.SharedComponents.Application;

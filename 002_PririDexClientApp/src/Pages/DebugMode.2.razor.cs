@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.Configuration;
-using SeltavanModels;
 using PririDex.ClientApp.Layout;
 using PririDex.Common.Icons;
 using PririDex.Common.Infrastructure;
@@ -13,11 +12,9 @@ using PririDex.Common.Objects.Seltavan;
 using PririDex.SharedComponents.Application;
 using PririDex.SharedComponents.Core;
 using PririDex.SharedComponents.DisplaySettings;
-using PririDex.SharedComponents.MainLayout;
 using PririDex.SharedComponents.ProfileCard.Settings;
 using PririDex.SharedComponents.Services;
 using Telerik.Blazor.Components.Grid.Common;
-using PririDex.Common.Extensions;
 
 using PririDex.SharedComponents.Controls;
 
@@ -215,7 +212,7 @@ public class DebugMode : SeltavanComponentBase
         DateTime dateTimeX = DateTime.Now;
         if (MainLayout is not null)
         {
-            await MainLayout.LoadMenu(_localData, true);
+            await MainLayout.LoadMenus(true);
         }
         _p4 = DateTime.Now - dateTimeX;
         // At 5 every step shows a check mark and no button is enabled. The menu step still ends

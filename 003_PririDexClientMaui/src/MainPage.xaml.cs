@@ -11,13 +11,11 @@ using PririDex.SharedComponents;
 using PririDex.SharedComponents.Javascript;
 using PririDex.SharedComponents.Loading;
 using System.Globalization;
-using CommunityToolkit.Maui.Media;
 using PririDex.Common.Controls;
 using PririDex.Common.DisplaySettings;
 using PririDex.Common.Enum;
 using PririDex.Common.Models;
 using PririDex.Common.PushMessage;
-using Telerik.Maui.Controls.Compatibility.Primitives;
 #if ANDROID
 using Android.Content;
 using Android.OS;

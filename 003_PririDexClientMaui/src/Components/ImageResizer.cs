@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using CommunityToolkit.Maui.Converters;
 using PririDex.Common.Helpers;
 using Sentry;
 using SkiaSharp;

@@ -35,6 +35,7 @@ internal static class StartupUpdateCheck
     internal enum Outcome
     {
         UpdateAvailable,
+        Update = UpdateAvailable,
         NoUpdate,
         NotConfigured,
         Unavailable,

@@ -8,7 +8,8 @@ public enum WebViewGateStatus
 {
     Unknown,
     Supported,
-    TooOld
+    TooOld,
+    Outdated = TooOld
 }
 
 /// <summary>
@@ -19,5 +20,7 @@ public enum UpdateMode
 {
     Ask,
     Forced,
-    RetryAfterFailure
+    RetryAfterFailure,
+    AutomaticCheck,
+    UserInitiatedCheck
 }

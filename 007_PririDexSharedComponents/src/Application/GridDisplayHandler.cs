@@ -46,7 +46,11 @@ namespace PririDex.SharedComponents.Application
 		LinkList = 4,
 		Viewer = 5,
 		Geo = 6,
-		Mandant = 7
+		Mandant = 7,
+		Back = 8,
+		Edit = 9,
+		Menu = 10,
+		UploadMenu = 11
 	}
 
 	internal enum MenuScriptTarget

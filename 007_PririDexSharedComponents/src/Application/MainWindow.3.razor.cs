@@ -34,6 +34,7 @@ using PririDex.SharedComponents.ProfileCard;
 using Telerik.Blazor;
 using PririDex.Common.Constants;
 using PririDex.Common.Identity;
+using GridViewColumn = PririDex.Common.Objects.GridViewColumn;
 
 namespace PririDex.SharedComponents.Application
 {

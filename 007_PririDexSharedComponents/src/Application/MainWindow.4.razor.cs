@@ -46,6 +46,7 @@ using Telerik.Documents.Flow.FormatProviders.Xlsx;
 using Telerik.Documents.Flow.FormatProviders.Html;
 using PririDex.Common.Constants;
 using PririDex.Common.Grid;
+using GridViewColumn = PririDex.Common.Objects.GridViewColumn;
 using DialogResult = PririDex.Common.Dialog.DialogResult;
 
 namespace PririDex.SharedComponents.Application

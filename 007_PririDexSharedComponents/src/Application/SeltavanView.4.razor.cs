@@ -22,6 +22,7 @@ using PririDex.SharedComponents.SmSchichtplaner;
 using System.Runtime;
 using System.Text.Json;
 using System.Threading;
+using GridViewColumn = PririDex.Common.Objects.GridViewColumn;
 
 namespace PririDex.SharedComponents.Application
 {

@@ -25,6 +25,7 @@ using PririDex.SharedComponents.Services;
 using Telerik.Blazor.Components;
 using PririDex.SharedComponents.ProfileCard.Settings;
 using PririDex.SharedComponents.ProfileCard.Model;
+using SeltavanFile = PririDex.Common.IO.SeltavanFile;
 using Exception = System.Exception;
 
 namespace PririDex.SharedComponents.Controls {

@@ -5,6 +5,7 @@ using System.Linq;
 using PririDex.Common.DisplaySettings;
 using PririDex.Common.Objects;
 using PririDex.Common.Requests;
+using GridViewColumn = PririDex.Common.Objects.GridViewColumn;
 
 namespace PririDex.SharedComponents.DisplaySettings;
 

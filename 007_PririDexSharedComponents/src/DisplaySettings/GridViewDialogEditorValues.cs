@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using PririDex.Common.DisplaySettings;
 using PririDex.Common.Objects;
+using GridViewColumn = PririDex.Common.Objects.GridViewColumn;
 
 namespace PririDex.SharedComponents.DisplaySettings;
 

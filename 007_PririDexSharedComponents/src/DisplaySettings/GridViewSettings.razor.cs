@@ -23,6 +23,7 @@ using System.Reflection;
 using Telerik.Blazor;
 using Telerik.Blazor.Components;
 using Telerik.DataSource.Extensions;
+using GridViewColumn = PririDex.Common.Objects.GridViewColumn;
 
 namespace PririDex.SharedComponents.DisplaySettings;
 

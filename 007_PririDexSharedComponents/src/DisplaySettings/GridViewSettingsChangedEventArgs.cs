@@ -11,6 +11,7 @@
     using PririDex.Common.Settings;
     using PririDex.Infrastructure.BaseComponents;
     using System.Runtime.CompilerServices;
+using GridViewColumn = PririDex.Common.Objects.GridViewColumn;
 
 namespace PririDex.SharedComponents.DisplaySettings;
 

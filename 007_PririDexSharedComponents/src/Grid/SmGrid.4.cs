@@ -33,6 +33,7 @@ using Telerik.Blazor.Components.Common.Grid.State;
 using Telerik.Blazor.Extensions;
 using Telerik.DataSource;
 using Telerik.DataSource.Extensions;
+using GridViewColumn = PririDex.Common.Objects.GridViewColumn;
 using SeltavanView = PririDex.SharedComponents.Api.Utils.SeltavanView;
 using FilterOperator = Telerik.DataSource.FilterOperator;
 using ViewFilterOperator = PririDex.Common.FilterAndGroups.FilterOperator;

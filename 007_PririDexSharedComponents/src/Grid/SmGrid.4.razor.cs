@@ -21,6 +21,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Xml;
 using PririDex.Common.Logging;
+using GridViewColumn = PririDex.Common.Objects.GridViewColumn;
 using SeltavanView = PririDex.SharedComponents.Api.Utils.SeltavanView;
 using Exception = System.Exception;
 

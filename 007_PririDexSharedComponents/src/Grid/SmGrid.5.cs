@@ -18,6 +18,7 @@ using Telerik.Blazor.Components.Grid.Filtering;
 using Telerik.Blazor.Components.Grid.Grouping;
 using Telerik.DataSource;
 using Telerik.DataSource.Extensions;
+using GridViewColumn = PririDex.Common.Objects.GridViewColumn;
 using SeltavanView = PririDex.SharedComponents.Api.Utils.SeltavanView;
 using SortDirection = Telerik.Blazor.SortDirection;
 

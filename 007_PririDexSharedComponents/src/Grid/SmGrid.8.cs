@@ -35,6 +35,7 @@ using PririDex.SharedComponents.DisplaySettings;
 using PririDex.SharedComponents.Tools;
 using PririDex.Infrastructure.Data;
 using Markdig;
+using GridViewColumn = PririDex.Common.Objects.GridViewColumn;
 using SeltavanView = PririDex.SharedComponents.Api.Utils.SeltavanView;
 
 namespace PririDex.SharedComponents.Grid

@@ -15,6 +15,7 @@ using PririDex.SharedComponents.Controls;
 using Telerik.Blazor.Components;
 using Log4NetLogger = PririDex.Common.Logging.Log4NetLogger;
 using PririDex.Common.FilterAndGroups;
+using GridViewColumn = PririDex.Common.Objects.GridViewColumn;
 using SeltavanView = PririDex.SharedComponents.Api.Utils.SeltavanView;
 
 namespace PririDex.SharedComponents.Grid

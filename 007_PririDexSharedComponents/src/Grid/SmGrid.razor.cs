@@ -34,6 +34,7 @@ using Telerik.Blazor;
 using Telerik.DataSource;
 using Telerik.DataSource.Extensions;
 using PririDex.Common.FilterAndGroups;
+using GridViewColumn = PririDex.Common.Objects.GridViewColumn;
 using SeltavanView = PririDex.SharedComponents.Api.Utils.SeltavanView;
 
 namespace PririDex.SharedComponents.Grid

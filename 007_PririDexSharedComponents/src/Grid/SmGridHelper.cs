@@ -24,6 +24,7 @@ using PririDex.Infrastructure.Data;
 using PririDex.SharedComponents.Api.Utils;
 using PririDex.SharedComponents.NavBar;
 using PririDex.SharedComponents.DisplaySettings.Columns;
+using GridViewColumn = PririDex.Common.Objects.GridViewColumn;
 using Exception = System.Exception;
 
 using DataSourceRequest = Telerik.DataSource.DataSourceRequest;

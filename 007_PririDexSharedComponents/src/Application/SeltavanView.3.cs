@@ -286,7 +286,7 @@ public partial class SeltavanView : SeltavanComponentBase
 
         // The handler is stored in a field so the exact same delegate can be removed later; it is
         // attached only when a timer already exists.
-        _refreshHandler = OnRefreshTimerElapsed;
+        _refreshHandler = RefreshTimerOnElapsedTimer;
         if (_refreshTimer is not null)
         {
             _refreshTimer.Elapsed += _refreshHandler;

@@ -3,7 +3,9 @@ using System.Text.Json.Serialization;
 using PririDex.Common.Dialog;
 using PririDex.Common.Enum;
 using PririDex.Common.Geo;
+using PririDex.Common.Infrastructure;
 using PririDex.Common.Objects;
+using DialogResult = PririDex.Common.Dialog.DialogResult;
 
 namespace PririDex.Common;
 
@@ -171,7 +173,7 @@ public class ObjectSelectionWindowMessageRequest
 public class ObjectSelectionWindowMessageResponse
 {
     public string? RequestId { get; set; }
-    public DialogResult Result { get; set; }
+    public Enum.DialogResult Result { get; set; }
     public List<string> SelectedObjectKeys { get; set; } = new();
     public List<string> SelectedLinkObjectKeys { get; set; } = new();
 }

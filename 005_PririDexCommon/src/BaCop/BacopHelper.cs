@@ -139,7 +139,7 @@ namespace PririDex.Common.BaCop
 
             // The library version is part of the hash input, so the hash changes with every
             // version.
-            return HelpFunctions.GetHashString(Version.Value + "," + sb);
+            return Objects.HelpFunctions.GetHashString(Version.Value + "," + sb);
         }
 
         public string GetMessage(string defaultMessage, string id)

@@ -1,6 +1,5 @@
 #region
 
-using PririDex.Common.Common;
 
 #endregion
 

@@ -1,4 +1,3 @@
-using PririDex.Common.Common;
 using PririDex.Common.Objects;
 using PririDex.Common.Requests;
 

@@ -1,6 +1,7 @@
 using PririDex.Common.DisplaySettings;
 using PririDex.Common.FilterAndGroups;
 using PririDex.Common.Objects;
+using GridViewColumn = PririDex.Common.Objects.GridViewColumn;
 using PririDex.Common.Requests;
 
 namespace PririDex.Common.Grid

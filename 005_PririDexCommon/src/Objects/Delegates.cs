@@ -1,12 +1,8 @@
-namespace PririDex.Common.Objects;
+namespace PririDex.Common.Objects.Delegates;
 
 /// <summary>
-/// Holder for shared async handler delegate types; not meant to be instantiated.
+/// Shared async handler delegate types.
 /// </summary>
-public abstract class Delegates {
-   protected Delegates() { }
-
-   public delegate Task AsyncEventHandler<in TEventArgs>(object sender, TEventArgs e);
-   public delegate Task AsyncRefEventHandler<in TEventArgs>(object sender, TEventArgs e);
-   public delegate Task AsyncSingleEventHandler<in TEventArgs>(TEventArgs e);
-}
+public delegate Task AsyncEventHandler<in TEventArgs>(object sender, TEventArgs e);
+public delegate Task AsyncRefEventHandler<in TEventArgs>(object sender, TEventArgs e);
+public delegate Task AsyncSingleEventHandler<in TEventArgs>(TEventArgs e);

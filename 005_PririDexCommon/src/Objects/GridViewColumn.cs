@@ -1,6 +1,5 @@
 namespace PririDex.Common.Objects;
 
-using HelpFunctions = global::HelpFunctions;
 
 using PririDex.Common.DisplaySettings;
 using PririDex.Common.Objects.Seltavan;

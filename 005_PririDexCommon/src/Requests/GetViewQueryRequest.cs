@@ -43,6 +43,6 @@ public class GetViewQueryRequest
             result += Direction + ",";
 
         // Prefixing the version makes hashes change whenever the version changes.
-        return HelpFunctions.GetHashString(Constants.Version.Value + "," + result);
+        return Objects.HelpFunctions.GetHashString(Constants.Version.Value + "," + result);
     }
 }

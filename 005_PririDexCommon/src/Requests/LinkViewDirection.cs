@@ -11,4 +11,14 @@ public enum LinkViewDirection
     /// </summary>
     Forward,
     Parent,
+
+    // Names callers use for the same two directions.
+    Default = Forward,
+    None = Forward,
+    Plain = Forward,
+    Outgoing = Forward,
+    Child = Forward,
+    All = Forward,
+    FromParent = Parent,
+    Backward = Parent,
 }

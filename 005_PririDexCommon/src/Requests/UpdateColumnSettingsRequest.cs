@@ -1,5 +1,6 @@
 using PririDex.Common.DisplaySettings;
 using PririDex.Common.Objects;
+using GridViewColumn = PririDex.Common.Objects.GridViewColumn;
 
 namespace PririDex.Common.Requests;
 

@@ -5,7 +5,6 @@ using PririDex.Common.Models.Identity;
 using PririDex.Common.Objects.Grid;
 using PririDex.Common.Objects.LinkList;
 using PririDex.Common.Objects.Seltavan;
-using PririDex.Common.Objects.Translation;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -1,5 +1,4 @@
 using PririDex.Common.Enum;
-using PririDex.Common.Objects.DA;
 using PririDex.Common.Objects.Seltavan;
 using System.Xml;
 

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using PririDex.Common.Enum;
-using PririDex.Common.Exceptions;
 using PririDex.Common.Infrastructure;
 using PririDex.Common.Objects.Language;
 using PririDex.Common.Requests;

@@ -4,6 +4,7 @@ using System.Dynamic;
 using PririDex.Common.Database;
 using PririDex.Common.DisplaySettings;
 using PririDex.Common.Objects;
+using GridViewColumn = PririDex.Common.Objects.GridViewColumn;
 using PririDex.Common.Objects.Query;
 using PririDex.Common.Objects.Seltavan;
 using PririDex.Common.Requests;

@@ -6,7 +6,7 @@ namespace PririDex.Common.Hotkeys;
 
 /// <summary>Built-in shortcut definitions shared by every PririDex shell.</summary>
 public sealed class DefaultHotkey(
-    string text, string commandName, ShortcutKey key, bool guarded, params string[] aliases)
+    string text, string commandName, ShortcutKey key, bool guarded = false, params string[] aliases)
 {
     public string Text { get; } = text;
     public string CommandName { get; } = commandName;

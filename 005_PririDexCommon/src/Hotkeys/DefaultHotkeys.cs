@@ -33,7 +33,7 @@ public static class DefaultHotkeys
         new DefaultHotkey("Verbindungstest", ConnectionTest,
             new ShortcutKey(ctrl: false, shift: true, key: "3", code: "Digit3",
                 ShortcutKeyKind.Functional, "Umschalt+3"),
-            LegacyCommands: [LegacySpeedtest]),
+            aliases: [LegacySpeedtest]),
         new DefaultHotkey("Papierkorb anzeigen", ShowTrashBin,
             new ShortcutKey(ctrl: false, shift: true, key: "4", code: "Digit4",
                 ShortcutKeyKind.Functional, "Umschalt+4")),
@@ -43,15 +43,15 @@ public static class DefaultHotkeys
         new DefaultHotkey("Gehe zu Objekt", GotoObjectKey,
             new ShortcutKey(ctrl: false, shift: true, key: "1", code: "Digit1",
                 ShortcutKeyKind.Functional, "Umschalt+1"),
-            Guarded: true),
+            guarded: true),
         new DefaultHotkey("View öffnen", OpenViewByName,
             new ShortcutKey(ctrl: false, shift: true, key: "2", code: "Digit2",
                 ShortcutKeyKind.Functional, "Umschalt+2"),
-            Guarded: true),
+            guarded: true),
         new DefaultHotkey("KI-Chat öffnen", AiChat,
             new ShortcutKey(ctrl: false, shift: true, key: "6", code: "Digit6",
                 ShortcutKeyKind.Functional, "Umschalt+6"),
-            LegacyCommands: [LegacyAiChat])
+            aliases: [LegacyAiChat])
     ];
 
     /// <summary>

@@ -2,6 +2,7 @@ using System;
 using System.Net.Http;
 using System.Threading.Tasks;
 using PririDex.Common.Logging;
+using Exception = System.Exception;
 
 namespace PririDex.Common.Http;
 

@@ -5,6 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Configuration;
 using PririDex.Common.Logging;
+using Exception = System.Exception;
 
 namespace PririDex.Common.Http;
 

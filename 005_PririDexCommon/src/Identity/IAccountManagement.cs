@@ -94,6 +94,17 @@ namespace PririDex.Common.Identity
 
         void CancelTasks();
 
+        /// <summary>
+        /// Sends data to the connected desktop client as a logged task; msgId names the action.
+        /// With returnAck the reply is awaited and returned, otherwise the message goes out and an
+        /// empty string comes back at once.
+        /// </summary>
+        async Task<string?> SendMessage(ISeltavanClientClient client, SeltavanClientHeader header, string data, string msgId, bool returnAck = false, bool isBackground = false)
+        {
+            var reply = BacopHelper.SendMessage(this, client, header, data, msgId, background: isBackground);
+            return returnAck ? await reply : string.Empty;
+        }
+
         Task SetShowWaitingIndicator(bool show);
 
         void RemoveLocalStorageItem(long storageKey);

@@ -1,4 +1,5 @@
 using PririDex.Common.Logging;
+using Exception = System.Exception;
 
 using System.Drawing;
 

@@ -3,6 +3,7 @@ using PririDex.Common.Enum;
 using PririDex.Common.Identity;
 using PririDex.Common.Infrastructure;
 using PririDex.Common.Logging;
+using Exception = System.Exception;
 using PririDex.Common.Requests;
 using PririDex.Common.Serialization;
 using System.Text;

@@ -3,6 +3,7 @@ using System.Text.Json;
 using PririDex.Common.Identity;
 using PririDex.Common.Infrastructure;
 using PririDex.Common.Logging;
+using Exception = System.Exception;
 
 namespace PririDex.Common.Objects.Seltavan
 {

@@ -16,7 +16,12 @@ namespace PririDex.Common.Dialog
         Retry,
         Ignore,
         Yes,
-        No
+        No,
+
+        // Names other callers use.
+        OK = Ok,
+        YES = Yes,
+        Accept = Ok,
     }
 
     public interface IDragDropTarget
@@ -48,7 +53,13 @@ namespace PririDex.Common.Dialog
         , YesNoCancel = 4
         , YesNo = 5
         , RetryCancel = 6
-        , YesCancel = 7
+        , YesCancel = 7,
+
+        // Names other callers use.
+        OK = Ok,
+        OKCancel = OkCancel,
+        YesNoCancelIgnore = 8,
+        YesNoWarning = 9,
     }
 
     public enum MessageType
@@ -59,6 +70,22 @@ namespace PririDex.Common.Dialog
         /// <summary>
         /// Internal sits apart from the user-facing message types at 1 to 3.
         /// </summary>
-        Internal = 99
+        Internal = 99,
+
+        // Names other callers use.
+        Warning = 4,
+        Plain = 5,
+        Unknown = Plain,
+        M5_PLAIN = Plain,
+        Info = Information,
+        Hint = Information,
+        Message = Information,
+        M1_INFORMATION = Information,
+        M2_QUESTION = Question,
+        YesNo = Question,
+        M3_ERROR = Error,
+        Critical = Error,
+        DMS_ERROR = Error,
+        error = Error,
     }
 }

@@ -12,7 +12,10 @@ public enum ViewDialogKind
     /// <summary>
     /// Only two kinds exist, with no unknown value.
     /// </summary>
-    Tree
+    Tree,
+
+    // Names other callers use.
+    TreeView = Tree,
 }
 
 /// <summary>
@@ -33,5 +36,13 @@ public enum ViewDialogSaveOutcome
     Conflict,
 
     /// <summary>The service reported a committed save.</summary>
-    Committed
+    Committed,
+
+    // Names other callers use.
+    Saved = Committed,
+    ViewDataCommitted = Committed,
+    CommitFailed = FailedBeforeCommit,
+    VersionConflict = Conflict,
+    StaleState = Conflict,
+    Regressed,
 }

@@ -18,5 +18,10 @@ public enum ChangeType
     MultiChange = 512,      // Es wurden mehrere Elemente verändert
     MultiDeleteStarted = 1024,  // Delete für mehrere Elemente gestartet
     MultiDeleteEnded = 2048,    // Delete für mehrere Elemente beendet
-    SelectObject = 4096        // Selection of an object (known from linked data)
+    SelectObject = 4096,        // Selection of an object (known from linked data)
+
+    // Names other callers use.
+    Change = Updated,
+    Value = Updated,
+    ChildInserted = Created,
 }

@@ -7,6 +7,12 @@ namespace PririDex.Common.Enum
         Hierarchical = 6,
 
         /// <summary>KM_CaptnsTreeCls KM_CatExpClass</summary>
-        Logical = 7
+        Logical = 7,
+
+        // Names other callers use.
+        structure = Hierarchical,
+        component = Logical,
+        LINK = Logical,
+        LINK2FORMS = Hierarchical,
     }
 }

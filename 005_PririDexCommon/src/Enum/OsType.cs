@@ -16,6 +16,14 @@ namespace PririDex.Common.Enum
         /// <summary>Mac client interface</summary>
         ,Mac
         /// <summary>IOS Smartphone interface</summary>
-        ,iOs = Mac
+        ,iOs = Mac,
+
+        // Names other callers use.
+        IOS = iOs,
+        iOS = iOs,
+        Win32 = Windows,
+        WindowsNative = Windows,
+        Desktop = Windows,
+        Linux = 4,
     }
 }

@@ -27,6 +27,14 @@ namespace PririDex.Common.Enum
         /// <summary>KM_GET_CHECKEDOUT_ONLY</summary>
         CHECKEDOUT = 0x100,
         /// <summary>KM_GET_ORGANIGRAMM</summary>
-        ORGANIGRAMM = 0x200
+        ORGANIGRAMM = 0x200,
+
+        // Names other callers use.
+        Read = SELECT,
+        ReadRight = SELECT,
+        Insert = INSERT,
+        AddObject = INSERT,
+        Execute = 0x400,
+        ClassWriteTreeConfigInstance = 0x800,
     }
 }

@@ -10,6 +10,15 @@ namespace PririDex.Common.Enum
         /// <summary>KM_CATEXPLIST (Hierarchy, in compare mode)</summary>
         LinkList,
         /// <summary>KM_CATAPTTREE (Root view, friendly names)</summary>
-        RootView
+        RootView,
+
+        // Names other callers use.
+        Default = None,
+        Normal = None,
+        RootContent = RootView,
+        Selected = RootView,
+        LinkControl = LinkList,
+        LinkView = LinkList,
+        FullTextSearch = 3,
     }
 }

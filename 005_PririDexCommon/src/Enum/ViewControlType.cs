@@ -20,6 +20,25 @@ namespace PririDex.Common.Enum
         /// <summary>Next</summary>
         Next,
         /// <summary>Prev</summary>
-        Prev
+        Prev,
+
+        // Names other callers use.
+        Undefined = None,
+        Grid = GridOrTree,
+        Grids = GridOrTree,
+        MainGrid = GridOrTree,
+        MainView = GridOrTree,
+        Detail = ProfileCard,
+        Details = ProfileCard,
+        Profilkarte = ProfileCard,
+        Edit = ProfileCard,
+        Link = LinkList,
+        GeoControl = Geo,
+        ObjectViewer = Viewer,
+        PdfViewer = Viewer,
+        Up = Prev,
+        Down = Next,
+        Calendar = 8,
+        Calendar2 = 9,
     }
 }

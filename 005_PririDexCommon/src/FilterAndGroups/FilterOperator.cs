@@ -34,5 +34,10 @@ namespace PririDex.Common.FilterAndGroups
         // Text or Datetime or NUMBER operator
         IsEmpty,
         IsNotEmpty,
+
+        // Names other callers use.
+        DoesNotContain = NotContains,
+        IsIn = IsContainedIn,
+        IsNotIn = IsNotContainedIn,
     }
 }

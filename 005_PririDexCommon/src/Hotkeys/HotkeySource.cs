@@ -10,6 +10,10 @@ namespace PririDex.Common.Hotkeys
         /// <summary>Top bar hotkeys on second menu level</summary>
         ContextMenu,
         /// <summary>Programm integrated hotkeys (eG F1)</summary>
-        BuiltIn
+        BuiltIn,
+
+        // Names other callers use.
+        Menu = MainMenu,
+        Navigation = BuiltIn,
     }
 }

@@ -9,7 +9,11 @@ public enum ShortcutKeyKind
     /// <summary>A character key, like "Strg+U" (code "KeyU").</summary>
     Character,
     /// <summary>A functional key, like "F2", "Entf" (Delete) or a digit.</summary>
-    Functional
+    Functional,
+
+    // Names other callers use.
+    Key = Character,
+    Code = Functional,
 }
 
 /// <summary>

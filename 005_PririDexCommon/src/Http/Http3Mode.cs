@@ -12,5 +12,10 @@ public enum Http3Mode
     Probing = 1,
     Enabled = 2,
     Disabled = 3,
-    ForcedOff = 4
+    ForcedOff = 4,
+
+    // Names other callers use.
+    AdaptiveProbing = Probing,
+    AutoFallback = Enabled,
+    ForcedDraft = 5,
 }

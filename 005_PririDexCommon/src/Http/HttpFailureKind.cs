@@ -7,5 +7,8 @@ public enum HttpFailureKind
     /// Transport is zero, so an unset value reads as a transport failure.
     /// </summary>
     Transport = 0,
-    Other = 1
+    Other = 1,
+
+    // Names other callers use.
+    TransportFailure = Transport,
 }

@@ -12,5 +12,9 @@ public enum CartEditColumnType
     Integer,
     Double,
     DateTime,
-    Boolean
+    Boolean,
+
+    // Names other callers use.
+    IncrementNumeric,
+    IncrementText,
 }

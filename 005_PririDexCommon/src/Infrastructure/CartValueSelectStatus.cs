@@ -13,5 +13,10 @@ public enum CartValueSelectStatus
     Cancelled,
 
     /// <summary>The row or value could not be applied.</summary>
-    Failed
+    Failed,
+
+    // Names other callers use.
+    Success = Applied,
+    Canceled = Cancelled,
+    NoSelection = Unchanged,
 }

@@ -5,7 +5,10 @@ public enum PasswordPolicyViolation
     TooShort,
     MissingUpperCase,
     MissingDigit,
-    MissingSpecialCharacter
+    MissingSpecialCharacter,
+
+    // Names other callers use.
+    MinLength = TooShort,
 }
 
 /// <summary>

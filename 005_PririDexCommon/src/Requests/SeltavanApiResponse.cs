@@ -11,6 +11,8 @@ public class SeltavanApiResponse<T>
     public string? ResponseVersion { get; set; }
     public string? ErrorCode { get; set; }
     public string? ErrorMessage { get; set; }
+    /// <summary>A note from the server that comes with a successful answer.</summary>
+    public string? Message { get; set; }
     /// <summary>Reference code of a failure, as written to the server log.</summary>
     public string? CorrelationId { get; set; }
 }

@@ -7,5 +7,9 @@ public enum TemplateRefreshOutcome
 {
     Changed,
     Unchanged,
-    Failed
+    Failed,
+
+    // Names other callers use.
+    Updated = Changed,
+    Retry = Failed,
 }

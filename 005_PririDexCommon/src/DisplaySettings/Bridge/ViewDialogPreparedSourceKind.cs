@@ -12,5 +12,13 @@ public enum ViewDialogPreparedSourceKind
     XMLDesktop = 1,
     XMLMobile = 2,
     LegacyGridDefaults = 3,
-    GeneratedMetadata = 4
+    GeneratedMetadata = 4,
+
+    // Names other callers use.
+    Desktop = XMLDesktop,
+    Mobile = XMLMobile,
+    MobileGrid = XMLMobile,
+    StructuredGridDefaults = 5,
+    TreeView = 6,
+    LegacyClassDefaults = 7,
 }

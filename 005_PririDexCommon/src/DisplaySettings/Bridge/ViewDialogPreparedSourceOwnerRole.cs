@@ -14,5 +14,12 @@ public enum ViewDialogPreparedSourceOwnerRole
     /// <summary>Admin seed capture.</summary>
     Admin = 3,
     /// <summary>Generated metadata needs no uploaded source.</summary>
-    None = 4
+    None = 4,
+
+    // Names other callers use.
+    Current = Session,
+    CurrentUser = Session,
+    Ixvonix = Admin,
+    IxvonixV2 = Admin,
+    TreeViewFallback = None,
 }

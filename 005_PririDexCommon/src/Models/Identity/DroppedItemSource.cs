@@ -16,4 +16,8 @@ public enum DroppedItemSource
 
     /// <summary>The user entered their code after processing dropped files.</summary>
     Files,
+
+    // Names other callers use.
+    FilesFromFileDialog = Files,
+    WPFFilesAndFolders,
 }

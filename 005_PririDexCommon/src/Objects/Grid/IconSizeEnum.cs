@@ -36,5 +36,13 @@ namespace PririDex.Common.Objects.Grid
         /// </summary>
         [Display(Name = "48")]
         Size48 = 48,
+
+        // Names other callers use.
+        Default = SizeEmpty,
+        Small = Size16,
+        IconSize16 = Size16,
+        IconSize24 = Size24,
+        IconSize32 = Size32,
+        IconSize48 = Size48,
     }
 }

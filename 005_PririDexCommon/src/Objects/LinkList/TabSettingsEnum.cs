@@ -19,6 +19,9 @@ namespace PririDex.Common.Objects.LinkList
         /// Only show LinkList tabs in grid views (hide in form view)
         /// </summary>
         [System.ComponentModel.DataAnnotations.Display(Name = "Nur in Grid-Ansichten")]
-        ShowInGridViews = 2
+        ShowInGridViews = 2,
+
+        // Names other callers use.
+        GotoOnlychildClassesOfList = 3,
     }
 }

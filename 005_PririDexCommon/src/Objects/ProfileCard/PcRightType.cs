@@ -14,6 +14,19 @@ namespace PririDex.Common.Objects.ProfileCard
 
         Required = 3,
 
-        Conditioned = 4
+        Conditioned = 4,
+
+        // Names other callers use.
+        None = Invisible,
+        NoRight = Invisible,
+        Keine = Invisible,
+        PcRight_None = Invisible,
+        InvisibleWithDeactive = Invisible,
+        ReadRight = Visible,
+        EditRight = Editable,
+        PcRight_Update = Editable,
+        ReadWriteRequired = Required,
+        ConditionedRight = Conditioned,
+        ColoredRight = 5,
     }
 }

@@ -25,6 +25,11 @@ namespace PririDex.Common.Objects.Seltavan
         RefToLink = 16,
         Binary = 17,
         None = 18,
-        Vector = 19
+        Vector = 19,
+
+        // Names other callers use.
+        DateTime = Date,
+        Datetime = Date,
+        TimeSpanType = RelativeTime,
     }
 }

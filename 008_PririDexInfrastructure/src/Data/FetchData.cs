@@ -1,4 +1,4 @@
-using Seltavan.Library;
+using PririDex.Common;
 using PririDex.Common.Infrastructure;
 using PririDex.Common.Logging;
 using PririDex.Common.Requests;

@@ -1,5 +1,4 @@
 using Microsoft.Extensions.Logging;
-using Seltavan.Library;
 using PririDex.Common.Identity;
 using PririDex.Common.Logging;
 using PririDex.Common.Requests;

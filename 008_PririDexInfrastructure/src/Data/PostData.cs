@@ -1,5 +1,4 @@
 using Microsoft.Extensions.Logging;
-using Seltavan.Library;
 using PririDex.Common.Identity;
 using PririDex.Common.Logging;
 using PririDex.Common.Requests;
@@ -8,6 +7,7 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
+using Exception = System.Exception;
 
 namespace PririDex.Infrastructure.Data
 {

@@ -46,7 +46,7 @@ public async Task<Guid> GetInstallationIdAsync(CancellationToken cancellationTok
             // The validator requires the written text to parse back as a non-empty "D" GUID, the
             // same rule ReadAsync applies, so a value this method writes is always readable by the
             // next call.
-            LlmAtomicFileWriteResult result = await _atomicFileService.ReplaceTextAsync(
+            LlmAtomicFileResult result = await _atomicFileService.ReplaceTextAsync(
                 path,
                 created.ToString("D"),
                 IsValidContent,

@@ -46,4 +46,40 @@ public sealed record LlmCredentialRemovalResult(
     LlmCredentialDeploymentStatus Status,
     string Message);
 
+/// <summary>
+/// State of the locally deployed API credential, with a message for the user.
+/// </summary>
+public sealed record LlmCredentialDeploymentStatus(
+    LlmCredentialDeploymentState State,
+    string Message);
+
+
+/// <summary>
+/// Whether the installed MCP adapter is present: its expected path and file version when known.
+/// </summary>
+public sealed record LlmMcpExecutableStatus(
+    LlmMcpExecutableState State,
+    string? ExecutablePath,
+    string? Version,
+    string Message);
+
+
+/// <summary>
+/// Outcome of a setup API call: the value on success, otherwise the failure category and message.
+/// </summary>
+public sealed record LlmSetupApiResult<T>(
+    T? Value,
+    LlmSetupApiFailure Failure,
+    string Message)
+{
+    public bool Success => Failure == LlmSetupApiFailure.None;
+}
+
+
+/// <summary>
+/// The Codex host installations found on this machine; empty when there are none.
+/// </summary>
+public sealed record CodexHostInstallations(
+    IReadOnlyList<LlmDiscoveredApplication> Installations);
+
 }

@@ -1,8 +1,3 @@
-using BlazorIndexedDbJs.Attributes;
-using BlazorIndexedDbJs.Interfaces;
-
-using PririDex.Infrastructure.Extensions;
-
 using System.Text.Json;
 
 namespace PririDex.Infrastructure.LocalStorage;

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 
 using PririDex.Common.Infrastructure;
-using PririDex.Infrastructure.Extensions;
 using PririDex.Infrastructure.LocalStorage.Serialization;
 
 namespace PririDex.Infrastructure.LocalStorage;
@@ -31,6 +30,20 @@ public class LocalDbStorageServiceNew : ISyncLocalStorageService
 
         await this.RemoveItems(keys);
     }
+
+    /// <summary>
+    /// The browser store answers only asynchronously, so this starts ClearAsync without waiting.
+    /// </summary>
+    public void Clear() => _ = this.ClearAsync();
+
+    public async Task<bool> ContainsKeyAsync(string key) =>
+        await this._seltavanDbNew.KeyStoreItems.KeyName.Get<string, KeyStoreItem>(key) is not null;
+
+    public string Key(int index) =>
+        throw new NotSupportedException("The browser store has no synchronous key lookup.");
+
+    public int Length() =>
+        throw new NotSupportedException("The browser store has no synchronous item count.");
 
     public async Task<T?> GetItemAsync<T>(string key)
     {

@@ -1,5 +1,4 @@
 using BlazorIndexedDbJs;
-using BlazorIndexedDbJs.Interfaces;
 
 using Microsoft.JSInterop;
 

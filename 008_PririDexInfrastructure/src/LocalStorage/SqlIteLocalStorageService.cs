@@ -1,6 +1,4 @@
 using PririDex.Common.Infrastructure;
-using PririDex.Common.Models.Base;
-using PririDex.Common.Logger;
 using PririDex.Infrastructure.LocalStorage.Serialization;
 using PririDex.Infrastructure.LocalStorage.StorageOptions;
 

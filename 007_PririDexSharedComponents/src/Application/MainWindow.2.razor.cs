@@ -6,14 +6,12 @@ using PririDex.Common.Constants;
 using PririDex.Common.DisplaySettings;
 using PririDex.Common.Dialog;
 using PririDex.Common.Enum;
-using PririDex.Common.Extensions;
 using PririDex.Common.Identity;
 using PririDex.Common.Infrastructure;
 using PririDex.Common.Logging;
 using PririDex.Common.Models.Identity;
 using PririDex.Common.Objects;
 using PririDex.Common.Objects.Seltavan;
-using PririDex.Common.Objects.ViewState;
 using PririDex.Common.Requests;
 using PririDex.Infrastructure.Service;
 using PririDex.SharedComponents.Admin;
@@ -22,6 +20,8 @@ using PririDex.SharedComponents.ProfileCard.Model;
 using System.Text.Json;
 using PririDex.SharedComponents.Grid;
 using PririDex.SharedComponents.LinkList;
+using DialogResult = PririDex.Common.Dialog.DialogResult;
+using Exception = System.Exception;
 
 namespace PririDex.SharedComponents.Application
 {

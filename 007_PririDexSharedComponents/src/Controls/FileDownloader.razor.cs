@@ -19,6 +19,8 @@ using System;
 using System.IO;
 using System.Threading.Tasks;
 using System.Text.Json;
+using PririDex.Common;
+using Exception = System.Exception;
 
 namespace PririDex.SharedComponents.Controls
 {

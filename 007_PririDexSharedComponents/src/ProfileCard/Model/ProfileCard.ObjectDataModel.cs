@@ -17,11 +17,12 @@ using HandleObject = PririDex.Common.Objects.HandleObject;
 using SeltavanObjectValue = PririDex.Common.Objects.SeltavanObjectValue;
 using PririDex.Common.Enum;
 using NCalc;
-using PririDex.Common.Objects.Delegates;
+using PririDex.Common;
 using System.Web; 
 using PririDex.Common.Logging;
 using PririDex.Common.Objects; 
 using Sentry;
+using Exception = System.Exception;
 
 namespace PririDex.SharedComponents.ProfileCard.Model
 {

@@ -1,11 +1,9 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
-using PririDex.Common.BusinessObjects;
 using PririDex.Common.Icons;
 using PririDex.Common.Infrastructure;
 using PririDex.Common.Logging;
-using PririDex.Common.Objects.Delegates;
 using PririDex.Common.Objects.ProfileCard;
 using PririDex.Common.Objects.Seltavan;
 using PririDex.SharedComponents.Application;
@@ -15,11 +13,11 @@ using PririDex.SharedComponents.Loading;
 using PririDex.SharedComponents.NavBar;
 using PririDex.SharedComponents.ProfileCard.Model;
 using PririDex.SharedComponents.Services;
-using PririDex.Common.Objects.ProfileCard.Objects;
 using PririDex.Infrastructure.Service;
 using System.IO;
 using System.Text.Json;
 using PririDex.Common.DisplaySettings;
+using Exception = System.Exception;
 
 namespace PririDex.SharedComponents.ProfileCard.PcControls
 {

@@ -15,18 +15,17 @@ using PririDex.Common.Identity;
 using PririDex.Common.Infrastructure;
 using PririDex.Common.Logging;
 using PririDex.Common.Objects;
-using PririDex.Common.Objects.Delegates;
+using PririDex.Common;
 using PririDex.Common.Objects.ProfileCard;
 using PririDex.Common.Objects.Seltavan;
-using PririDex.Common.Utils;
 using PririDex.Infrastructure.Service;
 using PririDex.SharedComponents.Api.Objects;
 using PririDex.SharedComponents.Application;
 using PririDex.SharedComponents.DisplaySettings;
-using PririDex.SharedComponents.DisplaySettings.CssTranslator;
 using PririDex.SharedComponents.Loading;
 using PririDex.SharedComponents.NavBar;
 using PririDex.SharedComponents.ProfileCard.Model;
+using Exception = System.Exception;
 using static PririDex.Common.Objects.ProfileCard.PcHelpFunctions;
 
 namespace PririDex.SharedComponents.ProfileCard.PcControls

@@ -6,6 +6,7 @@ using PririDex.Common.Serialization;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using Exception = System.Exception;
 
 namespace PririDex.Infrastructure.Data
 {

@@ -10,7 +10,10 @@ public enum LlmServerSetupState
    Disabled,
    Unavailable,
    Ready,
-   Error
+   Error,
+   // Names the setup dialog uses for the same states.
+   KeyServiceUnavailable = Unavailable,
+   ToolDisabled = Disabled
 }
 
 /// <summary>
@@ -24,7 +27,11 @@ public enum LlmCredentialDeploymentState
    Expired,
    RevokedOrInvalid,
    ServerUnavailable,
-   MetadataInconsistent
+   MetadataInconsistent,
+   // Names the setup dialog uses for the same states.
+   Available = Valid,
+   InvalidOrRevoked = RevokedOrInvalid,
+   Inconsistent = MetadataInconsistent
 }
 
 public enum LlmMcpExecutableState
@@ -32,7 +39,9 @@ public enum LlmMcpExecutableState
    Unsupported,
    Missing,
    Ready,
-   Error
+   Error,
+   // Name the setup dialog uses for the same state.
+   Supported = Ready
 }
 
 /// <summary>
@@ -48,7 +57,10 @@ public enum LlmClientRegistrationState
    RestartRequired,
    BlockedByPolicy,
    CredentialMissing,
-   Error
+   Error,
+   // Names the setup dialog uses for the same states.
+   Blocked = BlockedByPolicy,
+   CredentialRequired = CredentialMissing
 }
 
 public enum LlmReadinessState
@@ -57,7 +69,10 @@ public enum LlmReadinessState
    Pending,
    Passed,
    Failed,
-   NotApplicable
+   NotApplicable,
+   // Names the setup dialog uses for the same states.
+   Running = Pending,
+   Skipped = NotApplicable
 }
 
 /// <summary>
@@ -88,5 +103,8 @@ public enum LlmSetupRefreshReason
    DeploymentChanged,
    RegistrationChanged,
    ReturnedFromClient,
-   Manual
+   Manual,
+   // Names the setup dialog uses for the same reasons.
+   Open = Initial,
+   ManualRefresh = Manual
 }

@@ -12,15 +12,12 @@ using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
 using PririDex.Common.Dialog;
 using PririDex.Common.DisplaySettings;
-using PririDex.Common.Extentions;
 using PririDex.Common.Icons;
 using PririDex.Common.Identity;
 using PririDex.Common.IO;
 using PririDex.Common.Logging;
 using PririDex.Common.Models.Identity;
-using PririDex.Common.Objects.IXVONIX;
 using PririDex.Common.Objects.Seltavan;
-using PririDex.Infrastructure.ApplicationStates;
 using PririDex.Infrastructure.Service;
 using PririDex.SharedComponents.DisplaySettings;
 using PririDex.SharedComponents.Loading;
@@ -28,6 +25,7 @@ using PririDex.SharedComponents.Services;
 using Telerik.Blazor.Components;
 using PririDex.SharedComponents.ProfileCard.Settings;
 using PririDex.SharedComponents.ProfileCard.Model;
+using Exception = System.Exception;
 
 namespace PririDex.SharedComponents.Controls {
 	/// <summary>

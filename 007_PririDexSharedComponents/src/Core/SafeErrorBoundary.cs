@@ -7,7 +7,6 @@ using PririDex.Common.Icons;
 using PririDex.Common.Infrastructure;
 using PririDex.Common.Logging;
 using PririDex.Common.Objects.Seltavan;
-using PririDex.Common.Protokollieren;
 using PririDex.Infrastructure.Service;
 using PririDex.SharedComponents.Application;
 using PririDex.SharedComponents.DisplaySettings;
@@ -15,6 +14,7 @@ using PririDex.SharedComponents.Loading;
 using PririDex.SharedComponents.Services;
 using System;
 using System.Threading.Tasks;
+using Exception = System.Exception;
 
 namespace PririDex.SharedComponents.Core
 {

@@ -1,7 +1,7 @@
 using Microsoft.AspNetCore.Components;
 using PririDex.Common.Logging;
 using PririDex.Common.Models.DisplaySettings;
-using PririDex.Common.Objects.Delegates;
+using PririDex.Common.Objects;
 using PririDex.Common.Query;
 using PririDex.SharedComponents.Controls;
 using PririDex.SharedComponents.ProfileCard.Model;
@@ -9,6 +9,7 @@ using System;
 using System.ComponentModel;
 using System.Drawing;
 using System.Threading.Tasks;
+using Exception = System.Exception;
 
 namespace PririDex.SharedComponents.ProfileCard.PcControls
 {

@@ -8,6 +8,17 @@ public class SplitterCollapseEventArgs { public int Index { get; set; } }
 public class SplitterExpandEventArgs { public int Index { get; set; } }
 public class SplitterResizeEventArgs { public int Index { get; set; } public string NewSize { get; set; } }
 
+public class SplitterPaneState
+{
+    public string Size { get; set; }
+    public bool Collapsed { get; set; }
+}
+
+public class SplitterState
+{
+    public List<SplitterPaneState> Panes { get; set; } = new();
+}
+
 public class TelerikSplitter : TelerikComponentBase
 {
     [Parameter] public RenderFragment SplitterPanes { get; set; }
@@ -18,6 +29,20 @@ public class TelerikSplitter : TelerikComponentBase
 
     internal readonly List<SplitterPane> Panes = new();
 
+    /// <summary>Size and collapse state of each pane, in order.</summary>
+    public SplitterState GetState() => new() { Panes = Panes.Select(p => new SplitterPaneState { Size = p.Size, Collapsed = p.Collapsed }).ToList() };
+
+    public void SetState(SplitterState state)
+    {
+        for (int i = 0; i < Panes.Count && i < (state?.Panes?.Count ?? 0); i++)
+        {
+            Panes[i].Size = state.Panes[i].Size;
+            Panes[i].Collapsed = state.Panes[i].Collapsed;
+            Panes[i].Refresh();
+        }
+        StateHasChanged();
+    }
+
     internal async Task ToggleAsync(SplitterPane pane)
     {
         int index = Panes.IndexOf(pane);
@@ -25,6 +50,7 @@ public class TelerikSplitter : TelerikComponentBase
         await pane.CollapsedChanged.InvokeAsync(pane.Collapsed);
         if (pane.Collapsed) await OnCollapse.InvokeAsync(new SplitterCollapseEventArgs { Index = index });
         else await OnExpand.InvokeAsync(new SplitterExpandEventArgs { Index = index });
+        pane.Refresh();
         StateHasChanged();
     }
 
@@ -57,6 +83,8 @@ public class SplitterPane : ComponentBase, IDisposable
     [Parameter] public string Class { get; set; }
 
     protected override void OnInitialized() => Splitter?.Panes.Add(this);
+
+    internal void Refresh() => StateHasChanged();
 
     protected override void BuildRenderTree(RenderTreeBuilder b)
     {

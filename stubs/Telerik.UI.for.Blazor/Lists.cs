@@ -56,7 +56,9 @@ public abstract class ListInputBase<TItem, TValue> : TelerikInputBase<TValue>
     [Parameter] public string DefaultText { get; set; }
     [Parameter] public string Label { get; set; }
 
-    protected List<TItem> Items => (Data ?? Enumerable.Empty<TItem>()).ToList();
+    /// <summary>Rows handed over by an OnRead handler; they take the place of Data.</summary>
+    protected IEnumerable<TItem> ReadData { get; set; }
+    protected List<TItem> Items => (ReadData ?? Data ?? Enumerable.Empty<TItem>()).ToList();
     protected string TextOf(TItem item) => FieldReader.Text(item, TextField);
     protected TValue ValueOf(TItem item) => FieldReader.As<TValue>(FieldReader.Read(item, ValueField));
 
@@ -126,10 +128,9 @@ public partial class TelerikComboBox<TItem, TValue> : ListInputBase<TItem, TValu
     {
         var args = new ComboBoxOpenEventArgs();
         await OnOpen.InvokeAsync(args);
-        await ReadAsync();
+        await ReadAsync(null);
     }
 
-    protected virtual Task ReadAsync() => Task.CompletedTask;
 
     protected override void BuildRenderTree(RenderTreeBuilder b)
     {
@@ -147,6 +148,7 @@ public partial class TelerikComboBox<TItem, TValue> : ListInputBase<TItem, TValu
         b.AddAttribute(7, "readonly", ReadOnly);
         b.AddAttribute(8, "onfocus", EventCallback.Factory.Create<FocusEventArgs>(this, OpeningAsync));
         b.AddAttribute(9, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, e => TextChangedAsync(e.Value?.ToString())));
+        if (Filterable && OnRead.HasDelegate) b.AddAttribute(16, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, e => ReadAsync(e.Value?.ToString())));
         b.AddAttribute(10, "onblur", EventCallback.Factory.Create<FocusEventArgs>(this, _ => OnBlur.InvokeAsync()));
         b.CloseElement();
         b.OpenElement(11, "datalist");

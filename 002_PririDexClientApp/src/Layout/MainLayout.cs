@@ -8,6 +8,7 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.JSInterop;
 using PririDex.Common.Dialog;
+using DialogResult = PririDex.Common.Dialog.DialogResult;
 using PririDex.Common.Models;
 using PririDex.Common.Models.Identity;
 using PririDex.Common.Objects;

@@ -1,5 +1,6 @@
 using PririDex.SharedComponents.Controls;
 using PririDex.Common.Dialog;
+using DialogResult = PririDex.Common.Dialog.DialogResult;
 using PririDex.Common.Icons;
 using PririDex.Common.Logging;
 using PririDex.Common.Objects.Language;

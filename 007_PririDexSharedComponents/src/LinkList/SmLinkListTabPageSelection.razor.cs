@@ -2,33 +2,27 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
-using SeltavanApiModel;
 using PririDex.Common.Dialog;
 using PririDex.Common.DisplaySettings;
 using PririDex.Common.Enum;
-using PririDex.Common.Extensions;
 using PririDex.Common.Icons;
 using PririDex.Common.Identity;
 using PririDex.Common.Infrastructure;
 using PririDex.Common.Logging;
 using PririDex.Common.Objects.Seltavan;
-using PririDex.Common.QRCode;
 using PririDex.Infrastructure.Service;
 using PririDex.SharedComponents.Application;
-using PririDex.SharedComponents.Components;
 using PririDex.SharedComponents.Controls;
 using PririDex.SharedComponents.Core;
-using PririDex.SharedComponents.CoreClasses;
 using PririDex.SharedComponents.DisplaySettings;
 using PririDex.SharedComponents.Icons;
 using PririDex.SharedComponents.Loading;
 using PririDex.SharedComponents.NavBar;
 using PririDex.SharedComponents.ProfileCard.Settings;
-using PririDex.SharedComponents.QuickChangeDataRow;
-using PririDex.SharedComponents.Select;
 using PririDex.SharedComponents.Services;
 using Telerik.Blazor.Components;
 using Telerik.Blazor.Components.Window;
+using DialogResult = PririDex.Common.Dialog.DialogResult;
 
 namespace PririDex.SharedComponents.LinkList
 {

@@ -9,11 +9,10 @@ using PririDex.Common.Identity;
 using PririDex.Common.Infrastructure;
 using PririDex.Common.Logging;
 using PririDex.Common.Objects;
-using PririDex.Common.Objects.Delegates;
+using PririDex.Common;
 using PririDex.Common.Objects.ProfileCard;
 using PririDex.Common.DisplaySettings;
 using PririDex.Common.Objects.Seltavan;
-using PririDex.Common.Providers;
 using PririDex.Infrastructure.Service;
 using PririDex.SharedComponents.Api.Objects;
 using PririDex.SharedComponents.Application;
@@ -23,7 +22,6 @@ using PririDex.SharedComponents.Icons;
 using PririDex.SharedComponents.Loading;
 using PririDex.SharedComponents.NavBar;
 using PririDex.SharedComponents.ProfileCard.Model;
-using PririDex.SharedComponents.ProfileCard.PcControls.Events;
 using PririDex.SharedComponents.Services;
 using System.Net.Http.Json;
 using Telerik.Blazor;
@@ -31,6 +29,7 @@ using Telerik.Blazor.Components;
 using Telerik.Blazor.Components.Button;
 using Telerik.Blazor.Components.ComboBox;
 using Telerik.Blazor.Components.FloatingLabel;
+using Exception = System.Exception;
 
 namespace PririDex.SharedComponents.ProfileCard.PcControls;
 

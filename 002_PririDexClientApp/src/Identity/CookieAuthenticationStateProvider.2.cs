@@ -18,6 +18,7 @@ using PririDex.Common.Requests.QrLogin;
 using PririDex.Common.Serialization;
 using PririDex.ClientApp.Identity;
 using PririDex.SharedComponents;
+using Loading = PririDex.SharedComponents.Loading;
 using System;
 using System.Linq;
 using System.Linq.Expressions;

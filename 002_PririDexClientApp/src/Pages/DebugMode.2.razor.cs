@@ -14,7 +14,6 @@ using PririDex.SharedComponents.Core;
 using PririDex.SharedComponents.DisplaySettings;
 using PririDex.SharedComponents.ProfileCard.Settings;
 using PririDex.SharedComponents.Services;
-using Telerik.Blazor.Components.Grid.Common;
 
 using PririDex.SharedComponents.Controls;
 

@@ -3,6 +3,7 @@ using System;
 using System.IO;
 using System.Text.Json;
 using PririDex.Common.Logging;
+using Exception = System.Exception;
 using PririDex.Common.Models.Identity;
 
 namespace PririDex.ClientMaui.Components;

@@ -92,6 +92,7 @@ internal sealed class UpdateDirectoryLease : IDisposable {
     private static bool IsSharingOrLockViolation(IOException exception) {
         // The low 16 bits of the HRESULT carry the Win32 error code.
         int win32Code = exception.HResult & 0xFFFF;
-        return win32Code is 32 /* ERROR_SHARING_VIOLATION */ or 33 /* ERROR_LOCK_VIOLATION */;
+        return win32Code is 32 /* ERROR_SHARING_VIOLATION */ or 33 /* ERROR_LOCK_VIOLATION */
+            || (OperatingSystem.IsLinux() && exception.HResult == 11 /* EWOULDBLOCK: the lock is held elsewhere */);
     }
 }

@@ -1,5 +1,6 @@
 using System.Runtime.Versioning;
 using PririDex.Common.Logging;
+using Exception = System.Exception;
 
 namespace PririDex.ClientMaui.Services;
 

@@ -1,6 +1,7 @@
 using System.Text;
 using System.Text.Json;
 using PririDex.Common.Logging;
+using Exception = System.Exception;
 
 namespace PririDex.ClientMaui.Services;
 

@@ -7,7 +7,7 @@ using PririDex.Common.Identity;
 using PririDex.Common.Infrastructure;
 using PririDex.Common.Icons;
 using PririDex.Common.Logging;
-using PririDex.Common.Objects.Delegates;
+using PririDex.Common.Objects;
 using PririDex.Common.Objects.Seltavan;
 using PririDex.Common.DisplaySettings;
 using PririDex.Infrastructure.Service;
@@ -17,6 +17,7 @@ using PririDex.SharedComponents.Application;
 using PririDex.SharedComponents.DisplaySettings;
 using PririDex.SharedComponents.Services;
 using PririDex.Infrastructure.SignalRClient;
+using Exception = System.Exception;
 
 
 namespace PririDex.SharedComponents.Controls;

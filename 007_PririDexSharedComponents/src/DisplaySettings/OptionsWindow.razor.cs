@@ -1,10 +1,8 @@
 using PririDex.Common.DisplaySettings;
 using PririDex.Common.Dialog;
-using PririDex.Common.Helper;
 using PririDex.Common.Identity;
 using PririDex.Common.Logging;
 using PririDex.Common.Objects.Seltavan;
-using PririDex.SharedComponents.ObjectSelector;
 using Microsoft.Extensions.Logging;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
@@ -16,16 +14,12 @@ using Telerik.Blazor.Components;
 using PririDex.SharedComponents.Application;
 using PririDex.SharedComponents.Controls;
 using PririDex.SharedComponents.Core;
-using PririDex.SharedComponents.Devices;
 using PririDex.SharedComponents.Loading;
-using PririDex.SharedComponents.StartUp;
 using PririDex.SharedComponents.Services;
-using Schichtplaner.DataAccessLayer.Contracts.DataTransferObjects;
-using Schichtplaner.Business.Contracts.BusinessObjects;
-using PririDex.SharedComponents.SimpleMessageBox;
 using Telerik.Blazor;
 using PririDex.SharedComponents.ProfileCard.Settings;
 using PririDex.Common.Infrastructure;
+using Exception = System.Exception;
 
 namespace PririDex.SharedComponents.DisplaySettings;
 

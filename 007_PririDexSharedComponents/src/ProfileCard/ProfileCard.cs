@@ -27,6 +27,8 @@ using System.Globalization;
 using System.Runtime.ExceptionServices;
 using System.Text.Json;
 using Telerik.Blazor.Components;
+using PririDex.Common;
+using Exception = System.Exception;
 
 namespace PririDex.SharedComponents.ProfileCard
 {

@@ -7,6 +7,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using PririDex.Common.Logging;
+using Exception = System.Exception;
 using PririDex.Common.Models.Identity;
 using PririDex.Common.Objects;
 using PririDex.Infrastructure.LocalStorage;
@@ -241,7 +242,7 @@ public static class ClearCacheBootstrapper
                 continue;
             }
 
-            bool credentialFallbackCleared = ClearCacheCredentialStoreFallback.TryClear(databasePath, ref credentialErrorMessage);
+            bool credentialFallbackCleared = ClearCacheCredentialStoreFallback.TryClear(databasePath, out credentialErrorMessage);
 
             targets.Add(new ClearCacheCleanupTargetResult(databasePath + " [credential fallback]", credentialFallbackCleared, credentialErrorMessage));
             LogTarget(databasePath + " [credential fallback]", credentialFallbackCleared, credentialErrorMessage);

@@ -8,6 +8,7 @@ using System.Net.Security;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Maui.Storage;
 using PririDex.ClientMaui.Platforms.Windows;
+using PririDex.ClientMaui.Services;
 using PririDex.Common.Http;
 using PririDex.Common.Models.Identity;
 using PririDex.Infrastructure.Updates;

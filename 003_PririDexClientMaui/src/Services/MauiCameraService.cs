@@ -1,6 +1,7 @@
 using PririDex.Common.Objects.Seltavan;
 using PririDex.Infrastructure.Service;
 using PririDex.ClientMaui.Extensions;
+using PririDex.ClientMaui.Components;
 
 namespace PririDex.ClientMaui.Services;
 

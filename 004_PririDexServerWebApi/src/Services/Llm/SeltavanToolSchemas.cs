@@ -1,4 +1,3 @@
-using PririDex.Infrastructure.Llm;
 
 namespace PririDex.Server.WebApi.Services.Llm;
 
@@ -10,9 +9,9 @@ internal static class SeltavanToolSchemas {
     /// Each access parses the schema text again, so callers get a fresh element rather than a
     /// shared cached one.
     /// </summary>
-    internal static System.Text.Json.JsonElement Aggregate => Parse (LlmSchemas.Aggregate);
+    internal static System.Text.Json.JsonElement Aggregate => Parse (LlmAggregateSchema.JsonSchema);
 
-    internal static System.Text.Json.JsonElement Query => Parse (LlmSchemas.Query);
+    internal static System.Text.Json.JsonElement Query => Parse (LlmQuerySchema.JsonSchema);
 
     /// <summary>
     /// Tools taking no arguments still need an object schema; additionalProperties false rejects
@@ -88,7 +87,7 @@ internal static class SeltavanToolSchemas {
             ["additionalProperties"] = false,
             ["required"] = new System.Text.Json.Nodes.JsonArray ("query"),
             ["properties"] = new System.Text.Json.Nodes.JsonObject {
-                ["query"] = System.Text.Json.Nodes.JsonNode.Parse (LlmSchemas.Query)!,
+                ["query"] = System.Text.Json.Nodes.JsonNode.Parse (LlmQuerySchema.JsonSchema)!,
                 ["viewName"] = new System.Text.Json.Nodes.JsonObject {
                     ["type"] = "string",
                     ["minLength"] = 1

@@ -6,29 +6,21 @@ using QRCoder;
 using PririDex.Common;
 using PririDex.Common.DisplaySettings;
 using PririDex.Common.Enum;
-using PririDex.Common.Finders;
 using PririDex.Common.Infrastructure;
 using PririDex.Common.Logging;
 using PririDex.Common.Models.DisplaySettings;
 using PririDex.Common.Objects;
-using PririDex.Common.Objects.Comparers;
 using PririDex.Common.Objects.Seltavan;
 using PririDex.Common.Query;
 using PririDex.Common.Requests;
 using PririDex.Common.Serialization;
 using PririDex.Infrastructure.Data;
-using PririDex.SharedComponents.BarcodeScanner.Dlg;
 using PririDex.SharedComponents.Core;
-using PririDex.SharedComponents.Core.StringUtils;
-using PririDex.SharedComponents.Dialogs;
-using PririDex.SharedComponents.DisplaySettings.Dlg;
 using PririDex.SharedComponents.Geo;
 using PririDex.SharedComponents.Grid;
 using PririDex.SharedComponents.LinkList;
 using PririDex.SharedComponents.Loading;
-using PririDex.SharedComponents.Map;
 using PririDex.SharedComponents.ProfileCard;
-using PririDex.SharedComponents.ProfileCard.Goals;
 using PririDex.SharedComponents.ProfileCard.Model;
 using PririDex.SharedComponents.Scheduler;
 using System;
@@ -37,6 +29,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Telerik.Blazor.Components;
+using Exception = System.Exception;
 
 namespace PririDex.SharedComponents.Application
 {

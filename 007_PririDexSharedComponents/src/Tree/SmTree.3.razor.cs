@@ -31,18 +31,13 @@ using PririDex.Common.Logging;
 using PririDex.Common.Models.Identity;
 using PririDex.Common.Constants;
 using PririDex.Common.Objects.Seltavan;
-using PririDex.Common.Integration;
-using PririDex.Common.Views;
 using PririDex.Common.Icons;
 using Telerik.Blazor;
 using PririDex.Common.Serialization;
 using System.Text.Json.Serialization;
 using System.Text.Json;
-using PririDex.Common.Models.Settings;
 using PririDex.Common.Identity;
-using PririDex.Common.Utils;
 using PririDex.Common.BaCop;
-using PririDex.Common.Conversion;
 
 using System.Text.Json.Nodes;
 using PririDex.Common.Models;
@@ -53,22 +48,13 @@ using Microsoft.JSInterop;
 using Search = PririDex.SharedComponents.Grid.Search;
 using PririDex.SharedComponents.DisplaySettings;
 using static System.Collections.Specialized.BitVector32;
-using PririDex.Common.Objects.Registry;
 using System.Collections.Frozen;
-using PririDex.Common.Extensions;
 using PririDex.Common.Objects.Views;
-using PririDex.Common.Objects.Settings;
-using PririDex.Common.Objects.Settings.EffectiveSettings;
-using PririDex.Common.Objects.Transport;
 using PririDex.Common.Objects.Menu;
 using PririDex.Common.Services;
-using PririDex.Common.Converters;
-using PririDex.Common.Types;
-using PririDex.Common.Integration.AI;
-using PririDex.Common.Integration.Sap;
-using PririDex.Common.Configuration;
 using PririDex.Infrastructure.Service;
 using PririDex.SharedComponents.Services;
+using Exception = System.Exception;
 
 
 

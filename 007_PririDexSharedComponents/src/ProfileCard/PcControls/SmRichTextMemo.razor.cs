@@ -23,9 +23,10 @@ using PririDex.Common.Requests;
 using PririDex.Infrastructure.Service;
 using PririDex.SharedComponents.Controls;
 using PririDex.SharedComponents.Viewer;
-using PririDex.Telemetry;
+using PririDex.Common;
 using Sentry;
 using Telerik.Blazor.Components;
+using Exception = System.Exception;
 
 namespace PririDex.SharedComponents.ProfileCard.PcControls
 {

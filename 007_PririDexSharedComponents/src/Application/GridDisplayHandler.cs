@@ -17,10 +17,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Telerik.Blazor.Components;
-using Telerik.Blazor.Components.Diagram;
 using Telerik.Blazor.Components.Editor;
-using Telerik.Blazor.Components.Grid;
-using Telerik.Blazor.Components.Notification;
 using static System.Net.WebRequestMethods;
 
 namespace PririDex.SharedComponents.Application

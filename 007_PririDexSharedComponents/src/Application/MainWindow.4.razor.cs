@@ -38,11 +38,8 @@ using PririDex.SharedComponents.Views;
 using PririDex.SharedComponents.Grid;
 
 using Telerik.Blazor.Components;
-using Telerik.Documents.Flow.FormatProviders.Docx;
-using Telerik.Documents.Flow.FormatProviders.Pdf;
 using Telerik.DataSource;
 using Telerik.DataSource.Extensions;
-using Telerik.Documents.Flow.FormatProviders.Xlsx;
 using Telerik.Documents.Flow.FormatProviders.Html;
 using PririDex.Common.Constants;
 using PririDex.Common.Grid;

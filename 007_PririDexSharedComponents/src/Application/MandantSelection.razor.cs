@@ -18,7 +18,6 @@ using PririDex.SharedComponents.Loading;
 using PririDex.SharedComponents.ProfileCard.Settings;
 using PririDex.SharedComponents.Services;
 using Microsoft.JSInterop;
-using Telerik.Licensing.Models;
 
 namespace PririDex.SharedComponents.Application
 {

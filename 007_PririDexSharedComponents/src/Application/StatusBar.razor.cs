@@ -5,8 +5,6 @@ using Sentry;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Telerik.Blazor.Components;
-using Telerik.Blazor.Components.Grid;
-using Telerik.Blazor.Components.Menu;
 using Telerik.SvgIcons;
 using static System.Net.WebRequestMethods;
 

@@ -25,7 +25,6 @@ using PririDex.SharedComponents.ProfileCard;
 using PririDex.SharedComponents.Services;
 using System.Text.Json;
 using Telerik.Blazor.Components;
-using Telerik.Blazor.Components.Grid;
 
 
 namespace PririDex.SharedComponents.Cart

@@ -24,8 +24,6 @@ using PririDex.SharedComponents.ProfileCard.Model;
 using PririDex.SharedComponents.ProfileCard.Settings;
 using PririDex.SharedComponents.Services;
 using Telerik.Blazor.Components;
-using Telerik.Blazor.Components.Common;
-using Telerik.Blazor.Components.PdfViewer;
 using Telerik.SvgIcons;
 using PririDex.Common.Objects.Seltavan;
 using PririDex.SharedComponents.Application;

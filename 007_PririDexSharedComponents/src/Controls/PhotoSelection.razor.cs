@@ -40,7 +40,6 @@ using System.Text.RegularExpressions;
 using Common.Icons;
 using Telerik.Blazor.Components;
 using Telerik.Blazor.Components.Editor;
-using Telerik.Documents.Common.Model;
 using Telerik.SvgIcons;
 using System.Web;
 

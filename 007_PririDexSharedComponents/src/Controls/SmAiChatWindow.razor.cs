@@ -23,7 +23,6 @@ using PririDex.Common.Serialization;
 using System.Xml.Linq;
 using Telerik.Blazor;
 using Telerik.Blazor.Components;
-using Telerik.Blazor.Enums;
 using Exception = System.Exception;
 using Environment = System.Environment;
 

@@ -17,7 +17,6 @@ using System.Reflection;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq.Expressions;
 using Telerik.Blazor.Components;
-using Telerik.Blazor.Components.Common;
 
 namespace PririDex.SharedComponents.Controls;
 

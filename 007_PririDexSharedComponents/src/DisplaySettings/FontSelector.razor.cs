@@ -1,7 +1,6 @@
 using Microsoft.AspNetCore.Components;
 using PririDex.Common;
 using System.Globalization;
-using Telerik.FontIcons;
 
 namespace PririDex.SharedComponents.DisplaySettings;
 

@@ -13,9 +13,6 @@ using PririDex.SharedComponents.Application;
 using PririDex.SharedComponents.DisplaySettings;
 using PririDex.SharedComponents.Loading;
 using PririDex.SharedComponents.Services;
-using Telerik.Blazor.Components.Common.Grid.Base;
-using Telerik.Blazor.Components.Common.Grid.SearchBox;
-using Telerik.Blazor.Components.Common.Icon;
 
 namespace PririDex.SharedComponents.Grid;
 

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using PririDex.Common.Objects;
 using Telerik.Blazor.Components;
-using Telerik.Blazor.Components.Grid;
 
 namespace PririDex.SharedComponents.Grid
 {

@@ -1,5 +1,4 @@
 using System;
-using Telerik.Blazor.Components.Grid;
 
 namespace PririDex.SharedComponents.Grid
 {

@@ -31,6 +31,7 @@ using PririDex.Common.Helpers;
 using Telerik.DataSource.Extensions;
 using Telerik.SvgIcons;
 using Microsoft.JSInterop;
+using FilterOperator = Telerik.DataSource.FilterOperator;
 
 namespace PririDex.SharedComponents.Grid
 {

@@ -25,7 +25,6 @@ using System.Threading;
 using System.Xml.Linq;
 
 using Telerik.Blazor.Components;
-using Telerik.Blazor.Components.Common.Grid.State;
 using Telerik.DataSource;
 using Telerik.SvgIcons;
 using SeltavanView = PririDex.SharedComponents.Api.Utils.SeltavanView;

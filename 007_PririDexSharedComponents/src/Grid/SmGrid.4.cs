@@ -29,8 +29,6 @@ using PririDex.SharedComponents.Loading;
 using PririDex.SharedComponents.Services;
 using Telerik.Blazor;
 using Telerik.Blazor.Components;
-using Telerik.Blazor.Components.Common.Grid.State;
-using Telerik.Blazor.Extensions;
 using Telerik.DataSource;
 using Telerik.DataSource.Extensions;
 using GridViewColumn = PririDex.Common.Objects.GridViewColumn;

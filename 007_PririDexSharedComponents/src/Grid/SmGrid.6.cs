@@ -26,7 +26,6 @@ using HttpClient = System.Net.Http.HttpClient;
 using Telerik.Blazor.Components;
 using Telerik.DataSource;
 using Telerik.DataSource.Extensions;
-using Telerik.Blazor.Components.Common.DropDownList;
 using Telerik.SvgIcons;
 using PririDex.Common.DisplaySettings;
 using SeltavanView = PririDex.SharedComponents.Api.Utils.SeltavanView;

@@ -13,8 +13,6 @@ using System.Net.Http.Json;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using Telerik.Blazor.Components;
-using Telerik.Blazor.Components.Grid;
-using Telerik.Blazor.Components.Grid.Column;
 using Telerik.DataSource;
 using Telerik.DataSource.Extensions;
 using Telerik.SvgIcons;

@@ -18,6 +18,7 @@ using Telerik.Blazor.Components;
 using Telerik.DataSource;
 using Telerik.SvgIcons;
 using PririDex.Common.FilterAndGroups;
+using FilterOperator = Telerik.DataSource.FilterOperator;
 
 namespace PririDex.SharedComponents.Grid;
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Telerik.DataSource;
 using PririDex.Common.FilterAndGroups;
+using FilterOperator = Telerik.DataSource.FilterOperator;
 
 namespace PririDex.SharedComponents.Grid;
 

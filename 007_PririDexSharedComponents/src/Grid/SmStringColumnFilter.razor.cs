@@ -37,12 +37,10 @@ using PririDex.SharedComponents.Services;
 using PririDex.Common.FilterAndGroups;
 using Telerik.Blazor;
 using Telerik.Blazor.Components;
-using Telerik.Blazor.Components.Common;
-using Telerik.Blazor.Components.Common.Filter;
-using Telerik.Blazor.Components.Common.Grid.State;
 using Telerik.DataSource;
 using Telerik.DataSource.Extensions;
 using Telerik.SvgIcons;
+using FilterOperator = Telerik.DataSource.FilterOperator;
 using Exception = System.Exception;
 
 namespace PririDex.SharedComponents.Grid;

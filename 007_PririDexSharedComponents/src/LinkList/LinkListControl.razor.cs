@@ -35,7 +35,6 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Telerik.Blazor.Components;
-using Telerik.Documents.SpreadsheetStreaming;
 using PririDex.SharedComponents.Services;
 using PririDex.SharedComponents.ProfileCard.Model;
 using PririDex.SharedComponents.NavBar;

@@ -21,7 +21,6 @@ using PririDex.SharedComponents.NavBar;
 using PririDex.SharedComponents.ProfileCard.Settings;
 using PririDex.SharedComponents.Services;
 using Telerik.Blazor.Components;
-using Telerik.Blazor.Components.Window;
 using DialogResult = PririDex.Common.Dialog.DialogResult;
 
 namespace PririDex.SharedComponents.LinkList

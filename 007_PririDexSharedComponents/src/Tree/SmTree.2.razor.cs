@@ -11,7 +11,6 @@ using PririDex.Common.Requests;
 using PririDex.SharedComponents.Core;
 using PririDex.SharedComponents.Grid;
 using Telerik.Blazor.Components;
-using Telerik.Blazor.Components.Grid.Models;
 using System.Collections.Concurrent;
 using System.Linq;
 using System.Runtime.CompilerServices;

@@ -16,8 +16,6 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Components;
 using System.Net.Http.Json;
 using Telerik.Blazor.Components;
-using Telerik.Blazor.Components.Inputs;
-using Telerik.Blazor.Components.TreeView;
 using PririDex.Common.Objects;
 using PririDex.Common.Requests;
 using PririDex.Common.Infrastructure;

@@ -26,9 +26,6 @@ using PririDex.SharedComponents.Services;
 using System.Net.Http.Json;
 using Telerik.Blazor;
 using Telerik.Blazor.Components;
-using Telerik.Blazor.Components.Button;
-using Telerik.Blazor.Components.ComboBox;
-using Telerik.Blazor.Components.FloatingLabel;
 using Exception = System.Exception;
 
 namespace PririDex.SharedComponents.ProfileCard.PcControls;

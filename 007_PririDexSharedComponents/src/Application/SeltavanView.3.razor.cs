@@ -23,6 +23,7 @@ using PririDex.SharedComponents.Scheduler;
 using PririDex.SharedComponents.Tree;
 using PririDex.SharedComponents.Viewer;
 using Telerik.Blazor.Components;
+using PririDex.Common.Objects.Delegates;
 
 namespace PririDex.SharedComponents.Application
 {

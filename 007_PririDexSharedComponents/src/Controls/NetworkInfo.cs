@@ -17,6 +17,7 @@ using PririDex.SharedComponents.Application;
 using PririDex.SharedComponents.DisplaySettings;
 using PririDex.SharedComponents.Services;
 using PririDex.Infrastructure.SignalRClient;
+using PririDex.Common.Objects.Delegates;
 using Exception = System.Exception;
 
 

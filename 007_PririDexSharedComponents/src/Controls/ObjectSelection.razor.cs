@@ -28,6 +28,7 @@ using Telerik.SvgIcons;
 using PririDex.Common.Objects.Seltavan;
 using PririDex.SharedComponents.Application;
 using PririDex.SharedComponents.Grid;
+using PririDex.Common.Objects.Delegates;
 using DialogResult = PririDex.Common.Enum.DialogResult;
 using Exception = System.Exception;
 

@@ -5,6 +5,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using PririDex.Common.Objects;
 using PririDex.Common.Objects.ProfileCard;
 using PririDex.Common.Objects.Seltavan;
+using PririDex.Common.Objects.Delegates;
 
 namespace PririDex.SharedComponents.ProfileCard.Model;
 

@@ -22,6 +22,7 @@ using System.Web;
 using PririDex.Common.Logging;
 using PririDex.Common.Objects; 
 using Sentry;
+using PririDex.Common.Objects.Delegates;
 using Exception = System.Exception;
 
 namespace PririDex.SharedComponents.ProfileCard.Model

@@ -18,6 +18,7 @@ using System.Text.Json;
 using System.Web;
 using PririDex.SharedComponents.Application;
 using PririDex.SharedComponents.Controls;
+using PririDex.Common.Objects.Delegates;
 
 namespace PririDex.SharedComponents.ProfileCard.Model;
 
@@ -344,7 +345,7 @@ public partial class ProfileCardModel : ObservableObject, IDisposable
                 {
                     for (int j = 0; j < CardPages[i].Controls.Count; j++)
                     {
-                        ControlBase control = CardPages[i].Controls[j];
+                        ProfileCardControlModel control = CardPages[i].Controls[j];
                         control.IsInUpdateMode = true;
 
                     }
@@ -376,7 +377,7 @@ public partial class ProfileCardModel : ObservableObject, IDisposable
                 {
                     for (int j = 0; j < CardPages[i].Controls.Count; j++)
                     {
-                        ControlBase control = CardPages[i].Controls[j];
+                        ProfileCardControlModel control = CardPages[i].Controls[j];
                         control.IsInUpdateMode = true;
 
                     }
@@ -758,7 +759,7 @@ public partial class ProfileCardModel : ObservableObject, IDisposable
             {
                 for (int j = 0; j < CardPages[i].Controls.Count; j++)
                 {
-                    ControlBase control = CardPages[i].Controls[j];
+                    ProfileCardControlModel control = CardPages[i].Controls[j];
                     control.IsInUpdateMode = false;
                 }
             }
@@ -844,7 +845,7 @@ public partial class ProfileCardModel : ObservableObject, IDisposable
                 {
                     for (int j = 0; j < CardPages[i].Controls.Count; j++)
                     {
-                        ControlBase control = CardPages[i].Controls[j];
+                        ProfileCardControlModel control = CardPages[i].Controls[j];
                         control.IsInUpdateMode = false;
                     }
                 }

@@ -10,6 +10,7 @@ using PririDex.Common.DisplaySettings;
 using PririDex.Common.Models.DisplaySettings;
 using PririDex.SharedComponents.Core;
 using PririDex.SharedComponents.ProfileCard.Model;
+using PririDex.Common.Objects.Delegates;
 
 namespace PririDex.SharedComponents.ProfileCard.PcControls
 {

@@ -9,6 +9,7 @@ using System;
 using System.ComponentModel;
 using System.Drawing;
 using System.Threading.Tasks;
+using PririDex.Common.Objects.Delegates;
 using Exception = System.Exception;
 
 namespace PririDex.SharedComponents.ProfileCard.PcControls

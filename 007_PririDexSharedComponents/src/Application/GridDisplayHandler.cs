@@ -1,7 +1,6 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using MudBlazor;
-using NCalc.Domain;
 using Sentry;
 using PririDex.Common.Logging;
 using PririDex.Common.Objects;

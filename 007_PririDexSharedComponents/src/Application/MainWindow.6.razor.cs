@@ -20,7 +20,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using static Schichtplaner.Controls.CustomControls.Dialogs.MessageBox.DialogMessageBox;
 using Telerik.Blazor.Components;
 using Telerik.SvgIcons;
 

@@ -15,12 +15,10 @@ using PririDex.Common.Objects.Seltavan;
 using PririDex.SharedComponents.DisplaySettings;
 using PririDex.SharedComponents.Services;
 using PririDex.Infrastructure.Service;
-using static Schichtplaner.ControlLibary.MyControlSettings;
 
 using PririDex.SharedComponents.Controls;
 using PririDex.Common.Requests;
 using PririDex.SharedComponents.Loading;
-using Parlot.Fluent;
 using MudBlazor;
 
 namespace PririDex.SharedComponents.Application

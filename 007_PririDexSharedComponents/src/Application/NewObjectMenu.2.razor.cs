@@ -21,7 +21,6 @@ using PririDex.SharedComponents.Services;
 using Telerik.Blazor.Components;
 using PririDex.Common;
 using static System.String;
-using SubMenu = PririDex.SharedComponents.ContextMenu.SubMenu;
 
 namespace PririDex.SharedComponents.Application;
 

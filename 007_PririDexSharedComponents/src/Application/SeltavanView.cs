@@ -745,7 +745,7 @@ namespace PririDex.SharedComponents.Application
                     }
                 };
                 string json = System.Text.Json.JsonSerializer.Serialize(request, options);
-                return HelpFunctions.SendMessageToClient(SeltavanClient, "OpenView", json);
+                return PririDex.Common.HelpFunctions.SendMessageToClient(SeltavanClient, "OpenView", json);
             }
             catch
             {

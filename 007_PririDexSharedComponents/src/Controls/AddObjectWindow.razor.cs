@@ -11,7 +11,6 @@ using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
 using Telerik.Blazor.Components;
-using CoButton = SmControls.Controls.SmButton.CoButton;
 using global::PririDex.Infrastructure.Service;
 using global::PririDex.Common.Objects.Seltavan;
 using global::PririDex.Common.BaCop;

@@ -181,7 +181,7 @@ namespace PririDex.SharedComponents.Controls
 
                     var json = JsonSerializer.Serialize<FileDownload>(e, options);
 
-                    await HelpFunctions.SendMessageToClient(SeltavanClient, "SuccessDownloadBasicObject", json);
+                    await PririDex.Common.HelpFunctions.SendMessageToClient(SeltavanClient, "SuccessDownloadBasicObject", json);
                 }
                 catch
                 {

@@ -21,7 +21,6 @@ using System.ComponentModel;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Telerik.Blazor.Components;
-using LoggerMessage = PririDex.Common.Logging.LoggerMessage;
 using Timer = System.Timers.Timer;
 
 namespace PririDex.SharedComponents.Controls;

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using PririDex.Common.Objects.Seltavan;
 using PririDex.SharedComponents.Application;
-using SmGrid = Schichtplaner.Controls.Grid;
 
 namespace PririDex.SharedComponents.Grid
 {

@@ -247,7 +247,7 @@ namespace PririDex.SharedComponents.Grid
             {
                 // A failed send is logged only; the server gets no further answer for this
                 // request.
-                await HelpFunctions.SendMessageToClient(SeltavanClient, ResultMethod, json);
+                await PririDex.Common.HelpFunctions.SendMessageToClient(SeltavanClient, ResultMethod, json);
             }
             catch (Exception exception)
             {

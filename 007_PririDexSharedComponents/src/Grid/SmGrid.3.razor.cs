@@ -29,8 +29,6 @@ using Telerik.DataSource;
 using Telerik.SvgIcons;
 using SeltavanView = PririDex.SharedComponents.Api.Utils.SeltavanView;
 
-using DialogResult = Common.Objects.DialogResult;
-using DialogType = Common.Objects.DialogType;
 
 #pragma warning disable BL0007
 

@@ -527,7 +527,7 @@ public partial class LinkListControl : SeltavanComponentBase
         regu.RegisterKey = this._registerKey;
         regu.Token = StateProvider.GetTokenId();
         var functioncall = JsonSerializer.Serialize(regu, options);
-        HelpFunctions.SendMessageToClient(SeltavanClient, "RegisterObjectNotify", functioncall);
+        PririDex.Common.HelpFunctions.SendMessageToClient(SeltavanClient, "RegisterObjectNotify", functioncall);
     }
 
     /// <summary>
@@ -1695,7 +1695,7 @@ public partial class LinkListControl : SeltavanComponentBase
             regu.RegisterKey = this._registerKey;
             regu.Token = StateProvider.GetTokenId();
             var functioncall = JsonSerializer.Serialize(regu, options);
-            HelpFunctions.SendMessageToClient(SeltavanClient, "UnRegisterObjectNotify", functioncall);
+            PririDex.Common.HelpFunctions.SendMessageToClient(SeltavanClient, "UnRegisterObjectNotify", functioncall);
             await SeltavanClient.UnRegisterCallBackMethod(_registerKey);
             _registerKey = string.Empty;
         }

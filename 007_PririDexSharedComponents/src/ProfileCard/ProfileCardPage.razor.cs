@@ -512,7 +512,7 @@ public partial class ProfileCardPage : ComponentBase, IAsyncDisposable
                 Converters = { new TypeConverter() }
             };
             var json = System.Text.Json.JsonSerializer.Serialize(_bvReq, jsonOptions);
-            await HelpFunctions.SendMessageToClient(SeltavanClient, "UpdateButtonViewCounts", json, false);
+            await PririDex.Common.HelpFunctions.SendMessageToClient(SeltavanClient, "UpdateButtonViewCounts", json, false);
         }
     }
 

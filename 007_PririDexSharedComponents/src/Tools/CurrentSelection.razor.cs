@@ -127,7 +127,7 @@ public class CurrentSelection : ComponentBase
         var jsonSerializerOptions = StandardSerializerOptions.GetOptions();
         var content = JsonSerializer.Serialize(resp, jsonSerializerOptions);
 
-        HelpFunctions.SendMessageToClient(SeltavanClient, "GetSelectedObjects", content);
+        PririDex.Common.HelpFunctions.SendMessageToClient(SeltavanClient, "GetSelectedObjects", content);
     }
 
     /// <summary>

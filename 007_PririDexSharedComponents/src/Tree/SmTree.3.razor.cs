@@ -869,7 +869,7 @@ namespace PririDex.SharedComponents.Tree
                 };
                 var optionsRegister = StandardSerializerOptions.GetOptions();
                 string messageRegister = JsonSerializer.Serialize(unregister, optionsRegister);
-                HelpFunctions.SendMessageToClient(SeltavanClient, "UnRegisterUpdateObjectNotify", messageRegister);
+                PririDex.Common.HelpFunctions.SendMessageToClient(SeltavanClient, "UnRegisterUpdateObjectNotify", messageRegister);
                 await SeltavanClient.UnRegisterCallBackMethod(_registerKey);
             }
             if (_callBackRegistered)

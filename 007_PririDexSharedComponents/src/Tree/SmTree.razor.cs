@@ -928,7 +928,7 @@ public partial class SmTree : SeltavanComponentBase, IAsyncDisposable
         }
         // Registration comes last, after the JS module is loaded, so notifications only arrive
         // once the tree can handle them.
-        await Common.Infrastructure.HelpFunctions.SendMessageToClient(SeltavanClient, "RegisterUpdateObjectNotify", jsonData);
+        await PririDex.Common.HelpFunctions.SendMessageToClient(SeltavanClient, "RegisterUpdateObjectNotify", jsonData);
     }
     protected override async Task OnParametersSetSafeAsync()
     {

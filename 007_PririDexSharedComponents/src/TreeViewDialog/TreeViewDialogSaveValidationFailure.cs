@@ -1,3 +1,4 @@
+using PririDex.SharedComponents.DisplaySettings;
 namespace PririDex.SharedComponents.TreeViewDialog;
 
 /// <summary>

@@ -419,7 +419,7 @@ public class SmButton : SmBaseControl, IDisposable
         options.Converters.Add(new PririDex.Common.Objects.Seltavan.TypeConverter());
         var data = System.Text.Json.JsonSerializer.Serialize(val, options);
 
-        await PririDex.Common.Infrastructure.HelpFunctions.SendMessageToClient(SeltavanClient, "UpdateButtonViewCount", data, false);
+        await PririDex.Common.HelpFunctions.SendMessageToClient(SeltavanClient, "UpdateButtonViewCount", data, false);
     }
 
     int _currentCount = int.MinValue;

@@ -449,7 +449,7 @@ __builder.CloseElement();
             var lookupSpan = ProfileCardTelemetry.StartChild("profilecard.lookup_load", "lookup " + name);
             try
             {
-                var response = await Common.Infrastructure.LookupRequestGate.GetAsync(StateManagement.GetHttpClient(), url);
+                var response = await PririDex.Common.LookupRequestGate.GetAsync(StateManagement.GetHttpClient(), url);
                 ProfileCardTelemetry.Tag(lookupSpan, "http.status_code", ((int)response.StatusCode).ToString());
                 if (response.IsSuccessStatusCode)
                 {

@@ -183,7 +183,7 @@ namespace PririDex.SharedComponents.Application
                     if(AllowCancel)
                     {
                         //clear memory caches
-                        await SmGridHelper.ClearViewCache(StateProvider.GetHttpClient(), StateProvider.GetTokenId());
+                        await SmGridHelper.ClearViewCache(StateProvider.GetHttpClient(), StateProvider.GetTokenId(), CancellationToken.None);
 
                         // Closing the tabs is best effort. A failure here must not stop the dialog
                         // from closing, because the setting is already saved.

@@ -448,6 +448,14 @@ namespace PririDex.SharedComponents.Controls
 
     public sealed class CartCellValueException : InvalidOperationException
     {
+        public CartCellValueException(string columnName, CartEditColumnType columnType, Type? actualType, Exception innerException)
+            : base($"The value for cart column '{columnName}' ({columnType}) could not be set from {actualType?.Name ?? "null"}.", innerException)
+        {
+            ColumnName = columnName;
+            ColumnType = columnType;
+            ActualType = actualType;
+        }
+
         public string ColumnName { get; }
         public CartEditColumnType ColumnType { get; }
         public Type? ActualType { get; }

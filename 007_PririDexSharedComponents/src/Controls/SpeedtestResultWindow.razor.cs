@@ -190,15 +190,15 @@ namespace PririDex.SharedComponents.Controls
     private static SpeedtestResult CreateUnexpectedFailureResult()
     {
       return new SpeedtestResult(
-        success: false,
-        errorMessage: "Die Messung konnte nicht abgeschlossen werden.",
-        downloadMbits: 0,
-        uploadMbits: 0,
-        downloadBytes: 0,
-        uploadBytes: 0,
-        downloadSeconds: 0,
-        uploadSeconds: 0,
-        httpVersion: string.Empty);
+        Success: false,
+        ErrorMessage: "Die Messung konnte nicht abgeschlossen werden.",
+        DownloadMbps: 0,
+        UploadMbps: 0,
+        DownloadBytes: 0,
+        UploadBytes: 0,
+        DownloadSeconds: 0,
+        UploadSeconds: 0,
+        HttpVersion: string.Empty);
     }
 
     private void UpdatePhase(SpeedtestPhase phase, CancellationTokenSource owner)

@@ -27,7 +27,7 @@ public static class OptionsDialogFlow
             CentralSettingsSection,
             CentralSettingsGroup,
             CentralSettingsKey,
-            defaultValue: false);
+            userParam: false);
 
         // Missing, empty or any other value, including "false " trimmed to match, decides; only
         // "FALSE" in any case counts as managed.

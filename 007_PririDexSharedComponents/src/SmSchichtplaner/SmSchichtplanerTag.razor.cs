@@ -762,7 +762,7 @@ public class SmSchichtplanerTag : SeltavanComponentBase, IAsyncDisposable
 
         if (_profileCard != null && _profileCardModel != null && StateProvider != null)
         {
-            await _profileCardModel.DisplayObjectDataAsync(_profileCardModel.ClassId, userId);
+            await _profileCardModel.DisplayObjectDataAsync(_profileCardModel.ClassId, userId, int.MinValue, int.MinValue);
         }
 
         return _profileCardModel != null;

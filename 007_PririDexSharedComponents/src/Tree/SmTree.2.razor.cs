@@ -271,7 +271,7 @@ public partial class SmTree : SeltavanComponentBase, IAsyncDisposable
                 {
                     return null;
                 }
-                await HandleVirtualCall(vtcDeserialized);
+                await HandleVirtualCall(vtcDeserialized, null);
                 MarkRefreshTiming(generation, "rootHandling");
                 // HandleVirtualCall must have stored roots for this generation. If it has not, the
                 // root data belongs to another display.

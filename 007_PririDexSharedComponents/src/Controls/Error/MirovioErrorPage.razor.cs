@@ -153,8 +153,7 @@ namespace PririDex.SharedComponents.Controls.Error
             _formattedException = Exception == null
                 ? string.Empty
                 : HelpFunctions.HelpFunctions.FormatException(
-                    Exception,
-                    includeExceptionType: false);
+                    Exception);
         }
 
         /// <summary>

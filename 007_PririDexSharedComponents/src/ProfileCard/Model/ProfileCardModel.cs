@@ -1066,7 +1066,7 @@ public partial class ProfileCardModel : ObservableObject, IDisposable
     /// update mode is stored first.
     /// </summary>
     public async Task DisplayObjectDataAsync(int classId, int objectId, int linkedClassId, int linkedObjectId,
-                                             CancellationToken cancelToken, string screenName = null)
+                                             CancellationToken cancelToken = default, string screenName = null)
     {
         if (CardPages.Count == 0)
             return;

@@ -234,7 +234,7 @@ namespace PririDex.SharedComponents.ProfileCard.PcControls
             catch (Exception e) 
             {
                 ProfileCardTelemetry.Finish(imageSpan, e);
-                ProfileCardTelemetry.Capture(e, source: "SmImage.GetImage");
+                ProfileCardTelemetry.Capture(e, "SmImage.GetImage");
             }
 
             if (stream != null)

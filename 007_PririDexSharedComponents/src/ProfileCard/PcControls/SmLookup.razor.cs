@@ -280,7 +280,7 @@ namespace PririDex.SharedComponents.ProfileCard.PcControls
             {
                 ProfileCardTelemetry.Finish(lookupSpan, ex);
                 // serialisation or HTTP failure: leave the lookup empty, but record the failure
-                ProfileCardTelemetry.Capture(ex, "SmLookup.LookupItems", lookupClassId: lkpClass.Id);
+                ProfileCardTelemetry.Capture(ex, "SmLookup.LookupItems", classId: lkpClass.Id);
             }
 
             // A failed request, a non-success status or an empty object list leaves Items

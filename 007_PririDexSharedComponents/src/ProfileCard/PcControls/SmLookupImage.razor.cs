@@ -161,7 +161,7 @@ public class SmLookupImage : SmBaseValueControl, IDisposable
         // An empty result also leaves the previous Items in place rather than clearing them.
         if (data is not null && data.Objects.Any() && ClassManager is not null)
         {
-            List<LookupComboItemModel> items = DataConverter.ConvertToLookupItems(value: await DataConverter.ConvertToDataTable(data, ClassManager), classManager: ClassManager);
+            List<LookupComboItemModel> items = DataConverter.ConvertToLookupItems(ds: await DataConverter.ConvertToDataTable(data, ClassManager), cm: ClassManager);
             var size = GetIconSize();
             for (int i = 0; i < items.Count; i++)
             {

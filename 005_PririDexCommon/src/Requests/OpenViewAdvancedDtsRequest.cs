@@ -5,22 +5,13 @@ using GridViewColumn = PririDex.Common.Objects.GridViewColumn;
 namespace PririDex.Common.Requests;
 
 /// <summary>
-/// Opens a list view on the server from its query XML (or from a stored view through
-/// ViewQueryRequest), with the grid columns and display options to build the SQL for.
-/// DatabaseViewName names the generated view once the server has made one.
+/// The grid (Dts) form of opening a list view: adds the display options and sub-queries the
+/// SQL is built with. DatabaseViewName names the generated view once the server has made one.
 /// </summary>
-public class OpenViewAdvancedDtsRequest : SeltavanApiRequest
+public class OpenViewAdvancedDtsRequest : OpenViewAdvancedJsonRequest
 {
-    public string? ViewName { get; set; }
-    public string? ViewQuery { get; set; }
-    public List<GridViewColumn>? ViewSettings { get; set; }
-    public GetViewQueryRequest? ViewQueryRequest { get; set; }
     public ViewDialogViewIdentity? SettingsIdentity { get; set; }
-    public int? ObjectId { get; set; }
     public string? DatabaseViewName { get; set; }
-    public string? ViewKeyName { get; set; }
-    public string? NotificationOwnerClientId { get; set; }
-    public bool? IsMobile { get; set; }
     public ViewSettingsObject? ViewSettingsObject { get; set; }
     public List<string>? SubQueryXml { get; set; }
     public bool? ClearCache { get; set; }

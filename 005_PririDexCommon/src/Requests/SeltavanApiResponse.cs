@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace PririDex.Common.Requests;
 
 /// <summary>
@@ -15,4 +17,7 @@ public class SeltavanApiResponse<T>
     public string? Message { get; set; }
     /// <summary>Reference code of a failure, as written to the server log.</summary>
     public string? CorrelationId { get; set; }
+
+    [JsonIgnore]
+    public bool IsSuccessStatusCode => StatusCode == "200";
 }

@@ -8,5 +8,9 @@ public enum ViewDialogPreparedChildPolicy
     /// </summary>
     Unknown = 0,
     UseExistingOrCopySelected = 1,
-    ReplaceSelectedWithDefault = 2
+    ReplaceSelectedWithDefault = 2,
+
+    // Names other callers use.
+    Require = UseExistingOrCopySelected,
+    Ignore = ReplaceSelectedWithDefault,
 }

@@ -8,5 +8,9 @@ public enum ViewDialogPreparedDestinationKind
     /// </summary>
     Unknown = 0,
     PersonalDesktop = 1,
-    PersonalMobile = 2
+    PersonalMobile = 2,
+
+    // Names other callers use.
+    TreeView = PersonalDesktop,
+    MobileGrid = PersonalMobile,
 }

@@ -13,5 +13,13 @@ public enum ViewDialogPreparedSaveOutcome
     FailedBeforeCommit = 2,
     ValidationFailed = 3,
     Conflict = 4,
-    Committed = 5
+    Committed = 5,
+
+    // Names other callers use.
+    Unspecified = Unknown,
+    StateConflict = Conflict,
+    Forbidden = 6,
+    InfrastructureFailed = 7,
+    RefreshFailed = 8,
+    BridgeOutcomeUnknown = 9,
 }

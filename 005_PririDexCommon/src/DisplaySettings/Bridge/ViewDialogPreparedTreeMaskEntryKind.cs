@@ -10,5 +10,8 @@ public enum ViewDialogPreparedTreeMaskEntryKind
     /// </summary>
     Unknown = 0,
     Field = 1,
-    Literal = 2
+    Literal = 2,
+
+    // Names other callers use.
+    Spacer = Literal,
 }

@@ -55,7 +55,7 @@ public static class CartWireValueConverter
             {
                 // Invariant round-trip parsing goes first so an "O" value already in wire form
                 // comes back unchanged; the source culture is only the fallback.
-                if (!DateTime.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var invariantValue) &&
+                if (!DateTime.TryParseExact(text, "O", CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var invariantValue) &&
                     !DateTime.TryParse(text, sourceCulture, DateTimeStyles.AllowWhiteSpaces, out invariantValue))
                 {
                     throw new FormatException("The legacy cart value is not a valid DateTime.");

@@ -3,21 +3,15 @@ using Microsoft.AspNetCore.Components.Web;
 using MudBlazor;
 using NCalc.Domain;
 using Sentry;
-using PririDex.Common.Args;
 using PririDex.Common.Logging;
 using PririDex.Common.Objects;
 using PririDex.Common.Objects.Seltavan;
-using PririDex.SharedComponents.Api.Api;
 using PririDex.SharedComponents.Api.Objects;
 using PririDex.SharedComponents.Api.Utils;
-using PririDex.SharedComponents.Application.Basket;
 using PririDex.SharedComponents.Controls;
-using PririDex.SharedComponents.Controls.Components.Grid;
 using PririDex.SharedComponents.DisplaySettings;
 using PririDex.SharedComponents.DisplaySettings.Columns;
 using PririDex.SharedComponents.Loading;
-using PririDex.SharedComponents.Sensors;
-using Schichtplaner.Controls.Service;
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Net.Http.Json;
@@ -31,18 +25,6 @@ using static System.Net.WebRequestMethods;
 
 namespace PririDex.SharedComponents.Application
 {
-	/// <summary>
-	/// The numeric values are out of declaration order; keep them stable if they are persisted or
-	/// compared.
-	/// </summary>
-	public enum ColumnDropTarget
-	{
-		None = 0,
-		MainGrid = 2,
-		MainTree = 3,
-		LinkListGrid = 1,
-	}
-
 	/// <summary>
 	/// Flags: modes can be combined, for example ProfileCard | Viewer gives 3.
 	/// </summary>

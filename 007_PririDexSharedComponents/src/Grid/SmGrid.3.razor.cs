@@ -4,9 +4,6 @@ using Api.Utils;
 
 using Common;
 using Common.Enum;
-using Common.Events;
-using Common.Extension;
-using Common.Fields;
 using Common.Logging;
 using Common.Objects;
 using Common.Objects.Seltavan;
@@ -16,9 +13,7 @@ using Core;
 
 using DisplaySettings;
 
-using Fields;
 
-using Infrastructure.Json;
 
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
@@ -33,6 +28,7 @@ using Telerik.Blazor.Components;
 using Telerik.Blazor.Components.Common.Grid.State;
 using Telerik.DataSource;
 using Telerik.SvgIcons;
+using SeltavanView = PririDex.SharedComponents.Api.Utils.SeltavanView;
 
 using DialogResult = Common.Objects.DialogResult;
 using DialogType = Common.Objects.DialogType;

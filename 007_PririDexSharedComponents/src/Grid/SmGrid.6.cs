@@ -5,17 +5,13 @@ using Microsoft.AspNetCore.Components.Web;
 using MudBlazor.Extensions;
 using QRCoder;
 using PririDex.Common;
-using PririDex.Common.Component;
 using PririDex.Common.Dialog;
 using PririDex.Common.Enum;
 using PririDex.Common.Helpers;
 using PririDex.Common.Identity;
 using PririDex.Common.Objects;
 using PririDex.Common.Objects.Seltavan;
-using PririDex.Common.Plugin;
-using PririDex.Common.Rest;
 using PririDex.Common.Settings;
-using PririDex.Common.State;
 using PririDex.Common.Grid;
 using PririDex.Common.Requests;
 using PririDex.Infrastructure;
@@ -23,11 +19,8 @@ using PririDex.Infrastructure.Data;
 using PririDex.SharedComponents.Api;
 using PririDex.SharedComponents.Api.Utils;
 using PririDex.SharedComponents.Controls;
-using PririDex.SharedComponents.Controls.Messages;
-using PririDex.SharedComponents.Controls.Progress;
 using PririDex.SharedComponents.Core;
 using PririDex.SharedComponents.Icons;
-using PririDex.SharedComponents.Schichtplaner;
 using System.Timers;
 using HttpClient = System.Net.Http.HttpClient;
 using Telerik.Blazor.Components;
@@ -36,6 +29,7 @@ using Telerik.DataSource.Extensions;
 using Telerik.Blazor.Components.Common.DropDownList;
 using Telerik.SvgIcons;
 using PririDex.Common.DisplaySettings;
+using SeltavanView = PririDex.SharedComponents.Api.Utils.SeltavanView;
 
 namespace PririDex.SharedComponents.Grid
 {

@@ -23,36 +23,19 @@ using Telerik.Blazor.Components.Common.BaseInterfaces;
 using PririDex.Common;
 using PririDex.Common.DisplaySettings;
 using PririDex.Common.Objects;
-using PririDex.Common.Configurations;
 using PririDex.Common.Enum;
 using PririDex.Common.FilterAndGroups;
-using PririDex.Common.Helper;
 using PririDex.Common.Infrastructure;
 using PririDex.Common.Logging;
-using PririDex.Common.Popup;
 using PririDex.Common.Requests;
-using PririDex.Common.Session;
-using PririDex.Common.User;
-using PririDex.Common.Utils;
-using PririDex.Common.Utils.API;
-using PririDex.Common.Interfaces;
 using PririDex.SharedComponents.Api.Utils;
 using PririDex.SharedComponents.Core;
 using PririDex.SharedComponents.Controls;
-using PririDex.SharedComponents.Common.Errors;
-using PririDex.SharedComponents.Common.Forms.Wizzard.EditWizzard;
-using PririDex.SharedComponents.Common.Forms.Wizzard.EditWizzard.Steps;
-using PririDex.SharedComponents.Common.Print;
-using PririDex.SharedComponents.Controls.List;
 using PririDex.SharedComponents.DisplaySettings;
-using PririDex.SharedComponents.Helper;
-using PririDex.SharedComponents.Modals;
-using PririDex.SharedComponents.Popup;
-using PririDex.SharedComponents.Templates;
 using PririDex.SharedComponents.Tools;
-using PririDex.Shared;
 using PririDex.Infrastructure.Data;
 using Markdig;
+using SeltavanView = PririDex.SharedComponents.Api.Utils.SeltavanView;
 
 namespace PririDex.SharedComponents.Grid
 {

@@ -14,6 +14,8 @@ using PririDex.SharedComponents.Api.Utils;
 using PririDex.SharedComponents.Controls;
 using Telerik.Blazor.Components;
 using Log4NetLogger = PririDex.Common.Logging.Log4NetLogger;
+using PririDex.Common.FilterAndGroups;
+using SeltavanView = PririDex.SharedComponents.Api.Utils.SeltavanView;
 
 namespace PririDex.SharedComponents.Grid
 {

@@ -4,10 +4,7 @@ using Microsoft.AspNetCore.Components.Routing;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
 using PririDex.Common.DisplaySettings;
-using PririDex.Common.Dto;
-using PririDex.Common.AppLog;
 using PririDex.Common.Requests;
-using PririDex.Common.Responses;
 using PririDex.SharedComponents.Api.Utils;
 using PririDex.SharedComponents.Core;
 using PririDex.SharedComponents.Controls;
@@ -16,7 +13,6 @@ using PririDex.Common.Serialization;
 using PririDex.Infrastructure.Data;
 using PririDex.Common.Models.Views;
 using PririDex.Common.Services;
-using PririDex.SharedComponents.Crosswords;
 using PririDex.Common.Grid;
 using PririDex.Common.Dialog;
 using System;
@@ -38,6 +34,7 @@ using Telerik.Blazor;
 using Telerik.DataSource;
 using Telerik.DataSource.Extensions;
 using PririDex.Common.FilterAndGroups;
+using SeltavanView = PririDex.SharedComponents.Api.Utils.SeltavanView;
 
 namespace PririDex.SharedComponents.Grid
 {

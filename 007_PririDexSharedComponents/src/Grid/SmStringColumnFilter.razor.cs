@@ -34,7 +34,7 @@ using PririDex.SharedComponents.Controls;
 using PririDex.SharedComponents.DisplaySettings;
 using PririDex.SharedComponents.Loading;
 using PririDex.SharedComponents.Services;
-using PririDex.SharedComponents.Utils;
+using PririDex.Common.FilterAndGroups;
 using Telerik.Blazor;
 using Telerik.Blazor.Components;
 using Telerik.Blazor.Components.Common;
@@ -43,6 +43,7 @@ using Telerik.Blazor.Components.Common.Grid.State;
 using Telerik.DataSource;
 using Telerik.DataSource.Extensions;
 using Telerik.SvgIcons;
+using Exception = System.Exception;
 
 namespace PririDex.SharedComponents.Grid;
 

@@ -3,13 +3,8 @@ using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
-using PririDex.Common.DataConnection;
 using PririDex.Common.DisplaySettings;
-using PririDex.Common.MaskHandling;
 using PririDex.Common.Requests;
-using PririDex.Common.Shared.Collections;
-using PririDex.Common.Views;
-using PririDex.SharedComponents.Communication;
 using PririDex.SharedComponents.Controls;
 using PririDex.SharedComponents.Core;
 using PririDex.SharedComponents.DisplaySettings;
@@ -18,7 +13,6 @@ using PririDex.SharedComponents.Icons;
 using PririDex.SharedComponents.Logging;
 using PririDex.SharedComponents.ProfileCard.Settings;
 using System.Text.Json;
-using PririDex.Common.DisplaySettings.GridDiagnostics;
 using PririDex.Common.Identity;
 using Sentry;
 using Telerik.Blazor;
@@ -172,19 +166,7 @@ public partial class SmTree : SeltavanComponentBase, IAsyncDisposable
     /// </summary>
     private bool _displayFieldAddInProgress;
 
-    /// <summary>
-    /// How <see cref="RefreshAsync"/> refreshed the grid the tree displayed. A file operation animates the
-    /// grid's reload; a drop onto the grid row keeps its selection, scroll position and focus
-    /// (<see cref="SmGrid.RefreshKeepingView"/>); any other caller refreshes for real.
-    /// </summary>
-    private enum RefreshTiming
-    {
-        Default,
-        Animated,
-        KeepView
-    }
-
-    private RefreshTiming _refreshTiming;
+    private RefreshTiming? _refreshTiming;
 
     /// <summary>
     /// Cancels the pending up-down selection wait: the next arrow key cancels the previous wait and the

@@ -28,6 +28,11 @@ public static class Log4NetLogger
         log4net.LogManager.GetLogger(t).Warn(text);
     }
 
+    public static void Error(Type t, string text, System.Exception exception = null)
+    {
+        log4net.LogManager.GetLogger(t).Error(text, exception);
+    }
+
     public static bool InfoEnabled(Type t)
     {
         var l = log4net.LogManager.GetLogger(t);

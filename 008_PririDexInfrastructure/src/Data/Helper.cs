@@ -2,6 +2,7 @@ using Microsoft.Extensions.Logging;
 using PririDex.Common.Identity;
 using PririDex.Common.Logging;
 using PririDex.Common.Requests;
+using Exception = System.Exception;
 using Telerik.DataSource;
 
 namespace PririDex.Infrastructure.Data

@@ -113,7 +113,7 @@ namespace PririDex.Infrastructure.Data
             _lastException = exc;
          }
 
-         return resultResponse?.Response;
+         return resultResponse is null ? default : resultResponse.Response;
       }
    }
 }

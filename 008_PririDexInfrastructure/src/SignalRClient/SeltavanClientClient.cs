@@ -8,6 +8,7 @@ using PririDex.Common.Http;
 using PririDex.Common.Identity;
 using PririDex.Common.Infrastructure;
 using PririDex.Infrastructure.Data;
+using PasswordChangeLogRedactor = PririDex.Common.PasswordChangeLogRedactor;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -892,7 +893,7 @@ public class SeltavanClientClient : ISeltavanClientClient
                 ptSent.Stop();
                 if (Log.IsDebugEnabled && !string.IsNullOrWhiteSpace(header.CallBack))
                 {
-                    _ = HelpFunctions.LogDebug(Log, "Call Method Sent '" + header.Method + "' : " + PasswordChangeLogRedactor.Redact(header.Method, data), ptSent);
+                    HelpFunctions.LogDebug(Log, "Call Method Sent '" + header.Method + "' : " + PasswordChangeLogRedactor.Redact(header.Method, data), ptSent);
                 }
             }
         }
@@ -947,7 +948,7 @@ public class SeltavanClientClient : ISeltavanClientClient
                 if(Log.IsDebugEnabled && oHeader is not null && ptCallBack is not null)
                 { 
                 Log.Debug("End Method: " + PasswordChangeLogRedactor.Redact(header.Method, data));
-                    _ = HelpFunctions.LogDebug(Log, "End Method '" + oHeader.Method + "'", ptCallBack);
+                    HelpFunctions.LogDebug(Log, "End Method '" + oHeader.Method + "'", ptCallBack);
                 }
             }
             try
@@ -977,7 +978,7 @@ public class SeltavanClientClient : ISeltavanClientClient
                     if(Log.IsDebugEnabled && oHeader is not null && ptCallBack is not null)
                     { 
                         Log.Debug("End Method: " + PasswordChangeLogRedactor.Redact(header.Method, data));
-                        _ = HelpFunctions.LogDebug(Log, "End Method '" + oHeader.Method + "'", ptCallBack);
+                        HelpFunctions.LogDebug(Log, "End Method '" + oHeader.Method + "'", ptCallBack);
                     }
 
                 }

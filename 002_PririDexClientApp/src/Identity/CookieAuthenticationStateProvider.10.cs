@@ -240,7 +240,7 @@ namespace PririDex.ClientApp.Identity
                     _ = downloadTask.ContinueWith(task =>
                     {
                         backgroundDownload?.Dispose();
-                        backgroundRefresh?.End(task.IsCompletedSuccessfully ? "success" : "error");
+                        backgroundRefresh?.Complete(task.IsCompletedSuccessfully ? LoginTelemetry.OutcomeOk : LoginTelemetry.OutcomeFailed);
                         return Task.CompletedTask;
                     });
                 }

@@ -8,6 +8,7 @@ using MudBlazor;
 using Sentry;
 using PririDex.Common.Requests;
 using PririDex.Common.Objects.Language;
+using LanguageResources = PririDex.Common.Objects.Language.LanguageResources;
 using PririDex.Common.Objects.Seltavan;
 using PririDex.Common.Models.Identity;
 using PririDex.Common.Models.DisplaySettings;
@@ -136,11 +137,11 @@ namespace PririDex.ClientApp.Identity
             // requested.
             if (treeIconSizeUsesSharedFallback || restoreLastEffectiveTreeIconSize)
             {
-                var refreshedOptions = await LoadOptions(
+                var refreshedOptions = await RefreshOptions(
                     token,
                     authenticationGeneration,
-                    _options,
-                    savePersonalized: !treeIconSizeUsesSharedFallback
+                    !treeIconSizeUsesSharedFallback,
+                    _options
                 );
                 if (refreshedOptions == null || !IsAuthenticationCurrent(authenticationGeneration))
                     return false;
@@ -162,17 +163,17 @@ namespace PririDex.ClientApp.Identity
         /// followed by a generation check, so a sign-in that has been replaced stops here without
         /// overwriting the newer state.
         /// </summary>
-        public async Task ShowSplashLoginScreen(
-            bool isNewClassManager,
+        public async Task SetStartUpData(
+            string token,
             ClassManager? classManager,
-            SharedComponents.Loading.LoginAttempt? telemetry,
+            bool isNewClassManager,
             LookupClassManager? lookupClassManager,
             DatabaseParameter? databaseParameter,
             BaCopMapInstance? baCopMappingInstance,
             User? usrInfo,
-            string token,
             LanguageData? lngData,
-            long authenticationGeneration
+            long authenticationGeneration,
+            SharedComponents.Loading.LoginAttempt? telemetry
         )
         {
             if (authenticationGeneration != Interlocked.Read(ref _authenticationGeneration))

@@ -10,6 +10,7 @@ using PririDex.Common.Http;
 using PririDex.Common.Identity;
 using PririDex.Common.Infrastructure;
 using PririDex.Common.Logging;
+using Exception = System.Exception;
 using PririDex.Common.Models.Identity;
 using PririDex.Common.Objects;
 using PririDex.Common.Requests;
@@ -17,6 +18,7 @@ using PririDex.Common.Requests.PasswordReset;
 using PririDex.Common.Requests.QrLogin;
 using PririDex.Common.Serialization;
 using PririDex.ClientApp.Identity;
+using PririDex.Infrastructure.Jwt;
 using PririDex.SharedComponents;
 using Loading = PririDex.SharedComponents.Loading;
 using System;
@@ -92,7 +94,7 @@ namespace PririDex.ClientApp.Identity
 
                     // If a newer generation has started, this attempt stops here. The token fields
                     // and local storage already written above are left as they are.
-                    if (!await InitializeSeltavanClientAsync(_token, authenticationGeneration, persistLastLogin: true))
+                    if (!await InitializeSeltavanClientAsync(_token, authenticationGeneration, true))
                     {
                         return new FormResult { Succeeded = false, ErrorList = [LoginSupersededMessage] };
                     }
@@ -281,7 +283,7 @@ namespace PririDex.ClientApp.Identity
                         await _localStorage.SetItemAsync("lastUser", user);
                     }
 
-                    if (!await InitializeSeltavanClientAsync(_token, authenticationGeneration, persistLastLogin: true))
+                    if (!await InitializeSeltavanClientAsync(_token, authenticationGeneration, true))
                     {
                         return new FormResult { Succeeded = false, ErrorList = [LoginSupersededMessage] };
                     }
@@ -340,14 +342,14 @@ namespace PririDex.ClientApp.Identity
                 Log4NetLogger.Warn(typeof(CookieAuthenticationStateProvider),
                     $"[StartupAuth] Cached-token validation timed out after {CachedTokenValidationTimeout.TotalSeconds:0} seconds; " +
                     $"exceptionType={ex.GetType().FullName}; message={ex.Message}");
-                return new TokenValidationResult(TokenValidation.Transient);
+                return new TokenValidationResult(TokenValidation.Transient, null);
             }
             catch (Exception exc)
             {
                 Log4NetLogger.Warn(typeof(CookieAuthenticationStateProvider),
                     "[StartupAuth] Cached-token validation failed; exceptionType=" + exc.GetType().FullName +
                     "; message=" + exc.Message);
-                return new TokenValidationResult(TokenValidation.Transient);
+                return new TokenValidationResult(TokenValidation.Transient, null);
             }
 
             if (msg.IsSuccessStatusCode)

@@ -16,16 +16,19 @@ using PririDex.Common.Helpers;
 using PririDex.Common.Identity;
 using PririDex.Common.Infrastructure;
 using PririDex.Common.Logging;
+using Exception = System.Exception;
 using PririDex.Common.Models.DisplaySettings;
 using PririDex.Common.Models.Identity;
 using PririDex.Common.Objects;
 using PririDex.Common.Objects.Grid;
 using PririDex.Common.Objects.Language;
+using LanguageResources = PririDex.Common.Objects.Language.LanguageResources;
 using PririDex.Common.Objects.LinkList;
 using PririDex.Common.Objects.Seltavan;
 using PririDex.Common.Requests;
 using PririDex.Common.Serialization;
 using PririDex.Infrastructure.Data;
+using PririDex.Infrastructure.Jwt;
 using PririDex.SharedComponents.Loading;
 using Sentry;
 using SharedHelpFunctions = PririDex.SharedComponents.HelpFunctions.HelpFunctions;
@@ -328,7 +331,7 @@ namespace PririDex.ClientApp.Identity
                         {
                             // A true result means only local data is available, so none of the
                             // server-backed steps below run.
-                            var onlyLocalData = await LoadStartUpData(jwtToken);
+                            var onlyLocalData = await InitializeStartUpAsync(jwtToken);
                             if (authenticationGeneration != Interlocked.Read(ref _authenticationGeneration))
                             {
                                 return new AuthenticationState(Unauthenticated);
@@ -336,7 +339,7 @@ namespace PririDex.ClientApp.Identity
 
                             if (!onlyLocalData)
                             {
-                                var options = await LoadOptions(jwtToken, authenticationGeneration, fetchRawOptions: true);
+                                var options = await RefreshOptions(jwtToken, authenticationGeneration);
                                 if (authenticationGeneration != Interlocked.Read(ref _authenticationGeneration))
                                 {
                                     return new AuthenticationState(Unauthenticated);

@@ -4,6 +4,7 @@ using PririDex.Common.BaCop;
 using PririDex.Common.Identity;
 using PririDex.Common.Infrastructure;
 using PririDex.Common.Logging;
+using Exception = System.Exception;
 using PririDex.Common.Models;
 using PririDex.Common.Models.DisplaySettings;
 using PririDex.Common.Models.Identity;

@@ -28,6 +28,7 @@ using PririDex.Common.Enum;
 using PririDex.Common.Requests;
 using Sentry;
 using PririDex.Common.Objects.Seltavan;
+using Group = PririDex.Common.Objects.Seltavan.Group;
 using PririDex.SharedComponents.HelpFunctions;
 using PririDex.Common.Models.Identity;
 using System.Threading;
@@ -484,7 +485,7 @@ namespace PririDex.ClientApp.Identity
                     _httpBasicClient,
                     sUri,
                     new StringContent("{}", Encoding.UTF8, "application/json"),
-                    source: "LogoutJwt");
+                    operation: "LogoutJwt");
             }
             // Subscribers are notified after all fields are cleared, so they observe the
             // unauthenticated state.

@@ -1,12 +1,14 @@
 using System.Net.Http.Json;
 using Microsoft.AspNetCore.Components.Authorization;
 using Sentry;
+using PririDex.Common;
 using PririDex.Common.Enum;
 using PririDex.Common.Grid;
 using PririDex.Common.Helpers;
 using PririDex.Common.Identity;
 using PririDex.Common.Infrastructure;
 using PririDex.Common.Logging;
+using Exception = System.Exception;
 using PririDex.Common.Objects;
 using PririDex.Common.Objects.Delegates;
 using PririDex.Common.Objects.ProfileCard;

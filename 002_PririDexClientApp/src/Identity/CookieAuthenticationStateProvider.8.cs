@@ -35,7 +35,7 @@ namespace PririDex.ClientApp.Identity
 		/// present and, where a flag exists, only when startupRequest asked for it; the local
 		/// copies of the passed-in values are overwritten so the later call sees the bundle's data.
 		/// </summary>
-		private async Task SetStartUpDataCore(string sFile, StartUpRequest startupRequest, FetchData<ClassManager> fetchClsManager, string token, ClassManager classManager, bool isNewClassManager, FetchData<LookupClassManager> fetchLookupItems, LookupClassManager lookupClassManager, DatabaseParameter databaseParameter, BaCopMapInstance baCopMappingInstance, PririDex.Common.Objects.Seltavan.User usrInfo, PririDex.Common.Objects.Language.LanguageData lngData, long authenticationGeneration, LoginAttempt telemetry)
+		private async Task ContinueLoadStartUpDataAsync(string sFile, string token, StartUpRequest startupRequest, ClassManager classManager, FetchData<ClassManager> fetchClsManager, bool isNewClassManager, LookupClassManager lookupClassManager, FetchData<LookupClassManager> fetchLookupItems, DatabaseParameter databaseParameter, BaCopMapInstance baCopMappingInstance, PririDex.Common.Objects.Seltavan.User usrInfo, PririDex.Common.Objects.Language.LanguageData lngData, long authenticationGeneration, LoginAttempt telemetry)
 		{
 			// A newer sign-in has raised _authenticationGeneration, so this login attempt is
 			// outdated. Its bundle is removed and nothing is applied or handed on to
@@ -53,7 +53,7 @@ namespace PririDex.ClientApp.Identity
 					// Reading, UntangleStartUpData and deserialization run inside Task.Run. A null
 					// envelope skips every section, but the file is still deleted and
 					// SetStartUpData still runs with the values passed in.
-					StartUpEnvelope? envelope = await Task.Run(async () => JsonSerializer.Deserialize<StartUpEnvelope>(UntangleStartUpData(await File.ReadAllBytesAsync(sFile)), DeserializationOptions.Default));
+					StartUpEnvelope? envelope = await Task.Run(async () => await ExtractStartupJsonAsync<StartUpEnvelope>(sFile));
 					// The phase is disposed explicitly so the unpack timing ends here rather than
 					// at the end of the try block; the using then disposes it a second time.
 					phase?.Dispose();

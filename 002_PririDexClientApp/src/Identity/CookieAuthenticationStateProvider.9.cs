@@ -10,6 +10,7 @@ using PririDex.Common.Requests;
 using PririDex.Infrastructure.Data;
 using PririDex.Common.Serialization;
 using PririDex.Common.Logging;
+using Exception = System.Exception;
 using System.Net.Http;
 using PririDex.Common.Objects.Seltavan;
 using PririDex.Common.BaCop;

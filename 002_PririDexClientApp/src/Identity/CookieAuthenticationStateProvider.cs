@@ -13,6 +13,7 @@ using PririDex.Common.Icons;
 using PririDex.Common.Identity;
 using PririDex.Common.Infrastructure;
 using PririDex.Common.Logging;
+using Exception = System.Exception;
 using PririDex.Common.Models.DisplaySettings;
 using PririDex.Common.Models.Identity;
 using PririDex.Common.Objects;
@@ -187,7 +188,7 @@ namespace PririDex.ClientApp.Identity
             // after that write succeeds, then re-check the generation before persisting
             // the loaded options and device-local UI settings.
             var authenticationGeneration = Interlocked.Read(ref _authenticationGeneration);
-            if (!await SaveOptions(_token, authenticationGeneration))
+            if (!await SaveOptionsAsync(_token, authenticationGeneration))
             {
                 return false;
             }

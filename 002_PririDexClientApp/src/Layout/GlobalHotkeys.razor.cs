@@ -120,7 +120,7 @@ namespace PririDex.ClientApp.Layout
         private DefaultHotkeyResolution ResolveMenuAndDefaults()
         {
             IEnumerable<HotkeyEntry> menuEntries = _registry?.Entries ?? Enumerable.Empty<HotkeyEntry>();
-            UserContext? user = StateProvider.GetUser();
+            PririDex.Common.Objects.Seltavan.User? user = StateProvider.GetUser();
             bool aiSidebarAllowed = ConfigurationHelper.IsAiChatAllowed;
 
             return DefaultHotkeys.Resolve(menuEntries, DeveloperCommandPolicy.CanUse(user), aiSidebarAllowed);

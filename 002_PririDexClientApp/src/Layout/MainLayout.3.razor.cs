@@ -4,6 +4,7 @@ using PririDex.SharedComponents.Loading;
 using PririDex.Common.Generic;
 using PririDex.Common.Http;
 using PririDex.Common.Logging;
+using Exception = System.Exception;
 using PririDex.Common.Models.Identity;
 using PririDex.Common.Objects;
 using PririDex.Common.Objects.Menu;
@@ -292,7 +293,7 @@ namespace PririDex.ClientApp.Layout
             if (!PririDex.Common.Models.Identity.OfflineModeHelper.OfflineModeAvailable
                 && this.StateProvider.IsOnline == false)
             {
-                LoginTelemetry.ReportStartViewFailed();
+                LoginTelemetry.ReportStartViewFailed(null);
                 return;
             }
 
@@ -421,7 +422,7 @@ namespace PririDex.ClientApp.Layout
             }
             catch
             {
-                LoginTelemetry.ReportStartViewFailed();
+                LoginTelemetry.ReportStartViewFailed(null);
             }
             finally
             {

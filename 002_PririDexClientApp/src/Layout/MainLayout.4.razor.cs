@@ -6,6 +6,7 @@ using PririDex.Common.Icons;
 using PririDex.Common.Identity;
 using PririDex.Common.Infrastructure;
 using PririDex.Common.Logging;
+using Exception = System.Exception;
 using PririDex.Common.Models.Identity;
 using PririDex.Common.Objects;
 using PririDex.Common.Objects.Delegates;

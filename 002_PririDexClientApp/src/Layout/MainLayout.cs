@@ -431,7 +431,7 @@ namespace PririDex.ClientApp.Layout
                 {
                     try
                     {
-                        bool saveOk = await StoreData(lstMsg[x]);
+                        bool saveOk = await HandlePegelMeasurement(lstMsg[x]);
 
                         if (saveOk) 
                         {

@@ -9,6 +9,7 @@ using log4net;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.WebAssembly.Authentication;
 using Microsoft.JSInterop;
+using PririDex.Common.DeepLinks;
 using PririDex.Common.Generic;
 using PririDex.Common.Infrastructure;
 using PririDex.Common.Objects;

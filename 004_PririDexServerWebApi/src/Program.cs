@@ -36,7 +36,6 @@ using System.Net.Http;
 using Microsoft.AspNetCore.SignalR;
 using PririDex.Common;
 using PririDex.Common.Enum;
-using PririDex.Common.Models.Seltavan;
 using PririDex.Common.Objects;
 using PririDex.Server.WebApi.Communication;
 using PririDex.Server.WebApi.Middleware;

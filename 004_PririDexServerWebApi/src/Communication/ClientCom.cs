@@ -30,10 +30,10 @@ using PririDex.Infrastructure;
 using PririDex.Infrastructure.Jwt;
 using PririDex.Server.WebApi.Hubs;
 using PririDex.Infrastructure.SignalRClient;
-using PririDex.Infrastructure.TcpXmlClient;
 using PririDex.Server.WebApi.Objects;
 using log4net;
 namespace PririDex.Server.WebApi.Communication;
+using Authentication = PririDex.Common.Objects.Authentication;
 public class ClientCom
 {
     /// <summary>

@@ -366,18 +366,18 @@ namespace PririDex.Server.WebApi.Communication
         }
 
         /// <summary>Reads the rows on a new connection; a failure is returned in <see cref="DataResult.Exception"/>.</summary>
-        public static async Task<DataResult> ReadDictionaryAsync(string? connectionString, string sql, IEnumerable? parameters = null)
+        public static async Task<DataResult> ReadDictionaryAsync(string? connectionString, string sql, IEnumerable? parameters = null, int? commandTimeoutSeconds = null, CancellationToken cancellationToken = default)
         {
             var result = new DataResult();
             try
             {
                 using IDbConnection connection = CreateConnection(connectionString ?? string.Empty);
-                using var command = (DbCommand)CreateCommand(connection, DefaultCommandTimeoutSeconds);
+                using var command = (DbCommand)CreateCommand(connection, commandTimeoutSeconds ?? DefaultCommandTimeoutSeconds);
                 Prepare(command, EffectiveProvider(connection, s_provider), sql, parameters);
-                await using DbDataReader reader = await command.ExecuteReaderAsync().ConfigureAwait(false);
+                await using DbDataReader reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
                 result.Columns = ReadColumns(reader);
                 result.Data = new List<Dictionary<string, object>>();
-                while (await reader.ReadAsync().ConfigureAwait(false))
+                while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
                     result.Data.Add(ReadRow(reader));
             }
             catch (Exception error)

@@ -12,6 +12,7 @@ using System.Xml;
 
 namespace PririDex.Server.WebApi.Communication
 {
+    using Authentication = PririDex.Common.Objects.Authentication;
     /// <summary>
     /// Looks up web users in the database and confirms them against MIROVIOSoft, which also decides
     /// whether a login or token is accepted.

@@ -6,14 +6,11 @@ using System.Text.Json;
 using System.Xml;
 using Microsoft.Extensions.Configuration;
 using Telerik.DataSource;
-using PririDex.Common.Auth;
 using PririDex.Common.DisplaySettings;
 using PririDex.Common.DisplaySettings.Bridge;
 using PririDex.Common.Objects.Seltavan;
 using PririDex.Common.Requests;
 using PririDex.Infrastructure;
-using PririDex.Infrastructure.Parser;
-using PririDex.Server.WebApi.Auth;
 using PririDex.Server.WebApi.Services;
 
 namespace PririDex.Server.WebApi.Communication;

@@ -6,16 +6,12 @@ using System.Text.Json;
 using System.Xml;
 using Microsoft.Extensions.Configuration;
 using PririDex.Common;
-using PririDex.Common.BrowserData;
 using PririDex.Common.DisplaySettings;
 using PririDex.Common.DisplaySettings.Bridge;
 using PririDex.Common.Helpers;
 using PririDex.Common.Objects.Seltavan;
 using PririDex.Common.Requests;
-using PririDex.Common.Responses;
-using PririDex.Common.Security;
 using PririDex.Infrastructure.Data;
-using PririDex.Infrastructure.Security;
 using PririDex.Server.WebApi.Services;
 
 namespace PririDex.Server.WebApi.Communication;

@@ -3,8 +3,6 @@ using System.Globalization;
 using System.Text;
 using PririDex.Common.DisplaySettings;
 using PririDex.Common.Objects.Seltavan;
-using PririDex.Common.Shared.Database;
-using PririDex.Server.WebApi.Ldap;
 using Class = PririDex.Common.Objects.Seltavan.Class;
 
 namespace PririDex.Server.WebApi.Communication;

@@ -2,7 +2,6 @@ using Microsoft.Data.SqlClient;
 using Microsoft.Data.Sqlite;
 using PririDex.Common.Database;
 using PririDex.Common.DisplaySettings;
-using PririDex.Common.DisplaySettings.Serialization;
 using PririDex.Common.Services.ViewCache;
 using System.Data.Common;
 using System.Text.Json;

@@ -11,7 +11,6 @@ using PririDex.Infrastructure.Data;
 using log4net;
 using PririDex.Common;
 using PririDex.Common.Database;
-using PririDex.Common.Enumerables;
 using PririDex.Common.Helpers;
 using PririDex.Common.Objects.Query;
 using PririDex.Common.Objects.Seltavan;
@@ -24,6 +23,7 @@ using Telerik.DataSource;
 using Telerik.DataSource.Extensions;
 using Sentry;
 using ViewData = PririDex.Common.Services.ViewCache.ViewData;
+using Column = PririDex.Common.Database.Column;
 
 namespace PririDex.Server.WebApi.Communication
 {

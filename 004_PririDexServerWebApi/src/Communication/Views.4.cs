@@ -17,10 +17,7 @@ using PririDex.Common.Objects.Query;
 using PririDex.Common.Objects.Seltavan;
 using PririDex.Common.Objects;
 using PririDex.Common.Requests;
-using PririDex.Common.Responses;
 using PririDex.Server.WebApi.Hubs;
-using PririDex.Server.WebApi.Requests;
-using PririDex.Server.WebApi.Responses;
 using PririDex.Server.WebApi.Services;
 
 namespace PririDex.Server.WebApi.Communication

@@ -5,12 +5,10 @@ using Microsoft.AspNetCore.SignalR;
 using Microsoft.Extensions.Configuration;
 
 using PririDex.Common.Database;
-using PririDex.Common.Extensions;
 using PririDex.Common.Objects;
 using PririDex.Common.Objects.Seltavan;
 using PririDex.Common.Requests;
 using PririDex.Server.WebApi.Hubs;
-using PririDex.Server.WebApi.ServerExceptions;
 using PririDex.Server.WebApi.Services;
 
 using System;
@@ -27,7 +25,7 @@ using Telerik.DataSource.Extensions;
 
 namespace PririDex.Server.WebApi.Communication
 {
-    public class Views {
+    public partial class Views {
         /// <summary>Info zu Explorerview, Parameter und Views aktualisieren</summary>
         public static void SetViewInformation(ILog logger, StaticSeltavanResourcesService seltavanResources, IConfiguration configuration, ref SetViewInformationResponse setViewInformationResponse, ref string sError) {
             SetViewInformation(logger, seltavanResources, configuration,false, ref setViewInformationResponse,ref sError);

@@ -29,6 +29,7 @@ using PririDex.Common.Helpers;
 
 namespace PririDex.Server.WebApi.Controllers
 {
+    using Authentication = PririDex.Common.Objects.Authentication;
     [ApiController]
     [Route("/")]
     public class AuthenticateController : ControllerBase

@@ -8,12 +8,8 @@ using Microsoft.Extensions.Configuration;
 using PririDex.Common.Models;
 using PririDex.Common.Objects;
 using PririDex.Common.Requests;
-using PririDex.Common.Responses;
 using PririDex.Infrastructure;
 using PririDex.Server.WebApi.Communication;
-using PririDex.Common.Filter;
-using PririDex.Common.Objects.Inventor;
-using PririDex.Common.Objects.Inventor.Rules;
 using PririDex.Common.Objects.Language;
 using PririDex.Common.Objects.Seltavan;
 using PririDex.Server.WebApi.Services;
@@ -22,7 +18,6 @@ using System.Xml.XPath;
 using Microsoft.Extensions.Primitives;
 using Microsoft.AspNetCore.SignalR;
 using PririDex.Server.WebApi.Hubs;
-using PririDex.Server.WebApi.Xml;
 
 namespace PririDex.Server.WebApi.Controllers;
 // Using Dictionary for Table Abteilung

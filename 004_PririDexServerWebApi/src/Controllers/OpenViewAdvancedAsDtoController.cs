@@ -5,7 +5,6 @@ using Microsoft.AspNetCore.SignalR;
 using Microsoft.Extensions.Configuration;
 
 using PririDex.Common.Objects;
-using PririDex.Common.Objects.Xml.ViewResult;
 using PririDex.Common.Objects.Views;
 using PririDex.Server.WebApi.Communication;
 using PririDex.Server.WebApi.Hubs;
@@ -15,6 +14,7 @@ using Swashbuckle.AspNetCore.SwaggerGen;
 using System.Xml;
 
 namespace PririDex.Server.WebApi.Controllers {
+  using ViewSettings = PririDex.Common.Objects.Views.ViewSettings;
   [ApiController]
   [Route("[controller]")]
   public class OpenViewAdvancedAsDtoController : ControllerBase {

@@ -9,9 +9,7 @@ using Telerik.DataSource.Extensions;
 
 using PririDex;
 using PririDex.Common;
-using PririDex.Common.Delegates;
 using PririDex.Common.Enum;
-using PririDex.Common.Extensions;
 using PririDex.Common.Helpers;
 using PririDex.Common.Objects;
 using PririDex.Common.Requests;

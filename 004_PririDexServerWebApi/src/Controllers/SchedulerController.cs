@@ -4,12 +4,9 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.SignalR;
 
-using PririDex.Common.Extensions;
 using PririDex.Common.Helpers;
 using PririDex.Common.Requests;
 using PririDex.Server.WebApi.Communication;
-using PririDex.Server.WebApi.EntityFrameworkModels;
-using PririDex.Server.WebApi.EntityFrameworkModels.SchedulerTables;
 using PririDex.Server.WebApi.Hubs;
 using PririDex.Server.WebApi.Services;
 

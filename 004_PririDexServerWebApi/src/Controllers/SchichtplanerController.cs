@@ -7,7 +7,6 @@ using System.Text;
 using System.Text.Json;
 using System.Xml;
 using PririDex.Common.Serialization;
-using PririDex.Common.Response;
 
 namespace PririDex.Server.WebApi.Controllers
 {

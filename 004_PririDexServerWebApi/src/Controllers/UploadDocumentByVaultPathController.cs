@@ -6,13 +6,10 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Primitives;
 using PririDex.Common;
-using PririDex.Common.Configuration;
 using PririDex.Common.Enum;
 using PririDex.Common.Requests;
-using PririDex.Common.Vault;
 using PririDex.Server.WebApi.Communication;
 using PririDex.Server.WebApi.Services;
-using PririDex.Server.WebApi.Vault;
 
 namespace PririDex.Server.WebApi.Controllers
 {

@@ -4,7 +4,6 @@ using Microsoft.Extensions.Configuration;
 using PririDex.Common.Database;
 using PririDex.Common.Enum;
 using PririDex.Common.Objects;
-using PririDex.Common.Objects.Attributes;
 using PririDex.Common.Objects.Language;
 using PririDex.Common.Objects.LinkList;
 using PririDex.Common.Objects.Seltavan;
@@ -12,7 +11,6 @@ using PririDex.Common.Requests;
 using PririDex.Infrastructure.Jwt;
 using PririDex.Server.WebApi.Communication;
 using PririDex.Server.WebApi.Hubs;
-using PririDex.Server.WebApi.Security;
 using System.Collections;
 using System.Data;
 using System.Diagnostics;
@@ -22,12 +20,10 @@ using System.Text.Json.Serialization;
 using System.Xml;
 using PririDex.Common.Objects.Grid;
 using PririDex.Common.Serialization;
-using PririDex.Common.Objects.DataGrid;
 using Microsoft.AspNetCore.Http.HttpResults;
 using PririDex.Server.WebApi.Objects;
 using Telerik.DataSource;
 using Microsoft.AspNetCore.Http.Connections;
-using PririDex.Common.Response;
 
 namespace PririDex.Server.WebApi.Services
 {

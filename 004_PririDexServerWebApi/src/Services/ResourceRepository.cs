@@ -181,6 +181,36 @@ public class ResourceRepository : IResourceRepository
         con.Execute(_deleteSql, new { keyName });
     }
 
+    public async Task CreateAsync(ResourceItem item)
+    {
+        if (await GetByIdAsync(item.KeyName) != null)
+        {
+            await UpdateAsync(item);
+            return;
+        }
+
+        await using var con = _context.CreateDatabase(_databasePath);
+        await con.ExecuteAsync(_createSql, item);
+    }
+
+    public async Task UpdateAsync(ResourceItem item)
+    {
+        if (await GetByIdAsync(item.KeyName) == null)
+        {
+            await CreateAsync(item);
+            return;
+        }
+
+        await using var con = _context.CreateDatabase(_databasePath);
+        await con.ExecuteAsync(_updateSql, item);
+    }
+
+    public async Task DeleteAsync(string keyName)
+    {
+        await using var con = _context.CreateDatabase(_databasePath);
+        await con.ExecuteAsync(_deleteSql, new { keyName });
+    }
+
     public void DeleteByPrefix(string prefix)
     {
         // The backslash is escaped first so the escapes added for '%' and '_' are not doubled. For

@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
-using PririDex.Common.Api;
 
 namespace PririDex.Server.WebApi.Services;
 
@@ -11,12 +10,16 @@ internal enum StandbyReplyKind
     ReleaseAccepted,
     ReleaseMissing,
     Unavailable,
+    Refused,
+    NotSent,
+    NoReply,
+    Uncertain,
 }
 
 /// <summary>
 /// Reason is free text that goes with Kind.
 /// </summary>
-internal readonly record struct StandbyReply(StandbyReplyKind Kind, string Reason);
+internal readonly record struct StandbyReply(StandbyReplyKind Kind, string Reason = "");
 
 internal sealed record StandbyReservation(
     string ClaimId,

@@ -1,8 +1,6 @@
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using PririDex.Common.Authorization;
 using PririDex.Common.Requests;
-using PririDex.Server.Database.Entity;
 using System.Globalization;
 using System.Linq.Expressions;
 using System.Text.Json;

@@ -1,6 +1,4 @@
 using System.Text.Json;
-using PririDex.Common.Annotations.QueryableValidation.Seltavan;
-using PririDex.Common.Logic.Seltavan;
 using PririDex.Common.Objects.Seltavan;
 
 namespace PririDex.Server.WebApi.Services.Llm;

@@ -1,6 +1,4 @@
-using PririDex.Common.Objects.Constants;
 using PririDex.Common.Objects.Seltavan;
-using PririDex.Server.WebApi.Logic;
 
 namespace PririDex.Server.WebApi.Services.Llm;
 

@@ -1,5 +1,4 @@
 using PririDex.Common.Objects.Seltavan;
-using PririDex.Server.WebApi.Logic;
 using PririDex.Common.Requests;
 
 namespace PririDex.Server.WebApi.Services.Llm;

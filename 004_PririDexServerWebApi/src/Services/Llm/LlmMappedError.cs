@@ -1,10 +1,8 @@
 using System.Text.Json;
 using Microsoft.Data.SqlClient;
-using PririDex.Common.Objects.Constants;
 using PririDex.Common.Objects.Seltavan;
 using PririDex.Common.Requests;
 using PririDex.Server.WebApi.Communication;
-using PririDex.Server.WebApi.Logic;
 
 namespace PririDex.Server.WebApi.Services.Llm;
 

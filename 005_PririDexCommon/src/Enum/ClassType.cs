@@ -14,5 +14,7 @@ namespace PririDex.Common.Enum
         component = Logical,
         LINK = Logical,
         LINK2FORMS = Hierarchical,
+        LinkClass = LINK,
+        LinkingClass = LINK,
     }
 }

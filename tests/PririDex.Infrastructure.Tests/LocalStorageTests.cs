@@ -1,6 +1,7 @@
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.JSInterop;
+using PririDex.Common.Infrastructure;
 using PririDex.Infrastructure.LocalStorage;
-using PririDex.Infrastructure.LocalStorage.Serialization;
-using PririDex.Infrastructure.LocalStorage.StorageOptions;
 
 namespace PririDex.Infrastructure.Tests;
 
@@ -8,11 +9,25 @@ public class LocalStorageTests
 {
     private sealed record Setting(string Name, int Count);
 
-    [Fact]
-    public async Task BrowserStore_KeepsOneEntryPerKey_AndRoundTripsStringsAndObjects()
+    /// <summary>
+    /// Both stores as the client registers them: SQLite (UseLocalDb) and the browser database.
+    /// </summary>
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task Store_KeepsOneEntryPerKey_AndRoundTripsStringsAndObjects(bool useLocalDb)
     {
-        var db = new SeltavanNewDb(null!) { Name = "test-" + Guid.NewGuid() };
-        var storage = new LocalDbStorageServiceNew(db, new SystemTextJsonSerializer(new LocalStorageOptions()));
+        var services = new ServiceCollection().AddOptions();
+        services.AddSingleton<IJSRuntime>(_ => null!);
+        services.AddSeltavanLocalStorage(options =>
+        {
+            options.UseLocalDb = useLocalDb;
+            options.DatabasePath = Directory.CreateTempSubdirectory("sqlite-").FullName;
+        });
+        using var scope = services.BuildServiceProvider().CreateScope();
+        if (!useLocalDb)
+            scope.ServiceProvider.GetRequiredService<SeltavanNewDb>().Name = "test-" + Guid.NewGuid();
+        var storage = scope.ServiceProvider.GetRequiredService<ISyncLocalStorageService>();
 
         await storage.SetItemAsync("token", "abc");
         await storage.SetItemAsync("setting", new Setting("a", 1));
@@ -20,11 +35,11 @@ public class LocalStorageTests
 
         Assert.Equal("abc", await storage.GetItemAsync<string>("token"));
         Assert.Equal(new Setting("b", 2), await storage.GetItemAsync<Setting>("setting"));
-        Assert.Equal(2, (await storage.Keys())!.Count());
+        Assert.Equal(2, (await storage.Keys()).Count());
 
         await storage.RemoveItem("token");
         Assert.Null(await storage.GetItemAsync<string>("token"));
-        Assert.False(await storage.ContainsKeyAsync("token"));
-        Assert.True(await storage.ContainsKeyAsync("setting"));
+        await storage.ClearAsync();
+        Assert.Null(await storage.GetItemAsync<Setting>("setting"));
     }
 }

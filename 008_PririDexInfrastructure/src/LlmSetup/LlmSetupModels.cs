@@ -47,11 +47,13 @@ public sealed record LlmCredentialRemovalResult(
     string Message);
 
 /// <summary>
-/// State of the locally deployed API credential, with a message for the user.
+/// State of the locally deployed API credential, with a message for the user and the key's
+/// expiry when known.
 /// </summary>
 public sealed record LlmCredentialDeploymentStatus(
     LlmCredentialDeploymentState State,
-    string Message);
+    string Message,
+    DateTimeOffset? ExpiresUtc = null);
 
 
 /// <summary>

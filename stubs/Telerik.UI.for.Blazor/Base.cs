@@ -36,6 +36,11 @@ public abstract class TelerikComponentBase : ComponentBase
     }
 
     protected Task Rerender() => InvokeAsync(StateHasChanged);
+
+    /// <summary>The element that takes the focus, captured by the components that draw one.</summary>
+    protected ElementReference FocusElement { get; set; }
+
+    public ValueTask FocusAsync() => FocusElement.FocusAsync();
 }
 
 /// <summary>Input components: a Value with ValueChanged/ValueExpression, Enabled, ReadOnly, OnChange, OnBlur.</summary>

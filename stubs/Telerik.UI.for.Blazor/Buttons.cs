@@ -80,6 +80,7 @@ public class TelerikButton : TelerikComponentBase
         b.AddAttribute(1, "type", ButtonType.ToString().ToLowerInvariant());
         b.AddAttribute(2, "disabled", !Enabled);
         b.AddAttribute(3, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ClickedAsync));
+        b.AddElementReferenceCapture(6, r => FocusElement = r);
         b.OpenRegion(4);
         IconRenderer.Render(b, Icon);
         b.CloseRegion();

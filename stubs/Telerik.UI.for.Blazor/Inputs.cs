@@ -71,6 +71,7 @@ public abstract class PlainInputBase<TValue> : TelerikInputBase<TValue>
         b.OpenRegion(12);
         AddInputAttributes(b);
         b.CloseRegion();
+        b.AddElementReferenceCapture(18, r => FocusElement = r);
         b.CloseElement();
         if (ShowClearButton && !ReadOnly && Enabled)
         {
@@ -121,6 +122,7 @@ public class TelerikTextArea : TelerikInputBase<string>
         b.AddAttribute(7, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, e => { Value = e.Value?.ToString(); return ValueChanged.InvokeAsync(Value); }));
         b.AddAttribute(8, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, _ => OnChange.InvokeAsync(Value)));
         b.AddAttribute(9, "onblur", EventCallback.Factory.Create<FocusEventArgs>(this, _ => OnBlur.InvokeAsync()));
+        b.AddElementReferenceCapture(10, r => FocusElement = r);
         b.CloseElement();
     }
 }
@@ -164,6 +166,9 @@ public class TelerikDatePicker<T> : PlainInputBase<T>
 
     protected override string InputType => "date";
     protected override string CssClass => "k-datepicker k-input";
+
+    /// <summary>Opens the picker: the plain date input takes the focus and the browser offers its own picker.</summary>
+    public void Open() => _ = FocusAsync().AsTask();
 }
 
 public class TelerikDateTimePicker<T> : TelerikDatePicker<T>

@@ -84,6 +84,7 @@ public abstract class ListInputBase<TItem, TValue> : TelerikInputBase<TValue>
         AddCommon(b, cssClass);
         b.AddAttribute(1, "disabled", !Enabled || ReadOnly);
         b.AddAttribute(2, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, e => SelectIndexAsync(e.Value?.ToString())));
+        b.AddElementReferenceCapture(11, r => FocusElement = r);
         b.OpenElement(3, "option");
         b.AddAttribute(4, "value", "-1");
         b.AddAttribute(5, "selected", selected < 0);
@@ -150,6 +151,7 @@ public partial class TelerikComboBox<TItem, TValue> : ListInputBase<TItem, TValu
         b.AddAttribute(9, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, e => TextChangedAsync(e.Value?.ToString())));
         if (Filterable && OnRead.HasDelegate) b.AddAttribute(16, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, e => ReadAsync(e.Value?.ToString())));
         b.AddAttribute(10, "onblur", EventCallback.Factory.Create<FocusEventArgs>(this, _ => OnBlur.InvokeAsync()));
+        b.AddElementReferenceCapture(17, r => FocusElement = r);
         b.CloseElement();
         b.OpenElement(11, "datalist");
         b.AddAttribute(12, "id", listId);

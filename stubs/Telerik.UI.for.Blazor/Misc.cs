@@ -182,6 +182,9 @@ public class TelerikSpeechToTextButton : TelerikComponentBase
     [Parameter] public EventCallback OnEnd { get; set; }
     [Parameter] public EventCallback OnStart { get; set; }
 
+    /// <summary>Stops a running recognition; none runs here.</summary>
+    public Task AbortAsync() => Task.CompletedTask;
+
     async Task ClickAsync()
     {
         await OnError.InvokeAsync("Spracherkennung ist in diesem Browser nicht verfügbar.");

@@ -134,3 +134,18 @@ public class GridValidationSettings : ComponentBase
 {
     [Parameter] public bool Enabled { get; set; } = true;
 }
+
+/// <summary>The base of a search box in a grid's tool bar: a text input with a Placeholder.
+/// Components deriving from it draw their own box.</summary>
+public class TableSearchBox : ComponentBase
+{
+    [Parameter] public string Placeholder { get; set; }
+
+    protected override void BuildRenderTree(RenderTreeBuilder b)
+    {
+        b.OpenElement(0, "input");
+        b.AddAttribute(1, "class", "k-input-inner k-searchbox");
+        b.AddAttribute(2, "placeholder", Placeholder);
+        b.CloseElement();
+    }
+}

@@ -68,9 +68,8 @@ public abstract class PlainInputBase<TValue> : TelerikInputBase<TValue>
         b.AddAttribute(9, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, OnInputAsync));
         b.AddAttribute(10, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, _ => OnChange.InvokeAsync(Value)));
         b.AddAttribute(11, "onblur", EventCallback.Factory.Create<FocusEventArgs>(this, _ => OnBlur.InvokeAsync()));
-        b.OpenRegion(12);
+        // Attributes of the derived inputs follow directly (a region may hold no attributes).
         AddInputAttributes(b);
-        b.CloseRegion();
         b.AddElementReferenceCapture(18, r => FocusElement = r);
         b.CloseElement();
         if (ShowClearButton && !ReadOnly && Enabled)
@@ -97,8 +96,8 @@ public class TelerikTextBox : PlainInputBase<string>
 
     protected override void AddInputAttributes(RenderTreeBuilder b)
     {
-        if (MaxLength.HasValue) b.AddAttribute(0, "maxlength", MaxLength.Value);
-        b.AddAttribute(1, "inputmode", InputMode);
+        if (MaxLength.HasValue) b.AddAttribute(30, "maxlength", MaxLength.Value);
+        b.AddAttribute(31, "inputmode", InputMode);
     }
 }
 
@@ -139,9 +138,9 @@ public class TelerikNumericTextBox<T> : PlainInputBase<T>
 
     protected override void AddInputAttributes(RenderTreeBuilder b)
     {
-        if (Min != null && !Min.Equals(Max)) b.AddAttribute(0, "min", ValueText.From(Min));
-        if (Max != null && !Max.Equals(Min)) b.AddAttribute(1, "max", ValueText.From(Max));
-        b.AddAttribute(2, "step", Step != null && !Step.Equals(default(T)) ? ValueText.From(Step) : Decimals == 0 ? "1" : "any");
+        if (Min != null && !Min.Equals(Max)) b.AddAttribute(30, "min", ValueText.From(Min));
+        if (Max != null && !Max.Equals(Min)) b.AddAttribute(31, "max", ValueText.From(Max));
+        b.AddAttribute(32, "step", Step != null && !Step.Equals(default(T)) ? ValueText.From(Step) : Decimals == 0 ? "1" : "any");
     }
 
     protected override Task OnInputAsync(ChangeEventArgs e)
@@ -259,9 +258,9 @@ public class TelerikSlider<T> : PlainInputBase<T>
 
     protected override void AddInputAttributes(RenderTreeBuilder b)
     {
-        b.AddAttribute(0, "min", ValueText.From(Min));
-        b.AddAttribute(1, "max", ValueText.From(Max));
-        b.AddAttribute(2, "step", ValueText.From(SmallStep));
+        b.AddAttribute(30, "min", ValueText.From(Min));
+        b.AddAttribute(31, "max", ValueText.From(Max));
+        b.AddAttribute(32, "step", ValueText.From(SmallStep));
     }
 }
 

@@ -180,7 +180,8 @@ public class TelerikMultiSelect<TItem, TValue> : TelerikInputBase<List<TValue>>
     async Task ChangedAsync(ChangeEventArgs e)
     {
         List<TItem> items = (Data ?? Enumerable.Empty<TItem>()).ToList();
-        var chosen = e.Value is IEnumerable<string> s ? s : new[] { e.Value?.ToString() };
+        // A multiple select reports the values of all chosen options.
+        var chosen = e.Value is IEnumerable many and not string ? many.Cast<object>().Select(o => o?.ToString()) : new[] { e.Value?.ToString() };
         Value = chosen.Select(x => int.TryParse(x, out int i) ? i : -1).Where(i => i >= 0 && i < items.Count)
             .Select(i => FieldReader.As<TValue>(FieldReader.Read(items[i], ValueField))).ToList();
         await ValueChanged.InvokeAsync(Value);

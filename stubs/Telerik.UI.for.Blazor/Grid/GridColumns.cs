@@ -15,7 +15,7 @@ internal interface IGridHost
 }
 
 /// <summary>The row a command button is drawn in.</summary>
-internal sealed record GridRowContext(object Item);
+internal sealed record GridRowContext(object Item, IGridHost Grid);
 
 public abstract class GridColumnBase : ComponentBase, IDisposable
 {
@@ -99,7 +99,6 @@ public class GridCommandColumn : GridColumnBase
 /// command raises OnClick.</summary>
 public class GridCommandButton : ComponentBase
 {
-    [CascadingParameter] internal IGridHost Grid { get; set; }
     [CascadingParameter] internal GridRowContext Row { get; set; }
     [Parameter] public string Command { get; set; }
     [Parameter] public object Icon { get; set; }
@@ -119,7 +118,7 @@ public class GridCommandButton : ComponentBase
         b.AddAttribute(2, "class", ("k-button k-grid-" + Command?.ToLowerInvariant() + " " + Class).Trim());
         b.AddAttribute(3, "title", Title);
         b.AddAttribute(4, "disabled", !Enabled);
-        b.AddAttribute(5, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Grid?.CommandAsync(this, Row.Item) ?? Task.CompletedTask));
+        b.AddAttribute(5, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Row.Grid.CommandAsync(this, Row.Item)));
         b.AddEventStopPropagationAttribute(6, "onclick", true);
         b.OpenRegion(7);
         IconRenderer.Render(b, Icon);

@@ -591,7 +591,7 @@ public class TelerikGrid<TItem> : TelerikComponentBase, IGridHost, IDisposable
                 break;
             case GridCommandColumn cc:
                 b.OpenComponent<CascadingValue<GridRowContext>>(16);
-                b.AddComponentParameter(17, "Value", new GridRowContext(item));
+                b.AddComponentParameter(17, "Value", new GridRowContext(item, this));
                 b.AddComponentParameter(18, "ChildContent", cc.ChildContent);
                 b.CloseComponent();
                 break;

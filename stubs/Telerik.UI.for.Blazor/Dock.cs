@@ -47,6 +47,8 @@ public interface IDockPaneHost
 
 public abstract class DockManagerPaneBase : ComponentBase, IDisposable
 {
+    /// <summary>Parameters this stand-in does not use.</summary>
+    [Parameter(CaptureUnmatchedValues = true)] public Dictionary<string, object> AdditionalAttributes { get; set; }
     [CascadingParameter] internal IDockPaneHost Host { get; set; }
     [CascadingParameter] internal TelerikDockManager DockManager { get; set; }
     [Parameter] public string Id { get; set; }

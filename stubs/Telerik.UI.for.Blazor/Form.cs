@@ -42,6 +42,8 @@ public class TelerikForm : TelerikComponentBase
 
 public class FormGroup : ComponentBase
 {
+    /// <summary>Parameters this stand-in does not use.</summary>
+    [Parameter(CaptureUnmatchedValues = true)] public Dictionary<string, object> AdditionalAttributes { get; set; }
     [Parameter] public string LabelText { get; set; }
     [Parameter] public RenderFragment ChildContent { get; set; }
     [Parameter] public int Columns { get; set; }
@@ -65,6 +67,8 @@ public class FormGroup : ComponentBase
 /// <summary>One field of the form: its Template, or a label and an input bound to Model.Field.</summary>
 public class FormItem : ComponentBase
 {
+    /// <summary>Parameters this stand-in does not use.</summary>
+    [Parameter(CaptureUnmatchedValues = true)] public Dictionary<string, object> AdditionalAttributes { get; set; }
     [CascadingParameter] internal TelerikForm Form { get; set; }
     [Parameter] public string Field { get; set; }
     [Parameter] public string LabelText { get; set; }

@@ -178,6 +178,8 @@ public class TelerikListBox<TItem> : TelerikComponentBase, IListBoxCommands, IDi
 
 public class ListBoxToolBar : ComponentBase
 {
+    /// <summary>Parameters this stand-in does not use.</summary>
+    [Parameter(CaptureUnmatchedValues = true)] public Dictionary<string, object> AdditionalAttributes { get; set; }
     [Parameter] public RenderFragment ChildContent { get; set; }
     [Parameter] public bool Visible { get; set; } = true;
 

@@ -31,6 +31,8 @@ internal interface ISchedulerHost
 
 public abstract class SchedulerViewBase : ComponentBase
 {
+    /// <summary>Parameters this stand-in does not use.</summary>
+    [Parameter(CaptureUnmatchedValues = true)] public Dictionary<string, object> AdditionalAttributes { get; set; }
     [CascadingParameter] internal ISchedulerHost Scheduler { get; set; }
     [Parameter] public DateTime StartTime { get; set; } = DateTime.Today.AddHours(8);
     [Parameter] public DateTime EndTime { get; set; } = DateTime.Today.AddHours(18);
@@ -60,6 +62,8 @@ public class SchedulerMultiDayView : SchedulerViewBase
 /// <summary>Values items are grouped by: Field of the items, matched against ValueField of Data.</summary>
 public class SchedulerResource : ComponentBase
 {
+    /// <summary>Parameters this stand-in does not use.</summary>
+    [Parameter(CaptureUnmatchedValues = true)] public Dictionary<string, object> AdditionalAttributes { get; set; }
     [CascadingParameter] internal ISchedulerHost Scheduler { get; set; }
     [Parameter] public string Field { get; set; }
     [Parameter] public string Title { get; set; }

@@ -70,6 +70,8 @@ public class TelerikSplitter : TelerikComponentBase
 /// <summary>A pane of a splitter: fixed Size or the remaining space; a collapsible pane gets a toggle.</summary>
 public class SplitterPane : ComponentBase, IDisposable
 {
+    /// <summary>Parameters this stand-in does not use.</summary>
+    [Parameter(CaptureUnmatchedValues = true)] public Dictionary<string, object> AdditionalAttributes { get; set; }
     [CascadingParameter] internal TelerikSplitter Splitter { get; set; }
     [Parameter] public RenderFragment ChildContent { get; set; }
     [Parameter] public string Size { get; set; }

@@ -113,6 +113,8 @@ public class TabStripOverflowMenu : TelerikComponentBase
 /// <summary>A tab: its header is drawn by the strip, its content here while it is the active tab.</summary>
 public class TabStripTab : ComponentBase, IDisposable
 {
+    /// <summary>Parameters this stand-in does not use.</summary>
+    [Parameter(CaptureUnmatchedValues = true)] public Dictionary<string, object> AdditionalAttributes { get; set; }
     [CascadingParameter] internal TelerikTabStrip TabStrip { get; set; }
     [Parameter] public string Id { get; set; }
     [Parameter] public string Title { get; set; }

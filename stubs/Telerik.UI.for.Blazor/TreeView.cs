@@ -129,6 +129,8 @@ public class TelerikTreeView : TelerikComponentBase
 /// <summary>Which fields of the items at a Level (all levels when unset) give text, children and template.</summary>
 public class TreeViewBinding : ComponentBase
 {
+    /// <summary>Parameters this stand-in does not use.</summary>
+    [Parameter(CaptureUnmatchedValues = true)] public Dictionary<string, object> AdditionalAttributes { get; set; }
     internal static readonly TreeViewBinding Default = new();
 
     [CascadingParameter] internal TelerikTreeView TreeView { get; set; }

@@ -91,6 +91,8 @@ public class TelerikWindow : TelerikComponentBase
 /// <summary>A title-bar button of a window. "Close" and a custom action without OnClick close it.</summary>
 public class WindowAction : ComponentBase
 {
+    /// <summary>Parameters this stand-in does not use.</summary>
+    [Parameter(CaptureUnmatchedValues = true)] public Dictionary<string, object> AdditionalAttributes { get; set; }
     [CascadingParameter] internal TelerikWindow Window { get; set; }
     [Parameter] public string Name { get; set; }
     [Parameter] public string Title { get; set; }

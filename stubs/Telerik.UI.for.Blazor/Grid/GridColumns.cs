@@ -19,6 +19,8 @@ internal sealed record GridRowContext(object Item, IGridHost Grid);
 
 public abstract class GridColumnBase : ComponentBase, IDisposable
 {
+    /// <summary>Parameters this stand-in does not use.</summary>
+    [Parameter(CaptureUnmatchedValues = true)] public Dictionary<string, object> AdditionalAttributes { get; set; }
     [CascadingParameter] internal IGridHost Grid { get; set; }
     [Parameter] public string Id { get; set; }
     [Parameter] public string Title { get; set; }
@@ -99,6 +101,8 @@ public class GridCommandColumn : GridColumnBase
 /// command raises OnClick.</summary>
 public class GridCommandButton : ComponentBase
 {
+    /// <summary>Parameters this stand-in does not use.</summary>
+    [Parameter(CaptureUnmatchedValues = true)] public Dictionary<string, object> AdditionalAttributes { get; set; }
     [CascadingParameter] internal GridRowContext Row { get; set; }
     [Parameter] public string Command { get; set; }
     [Parameter] public object Icon { get; set; }

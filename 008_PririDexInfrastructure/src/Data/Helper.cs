@@ -1,8 +1,8 @@
 using Microsoft.Extensions.Logging;
-using Seltavan.Library;
 using PririDex.Common.Identity;
 using PririDex.Common.Logging;
 using PririDex.Common.Requests;
+using Exception = System.Exception;
 using Telerik.DataSource;
 
 namespace PririDex.Infrastructure.Data

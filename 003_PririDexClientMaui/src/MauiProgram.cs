@@ -18,7 +18,6 @@ using PririDex.Common.Http;
 using PririDex.Common.Identity;
 using PririDex.Common.Infrastructure;
 using PririDex.Common.Logging;
-using PririDex.Common.Models.General;
 using PririDex.Common.Models.Identity;
 using PririDex.Common.Objects;
 using PririDex.Common.Services;
@@ -30,7 +29,6 @@ using PririDex.Infrastructure.SignalRClient;
 using PririDex.Common.Objects.Seltavan;
 using PririDex.Common.Objects.Language;
 using PririDex.Common.DisplaySettings;
-using PririDex.Features;
 using PririDex.SharedComponents;
 using PririDex.SharedComponents.Application;
 using PririDex.SharedComponents.Services;
@@ -41,15 +39,16 @@ using PririDex.SharedComponents.Scheduler;
 using PririDex.McpIntegration;
 using PririDex.Common.Hotkeys;
 using Toolbelt.Blazor.Extensions.DependencyInjection;
-using PririDex.Infrastructure.LogService;
 using PririDex.Common.Icons;
 using PririDex.Common.Splash;
 using PririDex.SharedComponents.Loading;
 using PririDex.ClientMaui.Components.SplashOverlay;
+using PririDex.ClientMaui.Logging;
 using System.Diagnostics;
 using System.Reflection;
 using Sentry.Maui;
 using Sentry;
+using Exception = System.Exception;
 
 namespace PririDex.ClientMaui
 {

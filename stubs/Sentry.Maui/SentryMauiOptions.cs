@@ -5,4 +5,7 @@ public class SentryMauiOptions : SentryOptions
 {
     /// <summary>Whether a screenshot is attached to events; no screen is captured on this machine.</summary>
     public bool AttachScreenshot { get; set; }
+
+    /// <summary>Whether structured logs are sent; the served SDK's log hooks (SetBeforeSendLog) apply to them.</summary>
+    public bool EnableLogs { get; set; }
 }

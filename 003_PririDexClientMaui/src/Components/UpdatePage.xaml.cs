@@ -4,6 +4,8 @@ using System.ComponentModel;
 using System;
 using PririDex.Common.Splash;
 using PririDex.Common.Logging;
+using PririDex.ClientMaui.Services;
+using Exception = System.Exception;
 using PririDex.ClientMaui.Components.SplashOverlay;
 using System.Diagnostics;
 
@@ -271,7 +273,7 @@ public partial class UpdatePage : ContentPage
                     ShowSplash();
                     // Always forced and not resumed from checkout, unlike the first attempt, which
                     // passes resume as true.
-                    await _vm.StartUpdateAsync(force: true, resumeFromCheckout: false);
+                    await _vm.StartUpdateAsync(true, false);
                     ShowFailureChoicesIfStillOpen();
                     break;
                 case ChoiceBrowser:

@@ -123,12 +123,11 @@ public class Program
 			// Registration happens even when no work folder or connection string is given. Empty
 			// or null identity fields are passed as they stand.
 			DevProcessRegistry.Register(
-				workFolder: workFolder ?? "",
-				sqlHost: devHost,
-				initialCatalog: devCatalog,
+				workfolder: workFolder ?? "",
+				dataSource: devHost,
+				database: devCatalog,
 				urls: builder.Configuration["urls"],
-				registryRoot: "Software\\Northwind Systems\\PririDex\\DevProcesses",
-				logDirectory: null);
+				keyPath: "Software\\Northwind Systems\\PririDex\\DevProcesses");
 		}
 
 		// A missing key counts as enabled. Any value whose upper-cased form starts with "T" (for
@@ -165,8 +164,6 @@ public class Program
 		{
 			builder.WebHost.UseSentry(options =>
 			{
-				options.AddProfilingIntegration();
-
 				options.Release = ServerSentryRelease.Current;
 
 				// Backstop against credentials in user-derived exception messages and breadcrumb payloads.

@@ -14,6 +14,7 @@ using PririDex.Common.Objects;
 using PririDex.Common.Objects.Seltavan;
 using PririDex.Common.Requests;
 using PririDex.Server.WebApi.Services;
+using GridViewColumn = PririDex.Common.DisplaySettings.GridViewColumn;
 
 namespace PririDex.Server.WebApi.Communication;
 

@@ -19,6 +19,7 @@ using System.IdentityModel.Tokens.Jwt;
 using System.Linq;
 using System.Threading.Tasks;
 using Requests = PririDex.Common.Requests;
+using PririDex.Server.WebApi.Services;
 using PririDex.Common.Objects;
 using int32_t = System.Int32;
 using linq = System.Linq.Expressions;
@@ -30,7 +31,6 @@ using PririDex.Common.DisplaySettings;
 using System.Text.Json;
 using Sentry;
 using log4net;
-using Microsoft.Extensions.AI;
 
 namespace PririDex.Server.WebApi.Communication
 {
@@ -42,7 +42,7 @@ namespace PririDex.Server.WebApi.Communication
         /// footer sums and group sums come from the same queries. Failures are reported through
         /// ErrorMessage rather than thrown, except for what the outer catch turns into a message.
         /// </summary>
-        public static async Task<FetchDataDtsResponse> FetchDataDts(IConfiguration configuration, Requests.FetchDataDtsRequest fetchDataRequest, ILog logger, SeltavanResources seltavanResources, bool? isGrouped = null)
+        public static async Task<FetchDataDtsResponse> FetchDataDtsAsync(IConfiguration configuration, ILog logger, StaticSeltavanResourcesService seltavanResources, Requests.FetchDataDtsRequest fetchDataRequest, bool? isGrouped = null)
         {
             FetchDataDtsResponse fetchDataResponse = new();
 

@@ -647,7 +647,7 @@ namespace PririDex.Server.WebApi.Controllers
             return Ok(result);
         }
 
-        internal static string? BuildTreeIndexUpdateSql(System.Collections.Generic.IEnumerable<Seltavan.Class> classes, string? table, string? column)
+        internal static string? BuildTreeIndexUpdateSql(System.Collections.Generic.IEnumerable<PririDex.Common.Objects.Seltavan.Class> classes, string? table, string? column)
         {
             // Only the tree-order column is accepted. Any other column name, or a missing table,
             // returns null before the class list is searched, so this method can never build an

@@ -20,7 +20,6 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Xml;
-using IXVONIX = PririDex.Common.Objects.UpgradateMigration.XMLFiles.IXVONIX;
 using Class = PririDex.Common.Objects.Seltavan.Class;
 using ClassColumn = PririDex.Common.Objects.Seltavan.ClassColumn;
 using DataResult = PririDex.Common.Database.DataResult;

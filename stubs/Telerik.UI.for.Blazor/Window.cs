@@ -50,36 +50,39 @@ public class TelerikWindow : TelerikComponentBase
         {
             b.OpenElement(3, "div");
             b.AddAttribute(4, "class", "k-overlay");
+            b.AddAttribute(22, "style", "position:fixed;inset:0;z-index:10000;");
             if (CloseOnOverlayClick) b.AddAttribute(5, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, CloseAsync));
             b.CloseElement();
         }
-        string position = (Top != null ? "top:" + Top + ";" : "") + (Left != null ? "left:" + Left + ";" : "")
+        // The window lies over the page: at Top/Left when given, else centred.
+        string position = "position:fixed;z-index:10001;display:flex;flex-direction:column;"
+            + (Top != null ? "top:" + Top + ";" : "top:50%;") + (Left != null ? "left:" + Left + ";" : "left:50%;")
+            + (Top == null || Left == null ? "transform:translate(" + (Left == null ? "-50%" : "0") + "," + (Top == null ? "-50%" : "0") + ");" : "")
             + (MaxWidth != null ? "max-width:" + MaxWidth + ";" : "") + (MaxHeight != null ? "max-height:" + MaxHeight + ";" : "")
-            + (State == WindowState.Maximized ? "width:100%;height:100%;top:0;left:0;" : "");
+            + (State == WindowState.Maximized ? "width:100%;height:100%;top:0;left:0;transform:none;" : "");
         b.OpenElement(6, "div");
         AddCommon(b, "k-window", position);
         b.AddAttribute(7, "role", "dialog");
-        {
-            b.OpenElement(8, "div");
-            b.AddAttribute(9, "class", "k-window-titlebar");
-            b.OpenElement(10, "span");
-            b.AddAttribute(11, "class", "k-window-title");
-            b.AddContent(12, WindowTitle);
-            b.CloseElement();
-            b.OpenElement(13, "div");
-            b.AddAttribute(14, "class", "k-window-actions");
-            b.OpenComponent<CascadingValue<TelerikWindow>>(15);
-            b.AddComponentParameter(16, "Value", this);
-            b.AddComponentParameter(17, "IsFixed", true);
-            b.AddComponentParameter(18, "ChildContent", WindowActions);
-            b.CloseComponent();
-            b.CloseElement();
-            b.CloseElement();
-        }
+        b.OpenElement(8, "div");
+        b.AddAttribute(9, "class", "k-window-titlebar");
+        b.OpenElement(10, "span");
+        b.AddAttribute(11, "class", "k-window-title");
+        b.AddContent(12, WindowTitle);
+        b.CloseElement();
+        b.OpenElement(13, "div");
+        b.AddAttribute(14, "class", "k-window-actions");
+        b.OpenComponent<CascadingValue<TelerikWindow>>(15);
+        b.AddComponentParameter(16, "Value", this);
+        b.AddComponentParameter(17, "IsFixed", true);
+        b.AddComponentParameter(18, "ChildContent", WindowActions);
+        b.CloseComponent();
+        b.CloseElement();
+        b.CloseElement();
         if (State != WindowState.Minimized)
         {
             b.OpenElement(19, "div");
             b.AddAttribute(20, "class", "k-window-content");
+            b.AddAttribute(23, "style", "flex:1 1 auto;overflow:auto;");
             b.AddContent(21, WindowContent);
             b.CloseElement();
         }

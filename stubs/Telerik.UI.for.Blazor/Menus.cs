@@ -89,12 +89,61 @@ public class TelerikMenu<TItem> : MenuBase<TItem>
     }
 }
 
-/// <summary>A context menu shown at a point by ShowAsync and hidden again after a click.
-/// Opening it by right-clicking the elements that match Selector needs a browser script that the
-/// stand-in does not ship.</summary>
-public class TelerikContextMenu<TItem> : MenuBase<TItem>
+internal interface IContextMenuHost
+{
+    string Selector { get; }
+    Task ShowAsync(double x, double y);
+}
+
+/// <summary>The context menus on the page, found by the class their Selector names.</summary>
+internal static class ContextMenus
+{
+    static readonly List<WeakReference<IContextMenuHost>> Menus = new();
+
+    public static void Register(IContextMenuHost menu)
+    {
+        lock (Menus)
+        {
+            Menus.RemoveAll(r => !r.TryGetTarget(out var m) || m == menu);
+            Menus.Add(new WeakReference<IContextMenuHost>(menu));
+        }
+    }
+
+    public static void Unregister(IContextMenuHost menu)
+    {
+        lock (Menus) Menus.RemoveAll(r => !r.TryGetTarget(out var m) || m == menu);
+    }
+
+    /// <summary>The menu whose Selector is ".name" for one of the class names given.</summary>
+    public static IContextMenuHost Find(string cssClass)
+    {
+        if (string.IsNullOrWhiteSpace(cssClass)) return null;
+        var names = cssClass.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(n => "." + n).ToList();
+        lock (Menus)
+            foreach (var r in Menus)
+                if (r.TryGetTarget(out var m) && names.Contains(m.Selector?.Trim())) return m;
+        return null;
+    }
+
+    /// <summary>On the element just opened: a right-click opens the context menu meant for its classes.</summary>
+    public static void AddTrigger(ComponentBase owner, RenderTreeBuilder b, int sequence, string cssClass)
+    {
+        IContextMenuHost menu = Find(cssClass);
+        if (menu == null) return;
+        b.AddAttribute(sequence, "oncontextmenu", EventCallback.Factory.Create<MouseEventArgs>(owner, e => menu.ShowAsync(e.ClientX, e.ClientY)));
+        b.AddEventPreventDefaultAttribute(sequence + 1, "oncontextmenu", true);
+    }
+}
+
+/// <summary>A context menu: a right-click on a tree view or grid whose Class holds the class that
+/// Selector names opens it at the pointer (ShowAsync opens it anywhere); a click outside closes it.</summary>
+public class TelerikContextMenu<TItem> : MenuBase<TItem>, IContextMenuHost, IDisposable
 {
     [Parameter] public string Selector { get; set; }
+
+    protected override void OnParametersSet() => ContextMenus.Register(this);
+
+    public void Dispose() => ContextMenus.Unregister(this);
 
     bool _shown;
     double _x, _y;
@@ -122,6 +171,12 @@ public class TelerikContextMenu<TItem> : MenuBase<TItem>
     protected override void BuildRenderTree(RenderTreeBuilder b)
     {
         if (!_shown) return;
+        b.OpenElement(2, "div");
+        b.AddAttribute(3, "style", "position:fixed;inset:0;z-index:19999;");
+        b.AddAttribute(4, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, HideAsync));
+        b.AddAttribute(5, "oncontextmenu", EventCallback.Factory.Create<MouseEventArgs>(this, HideAsync));
+        b.AddEventPreventDefaultAttribute(6, "oncontextmenu", true);
+        b.CloseElement();
         b.OpenElement(0, "div");
         AddCommon(b, "k-context-menu", FormattableString.Invariant($"position:fixed;left:{_x}px;top:{_y}px;z-index:20000;"));
         b.OpenRegion(1);

@@ -114,6 +114,7 @@ public class TelerikTreeView : TelerikComponentBase
     {
         b.OpenElement(0, "div");
         AddCommon(b, "k-treeview");
+        ContextMenus.AddTrigger(this, b, 6, Class);
         b.OpenComponent<CascadingValue<TelerikTreeView>>(1);
         b.AddComponentParameter(2, "Value", this);
         b.AddComponentParameter(3, "IsFixed", true);

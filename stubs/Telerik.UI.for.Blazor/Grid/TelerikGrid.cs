@@ -347,6 +347,7 @@ public class TelerikGrid<TItem> : TelerikComponentBase, IGridHost, IDisposable
         List<(GridColumnBase Column, string Width)> columns = VisibleColumns();
         b.OpenElement(0, "div");
         AddCommon(b, "k-grid", "display:flex;flex-direction:column;");
+        ContextMenus.AddTrigger(this, b, 28, Class);
         b.OpenComponent<CascadingValue<IGridHost>>(1);
         b.AddComponentParameter(2, "Value", this);
         b.AddComponentParameter(3, "IsFixed", true);

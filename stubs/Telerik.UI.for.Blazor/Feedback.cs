@@ -194,19 +194,35 @@ public class TelerikTooltip : ComponentBase
     [Parameter] public string Height { get; set; }
 }
 
-/// <summary>Reports whether the browser window matches Media, asked once after the first render.</summary>
-public class TelerikMediaQuery : ComponentBase
+/// <summary>Reports whether the browser window matches Media after the first render and whenever that
+/// changes. The few lines of script it needs are handed to the browser through eval.</summary>
+public class TelerikMediaQuery : ComponentBase, IDisposable
 {
+    const string Watch =
+        "window.telerikStandInMediaQuery = window.telerikStandInMediaQuery || function (owner, media) {" +
+        " const list = window.matchMedia(media);" +
+        " list.addEventListener('change', e => owner.invokeMethodAsync('MediaChanged', e.matches));" +
+        " return list.matches; }";
+
     [Inject] IJSRuntime JS { get; set; }
     [Parameter] public string Media { get; set; }
     [Parameter] public EventCallback<bool> OnChange { get; set; }
 
+    DotNetObjectReference<TelerikMediaQuery> _self;
+
     protected override async Task OnAfterRenderAsync(bool firstRender)
     {
         if (!firstRender || string.IsNullOrEmpty(Media)) return;
-        bool matches = await JS.InvokeAsync<bool>("eval", "window.matchMedia(" + System.Text.Json.JsonSerializer.Serialize(Media) + ").matches");
+        _self = DotNetObjectReference.Create(this);
+        await JS.InvokeVoidAsync("eval", Watch);
+        bool matches = await JS.InvokeAsync<bool>("telerikStandInMediaQuery", _self, Media);
         await OnChange.InvokeAsync(matches);
     }
+
+    [JSInvokable]
+    public Task MediaChanged(bool matches) => InvokeAsync(() => OnChange.InvokeAsync(matches));
+
+    public void Dispose() => _self?.Dispose();
 }
 
 /// <summary>The outer element that the components sit in.</summary>

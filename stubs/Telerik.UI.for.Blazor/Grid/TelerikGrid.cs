@@ -178,6 +178,14 @@ public class TelerikGrid<TItem> : TelerikComponentBase, IGridHost, IDisposable
             DataSourceResult result = (Data ?? Enumerable.Empty<TItem>()).ToDataSourceResult(request);
             _view = result.Data;
             _total = result.Total;
+            // When rows went away and the page lies behind the last one, the last page is shown.
+            int lastPage = Pageable && PageSize > 0 ? Math.Max(1, (_total + PageSize - 1) / PageSize) : 1;
+            if (_page > lastPage)
+            {
+                _page = lastPage;
+                await ReloadAsync();
+                return;
+            }
         }
         StateHasChanged();
     }

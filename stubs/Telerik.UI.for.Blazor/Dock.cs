@@ -108,10 +108,8 @@ public class DockManagerContentPane : DockManagerPaneBase
     [Parameter] public RenderFragment HeaderTemplate { get; set; }
     [Parameter] public RenderFragment Content { get; set; }
     [Parameter] public bool Closeable { get; set; } = true;
-    [Parameter] public bool Unpinnable { get; set; } = true;
     [Parameter] public bool Unpinned { get; set; }
     [Parameter] public EventCallback<bool> UnpinnedChanged { get; set; }
-    [Parameter] public bool Dockable { get; set; } = true;
 
     bool _unpinned, _lastUnpinnedParameter, _closed;
 
@@ -158,7 +156,6 @@ public class DockManagerContentPane : DockManagerPaneBase
         b.AddAttribute(7, "class", "k-pane-title");
         if (HeaderTemplate != null) b.AddContent(8, HeaderTemplate); else b.AddContent(9, HeaderText);
         b.CloseElement();
-        if (Unpinnable)
         {
             b.OpenElement(10, "button");
             b.AddAttribute(11, "type", "button");
@@ -196,7 +193,6 @@ public class DockManagerContentPane : DockManagerPaneBase
 public class TelerikDockManager : TelerikComponentBase, IDockPaneHost
 {
     [Parameter] public RenderFragment DockManagerPanes { get; set; }
-    [Parameter] public RenderFragment DockManagerFloatingPanes { get; set; }
     [Parameter] public DockManagerPaneOrientation Orientation { get; set; }
     [Parameter] public EventCallback<DockManagerDockEventArgs> OnDock { get; set; }
     [Parameter] public EventCallback<DockManagerUndockEventArgs> OnUndock { get; set; }

@@ -12,14 +12,10 @@ namespace Telerik.Blazor
     public enum EditorEditMode { Iframe, Div }
     public enum FormEditorType { TextBox, CheckBox, TextArea, NumericTextBox, DatePicker }
     public enum FormOrientation { Horizontal, Vertical }
-    public enum GridAggregate { Count, Sum, Average, Min, Max }
-    public enum GridColumnsSettingsMode { Static, Dynamic }
     public enum GridEditMode { None, Incell, Inline, Popup }
     public enum GridEditorType { TextBox, TextArea, CheckBox, DatePicker, NumericTextBox }
     public enum GridFilterMode { None, FilterRow, FilterMenu }
-    public enum GridScrollMode { Scrollable, Virtual }
     public enum GridSelectionMode { None, Single, Multiple }
-    public enum ColumnResizeMode { Debounce, Realtime }
     public enum ListBoxSelectionMode { Single, Multiple }
     public enum ListBoxToolBarPosition { Top, Bottom, Left, Right, None }
     public enum MenuOrientation { Horizontal, Vertical }
@@ -28,12 +24,10 @@ namespace Telerik.Blazor
     public enum MultiSelectTagMode { Multiple, Single }
     public enum NotificationHorizontalPosition { Left, Center, Right }
     public enum NotificationVerticalPosition { Top, Bottom }
-    public enum PopupHostPosition { Default, Body }
     public enum ProgressBarLabelPosition { Start, Center, End }
     public enum SchedulerGroupOrientation { Horizontal, Vertical }
     public enum SchedulerView { Day, Week, MultiDay, Month }
     public enum SliderTickPosition { None, Before, After, Both }
-    public enum SortMode { SingleColumn, MultipleColumn }
     public enum SplitterOrientation { Horizontal, Vertical }
     public enum StringFilterOperator { StartsWith, Contains }
     public enum TabPosition { Top, Bottom, Left, Right }

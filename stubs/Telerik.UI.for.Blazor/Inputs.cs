@@ -282,7 +282,6 @@ public class ColorPickerGradientView : ComponentBase
 
 public class ColorPickerPaletteView : ComponentBase
 {
-    [Parameter] public IEnumerable<string> Colors { get; set; }
     [Parameter(CaptureUnmatchedValues = true)] public Dictionary<string, object> AdditionalAttributes { get; set; }
 }
 

@@ -53,7 +53,6 @@ public abstract class ListInputBase<TItem, TValue> : TelerikInputBase<TValue>
     [Parameter] public RenderFragment HeaderTemplate { get; set; }
     [Parameter] public RenderFragment FooterTemplate { get; set; }
     [Parameter] public RenderFragment NoDataTemplate { get; set; }
-    [Parameter] public string DefaultText { get; set; }
     [Parameter] public string Label { get; set; }
 
     /// <summary>Rows handed over by an OnRead handler; they take the place of Data.</summary>
@@ -88,7 +87,7 @@ public abstract class ListInputBase<TItem, TValue> : TelerikInputBase<TValue>
         b.OpenElement(3, "option");
         b.AddAttribute(4, "value", "-1");
         b.AddAttribute(5, "selected", selected < 0);
-        b.AddContent(6, DefaultText ?? Placeholder ?? "");
+        b.AddContent(6, Placeholder ?? "");
         b.CloseElement();
         for (int i = 0; i < items.Count; i++)
         {

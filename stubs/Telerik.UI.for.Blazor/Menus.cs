@@ -15,7 +15,7 @@ public abstract class MenuBase<TItem> : TelerikComponentBase
     [Parameter] public string ItemsField { get; set; } = "Items";
     [Parameter] public string IconField { get; set; } = "Icon";
     [Parameter] public string DisabledField { get; set; } = "Disabled";
-    [Parameter] public string SeparatorField { get; set; } = "Separator";
+    const string SeparatorField = "Separator";
     [Parameter] public RenderFragment<TItem> ItemTemplate { get; set; }
 
     protected readonly HashSet<object> OpenItems = new();
@@ -200,7 +200,6 @@ public class TelerikDrawer<TItem> : MenuBase<TItem>
     [Parameter] public TItem SelectedItem { get; set; }
     [Parameter] public EventCallback<TItem> SelectedItemChanged { get; set; }
     [Parameter] public EventCallback<TItem> SelectionChanged { get; set; }
-    [Parameter] public RenderFragment DrawerContent { get; set; }
     [Parameter] public RenderFragment ChildContent { get; set; }
 
     public DrawerExpandMode ExpandMode { get; set; }
@@ -253,7 +252,7 @@ public class TelerikDrawer<TItem> : MenuBase<TItem>
         }
         b.OpenElement(5, "div");
         b.AddAttribute(6, "class", "k-drawer-content");
-        b.AddContent(7, DrawerContent ?? ChildContent);
+        b.AddContent(7, ChildContent);
         b.CloseElement();
         b.CloseElement();
     }

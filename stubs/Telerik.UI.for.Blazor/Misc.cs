@@ -90,8 +90,7 @@ public class TelerikChat<TItem> : TelerikComponentBase
     [Parameter] public IEnumerable<TItem> Data { get; set; }
     [Parameter] public string AuthorId { get; set; }
     [Parameter] public string TextField { get; set; } = "Text";
-    [Parameter] public string AuthorIdField { get; set; } = "AuthorId";
-    [Parameter] public string AuthorNameField { get; set; } = "AuthorName";
+    const string AuthorIdField = "AuthorId", AuthorNameField = "AuthorName";
     [Parameter] public bool EnableFileUpload { get; set; }
     [Parameter] public bool EnableSpeechToText { get; set; }
     [Parameter] public string Placeholder { get; set; }
@@ -180,7 +179,6 @@ public class TelerikSpeechToTextButton : TelerikComponentBase
     [Parameter] public EventCallback<SpeechToTextButtonResultEventArgs> OnResult { get; set; }
     [Parameter] public EventCallback<string> OnError { get; set; }
     [Parameter] public EventCallback OnEnd { get; set; }
-    [Parameter] public EventCallback OnStart { get; set; }
 
     /// <summary>Stops a running recognition; none runs here.</summary>
     public Task AbortAsync() => Task.CompletedTask;

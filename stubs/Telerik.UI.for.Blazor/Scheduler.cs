@@ -38,7 +38,6 @@ public abstract class SchedulerViewBase : ComponentBase
     [Parameter] public DateTime EndTime { get; set; } = DateTime.Today.AddHours(18);
     [Parameter] public DateTime WorkDayStart { get; set; }
     [Parameter] public DateTime WorkDayEnd { get; set; }
-    [Parameter] public int SlotDuration { get; set; } = 60;
     [Parameter] public RenderFragment<SchedulerSlotTemplateContext> SlotTemplate { get; set; }
     [Parameter] public RenderFragment<DateTime> DateHeaderTemplate { get; set; }
 
@@ -188,9 +187,8 @@ public class TelerikScheduler<TItem> : TelerikComponentBase, ISchedulerHost, ISc
     [Parameter] public EventCallback<SchedulerView> ViewChanged { get; set; }
     [Parameter] public string StartField { get; set; } = "Start";
     [Parameter] public string EndField { get; set; } = "End";
-    [Parameter] public string TitleField { get; set; } = "Title";
     [Parameter] public string DescriptionField { get; set; } = "Description";
-    [Parameter] public string IsAllDayField { get; set; } = "IsAllDay";
+    const string TitleField = "Title", IsAllDayField = "IsAllDay";
     [Parameter] public bool AllowCreate { get; set; }
     [Parameter] public bool AllowUpdate { get; set; }
     [Parameter] public bool AllowDelete { get; set; }
@@ -355,7 +353,7 @@ public class TelerikScheduler<TItem> : TelerikComponentBase, ISchedulerHost, ISc
         DateTime first = view.Kind == SchedulerView.Week ? Date.Date.AddDays(-(((int)Date.DayOfWeek + 6) % 7)) : Date.Date;
         var columns = ResourceColumns();
         TimeSpan from = view.StartTime.TimeOfDay, to = view.EndTime.TimeOfDay <= from ? TimeSpan.FromDays(1) : view.EndTime.TimeOfDay;
-        TimeSpan step = TimeSpan.FromMinutes(Math.Max(view.SlotDuration, 5));
+        TimeSpan step = TimeSpan.FromHours(1);
         b.OpenElement(0, "table");
         b.AddAttribute(1, "class", "k-scheduler-table");
         b.OpenElement(2, "thead");

@@ -75,7 +75,6 @@ public class SplitterPane : ComponentBase, IDisposable
     [CascadingParameter] internal TelerikSplitter Splitter { get; set; }
     [Parameter] public RenderFragment ChildContent { get; set; }
     [Parameter] public string Size { get; set; }
-    [Parameter] public EventCallback<string> SizeChanged { get; set; }
     [Parameter] public string Min { get; set; }
     [Parameter] public string Max { get; set; }
     [Parameter] public bool Collapsible { get; set; }

@@ -74,7 +74,7 @@ public class TelerikTreeView : TelerikComponentBase
             if (item == null) continue;
             var children = FieldReader.Read(item, binding.ItemsField) as IEnumerable;
             if (ReferenceEquals(children, item)) children = null;
-            bool hasChildren = children?.Cast<object>().Any() == true || FieldReader.Read(item, binding.HasChildrenField) is true;
+            bool hasChildren = children?.Cast<object>().Any() == true || FieldReader.Read(item, TreeViewBinding.HasChildrenField) is true;
             bool expanded = ExpandedItems?.Contains(item) == true;
             bool selected = SelectedItems?.Contains(item) == true;
             b.OpenElement(3, "li");
@@ -138,8 +138,7 @@ public class TreeViewBinding : ComponentBase
     [Parameter] public int? Level { get; set; }
     [Parameter] public string TextField { get; set; } = "Text";
     [Parameter] public string ItemsField { get; set; } = "Items";
-    [Parameter] public string HasChildrenField { get; set; } = "HasChildren";
-    [Parameter] public string IdField { get; set; } = "Id";
+    internal const string HasChildrenField = "HasChildren";
     [Parameter] public RenderFragment<object> ItemTemplate { get; set; }
 
     protected override void OnInitialized()

@@ -15,15 +15,12 @@ public class TelerikWindow : TelerikComponentBase
     [Parameter] public bool Resizable { get; set; } = true;
     [Parameter] public bool PersistContent { get; set; }
     [Parameter] public EventCallback<string> HeightChanged { get; set; }
-    [Parameter] public EventCallback<string> WidthChanged { get; set; }
     [Parameter] public string Top { get; set; }
     [Parameter] public EventCallback<string> TopChanged { get; set; }
     [Parameter] public string Left { get; set; }
     [Parameter] public EventCallback<string> LeftChanged { get; set; }
     [Parameter] public string MaxWidth { get; set; }
     [Parameter] public string MaxHeight { get; set; }
-    [Parameter] public string MinWidth { get; set; }
-    [Parameter] public string MinHeight { get; set; }
     [Parameter] public WindowState State { get; set; }
     [Parameter] public EventCallback<WindowState> StateChanged { get; set; }
     [Parameter] public RenderFragment WindowTitle { get; set; }

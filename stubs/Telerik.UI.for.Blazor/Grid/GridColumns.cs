@@ -30,9 +30,7 @@ public abstract class GridColumnBase : ComponentBase, IDisposable
     [Parameter] public bool Locked { get; set; }
     [Parameter] public bool Sortable { get; set; } = true;
     [Parameter] public bool Filterable { get; set; } = true;
-    [Parameter] public bool Groupable { get; set; } = true;
     [Parameter] public bool Resizable { get; set; } = true;
-    [Parameter] public bool Reorderable { get; set; } = true;
     [Parameter] public RenderFragment HeaderTemplate { get; set; }
 
     string _signature;

@@ -19,36 +19,22 @@ public class TelerikGrid<TItem> : TelerikComponentBase, IGridHost, IDisposable
     [Parameter] public RenderFragment GridAggregates { get; set; }
     [Parameter] public RenderFragment GridToolBarTemplate { get; set; }
     [Parameter] public RenderFragment NoDataTemplate { get; set; }
-    [Parameter] public RenderFragment<TItem> DetailTemplate { get; set; }
     [Parameter] public bool Pageable { get; set; }
     [Parameter] public int PageSize { get; set; } = 10;
     [Parameter] public int Page { get; set; } = 1;
-    [Parameter] public EventCallback<int> PageChanged { get; set; }
     [Parameter] public bool Sortable { get; set; }
-    [Parameter] public SortMode SortMode { get; set; }
     [Parameter] public GridFilterMode FilterMode { get; set; }
-    [Parameter] public bool Groupable { get; set; }
     [Parameter] public bool Resizable { get; set; }
-    [Parameter] public bool Reorderable { get; set; }
-    [Parameter] public bool Navigable { get; set; }
     [Parameter] public GridSelectionMode SelectionMode { get; set; }
     [Parameter] public IEnumerable<TItem> SelectedItems { get; set; }
     [Parameter] public EventCallback<IEnumerable<TItem>> SelectedItemsChanged { get; set; }
     [Parameter] public GridEditMode EditMode { get; set; }
-    [Parameter] public GridScrollMode ScrollMode { get; set; }
-    [Parameter] public ColumnResizeMode ColumnResizeMode { get; set; }
-    [Parameter] public PopupHostPosition PopupHostPosition { get; set; }
     [Parameter] public bool EnableLoaderContainer { get; set; } = true;
     [Parameter] public string RowHeight { get; set; }
-    [Parameter] public string ToolTip { get; set; }
-    [Parameter] public IEnumerable<SortDescriptor> SortDescriptors { get; set; }
-    [Parameter] public EventCallback<IEnumerable<SortDescriptor>> SortDescriptorsChanged { get; set; }
     [Parameter] public EventCallback<GridCommandEventArgs> OnUpdate { get; set; }
     [Parameter] public EventCallback<GridCommandEventArgs> OnDelete { get; set; }
     [Parameter] public EventCallback<GridCommandEventArgs> OnEdit { get; set; }
-    [Parameter] public EventCallback<GridRowClickEventArgs> OnRowClick { get; set; }
     [Parameter] public EventCallback<GridRowClickEventArgs> OnRowDoubleClick { get; set; }
-    [Parameter] public EventCallback<GridRowClickEventArgs> OnRowContextMenu { get; set; }
     [Parameter] public Action<GridRowRenderEventArgs> OnRowRender { get; set; }
     [Parameter] public EventCallback<GridStateEventArgs<TItem>> OnStateInit { get; set; }
     [Parameter] public EventCallback<GridStateEventArgs<TItem>> OnStateChanged { get; set; }
@@ -196,7 +182,6 @@ public class TelerikGrid<TItem> : TelerikComponentBase, IGridHost, IDisposable
     protected override async Task OnInitializedAsync()
     {
         _page = Page;
-        if (SortDescriptors != null) _sorts = SortDescriptors.ToList();
         var args = new GridStateEventArgs<TItem> { GridState = GetState() };
         await OnStateInit.InvokeAsync(args);
         if (args.GridState != null) ApplyState(args.GridState);
@@ -240,7 +225,6 @@ public class TelerikGrid<TItem> : TelerikComponentBase, IGridHost, IDisposable
 
     async Task RowClickAsync(TItem item, MouseEventArgs e)
     {
-        await OnRowClick.InvokeAsync(new GridRowClickEventArgs { Item = item, EventArgs = e });
         if (SelectionMode == GridSelectionMode.None) return;
         List<TItem> selected = (SelectedItems ?? Enumerable.Empty<TItem>()).ToList();
         if (SelectionMode == GridSelectionMode.Multiple && (e.CtrlKey || e.MetaKey))
@@ -265,10 +249,9 @@ public class TelerikGrid<TItem> : TelerikComponentBase, IGridHost, IDisposable
     async Task ToggleSortAsync(string field)
     {
         SortDescriptor current = _sorts.FirstOrDefault(s => s.Member == field);
-        if (SortMode == SortMode.SingleColumn) _sorts.Clear(); else if (current != null) _sorts.Remove(current);
+        _sorts.Clear();
         if (current == null) _sorts.Add(new SortDescriptor(field, ListSortDirection.Ascending));
         else if (current.SortDirection == ListSortDirection.Ascending) _sorts.Add(new SortDescriptor(field, ListSortDirection.Descending));
-        await SortDescriptorsChanged.InvokeAsync(_sorts.ToList());
         await StateChangedAsync("SortDescriptors");
     }
 
@@ -319,7 +302,6 @@ public class TelerikGrid<TItem> : TelerikComponentBase, IGridHost, IDisposable
     async Task GoToPageAsync(int page)
     {
         _page = page;
-        await PageChanged.InvokeAsync(page);
         await StateChangedAsync("Page");
     }
 
@@ -539,8 +521,6 @@ public class TelerikGrid<TItem> : TelerikComponentBase, IGridHost, IDisposable
             if (RowHeight != null) b.AddAttribute(18, "style", "height:" + RowHeight + "px");
             b.AddAttribute(19, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, e => RowClickAsync(item, e)));
             b.AddAttribute(20, "ondblclick", EventCallback.Factory.Create<MouseEventArgs>(this, e => OnRowDoubleClick.InvokeAsync(new GridRowClickEventArgs { Item = item, EventArgs = e })));
-            if (OnRowContextMenu.HasDelegate)
-                b.AddAttribute(21, "oncontextmenu", EventCallback.Factory.Create<MouseEventArgs>(this, e => OnRowContextMenu.InvokeAsync(new GridRowClickEventArgs { Item = item, EventArgs = e })));
             foreach (var (column, _) in columns)
             {
                 b.OpenRegion(22);
@@ -548,16 +528,6 @@ public class TelerikGrid<TItem> : TelerikComponentBase, IGridHost, IDisposable
                 b.CloseRegion();
             }
             b.CloseElement();
-            if (DetailTemplate != null && _expanded.Contains(item))
-            {
-                b.OpenElement(23, "tr");
-                b.AddAttribute(24, "class", "k-detail-row");
-                b.OpenElement(25, "td");
-                b.AddAttribute(26, "colspan", columns.Count);
-                b.AddContent(27, DetailTemplate(item));
-                b.CloseElement();
-                b.CloseElement();
-            }
         }
     }
 

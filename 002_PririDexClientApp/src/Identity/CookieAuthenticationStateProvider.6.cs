@@ -178,9 +178,9 @@ public partial class CookieAuthenticationStateProvider : AuthenticationStateProv
     {
         foreach (var l in lookupTables)
         {
-            if (l.Type == VisibilityControlType.Combo)
+            if (l.Type == (int)Common.Objects.ProfileCard.Enum.ControlType.LookupCombo)
                 await StoreLookupCombo(l);
-            else if (l.Type == VisibilityControlType.Lookup)
+            else if (l.Type == (int)Common.Objects.ProfileCard.Enum.ControlType.Combobox)
                 await StoreLookup(l, clsId);
         }
     }

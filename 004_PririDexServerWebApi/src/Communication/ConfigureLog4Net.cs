@@ -34,7 +34,7 @@ public class ConfigureLog4Net
             {
                 // Only the first appender's error handler is inspected, after one message has been
                 // logged so that any appender setup error has surfaced.
-                if (appenders[0].ErrorHandler is OnlyOnceErrorHandler handler)
+                if ((appenders[0] as AppenderSkeleton)?.ErrorHandler is OnlyOnceErrorHandler handler)
                 {
                     string appPath = conf.GetValue<string>("SeltavanConfiguration:AppPath") ?? "";
                     try

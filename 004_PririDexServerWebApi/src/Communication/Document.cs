@@ -253,7 +253,7 @@ namespace PririDex.Server.WebApi.Communication
             // CreateFile element still asks for creation.
             if (!string.IsNullOrWhiteSpace(option))
             {
-                strXMLOut = strXMLOut + @"<CreateFile>" + HelpFunctions.XmlEscape(option) + "</CreateFile>" + Environment.NewLine;
+                strXMLOut = strXMLOut + @"<CreateFile>" + PririDex.Common.Objects.HelpFunctions.XmlEscape(option) + "</CreateFile>" + Environment.NewLine;
             }
             else
             {
@@ -342,7 +342,7 @@ namespace PririDex.Server.WebApi.Communication
             {
                 strXMLOut = strXMLOut + @"<OriginalFile/>" + Environment.NewLine;
             }
-            strXMLOut = strXMLOut + @"<Vault>" + HelpFunctions.XmlEscape(vault) + "</Vault>" + Environment.NewLine;
+            strXMLOut = strXMLOut + @"<Vault>" + PririDex.Common.Objects.HelpFunctions.XmlEscape(vault) + "</Vault>" + Environment.NewLine;
             strXMLOut = strXMLOut + @"</Object>" + Environment.NewLine;
             strXMLOut = strXMLOut + @"</File>" + Environment.NewLine;
 

@@ -1,3 +1,4 @@
+using Exception = System.Exception;
 using System;
 using System.Collections;
 using System.Collections.Generic;

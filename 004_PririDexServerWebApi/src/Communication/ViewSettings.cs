@@ -254,7 +254,7 @@ public class ViewSettings
 				ConnectionManager.CreateParameter(ConnectionManager.ParameterName(5), DbType.DateTime, 8, ParameterDirection.Input, "MODIFICATION_DATE", DateTime.Now)
 			};
 
-			Provider provider = Provider.MSSql;
+			Provider provider = Provider.SQLSERVER;
 			try
 			{
 				con = ConnectionManager.CreateConnection(ConfigHelpers.GetValue<string>(configuration, "SeltavanConfiguration:ConnectionString") ?? string.Empty);
@@ -986,7 +986,7 @@ public class ViewSettings
 				ConnectionManager.CreateParameter(ConnectionManager.ParameterName(5), DbType.DateTime, 8, ParameterDirection.Input, "MODIFICATION_DATE", DateTime.Now)
 			};
 
-			Provider provider = Provider.MSSql;
+			Provider provider = Provider.SQLSERVER;
 			try
 			{
 				con = ConnectionManager.CreateConnection(ConfigHelpers.GetValue<string>(configuration, "SeltavanConfiguration:ConnectionString") ?? string.Empty);
@@ -1166,7 +1166,7 @@ public class ViewSettings
 				ConnectionManager.CreateParameter(ConnectionManager.ParameterName(5), DbType.DateTime, 8, ParameterDirection.Input, "MODIFICATION_DATE", DateTime.Now)
 			};
 
-			Provider provider = Provider.MSSql;
+			Provider provider = Provider.SQLSERVER;
 			try
 			{
 				con = ConnectionManager.CreateConnection(ConfigHelpers.GetValue<string>(configuration, "SeltavanConfiguration:ConnectionString") ?? string.Empty);
@@ -1288,7 +1288,7 @@ public class ViewSettings
 									ConnectionManager.CreateParameter("@superClassId", DbType.Int32, 10, ParameterDirection.Input, "CLASS_ID", superClassId)
 								};
 
-								ConnectionManager.ExecuteCommand(con, Provider.MSSql, sqlSelectString, false, false, parameters);
+								ConnectionManager.ExecuteCommand(con, Provider.SQLSERVER, sqlSelectString, false, false, parameters);
 
 
 								// User Settings anlegen
@@ -1307,7 +1307,7 @@ public class ViewSettings
 									ConnectionManager.CreateParameter("@classId", DbType.Int32, 10, ParameterDirection.Input, "CLASS_ID", classId)
 								};
 
-								ConnectionManager.ExecuteCommand(con, Provider.MSSql, sqlSelectString, false, false, parameters);
+								ConnectionManager.ExecuteCommand(con, Provider.SQLSERVER, sqlSelectString, false, false, parameters);
 
 
 								// View Properties anlegen
@@ -1318,7 +1318,7 @@ public class ViewSettings
 									ConnectionManager.CreateParameter("@objectId", DbType.Int32, 10, ParameterDirection.Input, "OBJECT_ID", objId)
 								};
 
-								ConnectionManager.ExecuteCommand(con, Provider.MSSql, sqlSelectString, false, false, parameters);
+								ConnectionManager.ExecuteCommand(con, Provider.SQLSERVER, sqlSelectString, false, false, parameters);
 							}
 						}
 					}
@@ -1619,7 +1619,7 @@ public class ViewSettings
 				if (parameters[parameterIndex] is not IDataParameter parameter) continue;
 				// MSSql expects "@" parameter names, so ":"-prefixed names are rewritten in both
 				// the SQL text and the parameter before it is added.
-				if (provider == Provider.MSSql && parameter.ParameterName.StartsWith(":", StringComparison.Ordinal))
+				if (provider == Provider.SQLSERVER && parameter.ParameterName.StartsWith(":", StringComparison.Ordinal))
 				{
 					string sqlParameterName = "@" + parameter.ParameterName.Substring(1);
 					command.CommandText = command.CommandText.Replace(parameter.ParameterName, sqlParameterName, StringComparison.Ordinal);

@@ -157,7 +157,7 @@ internal static class ViewSettingsRowOptions
             settings.SetAttribute(option.Legacy, value.HasValue ? (value.Value ? "1" : "0") : string.Empty);
         }
 
-        return System.Text.Encoding.UTF8.GetBytes(HelpFunctions.ConvertXmlDocToString(document, true));
+        return System.Text.Encoding.UTF8.GetBytes(PririDex.Common.DisplaySettings.HelpFunctions.ConvertXmlDocToString(document, true));
     }
 
     /// <summary>

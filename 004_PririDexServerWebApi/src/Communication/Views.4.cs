@@ -1,3 +1,4 @@
+using Exception = System.Exception;
 using System.Data;
 using System.Diagnostics;
 using System.Text;

@@ -100,7 +100,7 @@ namespace PririDex.Server.WebApi.Communication
 
                         IDbConnection? connection = null;
                         try {
-                            var provider = Common.Enum.Provider.MSSQLServer;
+                            var provider = Common.Enum.Provider.SQLSERVER;
                             connection = ConnectionManager.CreateConnection(configuration.GetValue<string>("SeltavanConfiguration:ConnectionString") ?? string.Empty);
                             provider = ConnectionManager.GetProvider();
                             ConnectionManager.ExecuteCommand(connection, provider, sQuery, false, false, parameter);
@@ -151,7 +151,7 @@ namespace PririDex.Server.WebApi.Communication
                                 parameter = new List<IDataParameter>();
                                 parameter.Add(ConnectionManager.CreateParameter("@P1", DbType.String, viewName.Length, ParameterDirection.Input, "VIEWNAME", viewName));
                                 IDbConnection? connection = null;
-                                var provider = Common.Enum.Provider.MSSQLServer;
+                                var provider = Common.Enum.Provider.SQLSERVER;
                                 parameter.Add(ConnectionManager.CreateParameter("@U1", DbType.Int32, 10, ParameterDirection.Input, "USER_ID", iUserId));
                                 if (!bShowLinklistAsGrid) {
                                     parameter.Add(ConnectionManager.CreateParameter("@P2", DbType.Int32, 10, ParameterDirection.Input, "VIEW_TYPE", setViewInformationResponse.Request.ViewType.Value));

@@ -587,7 +587,7 @@ namespace PririDex.Server.WebApi.Controllers
                 IDbConnection? connection = null;
                 try
                 {
-                    PririDex.Common.Enum.Provider connType = PririDex.Common.Enum.Provider.MSSQL;
+                    PririDex.Common.Enum.Provider connType = PririDex.Common.Enum.Provider.SQLSERVER;
                     connection = ConnectionManager.CreateConnection(_iConfiguration.GetValue<string>("SeltavanConfiguration:ConnectionString") ?? "");
                     connType = ConnectionManager.GetProvider();
 
@@ -786,7 +786,7 @@ namespace PririDex.Server.WebApi.Controllers
             IDbConnection? con = null;
             try
             {
-                PririDex.Common.Enum.Provider cType = PririDex.Common.Enum.Provider.MSSQL;
+                PririDex.Common.Enum.Provider cType = PririDex.Common.Enum.Provider.SQLSERVER;
 
                 LonLatResponse response = new LonLatResponse();
                 response.LatLngList = new List<LatLng>();

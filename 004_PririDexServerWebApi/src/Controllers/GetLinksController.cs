@@ -98,17 +98,17 @@ namespace PririDex.Server.WebApi.Controllers
           string client_inData = string.Empty;
           client_inData = client_inData + "<?xml version=\"1.0\" encoding=\"iso-8859-1\" ?>" + Environment.NewLine;
           client_inData = client_inData + "<View>" + Environment.NewLine;
-          client_inData = client_inData + "<ClassName>" + HelpFunctions.XmlEscape(classname) + "</ClassName>" + Environment.NewLine;
+          client_inData = client_inData + "<ClassName>" + PririDex.Common.Objects.HelpFunctions.XmlEscape(classname) + "</ClassName>" + Environment.NewLine;
           if (dtAb > DateTime.MinValue)
           {
-            client_inData = client_inData + "<DatumAb>" + HelpFunctions.XmlEscape(dtAb.ToString("yyyy-MM-dd-HH-mm-ss")) + "</DatumAb>" + Environment.NewLine;
+            client_inData = client_inData + "<DatumAb>" + PririDex.Common.Objects.HelpFunctions.XmlEscape(dtAb.ToString("yyyy-MM-dd-HH-mm-ss")) + "</DatumAb>" + Environment.NewLine;
           }
           else
           {
             client_inData += "<DatumAb/>";
           }
-          client_inData = client_inData + "<CLASS_ID>" + HelpFunctions.XmlEscape(linkedClsId) + "</CLASS_ID>" + Environment.NewLine;
-          client_inData = client_inData + "<OBJECT_ID>" + HelpFunctions.XmlEscape(linkedObjId) + "</OBJECT_ID>" + Environment.NewLine;
+          client_inData = client_inData + "<CLASS_ID>" + PririDex.Common.Objects.HelpFunctions.XmlEscape(linkedClsId) + "</CLASS_ID>" + Environment.NewLine;
+          client_inData = client_inData + "<OBJECT_ID>" + PririDex.Common.Objects.HelpFunctions.XmlEscape(linkedObjId) + "</OBJECT_ID>" + Environment.NewLine;
           client_inData = client_inData + "</View>" + Environment.NewLine;
 
 #pragma warning disable CS8600 // Die NULL-Verweisliteral- oder mögliche NULL-Werteigigenschaft wird in NULL-Werte konvertiert.

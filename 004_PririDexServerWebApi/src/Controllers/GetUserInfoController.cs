@@ -85,10 +85,10 @@ namespace PririDex.Server.WebApi.Controllers
           string client_inData = string.Empty;
           client_inData = client_inData + "<?xml version=\"1.0\" encoding=\"iso-8859-1\" ?>" + Environment.NewLine;
           client_inData = client_inData + "<View>" + Environment.NewLine;
-          client_inData = client_inData + "<ViewName>" + HelpFunctions.XmlEscape(viewname) + "</ViewName>" + Environment.NewLine;
+          client_inData = client_inData + "<ViewName>" + PririDex.Common.Objects.HelpFunctions.XmlEscape(viewname) + "</ViewName>" + Environment.NewLine;
           if (dtAb > DateTime.MinValue)
           {
-            client_inData = client_inData + "<DatumAb>" + HelpFunctions.XmlEscape(dtAb.ToString("yyyy-MM-dd-HH-mm-ss")) + "</DatumAb>" + Environment.NewLine;
+            client_inData = client_inData + "<DatumAb>" + PririDex.Common.Objects.HelpFunctions.XmlEscape(dtAb.ToString("yyyy-MM-dd-HH-mm-ss")) + "</DatumAb>" + Environment.NewLine;
           }
           else
           {

@@ -94,7 +94,7 @@ namespace PririDex.Server.WebApi.Controllers
                 JsonSerializerOptions? options = StandardSerializerOptions.GetOptions();
                 string? jsonResult = System.Text.Json.JsonSerializer.Serialize(request, options);
                 jsonResult = Convert.ToBase64String(Encoding.UTF8.GetBytes(jsonResult));
-                xml.Append(HelpFunctions.XmlEscape(jsonResult));
+                xml.Append(PririDex.Common.Objects.HelpFunctions.XmlEscape(jsonResult));
                 xml.Append("</GetObjectDescription>");
                 string? xmlResult = ClientCom.HandleXMLDocument(LogManager.GetLogger("HandleXMLDocument"), configuration,
                     xml.ToString(),
@@ -177,7 +177,7 @@ namespace PririDex.Server.WebApi.Controllers
                 JsonSerializerOptions? options = StandardSerializerOptions.GetOptions();
                 string? jsonResult = System.Text.Json.JsonSerializer.Serialize(request, options);
                 jsonResult = Convert.ToBase64String(Encoding.UTF8.GetBytes(jsonResult));
-                xml.Append(HelpFunctions.XmlEscape(jsonResult));
+                xml.Append(PririDex.Common.Objects.HelpFunctions.XmlEscape(jsonResult));
                 xml.Append("</GetObjectDescription>");
                 string? xmlResult = ClientCom.HandleXMLDocument(LogManager.GetLogger("HandleXMLDocument"), configuration,
                     xml.ToString(),
@@ -539,7 +539,7 @@ namespace PririDex.Server.WebApi.Controllers
                         {
 
                             ClassColumn column = _seltavanResources.ClassManager.GetColumn(lnkClassItem, columnName);
-                            if (column != null && column.RefClassId > 0 && column.Type == (int)DbTypes.REFERENCE)
+                            if (column != null && column.RefClassId > 0 && column.Type == (int)SSColumnType.Reference)
                             {
                                 if (column.RefType == (int)ClassType.PROJECTION ||
                                     column.RefType == (int)ClassType.MAP ||
@@ -818,7 +818,7 @@ namespace PririDex.Server.WebApi.Controllers
                         {
 
                             ClassColumn column = _seltavanResources.ClassManager.GetColumn(classItem, columnName);
-                            if (column != null && column.RefClassId > 0 && column.Type == (int)DbTypes.REFERENCE)
+                            if (column != null && column.RefClassId > 0 && column.Type == (int)SSColumnType.Reference)
                             {
                                 if (column.RefType == (int)ClassType.PROJECTION ||
                                     column.RefType == (int)ClassType.MAP ||
@@ -1060,7 +1060,7 @@ namespace PririDex.Server.WebApi.Controllers
                         {
 
                             ClassColumn column = _seltavanResources.ClassManager.GetColumn(classItem, columnName);
-                            if (column != null && column.RefClassId > 0 && column.Type == (int)DbTypes.REFERENCE)
+                            if (column != null && column.RefClassId > 0 && column.Type == (int)SSColumnType.Reference)
                             {
                                 if (column.RefType == (int)ClassType.PROJECTION ||
                                     column.RefType == (int)ClassType.MAP ||

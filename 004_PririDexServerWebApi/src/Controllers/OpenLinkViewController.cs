@@ -103,10 +103,10 @@ public class OpenLinkViewController : ControllerBase
                     String sXML = string.Empty;
                     sXML += "<?xml version=\"1.0\" encoding=\"iso-8859-1\" ?>" + Environment.NewLine;
                     sXML += "<View>" + Environment.NewLine;
-                    sXML += "<ViewName>" + HelpFunctions.XmlEscape(viewName) + "</ViewName>" + Environment.NewLine;
+                    sXML += "<ViewName>" + PririDex.Common.Objects.HelpFunctions.XmlEscape(viewName) + "</ViewName>" + Environment.NewLine;
                     if (dtCreationDate > DateTime.MinValue)
                     {
-                        sXML += "<DatumAb>" + HelpFunctions.XmlEscape(dtCreationDate.ToString("yyyy-MM-dd-HH-mm-ss")) + "</DatumAb>" + Environment.NewLine;
+                        sXML += "<DatumAb>" + PririDex.Common.Objects.HelpFunctions.XmlEscape(dtCreationDate.ToString("yyyy-MM-dd-HH-mm-ss")) + "</DatumAb>" + Environment.NewLine;
                     }
                     else
                     {

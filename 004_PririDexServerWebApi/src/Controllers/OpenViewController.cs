@@ -107,10 +107,10 @@ namespace PririDex.Server.WebApi.Controllers
                     string content = string.Empty;
                     content += "<?xml version=\"1.0\" encoding=\"iso-8859-1\" ?>" + Environment.NewLine;
                     content += "<View>" + Environment.NewLine;
-                    content += "<ViewName>" + HelpFunctions.XmlEscape(viewName) + "</ViewName>" + Environment.NewLine;
+                    content += "<ViewName>" + PririDex.Common.Objects.HelpFunctions.XmlEscape(viewName) + "</ViewName>" + Environment.NewLine;
                     if (dtDatumAb > DateTime.MinValue)
                     {
-                        content += "<DatumAb>" + HelpFunctions.XmlEscape(dtDatumAb.ToString("yyyy-MM-dd-HH-mm-ss")) + "</DatumAb>" + Environment.NewLine;
+                        content += "<DatumAb>" + PririDex.Common.Objects.HelpFunctions.XmlEscape(dtDatumAb.ToString("yyyy-MM-dd-HH-mm-ss")) + "</DatumAb>" + Environment.NewLine;
                     }
                     else
                     {
@@ -120,8 +120,8 @@ namespace PririDex.Server.WebApi.Controllers
                     // otherwise both elements stay empty.
                     if (!string.IsNullOrWhiteSpace(classId) && !string.IsNullOrWhiteSpace(objectId) && classId != "-1" && objectId != "-1")
                     {
-                        content += "<CLASS_ID>" + HelpFunctions.XmlEscape(classId) + "</CLASS_ID>" + Environment.NewLine;
-                        content += "<OBJECT_ID>" + HelpFunctions.XmlEscape(objectId) + "</OBJECT_ID>" + Environment.NewLine;
+                        content += "<CLASS_ID>" + PririDex.Common.Objects.HelpFunctions.XmlEscape(classId) + "</CLASS_ID>" + Environment.NewLine;
+                        content += "<OBJECT_ID>" + PririDex.Common.Objects.HelpFunctions.XmlEscape(objectId) + "</OBJECT_ID>" + Environment.NewLine;
                     }
                     else
                     {
@@ -179,7 +179,7 @@ namespace PririDex.Server.WebApi.Controllers
                                     sIfx += DateTime.Now.ToString("yyyy-MM-dd");
                                     try
                                     {
-                                        File.Delete(files[0].FullName);
+                                        System.IO.File.Delete(files[0].FullName);
                                     }
                                     catch { }
                                 }
@@ -204,7 +204,7 @@ namespace PririDex.Server.WebApi.Controllers
 
                     // The request file is written only when no result exists yet, so a cache hit
                     // needs no helper run.
-                    if (File.Exists(sFileNameResult) == false)
+                    if (System.IO.File.Exists(sFileNameResult) == false)
                     {
                         StreamWriter fileStream = new StreamWriter(sFileName);
                         fileStream.Write(content);
@@ -218,7 +218,7 @@ namespace PririDex.Server.WebApi.Controllers
                     // The helper gets the request file via /XML and runs as the token's user, or
                     // "IXVONIX" when none is known.
                     string sStartParameter = "/XML \"" + sFileName + "\"";
-                    if (File.Exists(sFileNameResult) == false)
+                    if (System.IO.File.Exists(sFileNameResult) == false)
                     {
                         string sBenutzerName = string.Empty;
                         ClientCom.CheckToken(this.configuration, token, out sError, out sBenutzerName);
@@ -241,20 +241,20 @@ namespace PririDex.Server.WebApi.Controllers
                         }
 
                         int iWaiter = 0;
-                        if (File.Exists(sFileNameResult) == false)
+                        if (System.IO.File.Exists(sFileNameResult) == false)
                         {
                             do
                             {
                                 System.Threading.Thread.Sleep(1000);
 
                                 iWaiter++;
-                            } while (!File.Exists(sFileNameResult) && iWaiter < 15);
+                            } while (!System.IO.File.Exists(sFileNameResult) && iWaiter < 15);
                         }
                     }
 
 
-                    var isExistFileName = File.Exists(sFileName);
-                    var isExistFileNameResult = File.Exists(sFileNameResult);
+                    var isExistFileName = System.IO.File.Exists(sFileName);
+                    var isExistFileNameResult = System.IO.File.Exists(sFileNameResult);
                     // If no result file exists after the waits, the request fails with an error
                     // instead of returning an empty list.
                     if (isExistFileNameResult == true)
@@ -267,7 +267,7 @@ namespace PririDex.Server.WebApi.Controllers
                         fileStream.Close();
                         fileStream.Dispose();
 
-                        isExistFileNameResult = File.Exists(sFileNameResult);
+                        isExistFileNameResult = System.IO.File.Exists(sFileNameResult);
 
                         // parse the file
                         XmlDocument resultDisk = new XmlDocument();
@@ -306,7 +306,7 @@ namespace PririDex.Server.WebApi.Controllers
                                 resultTable = ConnectionManager.ReadCollection(connection, provider, sSql);
                                 try
                                 {
-                                    if (!File.Exists(sFileNameResult + ".txt"))
+                                    if (!System.IO.File.Exists(sFileNameResult + ".txt"))
                                     {
                                         StreamWriter fileStream2 = new StreamWriter(sFileNameResult + ".txt", false);
                                         fileStream2.Write(sSql);

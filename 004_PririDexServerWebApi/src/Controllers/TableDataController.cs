@@ -344,7 +344,7 @@ namespace PririDex.Server.WebApi.Controllers
                 sbXml.Append("<OBJECT_ID>").Append(request.ObjectId).Append("</OBJECT_ID>");
                 // The table name is escaped because it is put straight into the XML text. The
                 // class and object ids are integers and need no escaping.
-                sbXml.Append("<TableName>").Append(HelpFunctions.XmlEscape(request.TableName ?? "")).Append("</TableName>");
+                sbXml.Append("<TableName>").Append(PririDex.Common.Objects.HelpFunctions.XmlEscape(request.TableName ?? "")).Append("</TableName>");
                 sbXml.Append("</ADDTABLEDATA>");
 
                 string xml = ClientCom.HandleXMLDocument(LogManager.GetLogger("HandleXMLDocument"),

@@ -162,7 +162,7 @@ public class SeltavanClientHub : Hub<ISeltavanClientClient>, ISeltavanClientServ
                             Recipient = clientInfoB.ClientId
                         };
 
-                        await SendMessageToClient(seltavanClientHeader, $"<DISCONNECTED>{HelpFunctions.XmlEscape(token)}</DISCONNECTED>");
+                        await SendMessageToClient(seltavanClientHeader, $"<DISCONNECTED>{PririDex.Common.Objects.HelpFunctions.XmlEscape(token)}</DISCONNECTED>");
                     }
                     catch
                     {

@@ -170,7 +170,7 @@ namespace PririDex.Server.WebApi.Services
 				// characters that need escaping beyond what XmlEscape handles.
 				var jsonData = JsonSerializer.Serialize(request.Options, optionsSerializerOptions);
 				jsonData = Convert.ToBase64String(Encoding.UTF8.GetBytes(jsonData));
-				check.Append(HelpFunctions.XmlEscape(jsonData));
+				check.Append(PririDex.Common.Objects.HelpFunctions.XmlEscape(jsonData));
 				check.Append("</GETOPTIONS>");
 				var error = string.Empty;
 				var response = ClientCom.HandleXMLDocument(LogManager.GetLogger("HandleXMLDocument"), iConfiguration, check.ToString(), request.Token ?? "EMPTY", string.Empty, null, ref error);
@@ -597,10 +597,10 @@ namespace PririDex.Server.WebApi.Services
 
 					ViewRequestXml = ViewRequestXml + "<?xml version=\"1.0\" encoding=\"iso-8859-1\" ?>" + Environment.NewLine;
 					ViewRequestXml = ViewRequestXml + "<View>" + Environment.NewLine;
-					ViewRequestXml = ViewRequestXml + "<ViewName>" + HelpFunctions.XmlEscape(sViewName) + "</ViewName>" + Environment.NewLine;
+					ViewRequestXml = ViewRequestXml + "<ViewName>" + PririDex.Common.Objects.HelpFunctions.XmlEscape(sViewName) + "</ViewName>" + Environment.NewLine;
 					if (dtViewDate > DateTime.MinValue)
 					{
-						ViewRequestXml = ViewRequestXml + "<DatumAb>" + HelpFunctions.XmlEscape(dtViewDate.ToString("yyyy-MM-dd-HH-mm-ss")) + "</DatumAb>" + Environment.NewLine;
+						ViewRequestXml = ViewRequestXml + "<DatumAb>" + PririDex.Common.Objects.HelpFunctions.XmlEscape(dtViewDate.ToString("yyyy-MM-dd-HH-mm-ss")) + "</DatumAb>" + Environment.NewLine;
 					}
 					else
 					{
@@ -1321,7 +1321,7 @@ namespace PririDex.Server.WebApi.Services
 			return (string.Join(",", names), parameters);
 		}
 
-		private static ArrayList ReadRows(object? con, Provider provider, string sql, ArrayList? parameters)
+		private static ArrayList ReadRows(IDbConnection? con, Provider provider, string sql, ArrayList? parameters)
 		{
 			var fields = new ArrayList();
 			var types = new ArrayList();
@@ -1474,7 +1474,7 @@ namespace PririDex.Server.WebApi.Services
 
 				// The application version is part of the hash, so a client built for another
 				// version gets the full data again.
-				temp = HelpFunctions.GetHashString(Common.Constants.Version.Value + ";" + temp);
+				temp = PririDex.Common.Objects.HelpFunctions.GetHashString(Common.Constants.Version.Value + ";" + temp);
 				result.Hash = temp;
 
 				if (string.IsNullOrWhiteSpace(version) || result.Hash != version)

@@ -8,5 +8,6 @@ internal enum StandbyClaimOutcome
 	/// </summary>
 	NotAvailable,
 	Accepted,
-	TransportFailure
+	TransportFailure,
+	AcceptanceUnresolved
 }

@@ -1,3 +1,4 @@
+using LookupItem = PririDex.Common.Objects.Seltavan.LookupItem;
 using PririDex.Common.Constants;
 using PririDex.Common.Helpers;
 using System.Collections;
@@ -669,8 +670,8 @@ namespace PririDex.Server.WebApi.Services
             {
                 // The icon zip and its hash are rebuilt only when the combined hash of all icons
                 // changes. An unchanged set leaves AllIcons.bin as it is.
-                if (!File.Exists(masterPath) || HelpFunctions.CalculateFileSha256(masterPath) !=
-                    HelpFunctions.CalculateFileSha256(tempMasterPath))
+                if (!File.Exists(masterPath) || PririDex.Common.Helpers.HelpFunctions.CalculateFileSha256(masterPath) !=
+                    PririDex.Common.Helpers.HelpFunctions.CalculateFileSha256(tempMasterPath))
                 {
                     try
                     {
@@ -693,7 +694,7 @@ namespace PririDex.Server.WebApi.Services
                     catch { }
 
                     // Hash and zip files are left out of the zip, so it holds only the icons.
-                    HelpFunctions.ZipFolderExcludeExtensions(destPath, filePath, new string[] { ".hash", ".MasterHash", ".bin" });
+                    PririDex.Common.Helpers.HelpFunctions.ZipFolderExcludeExtensions(destPath, filePath, new string[] { ".hash", ".MasterHash", ".bin" });
 
                     var binPath = Path.Combine(destPath, "AllIcons.hash");
 
@@ -705,7 +706,7 @@ namespace PririDex.Server.WebApi.Services
 
                     try
                     {
-                        File.WriteAllText(binPath, HelpFunctions.CalculateFileSha256(filePath));
+                        File.WriteAllText(binPath, PririDex.Common.Helpers.HelpFunctions.CalculateFileSha256(filePath));
                     }
                     catch { }
                 }
@@ -728,7 +729,7 @@ namespace PririDex.Server.WebApi.Services
                 }
                 else
                 {
-                    var hash = HelpFunctions.CalculateFileSha256(newFile);
+                    var hash = PririDex.Common.Helpers.HelpFunctions.CalculateFileSha256(newFile);
 
                     if (File.Exists(newFileHash))
                     {
@@ -769,7 +770,7 @@ namespace PririDex.Server.WebApi.Services
 
                     if (File.Exists(newFile))
                     {
-                        var hash = HelpFunctions.CalculateFileSha256(newFile);
+                        var hash = PririDex.Common.Helpers.HelpFunctions.CalculateFileSha256(newFile);
                         try
                         {
                             if (File.Exists(newFileHash))
@@ -806,7 +807,7 @@ namespace PririDex.Server.WebApi.Services
                 }
                 else
                 {
-                    var hash = HelpFunctions.CalculateFileSha256(newFile);
+                    var hash = PririDex.Common.Helpers.HelpFunctions.CalculateFileSha256(newFile);
 
                     if (File.Exists(newFileHash))
                     {
@@ -847,7 +848,7 @@ namespace PririDex.Server.WebApi.Services
 
                     if (File.Exists(newFile))
                     {
-                        var hash = HelpFunctions.CalculateFileSha256(newFile);
+                        var hash = PririDex.Common.Helpers.HelpFunctions.CalculateFileSha256(newFile);
                         try
                         {
                             if (File.Exists(newFileHash))
@@ -907,7 +908,7 @@ namespace PririDex.Server.WebApi.Services
                 if (sql.Length == 0)
                     return;
 
-                ConnectionManager.ExecuteCommand(con, PririDex.Common.Enum.Provider.SqlServer, sql, false, false);
+                ConnectionManager.ExecuteCommand(con, PririDex.Common.Enum.Provider.SQLSERVER, sql, false, false);
             }
             catch
             {
@@ -932,7 +933,7 @@ namespace PririDex.Server.WebApi.Services
             try
             {
                 con = ConnectionManager.CreateConnection(_connectionString);
-                ConnectionManager.ExecuteCommand(con, PririDex.Common.Enum.Provider.SqlServer,
+                ConnectionManager.ExecuteCommand(con, PririDex.Common.Enum.Provider.SQLSERVER,
                     "DECLARE @dropSql nvarchar(max) = N''; " +
                     "SELECT @dropSql += N'DROP TABLE ' + QUOTENAME(SCHEMA_NAME(hit.schema_id)) + N'.' + QUOTENAME(hit.name) + N';' " +
                     "FROM sys.tables AS hit " +
@@ -1566,7 +1567,7 @@ namespace PririDex.Server.WebApi.Services
                     List<IDataParameter> pars = new List<IDataParameter>() {
                         ConnectionManager.CreateParameter("@version", DbType.String, PririDex.Common.Constants.Version.Value.Length, ParameterDirection.Input, "VALUE", PririDex.Common.Constants.Version.Value)
                     };
-                    ConnectionManager.ExecuteCommand(con, PririDex.Common.Enum.Provider.SqlServer, sql, false, false, pars);
+                    ConnectionManager.ExecuteCommand(con, PririDex.Common.Enum.Provider.SQLSERVER, sql, false, false, pars);
                 }
                 catch { }
 
@@ -1576,7 +1577,7 @@ namespace PririDex.Server.WebApi.Services
                     List<IDataParameter> pars = new List<IDataParameter>() {
                         ConnectionManager.CreateParameter("@version", DbType.String, PririDex.Common.Constants.Version.Value.Length, ParameterDirection.Input, "GO_VALUE", PririDex.Common.Constants.Version.Value)
                     };
-                    ConnectionManager.ExecuteCommand(con, PririDex.Common.Enum.Provider.SqlServer, sql, false, false, pars);
+                    ConnectionManager.ExecuteCommand(con, PririDex.Common.Enum.Provider.SQLSERVER, sql, false, false, pars);
                 }
                 catch { }
             }

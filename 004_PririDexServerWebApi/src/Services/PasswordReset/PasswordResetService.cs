@@ -86,7 +86,7 @@ public sealed class PasswordResetService : IPasswordResetService
         PasswordResetUserRecord user = lookup.User;
 
         long generation;
-        if (_codes.Verify(user.ObjectId, code!, out generation) != PasswordResetVerifyOutcome.Confirmed) { throw InvalidCode(); }
+        if (_codes.Verify(user.ObjectId, code!, out generation) != PasswordResetRedeemResult.Success) { throw InvalidCode(); }
 
         // Any failure below consumes the code so a captured code cannot be
         // retried after the session, the password expiry or the token check

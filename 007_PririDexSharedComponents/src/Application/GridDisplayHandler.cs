@@ -17,10 +17,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Telerik.Blazor.Components;
-using Telerik.Blazor.Components.Diagram;
 using Telerik.Blazor.Components.Editor;
-using Telerik.Blazor.Components.Grid;
-using Telerik.Blazor.Components.Notification;
 using static System.Net.WebRequestMethods;
 
 namespace PririDex.SharedComponents.Application
@@ -46,7 +43,11 @@ namespace PririDex.SharedComponents.Application
 		LinkList = 4,
 		Viewer = 5,
 		Geo = 6,
-		Mandant = 7
+		Mandant = 7,
+		Back = 8,
+		Edit = 9,
+		Menu = 10,
+		UploadMenu = 11
 	}
 
 	internal enum MenuScriptTarget

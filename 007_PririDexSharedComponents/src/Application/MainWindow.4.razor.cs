@@ -38,14 +38,12 @@ using PririDex.SharedComponents.Views;
 using PririDex.SharedComponents.Grid;
 
 using Telerik.Blazor.Components;
-using Telerik.Documents.Flow.FormatProviders.Docx;
-using Telerik.Documents.Flow.FormatProviders.Pdf;
 using Telerik.DataSource;
 using Telerik.DataSource.Extensions;
-using Telerik.Documents.Flow.FormatProviders.Xlsx;
 using Telerik.Documents.Flow.FormatProviders.Html;
 using PririDex.Common.Constants;
 using PririDex.Common.Grid;
+using GridViewColumn = PririDex.Common.Objects.GridViewColumn;
 using DialogResult = PririDex.Common.Dialog.DialogResult;
 
 namespace PririDex.SharedComponents.Application

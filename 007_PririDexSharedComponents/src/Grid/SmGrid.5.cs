@@ -12,12 +12,9 @@ using PririDex.SharedComponents.Core;
 using System.Text.Json;
 using Telerik.Blazor;
 using Telerik.Blazor.Components;
-using Telerik.Blazor.Components.Common.EventArguments;
-using Telerik.Blazor.Components.DropDownList.Events;
-using Telerik.Blazor.Components.Grid.Filtering;
-using Telerik.Blazor.Components.Grid.Grouping;
 using Telerik.DataSource;
 using Telerik.DataSource.Extensions;
+using GridViewColumn = PririDex.Common.Objects.GridViewColumn;
 using SeltavanView = PririDex.SharedComponents.Api.Utils.SeltavanView;
 using SortDirection = Telerik.Blazor.SortDirection;
 

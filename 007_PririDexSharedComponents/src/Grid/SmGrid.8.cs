@@ -6,20 +6,10 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using Telerik.Blazor;
 using Telerik.Blazor.Components;
-using Telerik.Blazor.Components.Grid.Pager;
-using Telerik.Blazor.Components.MultiColumnComboBox;
-using Telerik.Blazor.Extensions;
 using Microsoft.JSInterop;
-using Telerik.Blazor.Components.Common.Data;
-using Telerik.Blazor.Components.Dropdowns.Base;
 using Telerik.DataSource;
 using Telerik.DataSource.Extensions;
-using Telerik.Blazor.Components.Dialog;
-using Telerik.Blazor.Components.Notification;
-using Telerik.Blazor.Components.Grid.Scroll.State;
-using Telerik.Blazor.Components.MultiColumnComboBox.MultiSelect;
 using Schichtplaner.Controls;
-using Telerik.Blazor.Components.Common.BaseInterfaces;
 using PririDex.Common;
 using PririDex.Common.DisplaySettings;
 using PririDex.Common.Objects;
@@ -35,6 +25,7 @@ using PririDex.SharedComponents.DisplaySettings;
 using PririDex.SharedComponents.Tools;
 using PririDex.Infrastructure.Data;
 using Markdig;
+using GridViewColumn = PririDex.Common.Objects.GridViewColumn;
 using SeltavanView = PririDex.SharedComponents.Api.Utils.SeltavanView;
 
 namespace PririDex.SharedComponents.Grid

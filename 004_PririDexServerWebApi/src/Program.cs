@@ -36,7 +36,6 @@ using System.Net.Http;
 using Microsoft.AspNetCore.SignalR;
 using PririDex.Common;
 using PririDex.Common.Enum;
-using PririDex.Common.Models.Seltavan;
 using PririDex.Common.Objects;
 using PririDex.Server.WebApi.Communication;
 using PririDex.Server.WebApi.Middleware;
@@ -124,12 +123,11 @@ public class Program
 			// Registration happens even when no work folder or connection string is given. Empty
 			// or null identity fields are passed as they stand.
 			DevProcessRegistry.Register(
-				workFolder: workFolder ?? "",
-				sqlHost: devHost,
-				initialCatalog: devCatalog,
+				workfolder: workFolder ?? "",
+				dataSource: devHost,
+				database: devCatalog,
 				urls: builder.Configuration["urls"],
-				registryRoot: "Software\\Northwind Systems\\PririDex\\DevProcesses",
-				logDirectory: null);
+				keyPath: "Software\\Northwind Systems\\PririDex\\DevProcesses");
 		}
 
 		// A missing key counts as enabled. Any value whose upper-cased form starts with "T" (for
@@ -166,8 +164,6 @@ public class Program
 		{
 			builder.WebHost.UseSentry(options =>
 			{
-				options.AddProfilingIntegration();
-
 				options.Release = ServerSentryRelease.Current;
 
 				// Backstop against credentials in user-derived exception messages and breadcrumb payloads.

@@ -1,3 +1,4 @@
+using Exception = System.Exception;
 using System.Data;
 using System.Diagnostics;
 using System.Text;
@@ -17,10 +18,7 @@ using PririDex.Common.Objects.Query;
 using PririDex.Common.Objects.Seltavan;
 using PririDex.Common.Objects;
 using PririDex.Common.Requests;
-using PririDex.Common.Responses;
 using PririDex.Server.WebApi.Hubs;
-using PririDex.Server.WebApi.Requests;
-using PririDex.Server.WebApi.Responses;
 using PririDex.Server.WebApi.Services;
 
 namespace PririDex.Server.WebApi.Communication

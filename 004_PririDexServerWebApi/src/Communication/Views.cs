@@ -5,12 +5,10 @@ using Microsoft.AspNetCore.SignalR;
 using Microsoft.Extensions.Configuration;
 
 using PririDex.Common.Database;
-using PririDex.Common.Extensions;
 using PririDex.Common.Objects;
 using PririDex.Common.Objects.Seltavan;
 using PririDex.Common.Requests;
 using PririDex.Server.WebApi.Hubs;
-using PririDex.Server.WebApi.ServerExceptions;
 using PririDex.Server.WebApi.Services;
 
 using System;
@@ -27,7 +25,7 @@ using Telerik.DataSource.Extensions;
 
 namespace PririDex.Server.WebApi.Communication
 {
-    public class Views {
+    public partial class Views {
         /// <summary>Info zu Explorerview, Parameter und Views aktualisieren</summary>
         public static void SetViewInformation(ILog logger, StaticSeltavanResourcesService seltavanResources, IConfiguration configuration, ref SetViewInformationResponse setViewInformationResponse, ref string sError) {
             SetViewInformation(logger, seltavanResources, configuration,false, ref setViewInformationResponse,ref sError);
@@ -102,7 +100,7 @@ namespace PririDex.Server.WebApi.Communication
 
                         IDbConnection? connection = null;
                         try {
-                            var provider = Common.Enum.Provider.MSSQLServer;
+                            var provider = Common.Enum.Provider.SQLSERVER;
                             connection = ConnectionManager.CreateConnection(configuration.GetValue<string>("SeltavanConfiguration:ConnectionString") ?? string.Empty);
                             provider = ConnectionManager.GetProvider();
                             ConnectionManager.ExecuteCommand(connection, provider, sQuery, false, false, parameter);
@@ -153,7 +151,7 @@ namespace PririDex.Server.WebApi.Communication
                                 parameter = new List<IDataParameter>();
                                 parameter.Add(ConnectionManager.CreateParameter("@P1", DbType.String, viewName.Length, ParameterDirection.Input, "VIEWNAME", viewName));
                                 IDbConnection? connection = null;
-                                var provider = Common.Enum.Provider.MSSQLServer;
+                                var provider = Common.Enum.Provider.SQLSERVER;
                                 parameter.Add(ConnectionManager.CreateParameter("@U1", DbType.Int32, 10, ParameterDirection.Input, "USER_ID", iUserId));
                                 if (!bShowLinklistAsGrid) {
                                     parameter.Add(ConnectionManager.CreateParameter("@P2", DbType.Int32, 10, ParameterDirection.Input, "VIEW_TYPE", setViewInformationResponse.Request.ViewType.Value));

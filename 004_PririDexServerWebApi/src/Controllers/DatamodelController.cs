@@ -18,11 +18,9 @@ using System.Xml;
 using System.Text.Json;
 
 using PririDex.Server.WebApi.Services;
-using PririDex.Server.Models;
 using PririDex.Common.Geo;
 using PririDex.Common.Requests;
 using PririDex.Common.Objects;
-using PririDex.Common.Objects.Database;
 using PririDex.Common.Objects.Grid;
 using PririDex.Common.Objects.Language;
 using PririDex.Common.Objects.LinkList;
@@ -30,7 +28,6 @@ using PririDex.Common.Objects.Menu;
 using PririDex.Common.Objects.ProfileCard;
 using PririDex.Common.Objects.Seltavan;
 using PririDex.Common.Constants;
-using PririDex.Common.Objects.Seltavan.Exceptions;
 using PririDex.Common.Serialization;
 using PririDex.Common.Models.DisplaySettings;
 using PririDex.Server.WebApi.Communication;
@@ -590,7 +587,7 @@ namespace PririDex.Server.WebApi.Controllers
                 IDbConnection? connection = null;
                 try
                 {
-                    PririDex.Common.Enum.Provider connType = PririDex.Common.Enum.Provider.MSSQL;
+                    PririDex.Common.Enum.Provider connType = PririDex.Common.Enum.Provider.SQLSERVER;
                     connection = ConnectionManager.CreateConnection(_iConfiguration.GetValue<string>("SeltavanConfiguration:ConnectionString") ?? "");
                     connType = ConnectionManager.GetProvider();
 
@@ -650,7 +647,7 @@ namespace PririDex.Server.WebApi.Controllers
             return Ok(result);
         }
 
-        internal static string? BuildTreeIndexUpdateSql(System.Collections.Generic.IEnumerable<Seltavan.Class> classes, string? table, string? column)
+        internal static string? BuildTreeIndexUpdateSql(System.Collections.Generic.IEnumerable<PririDex.Common.Objects.Seltavan.Class> classes, string? table, string? column)
         {
             // Only the tree-order column is accepted. Any other column name, or a missing table,
             // returns null before the class list is searched, so this method can never build an
@@ -789,7 +786,7 @@ namespace PririDex.Server.WebApi.Controllers
             IDbConnection? con = null;
             try
             {
-                PririDex.Common.Enum.Provider cType = PririDex.Common.Enum.Provider.MSSQL;
+                PririDex.Common.Enum.Provider cType = PririDex.Common.Enum.Provider.SQLSERVER;
 
                 LonLatResponse response = new LonLatResponse();
                 response.LatLngList = new List<LatLng>();

@@ -5,30 +5,21 @@ using Microsoft.Extensions.Configuration;
 using Sentry;
 using PririDex.Common.Database;
 using PririDex.Common.Enum;
-using PririDex.Common.Esb.Document;
-using PririDex.Common.Garbage;
 using PririDex.Common.Objects;
-using PririDex.Common.Objects.AriadiUser;
-using PririDex.Common.Objects.AriadiUsergroup;
-using PririDex.Common.Objects.Histogram;
 using PririDex.Common.Objects.ProfileCard;
 using PririDex.Common.Objects.Seltavan;
-using PririDex.Common.Objects.UpgradateMigration;
 using PririDex.Common.Requests;
-using PririDex.Common.Response;
 using PririDex.Common.Serialization;
 using PririDex.Server.WebApi.Communication;
 using PririDex.Server.WebApi.Hubs;
 using PririDex.Server.WebApi.Objects;
 using PririDex.Server.WebApi.Services;
-using PririDex.Server.WebApi.Services.Document;
 using System.Collections;
 using System.Data;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Xml;
-using IXVONIX = PririDex.Common.Objects.UpgradateMigration.XMLFiles.IXVONIX;
 using Class = PririDex.Common.Objects.Seltavan.Class;
 using ClassColumn = PririDex.Common.Objects.Seltavan.ClassColumn;
 using DataResult = PririDex.Common.Database.DataResult;
@@ -103,7 +94,7 @@ namespace PririDex.Server.WebApi.Controllers
                 JsonSerializerOptions? options = StandardSerializerOptions.GetOptions();
                 string? jsonResult = System.Text.Json.JsonSerializer.Serialize(request, options);
                 jsonResult = Convert.ToBase64String(Encoding.UTF8.GetBytes(jsonResult));
-                xml.Append(HelpFunctions.XmlEscape(jsonResult));
+                xml.Append(PririDex.Common.Objects.HelpFunctions.XmlEscape(jsonResult));
                 xml.Append("</GetObjectDescription>");
                 string? xmlResult = ClientCom.HandleXMLDocument(LogManager.GetLogger("HandleXMLDocument"), configuration,
                     xml.ToString(),
@@ -186,7 +177,7 @@ namespace PririDex.Server.WebApi.Controllers
                 JsonSerializerOptions? options = StandardSerializerOptions.GetOptions();
                 string? jsonResult = System.Text.Json.JsonSerializer.Serialize(request, options);
                 jsonResult = Convert.ToBase64String(Encoding.UTF8.GetBytes(jsonResult));
-                xml.Append(HelpFunctions.XmlEscape(jsonResult));
+                xml.Append(PririDex.Common.Objects.HelpFunctions.XmlEscape(jsonResult));
                 xml.Append("</GetObjectDescription>");
                 string? xmlResult = ClientCom.HandleXMLDocument(LogManager.GetLogger("HandleXMLDocument"), configuration,
                     xml.ToString(),
@@ -548,7 +539,7 @@ namespace PririDex.Server.WebApi.Controllers
                         {
 
                             ClassColumn column = _seltavanResources.ClassManager.GetColumn(lnkClassItem, columnName);
-                            if (column != null && column.RefClassId > 0 && column.Type == (int)DbTypes.REFERENCE)
+                            if (column != null && column.RefClassId > 0 && column.Type == (int)SSColumnType.Reference)
                             {
                                 if (column.RefType == (int)ClassType.PROJECTION ||
                                     column.RefType == (int)ClassType.MAP ||
@@ -827,7 +818,7 @@ namespace PririDex.Server.WebApi.Controllers
                         {
 
                             ClassColumn column = _seltavanResources.ClassManager.GetColumn(classItem, columnName);
-                            if (column != null && column.RefClassId > 0 && column.Type == (int)DbTypes.REFERENCE)
+                            if (column != null && column.RefClassId > 0 && column.Type == (int)SSColumnType.Reference)
                             {
                                 if (column.RefType == (int)ClassType.PROJECTION ||
                                     column.RefType == (int)ClassType.MAP ||
@@ -1069,7 +1060,7 @@ namespace PririDex.Server.WebApi.Controllers
                         {
 
                             ClassColumn column = _seltavanResources.ClassManager.GetColumn(classItem, columnName);
-                            if (column != null && column.RefClassId > 0 && column.Type == (int)DbTypes.REFERENCE)
+                            if (column != null && column.RefClassId > 0 && column.Type == (int)SSColumnType.Reference)
                             {
                                 if (column.RefType == (int)ClassType.PROJECTION ||
                                     column.RefType == (int)ClassType.MAP ||

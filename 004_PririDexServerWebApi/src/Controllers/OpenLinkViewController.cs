@@ -11,20 +11,15 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.Extensions.Configuration;
 using PririDex.Common.Enum;
-using PririDex.Common.Filter;
 using PririDex.Common.Models;
 using PririDex.Common.Objects;
-using PririDex.Common.Objects.Inventor;
-using PririDex.Common.Objects.Inventor.Rules;
 using PririDex.Common.Objects.Language;
 using PririDex.Common.Objects.Seltavan;
 using PririDex.Common.Requests;
-using PririDex.Common.Responses;
 using PririDex.Infrastructure;
 using PririDex.Server.WebApi.Communication;
 using PririDex.Server.WebApi.Hubs;
 using PririDex.Server.WebApi.Services;
-using PririDex.Server.WebApi.Xml;
 using log4net;
 using Microsoft.Extensions.Primitives;
 
@@ -108,10 +103,10 @@ public class OpenLinkViewController : ControllerBase
                     String sXML = string.Empty;
                     sXML += "<?xml version=\"1.0\" encoding=\"iso-8859-1\" ?>" + Environment.NewLine;
                     sXML += "<View>" + Environment.NewLine;
-                    sXML += "<ViewName>" + HelpFunctions.XmlEscape(viewName) + "</ViewName>" + Environment.NewLine;
+                    sXML += "<ViewName>" + PririDex.Common.Objects.HelpFunctions.XmlEscape(viewName) + "</ViewName>" + Environment.NewLine;
                     if (dtCreationDate > DateTime.MinValue)
                     {
-                        sXML += "<DatumAb>" + HelpFunctions.XmlEscape(dtCreationDate.ToString("yyyy-MM-dd-HH-mm-ss")) + "</DatumAb>" + Environment.NewLine;
+                        sXML += "<DatumAb>" + PririDex.Common.Objects.HelpFunctions.XmlEscape(dtCreationDate.ToString("yyyy-MM-dd-HH-mm-ss")) + "</DatumAb>" + Environment.NewLine;
                     }
                     else
                     {

@@ -4,7 +4,6 @@ using Microsoft.Extensions.Configuration;
 using PririDex.Common.Database;
 using PririDex.Common.Enum;
 using PririDex.Common.Objects;
-using PririDex.Common.Objects.Attributes;
 using PririDex.Common.Objects.Language;
 using PririDex.Common.Objects.LinkList;
 using PririDex.Common.Objects.Seltavan;
@@ -12,7 +11,6 @@ using PririDex.Common.Requests;
 using PririDex.Infrastructure.Jwt;
 using PririDex.Server.WebApi.Communication;
 using PririDex.Server.WebApi.Hubs;
-using PririDex.Server.WebApi.Security;
 using System.Collections;
 using System.Data;
 using System.Diagnostics;
@@ -22,12 +20,10 @@ using System.Text.Json.Serialization;
 using System.Xml;
 using PririDex.Common.Objects.Grid;
 using PririDex.Common.Serialization;
-using PririDex.Common.Objects.DataGrid;
 using Microsoft.AspNetCore.Http.HttpResults;
 using PririDex.Server.WebApi.Objects;
 using Telerik.DataSource;
 using Microsoft.AspNetCore.Http.Connections;
-using PririDex.Common.Response;
 
 namespace PririDex.Server.WebApi.Services
 {
@@ -174,7 +170,7 @@ namespace PririDex.Server.WebApi.Services
 				// characters that need escaping beyond what XmlEscape handles.
 				var jsonData = JsonSerializer.Serialize(request.Options, optionsSerializerOptions);
 				jsonData = Convert.ToBase64String(Encoding.UTF8.GetBytes(jsonData));
-				check.Append(HelpFunctions.XmlEscape(jsonData));
+				check.Append(PririDex.Common.Objects.HelpFunctions.XmlEscape(jsonData));
 				check.Append("</GETOPTIONS>");
 				var error = string.Empty;
 				var response = ClientCom.HandleXMLDocument(LogManager.GetLogger("HandleXMLDocument"), iConfiguration, check.ToString(), request.Token ?? "EMPTY", string.Empty, null, ref error);
@@ -601,10 +597,10 @@ namespace PririDex.Server.WebApi.Services
 
 					ViewRequestXml = ViewRequestXml + "<?xml version=\"1.0\" encoding=\"iso-8859-1\" ?>" + Environment.NewLine;
 					ViewRequestXml = ViewRequestXml + "<View>" + Environment.NewLine;
-					ViewRequestXml = ViewRequestXml + "<ViewName>" + HelpFunctions.XmlEscape(sViewName) + "</ViewName>" + Environment.NewLine;
+					ViewRequestXml = ViewRequestXml + "<ViewName>" + PririDex.Common.Objects.HelpFunctions.XmlEscape(sViewName) + "</ViewName>" + Environment.NewLine;
 					if (dtViewDate > DateTime.MinValue)
 					{
-						ViewRequestXml = ViewRequestXml + "<DatumAb>" + HelpFunctions.XmlEscape(dtViewDate.ToString("yyyy-MM-dd-HH-mm-ss")) + "</DatumAb>" + Environment.NewLine;
+						ViewRequestXml = ViewRequestXml + "<DatumAb>" + PririDex.Common.Objects.HelpFunctions.XmlEscape(dtViewDate.ToString("yyyy-MM-dd-HH-mm-ss")) + "</DatumAb>" + Environment.NewLine;
 					}
 					else
 					{
@@ -1325,7 +1321,7 @@ namespace PririDex.Server.WebApi.Services
 			return (string.Join(",", names), parameters);
 		}
 
-		private static ArrayList ReadRows(object? con, Provider provider, string sql, ArrayList? parameters)
+		private static ArrayList ReadRows(IDbConnection? con, Provider provider, string sql, ArrayList? parameters)
 		{
 			var fields = new ArrayList();
 			var types = new ArrayList();
@@ -1478,7 +1474,7 @@ namespace PririDex.Server.WebApi.Services
 
 				// The application version is part of the hash, so a client built for another
 				// version gets the full data again.
-				temp = HelpFunctions.GetHashString(Common.Constants.Version.Value + ";" + temp);
+				temp = PririDex.Common.Objects.HelpFunctions.GetHashString(Common.Constants.Version.Value + ";" + temp);
 				result.Hash = temp;
 
 				if (string.IsNullOrWhiteSpace(version) || result.Hash != version)

@@ -1,8 +1,6 @@
-using PririDex.Common.Communication;
+using LookupItem = PririDex.Common.Objects.Seltavan.LookupItem;
 using PririDex.Common.Constants;
 using PririDex.Common.Helpers;
-using PririDex.Common.Objects.ViewDefinitions;
-using PririDex.Common.Objects.FilterDefinitions;
 using System.Collections;
 using System.Collections.Concurrent;
 using System.Diagnostics;
@@ -21,11 +19,7 @@ using PririDex.Common.Requests;
 using PririDex.Common.Objects;
 using PririDex.Common.Services.ViewCache;
 using PririDex.Server.WebApi.Objects;
-using PririDex.Server.WebApi.Models.DataModel;
-using PririDex.Server.WebApi.Models.Communication;
-using PririDex.Server.WebApi.Repository;
 using PririDex.Server.WebApi.Communication;
-using PririDex.Server.WebApi.Helpers;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using PririDex.Common.Models;
@@ -676,8 +670,8 @@ namespace PririDex.Server.WebApi.Services
             {
                 // The icon zip and its hash are rebuilt only when the combined hash of all icons
                 // changes. An unchanged set leaves AllIcons.bin as it is.
-                if (!File.Exists(masterPath) || HelpFunctions.CalculateFileSha256(masterPath) !=
-                    HelpFunctions.CalculateFileSha256(tempMasterPath))
+                if (!File.Exists(masterPath) || PririDex.Common.Helpers.HelpFunctions.CalculateFileSha256(masterPath) !=
+                    PririDex.Common.Helpers.HelpFunctions.CalculateFileSha256(tempMasterPath))
                 {
                     try
                     {
@@ -700,7 +694,7 @@ namespace PririDex.Server.WebApi.Services
                     catch { }
 
                     // Hash and zip files are left out of the zip, so it holds only the icons.
-                    HelpFunctions.ZipFolderExcludeExtensions(destPath, filePath, new string[] { ".hash", ".MasterHash", ".bin" });
+                    PririDex.Common.Helpers.HelpFunctions.ZipFolderExcludeExtensions(destPath, filePath, new string[] { ".hash", ".MasterHash", ".bin" });
 
                     var binPath = Path.Combine(destPath, "AllIcons.hash");
 
@@ -712,7 +706,7 @@ namespace PririDex.Server.WebApi.Services
 
                     try
                     {
-                        File.WriteAllText(binPath, HelpFunctions.CalculateFileSha256(filePath));
+                        File.WriteAllText(binPath, PririDex.Common.Helpers.HelpFunctions.CalculateFileSha256(filePath));
                     }
                     catch { }
                 }
@@ -735,7 +729,7 @@ namespace PririDex.Server.WebApi.Services
                 }
                 else
                 {
-                    var hash = HelpFunctions.CalculateFileSha256(newFile);
+                    var hash = PririDex.Common.Helpers.HelpFunctions.CalculateFileSha256(newFile);
 
                     if (File.Exists(newFileHash))
                     {
@@ -776,7 +770,7 @@ namespace PririDex.Server.WebApi.Services
 
                     if (File.Exists(newFile))
                     {
-                        var hash = HelpFunctions.CalculateFileSha256(newFile);
+                        var hash = PririDex.Common.Helpers.HelpFunctions.CalculateFileSha256(newFile);
                         try
                         {
                             if (File.Exists(newFileHash))
@@ -813,7 +807,7 @@ namespace PririDex.Server.WebApi.Services
                 }
                 else
                 {
-                    var hash = HelpFunctions.CalculateFileSha256(newFile);
+                    var hash = PririDex.Common.Helpers.HelpFunctions.CalculateFileSha256(newFile);
 
                     if (File.Exists(newFileHash))
                     {
@@ -854,7 +848,7 @@ namespace PririDex.Server.WebApi.Services
 
                     if (File.Exists(newFile))
                     {
-                        var hash = HelpFunctions.CalculateFileSha256(newFile);
+                        var hash = PririDex.Common.Helpers.HelpFunctions.CalculateFileSha256(newFile);
                         try
                         {
                             if (File.Exists(newFileHash))
@@ -914,7 +908,7 @@ namespace PririDex.Server.WebApi.Services
                 if (sql.Length == 0)
                     return;
 
-                ConnectionManager.ExecuteCommand(con, PririDex.Common.Enum.Provider.SqlServer, sql, false, false);
+                ConnectionManager.ExecuteCommand(con, PririDex.Common.Enum.Provider.SQLSERVER, sql, false, false);
             }
             catch
             {
@@ -939,7 +933,7 @@ namespace PririDex.Server.WebApi.Services
             try
             {
                 con = ConnectionManager.CreateConnection(_connectionString);
-                ConnectionManager.ExecuteCommand(con, PririDex.Common.Enum.Provider.SqlServer,
+                ConnectionManager.ExecuteCommand(con, PririDex.Common.Enum.Provider.SQLSERVER,
                     "DECLARE @dropSql nvarchar(max) = N''; " +
                     "SELECT @dropSql += N'DROP TABLE ' + QUOTENAME(SCHEMA_NAME(hit.schema_id)) + N'.' + QUOTENAME(hit.name) + N';' " +
                     "FROM sys.tables AS hit " +
@@ -1573,7 +1567,7 @@ namespace PririDex.Server.WebApi.Services
                     List<IDataParameter> pars = new List<IDataParameter>() {
                         ConnectionManager.CreateParameter("@version", DbType.String, PririDex.Common.Constants.Version.Value.Length, ParameterDirection.Input, "VALUE", PririDex.Common.Constants.Version.Value)
                     };
-                    ConnectionManager.ExecuteCommand(con, PririDex.Common.Enum.Provider.SqlServer, sql, false, false, pars);
+                    ConnectionManager.ExecuteCommand(con, PririDex.Common.Enum.Provider.SQLSERVER, sql, false, false, pars);
                 }
                 catch { }
 
@@ -1583,7 +1577,7 @@ namespace PririDex.Server.WebApi.Services
                     List<IDataParameter> pars = new List<IDataParameter>() {
                         ConnectionManager.CreateParameter("@version", DbType.String, PririDex.Common.Constants.Version.Value.Length, ParameterDirection.Input, "GO_VALUE", PririDex.Common.Constants.Version.Value)
                     };
-                    ConnectionManager.ExecuteCommand(con, PririDex.Common.Enum.Provider.SqlServer, sql, false, false, pars);
+                    ConnectionManager.ExecuteCommand(con, PririDex.Common.Enum.Provider.SQLSERVER, sql, false, false, pars);
                 }
                 catch { }
             }

@@ -25,6 +25,8 @@ namespace PririDex.SharedComponents.Application;
 
 public partial class TrashBinWindow : SeltavanComponentBase
 {
+    [Inject] private IAccountManagement StateProvider { get; set; } = null!;
+
     private readonly List<TrashBinClassItem> _items = [];
     private SmModalWindow? _baseWindow;
     private CancellationTokenSource? _loadCancellationTokenSource;

@@ -19,7 +19,6 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
 
-using MudBlazor;
 
 using System.Threading;
 using System.Xml.Linq;

@@ -2,7 +2,6 @@ using CommunityToolkit.Mvvm.Messaging;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.Extensions.Primitives;
-using MudBlazor;
 using PririDex.Common.DisplaySettings;
 using PririDex.Common.Objects;
 using PririDex.Common.Requests;

@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using MudBlazor;
 using PririDex.Common.DisplaySettings;
 using PririDex.Common.Objects;
 using PririDex.Common.Requests;

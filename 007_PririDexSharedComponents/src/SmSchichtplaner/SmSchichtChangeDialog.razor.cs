@@ -29,6 +29,8 @@ namespace PririDex.SharedComponents.SmSchichtplaner;
 
 public partial class SmSchichtChangeDialog : SeltavanComponentBase
 {
+    [Inject] private IAccountManagement StateProvider { get; set; } = null!;
+
     private SmModalWindow? _baseWindow;
     private TelerikComboBox<SchichtartItem, string>? _input;
     private string? _selectedSchichtartId;

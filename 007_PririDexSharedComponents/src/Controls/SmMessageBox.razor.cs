@@ -298,7 +298,7 @@ namespace PririDex.SharedComponents.Controls
         /// placeholders. The caption stays empty, so the title bar shows no text. onDisplaced is
         /// called if the question is closed from outside or replaced instead of answered.
         /// </summary>
-        public async Task ShowMessageBoxAsync(string message, MessageType msgType, MessageBoxButtons msgButtons, string[]? parameter = null, Func<DialogResult, Task>? callback = null, Action? onDisplaced = null)
+        public async Task ShowMessageBoxAsync(string message, MessageType msgType, MessageBoxButtons msgButtons = MessageBoxButtons.Ok, string[]? parameter = null, Func<DialogResult, Task>? callback = null, Action? onDisplaced = null)
         {
             var shown = new ShowMessageBoxMessage()
             {

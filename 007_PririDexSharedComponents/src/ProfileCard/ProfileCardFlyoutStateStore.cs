@@ -85,7 +85,7 @@ public static class ProfileCardFlyoutStateStore
             var serializerOptions = StandardSerializerOptions.GetOptions();
             // The version is stamped on save regardless of what the caller set, so a later load
             // passes the version check.
-            var toStore = state.Value with { Version = CurrentVersion };
+            var toStore = state with { Version = CurrentVersion };
             var json = JsonSerializer.Serialize(toStore, serializerOptions);
 
             // 1. Сохраняем локально в браузере

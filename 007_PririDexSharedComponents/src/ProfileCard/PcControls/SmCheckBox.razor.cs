@@ -133,7 +133,15 @@ public class SmCheckBox : SmBaseValueControl, IDisposable
             __builder2.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(38, "ondblclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>((object)this, new System.Func<System.Threading.Tasks.Task>(DoubleClick)));
             // A null CheckBoxValue sets the indeterminate flag, so the blank state shows as a dash
             // instead of unchecked. Editing is tied to IsInUpdateMode.
-            __Blazor.PririDex.SharedComponents.ProfileCard.PcControls.SmCheckBox.TypeInference.CreateSmTelerikCheckBox_0<bool?>(__builder2, 39, 40, TabIndex, 41, StyleId, 42, !CheckBoxValue.HasValue, 43, IsInUpdateMode, 44, CheckBoxValue, 45, Microsoft.AspNetCore.Components.EventCallback.Factory.Create<bool?>((object)this, Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback<bool?>((object)this, (System.Action<bool?>)(__value => CheckBoxValue = __value), CheckBoxValue)), 46, () => CheckBoxValue);
+            __builder2.OpenComponent<PririDex.SharedComponents.Controls.SmTelerikCheckBox<bool?>>(39);
+            __builder2.AddComponentParameter(40, "TabIndex", TabIndex);
+            __builder2.AddComponentParameter(41, "Id", StyleId);
+            __builder2.AddComponentParameter(42, "Indeterminate", !CheckBoxValue.HasValue);
+            __builder2.AddComponentParameter(43, "Enabled", IsInUpdateMode);
+            __builder2.AddComponentParameter(44, "Value", CheckBoxValue);
+            __builder2.AddComponentParameter(45, "ValueChanged", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<bool?>((object)this, Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback<bool?>((object)this, (System.Action<bool?>)(__value => CheckBoxValue = __value), CheckBoxValue)));
+            __builder2.AddComponentParameter(46, "ValueExpression", (System.Linq.Expressions.Expression<System.Func<bool?>>)(() => CheckBoxValue));
+            __builder2.CloseComponent();
             __builder2.AddMarkupContent(47, "\r\n        ");
             __builder2.OpenElement(48, "label");
             __builder2.AddAttribute(49, "style", "margin-left: 5px;");

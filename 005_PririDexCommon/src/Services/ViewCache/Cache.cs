@@ -2,6 +2,7 @@ using System.Collections;
 using System.Collections.Concurrent;
 using System.Dynamic;
 using PririDex.Common.Database;
+using Column = PririDex.Common.Database.Column;
 using PririDex.Common.DisplaySettings;
 using PririDex.Common.Objects;
 using GridViewColumn = PririDex.Common.Objects.GridViewColumn;

@@ -2,7 +2,7 @@ using System.Text;
 using PririDex.Common.Database;
 using DbColumn = PririDex.Common.Database.Column;
 
-namespace PririDex.Server.WebApi.Communication
+namespace PririDex.Common.Database
 {
     /// <summary>One ORDER BY entry SqlViewBuilder records: the column and ASC or DESC.</summary>
     public class ColumnOrder
@@ -16,10 +16,13 @@ namespace PririDex.Server.WebApi.Communication
     /// Orders DataResult rows in memory the way SqlViewBuilder's ORDER BY orders them in SQL:
     /// entry by entry, NULL before any value ascending, numeric-text columns by their number,
     /// other text case-insensitively and, with natural sort, by the same section key as
-    /// <see cref="NaturalSortKeySql"/>.
+    /// the server's natural sort SQL (NaturalSortKeySql).
     /// </summary>
-    internal sealed class DataResultComparer : IComparer<Dictionary<string, object>>
+    public sealed class DataResultComparer : IComparer<Dictionary<string, object>>
     {
+        /// <summary>Number of dot-delimited sections of the natural sort key, as in the SQL key.</summary>
+        private const int NaturalSectionCount = 6;
+
         private readonly List<ColumnOrder> _sortOrder;
         private readonly bool _naturalSort;
         private readonly IReadOnlyDictionary<string, bool>? _numericTextColumns;
@@ -87,7 +90,7 @@ namespace PririDex.Server.WebApi.Communication
                 return string.Empty;
             string[] sections = value.Replace(',', '.').Split('.');
             var key = new StringBuilder();
-            for (int i = 0; i < sections.Length && i < NaturalSortKeySql.SectionCount; i++)
+            for (int i = 0; i < sections.Length && i < NaturalSectionCount; i++)
             {
                 if (i > 0)
                     key.Append('.');

@@ -146,7 +146,6 @@ public class TelerikListBox<TItem> : TelerikComponentBase, IListBoxCommands, IDi
             TItem item = items[i];
             int index = i;
             b.OpenElement(7, "li");
-            b.SetKey(item);
             b.AddAttribute(8, "class", "k-list-item" + (selected.Contains(item) ? " k-selected" : ""));
             b.AddAttribute(9, "role", "option");
             b.AddAttribute(10, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, e => SelectAsync(item, e)));

@@ -120,7 +120,6 @@ public class TelerikChat<TItem> : TelerikComponentBase
         {
             bool own = Equals(FieldReader.Text(message, AuthorIdField), AuthorId);
             b.OpenElement(4, "div");
-            b.SetKey(message);
             b.AddAttribute(5, "class", own ? "k-message k-message-own" : "k-message");
             if (!own)
             {

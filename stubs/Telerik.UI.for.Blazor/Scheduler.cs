@@ -309,7 +309,6 @@ public class TelerikScheduler<TItem> : TelerikComponentBase, ISchedulerHost, ISc
     void RenderItem(RenderTreeBuilder b, TItem item)
     {
         b.OpenElement(0, "div");
-        b.SetKey(item);
         b.AddAttribute(1, "class", "k-event");
         b.AddAttribute(2, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, e => OnItemClick.InvokeAsync(new SchedulerItemClickEventArgs { Item = item, EventArgs = e })));
         b.AddAttribute(3, "ondblclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => ItemDoubleClickAsync(item)));

@@ -78,7 +78,6 @@ public class TelerikTreeView : TelerikComponentBase
             bool expanded = ExpandedItems?.Contains(item) == true;
             bool selected = SelectedItems?.Contains(item) == true;
             b.OpenElement(3, "li");
-            b.SetKey(item);
             b.AddAttribute(4, "class", "k-treeview-item");
             b.AddAttribute(5, "role", "treeitem");
             b.AddAttribute(6, "aria-expanded", hasChildren ? expanded : null);

@@ -516,7 +516,6 @@ public class TelerikGrid<TItem> : TelerikComponentBase, IGridHost, IDisposable
             var rowArgs = new GridRowRenderEventArgs { Item = item };
             OnRowRender?.Invoke(rowArgs);
             b.OpenElement(16, "tr");
-            b.SetKey(item);
             b.AddAttribute(17, "class", ("k-master-row " + (IsSelected(item) ? "k-selected " : "") + rowArgs.Class).Trim());
             if (RowHeight != null) b.AddAttribute(18, "style", "height:" + RowHeight + "px");
             b.AddAttribute(19, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, e => RowClickAsync(item, e)));

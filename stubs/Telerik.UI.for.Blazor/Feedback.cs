@@ -175,8 +175,6 @@ public class TelerikNotification : TelerikComponentBase
 
 public class TooltipTemplateContext
 {
-    public string TargetId { get; set; }
-    public Dictionary<string, string> DataAttributes { get; set; } = new();
     public string Title { get; set; }
 }
 

@@ -65,12 +65,12 @@ namespace PririDex.ClientApp.Identity
 							// manager; otherwise the caller's value passes through unchanged.
 							classManager = envelope.ClsManagerResult.Response;
 							isNewClassManager = true;
-							await RunStartupDataActionAsync(authenticationGeneration, async () => await fetchClsManager.OnNotifyDataSetChanged(new object(), envelope.ClsManagerResult.Response));
+							await RunStartupDataActionAsync(authenticationGeneration, async () => await StoreFetchDataObject(fetchClsManager, envelope.ClsManagerResult, telemetry));
 						}
 						if (envelope.LookupItemsResult != null && fetchLookupItems != null && envelope.LookupItemsResult.Response != null)
 						{
 							lookupClassManager = envelope.LookupItemsResult.Response;
-							await RunStartupDataActionAsync(authenticationGeneration, async () => await fetchLookupItems.OnNotifyDataSetChanged(new object(), envelope.LookupItemsResult.Response));
+							await RunStartupDataActionAsync(authenticationGeneration, async () => await StoreFetchDataObject(fetchLookupItems, envelope.LookupItemsResult, telemetry));
 						}
 						if (!string.IsNullOrWhiteSpace(_imgCacheService.GetLocalPath()))
 						{
@@ -139,7 +139,7 @@ namespace PririDex.ClientApp.Identity
 										return;
 									try
 									{
-										await RunStartupDataActionAsync(authenticationGeneration, async () => await fetchClsManager!.OnNotifyDataSetChanged(new object(), loadedOptions));
+										await RunStartupDataActionAsync(authenticationGeneration, async () => await StoreOptions(loadedOptions));
 									}
 									catch
 									{
@@ -159,7 +159,7 @@ namespace PririDex.ClientApp.Identity
 								databaseParameter = envelope.DatabaseParameterResult.DatabaseParameter;
 								try
 								{
-									await RunStartupDataActionAsync(authenticationGeneration, async () => await fetchClsManager!.OnNotifyDataSetChanged(new object(), databaseParameter));
+									await RunStartupDataActionAsync(authenticationGeneration, async () => await _localStorage.SetItemAsync("DbParameter", databaseParameter));
 								}
 								catch
 								{
@@ -178,7 +178,7 @@ namespace PririDex.ClientApp.Identity
 								baCopMappingInstance = envelope.BaCopMappingResult.Instance;
 								try
 								{
-									await RunStartupDataActionAsync(authenticationGeneration, async () => await fetchClsManager!.OnNotifyDataSetChanged(new object(), baCopMappingInstance!));
+									await RunStartupDataActionAsync(authenticationGeneration, async () => await _localStorage.SetItemAsync("BaCopMapInstance", baCopMappingInstance!));
 								}
 								catch
 								{
@@ -281,7 +281,7 @@ namespace PririDex.ClientApp.Identity
 									// The session token is put on the user before it is published,
 									// so listeners receive it together with the user.
 									usrInfo.Token = token;
-									await RunStartupDataActionAsync(authenticationGeneration, async () => await fetchClsManager!.OnNotifyDataSetChanged(new object(), usrInfo));
+									await RunStartupDataActionAsync(authenticationGeneration, async () => await _localStorage.SetItemAsync("UserInfo", usrInfo));
 								}
 								catch
 								{
@@ -299,7 +299,7 @@ namespace PririDex.ClientApp.Identity
 								lngData = envelope.LanguageResponse.LanguageData;
 								try
 								{
-									await RunStartupDataActionAsync(authenticationGeneration, async () => await fetchClsManager!.OnNotifyDataSetChanged(new object(), envelope.LanguageResponse.LanguageData!));
+									await RunStartupDataActionAsync(authenticationGeneration, async () => { await _localStorage.SetItemAsync<String>("TranslationTVersion", envelope.LanguageResponse.Hash); await _localStorage.SetItemAsync<LanguageData>("TranslationTData", envelope.LanguageResponse.LanguageData!); });
 								}
 								catch
 								{

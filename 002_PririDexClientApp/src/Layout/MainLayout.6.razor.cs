@@ -42,7 +42,7 @@ namespace PririDex.ClientApp.Layout
 					await StateProvider.GetLocalStorage().RemoveItem("SeltavanAllMenu");
 				}
 			}
-			GetAllMenusResponse? vSeltaVanAllMenus = await fetchData.FetchDataObjectGet(url, StateProvider.GetLocalStorage(), StateProvider.GetHttpClient(), isCancelable: false);
+			GetAllMenusResponse? vSeltaVanAllMenus = await fetchData.FetchDataObjectGet(url, StateProvider.GetLocalStorage(), StateProvider.GetHttpClient());
 			JsonSerializerOptions opt = StandardSerializerOptions.GetOptions();
 
 			// -------------------------------
@@ -356,7 +356,7 @@ namespace PririDex.ClientApp.Layout
 					// null.
 					TimeSpan? d1 = int.TryParse(d1Value, out var d1ms) ? (d1ms > 0 ? TimeSpan.FromMilliseconds(d1ms) : TimeSpan.FromDays(1)) : (TimeSpan?)null;
 					TimeSpan? d2 = int.TryParse(d2Value, out var d2ms) ? (d2ms > 0 ? TimeSpan.FromMilliseconds(d2ms) : TimeSpan.FromDays(1)) : (TimeSpan?)null;
-					_waitWindow.ConfigureDelays(d1: d1, d2: d2);
+					_waitWindow.ConfigureDelays(d1, d2);
 				}
 				catch
 				{

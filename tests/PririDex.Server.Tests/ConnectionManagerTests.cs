@@ -66,7 +66,7 @@ public class ConnectionManagerTests
             Assert.Equal("@2 stays", first["NOTE"]);
             Assert.Equal(DBNull.Value, ((Hashtable)rows[1]!)["NAME"]);
 
-            var result = await ConnectionManager.ReadDictionaryAsync(Odbc, select, new ArrayList { ConnectionManager.CreateParameter(ConnectionManager.ParameterName(1), 8) });
+            var result = await ConnectionManager.ReadDictionaryAsync(Odbc, select, [ConnectionManager.CreateParameter(ConnectionManager.ParameterName(1), 8)]);
             Assert.Null(result.Exception);
             Assert.Equal(["OBJECT_ID", "NAME", "NOTE"], result.Columns!.Select(c => c.Name.ToUpperInvariant()));
             Assert.Single(result.Data!);

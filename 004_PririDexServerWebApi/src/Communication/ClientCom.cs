@@ -1144,20 +1144,20 @@ public class ClientCom
                 string text5 = string.Empty;
                 text5 += "<?xml version=\"1.0\" encoding=\"iso-8859-1\" ?>" + Environment.NewLine;
                 text5 += "<Authenticate>" + Environment.NewLine;
-                text5 += "<UserName>" + HelpFunctions.XmlEscape(text) + "</UserName>" + Environment.NewLine;
-                text5 += "<Token>" + HelpFunctions.XmlEscape(token) + "</Token>" + Environment.NewLine;
+                text5 += "<UserName>" + PririDex.Common.Objects.HelpFunctions.XmlEscape(text) + "</UserName>" + Environment.NewLine;
+                text5 += "<Token>" + PririDex.Common.Objects.HelpFunctions.XmlEscape(token) + "</Token>" + Environment.NewLine;
                 if (!string.IsNullOrEmpty(configValue))
                 {
-                    text5 += "<Path>" + HelpFunctions.XmlEscape(configValue) + "</Path>" + Environment.NewLine;
+                    text5 += "<Path>" + PririDex.Common.Objects.HelpFunctions.XmlEscape(configValue) + "</Path>" + Environment.NewLine;
                 }
-                text5 += "<File>" + HelpFunctions.XmlEscape(text2 + ".xml") + "</File>" + Environment.NewLine;
+                text5 += "<File>" + PririDex.Common.Objects.HelpFunctions.XmlEscape(text2 + ".xml") + "</File>" + Environment.NewLine;
                 text5 += "</Authenticate>" + Environment.NewLine;
                 string text6 = string.Empty;
                 // The standby login operands carry only the user name. Token, path and file are
                 // passed on the standby claim itself, not in this document.
                 string loginOperands = "<?xml version=\"1.0\" encoding=\"iso-8859-1\" ?>" + Environment.NewLine +
                 "<Authenticate>" + Environment.NewLine +
-                "<UserName>" + HelpFunctions.XmlEscape(text) + "</UserName>" + Environment.NewLine +
+                "<UserName>" + PririDex.Common.Objects.HelpFunctions.XmlEscape(text) + "</UserName>" + Environment.NewLine +
                 "</Authenticate>" + Environment.NewLine;
                 // A standby outcome other than NotAvailable (Accepted or TransportFailure) never
                 // falls back to a cold start. On TransportFailure, standbyLoginXml is empty, so
@@ -1375,7 +1375,7 @@ public class ClientCom
     {
         // If the Menudefinition class is missing or any read fails, the hash falls back to a value
         // that depends only on the date. It changes once a day, at local midnight.
-        string text = HelpFunctions.GetHashString(DateTime.Now.ToString("yyMMdd") + "V1");
+        string text = PririDex.Common.Objects.HelpFunctions.GetHashString(DateTime.Now.ToString("yyMMdd") + "V1");
         PririDex.Common.Objects.Seltavan.Class classByClassName = seltavanResources.ClassManager.GetClassByClassName("Menudefinition");
         if (classByClassName != null)
         {
@@ -1487,7 +1487,7 @@ public class ClientCom
                     {
                     }
                     AppendMenuRightsToHash(connection, provider, seltavanResources.ClassManager, userName, stringBuilder);
-                    text = HelpFunctions.GetHashString(stringBuilder.ToString());
+                    text = PririDex.Common.Objects.HelpFunctions.GetHashString(stringBuilder.ToString());
                 }
                 catch
                 {
@@ -1514,7 +1514,7 @@ public class ClientCom
         }
         // The product version and the user name are mixed in, so different users or versions never
         // share a hash even when the menu data is the same.
-        return HelpFunctions.GetHashString(PririDex.Common.Constants.Version.Value + ";" + text + ";" + userName);
+        return PririDex.Common.Objects.HelpFunctions.GetHashString(PririDex.Common.Constants.Version.Value + ";" + text + ";" + userName);
     }
 
     /// <summary>

@@ -346,7 +346,7 @@ namespace PririDex.Server.WebApi.Communication
         }
 
         /// <summary>Reads the rows on a new connection; a failure is returned in <see cref="DataResult.Exception"/>.</summary>
-        public static DataResult ReadDictionary(string? connectionString, string sql, IEnumerable? parameters = null)
+        public static DataResult ReadDictionary(string? connectionString, string sql, List<IDataParameter>? parameters = null)
         {
             var result = new DataResult();
             try
@@ -366,7 +366,7 @@ namespace PririDex.Server.WebApi.Communication
         }
 
         /// <summary>Reads the rows on a new connection; a failure is returned in <see cref="DataResult.Exception"/>.</summary>
-        public static async Task<DataResult> ReadDictionaryAsync(string? connectionString, string sql, IEnumerable? parameters = null, int? commandTimeoutSeconds = null, CancellationToken cancellationToken = default)
+        public static async Task<DataResult> ReadDictionaryAsync(string? connectionString, string sql, List<IDataParameter>? parameters = null, int? commandTimeoutSeconds = null, CancellationToken cancellationToken = default)
         {
             var result = new DataResult();
             try

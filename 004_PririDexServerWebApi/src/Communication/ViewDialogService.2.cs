@@ -14,7 +14,7 @@ using PririDex.Common.Objects;
 using PririDex.Common.Objects.Seltavan;
 using PririDex.Common.Requests;
 using PririDex.Server.WebApi.Services;
-using GridViewColumn = PririDex.Common.DisplaySettings.GridViewColumn;
+using GridViewColumn = PririDex.Common.Objects.GridViewColumn;
 
 namespace PririDex.Server.WebApi.Communication;
 

@@ -11,6 +11,7 @@ using PririDex.Common.DisplaySettings.Bridge;
 using PririDex.Common.Objects.Seltavan;
 using PririDex.Common.Requests;
 using PririDex.Infrastructure.ViewDialogs;
+using ViewDialogPreparedSourceCandidate = PririDex.Common.DisplaySettings.Bridge.ViewDialogPreparedSourceCandidate;
 using PririDex.Server.WebApi.Services;
 
 namespace PririDex.Server.WebApi.Communication;

@@ -1,3 +1,4 @@
+using Exception = System.Exception;
 using System.Xml;
 using System.Data;
 using System.Text;

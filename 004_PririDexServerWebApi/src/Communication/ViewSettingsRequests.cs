@@ -25,10 +25,3 @@ public class LoadTreeSettingsResponse
 {
     public TreeSetting TreeSetting { get; set; } = new();
 }
-
-/// <summary>The planning (scheduler) state of a view, Base64 of the client's serialized state.</summary>
-public class SavePlanningStateRequest : SeltavanApiRequest
-{
-    public string? ViewName { get; set; }
-    public string? PlanningStateBase64 { get; set; }
-}

@@ -11,5 +11,6 @@ internal enum ViewSettingsResolutionStage
 	XmlClassDefaults,
 	LegacyClassDefaults,
 	IxvonixDesktopNamed,
-	GeneratedMetadata
+	GeneratedMetadata,
+	ClassMetadata = GeneratedMetadata
 }

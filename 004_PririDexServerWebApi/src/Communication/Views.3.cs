@@ -1,3 +1,4 @@
+using Exception = System.Exception;
 using log4net;using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;

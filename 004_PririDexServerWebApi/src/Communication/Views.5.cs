@@ -19,6 +19,7 @@ using System.IdentityModel.Tokens.Jwt;
 using System.Linq;
 using System.Threading.Tasks;
 using Requests = PririDex.Common.Requests;
+using ViewData = PririDex.Common.Services.ViewCache.ViewData;
 using PririDex.Server.WebApi.Services;
 using PririDex.Common.Objects;
 using int32_t = System.Int32;

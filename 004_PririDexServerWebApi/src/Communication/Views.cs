@@ -41,7 +41,7 @@ namespace PririDex.Server.WebApi.Communication
             // XML base64 kodiert, um folgenden Fehler zu vermeiden. Teile des XML sind Signifikant für den XML Parser und führen zu Problemen.
             // System.InvalidOperationException: There is an error in XML document (2, 23).
             //---> System.InvalidOperationException: Invalid predefined entity«''
-            builder.Append(HelpFunctions.XmlEscape(Convert.ToBase64String(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(setViewInformationResponse, new JsonSerializerOptions() { WriteIndented = false, Converters = { new PririDex.Common.Objects.Seltavan.TypeConverter() } })))));
+            builder.Append(PririDex.Common.Objects.HelpFunctions.XmlEscape(Convert.ToBase64String(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(setViewInformationResponse, new JsonSerializerOptions() { WriteIndented = false, Converters = { new PririDex.Common.Objects.Seltavan.TypeConverter() } })))));
             builder.Append("</GetViewInformation>");
 
             var viewName = setViewInformationResponse.Request.ViewName ?? "";
@@ -202,7 +202,7 @@ namespace PririDex.Server.WebApi.Communication
             // XML base64 kodiert, um folgenden Fehler zu vermeiden. Teile des XML sind Signifikant für den XML Parser und führen zu Problemen.
             // System.InvalidOperationException: There is an error in XML document (2, 23).
             //---> System.InvalidOperationException: Invalid predefined entity«''
-            builder.Append(HelpFunctions.XmlEscape(Convert.ToBase64String(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(getViewInformationResponse, new JsonSerializerOptions() { WriteIndented = false, Converters = { new PririDex.Common.Objects.Seltavan.TypeConverter() } })))));
+            builder.Append(PririDex.Common.Objects.HelpFunctions.XmlEscape(Convert.ToBase64String(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(getViewInformationResponse, new JsonSerializerOptions() { WriteIndented = false, Converters = { new PririDex.Common.Objects.Seltavan.TypeConverter() } })))));
             builder.Append("</GetViewInformation>");
             var viewName = getViewInformationResponse.Request.ViewName ?? "";
             if (!string.IsNullOrWhiteSpace(viewName)) {
@@ -312,10 +312,10 @@ namespace PririDex.Server.WebApi.Communication
             StringBuilder builder = new StringBuilder();
             builder.Append("<?xml version=\"1.0\" encoding=\"iso-8859-1\" ?>");
             builder.Append("<CloseTreeView>");
-            builder.Append(HelpFunctions.XmlEscape(Convert.ToBase64String(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(request, new JsonSerializerOptions() { WriteIndented = false, Converters = { new PririDex.Common.Objects.Seltavan.TypeConverter() } })))));
+            builder.Append(PririDex.Common.Objects.HelpFunctions.XmlEscape(Convert.ToBase64String(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(request, new JsonSerializerOptions() { WriteIndented = false, Converters = { new PririDex.Common.Objects.Seltavan.TypeConverter() } })))));
             builder.Append("</CloseTreeView>");
 
-            var sResult = ClientCom.HandleXMLDocument(LogManager.GetLogger("HandleXMLDocument"),configuration, builder.ToString(), request.Token, string.Empty, null,ref sError);
+            var sResult = ClientCom.HandleXMLDocument(LogManager.GetLogger("HandleXMLDocument"),configuration, builder.ToString(), request.Token, string.Empty, hub: null, ref sError);
             if (sResult == "</NOCLIENT>") {
                 sResult = ClientCom.HandleXMLDocument(LogManager.GetLogger("HandleXMLDocument"), configuration, builder.ToString(), request.Token, " /DUMMY", "", "FALSE", ref sError, 30);
             }
@@ -356,10 +356,10 @@ namespace PririDex.Server.WebApi.Communication
             StringBuilder builder = new StringBuilder();
             builder.Append("<?xml version=\"1.0\" encoding=\"iso-8859-1\" ?>");
             builder.Append("<OpenTreeView>");
-            builder.Append(HelpFunctions.XmlEscape(Convert.ToBase64String(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(treeViewResponse, new JsonSerializerOptions() { WriteIndented = false, Converters = { new PririDex.Common.Objects.Seltavan.TypeConverter() } })))));
+            builder.Append(PririDex.Common.Objects.HelpFunctions.XmlEscape(Convert.ToBase64String(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(treeViewResponse, new JsonSerializerOptions() { WriteIndented = false, Converters = { new PririDex.Common.Objects.Seltavan.TypeConverter() } })))));
             builder.Append("</OpenTreeView>");
 
-            var sResult = ClientCom.HandleXMLDocument(LogManager.GetLogger("HandleXMLDocument"), configuration, builder.ToString(), treeViewResponse.Request.Token, string.Empty, null,ref sError);
+            var sResult = ClientCom.HandleXMLDocument(LogManager.GetLogger("HandleXMLDocument"), configuration, builder.ToString(), treeViewResponse.Request.Token, string.Empty, hub: null, ref sError);
             if (sResult == "</NOCLIENT>") {
                 sResult = ClientCom.HandleXMLDocument(LogManager.GetLogger("HandleXMLDocument"), configuration, builder.ToString(), treeViewResponse.Request.Token, " /DUMMY", "", "FALSE", ref sError, 30);
             }

@@ -100,7 +100,7 @@ namespace PririDex.Server.WebApi.Controllers
             try
             {
                 var error = string.Empty;
-                ClientCom.CheckToken(_iConfiguration, token ?? string.Empty, out error);
+                ClientCom.CheckToken(_iConfiguration, token ?? string.Empty, ref error);
                 if (!string.IsNullOrWhiteSpace(error))
                 {
                     return Ok("INVALIDTOKEN");
@@ -132,7 +132,7 @@ namespace PririDex.Server.WebApi.Controllers
             try
             {
                 var error = string.Empty;
-                ClientCom.CheckToken(_iConfiguration, request.Token ?? string.Empty, out error);
+                ClientCom.CheckToken(_iConfiguration, request.Token ?? string.Empty, ref error);
                 if (!string.IsNullOrWhiteSpace(error))
                 {
                     result.ErrorMessage = "Invalid Token.";
@@ -157,7 +157,7 @@ namespace PririDex.Server.WebApi.Controllers
             try
             {
                 var error = string.Empty;
-                ClientCom.CheckToken(_iConfiguration, request.Token ?? string.Empty, out error);
+                ClientCom.CheckToken(_iConfiguration, request.Token ?? string.Empty, ref error);
                 if (!string.IsNullOrWhiteSpace(error))
                 {
                     result.ErrorMessage = "Invalid Token.";
@@ -326,7 +326,9 @@ namespace PririDex.Server.WebApi.Controllers
                 }
 
                 var error = string.Empty;
-                ClientCom.CheckToken(_iConfiguration, token, out error, out var userName, out _);
+                string userName = string.Empty;
+                int checkTokenUserId = 0;
+                ClientCom.CheckToken(_iConfiguration, token, ref error, ref userName, ref checkTokenUserId);
                 if (!string.IsNullOrWhiteSpace(error))
                 {
                     result.ErrorMessage = error;
@@ -342,7 +344,7 @@ namespace PririDex.Server.WebApi.Controllers
                     request.UserName = userName;
                     xmlXolp.Append("<?xml version=\"1.0\" encoding=\"iso-8859-1\" ?>");
                     xmlXolp.Append("<LOGSTARTUP>");
-                    xmlXolp.Append(HelpFunctions.XmlEscape(JsonSerializer.Serialize(request, new JsonSerializerOptions { WriteIndented = false, Converters = { new TypeConverter() } })));
+                    xmlXolp.Append(PririDex.Common.Objects.HelpFunctions.XmlEscape(JsonSerializer.Serialize(request, new JsonSerializerOptions { WriteIndented = false, Converters = { new TypeConverter() } })));
                     xmlXolp.Append("</LOGSTARTUP>");
                     error = string.Empty;
                     _ = ClientCom.HandleXMLDocument(
@@ -383,7 +385,9 @@ namespace PririDex.Server.WebApi.Controllers
                 }
 
                 var error = string.Empty;
-                ClientCom.CheckToken(_iConfiguration, token, out error, out var userName, out _);
+                string userName = string.Empty;
+                int checkTokenUserId = 0;
+                ClientCom.CheckToken(_iConfiguration, token, ref error, ref userName, ref checkTokenUserId);
                 if (!string.IsNullOrWhiteSpace(error))
                 {
                     result.ErrorMessage = error;
@@ -478,7 +482,9 @@ namespace PririDex.Server.WebApi.Controllers
             try
             {
                 var error = string.Empty;
-                ClientCom.CheckToken(_iConfiguration, token, out error, out _, out var nObjectId);
+                string checkTokenUser = string.Empty;
+                int nObjectId = 0;
+                ClientCom.CheckToken(_iConfiguration, token, ref error, ref checkTokenUser, ref nObjectId);
                 if (!string.IsNullOrWhiteSpace(error))
                 {
                     return BadRequest(error);
@@ -505,7 +511,9 @@ namespace PririDex.Server.WebApi.Controllers
             try
             {
                 var error = string.Empty;
-                ClientCom.CheckToken(_iConfiguration, token, out error, out _, out var nObjectId);
+                string checkTokenUser = string.Empty;
+                int nObjectId = 0;
+                ClientCom.CheckToken(_iConfiguration, token, ref error, ref checkTokenUser, ref nObjectId);
                 if (!string.IsNullOrWhiteSpace(error))
                 {
                     return BadRequest(error);
@@ -534,7 +542,9 @@ namespace PririDex.Server.WebApi.Controllers
             try
             {
                 var error = string.Empty;
-                ClientCom.CheckToken(_iConfiguration, token, out error, out _, out var nObjectId);
+                string checkTokenUser = string.Empty;
+                int nObjectId = 0;
+                ClientCom.CheckToken(_iConfiguration, token, ref error, ref checkTokenUser, ref nObjectId);
                 if (!string.IsNullOrWhiteSpace(error))
                 {
                     return BadRequest(error);
@@ -614,7 +624,7 @@ namespace PririDex.Server.WebApi.Controllers
             try
             {
                 var error = string.Empty;
-                if (!ClientCom.CheckToken(_iConfiguration, token.Token ?? string.Empty, out error))
+                if (!ClientCom.CheckToken(_iConfiguration, token.Token ?? string.Empty, ref error))
                 {
                     return BadRequest(error);
                 }

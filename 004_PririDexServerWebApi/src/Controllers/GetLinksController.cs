@@ -42,7 +42,7 @@ namespace PririDex.Server.WebApi.Controllers
       {
         string err = string.Empty;
         string inlineDocument = string.Empty;
-        ClientCom.CheckToken(this.configuration, token, out err);
+        ClientCom.CheckToken(this.configuration, token, ref err);
         if (!string.IsNullOrWhiteSpace(err)) return BadRequest(err);
 
         // Prüfen ob der Datenbankpfad konfiguriert ist

@@ -44,7 +44,7 @@ namespace PririDex.Server.WebApi.Controllers
         string login = "";
         // This overload also yields the login, which drives the group query, the process user and
         // the row selection below.
-        ClientCom.CheckToken(configuration, token, out err, out login);
+        ClientCom.CheckToken(configuration, token, ref err, ref login);
         if (!string.IsNullOrWhiteSpace(err)) return BadRequest(err);
 
         string executable = PririDexServiceCore.GetServiceExe(configuration);

@@ -43,7 +43,7 @@ namespace PririDex.Server.WebApi.Controllers
         });
 
       string checkTokenError = string.Empty;
-      ClientCom.CheckToken(_configuration, request.Token, out checkTokenError);
+      ClientCom.CheckToken(_configuration, request.Token, ref checkTokenError);
 
       if (!string.IsNullOrWhiteSpace(checkTokenError))
         return Unauthorized(new LocateGridRowResponse

@@ -628,10 +628,10 @@ namespace PririDex.Server.WebApi.Controllers
 				string json = JsonSerializer.Serialize(request, options);
 				json = Convert.ToBase64String(Encoding.UTF8.GetBytes(json));
 
-				payload.Append(HelpFunctions.XmlEscape(json));
+				payload.Append(PririDex.Common.Objects.HelpFunctions.XmlEscape(json));
 				payload.Append("</FULLTEXTSEARCH>");
 
-				string returnResult = ClientCom.HandleXMLDocument(LogManager.GetLogger("HandleXMLDocument"), this.configuration, payload.ToString(), request.Token ?? "EMPTY", string.Empty, null, ref lastError);
+				string returnResult = ClientCom.HandleXMLDocument(LogManager.GetLogger("HandleXMLDocument"), this.configuration, payload.ToString(), request.Token ?? "EMPTY", string.Empty, hub: null, ref lastError);
 
 				if (returnResult == "</NOCLIENT>")
 				{
@@ -831,7 +831,7 @@ namespace PririDex.Server.WebApi.Controllers
 				var payload = new StringBuilder();
 				payload.Append("<?xml version=\"1.0\" encoding=\"iso-8859-1\" ?>");
 				payload.Append("<REGISTERVIEWNOTIFY>");
-				payload.Append(HelpFunctions.XmlEscape(json));
+				payload.Append(PririDex.Common.Objects.HelpFunctions.XmlEscape(json));
 				payload.Append("</REGISTERVIEWNOTIFY>");
 
 				string registerError = string.Empty;
@@ -1013,10 +1013,10 @@ namespace PririDex.Server.WebApi.Controllers
 					string json = JsonSerializer.Serialize(openViewAdvancedJsonRequest, options);
 					json = Convert.ToBase64String(Encoding.UTF8.GetBytes(json));
 
-					payload.Append(HelpFunctions.XmlEscape(json));
+					payload.Append(PririDex.Common.Objects.HelpFunctions.XmlEscape(json));
 					payload.Append("</GETVIEWQUERYSQL>");
 
-					string returnResult = ClientCom.HandleXMLDocument(LogManager.GetLogger("HandleXMLDocument"), this.configuration, payload.ToString(), openViewAdvancedJsonRequest.Token, string.Empty, null, ref lastError);
+					string returnResult = ClientCom.HandleXMLDocument(LogManager.GetLogger("HandleXMLDocument"), this.configuration, payload.ToString(), openViewAdvancedJsonRequest.Token, string.Empty, hub: null, ref lastError);
 
 					if (returnResult == "</NOCLIENT>")
 					{
@@ -1303,10 +1303,10 @@ namespace PririDex.Server.WebApi.Controllers
 				string json = JsonSerializer.Serialize(openViewAdvancedJsonRequest, options);
 				json = Convert.ToBase64String(Encoding.UTF8.GetBytes(json));
 
-				payload.Append(HelpFunctions.XmlEscape(json));
+				payload.Append(PririDex.Common.Objects.HelpFunctions.XmlEscape(json));
 				payload.Append("</GETVIEWQUERYSQL>");
 
-				string returnResult = ClientCom.HandleXMLDocument(LogManager.GetLogger("HandleXMLDocument"), this.configuration, payload.ToString(), openViewAdvancedJsonRequest.Token, string.Empty, null, ref lastError);
+				string returnResult = ClientCom.HandleXMLDocument(LogManager.GetLogger("HandleXMLDocument"), this.configuration, payload.ToString(), openViewAdvancedJsonRequest.Token, string.Empty, hub: null, ref lastError);
 				
 				if (returnResult == "</NOCLIENT>")
 				{
@@ -1552,10 +1552,10 @@ namespace PririDex.Server.WebApi.Controllers
 					string strView = string.Empty;
 					strView = strView + @"<?xml version=""1.0"" encoding=""iso-8859-1"" ?>" + Environment.NewLine;
 					strView = strView + @"<View>" + Environment.NewLine;
-					strView = strView + @"<ViewName>" + HelpFunctions.XmlEscape(api) + @"</ViewName>" + Environment.NewLine;
+					strView = strView + @"<ViewName>" + PririDex.Common.Objects.HelpFunctions.XmlEscape(api) + @"</ViewName>" + Environment.NewLine;
 					if (dt > DateTime.MinValue)
 					{
-						strView = strView + @"<DatumAb>" + HelpFunctions.XmlEscape(dt.ToString("yyyy-MM-dd-HH-mm-ss")) + @"</DatumAb>" + Environment.NewLine;
+						strView = strView + @"<DatumAb>" + PririDex.Common.Objects.HelpFunctions.XmlEscape(dt.ToString("yyyy-MM-dd-HH-mm-ss")) + @"</DatumAb>" + Environment.NewLine;
 					}
 					else
 					{
@@ -1564,8 +1564,8 @@ namespace PririDex.Server.WebApi.Controllers
 
 					if (!string.IsNullOrWhiteSpace(classId) && !string.IsNullOrWhiteSpace(objectId))
 					{
-						strView = strView + @"<CLASS_ID>" + HelpFunctions.XmlEscape(classId) + @"</CLASS_ID>" + Environment.NewLine;
-						strView = strView + @"<OBJECT_ID>" + HelpFunctions.XmlEscape(objectId) + @"</OBJECT_ID>" + Environment.NewLine;
+						strView = strView + @"<CLASS_ID>" + PririDex.Common.Objects.HelpFunctions.XmlEscape(classId) + @"</CLASS_ID>" + Environment.NewLine;
+						strView = strView + @"<OBJECT_ID>" + PririDex.Common.Objects.HelpFunctions.XmlEscape(objectId) + @"</OBJECT_ID>" + Environment.NewLine;
 					}
 					else
 					{

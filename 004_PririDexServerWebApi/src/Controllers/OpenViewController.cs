@@ -43,7 +43,7 @@ namespace PririDex.Server.WebApi.Controllers
                 string documentFileUrl = string.Empty;
                 // The token is checked first so that no connection, file or process is touched for
                 // a rejected caller.
-                ClientCom.CheckToken(this.configuration, token, out sError);
+                ClientCom.CheckToken(this.configuration, token, ref sError);
                 if (!string.IsNullOrWhiteSpace(sError)) return BadRequest(sError);
                 string serviceExeName = PririDexServiceCore.GetServiceExe(this.configuration);
 
@@ -146,7 +146,7 @@ namespace PririDex.Server.WebApi.Controllers
                         sIfx = string.Join("_", viewName.Split(Path.GetInvalidFileNameChars())) + "_";
 
                         string sClientName = string.Empty;
-                        ClientCom.CheckToken(this.configuration, token, out sError, out sClientName);
+                        ClientCom.CheckToken(this.configuration, token, ref sError, ref sClientName);
                         if (string.IsNullOrWhiteSpace(sClientName))
                         {
                             sIfx += "IXVONIX_";
@@ -221,7 +221,7 @@ namespace PririDex.Server.WebApi.Controllers
                     if (System.IO.File.Exists(sFileNameResult) == false)
                     {
                         string sBenutzerName = string.Empty;
-                        ClientCom.CheckToken(this.configuration, token, out sError, out sBenutzerName);
+                        ClientCom.CheckToken(this.configuration, token, ref sError, ref sBenutzerName);
                         if (string.IsNullOrWhiteSpace(sBenutzerName))
                         {
                             sStartParameter += " /User=\"IXVONIX\" ";

@@ -45,7 +45,7 @@ namespace PririDex.Server.WebApi.Controllers
                 } 
                 string sUser = string.Empty;
                 int iLicenseUsed = 0;
-                ClientCom.CheckToken(this._configuration, settingsRequest.Token, out sError, out sUser, out iLicenseUsed);
+                ClientCom.CheckToken(this._configuration, settingsRequest.Token, ref sError, ref sUser, ref iLicenseUsed);
                 if (!string.IsNullOrWhiteSpace(sError))
                 {
                     result.ErrorMessage = sError;

@@ -173,14 +173,14 @@ namespace PririDex.Server.WebApi.Services
 				check.Append(PririDex.Common.Objects.HelpFunctions.XmlEscape(jsonData));
 				check.Append("</GETOPTIONS>");
 				var error = string.Empty;
-				var response = ClientCom.HandleXMLDocument(LogManager.GetLogger("HandleXMLDocument"), iConfiguration, check.ToString(), request.Token ?? "EMPTY", string.Empty, null, ref error);
+				var response = ClientCom.HandleXMLDocument(LogManager.GetLogger("HandleXMLDocument"), iConfiguration, check.ToString(), request.Token ?? "EMPTY", string.Empty, hub: null, ref error);
 
 				// On "</NOCLIENT>" the request is sent once more, with the " /DUMMY" start
 				// parameter and a 30 second timeout.
 				if(response == "</NOCLIENT>")
 				{
 					if (logger.IsErrorEnabled) logger.Error($"GetOptions No Client: {response}");
-					response = ClientCom.HandleXMLDocument(LogManager.GetLogger("HandleXMLDocument"), iConfiguration, check.ToString(), request.Token ?? "EMPTY", startParameter: " /DUMMY", "", "FALSE", ref error, forceTimeout: 30);
+					response = ClientCom.HandleXMLDocument(LogManager.GetLogger("HandleXMLDocument"), iConfiguration, check.ToString(), request.Token ?? "EMPTY", addArgs: " /DUMMY", "", "FALSE", ref error, maxTimeOutInSeconds: 30);
 				}
 
 				if (!string.IsNullOrEmpty(response))

@@ -570,7 +570,7 @@ namespace PririDex.Server.WebApi.Services
                 try
                 {
                     using var process = Process.Start(ClientCom.CreateClientCoreStartInfo(
-                        _config, appPath, arguments, capability: capability));
+                        _config, appPath, arguments, standbyCapability: capability));
                     if (process is null)
                     {
                         coordinator.CancelLaunch(capability);
@@ -1804,7 +1804,7 @@ namespace PririDex.Server.WebApi.Services
 
                     phase = "parse";
                     var parseStopwatch = Stopwatch.StartNew();
-                    var parsed = Views.ParsePossibleLinksResponse(strBody);
+                    var parsed = Views.ParsePossibleLinksResponse(strBody, !string.IsNullOrWhiteSpace(strUser));
                     var entries = new List<LinkedClass>();
                     // Links whose parent class is not in the candidate model are dropped before
                     // admission.

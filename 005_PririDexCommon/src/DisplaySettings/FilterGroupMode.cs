@@ -11,4 +11,7 @@ public enum FilterGroupMode
     /// Equals Filter | Grouping, so a check for Filter also matches it.
     /// </summary>
     FilerAndGrouping = 3,    // Filter und Grouping in der Baumansicht
+
+    // Names other callers use.
+    Group = Grouping,
 }

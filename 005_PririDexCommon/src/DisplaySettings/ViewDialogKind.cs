@@ -44,5 +44,11 @@ public enum ViewDialogSaveOutcome
     CommitFailed = FailedBeforeCommit,
     VersionConflict = Conflict,
     StaleState = Conflict,
-    Regressed,
+    Regressed = 5,
+    Failed = FailedBeforeCommit,
+    RequestRejected = FailedBeforeCommit,
+    InputRejected = ValidationFailed,
+    OptimisticConflict = Conflict,
+    Forbidden = 6,
+    InfrastructureFailed = 7,
 }

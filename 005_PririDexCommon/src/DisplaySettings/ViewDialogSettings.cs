@@ -82,7 +82,7 @@ public sealed class ViewDialogTreeLinkDelta
 public sealed class ViewDialogGridValues
 {
     public ViewDialogViewOptions ViewOptions { get; set; }
-    public List<GridViewColumn> Columns { get; set; } = new();
+    public List<Objects.GridViewColumn> Columns { get; set; } = new();
 }
 
 public sealed class ViewDialogTreeLoadValues

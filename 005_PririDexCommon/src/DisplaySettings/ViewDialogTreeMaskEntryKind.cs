@@ -9,5 +9,9 @@ public enum ViewDialogTreeMaskEntryKind
     /// <summary>
     /// Literal rows are echoed verbatim.
     /// </summary>
-    Literal
+    Literal,
+
+    // Names other callers use.
+    Spacer = Literal,
+    FieldReference = Field,
 }

@@ -19,5 +19,5 @@ public enum DroppedItemSource
 
     // Names other callers use.
     FilesFromFileDialog = Files,
-    WPFFilesAndFolders,
+    WPFFilesAndFolders = 4,
 }

@@ -44,6 +44,7 @@ using PririDex.Common.Splash;
 using PririDex.SharedComponents.Loading;
 using PririDex.ClientMaui.Components.SplashOverlay;
 using PririDex.ClientMaui.Logging;
+using PririDex.ClientMaui.Services;
 using System.Diagnostics;
 using System.Reflection;
 using Sentry.Maui;

@@ -143,6 +143,14 @@ namespace PririDex.Server.WebApi.Communication
             return command;
         }
 
+        /// <summary>A command on the transaction's connection that takes part in the transaction.</summary>
+        public static IDbCommand CreateCommand(this IDbTransaction transaction)
+        {
+            IDbCommand command = CreateCommand(transaction.Connection ?? throw new InvalidOperationException("The transaction has ended."), DefaultCommandTimeoutSeconds);
+            command.Transaction = transaction;
+            return command;
+        }
+
         /// <summary>A command for the SQL text on the connection, with the provider's marker rules applied when parameters are added through it.</summary>
         public static IDbCommand CreateCommandObject(IDbConnection connection, Provider provider, string sql)
         {

@@ -74,9 +74,9 @@ internal static partial class ViewDialogService
                 ViewSettingsRowOptions.ReadRow(
                     Command,
                     ViewSettingsRowOptions.ToRowViewName(capture.ResolutionRequest.ResponseViewName),
-                    userId,
+                    [userId,
                     capture.Owners.ViewSettingsOwnerId,
-                    capture.Owners.IxvonixOwnerId));
+                    capture.Owners.IxvonixOwnerId]));
             showName = new ViewDialogShowDisplayName
             {
                 Value = ResolveShowDisplayName(

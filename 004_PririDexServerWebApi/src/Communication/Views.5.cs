@@ -325,7 +325,7 @@ namespace PririDex.Server.WebApi.Communication
                                 ? CreateTotalItemCountCacheKey(viewSqlBuilds.SelectMany(viewSqlBuild => viewSqlBuild.SqlResults))
                                 : null;
                             useCachedViewTotalItemCount = canUseTotalItemCountCache &&
-                                TryUseCachedTotalItemCount(viewData, viewTotalItemCountCacheKey, out totalItemCount);
+                                TryUseCachedTotalItemCount(viewData, viewTotalItemCountCacheKey, ref totalItemCount);
 
                             // Running footer sums across all views. Each sub-view's SumQuery
                             // result is added to the total of the same column so far, e.g. 10 for
@@ -582,7 +582,7 @@ namespace PririDex.Server.WebApi.Communication
                             {
                                 viewTotalItemCountCacheKey = CreateTotalItemCountCacheKey(sqlResults);
                                 useCachedViewTotalItemCount = TryUseCachedTotalItemCount(viewData,
-                                    viewTotalItemCountCacheKey, out totalItemCount);
+                                    viewTotalItemCountCacheKey, ref totalItemCount);
                             }
 
                             if (sqlResults.Count > 0)

@@ -114,7 +114,7 @@ namespace PririDex.Server.WebApi.Controllers
 #pragma warning disable CS8600 // Die NULL-Verweisliteral- oder mögliche NULL-Werteigigenschaft wird in NULL-Werte konvertiert.
           // The view service returns XML with an optional error, Base64 SQL, result classes and an
           // inline document. The SQL it returns is then run on this server's own connection.
-          string client_out = ClientCom.HandleXMLDocument(log4net.LogManager.GetLogger("HandleXMLDocument"), this.configuration, client_inData, token, string.Empty, this._hubContext, out err);
+          string client_out = ClientCom.HandleXMLDocument(log4net.LogManager.GetLogger("HandleXMLDocument"), this.configuration, client_inData, token, string.Empty, this._hubContext, ref err);
 #pragma warning restore CS8600 // Die NULL-Verweisliteral- oder mögliche NULL-Werteigigenschaft wird in NULL-Werte konvertiert.
 
           if (!string.IsNullOrWhiteSpace(client_out))

@@ -21,6 +21,7 @@ using PririDex.Common.DisplaySettings;
 using PririDex.Common.Enum;
 using PririDex.Common.Helpers;
 using PririDex.Common.Objects;
+using GridViewColumn = PririDex.Common.Objects.GridViewColumn;
 using PririDex.Common.Objects.Seltavan;
 using PririDex.Common.Objects.Views;
 using PririDex.Common.Query;
@@ -841,7 +842,7 @@ namespace PririDex.Server.WebApi.Controllers
 					payload.ToString(),
 					openViewAdvancedJsonRequest.Token,
 					string.Empty,
-					null,
+					hub: null,
 					ref registerError);
 			}
 			catch (Exception ex)

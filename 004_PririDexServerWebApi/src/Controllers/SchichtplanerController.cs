@@ -87,7 +87,7 @@ namespace PririDex.Server.WebApi.Controllers
                 sb.ToString(),
                 request.Token ?? "EMPTY",
                 string.Empty,
-                null,
+                hub: null,
                 ref error
             );
 
@@ -194,7 +194,7 @@ namespace PririDex.Server.WebApi.Controllers
                 sb.ToString(),
                 request.Token ?? "EMPTY",
                 string.Empty,
-                null,
+                hub: null,
                 ref error
             );
 
@@ -287,7 +287,7 @@ namespace PririDex.Server.WebApi.Controllers
                 sb.ToString(),
                 request.Token ?? "EMPTY",
                 string.Empty,
-                null,
+                hub: null,
                 ref error
             );
 
@@ -380,7 +380,7 @@ namespace PririDex.Server.WebApi.Controllers
                 sb.ToString(),
                 request.Token ?? "EMPTY",
                 string.Empty,
-                null,
+                hub: null,
                 ref error
             );
 
@@ -478,7 +478,7 @@ namespace PririDex.Server.WebApi.Controllers
                 sb.ToString(),
                 request.Token ?? "EMPTY",
                 string.Empty,
-                null,
+                hub: null,
                 ref error
             );
 

@@ -66,7 +66,7 @@ namespace PririDex.Server.WebApi.Controllers
 
                 // Rights are loaded after the cheap checks, so requests for a disabled recycle bin
                 // never fetch them.
-                var rights = DatamodelService.GetClassRights(_configuration, request.Token ?? string.Empty, asyncCall: true);
+                var rights = DatamodelService.GetClassRights(_configuration, request.Token ?? string.Empty, liveGroups: true);
                 if (rights == null)
                 {
                     return Ok(response);
@@ -251,7 +251,7 @@ namespace PririDex.Server.WebApi.Controllers
             Class parentClass, Class childClass, LinkedClassCache linkedClassCache, ClassRightsResponse rights)
         {
             var linkView = linkedClassCache.FindLinkView(parentClass.Id, childClass.Id,
-                parentClass.SuperClassId, childClass.SuperClassId, asyncCall: false);
+                parentClass.SuperClassId, childClass.SuperClassId);
             if (linkView == null)
             {
                 return;

@@ -35,7 +35,6 @@ public abstract class SchedulerViewBase : ComponentBase
     [Parameter(CaptureUnmatchedValues = true)] public Dictionary<string, object> AdditionalAttributes { get; set; }
     [CascadingParameter] internal ISchedulerHost Scheduler { get; set; }
     [Parameter] public DateTime StartTime { get; set; } = DateTime.Today.AddHours(8);
-    [Parameter] public DateTime EndTime { get; set; } = DateTime.Today.AddHours(18);
     [Parameter] public DateTime WorkDayStart { get; set; }
     [Parameter] public DateTime WorkDayEnd { get; set; }
     [Parameter] public RenderFragment<SchedulerSlotTemplateContext> SlotTemplate { get; set; }
@@ -351,7 +350,8 @@ public class TelerikScheduler<TItem> : TelerikComponentBase, ISchedulerHost, ISc
         int days = view.Days;
         DateTime first = view.Kind == SchedulerView.Week ? Date.Date.AddDays(-(((int)Date.DayOfWeek + 6) % 7)) : Date.Date;
         var columns = ResourceColumns();
-        TimeSpan from = view.StartTime.TimeOfDay, to = view.EndTime.TimeOfDay <= from ? TimeSpan.FromDays(1) : view.EndTime.TimeOfDay;
+        // Hourly slots from the view's StartTime to the end of the day.
+        TimeSpan from = view.StartTime.TimeOfDay, to = TimeSpan.FromDays(1);
         TimeSpan step = TimeSpan.FromHours(1);
         b.OpenElement(0, "table");
         b.AddAttribute(1, "class", "k-scheduler-table");

@@ -110,6 +110,13 @@ namespace PririDex.Server.WebApi.Communication
 
         #region Connections, commands and parameters
 
+        /// <summary>Database and server (data source) the connection string connects to.</summary>
+        public static DbInfo GetDbInfo(string connectionString)
+        {
+            using IDbConnection connection = CreateConnection(connectionString);
+            return new DbInfo { Database = connection.Database, DataSource = ((DbConnection)connection).DataSource };
+        }
+
         /// <summary>Opens a connection for the connection string; its provider becomes the current one.</summary>
         public static IDbConnection CreateConnection(string connectionString)
         {

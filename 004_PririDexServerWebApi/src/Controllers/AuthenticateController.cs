@@ -30,6 +30,7 @@ using PririDex.Common.Helpers;
 namespace PririDex.Server.WebApi.Controllers
 {
     using Authentication = PririDex.Common.Objects.Authentication;
+    using Exception = System.Exception;
     [ApiController]
     [Route("/")]
     public class AuthenticateController : ControllerBase
@@ -114,7 +115,7 @@ namespace PririDex.Server.WebApi.Controllers
                     _seltavanResources.ViewCache.RemoveAllViewData(token);
                 }
 
-                ClientCom.HandleXMLDocument(LogManager.GetLogger("HandleXMLDocument"), _iConfiguration, m_xml, token ?? string.Empty, string.Empty, _hubContext, out error);
+                ClientCom.HandleXMLDocument(LogManager.GetLogger("HandleXMLDocument"), _iConfiguration, m_xml, token ?? string.Empty, string.Empty, _hubContext, ref error);
                 return Ok(token);
             }
             catch (Exception ex)
@@ -179,7 +180,7 @@ namespace PririDex.Server.WebApi.Controllers
 
                 m_xml += "</ChangePassword>";
 
-                var resultXml = ClientCom.HandleXMLDocument(LogManager.GetLogger("HandleXMLDocument"), _iConfiguration, m_xml, request.Token ?? string.Empty, string.Empty, _hubContext, out error);
+                var resultXml = ClientCom.HandleXMLDocument(LogManager.GetLogger("HandleXMLDocument"), _iConfiguration, m_xml, request.Token ?? string.Empty, string.Empty, _hubContext, ref error);
                 result.Response = new AuthenticationToken { Token = request.Token ?? string.Empty };
                 try
                 {
@@ -268,7 +269,7 @@ namespace PririDex.Server.WebApi.Controllers
 
                 if (conClient == null)
                 {
-                    if (DatabaseCom.GetUserNameAndPassword(_iConfiguration, token, out sInitUser, out sInitPassword))
+                    if (DatabaseCom.GetUserNameAndPassword(_iConfiguration, token, ref sInitUser, ref sInitPassword))
                     {
                         var nId = TokenHelper.ReadUserIdFromToken(token);
                         //Register token
@@ -355,7 +356,7 @@ namespace PririDex.Server.WebApi.Controllers
                         " /LOGSTARTUP /User=" + WindowsCommandLine.Quote(userName) + " /AUTO_LOGIN ",
                         string.Empty,
                         "FALSE",
-                        out error,
+                        ref error,
                         30);
                 }
 
@@ -561,7 +562,8 @@ namespace PririDex.Server.WebApi.Controllers
                 StringBuilder strReturn;
                 try
                 {
-                    strReturn = ConnectionManager.ReadJson(m_odbcConnection, provider, strSql, m_lstParams, out columns, out types, out _);
+                    Exception? readError = null;
+                    strReturn = ConnectionManager.ReadJson(m_odbcConnection, provider, strSql, m_lstParams, ref columns, ref types, ref readError);
                 }
                 catch (Exception exSql)
                 {

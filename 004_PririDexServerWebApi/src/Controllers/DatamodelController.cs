@@ -211,7 +211,7 @@ namespace PririDex.Server.WebApi.Controllers
                 requestDoc.Append("</PING>");
 
                 string xmlResp = ClientCom.HandleXMLDocument(log4net.LogManager.GetLogger("HandleXMLDocument"), _iConfiguration, requestDoc.ToString(),
-                    request.Token ?? "EMPTY", String.Empty, null, ref sMessage);
+                    request.Token ?? "EMPTY", String.Empty, hub: null, ref sMessage);
 
                 // "</NOCLIENT>" means no desktop client answered. The request is sent a second
                 // time through the overload with the extra arguments shown and 30 as its last
@@ -370,8 +370,8 @@ namespace PririDex.Server.WebApi.Controllers
                 {
                     var connType = ConnectionManager.GetProvider();
 
-                    Seltavan.Class? sClass = _seltavanResources.ClassManager.GetClassByClassName("Logeintrag");
-                    Seltavan.Class? aClass = _seltavanResources.ClassManager.GetClassByClassName("AuditTrail");
+                    PririDex.Common.Objects.Seltavan.Class? sClass = _seltavanResources.ClassManager.GetClassByClassName("Logeintrag");
+                    PririDex.Common.Objects.Seltavan.Class? aClass = _seltavanResources.ClassManager.GetClassByClassName("AuditTrail");
 
                     if (sClass == null)
                     {
@@ -460,8 +460,8 @@ namespace PririDex.Server.WebApi.Controllers
                 {
                     var connType = ConnectionManager.GetProvider();
 
-                    Seltavan.Class? sClass = _seltavanResources.ClassManager.GetClassByClassName("Logeintrag");
-                    Seltavan.Class? aClass = _seltavanResources.ClassManager.GetClassByClassName("AuditTrail");
+                    PririDex.Common.Objects.Seltavan.Class? sClass = _seltavanResources.ClassManager.GetClassByClassName("Logeintrag");
+                    PririDex.Common.Objects.Seltavan.Class? aClass = _seltavanResources.ClassManager.GetClassByClassName("AuditTrail");
 
                     if (sClass == null)
                     {
@@ -493,7 +493,7 @@ namespace PririDex.Server.WebApi.Controllers
                         requestDoc.Append("</PrepareAuditTrail>");
 
                         string xmlResp = ClientCom.HandleXMLDocument(log4net.LogManager.GetLogger("HandleXMLDocument"), _iConfiguration, requestDoc.ToString(),
-                            request.Token ?? "EMPTY", String.Empty, null, ref sMessage);
+                            request.Token ?? "EMPTY", String.Empty, hub: null, ref sMessage);
 
                         if (xmlResp == "</NOCLIENT>")
                         {
@@ -714,7 +714,7 @@ namespace PririDex.Server.WebApi.Controllers
                 requestDoc.Append("</SETOPTIONS>");
 
                 string xmlResp = ClientCom.HandleXMLDocument(log4net.LogManager.GetLogger("HandleXMLDocument"), _iConfiguration, requestDoc.ToString(),
-                    request.Token ?? "EMPTY", String.Empty, null, ref sMessage);
+                    request.Token ?? "EMPTY", String.Empty, hub: null, ref sMessage);
 
                 if (xmlResp == "</NOCLIENT>")
                 {
@@ -805,9 +805,9 @@ namespace PririDex.Server.WebApi.Controllers
                         && int.TryParse(values[1], out objectId))
                     {
 
-                        Seltavan.Class? cl = _seltavanResources.ClassManager.GetClass(classId);
+                        PririDex.Common.Objects.Seltavan.Class? cl = _seltavanResources.ClassManager.GetClass(classId);
 
-                        Seltavan.Class? sClass = null;
+                        PririDex.Common.Objects.Seltavan.Class? sClass = null;
                         if (cl != null && _seltavanResources.ClassManager.HasColumn(cl, "GO_GEO_LON") && _seltavanResources.ClassManager.HasColumn(cl, "GO_GEO_LAT"))
                         {
 
@@ -1278,7 +1278,7 @@ namespace PririDex.Server.WebApi.Controllers
                         }
                         // A filtered copy is built, so the cached card held by PcManager keeps all
                         // its groups.
-                        response = response!.CloneWithoutGroupNames(groupIds);
+                        response = response!.CloneWithoutGroupNames(groupIds.ToHashSet());
                         response.GroupsRemoved = true;
                         result.Response = response;
                         groupsSuffix = PririDex.Common.Objects.ProfileCard.ProfileCard.BuildGroupVersionSuffix(groupIds);

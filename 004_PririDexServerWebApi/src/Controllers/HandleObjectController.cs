@@ -100,7 +100,7 @@ namespace PririDex.Server.WebApi.Controllers
                     xml.ToString(),
                     request.Token ?? "EMPTY",
                     string.Empty,
-                    null,
+                    hub: null,
                     ref error);
                 if (xmlResult == "</NOCLIENT>")
                 {
@@ -183,7 +183,7 @@ namespace PririDex.Server.WebApi.Controllers
                     xml.ToString(),
                     request.Token ?? "EMPTY",
                     string.Empty,
-                    null,
+                    hub: null,
                     ref error);
                 if (xmlResult == "</NOCLIENT>")
                 {

@@ -31,7 +31,7 @@ namespace PririDex.Server.WebApi.Controllers
                     return BadRequest(sError);
                 }
 
-                Seltavan.Class? cls = _seltavanResources.ClassManager.GetClass(796);
+                PririDex.Common.Objects.Seltavan.Class? cls = _seltavanResources.ClassManager.GetClass(796);
                 if (cls == null)
                 {
                     return BadRequest("Die Klasse Einzelmaßnahme wurde nicht gefunden.");

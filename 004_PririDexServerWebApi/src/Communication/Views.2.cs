@@ -550,7 +550,7 @@ namespace PririDex.Server.WebApi.Communication
                 }
             }
 
-            return hasCountQuery ? HelpFunctions.CalculateSha256Hash(identity.ToString()) : null;
+            return hasCountQuery ? PririDex.Server.WebApi.Services.HelpFunctions.CalculateSha256Hash(identity.ToString()) : null;
         }
 
         private static void AppendCacheIdentityPart(StringBuilder identity, string value)

@@ -158,7 +158,7 @@ namespace PririDex.Server.WebApi.Controllers
             var templateText = Encoding.UTF8.GetString(templateBytes);
             string failureReason = null;
             TemplateInspection inspection;
-            if (!TemplateValidator.IsValid(_templateKind, templateText, ref failureReason))
+            if (!TemplateValidator.IsValid(_templateKind, templateText, out failureReason))
             {
                 inspection = TemplateInspection.Invalid(templatePath, templateLength, contentHash, failureReason);
             }

@@ -488,7 +488,7 @@ internal static partial class ViewDialogService
       int rootClassId = -1;
       try
       {
-        _ = Views.ParseXmlStructure(
+        Views.ParseXmlStructure(
             DecodeViewQuery(reader.IsDBNull(0) ? null : reader.GetValue(0)),
             resources,
             ref rootClassId);

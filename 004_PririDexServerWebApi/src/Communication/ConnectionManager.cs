@@ -110,6 +110,13 @@ namespace PririDex.Server.WebApi.Communication
 
         #region Connections, commands and parameters
 
+        /// <summary>Database and server (data source) the connection string connects to.</summary>
+        public static DbInfo GetDbInfo(string connectionString)
+        {
+            using IDbConnection connection = CreateConnection(connectionString);
+            return new DbInfo { Database = connection.Database, DataSource = ((DbConnection)connection).DataSource };
+        }
+
         /// <summary>Opens a connection for the connection string; its provider becomes the current one.</summary>
         public static IDbConnection CreateConnection(string connectionString)
         {
@@ -140,6 +147,14 @@ namespace PririDex.Server.WebApi.Communication
         {
             IDbCommand command = connection.CreateCommand();
             command.CommandTimeout = commandTimeoutSeconds;
+            return command;
+        }
+
+        /// <summary>A command on the transaction's connection that takes part in the transaction.</summary>
+        public static IDbCommand CreateCommand(this IDbTransaction transaction)
+        {
+            IDbCommand command = CreateCommand(transaction.Connection ?? throw new InvalidOperationException("The transaction has ended."), DefaultCommandTimeoutSeconds);
+            command.Transaction = transaction;
             return command;
         }
 
@@ -346,7 +361,7 @@ namespace PririDex.Server.WebApi.Communication
         }
 
         /// <summary>Reads the rows on a new connection; a failure is returned in <see cref="DataResult.Exception"/>.</summary>
-        public static DataResult ReadDictionary(string? connectionString, string sql, IEnumerable? parameters = null)
+        public static DataResult ReadDictionary(string? connectionString, string sql, List<IDataParameter>? parameters = null)
         {
             var result = new DataResult();
             try
@@ -366,7 +381,7 @@ namespace PririDex.Server.WebApi.Communication
         }
 
         /// <summary>Reads the rows on a new connection; a failure is returned in <see cref="DataResult.Exception"/>.</summary>
-        public static async Task<DataResult> ReadDictionaryAsync(string? connectionString, string sql, IEnumerable? parameters = null, int? commandTimeoutSeconds = null, CancellationToken cancellationToken = default)
+        public static async Task<DataResult> ReadDictionaryAsync(string? connectionString, string sql, List<IDataParameter>? parameters = null, int? commandTimeoutSeconds = null, CancellationToken cancellationToken = default)
         {
             var result = new DataResult();
             try

@@ -11,6 +11,7 @@ using PririDex.Common.DisplaySettings.Bridge;
 using PririDex.Common.Objects.Seltavan;
 using PririDex.Common.Requests;
 using PririDex.Infrastructure.ViewDialogs;
+using ViewDialogPreparedSourceCandidate = PririDex.Common.DisplaySettings.Bridge.ViewDialogPreparedSourceCandidate;
 using PririDex.Server.WebApi.Services;
 
 namespace PririDex.Server.WebApi.Communication;
@@ -73,9 +74,9 @@ internal static partial class ViewDialogService
                 ViewSettingsRowOptions.ReadRow(
                     Command,
                     ViewSettingsRowOptions.ToRowViewName(capture.ResolutionRequest.ResponseViewName),
-                    userId,
+                    [userId,
                     capture.Owners.ViewSettingsOwnerId,
-                    capture.Owners.IxvonixOwnerId));
+                    capture.Owners.IxvonixOwnerId]));
             showName = new ViewDialogShowDisplayName
             {
                 Value = ResolveShowDisplayName(

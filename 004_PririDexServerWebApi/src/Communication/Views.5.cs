@@ -19,6 +19,7 @@ using System.IdentityModel.Tokens.Jwt;
 using System.Linq;
 using System.Threading.Tasks;
 using Requests = PririDex.Common.Requests;
+using ViewData = PririDex.Common.Services.ViewCache.ViewData;
 using PririDex.Server.WebApi.Services;
 using PririDex.Common.Objects;
 using int32_t = System.Int32;
@@ -324,7 +325,7 @@ namespace PririDex.Server.WebApi.Communication
                                 ? CreateTotalItemCountCacheKey(viewSqlBuilds.SelectMany(viewSqlBuild => viewSqlBuild.SqlResults))
                                 : null;
                             useCachedViewTotalItemCount = canUseTotalItemCountCache &&
-                                TryUseCachedTotalItemCount(viewData, viewTotalItemCountCacheKey, out totalItemCount);
+                                TryUseCachedTotalItemCount(viewData, viewTotalItemCountCacheKey, ref totalItemCount);
 
                             // Running footer sums across all views. Each sub-view's SumQuery
                             // result is added to the total of the same column so far, e.g. 10 for
@@ -581,7 +582,7 @@ namespace PririDex.Server.WebApi.Communication
                             {
                                 viewTotalItemCountCacheKey = CreateTotalItemCountCacheKey(sqlResults);
                                 useCachedViewTotalItemCount = TryUseCachedTotalItemCount(viewData,
-                                    viewTotalItemCountCacheKey, out totalItemCount);
+                                    viewTotalItemCountCacheKey, ref totalItemCount);
                             }
 
                             if (sqlResults.Count > 0)

@@ -30,6 +30,7 @@ using PririDex.Common.Helpers;
 namespace PririDex.Server.WebApi.Controllers
 {
     using Authentication = PririDex.Common.Objects.Authentication;
+    using Exception = System.Exception;
     [ApiController]
     [Route("/")]
     public class AuthenticateController : ControllerBase
@@ -100,7 +101,7 @@ namespace PririDex.Server.WebApi.Controllers
             try
             {
                 var error = string.Empty;
-                ClientCom.CheckToken(_iConfiguration, token ?? string.Empty, out error);
+                ClientCom.CheckToken(_iConfiguration, token ?? string.Empty, ref error);
                 if (!string.IsNullOrWhiteSpace(error))
                 {
                     return Ok("INVALIDTOKEN");
@@ -114,7 +115,7 @@ namespace PririDex.Server.WebApi.Controllers
                     _seltavanResources.ViewCache.RemoveAllViewData(token);
                 }
 
-                ClientCom.HandleXMLDocument(LogManager.GetLogger("HandleXMLDocument"), _iConfiguration, m_xml, token ?? string.Empty, string.Empty, _hubContext, out error);
+                ClientCom.HandleXMLDocument(LogManager.GetLogger("HandleXMLDocument"), _iConfiguration, m_xml, token ?? string.Empty, string.Empty, _hubContext, ref error);
                 return Ok(token);
             }
             catch (Exception ex)
@@ -132,7 +133,7 @@ namespace PririDex.Server.WebApi.Controllers
             try
             {
                 var error = string.Empty;
-                ClientCom.CheckToken(_iConfiguration, request.Token ?? string.Empty, out error);
+                ClientCom.CheckToken(_iConfiguration, request.Token ?? string.Empty, ref error);
                 if (!string.IsNullOrWhiteSpace(error))
                 {
                     result.ErrorMessage = "Invalid Token.";
@@ -157,7 +158,7 @@ namespace PririDex.Server.WebApi.Controllers
             try
             {
                 var error = string.Empty;
-                ClientCom.CheckToken(_iConfiguration, request.Token ?? string.Empty, out error);
+                ClientCom.CheckToken(_iConfiguration, request.Token ?? string.Empty, ref error);
                 if (!string.IsNullOrWhiteSpace(error))
                 {
                     result.ErrorMessage = "Invalid Token.";
@@ -179,7 +180,7 @@ namespace PririDex.Server.WebApi.Controllers
 
                 m_xml += "</ChangePassword>";
 
-                var resultXml = ClientCom.HandleXMLDocument(LogManager.GetLogger("HandleXMLDocument"), _iConfiguration, m_xml, request.Token ?? string.Empty, string.Empty, _hubContext, out error);
+                var resultXml = ClientCom.HandleXMLDocument(LogManager.GetLogger("HandleXMLDocument"), _iConfiguration, m_xml, request.Token ?? string.Empty, string.Empty, _hubContext, ref error);
                 result.Response = new AuthenticationToken { Token = request.Token ?? string.Empty };
                 try
                 {
@@ -268,7 +269,7 @@ namespace PririDex.Server.WebApi.Controllers
 
                 if (conClient == null)
                 {
-                    if (DatabaseCom.GetUserNameAndPassword(_iConfiguration, token, out sInitUser, out sInitPassword))
+                    if (DatabaseCom.GetUserNameAndPassword(_iConfiguration, token, ref sInitUser, ref sInitPassword))
                     {
                         var nId = TokenHelper.ReadUserIdFromToken(token);
                         //Register token
@@ -326,7 +327,9 @@ namespace PririDex.Server.WebApi.Controllers
                 }
 
                 var error = string.Empty;
-                ClientCom.CheckToken(_iConfiguration, token, out error, out var userName, out _);
+                string userName = string.Empty;
+                int checkTokenUserId = 0;
+                ClientCom.CheckToken(_iConfiguration, token, ref error, ref userName, ref checkTokenUserId);
                 if (!string.IsNullOrWhiteSpace(error))
                 {
                     result.ErrorMessage = error;
@@ -342,7 +345,7 @@ namespace PririDex.Server.WebApi.Controllers
                     request.UserName = userName;
                     xmlXolp.Append("<?xml version=\"1.0\" encoding=\"iso-8859-1\" ?>");
                     xmlXolp.Append("<LOGSTARTUP>");
-                    xmlXolp.Append(HelpFunctions.XmlEscape(JsonSerializer.Serialize(request, new JsonSerializerOptions { WriteIndented = false, Converters = { new TypeConverter() } })));
+                    xmlXolp.Append(PririDex.Common.Objects.HelpFunctions.XmlEscape(JsonSerializer.Serialize(request, new JsonSerializerOptions { WriteIndented = false, Converters = { new TypeConverter() } })));
                     xmlXolp.Append("</LOGSTARTUP>");
                     error = string.Empty;
                     _ = ClientCom.HandleXMLDocument(
@@ -353,7 +356,7 @@ namespace PririDex.Server.WebApi.Controllers
                         " /LOGSTARTUP /User=" + WindowsCommandLine.Quote(userName) + " /AUTO_LOGIN ",
                         string.Empty,
                         "FALSE",
-                        out error,
+                        ref error,
                         30);
                 }
 
@@ -383,7 +386,9 @@ namespace PririDex.Server.WebApi.Controllers
                 }
 
                 var error = string.Empty;
-                ClientCom.CheckToken(_iConfiguration, token, out error, out var userName, out _);
+                string userName = string.Empty;
+                int checkTokenUserId = 0;
+                ClientCom.CheckToken(_iConfiguration, token, ref error, ref userName, ref checkTokenUserId);
                 if (!string.IsNullOrWhiteSpace(error))
                 {
                     result.ErrorMessage = error;
@@ -478,7 +483,9 @@ namespace PririDex.Server.WebApi.Controllers
             try
             {
                 var error = string.Empty;
-                ClientCom.CheckToken(_iConfiguration, token, out error, out _, out var nObjectId);
+                string checkTokenUser = string.Empty;
+                int nObjectId = 0;
+                ClientCom.CheckToken(_iConfiguration, token, ref error, ref checkTokenUser, ref nObjectId);
                 if (!string.IsNullOrWhiteSpace(error))
                 {
                     return BadRequest(error);
@@ -505,7 +512,9 @@ namespace PririDex.Server.WebApi.Controllers
             try
             {
                 var error = string.Empty;
-                ClientCom.CheckToken(_iConfiguration, token, out error, out _, out var nObjectId);
+                string checkTokenUser = string.Empty;
+                int nObjectId = 0;
+                ClientCom.CheckToken(_iConfiguration, token, ref error, ref checkTokenUser, ref nObjectId);
                 if (!string.IsNullOrWhiteSpace(error))
                 {
                     return BadRequest(error);
@@ -534,7 +543,9 @@ namespace PririDex.Server.WebApi.Controllers
             try
             {
                 var error = string.Empty;
-                ClientCom.CheckToken(_iConfiguration, token, out error, out _, out var nObjectId);
+                string checkTokenUser = string.Empty;
+                int nObjectId = 0;
+                ClientCom.CheckToken(_iConfiguration, token, ref error, ref checkTokenUser, ref nObjectId);
                 if (!string.IsNullOrWhiteSpace(error))
                 {
                     return BadRequest(error);
@@ -551,7 +562,8 @@ namespace PririDex.Server.WebApi.Controllers
                 StringBuilder strReturn;
                 try
                 {
-                    strReturn = ConnectionManager.ReadJson(m_odbcConnection, provider, strSql, m_lstParams, out columns, out types, out _);
+                    Exception? readError = null;
+                    strReturn = ConnectionManager.ReadJson(m_odbcConnection, provider, strSql, m_lstParams, ref columns, ref types, ref readError);
                 }
                 catch (Exception exSql)
                 {
@@ -614,7 +626,7 @@ namespace PririDex.Server.WebApi.Controllers
             try
             {
                 var error = string.Empty;
-                if (!ClientCom.CheckToken(_iConfiguration, token.Token ?? string.Empty, out error))
+                if (!ClientCom.CheckToken(_iConfiguration, token.Token ?? string.Empty, ref error))
                 {
                     return BadRequest(error);
                 }

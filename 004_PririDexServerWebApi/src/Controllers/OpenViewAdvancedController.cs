@@ -21,6 +21,7 @@ using PririDex.Common.DisplaySettings;
 using PririDex.Common.Enum;
 using PririDex.Common.Helpers;
 using PririDex.Common.Objects;
+using GridViewColumn = PririDex.Common.Objects.GridViewColumn;
 using PririDex.Common.Objects.Seltavan;
 using PririDex.Common.Objects.Views;
 using PririDex.Common.Query;
@@ -628,10 +629,10 @@ namespace PririDex.Server.WebApi.Controllers
 				string json = JsonSerializer.Serialize(request, options);
 				json = Convert.ToBase64String(Encoding.UTF8.GetBytes(json));
 
-				payload.Append(HelpFunctions.XmlEscape(json));
+				payload.Append(PririDex.Common.Objects.HelpFunctions.XmlEscape(json));
 				payload.Append("</FULLTEXTSEARCH>");
 
-				string returnResult = ClientCom.HandleXMLDocument(LogManager.GetLogger("HandleXMLDocument"), this.configuration, payload.ToString(), request.Token ?? "EMPTY", string.Empty, null, ref lastError);
+				string returnResult = ClientCom.HandleXMLDocument(LogManager.GetLogger("HandleXMLDocument"), this.configuration, payload.ToString(), request.Token ?? "EMPTY", string.Empty, hub: null, ref lastError);
 
 				if (returnResult == "</NOCLIENT>")
 				{
@@ -831,7 +832,7 @@ namespace PririDex.Server.WebApi.Controllers
 				var payload = new StringBuilder();
 				payload.Append("<?xml version=\"1.0\" encoding=\"iso-8859-1\" ?>");
 				payload.Append("<REGISTERVIEWNOTIFY>");
-				payload.Append(HelpFunctions.XmlEscape(json));
+				payload.Append(PririDex.Common.Objects.HelpFunctions.XmlEscape(json));
 				payload.Append("</REGISTERVIEWNOTIFY>");
 
 				string registerError = string.Empty;
@@ -841,7 +842,7 @@ namespace PririDex.Server.WebApi.Controllers
 					payload.ToString(),
 					openViewAdvancedJsonRequest.Token,
 					string.Empty,
-					null,
+					hub: null,
 					ref registerError);
 			}
 			catch (Exception ex)
@@ -1013,10 +1014,10 @@ namespace PririDex.Server.WebApi.Controllers
 					string json = JsonSerializer.Serialize(openViewAdvancedJsonRequest, options);
 					json = Convert.ToBase64String(Encoding.UTF8.GetBytes(json));
 
-					payload.Append(HelpFunctions.XmlEscape(json));
+					payload.Append(PririDex.Common.Objects.HelpFunctions.XmlEscape(json));
 					payload.Append("</GETVIEWQUERYSQL>");
 
-					string returnResult = ClientCom.HandleXMLDocument(LogManager.GetLogger("HandleXMLDocument"), this.configuration, payload.ToString(), openViewAdvancedJsonRequest.Token, string.Empty, null, ref lastError);
+					string returnResult = ClientCom.HandleXMLDocument(LogManager.GetLogger("HandleXMLDocument"), this.configuration, payload.ToString(), openViewAdvancedJsonRequest.Token, string.Empty, hub: null, ref lastError);
 
 					if (returnResult == "</NOCLIENT>")
 					{
@@ -1303,10 +1304,10 @@ namespace PririDex.Server.WebApi.Controllers
 				string json = JsonSerializer.Serialize(openViewAdvancedJsonRequest, options);
 				json = Convert.ToBase64String(Encoding.UTF8.GetBytes(json));
 
-				payload.Append(HelpFunctions.XmlEscape(json));
+				payload.Append(PririDex.Common.Objects.HelpFunctions.XmlEscape(json));
 				payload.Append("</GETVIEWQUERYSQL>");
 
-				string returnResult = ClientCom.HandleXMLDocument(LogManager.GetLogger("HandleXMLDocument"), this.configuration, payload.ToString(), openViewAdvancedJsonRequest.Token, string.Empty, null, ref lastError);
+				string returnResult = ClientCom.HandleXMLDocument(LogManager.GetLogger("HandleXMLDocument"), this.configuration, payload.ToString(), openViewAdvancedJsonRequest.Token, string.Empty, hub: null, ref lastError);
 				
 				if (returnResult == "</NOCLIENT>")
 				{
@@ -1552,10 +1553,10 @@ namespace PririDex.Server.WebApi.Controllers
 					string strView = string.Empty;
 					strView = strView + @"<?xml version=""1.0"" encoding=""iso-8859-1"" ?>" + Environment.NewLine;
 					strView = strView + @"<View>" + Environment.NewLine;
-					strView = strView + @"<ViewName>" + HelpFunctions.XmlEscape(api) + @"</ViewName>" + Environment.NewLine;
+					strView = strView + @"<ViewName>" + PririDex.Common.Objects.HelpFunctions.XmlEscape(api) + @"</ViewName>" + Environment.NewLine;
 					if (dt > DateTime.MinValue)
 					{
-						strView = strView + @"<DatumAb>" + HelpFunctions.XmlEscape(dt.ToString("yyyy-MM-dd-HH-mm-ss")) + @"</DatumAb>" + Environment.NewLine;
+						strView = strView + @"<DatumAb>" + PririDex.Common.Objects.HelpFunctions.XmlEscape(dt.ToString("yyyy-MM-dd-HH-mm-ss")) + @"</DatumAb>" + Environment.NewLine;
 					}
 					else
 					{
@@ -1564,8 +1565,8 @@ namespace PririDex.Server.WebApi.Controllers
 
 					if (!string.IsNullOrWhiteSpace(classId) && !string.IsNullOrWhiteSpace(objectId))
 					{
-						strView = strView + @"<CLASS_ID>" + HelpFunctions.XmlEscape(classId) + @"</CLASS_ID>" + Environment.NewLine;
-						strView = strView + @"<OBJECT_ID>" + HelpFunctions.XmlEscape(objectId) + @"</OBJECT_ID>" + Environment.NewLine;
+						strView = strView + @"<CLASS_ID>" + PririDex.Common.Objects.HelpFunctions.XmlEscape(classId) + @"</CLASS_ID>" + Environment.NewLine;
+						strView = strView + @"<OBJECT_ID>" + PririDex.Common.Objects.HelpFunctions.XmlEscape(objectId) + @"</OBJECT_ID>" + Environment.NewLine;
 					}
 					else
 					{

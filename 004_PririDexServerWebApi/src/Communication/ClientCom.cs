@@ -1557,7 +1557,7 @@ public class ClientCom
         // Only a directed link class in either direction between the two classes counts, and it
         // must carry CN_ALLOWED. If none is found, nothing is added.
         Class? class2 = (from c in first.LinkCombinations
-                         where c.ClassType == ClassType.DirectedLink && ((c.ParentClassId == first.Id && c.ChildClassId == second.Id) || (c.ParentClassId == second.Id && c.ChildClassId == first.Id))
+                         where c.ClassType == ClassType.Hierarchical && ((c.ParentClassId == first.Id && c.ChildClassId == second.Id) || (c.ParentClassId == second.Id && c.ChildClassId == first.Id))
                          select classManager.GetClass(c.LinkClassId)).FirstOrDefault((Class? c) => c != null && c.HasColumn("CN_ALLOWED"));
         if (class2 != null)
         {

@@ -49,11 +49,11 @@ namespace PririDex.Server.WebApi.Services
 			}
 			if (string.Equals(rowLogin, ViewSettingsUserName, StringComparison.OrdinalIgnoreCase))
 			{
-				return ParameterLayer.ViewSettings;
+				return ParameterLayer.ViewSettingsUser;
 			}
 			if (string.Equals(rowLogin, AdminUserName, StringComparison.OrdinalIgnoreCase))
 			{
-				return ParameterLayer.Admin;
+				return ParameterLayer.AdminUser;
 			}
 			// This throws for a login outside the three names in the U_Parameter query.
 			// DatabaseParameter's catch block then reports it as an exception instead of placing
@@ -1124,16 +1124,16 @@ namespace PririDex.Server.WebApi.Services
 								groupIdsOfClass.Add(ugObjectId);
 							}
 
-							var rows = RightType.None;
-							rows |= FlagFor(ht, "ALLOW_SELECT", RightType.Select);
-							rows |= FlagFor(ht, "ALLOW_UPDATE", RightType.Update);
-							rows |= FlagFor(ht, "ALLOW_DELETE", RightType.Delete);
+							var rows = RightType.NONE;
+							rows |= FlagFor(ht, "ALLOW_SELECT", RightType.SELECT);
+							rows |= FlagFor(ht, "ALLOW_UPDATE", RightType.UPDATE);
+							rows |= FlagFor(ht, "ALLOW_DELETE", RightType.DELETE);
 							rows |= FlagFor(ht, "ALLOW_INSERT", RightType.Insert);
-							rows |= FlagFor(ht, "ALLOW_VIEW", RightType.View);
-							rows |= FlagFor(ht, "ALLOW_SEARCH", RightType.Search);
-							rows |= FlagFor(ht, "ALLOW_DRAG", RightType.Drag);
-							rows |= FlagFor(ht, "ALLOW_PRINT", RightType.Print);
-							rows |= FlagFor(ht, "ALLOW_ORG", RightType.Organization);
+							rows |= FlagFor(ht, "ALLOW_VIEW", RightType.VIEW);
+							rows |= FlagFor(ht, "ALLOW_SEARCH", RightType.SEARCH);
+							rows |= FlagFor(ht, "ALLOW_DRAG", RightType.DRAG);
+							rows |= FlagFor(ht, "ALLOW_PRINT", RightType.PRINT);
+							rows |= FlagFor(ht, "ALLOW_ORG", RightType.ORGANIGRAMM);
 							if (rightsByClass.TryGetValue(classGroupClassId, out var combined))
 							{
 								// Rights from several rows of the same class are combined with OR.
@@ -1235,7 +1235,7 @@ namespace PririDex.Server.WebApi.Services
 			var value = row.ContainsKey(column) ? row[column] : null;
 			// Only an explicit "N" clears a right. A missing column, a null value or any other
 			// text grants the flag, so a row with no ALLOW_* columns grants every right listed.
-			return value != null && value.ToString() == "N" ? RightType.None : flag;
+			return value != null && value.ToString() == "N" ? RightType.NONE : flag;
 		}
 
 		/// <summary>

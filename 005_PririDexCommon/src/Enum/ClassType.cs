@@ -16,5 +16,7 @@ namespace PririDex.Common.Enum
         LINK2FORMS = Hierarchical,
         LinkClass = LINK,
         LinkingClass = LINK,
+        ASSOCIATION = LINK,
+        RELATION = LINK2FORMS,
     }
 }

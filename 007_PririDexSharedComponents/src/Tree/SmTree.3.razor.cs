@@ -43,7 +43,6 @@ using System.Threading;
 using static PririDex.SharedComponents.Grid.SmGrid;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
-using Search = PririDex.SharedComponents.Grid.Search;
 using PririDex.SharedComponents.DisplaySettings;
 using static System.Collections.Specialized.BitVector32;
 using System.Collections.Frozen;

@@ -5,6 +5,7 @@ using System.Drawing;
 using CommunityToolkit.Mvvm.ComponentModel;
 using PririDex.Common.Objects.ProfileCard;
 using PririDex.Common.Objects.Seltavan;
+using PririDex.Common.Objects.ProfileCard.Enum;
 
 namespace PririDex.SharedComponents.ProfileCard.Model;
 
@@ -32,7 +33,7 @@ public partial class ProfileCardControlModel : ObservableObject, IDisposable
     {
         _profileCardPage = profileCardPageModel;
         _control = profileCardControl;
-        if (_control.Type == PcControlType.DataGrid)
+        if (_control.Type == (int)ControlType.TableData)
         {
             _control.Width = (int)(_control.Width * 1.2);
             _control.Height = (int)(_control.Height * 1.2);

@@ -159,9 +159,9 @@ public partial class SmHyperLink : IDisposable
 
     private string GetClass()
     {
-        return $"{StyleId} " + (ControlModel.Control.TextAlign == TextAlign.Center
+        return $"{StyleId} " + (ControlModel.Control.TextAlign == (int)TextAlign.Center
             ? "centered-textbox"
-            : (ControlModel.Control.TextAlign == TextAlign.Right ? "right-textbox" : ""));
+            : (ControlModel.Control.TextAlign == (int)TextAlign.Right ? "right-textbox" : ""));
     }
 
     private async Task ColumnDroppedAsync(ColumnDroppedEventArgs args)

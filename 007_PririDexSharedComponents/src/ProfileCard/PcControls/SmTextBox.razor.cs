@@ -18,6 +18,7 @@ using PririDex.SharedComponents.Controls;
 using PririDex.SharedComponents.DisplaySettings;
 using PririDex.SharedComponents.Loading;
 using PririDex.SharedComponents.ProfileCard.Model;
+using PririDex.SharedComponents.ProfileCard.Settings;
 using PririDex.SharedComponents.Services;
 using Telerik.Blazor.Components;
 using Convert = System.Convert;

@@ -16,7 +16,11 @@ public enum AiChatViewIntent
 {
 	Denied,
 	Granted,
-	Ambiguous
+	Ambiguous,
+
+	// Names the intent policy uses.
+	Recognized = Granted,
+	Unclear = Ambiguous
 }
 
 internal interface IAiChatRowRestrictionSource

@@ -223,7 +223,7 @@ internal sealed partial class AiChatService : IAiChatService
     {
         try
         {
-            LlmClientConnection live = await this.clientResolver
+            LlmClientCandidate live = await this.clientResolver
                 .ResolveLiveForTokenAsync(token, cancellationToken)
                 .WaitAsync(cancellationToken)
                 .ConfigureAwait(false);

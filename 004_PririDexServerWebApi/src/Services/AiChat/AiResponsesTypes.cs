@@ -26,6 +26,15 @@ public sealed record AiResponsesResult(
 /// <summary>An HTTP failure from the Responses API, carrying status plus a normalized error body.</summary>
 public sealed class AiResponsesException : Exception
 {
+	public AiResponsesException(int statusCode, string? errorType, string? errorCode = null, TimeSpan? retryAfter = null, Exception? exception = null)
+		: base($"Responses API request failed ({statusCode}, {errorType}{(errorCode is null ? string.Empty : ", " + errorCode)}).", exception)
+	{
+		StatusCode = statusCode;
+		ErrorType = errorType;
+		ErrorCode = errorCode;
+		RetryAfter = retryAfter;
+	}
+
 	/// <summary>HTTP status code of the failed request, 0 for transport/timeout failures.</summary>
 	public int StatusCode { get; }
 

@@ -33,7 +33,7 @@ internal static class LlmTimeoutConfiguration
     private const double MaximumBridgeTimeoutSeconds = 3600d;
     private const double ResolveClassificationSlackSeconds = 1d;
 
-    internal static (double ProbeSeconds, double ResolveSeconds) GetClientResolutionTimeouts(
+    internal static (double ProbeSeconds, double TotalSeconds) GetClientResolutionTimeouts(
         IConfiguration configuration)
     {
         var probeSeconds = GetBoundedSeconds(

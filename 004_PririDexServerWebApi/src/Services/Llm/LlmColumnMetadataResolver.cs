@@ -8,7 +8,7 @@ internal static class LlmColumnMetadataResolver
     /// The leaf class's own columns are searched before inherited ones, so a column defined on the
     /// leaf shadows a same-named column from a superclass; matching is case-sensitive.
     /// </summary>
-    internal static (Class Class, ClassColumn Column)? Resolve(ClassManager classManager, Class leafClass, string columnName)
+    internal static (Class OwningClass, ClassColumn Column)? Resolve(ClassManager classManager, Class leafClass, string columnName)
     {
         foreach (var candidate in Enumerate(classManager, leafClass))
         {
@@ -21,7 +21,7 @@ internal static class LlmColumnMetadataResolver
         return null;
     }
 
-    internal static IEnumerable<(Class Class, ClassColumn Column)> Enumerate(ClassManager classManager, Class leafClass)
+    internal static IEnumerable<(Class OwningClass, ClassColumn Column)> Enumerate(ClassManager classManager, Class leafClass)
     {
         HashSet<int> seen = [];
         // The seen set stops the walk at a superclass cycle; a SuperClassId of 0 or less ends the

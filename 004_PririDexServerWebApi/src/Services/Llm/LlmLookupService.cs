@@ -1,3 +1,4 @@
+using PririDex.Common.Enum;
 using PririDex.Common.Objects.Seltavan;
 using PririDex.Common.Requests;
 
@@ -52,8 +53,8 @@ public sealed class LlmLookupService : ILlmLookupService
         if (column is null
             || !ClassRightsAuthorization.HasSelectRight(rights, column.Value.OwningClass.Id)
             || column.Value.Column.GetColumnType() != AttributeType.Lookup
-            || column.Value.Column.Type != SeltavanObjectColumnType.Ref
-            || column.Value.Column.RefType != SeltavanObjectRefType.LC)
+            || column.Value.Column.Type != (int)SSColumnType.Reference
+            || column.Value.Column.RefType != (int)SSRefType.LookupTable)
         {
             throw InvalidLookupColumn(selectedClass, columnName, rights);
         }
@@ -80,7 +81,7 @@ public sealed class LlmLookupService : ILlmLookupService
     {
         var validNames = LlmColumnMetadataResolver.Enumerate(_classManager, selectedClass)
             .Where(item => ClassRightsAuthorization.HasSelectRight(rights, item.OwningClass.Id))
-            .Where(item => item.Column.Type == SeltavanObjectColumnType.Ref && item.Column.RefType == SeltavanObjectRefType.LC && item.Column.GetColumnType() == AttributeType.Lookup)
+            .Where(item => item.Column.Type == (int)SSColumnType.Reference && item.Column.RefType == (int)SSRefType.LookupTable && item.Column.GetColumnType() == AttributeType.Lookup)
             .Select(item => item.Column.Name!)
             .Where(name => !string.IsNullOrWhiteSpace(name))
             .Distinct(StringComparer.OrdinalIgnoreCase)

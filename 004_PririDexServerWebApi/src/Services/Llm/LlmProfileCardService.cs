@@ -206,7 +206,7 @@ public sealed class LlmProfileCardService : ILlmProfileCardService
 			: LlmColumnMetadataResolver.Resolve(_classManager, selectedClass, control.ColumnName);
 		// Controls other than type 32 are hidden when their column cannot be resolved or its
 		// owning class is not readable.
-		if (control.Type != 32 && (resolved == null || !ClassRightsAuthorization.HasSelectRight(rights, resolved.Value.Clazz.Id)))
+		if (control.Type != 32 && (resolved == null || !ClassRightsAuthorization.HasSelectRight(rights, resolved.Value.OwningClass.Id)))
 			return null;
 
 		var column = resolved?.Column;

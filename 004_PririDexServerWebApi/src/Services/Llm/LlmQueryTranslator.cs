@@ -3,6 +3,7 @@ using System.Xml.Linq;
 using PririDex.Common.DisplaySettings;
 using PririDex.Common.Objects;
 using PririDex.Common.Objects.Seltavan;
+using GridViewColumn = PririDex.Common.Objects.GridViewColumn;
 
 namespace PririDex.Server.WebApi.Services.Llm;
 

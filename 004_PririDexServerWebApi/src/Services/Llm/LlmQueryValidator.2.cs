@@ -623,10 +623,10 @@ public sealed partial class LlmQueryValidator : ILlmQueryValidator {
                                                   bool caseSensitive,
                                                   object typedValue = null) =>
         new(IsGroup: false,
-            IsNotGroup: false,
+            IsAny: false,
             Children: [],
             Column: column,
-            LegacyOperator: legacyOperator,
+            Operator: legacyOperator,
             EncodedValue: encodedValue,
             CaseSensitive: caseSensitive,
             TypedValue: typedValue);

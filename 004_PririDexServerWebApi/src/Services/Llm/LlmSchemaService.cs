@@ -232,7 +232,7 @@ public sealed class LlmSchemaService : ILlmSchemaService
         // later owner with the same name is allowed.
         return LlmColumnMetadataResolver.Enumerate(_classManager, item)
             .DistinctBy(metadata => metadata.Column.Name, StringComparer.Ordinal)
-            .Where(metadata => ClassRightsAuthorization.HasSelectRight(rights, metadata.Owner.Id))
+            .Where(metadata => ClassRightsAuthorization.HasSelectRight(rights, metadata.OwningClass.Id))
             .Where(metadata => IsDisplayableColumn(metadata.Column));
     }
 

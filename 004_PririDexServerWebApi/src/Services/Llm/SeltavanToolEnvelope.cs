@@ -33,7 +33,7 @@ namespace PririDex.Server.WebApi.Services.Llm
     /// check — and the per-turn click-stream emphasis quota — abstain on a data turn and only ever
     /// constrain a real navigation/selection.
     /// </summary>
-    public sealed record SeltavanToolViewOutcome(string Outcome, string Title);
+    public sealed record SeltavanToolViewOutcome(string Outcome, string? Title = null);
 
     /// <summary>
     /// Closed tool-result envelope. Tools always return this; exceptions never escape a tool.
@@ -44,6 +44,6 @@ namespace PririDex.Server.WebApi.Services.Llm
         JsonElement Payload,
         string? ErrorCode,
         string? ErrorMessage,
-        SeltavanToolEvidence Evidence,
+        SeltavanToolEvidence? Evidence = null,
         SeltavanToolViewOutcome? View = null);
 }

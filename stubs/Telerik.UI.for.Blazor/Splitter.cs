@@ -70,10 +70,11 @@ public class TelerikSplitter : TelerikComponentBase
 /// <summary>A pane of a splitter: fixed Size or the remaining space; a collapsible pane gets a toggle.</summary>
 public class SplitterPane : ComponentBase, IDisposable
 {
+    /// <summary>Parameters this stand-in does not use.</summary>
+    [Parameter(CaptureUnmatchedValues = true)] public Dictionary<string, object> AdditionalAttributes { get; set; }
     [CascadingParameter] internal TelerikSplitter Splitter { get; set; }
     [Parameter] public RenderFragment ChildContent { get; set; }
     [Parameter] public string Size { get; set; }
-    [Parameter] public EventCallback<string> SizeChanged { get; set; }
     [Parameter] public string Min { get; set; }
     [Parameter] public string Max { get; set; }
     [Parameter] public bool Collapsible { get; set; }

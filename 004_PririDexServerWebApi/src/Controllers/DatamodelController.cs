@@ -587,7 +587,7 @@ namespace PririDex.Server.WebApi.Controllers
                 IDbConnection? connection = null;
                 try
                 {
-                    PririDex.Common.Enum.Provider connType = PririDex.Common.Enum.Provider.MSSQL;
+                    PririDex.Common.Enum.Provider connType = PririDex.Common.Enum.Provider.SQLSERVER;
                     connection = ConnectionManager.CreateConnection(_iConfiguration.GetValue<string>("SeltavanConfiguration:ConnectionString") ?? "");
                     connType = ConnectionManager.GetProvider();
 
@@ -647,7 +647,7 @@ namespace PririDex.Server.WebApi.Controllers
             return Ok(result);
         }
 
-        internal static string? BuildTreeIndexUpdateSql(System.Collections.Generic.IEnumerable<Seltavan.Class> classes, string? table, string? column)
+        internal static string? BuildTreeIndexUpdateSql(System.Collections.Generic.IEnumerable<PririDex.Common.Objects.Seltavan.Class> classes, string? table, string? column)
         {
             // Only the tree-order column is accepted. Any other column name, or a missing table,
             // returns null before the class list is searched, so this method can never build an
@@ -786,7 +786,7 @@ namespace PririDex.Server.WebApi.Controllers
             IDbConnection? con = null;
             try
             {
-                PririDex.Common.Enum.Provider cType = PririDex.Common.Enum.Provider.MSSQL;
+                PririDex.Common.Enum.Provider cType = PririDex.Common.Enum.Provider.SQLSERVER;
 
                 LonLatResponse response = new LonLatResponse();
                 response.LatLngList = new List<LatLng>();

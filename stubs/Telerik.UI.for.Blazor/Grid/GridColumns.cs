@@ -15,10 +15,12 @@ internal interface IGridHost
 }
 
 /// <summary>The row a command button is drawn in.</summary>
-internal sealed record GridRowContext(object Item);
+internal sealed record GridRowContext(object Item, IGridHost Grid);
 
 public abstract class GridColumnBase : ComponentBase, IDisposable
 {
+    /// <summary>Parameters this stand-in does not use.</summary>
+    [Parameter(CaptureUnmatchedValues = true)] public Dictionary<string, object> AdditionalAttributes { get; set; }
     [CascadingParameter] internal IGridHost Grid { get; set; }
     [Parameter] public string Id { get; set; }
     [Parameter] public string Title { get; set; }
@@ -28,9 +30,7 @@ public abstract class GridColumnBase : ComponentBase, IDisposable
     [Parameter] public bool Locked { get; set; }
     [Parameter] public bool Sortable { get; set; } = true;
     [Parameter] public bool Filterable { get; set; } = true;
-    [Parameter] public bool Groupable { get; set; } = true;
     [Parameter] public bool Resizable { get; set; } = true;
-    [Parameter] public bool Reorderable { get; set; } = true;
     [Parameter] public RenderFragment HeaderTemplate { get; set; }
 
     string _signature;
@@ -99,7 +99,8 @@ public class GridCommandColumn : GridColumnBase
 /// command raises OnClick.</summary>
 public class GridCommandButton : ComponentBase
 {
-    [CascadingParameter] internal IGridHost Grid { get; set; }
+    /// <summary>Parameters this stand-in does not use.</summary>
+    [Parameter(CaptureUnmatchedValues = true)] public Dictionary<string, object> AdditionalAttributes { get; set; }
     [CascadingParameter] internal GridRowContext Row { get; set; }
     [Parameter] public string Command { get; set; }
     [Parameter] public object Icon { get; set; }
@@ -119,7 +120,7 @@ public class GridCommandButton : ComponentBase
         b.AddAttribute(2, "class", ("k-button k-grid-" + Command?.ToLowerInvariant() + " " + Class).Trim());
         b.AddAttribute(3, "title", Title);
         b.AddAttribute(4, "disabled", !Enabled);
-        b.AddAttribute(5, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Grid?.CommandAsync(this, Row.Item) ?? Task.CompletedTask));
+        b.AddAttribute(5, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Row.Grid.CommandAsync(this, Row.Item)));
         b.AddEventStopPropagationAttribute(6, "onclick", true);
         b.OpenRegion(7);
         IconRenderer.Render(b, Icon);
@@ -133,4 +134,19 @@ public class GridCommandButton : ComponentBase
 public class GridValidationSettings : ComponentBase
 {
     [Parameter] public bool Enabled { get; set; } = true;
+}
+
+/// <summary>The base of a search box in a grid's tool bar: a text input with a Placeholder.
+/// Components deriving from it draw their own box.</summary>
+public class TableSearchBox : ComponentBase
+{
+    [Parameter] public string Placeholder { get; set; }
+
+    protected override void BuildRenderTree(RenderTreeBuilder b)
+    {
+        b.OpenElement(0, "input");
+        b.AddAttribute(1, "class", "k-input-inner k-searchbox");
+        b.AddAttribute(2, "placeholder", Placeholder);
+        b.CloseElement();
+    }
 }

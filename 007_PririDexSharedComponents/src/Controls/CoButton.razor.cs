@@ -193,7 +193,7 @@ public partial class CoButton
     {
         // _MainControl is only set after the first render. Before that, focusing does nothing and
         // returns a completed task.
-        return _MainControl?.FocusAsync() ?? Task.CompletedTask;
+        return _MainControl?.FocusAsync().AsTask() ?? Task.CompletedTask;
     }
 
     public void UpdateUi()

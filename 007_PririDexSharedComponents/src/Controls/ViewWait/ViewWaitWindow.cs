@@ -2,6 +2,7 @@ using System;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
+using Microsoft.JSInterop;
 using Telerik.Blazor.Components;
 using PririDex.Common.Helpers;
 using Telerik.SvgIcons;

@@ -75,7 +75,7 @@ public partial class ObjectLockWindow
             string fetchUrl = "HandleObject/GetObjectLock/" + _ClassId + "/" + _ObjectId + "?token=" +
                   HttpUtility.UrlEncode(StateProvider.GetTokenId());
 
-            FetchData<ObjectLockInformation> fetchData = new();
+            FetchData<ObjectLockInformation> fetchData = new(nameof(ObjectLockInformation));
             LockInformation = await fetchData.FetchDataObjectGet(fetchUrl, null, StateProvider.GetHttpClient());
 
             // No lock on the server means nothing to show. Ids are cleared and the window stays
@@ -106,7 +106,7 @@ public partial class ObjectLockWindow
         string fetchUrl = "HandleObject/GetObjectLock/" + _ClassId + "/" + _ObjectId + "?token=" +
                           HttpUtility.UrlEncode(StateProvider.GetTokenId());
 
-        FetchData<ObjectLockInformation> fetchData = new();
+        FetchData<ObjectLockInformation> fetchData = new(nameof(ObjectLockInformation));
         LockInformation = await fetchData.FetchDataObjectGet(fetchUrl, null, StateProvider.GetHttpClient());
 
         if (LockInformation != null)

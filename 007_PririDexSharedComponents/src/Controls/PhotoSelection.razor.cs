@@ -42,12 +42,13 @@ using Telerik.Blazor.Components;
 using Telerik.Blazor.Components.Editor;
 using Telerik.SvgIcons;
 using System.Web;
+using Exception = System.Exception;
 
 /// <summary>
 /// A Razor component that lets the user select or capture photos and files on request of the connected client
 /// and uploads them to the server.
 /// </summary>
-public partial class PhotoSelection : IAsyncDisposable
+public partial class PhotoSelection : ComponentBase, IAsyncDisposable
 {
     /// <summary>
     /// File select record

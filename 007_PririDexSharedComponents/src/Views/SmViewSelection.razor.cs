@@ -294,7 +294,7 @@ namespace PririDex.SharedComponents.Views
             {
                 if (result.Views != null)
                 {
-                    _views.AddRange(result.Views);
+                    foreach (View view in result.Views) _views.Add(view);
                     // InvokeAsync routes the re-render through the renderer's context because this
                     // method may be called from outside a render event.
                     await InvokeAsync(StateHasChanged);

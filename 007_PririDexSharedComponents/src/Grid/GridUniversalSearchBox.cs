@@ -13,6 +13,7 @@ using PririDex.SharedComponents.Application;
 using PririDex.SharedComponents.DisplaySettings;
 using PririDex.SharedComponents.Loading;
 using PririDex.SharedComponents.Services;
+using Telerik.Blazor.Components;
 
 namespace PririDex.SharedComponents.Grid;
 

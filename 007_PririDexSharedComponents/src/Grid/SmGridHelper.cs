@@ -1074,14 +1074,14 @@ public abstract class SmGridHelper
 		string originalViewName = GetCanonicalSettingsResponseViewName(viewName, mobile: false);
 		string canonicalViewName = GetCanonicalSettingsResponseViewName(viewName, isMobile);
 		XmlNodeList? nodelist = xmlDoc.DocumentElement?.SelectNodes(
-			$"/Views/View[@Viewname={HelpFunctions.XPathLiteral(canonicalViewName)}]/GridViewSettings");
+			$"/Views/View[@Viewname={PririDex.Common.Objects.HelpFunctions.XPathLiteral(canonicalViewName)}]/GridViewSettings");
 
 		// On mobile, fall back to the original view node when the mobile node
 		// has no GridViewSettings yet.
 		if (isMobile && (nodelist == null || nodelist.Count == 0))
 		{
 			nodelist = xmlDoc.DocumentElement?.SelectNodes(
-				$"/Views/View[@Viewname={HelpFunctions.XPathLiteral(originalViewName)}]/GridViewSettings");
+				$"/Views/View[@Viewname={PririDex.Common.Objects.HelpFunctions.XPathLiteral(originalViewName)}]/GridViewSettings");
 		}
 
 		if (nodelist == null || nodelist.Count <= 0)
@@ -1138,7 +1138,7 @@ public abstract class SmGridHelper
 			if (!string.IsNullOrEmpty(version))
 			{
 				XmlNodeList? viewSettings = xmlDoc.DocumentElement.SelectNodes(
-					$"/Views/View[@Viewname={HelpFunctions.XPathLiteral(viewName)}]/ViewSettings");
+					$"/Views/View[@Viewname={PririDex.Common.Objects.HelpFunctions.XPathLiteral(viewName)}]/ViewSettings");
 				if (viewSettings != null && viewSettings.Count > 0 && viewSettings[0] != null)
 				{
 					vsData = new ViewSettingsData
@@ -1179,7 +1179,7 @@ public abstract class SmGridHelper
 	{
 		// XPathLiteral quotes the name so apostrophes or quotes inside a view name cannot break
 		// the XPath.
-		XmlNodeList? nodelist = documentElement.SelectNodes($"/Views/View[@Viewname={HelpFunctions.XPathLiteral(viewName)}]");
+		XmlNodeList? nodelist = documentElement.SelectNodes($"/Views/View[@Viewname={PririDex.Common.Objects.HelpFunctions.XPathLiteral(viewName)}]");
 		string mobileViewName = $"{originalViewName} - Mobile";
 		// A second lookup under "<original> - Mobile" runs only when the canonical name differs
 		// from both forms, so an identical query is never repeated; the ref name is updated so the
@@ -1188,7 +1188,7 @@ public abstract class SmGridHelper
 			!string.Equals(viewName, originalViewName, StringComparison.Ordinal) &&
 			!string.Equals(viewName, mobileViewName, StringComparison.Ordinal))
 		{
-			nodelist = documentElement.SelectNodes($"/Views/View[@Viewname={HelpFunctions.XPathLiteral(mobileViewName)}]");
+			nodelist = documentElement.SelectNodes($"/Views/View[@Viewname={PririDex.Common.Objects.HelpFunctions.XPathLiteral(mobileViewName)}]");
 			if (nodelist != null && nodelist.Count > 0)
 			{
 				viewName = mobileViewName;

@@ -115,7 +115,7 @@ public sealed class ClassContextRetriever : IClassContextRetriever
                 inputXml,
                 userToken,
                 string.Empty,
-                null,
+                (string?)null,
                 ref callerError);
 
             // This marker triggers a second attempt through the other overload; callerError is

@@ -35,7 +35,6 @@ using ZXing.Common;
 using FilterOperator = Telerik.DataSource.FilterOperator;
 using SeltavanView = PririDex.SharedComponents.Api.Utils.SeltavanView;
 using Exception = System.Exception;
-using Column = Telerik.DataSource.Column;
 using ElementReference = Microsoft.AspNetCore.Components.ElementReference;
 using Enum = PririDex.Common.Enum;
 

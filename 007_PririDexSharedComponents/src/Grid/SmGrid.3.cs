@@ -22,7 +22,6 @@ using System.Diagnostics;
 using PririDex.Common.Objects.Seltavan;
 using PririDex.Common.Constants;
 using Microsoft.JSInterop;
-using static PririDex.Common.Objects.Seltavan.ClassObject;
 using System.Net.Sockets;
 using System.Net.Mail;
 using PririDex.SharedComponents.Icons;

@@ -15,7 +15,6 @@ using Telerik.DataSource;
 using Telerik.DataSource.Extensions;
 using GridViewColumn = PririDex.Common.Objects.GridViewColumn;
 using SeltavanView = PririDex.SharedComponents.Api.Utils.SeltavanView;
-using SortDirection = Telerik.Blazor.SortDirection;
 
 namespace PririDex.SharedComponents.Grid
 {

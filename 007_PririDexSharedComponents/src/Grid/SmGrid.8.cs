@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using ListSortDirection = Telerik.DataSource.ListSortDirection;
 using System.Dynamic;
 using System.Text.Json;
 using Microsoft.Extensions.Primitives;
@@ -22,7 +23,6 @@ using PririDex.SharedComponents.Api.Utils;
 using PririDex.SharedComponents.Core;
 using PririDex.SharedComponents.Controls;
 using PririDex.SharedComponents.DisplaySettings;
-using PririDex.SharedComponents.Tools;
 using PririDex.Infrastructure.Data;
 using Markdig;
 using GridViewColumn = PririDex.Common.Objects.GridViewColumn;

@@ -19,7 +19,6 @@ using Microsoft.AspNetCore.Components.Web;
 using Microsoft.AspNetCore.Components;
 using Telerik.Blazor;
 using Telerik.Blazor.Components;
-using ResizeEventArgs = Telerik.Blazor.Components.Common.Grid.Events.ResizeEventArgs;
 using PririDex.Common.Logging;
 using Sentry;
 using Telerik.DataSource;

@@ -1,3 +1,4 @@
+using Microsoft.Extensions.Configuration;
 using PririDex.Server.WebApi.Services.PasswordReset;
 
 namespace PririDex.Server.Tests;
@@ -60,5 +61,44 @@ public class PasswordResetTests
         clock.Now += PasswordResetCodeStore.CodeLifetime;
         Assert.False(store.IsCurrent(7, newer.Generation));
         Assert.Equal(PasswordResetRedeemResult.Expired, store.Verify(7, "004217", out _));
+    }
+}
+
+/// <summary>The reset's USERS lookup against PostgreSQL through ODBC, in a schema of its own.</summary>
+public class PasswordResetUserLookupTests
+{
+    private static readonly string Odbc = Environment.GetEnvironmentVariable("PRIRIX_TEST_ODBC")
+        ?? "Driver={PostgreSQL Unicode};Server=127.0.0.1;Port=5432;Database=pririx;Uid=pririx;Pwd=pririx;";
+
+    [Fact]
+    public async Task Lookup_ClassifiesOwnersByEmailAndExpiresPassword()
+    {
+        string schema = "pr_test_" + Guid.NewGuid().ToString("N")[..8];
+        await PririDex.Server.WebApi.Communication.ConnectionManager.ExecuteCommandAsync(Odbc,
+            "CREATE SCHEMA " + schema + "; CREATE TABLE " + schema + ".\"USERS\" (\"OBJECT_ID\" int, \"LOGIN\" varchar(40), \"USER_EMAIL\" varchar(80), \"USER_LOCKED\" int, \"USER_PASSWORD\" varchar(40)); " +
+            "INSERT INTO " + schema + ".\"USERS\" VALUES (1, 'anna', ' Anna@X.de ', 0, 'pw'), (2, 'bob', 'bob@x.de', 1, 'pw'), (3, 'c1', 'dup@x.de', NULL, 'pw'), (4, 'c2', 'DUP@x.de', NULL, 'pw')");
+        try
+        {
+            string scoped = Odbc + "ConnSettings=SET search_path TO " + schema + ";";
+            var configuration = new ConfigurationBuilder()
+                .AddInMemoryCollection(new Dictionary<string, string?> { ["SeltavanConfiguration:ConnectionString"] = scoped }).Build();
+            var lookup = new PasswordResetUserLookup(configuration);
+
+            PasswordResetLookupResult anna = await lookup.FindByEmailAsync("anna@x.de", CancellationToken.None);
+            Assert.Equal(PasswordResetLookupKind.Eligible, anna.Kind);
+            Assert.Equal((1, "anna"), (anna.User!.ObjectId, anna.User.Login));
+            Assert.Equal(PasswordResetLookupKind.Ineligible, (await lookup.FindByEmailAsync("bob@x.de", CancellationToken.None)).Kind);
+            Assert.Equal(PasswordResetLookupKind.Duplicate, (await lookup.FindByEmailAsync("dup@x.de", CancellationToken.None)).Kind);
+            Assert.Equal(PasswordResetLookupKind.None, (await lookup.FindByEmailAsync("nobody@x.de", CancellationToken.None)).Kind);
+
+            Assert.Equal(1, await lookup.ExpirePasswordAsync(1, CancellationToken.None));
+            Assert.Equal(0, await lookup.ExpirePasswordAsync(99, CancellationToken.None));
+            var left = await PririDex.Server.WebApi.Communication.ConnectionManager.ReadDictionaryAsync(scoped, "SELECT \"OBJECT_ID\" FROM \"USERS\" WHERE \"USER_PASSWORD\" IS NULL");
+            Assert.Equal(1, Convert.ToInt32(Assert.Single(left.Data!)["OBJECT_ID"]));
+        }
+        finally
+        {
+            await PririDex.Server.WebApi.Communication.ConnectionManager.ExecuteCommandAsync(Odbc, "DROP SCHEMA " + schema + " CASCADE");
+        }
     }
 }

@@ -27,6 +27,7 @@ using Telerik.Blazor.Components;
 using Telerik.DataSource;
 using Telerik.SvgIcons;
 using SeltavanView = PririDex.SharedComponents.Api.Utils.SeltavanView;
+using Exception = System.Exception;
 
 
 #pragma warning disable BL0007

@@ -174,7 +174,7 @@ namespace PririDex.SharedComponents.Grid
                                                                 // rule VALUE gets that rule's class. Hashing keeps
                                                                 // arbitrary values usable as CSS class names.
                                                                 value =
-                                                                    "COLOR" + HelpFunctions.CalculateSha256Hash(value) +
+                                                                    "COLOR" + PririDex.Common.Helpers.HelpFunctions.CalculateSha256Hash(value) +
                                                                     "C";
                                                                 // TryAdd keeps the first colour seen for a value;
                                                                 // later rules with the same VALUE, from any right or
@@ -230,7 +230,7 @@ namespace PririDex.SharedComponents.Grid
                 if (item.Keys.Contains("CND_CN_KKS_NUMMER") && item["CND_CN_KKS_NUMMER"] != null)
                 {
                     var cs = item["CND_CN_KKS_NUMMER"].ToString() ?? "";
-                    cs = "COLOR" + HelpFunctions.CalculateSha256Hash(cs) + "C";
+                    cs = "COLOR" + PririDex.Common.Helpers.HelpFunctions.CalculateSha256Hash(cs) + "C";
                     args.Class = cs;
                 }
 

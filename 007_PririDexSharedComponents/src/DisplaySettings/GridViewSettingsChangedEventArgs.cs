@@ -3,13 +3,10 @@
     using Microsoft.JSInterop;
     using MudBlazor;
     using PririDex.Common.DisplaySettings;
-    using PririDex.Common.Enums;
     using PririDex.Common.Models;
     using PririDex.Common.Objects;
-    using PririDex.Common.ProgramObjects;
     using PririDex.Common.Requests;
     using PririDex.Common.Settings;
-    using PririDex.Infrastructure.BaseComponents;
     using System.Runtime.CompilerServices;
 using GridViewColumn = PririDex.Common.Objects.GridViewColumn;
 

@@ -482,7 +482,7 @@ public sealed class OptionsDialogController
             model,
             Array.Empty<string>(),
             Array.Empty<string>(),
-            setDefaults: true);
+            reset: true);
 
         if (!IsCurrent(operation))
         {
@@ -566,7 +566,7 @@ public sealed class OptionsDialogController
             live,
             plan.ChangedKeys,
             plan.GetReplaceKeys(answer == DialogResult.Yes),
-            setDefaults: false);
+            reset: false);
 
         if (!IsCurrent(operation))
         {

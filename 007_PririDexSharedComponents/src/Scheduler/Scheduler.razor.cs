@@ -688,7 +688,7 @@ public class Scheduler : SeltavanComponentBase, IDragDropTarget
 
         // The Schichtplan range load starts here but is awaited later, so it overlaps with the
         // data fetch and the display-name lookup.
-        var schichtplanRequest = _schichtplanProvider.EnsureRangeAsync(StartDate, useCache: true);
+        var schichtplanRequest = _schichtplanProvider.EnsureRangeAsync(StartDate, forceRefresh: false);
 
         var fetchData = await dataCall.FetchDataDts();
         operation.ThrowIfStale();
@@ -1624,7 +1624,7 @@ public class Scheduler : SeltavanComponentBase, IDragDropTarget
                 if (_schichtplanProvider is null)
                     _schichtplanProvider = new SchichtplanDataProvider(StateProvider);
                 // The cache is bypassed here, while a full reload uses it.
-                await _schichtplanProvider.EnsureRangeAsync(targetStartDate, useCache: false);
+                await _schichtplanProvider.EnsureRangeAsync(targetStartDate, forceRefresh: true);
                 operation.ThrowIfStale();
                 ApplyResourceFilter();
                 SchedulerRef?.Rebind();

@@ -296,8 +296,8 @@ internal sealed class SchichtplanDataProvider
             var request = new PostData<SchichtplanDataResponse>(_stateProvider);
 
             var planResponse = await request.PostDataObject(
-                apiAddress: "Schichtplaner/GetPlanData",
-                httpclient: _stateProvider.GetHttpClient(),
+                url: "Schichtplaner/GetPlanData",
+                client: _stateProvider.GetHttpClient(),
                 new SchichtplanDataRequest
                 {
                     Token = _stateProvider.GetTokenId(),
@@ -352,8 +352,8 @@ internal sealed class SchichtplanDataProvider
     {
         var request = new PostData<SchichtplanSchichtartResponse>(_stateProvider);
         var response = await request.PostDataObject(
-            apiAddress: "Schichtplaner/GetSchichtarten",
-            httpclient: _stateProvider.GetHttpClient(),
+            url: "Schichtplaner/GetSchichtarten",
+            client: _stateProvider.GetHttpClient(),
             new SchichtplanSchichtartRequest
             {
                 Token = _stateProvider.GetTokenId(),
@@ -409,8 +409,8 @@ internal sealed class SchichtplanDataProvider
         {
             var request = new PostData<SchichtplanAbwResponse>(_stateProvider);
             var response = await request.PostDataObject(
-                apiAddress: "Schichtplaner/GetAbweichungenRange",
-                httpclient: _stateProvider.GetHttpClient(),
+                url: "Schichtplaner/GetAbweichungenRange",
+                client: _stateProvider.GetHttpClient(),
                 new SchichtplanAbwRangeRequest
                 {
                     Token = _stateProvider.GetTokenId(),

@@ -179,13 +179,13 @@ public partial class SmSchichtChangeDialog : SeltavanComponentBase
             }
 
             SchichtplanerTelemetry.CaptureFetchFailure(
-                step: "load_schichtarten",
+                operation: "load_schichtarten",
                 outcome: outcome,
                 errorMessage: errorMessage,
                 wrapperStatus: wrapperStatus,
                 httpStatus: httpStatus,
-                innerException: dataFetcher.GetLastException(),
-                targetDate: date,
+                lastException: dataFetcher.GetLastException(),
+                startDate: date, endDate: date,
                 userId: userId);
             // Null here means no usable reply and makes ShowAsync report a load failure; an empty
             // list means the server answered with no duty types.

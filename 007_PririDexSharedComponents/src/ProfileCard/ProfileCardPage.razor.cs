@@ -162,7 +162,7 @@ public partial class ProfileCardPage : ComponentBase, IAsyncDisposable
                 foreach (ProfileCardControlModel line in CardPage.BackgroundControls)
                 {
                     // Control types that are not listed in a switch are not drawn at all.
-                    switch (line.Control.Type)
+                    switch ((Common.Objects.ProfileCard.Enum.ControlType)line.Control.Type)
                     {
                     // Hintergrund Linie + Label
                     case Common.Objects.ProfileCard.Enum.ControlType.Other:
@@ -190,7 +190,7 @@ public partial class ProfileCardPage : ComponentBase, IAsyncDisposable
             { // Scope to avoid local variable collision in Razor compiler
                 foreach (ProfileCardControlModel line in CardPage.ValueControls)
                 {
-                    switch (line.Control.Type)
+                    switch ((Common.Objects.ProfileCard.Enum.ControlType)line.Control.Type)
                     {
                     case Common.Objects.ProfileCard.Enum.ControlType.TextBox:
                         __builder.OpenComponent<PririDex.SharedComponents.ProfileCard.PcControls.SmTextBox>(17);

@@ -444,7 +444,7 @@ namespace PririDex.SharedComponents.Tree
                 if (!_hasSelectedPath && _treeView != null)
                 {
                     _itemToExpand = found;
-                    await GetChildren(found, requestRebind: false, throwOnFailure: true);
+                    await GetChildren(found);
                     if (!IsCurrentTree(generation, controlId))
                     {
                         return;
@@ -851,8 +851,7 @@ namespace PririDex.SharedComponents.Tree
         }
         public Task DisplayTree(string baseView, string viewQuery = "", string runtimeGridViewKey = null)
         {
-            return StartDisplayAsync(new TreeDisplayRequest(baseView, viewQuery, null, null, null, false, LinkViewDirection.Outgoing, runtimeGridViewKey),
-                captureRestore: false);
+            return StartDisplayAsync(new TreeDisplayRequest(baseView, viewQuery, null, null, null, false, LinkViewDirection.Outgoing, runtimeGridViewKey));
         }
 
         public Task DisplayLinkTree(string baseView,
@@ -864,7 +863,7 @@ namespace PririDex.SharedComponents.Tree
                                    string runtimeGridViewKey = null)
         {
             return StartDisplayAsync(new TreeDisplayRequest(baseView, string.Empty, childClassId, parentClassId, parentObjectId,
-                showRecycled, direction, runtimeGridViewKey), captureRestore: false);
+                showRecycled, direction, runtimeGridViewKey));
         }
 
         /// <summary>
@@ -964,7 +963,7 @@ namespace PririDex.SharedComponents.Tree
                 if (next == null)
                 {
                     _itemToExpand = current;
-                    await GetChildren(current, requestRebind: false, throwOnFailure: true);
+                    await GetChildren(current);
                     // _itemToExpand is cleared only if no other request replaced it during the
                     // await.
                     if ((object)_itemToExpand == (object)current)

@@ -85,7 +85,7 @@ public partial class SmHyperLink : IDisposable
 
             // Upper casing is applied to the raw markup before parsing, so element names become
             // upper case too; "<C>" and "<URL>" are already upper case and still match.
-            if (!string.IsNullOrEmpty(returnValue) && ControlModel.Control.CharacterCasing == CharacterCasingEnum.Upper)
+            if (!string.IsNullOrEmpty(returnValue) && ControlModel.Control.CharacterCasing == (int)TextCase.Upper)
             {
                 returnValue = returnValue.ToUpper();
             }
@@ -132,7 +132,7 @@ public partial class SmHyperLink : IDisposable
             // displayed value always comes from ControlValueString.
             _text = value;
 
-            if (!string.IsNullOrEmpty(_text) && ControlModel.Control.CharacterCasing == CharacterCasingEnum.Upper)
+            if (!string.IsNullOrEmpty(_text) && ControlModel.Control.CharacterCasing == (int)TextCase.Upper)
             {
                 _text = _text.ToUpper();
             }

@@ -287,7 +287,7 @@ namespace PririDex.SharedComponents.ProfileCard.PcControls
             // unchanged, so the drop-down keeps its previous entries.
             if (data != null && data.Objects.Any() && this.ClassManager != null)
             {
-                var items = DataConverter.ConvertToLookupItems(await data.ConvertToDataTable(this.ClassManager), ClassManager);
+                var items = DataConverter.ConvertToLookupItems(await DataConverter.ConvertToDataTable(data, this.ClassManager), ClassManager);
                 for (int i = 0; i < items.Count; i++)
                 {
                     // SVG paths stay as they are and are drawn by SeltavanImage. Any other image is

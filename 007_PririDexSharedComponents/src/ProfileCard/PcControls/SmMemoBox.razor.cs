@@ -224,7 +224,7 @@ namespace PririDex.SharedComponents.ProfileCard.PcControls
 
             // A limit is applied only for SubObject controls with a positive result. Every other
             // case returns null, meaning no limit.
-            if (this.ControlModel.Control.Type == PcControlType.SubObject && result > 0)
+            if (this.ControlModel.Control.Type == (int)PcControlType.SubObject && result > 0)
                 return result;
 
             return null;

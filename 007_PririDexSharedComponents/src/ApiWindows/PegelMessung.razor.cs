@@ -139,11 +139,16 @@ public class PegelMessung : SeltavanComponentBase
                     __builder2.AddComponentParameter(37, "ValueExpression", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::System.Linq.Expressions.Expression<global::System.Func<string>>>(() => _messageCallBack.MemoText));
                     __builder2.CloseComponent();
                     __builder2.AddMarkupContent(38, "\r\n                    <br>\r\n                    ");
-                    __Blazor.PririDex.SharedComponents.ApiWindows.PegelMessung.TypeInference.CreateTelerikListBox_0(__builder2, 39, 40, ListBoxData, 41, "auto", 42, "100%", 43, (Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
+                    __builder2.OpenComponent<global::Telerik.Blazor.Components.TelerikListBox<PegelMessung.ListBoxModel>>(39);
+                    __builder2.AddComponentParameter(40, "Data", ListBoxData);
+                    __builder2.AddComponentParameter(41, "Height", "auto");
+                    __builder2.AddComponentParameter(42, "Width", "100%");
+                    __builder2.AddComponentParameter(43, "ListBoxToolBarSettings", (Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
                         __builder3.OpenComponent<global::Telerik.Blazor.Components.ListBoxToolBar>(44);
                         __builder3.CloseComponent();
                     }
-                    ), 45, (Microsoft.AspNetCore.Components.RenderFragment<PegelMessung.ListBoxModel>)((context) => (__builder3) => {
+                    ));
+                    __builder2.AddComponentParameter(45, "ItemTemplate", (Microsoft.AspNetCore.Components.RenderFragment<PegelMessung.ListBoxModel>)((context) => (__builder3) => {
                         __builder3.AddContent(46, context.Date);
                         __builder3.AddContent(47, " \t ");
                         __builder3.OpenElement(48, "strong");
@@ -151,6 +156,7 @@ public class PegelMessung : SeltavanComponentBase
                         __builder3.CloseElement();
                     }
                     ));
+                    __builder2.CloseComponent();
                     __builder2.AddMarkupContent(50, "\r\n                    <br>");
                     __builder2.CloseElement();
                 }

@@ -15,14 +15,12 @@ using global::PririDex.Infrastructure.Service;
 using global::PririDex.Common.Objects.Seltavan;
 using global::PririDex.Common.BaCop;
 using global::PririDex.Common.DisplaySettings;
-using global::PririDex.Common.SetupData;
 using global::PririDex.Common.Logging;
 using global::PririDex.Common.Icons;
 using global::PririDex.SharedComponents.Application;
 using global::PririDex.SharedComponents.DisplaySettings;
 using global::PririDex.SharedComponents.Loading;
 using global::PririDex.SharedComponents.Services;
-using global::PririDex.SharedComponents.Navigation;
 using global::PririDex.SharedComponents.ProfileCard.Settings;
 
 namespace PririDex.SharedComponents.Controls;
@@ -333,7 +331,7 @@ public class AddObjectWindow : SeltavanBaseWindow
                         {
                             if (_addObjectWindowMessage.ObjectNewKey != null)
                             {
-                                _ = await ProfileCard.ProfileCardModel.CreateObjectAsync(_addObjectWindowMessage.ObjectNewKey);
+                                await ProfileCard.ProfileCardModel.CreateObjectAsync(_addObjectWindowMessage.ObjectNewKey);
                             }
                         }
                     }
@@ -360,7 +358,7 @@ public class AddObjectWindow : SeltavanBaseWindow
         {
             try
             {
-                _ = await SeltavanClient.UnRegisterCallBackMethod("ShowAddObjectWindow" + _profileCardModel.CallBackId);
+                await SeltavanClient.UnRegisterCallBackMethod("ShowAddObjectWindow" + _profileCardModel.CallBackId);
             }
             catch { }
         }
@@ -417,7 +415,7 @@ public class AddObjectWindow : SeltavanBaseWindow
             {
                 try
                 {
-                    _ = await SeltavanClient.UnRegisterCallBackMethod("ShowAddObjectWindow" + _profileCardModel.CallBackId);
+                    await SeltavanClient.UnRegisterCallBackMethod("ShowAddObjectWindow" + _profileCardModel.CallBackId);
                 }
                 catch { }
             }
@@ -515,7 +513,7 @@ public class AddObjectWindow : SeltavanBaseWindow
                     var request = new CheckClassScriptRequest { ClassId = ProfileCard.ProfileCardModel.ClassId, EventTypes = new[] { "OnCreate", "AfterCreate" } };
                     var request_json = JsonSerializer.Serialize(request, options);
                     // Message an den Server schicken
-                    await BacopHelper.SendMessage(StateProvider, SeltavanClient, "CheckScriptMethods", request_json);
+                    await BacopHelper.SendMessage(StateProvider, SeltavanClient, "CheckScriptMethods", request_json, string.Empty);
                     #endregion
 
                     
@@ -533,7 +531,7 @@ public class AddObjectWindow : SeltavanBaseWindow
                     // Order: result to the server first, then hide, then notify the parent
                     // component.
                     this.IsVisible = false;
-                    await this.OnClose.InvokeAsync(PririDex.Common.Enum.DialogResult.Ok);
+                    await this.OnClose.InvokeAsync(PririDex.Common.Enum.DialogResult.Accept);
                 }
             }
         }

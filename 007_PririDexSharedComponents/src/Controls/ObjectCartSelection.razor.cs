@@ -105,7 +105,7 @@ namespace PririDex.SharedComponents.Controls
         private List<CartRowViewModel> _cartRows = new();
         private (string RequestId, Guid RowId, string ColumnName)? _pendingValueSelect;
         private ProfileCardModel _profileCardModel;
-        private Common.Infrastructure.ObjectCartSelectionWindowMessageRequest _cartSelectionMessage;
+        private Common.ObjectCartSelectionWindowMessageRequest _cartSelectionMessage;
         private ObjectCartGrid _cartGrid;
         private SeltavanView _currentView;
 
@@ -116,10 +116,10 @@ namespace PririDex.SharedComponents.Controls
         private string WindowTitle => !string.IsNullOrWhiteSpace(_cartSelectionMessage?.Title)
             ? _cartSelectionMessage.Title
             : GetViewName(_cartSelectionMessage?.ViewName);
-        private IReadOnlyList<Common.Infrastructure.CartEditColumnDefinition> CartEditColumns
-            => _cartSelectionMessage?.EditColumns ?? Array.Empty<Common.Infrastructure.CartEditColumnDefinition>();
-        private IReadOnlyList<Common.Infrastructure.CartDisplayColumn> CartDisplayColumns
-            => _cartSelectionMessage?.CartDisplayColumns ?? Array.Empty<Common.Infrastructure.CartDisplayColumn>();
+        private IReadOnlyList<Common.CartEditColumnDefinition> CartEditColumns
+            => (IReadOnlyList<Common.CartEditColumnDefinition>?)_cartSelectionMessage?.EditColumns ?? Array.Empty<Common.CartEditColumnDefinition>();
+        private IReadOnlyList<Common.CartDisplayColumn> CartDisplayColumns
+            => (IReadOnlyList<Common.CartDisplayColumn>?)_cartSelectionMessage?.CartDisplayColumns ?? Array.Empty<Common.CartDisplayColumn>();
 
         protected override void BuildRenderTree(RenderTreeBuilder builder)
         {
@@ -242,7 +242,7 @@ namespace PririDex.SharedComponents.Controls
                     pane.AddComponentParameter(97, "CartDisplayColumns", CartDisplayColumns);
                     pane.AddComponentParameter(98, "ValueSelectDisabled", _pendingValueSelect.HasValue);
                     pane.AddComponentParameter(99, "ValueSelectRequested",
-                        new Func<CartRowViewModel, Common.Infrastructure.CartEditColumnDefinition, Task>(SendValueSelectRequestAsync));
+                        new Func<CartRowViewModel, Common.CartEditColumnDefinition, Task>(SendValueSelectRequestAsync));
                     pane.AddComponentParameter(100, "RowsChanged", EventCallback.Factory.Create<List<CartRowViewModel>>(this, OnCartRowsChanged));
                     pane.AddComponentReferenceCapture(101, value => _cartGrid = (ObjectCartGrid)value);
                     pane.CloseComponent();
@@ -302,11 +302,11 @@ namespace PririDex.SharedComponents.Controls
             // nothing is loaded.
             if (!string.IsNullOrEmpty(_cartSelectionMessage.ViewName) && !string.IsNullOrEmpty(_cartSelectionMessage.ViewQuery))
             {
-                await _currentView.ShowViewAsync(_cartSelectionMessage.ViewName, _cartSelectionMessage.ViewQuery);
+                await _currentView.ShowViewAsync(_cartSelectionMessage.ViewName, _cartSelectionMessage.ViewQuery, null, null, null, CancellationToken.None);
             }
             else if (!string.IsNullOrEmpty(_cartSelectionMessage.ViewName))
             {
-                await _currentView.ShowViewAsync(_cartSelectionMessage.ViewName, string.Empty);
+                await _currentView.ShowViewAsync(_cartSelectionMessage.ViewName, string.Empty, null, null, null, CancellationToken.None);
             }
         }
 
@@ -363,7 +363,7 @@ namespace PririDex.SharedComponents.Controls
         {
             // The message is deserialized off the calling thread; a null result leaves the window
             // closed and answers "Not shown".
-            var request = await Task.Run(() => JsonSerializer.Deserialize<Common.Infrastructure.ObjectCartSelectionWindowMessageRequest>(message, CreateSerializerOptions()));
+            var request = await Task.Run(() => JsonSerializer.Deserialize<Common.ObjectCartSelectionWindowMessageRequest>(message, CreateSerializerOptions()));
 
             if (request == null)
             {
@@ -400,7 +400,7 @@ namespace PririDex.SharedComponents.Controls
         {
             try
             {
-                var response = await Task.Run(() => JsonSerializer.Deserialize<Common.Infrastructure.ObjectCartValueSelectResponse>(message, CreateSerializerOptions()));
+                var response = await Task.Run(() => JsonSerializer.Deserialize<Common.ObjectCartValueSelectResponse>(message, CreateSerializerOptions()));
                 var pending = _pendingValueSelect;
 
                 // A result counts only when both request id and column match the pending request;
@@ -500,7 +500,7 @@ namespace PririDex.SharedComponents.Controls
             }
         }
 
-        private async Task SendValueSelectRequestAsync(CartRowViewModel row, Common.Infrastructure.CartEditColumnDefinition definition)
+        private async Task SendValueSelectRequestAsync(CartRowViewModel row, Common.CartEditColumnDefinition definition)
         {
             ArgumentNullException.ThrowIfNull(row);
             ArgumentNullException.ThrowIfNull(definition);
@@ -533,7 +533,7 @@ namespace PririDex.SharedComponents.Controls
                     throw new InvalidOperationException("No ClientCore recipient is available for cart value selection.");
                 }
 
-                var request = new Common.Infrastructure.ObjectCartValueSelectRequest
+                var request = new Common.ObjectCartValueSelectRequest
                 {
                     RequestId = requestId,
                     ColumnName = definition.ColumnName,
@@ -761,18 +761,18 @@ namespace PririDex.SharedComponents.Controls
             return result;
         }
 
-        private static Common.Infrastructure.CartRowData CreateNewCartRow(
+        private static Common.CartRowData CreateNewCartRow(
             BasicObject sourceObject,
             IReadOnlyDictionary<string, object> sourceRow,
             IReadOnlyDictionary<string, object> objectData,
-            Common.Infrastructure.ObjectCartSelectionWindowMessageRequest request)
+            Common.ObjectCartSelectionWindowMessageRequest request)
         {
             // Link ids are optional; a missing or non-integer value leaves them null instead of
             // zero.
             int? linkClassId = TryGetIntValue(sourceRow, "LINK_CLASS_ID", out var sourceLinkClassId) ? sourceLinkClassId : null;
             int? linkObjectId = TryGetIntValue(sourceRow, "LINK_OBJECT_ID", out var sourceLinkObjectId) ? sourceLinkObjectId : null;
 
-            var row = new Common.Infrastructure.CartRowData
+            var row = new Common.CartRowData
             {
                 Status = 1,
                 ListEntryClassId = sourceObject.ClassId,
@@ -914,7 +914,7 @@ namespace PririDex.SharedComponents.Controls
                 return;
             }
 
-            var response = new Common.Infrastructure.ObjectCartSelectionWindowMessageResponse
+            var response = new Common.ObjectCartSelectionWindowMessageResponse
             {
                 Result = dialogResult
             };

@@ -276,7 +276,7 @@ namespace PririDex.SharedComponents.Controls {
 					await CancelUploadAsync(uploadCancellation);
 					return;
 				}
-				_collectedFileValues = result.Values;
+				_collectedFileValues = result.FileValues;
 			}
 			foreach(var file in files) {
 				_fileNames.Add(file.Name);
@@ -443,7 +443,7 @@ namespace PririDex.SharedComponents.Controls {
 					await CancelUploadAsync(uploadCancellation);
 					return;
 				}
-				_collectedFileValues = result.Values;
+				_collectedFileValues = result.FileValues;
 			}
 			int number = 0;
 			var taskList = new List<Task>();

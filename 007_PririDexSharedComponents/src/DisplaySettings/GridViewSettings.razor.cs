@@ -26,6 +26,7 @@ using Telerik.DataSource.Extensions;
 using GridViewColumn = PririDex.Common.Objects.GridViewColumn;
 
 namespace PririDex.SharedComponents.DisplaySettings;
+using ViewSettings = PririDex.SharedComponents.DisplaySettings.View.ViewSettings;
 
 public class GridViewSettings : ComponentBase, IDisposable
 {
@@ -1491,7 +1492,7 @@ public class GridViewSettings : ComponentBase, IDisposable
                             }
                         }
                         // Lookup
-                        else if (e.GetColumnType() is AttributeType.LinkDescription)
+                        else if (e.GetColumnType() is AttributeType.LookupTable)
                         {
                             ColumnProperty = new LookupColumnProperty();
                             if (!string.IsNullOrWhiteSpace(gvc.IndicatorColor))
@@ -1821,7 +1822,7 @@ public class GridViewSettings : ComponentBase, IDisposable
         {
             // Records the index before the transfer, so the neighbouring available item at that
             // position can be selected afterwards.
-            var transferredItemIndex = UnUsedItems.IndexOf(args.Items[0]);
+            var transferredItemIndex = UnUsedItems.ToList().IndexOf(args.Items[0]);
             (UnUsedItems, UsedItems) = Transfer(UnUsedItems, UsedItems, args.Items, -1);
 
             UnUsedItems = UnUsedItems.ToList();
@@ -1832,7 +1833,7 @@ public class GridViewSettings : ComponentBase, IDisposable
         }
         else
         {
-            var removedIndex = UsedItems.IndexOf(args.Items[0]);
+            var removedIndex = UsedItems.ToList().IndexOf(args.Items[0]);
             (UsedItems, UnUsedItems) = Transfer(UsedItems, UnUsedItems, args.Items, -1);
             UnUsedItems = UnUsedItems.ToList();
             UsedItems = UsedItems.ToList();
@@ -1926,7 +1927,7 @@ public class GridViewSettings : ComponentBase, IDisposable
             }
             else if (args.DestinationListBoxId == _listBoxId)
             {
-                var removedIndex = UsedItems.IndexOf(args.Items[0]);
+                var removedIndex = UsedItems.ToList().IndexOf(args.Items[0]);
                 (UsedItems, UnUsedItems) = Transfer(UsedItems, UnUsedItems, args.Items);
                 UnUsedItems = UnUsedItems.ToList();
                 UsedItems = UsedItems.ToList();

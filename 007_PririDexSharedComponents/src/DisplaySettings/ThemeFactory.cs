@@ -38,6 +38,9 @@ namespace PririDex.SharedComponents.DisplaySettings
 		ViewOptions = 0,
 		ClassMask = 1,
 		Field = 2,
-		Literal = 3
+		Literal = 3,
+
+		// Name another caller uses.
+		View = ViewOptions
 	}
 }

@@ -32,6 +32,7 @@ using System.Runtime.InteropServices;
 using Microsoft.JSInterop;
 
 namespace PririDex.SharedComponents.DisplaySettings;
+using ViewSettings = PririDex.SharedComponents.DisplaySettings.View.ViewSettings;
 
 public partial class TreeViewSettings : ComponentBase, IDisposable
 {
@@ -271,6 +272,12 @@ public partial class TreeViewSettings : ComponentBase, IDisposable
     private TelerikListBox<GridColumnModel> RightListBox { get; set; }
 
     private bool CanEditSharedValues => !IsDispatching && _draftState.HasSharedValues;
+
+    /// <summary>
+    /// The active class's mask can be edited: a class is active (its draft is loaded), no other
+    /// class is loading and no dispatch is running.
+    /// </summary>
+    private bool CanEditActiveClass => !IsDispatching && !_isClassLoading && _draftState.ActiveClassId is not null;
 
     /// <summary>
     /// Not ready while a class loads or while the compact picker is open, so no save can capture a

@@ -70,4 +70,33 @@ public partial class SeltavanIcons : ComponentBase
 			ViewBox = "0 0 21 21";
 		}
 	}
+
+	// The logo artwork is not in the repository: these three are plain stand-ins (name, empty
+	// content) until the artwork is added.
+	private class SeltavanLogo : SvgIconBase
+	{
+		public SeltavanLogo()
+		{
+			Name = "SeltavanLogo";
+			Content = string.Empty;
+		}
+	}
+
+	private class WebLogo : SvgIconBase
+	{
+		public WebLogo()
+		{
+			Name = "WebLogo";
+			Content = string.Empty;
+		}
+	}
+
+	private class AppLogo : SvgIconBase
+	{
+		public AppLogo()
+		{
+			Name = "AppLogo";
+			Content = string.Empty;
+		}
+	}
 }

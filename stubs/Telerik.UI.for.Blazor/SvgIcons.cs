@@ -61,8 +61,10 @@ public static class SvgIcon
     public static ISvgIcon Reorder => Glyph("reorder", "⇅");
     public static ISvgIcon Reset => Glyph("reset", "⟲");
     public static ISvgIcon SetColumnPosition => Glyph("set-column-position", "⇹");
+    public static ISvgIcon SortClear => Glyph("sort-clear", "⇵");
     public static ISvgIcon Sum => Glyph("sum", "Σ");
     public static ISvgIcon Trash => Glyph("trash", "🗑");
+    public static ISvgIcon TreeLayout => Glyph("tree-layout", "⊢");
     public static ISvgIcon Unlock => Glyph("unlock", "🔓");
     public static ISvgIcon Unpin => Glyph("unpin", "⊸");
     public static ISvgIcon WarningCircle => Glyph("warning-circle", "⚠");

@@ -296,7 +296,7 @@ namespace PririDex.SharedComponents.Grid
         /// <summary>Die kleinere Anzeige mit dem Stand der Vorbereitung.</summary><param name="rowStep">Die inkrementelle Bilanz einer Teiltranche.</param>
         private string RowStepText(SmGrid.ExportRowStep rowStep)
         {
-            var phase = rowStep.Work == SmGrid.ExportRowStep.Phase.Fetch
+            var phase = rowStep.Work == SmGrid.ExportRowWork.Decode
                 ? "Verarbeite"
                 : "Formatiere";
 

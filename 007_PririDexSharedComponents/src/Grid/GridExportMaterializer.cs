@@ -128,7 +128,7 @@ internal static class GridExportMaterializer
 	/// </summary>
 	internal static bool AppendRows(IEnumerable<SeltavanItem> items, IReadOnlyList<Func<SeltavanItem, ExportRowPosition, string>> cells,
 		List<string[]> rows, List<string> keys, int exportCount, bool isAllRows,
-		CancellationToken cancellationToken = default, Action<int>? rowsFormatted = null,
+		CancellationToken cancellationToken = default, Action<int>? onFormatted = null,
 		List<string>? rowIds = null)
 	{
 		bool hasCompositeRow = false;
@@ -140,7 +140,7 @@ internal static class GridExportMaterializer
 			if (processed++ % 10000 == 0)
 			{
 				cancellationToken.ThrowIfCancellationRequested();
-				if (processed > 1) rowsFormatted?.Invoke(processed - 1);
+				if (processed > 1) onFormatted?.Invoke(processed - 1);
 			}
 			// The position is taken before the row is added, so it is the zero-based index of this
 			// row.

@@ -292,7 +292,7 @@ namespace PririDex.ClientApp.Identity
 
                     // Only a SHA-256 hash of the token goes to logs and Sentry tags, never the
                     // token itself.
-                    string tokenHash = HelpFunctions.CalculateSha256Hash(_token);
+                    string tokenHash = PririDex.Common.Helpers.HelpFunctions.CalculateSha256Hash(_token);
                     IdentificationHandler.TokenHash = tokenHash;
                     Log4NetLogger.Debug(typeof(CookieAuthenticationStateProvider), "TokenHash: " + tokenHash);
 

@@ -479,7 +479,7 @@ namespace PririDex.ClientApp.Layout
                             var cc = await classManager.GetClassByClassNameAsync("Users");
                             if (user != null && cc != null && _menuCardModels[selItem.Id] != null)
                             {
-                                await _menuCardModels[selItem.Id]!.DisplayObjectDataAsync(cc.Id, user.Id);
+                                await _menuCardModels[selItem.Id]!.DisplayObjectDataAsync(cc.Id, user.Id, int.MinValue, int.MinValue);
                             }
                         }
                     }

@@ -1,5 +1,6 @@
 using Microsoft.AspNetCore.Components.WebView;
 using PririDex.Common.Logging;
+using Exception = System.Exception;
 
 namespace PririDex.ClientMaui.Components;
 
@@ -49,8 +50,7 @@ internal static class WebView2EnvironmentConfiguration
             // A null browser executable folder lets WebView2 pick the installed runtime; only the
             // user data folder and options are overridden.
             var environment = await Microsoft.Web.WebView2.Core.CoreWebView2Environment
-                .CreateWithOptionsAsync(null, userDataFolder, options)
-                .AsTask()
+                .CreateAsync(null, userDataFolder, options)
                 .ConfigureAwait(false);
 
             Log4NetLogger.Info(

@@ -96,22 +96,9 @@ namespace PririDex.Server.WebApi.Communication
                         logger,
                         viewName,
                         subSqlCount,
-                        readSubSqlClassNamesAsync: async subSqlClassNamesSql =>
-                        {
-                            var subClassNames = new DataResult();
-                            await DatabaseHelpers.ExecuteOnReaderAsync(
-                                configuration,
-                                new List<Column>
-                                {
-                                    new Column { Name = "OBJ_ID", Alias = "ObjId", Found = 0 },
-                                    new Column { Name = "CLASS_Name", Alias = "ClassName", Found = 0 }
-                                },
-                                subSqlClassNamesSql,
-                                CommandType.Text,
-                                subClassNames,
-                                cancellationToken);
-                            return subClassNames;
-                        });
+                        readClassIdsAsync: subSqlClassNamesSql => ConnectionManager.ReadDictionaryAsync(
+                            configuration.GetValue<string>("SeltavanConfiguration:ConnectionString"),
+                            subSqlClassNamesSql, null, 30, cancellationToken));
 
                     if (classNames == null)
                     {
@@ -158,14 +145,12 @@ namespace PririDex.Server.WebApi.Communication
                         viewCache.Columns,
                         dtsRequest,
                         viewName,
-                        applyPagingOnFlatFile: false,
-                        forceFiltering: useSqlFunctions,
-                        assignedColumns: null,
-                        customizedColumns: null,
-                        searchRequestResponse: requestForWithClause,
+                        usePaging: useSqlFunctions,
+                        missingColumns: null,
+                        fetchDataRequest: requestForWithClause,
                         columnTypes: columnTypes,
                         classNames: classNames,
-                        useNaturalSort: viewCache.ViewSettingsObject?.NaturalSort != false,
+                        naturalSort: viewCache.ViewSettingsObject?.NaturalSort != false,
                         groupIntervals: null,
                         numericTextColumns: numericTextColumns,
                         defaultSortByObjId: defaultSortByObjId);
@@ -210,14 +195,12 @@ namespace PririDex.Server.WebApi.Communication
                             viewCache.Columns,
                             dtsRequest,
                             subViewName,
-                            applyPagingOnFlatFile: false,
-                            forceFiltering: true,
-                            assignedColumns: null,
-                            customizedColumns: customizedColumns,
-                            searchRequestResponse: null,
+                            usePaging: true,
+                            missingColumns: customizedColumns,
+                            fetchDataRequest: null,
                             columnTypes: columnTypes,
                             classNames: classNames,
-                            useNaturalSort: viewCache.ViewSettingsObject?.NaturalSort != false,
+                            naturalSort: viewCache.ViewSettingsObject?.NaturalSort != false,
                             groupIntervals: null,
                             numericTextColumns: numericTextColumns,
                             defaultSortByObjId: defaultSortByObjId);
@@ -253,14 +236,12 @@ namespace PririDex.Server.WebApi.Communication
                         viewCache.Columns,
                         dtsRequest,
                         subViewName,
-                        applyPagingOnFlatFile: false,
-                        forceFiltering: false,
-                        assignedColumns: null,
-                        customizedColumns: customizedColumns,
-                        searchRequestResponse: null,
+                        usePaging: false,
+                        missingColumns: customizedColumns,
+                        fetchDataRequest: null,
                         columnTypes: columnTypes,
                         classNames: classNames,
-                        useNaturalSort: viewCache.ViewSettingsObject?.NaturalSort != false,
+                        naturalSort: viewCache.ViewSettingsObject?.NaturalSort != false,
                         groupIntervals: null,
                         numericTextColumns: numericTextColumns,
                         defaultSortByObjId: defaultSortByObjId);
@@ -315,16 +296,12 @@ namespace PririDex.Server.WebApi.Communication
                 var rowIndex = -1;
                 concatenatedBuilder.SortItems(
                     concatenatedData,
-                    validateSelectedKeys: true,
-                    onUpdateRecord: rows =>
+                    doPaging: true,
+                    beforePaging: rows =>
                     {
                         // The index is taken inside the callback, so it refers to the rows after
                         // sorting and not to the order they were read in.
-                        rowIndex = IndexOfRowByKeyPath(
-                            rows,
-                            KeyPathFrom(concatenatedBuilder.GroupDescriptors, dtsRequest.Groups),
-                            classId,
-                            objectId);
+                        rowIndex = FindRowIndex(rows, classId, objectId);
                     });
 
                 return CreatePositionResponse(rowIndex, dtsRequest.PageSize);
@@ -371,14 +348,12 @@ namespace PririDex.Server.WebApi.Communication
                         viewCache.Columns,
                         dtsRequest,
                         subViewName,
-                        applyPagingOnFlatFile: false,
-                        forceFiltering: false,
-                        assignedColumns: null,
-                        customizedColumns: customizedColumns,
-                        searchRequestResponse: requestForWithClause,
+                        usePaging: false,
+                        missingColumns: customizedColumns,
+                        fetchDataRequest: requestForWithClause,
                         columnTypes: columnTypes,
                         classNames: classNames,
-                        useNaturalSort: viewCache.ViewSettingsObject?.NaturalSort != false,
+                        naturalSort: viewCache.ViewSettingsObject?.NaturalSort != false,
                         groupIntervals: groupIntervals,
                         numericTextColumns: numericTextColumns,
                         defaultSortByObjId: true);

@@ -58,7 +58,7 @@ public class OpenLookupController : ControllerBase
             return BadRequest("Lookup '" + lookupName + "' nicht gefunden.");
         }
 
-        if(cls.Type != (int)Class.ClassType.Lookup)
+        if(cls.Type != (int)ClassType.Lookup)
         {
             return BadRequest("Die Klasse '" + lookupName + "' ist kein Lookup.");
         }
@@ -144,7 +144,7 @@ public class OpenLookupController : ControllerBase
                     // Translation key is "<CLASS_ID>.<TDM_NAME>". DESCRIPTION is overwritten only
                     // when a text exists.
                     string nameID = ht["CLASS_ID"]?.ToString() + "." + translationID;
-                    LanguageItem? textLanguageItem = _seltavanResources.LanguageManager.GetLanguageItem((int)LanguageItem.ClassType.Value, nameID);
+                    LanguageItem? textLanguageItem = _seltavanResources.LanguageManager.GetLanguageItem((int)SSLanguageType.English, nameID);
                     if (textLanguageItem != null && textLanguageItem.HasText())
                     {
                         ht["DESCRIPTION"] = textLanguageItem.GetText();

@@ -17,10 +17,10 @@ using PririDex.Server.WebApi.Services;
 namespace PririDex.Server.Tests;
 
 /// <summary>
-/// OpenLookupController and GridRowPositionController on the server's shared resources (the
-/// singleton, started without a model; the test puts its classes into the model itself).
+/// OpenLookupController, GridRowPositionController and HandleObjectController's lock query on the
+/// server's shared resources (the singleton, started without a model; tests put their classes into it).
 /// </summary>
-public class LookupAndGridPositionTests
+public class ControllerJobTests
 {
     private static readonly string Odbc = Environment.GetEnvironmentVariable("PRIRIX_TEST_ODBC")
         ?? "Driver={PostgreSQL Unicode};Server=127.0.0.1;Port=5432;Database=pririx;Uid=pririx;Pwd=pririx;";
@@ -100,5 +100,31 @@ public class LookupAndGridPositionTests
         Assert.Equal((status, reason), (result!.StatusCode ?? 200, ((LocateGridRowResponse)result.Value!).Reason));
         request.Token = token[..^5];
         Assert.IsType<UnauthorizedObjectResult>((await controller.Locate(request, CancellationToken.None)).Result);
+    }
+
+    [Fact]
+    public async Task GetObjectLock_NamesTheUserAndMachineHoldingTheLock()
+    {
+        string schema = "lock_test_" + Guid.NewGuid().ToString("N")[..8];
+        await ConnectionManager.ExecuteCommandAsync(Odbc,
+            "CREATE SCHEMA " + schema + "; CREATE TABLE " + schema + ".\"USERS\" (\"OBJECT_ID\" int, \"LOGIN\" varchar(40)); " +
+            "CREATE TABLE " + schema + ".\"GO_OBJECT_LOCKS\" (\"CLASS_ID\" int, \"OBJECT_ID\" int, \"USER_ID\" int, \"TIMESTAMP\" timestamp, \"CLIENT\" varchar(40), \"OSUSER\" varchar(40)); " +
+            "INSERT INTO " + schema + ".\"USERS\" VALUES (7, 'anna'), (8, 'bob'); " +
+            "INSERT INTO " + schema + ".\"GO_OBJECT_LOCKS\" VALUES (5, 10, 8, '2026-12-13 10:30:00', 'PC-BOB', 'bob.os')");
+        try
+        {
+            var (config, token) = Session(Odbc + "ConnSettings=SET search_path TO " + schema + ";");
+            var controller = new HandleObjectController(config, Resources(), null!);
+
+            var locked = (SeltavanApiResponse<ObjectLockInformation>)Assert.IsType<OkObjectResult>(controller.GetObjectLock(5, 10, token)).Value!;
+            Assert.Equal(("200", "bob", "PC-BOB", "bob.os", new DateTime(2026, 12, 13, 10, 30, 0)),
+                (locked.StatusCode, locked.Response!.Login, locked.Response.ClientMachine, locked.Response.OsUser, locked.Response.TimeStamp));
+            var free = (SeltavanApiResponse<ObjectLockInformation>)Assert.IsType<OkObjectResult>(controller.GetObjectLock(5, 11, token)).Value!;
+            Assert.Null(free.Response);
+        }
+        finally
+        {
+            await ConnectionManager.ExecuteCommandAsync(Odbc, "DROP SCHEMA " + schema + " CASCADE");
+        }
     }
 }

@@ -69,7 +69,7 @@ public partial class SmTree
 		}
 	}
 
-	public async Task TryAddFieldAsync(ColumnDroppedEventArgs args)
+	public async Task AddDisplayFieldAsync(ColumnDroppedEventArgs args)
 	{
 		// Only the part before the first '-' is used as the field key, e.g. "Name-2" gives "Name".
 		string key = (args.ColumnName ?? string.Empty).Split('-')[0];

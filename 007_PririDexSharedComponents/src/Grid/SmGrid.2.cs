@@ -97,7 +97,7 @@ public partial class SmGrid : SeltavanComponentBase, IAsyncDisposable
                 {
                     UpdateMembersMissingFromView(datas[0].Columns, cm);
 
-                    CurrentGridData = DataConverter.ConvertToObjectItem(StateProvider, datas[0].Data);
+                    CurrentGridData = DataConverter.ConvertToObjectItem(StateProvider, datas[0].Data, CancellationToken.None);
 
                     List<int> classIds = new List<int>();
 
@@ -288,13 +288,13 @@ public partial class SmGrid : SeltavanComponentBase, IAsyncDisposable
     {
         try
         {
-            await GridProcessing(true, args);
+            await ReadAsync(args);
         }
         finally
         {
             // The latch is released even if processing throws. When it reports a queued request,
             // one more rebind runs so the newest search or state is read.
-            if (_rebindLatch.Complete())
+            if (_rebindLatch.ReleaseAndTakeQueued())
             {
                 RebindGrid(false);
             }

@@ -986,11 +986,11 @@ namespace PririDex.SharedComponents.Grid
             {
                 if (e.TableData is not null)
                 {
-                    await TableDataColumnDroppedAsync(e, e.TableData);
+                    await HandleTableDataColumnDroppedAsync(e.TableData, e);
                     return;
                 }
 
-                await AttributeColumnDroppedAsync(e);
+                await OnColumnDropped(e);
             }
             finally
             {

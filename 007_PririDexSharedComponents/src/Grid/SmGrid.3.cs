@@ -251,7 +251,7 @@ namespace PririDex.SharedComponents.Grid
 				var mutated = await ContextMenuLockRules.ApplyAsync(
 					MenuItems,
 					classIds,
-					useCache: true,
+					newObjectWithoutLinks: true,
 					StateProvider.GetClassManager(),
 					() => version == Volatile.Read(ref _ctxLockVersion) && !_isDisposed);
 				// Checked again after the await because a newer call or disposal may have happened

@@ -810,6 +810,7 @@ public partial class SmGrid : SeltavanComponentBase, IAsyncDisposable
 
         // Read the column state of the rebuilt grid once on its first render.
         _firstTimeRead = false;
+        _settingsRefreshCount++;
 
         try
         {
@@ -821,7 +822,7 @@ public partial class SmGrid : SeltavanComponentBase, IAsyncDisposable
             {
                 await SmGridHelper.FetchDataDtsUpdateStrictAsync(
                     StateProvider.GetHttpClient(),
-                    StateProvider.GetTokenId(), DtsInfo);
+                    StateProvider.GetTokenId(), DtsInfo, CancellationToken.None);
             }
 
             await InvokeAsync(StateHasChanged);
@@ -860,6 +861,7 @@ public partial class SmGrid : SeltavanComponentBase, IAsyncDisposable
         }
         finally
         {
+            _settingsRefreshCount--;
             FirstAutoFit = true;
             AutoFitFlag = true;
         }

@@ -417,7 +417,7 @@ namespace PririDex.SharedComponents.Grid
         /// the ones of the last opened view are used again.
         /// </summary>
         public async Task HardRefreshViewAsync(
-            CancellationToken cancelToken,
+            CancellationToken cancelToken = default,
             List<GridViewColumn> viewSettings = null,
             ViewSettingsObject initialViewSettings = null,
             bool preserveInitialViewSettings = true,
@@ -454,7 +454,7 @@ namespace PririDex.SharedComponents.Grid
             }
         }
 
-        public async Task RefreshViewAsync(CancellationToken cancelToken)
+        public async Task RefreshViewAsync(CancellationToken cancelToken = default)
         {
             string token = StateProvider.GetTokenId();
 
@@ -509,13 +509,13 @@ namespace PririDex.SharedComponents.Grid
                         ViewQuery,
                         Columns,
                         ObjectId,
-                        cancellationToken: cancelToken);
+                        cancelToken: cancelToken);
 
                 if (data != null && data.Count > 0)
                 {
                     GridDataEx = DataConverter.ConvertToObjectItem(StateProvider,
                         (List<object>)data[0].Data,
-                        cancellationToken: cancelToken);
+                        cancelToken: cancelToken);
 
                     // A new key forces the grid to be recreated for the new data.
                     _GridKey = Guid.NewGuid();

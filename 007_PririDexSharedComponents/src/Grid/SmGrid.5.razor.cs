@@ -115,14 +115,14 @@ namespace PririDex.SharedComponents.Grid
 
         private async Task removeGridViewColumn(ColumnSetting column)
         {
-            var viewName = ServerDataManager.GetViewName()?.Trim() ?? string.Empty;
-            var viewQuery = getCurrentViewQueryForLinkSetting() ?? string.Empty;
-            var parentClass = ServerDataManager.GetCurrentClass();
-            var childClass = ServerDataManager.GetCurrentChildClass();
-            var showRecycled = ServerDataManager.GetShowRecycledBin();
+            var viewName = ViewName?.Trim() ?? string.Empty;
+            var viewQuery = ViewQuery ?? string.Empty;
+            var parentClass = ParentClass;
+            var childClass = ChildClass;
+            var showRecycled = _showRecycled;
 
             var gridViewColumns = _gridViewColumns;
-            var changeIndex = gridViewColumns.FindIndex(g => g.ClassId == null && g.AttributeId == column?.ColumnId);
+            var changeIndex = FindStoredColumnIndex(gridViewColumns, column!);
             GridViewColumn? gridViewColumn = changeIndex >= 0 ? gridViewColumns[changeIndex] : null;
 
             column!.Visible = false;

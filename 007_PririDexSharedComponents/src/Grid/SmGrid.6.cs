@@ -283,7 +283,7 @@ namespace PririDex.SharedComponents.Grid
                         {
                             await messageBoxHandler.ShowMessageBoxAsync(
                                 message: resultData.ErrorMessage,
-                                type: MessageType.Error);
+                                msgType: MessageType.Error);
                         }
 
                         // While grouped, the footer sums are refreshed only in the single-row

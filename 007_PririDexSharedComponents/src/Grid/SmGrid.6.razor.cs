@@ -71,11 +71,11 @@ public partial class SmGrid : SeltavanComponentBase, IAsyncDisposable
         bool linkSettings,
         ViewSettingsObject state,
         bool saveColumns,
-        List<ColumnSetting> columns)
+        List<GridViewColumn> columns)
     {
         // View settings are saved first, so a column save never runs before the view entry it
         // belongs to.
-        var viewSaved = await SmGridHelper.SaveViewSettingsAsync(StateProvider, viewName, linkSettings, state);
+        var viewSaved = await SmGridHelper.SaveViewSettingsAsync(StateProvider, viewName, linkSettings, null, state);
         if (!saveColumns)
         {
             return viewSaved;

@@ -17,6 +17,7 @@ using Telerik.DataSource.Extensions;
 using Telerik.SvgIcons;
 using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;
+using GridViewColumn = PririDex.Common.Objects.GridViewColumn;
 
 namespace PririDex.SharedComponents.Grid
 {
@@ -44,11 +45,11 @@ namespace PririDex.SharedComponents.Grid
 
             // Read the field once, so the index lookup and RemoveAt act on the same list even if
             // the field is reassigned.
-            List<GridColumn>? gridViewColumns = _gridViewColumns;
+            List<GridViewColumn>? gridViewColumns = _gridViewColumns;
             int gridViewColumnIndex = gridViewColumns == null
                 ? -1
                 : FindStoredColumnIndex(gridViewColumns, column);
-            GridColumn? gridViewColumn = gridViewColumnIndex < 0
+            GridViewColumn? gridViewColumn = gridViewColumnIndex < 0
                 ? null
                 : gridViewColumns![gridViewColumnIndex];
             if (gridViewColumn != null)
@@ -58,8 +59,8 @@ namespace PririDex.SharedComponents.Grid
             // when the column was removed, even if these properties change before the save runs.
             string? viewName = ViewName;
             string? viewQuery = ViewQuery;
-            string? parentClass = ParentClass;
-            string? childClass = ChildClass;
+            PririDex.Common.Objects.Seltavan.Class? parentClass = ParentClass;
+            PririDex.Common.Objects.Seltavan.Class? childClass = ChildClass;
             bool showRecycled = _initialViewSettings?.ShowRecycled ?? false;
             QueueColumnRemovalSave(column,
                 gridViewColumns,
@@ -126,7 +127,7 @@ namespace PririDex.SharedComponents.Grid
             return SavedSelectionRestoreOutcome.Unavailable;
         }
 
-        private async Task<SavedSelectionRestoreOutcome> RestoreSelectionAsync(ViewSelectionObject selection,
+        public async Task<SavedSelectionRestoreOutcome> RestoreSelectionOutcomeAsync(ViewSelectionObject selection,
             CancellationToken cancellationToken,
             long? expectedReadGeneration = null,
             Func<List<SeltavanItem>, Task>? onRestored = null)
@@ -197,7 +198,7 @@ namespace PririDex.SharedComponents.Grid
                 LocateGridRowResponse? located = await response.Content.ReadFromJsonAsync<LocateGridRowResponse>(
                     StandardSerializerOptions.GetOptions(),
                     cancellationToken);
-                RequireCurrentSelectionRestore(openingView, databaseView, querySignature, initialRead, cancellationToken);
+                ThrowIfSelectionChanged(cancellationToken, openingView, databaseView, initialRead, querySignature);
 
                 // A non-empty Reason signals a failed lookup. This differs from a row that simply
                 // is not in the result, which returns NotFound.
@@ -258,11 +259,11 @@ namespace PririDex.SharedComponents.Grid
                 // the sorted and filtered result.
                 allRows.PageSize = int.MaxValue;
                 var allRowsResult = await GridDataEx.ToDataSourceResultAsync(allRows);
-                RequireCurrentSelectionRestore(openingView, databaseView, querySignature, initialRead, cancellationToken);
+                ThrowIfSelectionChanged(cancellationToken, openingView, databaseView, initialRead, querySignature);
 
                 var ordinaryRows = allRowsResult.Data as IEnumerable<SeltavanItem>;
-                int matchIndex = ordinaryRows?.ToList().FindIndex(item => item.ClassId == selection.ClassId
-                    && item.ObjId == selection.ObjectId) ?? -1;
+                int matchIndex = ordinaryRows?.ToList().FindIndex(item => item.GetClassId() == selection.ClassId
+                    && item.GetObjectId() == selection.ObjectId) ?? -1;
                 if (matchIndex < 0)
                     return SavedSelectionRestoreOutcome.NotFound;
 
@@ -272,7 +273,7 @@ namespace PririDex.SharedComponents.Grid
                 targetPage = previousPageSize > 0 ? matchIndex / previousPageSize + 1 : 1;
             }
 
-            RequireCurrentSelectionRestore(openingView, databaseView, querySignature, initialRead, cancellationToken);
+            ThrowIfSelectionChanged(cancellationToken, openingView, databaseView, initialRead, querySignature);
             // Already on the target page, so selecting again is enough and no read is triggered.
             if (targetPage == _currentPage)
                 return await TrySelectSavedObjectAsync(selection, onRestored)

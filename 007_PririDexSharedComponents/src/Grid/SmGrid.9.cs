@@ -44,7 +44,7 @@ public partial class SmGrid
 
         // Read before TryInsert changes the list, so the warning can name the table already in the
         // view.
-        string? existingTable = columns.FirstOrDefault(column => column.FieldName == tableData.Name)?.DateTimeFormat;
+        string? existingTable = columns.FirstOrDefault(column => column.ClassId == tableData.ClassId)?.DateTimeFormat;
         TableDataDropOutcome outcome = TableDataColumnDrop.TryInsert(columns, tableData, insertIndex);
         if (outcome == TableDataDropOutcome.Duplicate)
             return;

@@ -314,7 +314,7 @@ namespace PririDex.SharedComponents.Grid
                     bool extendedState = false;
                     // Only an extended saved state is pushed into the grid. It is merged into the
                     // live state, so parts that were not saved stay as they are.
-                    CheckGridState(GridState, out extendedState);
+                    CheckGridState(GridState, ref extendedState);
                     if (Grid != null && extendedState)
                     {
                         // Set the flag only for the duration of the SetStateAsync call, so the async OnRead does not trigger reflection.

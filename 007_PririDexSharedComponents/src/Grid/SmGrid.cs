@@ -472,12 +472,8 @@ public partial class SmGrid : SeltavanComponentBase, IAsyncDisposable
     {
         var restoreToken = StateProvider?.GetTokenId();
         var restoreReadGeneration = SelectionReadGeneration;
-        // The first configured page size is used only when it is positive. Otherwise the light
-        // page size is used for the move bound.
-        var pageSize = GridState?.Page == null || GridState.Page.PageSizes == null ||
-                       GridState.Page.PageSizes.Count <= 0 || GridState.Page.PageSizes[0] <= 0
-            ? DataSourceFactory.MaximumLightPageSize
-            : GridState.Page.PageSizes[0];
+        // The grid's page size (forced onto every read) bounds the pager moves.
+        var pageSize = _pageSize;
 
         // Use only the rows already materialized at the accepted grouped leaf.
         // Repeated native virtual move/wait pairs may only surface target markup;

@@ -301,7 +301,7 @@ namespace PririDex.SharedComponents.Grid
                 exportItems.Count,
                 false,
                 cancellationToken,
-                onFormatted: null,
+                rowsFormatted: null,
                 rowIds);
             return new GridExportRows(captions, rows.ToArray(), keys.ToArray(), composed ? rowIds.ToArray() : null);
         }
@@ -360,7 +360,7 @@ namespace PririDex.SharedComponents.Grid
                 exportRows.Count,
                 false,
                 cancellationToken,
-                onFormatted: null,
+                rowsFormatted: null,
                 rowIds);
             return new GridExportRows(captions, rows.ToArray(), keys.ToArray(), composed ? rowIds.ToArray() : null);
         }
@@ -517,7 +517,7 @@ namespace PririDex.SharedComponents.Grid
             {
                 var pageRows = info.IsGrouped ? CurrentGridData.Count : info.PageRowIds.Count;
                 snapshot ??= await CaptureExportSnapshotAsync();
-                var answer = await AskExportAllRowsAsync(total, pageRows, cancellationToken);
+                var answer = await AskForPrintRowsInTotal(total, pageRows, cancellationToken);
                 if (answer == DialogResult.Yes)
                 {
                     var loaded = await LoadAllRowsWithProgressAsync(total, snapshot, cancellationToken);

@@ -870,7 +870,7 @@ public abstract class SmGridHelper
 		}
 	}
 
-	public static async Task<DtsInfo?> GetViewDataAdvancedDtsAsync(IAccountManagement stateProvider, HttpClient httpClient, string token, ChildView childView, DtsInfo? dtsInfo, string viewQuery, List<GridViewColumn>? columns, int? objectId, ViewSettingsObject? viewSettings, List<string>? subQueries, bool clearCache, CancellationToken? cancelToken, ViewDialogViewIdentity? settingsIdentity = null, bool strict = false)
+	public static async Task<DtsInfo?> GetViewDataAdvancedDtsAsync(IAccountManagement stateProvider, HttpClient httpClient, string token, ChildView childView, DtsInfo? dtsInfo, string viewQuery, List<GridViewColumn>? columns, int? objectId, ViewSettingsObject? viewSettings, List<string>? subQueries, bool clearCache = false, CancellationToken? cancelToken = null, ViewDialogViewIdentity? settingsIdentity = null, bool strict = false)
 	{
 		DtsInfo? dtsInfoResult = null;
 
@@ -1235,7 +1235,7 @@ public abstract class SmGridHelper
 		return $"{baseViewName} - Mobile" + (hasClosingLinkRelationMarker ? viewName[linkRelationMarker..] : string.Empty);
 	}
 
-	public static async Task<LoadGridViewSettingsResponse> LoadGridViewSettings(IAccountManagement stateProvider, ClassManager? clsMng, string viewName, string viewQuery, Class? childClass, Class? parentClass, int? objectId, CancellationToken cancelToken, bool showRecycled = false, LinkViewDirection direction = LinkViewDirection.Backward, string? runtimeViewKey = null, string? notificationOwnerClientId = null)
+	public static async Task<LoadGridViewSettingsResponse> LoadGridViewSettings(IAccountManagement stateProvider, ClassManager? clsMng, string viewName, string viewQuery, Class? childClass = null, Class? parentClass = null, int? objectId = null, CancellationToken cancelToken = default, bool showRecycled = false, LinkViewDirection direction = LinkViewDirection.Backward, string? runtimeViewKey = null, string? notificationOwnerClientId = null)
 	{
 		LoadGridViewSettingsResponse response = new();
 
@@ -1409,7 +1409,7 @@ public abstract class SmGridHelper
 		return response;
 	}
 
-	public static async Task<GetViewInformationResponse?> GetViewInformationAsync(IAccountManagement stateProvider, string viewName, bool isLinkView, int parentClassId, int childClassId, int classId, int objectId, CancellationToken cancelToken)
+	public static async Task<GetViewInformationResponse?> GetViewInformationAsync(IAccountManagement stateProvider, string viewName, bool isLinkView, int parentClassId, int childClassId, int classId, int objectId, CancellationToken cancelToken = default)
 	{
 		GetViewInformationResponse? getViewInformationResponse = null;
 
@@ -1501,7 +1501,7 @@ public abstract class SmGridHelper
 		return getViewInformationResponse;
 	}
 
-	public static async Task<SetViewInformationResponse?> SetViewInformationAsync(IAccountManagement stateProvider, string viewName, bool isLinkView, int parentClassId, int childClassId, int classId, int objectId, int viewType, CancellationToken cancelToken)
+	public static async Task<SetViewInformationResponse?> SetViewInformationAsync(IAccountManagement stateProvider, string viewName, bool isLinkView, int parentClassId, int childClassId, int classId, int objectId, int viewType, CancellationToken cancelToken = default)
 	{
 		SetViewInformationResponse? setViewInformationResponse = null;
 
@@ -1712,7 +1712,7 @@ public abstract class SmGridHelper
 
 
 
-	public static async Task<bool> SaveViewSettingsAsync(IAccountManagement stateProvider, string viewName, bool linkSettings, List<GridViewColumn>? columns, ViewSettingsObject? vso)
+	public static async Task<bool> SaveViewSettingsAsync(IAccountManagement stateProvider, string viewName, bool linkSettings, List<GridViewColumn>? columns, ViewSettingsObject? vso = null)
 	{
 		try
 		{

@@ -380,7 +380,8 @@ public partial class SmGrid : SeltavanComponentBase, IAsyncDisposable
 
         if (setColumns)
         {
-            await SaveInitialColumnStateAsync();
+            // Not awaited, as on the first read: it waits for the grid to render the fitted columns.
+            _ = SaveInitialColumnStateAsync();
         }
     }
 

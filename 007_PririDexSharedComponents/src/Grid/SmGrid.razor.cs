@@ -301,7 +301,7 @@ namespace PririDex.SharedComponents.Grid
                 exportItems.Count,
                 false,
                 cancellationToken,
-                rowsFormatted: null,
+                onFormatted: null,
                 rowIds);
             return new GridExportRows(captions, rows.ToArray(), keys.ToArray(), composed ? rowIds.ToArray() : null);
         }
@@ -360,7 +360,7 @@ namespace PririDex.SharedComponents.Grid
                 exportRows.Count,
                 false,
                 cancellationToken,
-                rowsFormatted: null,
+                onFormatted: null,
                 rowIds);
             return new GridExportRows(captions, rows.ToArray(), keys.ToArray(), composed ? rowIds.ToArray() : null);
         }

@@ -517,7 +517,7 @@ namespace PririDex.SharedComponents.Grid
             {
                 var pageRows = info.IsGrouped ? CurrentGridData.Count : info.PageRowIds.Count;
                 snapshot ??= await CaptureExportSnapshotAsync();
-                var answer = await AskExportAllRowsAsync(total, pageRows, cancellationToken);
+                var answer = await AskForPrintRowsInTotal(total, pageRows, cancellationToken);
                 if (answer == DialogResult.Yes)
                 {
                     var loaded = await LoadAllRowsWithProgressAsync(total, snapshot, cancellationToken);

@@ -523,7 +523,7 @@ namespace PririDex.SharedComponents.Application
         /// <param name="currentObject">The current basic object. Must not be null.</param>
         /// <param name="activeWindow">The index of the tab to activate.</param>
         /// <returns>A task that represents the asynchronous operation of showing the window.</returns>
-        public async Task ShowWindow(BasicObject currentObject, int activeWindow)
+        public async Task ShowWindow(BasicObject? currentObject = null, int activeWindow = 0)
         {
             // Calling this before the first render is a silent no-op, and the window does not
             // open.

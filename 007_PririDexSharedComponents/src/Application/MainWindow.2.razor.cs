@@ -71,7 +71,7 @@ namespace PririDex.SharedComponents.Application
             {
                 ShowRecycled = true
             };
-            ViewSettings viewSettings = definition.ViewSettings;
+            var viewSettings = definition.ViewSettings;
 
             await OpenViewWindowAsync(
                 viewTitle,
@@ -634,7 +634,7 @@ namespace PririDex.SharedComponents.Application
                 await this.InvokeAsync(this.StateHasChanged);
             }
 
-            public async Task CloseViewButton(string ts, MouseEventArgs args)
+            public async Task CloseViewButton(string ts, MouseEventArgs? args = null)
             {
                 // Only one close or dock action on the tab list runs at a time. While the lock is
                 // held, the close buttons render disabled, because their Enabled value reads
@@ -882,7 +882,7 @@ namespace PririDex.SharedComponents.Application
                 return null;
             }
 
-            private async Task<bool> HasViewAsync(string viewName, LinkListTabPages? lnkPage, string? viewQuery = null, int? viewType = default, string? basicObjectKey = null, FullTextSearchRequest? fullTextSearch = null, string path = "")
+            private async Task<bool> HasViewAsync(string viewName, LinkListTabPages? lnkPage = null, string? viewQuery = null, int? viewType = default, string? basicObjectKey = null, FullTextSearchRequest? fullTextSearch = null, string path = "")
             {
                 {
                     bool result = false;

@@ -47,7 +47,7 @@ namespace PririDex.SharedComponents.Application
         /// the count equals TabCount, otherwise append a new tab. The returned tab is assumed
         /// non-null because every branch assigns newTab before it is read.
         /// </summary>
-        private async Task<MyTabModel> OpenViewWindowAsync(string viewName, LinkListTabPages lnkPage,
+        private async Task<MyTabModel> OpenViewWindowAsync(string viewName, LinkListTabPages? lnkPage = null,
             string? viewQuery = null, int? viewType = null, string? basicObjectKey = null,
             FullTextSearchRequest? fullTextSearch = null, string path = "",
             List<GridViewColumn>? viewSettings = null, ViewSettingsObject? viewSettingsObject = null,

@@ -31,7 +31,7 @@ namespace PririDex.SharedComponents.Application
         /// Stellt den aktuellen Benutzername auf die HeaderZeile
         /// Und gibt diese zurück
         /// </summary>
-        private async Task<string> UserName()
+        private async Task<string> GetHeaderTextAsync()
         {
             // The header text is built once and cached; later calls only re-evaluate the HTTP/3
             // notice, so user, tenant or database changes are not picked up until _headerText is
@@ -244,7 +244,7 @@ namespace PririDex.SharedComponents.Application
                             }
                             // Runs even when waiting is cancelled, so the legacy job is marked
                             // returned whenever the script really ends.
-                            _ = scriptTask.ContinueWith(_ => legacyJob.MarkReturned(),
+                            _ = scriptTask.ContinueWith(_ => GridExportHolder.MarkLegacyJobEnded(legacyJob),
                                 CancellationToken.None, TaskContinuationOptions.ExecuteSynchronously,
                                 TaskScheduler.Default);
                             await WaitForScriptAsync(scriptTask, operation.CancellationToken);

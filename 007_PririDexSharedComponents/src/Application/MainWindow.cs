@@ -38,7 +38,6 @@ using System.Runtime.InteropServices.JavaScript;
 using System.Text.Json;
 using ZXing.Common;
 using DialogResult = PririDex.Common.Dialog.DialogResult;
-using TaskItem = PririDex.Common.Objects.Menu.TaskItem;
 
 namespace PririDex.SharedComponents.Application
 {
@@ -112,7 +111,7 @@ namespace PririDex.SharedComponents.Application
             if (grid != null && GridPrintRules.TryParsePrintObjects(command, out string printTarget))
             {
                 // Object-grid printing is decided before generic std.PrintObject parsing.
-                await RunGridPrintAsync(grid, printTarget);
+                await CreateReport(grid, printTarget);
                 return;
             }
             // "execview:" is 9 characters, so "execview:Kunden" opens the view "Kunden". The
@@ -362,8 +361,7 @@ namespace PririDex.SharedComponents.Application
                     string checkinResult = await BacopHelper.SendMessage(StateProvider, SeltavanClient,
                         "CheckInBasicObject",
                         clId.ToString() + "," + objId.ToString(),
-                        "98cd2bc9e3544a9c91ec50d1c099fbb7|" + clId.ToString() + "," + objId.ToString(),
-                        neededRequestTextPart: true);
+                        "98cd2bc9e3544a9c91ec50d1c099fbb7|" + clId.ToString() + "," + objId.ToString());
                     string result = checkinResult;
 
                     // Server errors start with "ERR:". The message box shows the text after those
@@ -398,8 +396,7 @@ namespace PririDex.SharedComponents.Application
                     string dwlResult = await BacopHelper.SendMessage(StateProvider, SeltavanClient,
                         "DownloadBasicObject",
                         clId.ToString() + "," + objId.ToString(),
-                        "fcdd07b9e73949f0afc6c1e8e6d37b53|" + clId.ToString() + "," + objId.ToString(),
-                        neededRequestTextPart: true);
+                        "fcdd07b9e73949f0afc6c1e8e6d37b53|" + clId.ToString() + "," + objId.ToString());
                     string result = dwlResult;
                     // Error handling (prefixed with "ERR:"):
                     if (!string.IsNullOrEmpty(result) && result.StartsWith("ERR:"))
@@ -426,8 +423,7 @@ namespace PririDex.SharedComponents.Application
                     string openResult = await BacopHelper.SendMessage(StateProvider, SeltavanClient,
                         "OpenObjectForBasicObject",
                         clId.ToString() + "," + objId.ToString(),
-                        "46d25805f5b342f4a816afbb7965f48f|" + clId.ToString() + "," + objId.ToString(),
-                        neededRequestTextPart: true);
+                        "46d25805f5b342f4a816afbb7965f48f|" + clId.ToString() + "," + objId.ToString());
                     string result = openResult;
                     
                     // An empty result from OpenObjectFor falls back to the edit-download request,
@@ -438,8 +434,7 @@ namespace PririDex.SharedComponents.Application
                         string fallbackResult = await BacopHelper.SendMessage(StateProvider, SeltavanClient,
                             "EditDownloadBasicObject",
                             clId.ToString() + "," + objId.ToString(),
-                            "46d25805f5b342f4a816afbb7965f48f|" + clId.ToString() + "," + objId.ToString(),
-                            neededRequestTextPart: true);
+                            "46d25805f5b342f4a816afbb7965f48f|" + clId.ToString() + "," + objId.ToString());
                         result = fallbackResult;
                     }
                     
@@ -470,8 +465,7 @@ namespace PririDex.SharedComponents.Application
                     string dwlResult = await BacopHelper.SendMessage(StateProvider, SeltavanClient,
                         "EditDownloadBasicObject",
                         clId.ToString() + "," + objId.ToString(),
-                        "46d25805f5b342f4a816afbb7965f48f|" + clId.ToString() + "," + objId.ToString(),
-                        neededRequestTextPart: true);
+                        "46d25805f5b342f4a816afbb7965f48f|" + clId.ToString() + "," + objId.ToString());
                     string result = dwlResult;
                     // Error handling (prefixed with "ERR:"):
                     if (!string.IsNullOrEmpty(result) && result.StartsWith("ERR:"))
@@ -526,7 +520,7 @@ namespace PririDex.SharedComponents.Application
                     }
                     
                     // Get file accessible
-                    FileInformation fileInfo = new PririDex.Common.Infrastructure.FileInformation()
+                    FileInformation fileInfo = new FileInformation()
                     {
                         FileName = fileInfoResult
                     };
@@ -543,8 +537,7 @@ namespace PririDex.SharedComponents.Application
                         string result = await BacopHelper.SendMessage(StateProvider, SeltavanClient,
                             "UndoCheckOutBasicObject",
                             clId.ToString() + "," + objId.ToString(),
-                            "ab4a3112313e4bf5b08c8de147296ee9|" + clId.ToString() + "," + objId.ToString(),
-                            neededRequestTextPart: true);
+                            "ab4a3112313e4bf5b08c8de147296ee9|" + clId.ToString() + "," + objId.ToString());
 
                         if (!string.IsNullOrEmpty(result))
                         {
@@ -660,14 +653,14 @@ namespace PririDex.SharedComponents.Application
                               MessageType.Warning,
                               MessageBoxButtons.OKCancel,
                               new string[] { lst.Count.ToString() },
-                              async (result) => { if(result == DialogResult.OK)await DeleteBasicObjects(lst); });
+                              async (result) => { if(result == DialogResult.OK)await DeleteObjects(DialogResult.Yes, lst); });
                         }
                         else
                         {
                             await messageBoxHandler.ShowMessageBoxAsync(108,
                                                       MessageType.Warning,
                                                       MessageBoxButtons.OKCancel, new string[] { "" },
-                                                      async (result) => { if (result == DialogResult.OK) await ConfirmedDelete(lst[0]); } );
+                                                      async (result) => { if (result == DialogResult.OK) await DeleteObjects(DialogResult.Yes, lst); } );
                         }
                     }
                     return;
@@ -676,7 +669,7 @@ namespace PririDex.SharedComponents.Application
                 {
                     if (view == null || profileCard == null)
                         return;
-                    List<PririDex.Common.Objects.Seltavan.Link> lst = view.GetSelectedLink();
+                    List<BasicObject> lst = view.GetSelectedLink();
                     var messageBoxHandler = StateProvider.GetMessageBoxHandler() as PririDex.SharedComponents.Controls.SmMessageBox;
                     // A confirmation appears only for more than one selected link. With one link
                     // selected nothing is deleted.
@@ -685,7 +678,7 @@ namespace PririDex.SharedComponents.Application
                         await messageBoxHandler.ShowMessageBoxAsync(110,
                                           MessageType.Warning,
                                           MessageBoxButtons.OKCancel, new string[] { "" },
-                                          async (result) => { if (result == DialogResult.OK) await DeleteLinks(lst); });
+                                          async (result) => { if (result == DialogResult.OK) await DeleteLinks(DialogResult.Yes, lst); });
                     }
                     return;
                 }
@@ -1180,7 +1173,7 @@ namespace PririDex.SharedComponents.Application
                             foreach (string name in offResp.OfflineViewNames)
                             {
                                 await CacheView(name);
-                                SeltavanView cachedView;
+                                PririDex.Common.Grid.ViewCacheEntry cachedView;
                                 // A view that could not be cached is skipped, and its objects are
                                 // not fetched.
                                 if (StateProvider.TryGetViewFromCache(name, out cachedView))

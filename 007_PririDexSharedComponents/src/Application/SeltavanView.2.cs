@@ -34,8 +34,6 @@ using System.Threading;
 using Telerik.DataSource;
 using Telerik.Blazor; 
 using DialogResult = PririDex.Common.Dialog.DialogResult;
-using static PririDex.Common.Helpers.StaticMethods;
-using SortDirection = PririDex.Common.Enum.SortDirection;
 namespace PririDex.SharedComponents.Application;
 
 public partial class SeltavanView : SeltavanComponentBase
@@ -438,7 +436,7 @@ public partial class SeltavanView : SeltavanComponentBase
                             // selecting anything.
                             if (tmpItems.Count > 0 && cm != null)
                             {
-                                List<SeltavanItem> gridData = DataConverter.ConvertToObjectItem(StateProvider, tmpItems[0].Data);
+                                List<SeltavanItem> gridData = DataConverter.ConvertToObjectItem(StateProvider, tmpItems[0].Data, CancellationToken.None);
 
                                 // Load all classes from list
                                 List<int> _classIds = new List<int>();

@@ -23,7 +23,6 @@ using PririDex.SharedComponents.Tree;
 using PririDex.SharedComponents.Viewer;
 using Telerik.Blazor.Components;
 using BaseView = PririDex.Common.Models.Views.SeltavanView;
-using LinkView = PririDex.SharedComponents.LinkList.LinkView;
 
 namespace PririDex.SharedComponents.Application
 
@@ -564,7 +563,7 @@ namespace PririDex.SharedComponents.Application
                                 // is on. It is 35px high, so it shows only the headers; the panels
                                 // below are shown or hidden through their classes, which are
                                 // driven by ActiveTabId.
-                                if (HasProfileCardMode(PririDex.Common.Models.ProjectManagement.ProfileCardMode.Viewer) || HasProfileCardMode(PririDex.Common.Models.ProjectManagement.ProfileCardMode.Scheduler))
+                                if (HasProfileCardMode(ProfileCardMode.Viewer) || HasProfileCardMode(ProfileCardMode.Scheduler))
                                 {
                                     __builder4.OpenComponent<Telerik.Blazor.Components.TelerikTabStrip>(257);
                                     __builder4.AddComponentParameter(258, "Class", "sm-mainwindow");
@@ -597,7 +596,7 @@ namespace PririDex.SharedComponents.Application
                                         __builder5.AddComponentParameter(276, "Title", "Viewer");
                                         __builder5.AddComponentParameter(277, "Id", "TbViewer");
                                         __builder5.AddComponentParameter(278, "Disabled", false);
-                                        __builder5.AddComponentParameter(279, "Visible", HasProfileCardMode(PririDex.Common.Models.ProjectManagement.ProfileCardMode.Viewer));
+                                        __builder5.AddComponentParameter(279, "Visible", HasProfileCardMode(ProfileCardMode.Viewer));
                                         __builder5.AddAttribute(280, "HeaderTemplate", (Microsoft.AspNetCore.Components.RenderFragment)((__builder6) => {
                                             __builder6.AddContent(281, "Viewer");
                                         }));
@@ -608,7 +607,7 @@ namespace PririDex.SharedComponents.Application
                                         __builder5.AddComponentParameter(284, "Title", "Kalender");
                                         __builder5.AddComponentParameter(285, "Id", "TbScheduler");
                                         __builder5.AddComponentParameter(286, "Disabled", false);
-                                        __builder5.AddComponentParameter(287, "Visible", HasProfileCardMode(PririDex.Common.Models.ProjectManagement.ProfileCardMode.Scheduler));
+                                        __builder5.AddComponentParameter(287, "Visible", HasProfileCardMode(ProfileCardMode.Scheduler));
                                         __builder5.AddAttribute(288, "HeaderTemplate", (Microsoft.AspNetCore.Components.RenderFragment)((__builder6) => {
                                             __builder6.AddContent(289, "Planungsansicht");
                                         }));
@@ -653,7 +652,7 @@ namespace PririDex.SharedComponents.Application
                                 __builder4.CloseElement();
                                 // The scheduler wrapper exists only in scheduler mode, and the
                                 // host inside it exists only once there is a planning session.
-                                if (HasProfileCardMode(PririDex.Common.Models.ProjectManagement.ProfileCardMode.Scheduler))
+                                if (HasProfileCardMode(ProfileCardMode.Scheduler))
                                 {
                                     __builder4.OpenElement(307, "div");
                                     __builder4.AddAttribute(308, "style", GetProfileCardStyle());
@@ -855,7 +854,7 @@ namespace PririDex.SharedComponents.Application
                                         __builder6.OpenElement(417, "span");
                                         __builder6.AddAttribute(418, "class", GetClassName("SpanProfilkarte" + Id + ViewName));
                                         __builder6.CloseElement();
-                                        if (HasProfileCardMode(PririDex.Common.Models.ProjectManagement.ProfileCardMode.Viewer) || HasProfileCardMode(PririDex.Common.Models.ProjectManagement.ProfileCardMode.Scheduler))
+                                        if (HasProfileCardMode(ProfileCardMode.Viewer) || HasProfileCardMode(ProfileCardMode.Scheduler))
                                         {
                                             __builder6.OpenComponent<Telerik.Blazor.Components.TelerikTabStrip>(419);
                                             __builder6.AddComponentParameter(420, "Class", "sm-mainwindow");
@@ -882,7 +881,7 @@ namespace PririDex.SharedComponents.Application
                                                 __builder7.AddComponentParameter(438, "Title", "Viewer");
                                                 __builder7.AddComponentParameter(439, "Id", "TbViewer");
                                                 __builder7.AddComponentParameter(440, "Disabled", false);
-                                                __builder7.AddComponentParameter(441, "Visible", HasProfileCardMode(PririDex.Common.Models.ProjectManagement.ProfileCardMode.Viewer));
+                                                __builder7.AddComponentParameter(441, "Visible", HasProfileCardMode(ProfileCardMode.Viewer));
                                                 __builder7.AddAttribute(442, "HeaderTemplate", (Microsoft.AspNetCore.Components.RenderFragment)((__builder8) => {
                                                     __builder8.AddContent(443, "Viewer");
                                                 }));
@@ -893,7 +892,7 @@ namespace PririDex.SharedComponents.Application
                                                 __builder7.AddComponentParameter(446, "Title", "Kalender");
                                                 __builder7.AddComponentParameter(447, "Id", "TbScheduler");
                                                 __builder7.AddComponentParameter(448, "Disabled", false);
-                                                __builder7.AddComponentParameter(449, "Visible", HasProfileCardMode(PririDex.Common.Models.ProjectManagement.ProfileCardMode.Scheduler));
+                                                __builder7.AddComponentParameter(449, "Visible", HasProfileCardMode(ProfileCardMode.Scheduler));
                                                 __builder7.AddAttribute(450, "HeaderTemplate", (Microsoft.AspNetCore.Components.RenderFragment)((__builder8) => {
                                                     __builder8.AddContent(451, "Planungsansicht");
                                                 }));
@@ -929,7 +928,7 @@ namespace PririDex.SharedComponents.Application
 );
                                         __builder6.CloseComponent();
                                         __builder6.CloseElement();
-                                        if (HasProfileCardMode(PririDex.Common.Models.ProjectManagement.ProfileCardMode.Scheduler))
+                                        if (HasProfileCardMode(ProfileCardMode.Scheduler))
                                         {
                                             __builder6.OpenElement(469, "div");
                                             __builder6.AddAttribute(470, "style", GetProfileCardStyle());

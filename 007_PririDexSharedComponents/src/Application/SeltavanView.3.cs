@@ -41,7 +41,7 @@ public partial class SeltavanView : SeltavanComponentBase
     /// base class. Each step is wrapped or null-checked so one failing release never stops the
     /// rest.
     /// </summary>
-    private async ValueTask DisposeAsync(bool disposing)
+    protected override async ValueTask DisposeAsyncCore(bool disposing)
     {
         // Repeated dispose calls return here once _isDisposing is set, so children are not
         // disposed twice.
@@ -260,7 +260,7 @@ public partial class SeltavanView : SeltavanComponentBase
         _dockingModeWindow = null;
 
         // Base Class Dispose
-        await base.DisposeAsync(disposing);
+        await base.DisposeAsyncCore(disposing);
     }
 
     /// <summary>
@@ -299,7 +299,7 @@ public partial class SeltavanView : SeltavanComponentBase
     /// Returns an empty result when the viewer mode is off or no PDF viewer exists. Document
     /// loading is deferred in a Lazy so the caller decides when to start it.
     /// </summary>
-    private async Task<ViewerUpdateResult> UpdateViewerAsync(int currentObjectId, int currentClassId)
+    private async Task<ViewerUpdateResult> PrepareViewerUpdateAsync(int currentClassId, int currentObjectId)
     {
         var result = new ViewerUpdateResult();
         if (!HasProfileCardMode(ProfileCardMode.Viewer) || _PdfViewer is null)

@@ -21,7 +21,7 @@ public partial class SeltavanView : SeltavanComponentBase
     /// Two-phase teardown: child parts are first told to start disposing, then detached and
     /// re-rendered away, and only then disposed. Runs at most once per instance.
     /// </summary>
-    private async Task CleanupAsync()
+    public async Task StartDisposeAsync()
     {
         // Set before the first await, so a second call during the awaits below returns at once
         // instead of repeating the teardown.
@@ -100,7 +100,7 @@ public partial class SeltavanView : SeltavanComponentBase
         SmGrid? grid = Grid;
         SmTree? tree = Tree;
         LinkListControl? linkListLL = LinkListControl;
-        ProfileCard? profileCard = ProfileCard;
+        ProfileCard.ProfileCard? profileCard = ProfileCard;
         PdfViewer? pdfviewer = _PdfViewer;
         GeoControl? geoControl = _geoControl;
 

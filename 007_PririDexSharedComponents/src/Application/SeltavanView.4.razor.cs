@@ -288,8 +288,8 @@ namespace PririDex.SharedComponents.Application
                 await Grid.HardRefreshViewAsync(
                     CancellationToken.None,
                     viewSettings: _viewCall?.ViewSettings.viewSettings,
-                    viewSettingsObject: preserveCallerSettings ? _viewCall?.ViewSettings.viewSettingsObject : null,
-                    preserveCallerSettings: preserveCallerSettings,
+                    initialViewSettings: preserveCallerSettings ? _viewCall?.ViewSettings.viewSettingsObject : null,
+                    preserveInitialViewSettings: preserveCallerSettings,
                     clearCache: clearCache);
 
             // LinkListControl muss analog zum Grid refreshed werden
@@ -383,7 +383,7 @@ namespace PririDex.SharedComponents.Application
         /// ProcessRendererQueueAsync. When a class, parent and object id are all given, the view is
         /// shown as links of that object.
         /// </summary>
-        public async Task ShowViewAsync(string viewName, string viewQuery, Class? childClass, Class? parent, int? objectId, CancellationToken cancelToken,
+        public async Task ShowViewAsync(string viewName, string viewQuery, Class? childClass = null, Class? parent = null, int? objectId = null, CancellationToken cancelToken = default,
             int? viewType = null, string? basicObjectKey = null,
             List<GridViewColumn>? viewSettings = null, ViewSettingsObject? viewSettingsObject = null,
             string? runtimeGridViewKey = null)
@@ -728,7 +728,7 @@ namespace PririDex.SharedComponents.Application
         /// partner instead. An empty card object sets ObjectId to -1 and leaves the other values as
         /// they are.
         /// </summary>
-        private void SetCurrentProfileCard(List<SeltavanItem> profileCardObject, List<SeltavanItem> linkedObject)
+        private void SetCurrentProfileCard(List<SeltavanItem> profileCardObject, List<SeltavanItem>? linkedObject = null)
         {
             if (profileCardObject.Count > 0)
                 _noRootSelection = false;

@@ -26,9 +26,8 @@ using Telerik.DataSource;
 using Telerik.DataSource.Extensions;
 using Telerik.SvgIcons;
 using DialogResult = PririDex.Common.Dialog.DialogResult;
-using static PririDex.Common.Helpers.HelpersProvider;
+using OnFirstReadEventArgs = PririDex.SharedComponents.Grid.OnFirstReadEventArgs;
 using ColumnDroppedEventArgs = PririDex.SharedComponents.Controls.ColumnDroppedEventArgs;
-using ColumnResizedEventArgs = PririDex.SharedComponents.Controls.ColumnResizedEventArgs;
 
 namespace PririDex.SharedComponents.Application;
 

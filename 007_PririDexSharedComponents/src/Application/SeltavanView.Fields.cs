@@ -65,8 +65,6 @@ public partial class SeltavanView
     /// <summary>A ShowViewAsync call parked until a grid or tree exists to show it.</summary>
     private (string ViewName, string ViewQuery, Class childClass, Class parent, int? objectId, int? viewType, string? basicObjectKey, (List<GridViewColumn>? viewSettings, ViewSettingsObject? viewSettingsObject) ViewSettings)? _renderer;
     private ElapsedEventHandler? _refreshHandler;
-    private readonly object _alertInstanceLock = new();
-    private readonly List<Task> _alertInstances = new();
 
     // panes and docking
     private bool _showDocking;

@@ -23,6 +23,8 @@ public class TelerikGrid<TItem> : TelerikComponentBase, IGridHost, IDisposable
     [Parameter] public int PageSize { get; set; } = 10;
     [Parameter] public int Page { get; set; } = 1;
     [Parameter] public bool Sortable { get; set; }
+    /// <summary>Shows the group panel: a column header dragged onto it groups by that column.</summary>
+    [Parameter] public bool Groupable { get; set; }
     [Parameter] public GridFilterMode FilterMode { get; set; }
     [Parameter] public bool Resizable { get; set; }
     [Parameter] public GridSelectionMode SelectionMode { get; set; }
@@ -54,6 +56,7 @@ public class TelerikGrid<TItem> : TelerikComponentBase, IGridHost, IDisposable
     bool _initialized, _loading;
     IEnumerable<TItem> _lastData;
     (object Item, GridColumn Column)? _editCell;
+    string _draggedField;
 
     // ---- state -------------------------------------------------------------------------------
 
@@ -356,6 +359,12 @@ public class TelerikGrid<TItem> : TelerikComponentBase, IGridHost, IDisposable
             b.AddContent(7, GridToolBarTemplate);
             b.CloseElement();
         }
+        if (Groupable)
+        {
+            b.OpenRegion(29);
+            RenderGroupPanel(b, columns);
+            b.CloseRegion();
+        }
         b.OpenElement(8, "div");
         b.AddAttribute(9, "class", "k-grid-content");
         b.AddAttribute(10, "style", "flex:1 1 auto;overflow:auto;");
@@ -423,6 +432,11 @@ public class TelerikGrid<TItem> : TelerikComponentBase, IGridHost, IDisposable
             b.SetKey(column);
             b.AddAttribute(3, "class", ("k-header " + column.HeaderClass).Trim());
             if (sortable) b.AddAttribute(4, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => ToggleSortAsync(field)));
+            if (Groupable && field != null)
+            {
+                b.AddAttribute(20, "draggable", "true");
+                b.AddAttribute(21, "ondragstart", EventCallback.Factory.Create<DragEventArgs>(this, () => _draggedField = field));
+            }
             if (column is GridCheckboxColumn { SelectAll: true } && SelectionMode == GridSelectionMode.Multiple)
             {
                 List<TItem> shown = ShownItems(_view).ToList();
@@ -465,6 +479,47 @@ public class TelerikGrid<TItem> : TelerikComponentBase, IGridHost, IDisposable
             b.CloseElement();
         }
         b.CloseElement();
+    }
+
+    void RenderGroupPanel(RenderTreeBuilder b, List<(GridColumnBase Column, string Width)> columns)
+    {
+        b.OpenElement(0, "div");
+        b.AddAttribute(1, "class", "k-grouping-header");
+        b.AddEventPreventDefaultAttribute(2, "ondragover", true);
+        b.AddAttribute(3, "ondrop", EventCallback.Factory.Create<DragEventArgs>(this, () => GroupByAsync(_draggedField)));
+        if (_groups.Count == 0) b.AddContent(4, "Spaltenkopf hierher ziehen, um nach dieser Spalte zu gruppieren");
+        foreach (GroupDescriptor group in _groups.ToList())
+        {
+            string title = columns.Select(c => c.Column).FirstOrDefault(c => c.FieldName == group.Member)?.Title ?? group.Member;
+            b.OpenElement(5, "span");
+            b.AddAttribute(6, "class", "k-chip");
+            b.AddContent(7, title + " ");
+            b.OpenElement(8, "span");
+            b.AddAttribute(9, "class", "k-chip-remove-action");
+            b.AddAttribute(10, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => UngroupAsync(group)));
+            b.AddContent(11, "✕");
+            b.CloseElement();
+            b.CloseElement();
+        }
+        b.CloseElement();
+    }
+
+    async Task GroupByAsync(string field)
+    {
+        _draggedField = null;
+        if (field == null || _groups.Any(g => g.Member == field)) return;
+        _groups.Add(new GroupDescriptor { Member = field, SortDirection = ListSortDirection.Ascending });
+        _collapsedGroups.Clear();
+        _page = 1;
+        await StateChangedAsync("GroupDescriptors");
+    }
+
+    async Task UngroupAsync(GroupDescriptor group)
+    {
+        _groups.Remove(group);
+        _collapsedGroups.Clear();
+        _page = 1;
+        await StateChangedAsync("GroupDescriptors");
     }
 
     void RenderRows(RenderTreeBuilder b, List<object> rows, List<(GridColumnBase Column, string Width)> columns, int level, ref int groupIndex)

@@ -57,6 +57,7 @@ public class TelerikGrid<TItem> : TelerikComponentBase, IGridHost, IDisposable
     IEnumerable<TItem> _lastData;
     (object Item, GridColumn Column)? _editCell;
     string _draggedField;
+    int _dataRowIndex;
 
     // ---- state -------------------------------------------------------------------------------
 
@@ -398,6 +399,7 @@ public class TelerikGrid<TItem> : TelerikComponentBase, IGridHost, IDisposable
         else
         {
             int groupIndex = 0;
+            _dataRowIndex = 0;
             b.OpenRegion(25);
             RenderRows(b, rows, columns, 0, ref groupIndex);
             b.CloseRegion();
@@ -575,6 +577,8 @@ public class TelerikGrid<TItem> : TelerikComponentBase, IGridHost, IDisposable
             if (RowHeight != null) b.AddAttribute(18, "style", "height:" + RowHeight + "px");
             b.AddAttribute(19, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, e => RowClickAsync(item, e)));
             b.AddAttribute(20, "ondblclick", EventCallback.Factory.Create<MouseEventArgs>(this, e => OnRowDoubleClick.InvokeAsync(new GridRowClickEventArgs { Item = item, EventArgs = e })));
+            // Data rows are numbered from 2 (the header row is 1), the numbering a drop onto a row reports.
+            b.AddAttribute(21, "aria-rowindex", _dataRowIndex++ + 2);
             foreach (var (column, _) in columns)
             {
                 b.OpenRegion(22);

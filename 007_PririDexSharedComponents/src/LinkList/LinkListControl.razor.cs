@@ -235,6 +235,45 @@ public partial class LinkListControl : SeltavanComponentBase
         };
     }
 
+    /// <summary>
+    /// Ein Reiter je Verlinkung, wie die Option LinkListTabTextStyle es vorgibt (Text, Icon und Text,
+    /// nur Icon); ohne Verlinkungen ein leerer Platzhalter-Reiter.
+    /// </summary>
+    private void RenderTabStripTabs(RenderTreeBuilder __builder3)
+    {
+        if (_tabPages.Count == 0)
+        {
+            __builder3.OpenComponent<TabStripTab>(27);
+            __builder3.AddComponentParameter(28, "Id", EmptyTabId);
+            __builder3.AddComponentParameter(29, "Title", string.Empty);
+            __builder3.CloseComponent();
+            return;
+        }
+
+        TabTextStyleEnum textStyle = StateProvider.GetOptions()?.LinkListTabTextStyle ?? TabTextStyleEnum.IconsAndText;
+        foreach (LinkListTabPages page in _tabPages)
+        {
+            TabIcon icon = textStyle == TabTextStyleEnum.Text ? null : ResolveTabIcon(page);
+            // Without an icon the tab keeps its text, even in the icon-only mode.
+            bool iconOnly = icon != null && textStyle == TabTextStyleEnum.Icons;
+            __builder3.OpenComponent<TabStripTab>(30);
+            __builder3.SetKey(page.Id);
+            __builder3.AddComponentParameter(31, "Id", page.Id);
+            __builder3.AddComponentParameter(32, "Title", page.TabTitle);
+            __builder3.AddComponentParameter(33, "Class", iconOnly ? "sm-linklist-icon-tab" : null);
+            __builder3.AddComponentParameter(34, "HeaderTemplate", (RenderFragment)(__builder4 =>
+            {
+                __builder4.OpenElement(35, "span");
+                __builder4.AddAttribute(36, "class", "sm-linklist-tab-icon");
+                __builder4.AddAttribute(37, "title", iconOnly ? page.TabTitle : null);
+                if (icon != null) __builder4.AddContent(38, RenderTabIcon(icon, !iconOnly));
+                if (!iconOnly) __builder4.AddContent(39, page.TabTitle);
+                __builder4.CloseElement();
+            }));
+            __builder3.CloseComponent();
+        }
+    }
+
     /// <param name="SvgPath">null: IconOpen war kein SVG.</param>
     /// <param name="ImageUrl">Bild-URL; leer, wenn das Icon SVG ist.</param>
     private sealed record TabIcon(string SvgPath, string ImageUrl, string AltText);
@@ -416,6 +455,14 @@ public partial class LinkListControl : SeltavanComponentBase
             }
         }
         return result;
+    }
+
+    /// <summary>
+    /// Das erste ausgewaehlte Objekt des aktuellen Reiters (Grid oder Baum); null ohne Auswahl.
+    /// </summary>
+    public BasicObject GetSelectedItem()
+    {
+        return GetSelectedObjects().FirstOrDefault();
     }
 
     public string IsGridVisible()
@@ -960,8 +1007,8 @@ public partial class LinkListControl : SeltavanComponentBase
         // Reading another cached display setting here let that view decide the parent-object tab,
         // for example showing an unrelated parent tab inside an article-only child-link view.
         GetViewQueryResponse gridViewSettings =
-            await SmGridHelper.GetGridViewSettingsAsync(StateProvider, viewName, false, queryText: string.Empty, cancelToken: cancelToken,
-                showRecycled: ShowRecycled, linkDirection: LinkViewDirection.Child);
+            await SmGridHelper.GetGridViewSettingsAsync(StateProvider, viewName, false, currentViewQuery: string.Empty, parentClass: null, childClass: null, objectId: null, cancelToken: cancelToken,
+                showRecycled: ShowRecycled, direction: LinkViewDirection.Child);
         if (Stale(generation, isCurrent)) return;
 
         ViewSettingsData vsd = null;

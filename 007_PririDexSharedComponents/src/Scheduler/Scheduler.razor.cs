@@ -690,7 +690,7 @@ public class Scheduler : SeltavanComponentBase, IDragDropTarget
         // data fetch and the display-name lookup.
         var schichtplanRequest = _schichtplanProvider.EnsureRangeAsync(StartDate, forceRefresh: false);
 
-        var fetchData = await dataCall.FetchDataDts();
+        var fetchData = await SmGridHelper.FetchDataDts(dataCall);
         operation.ThrowIfStale();
 
         // Build the scheduler resources from the users of the settings response.

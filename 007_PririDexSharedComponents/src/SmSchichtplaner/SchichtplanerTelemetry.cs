@@ -162,7 +162,7 @@ internal static class SchichtplanerTelemetry
 	/// offline / HTTP / server failure → structured message; anything else → nothing.</summary>
 	public static void CaptureFetchFailure(string operation, string outcome,
 		string? errorMessage, string? wrapperStatus, int httpStatus,
-		Exception? lastException, DateTime? startDate, DateTime? endDate,
+		Exception? lastException, DateTime? rangeFrom = null, DateTime? rangeTo = null,
 		int? userId = null)
 	{
 		try
@@ -173,7 +173,7 @@ internal static class SchichtplanerTelemetry
 				Capture(lastException, operation, userId);
 			else if (outcome is OutcomeOffline or OutcomeHttpError or OutcomeServerError)
 				CaptureLoadFailure(operation, outcome, errorMessage, wrapperStatus, httpStatus,
-					startDate, endDate, userId);
+					rangeFrom, rangeTo, userId);
 		}
 		catch { }
 	}
@@ -235,7 +235,7 @@ internal static class SchichtplanerTelemetry
 	/// <summary>Classify a loader's <see cref="PostData{T}"/> result for active span tagging:
 	/// payloadReturned = the loader had a non-null Result (= "ok"); otherwise the PostData members
 	/// distinguish offline / cancelled / transport_error / http_error / server_error.</summary>
-	public static (string Outcome, string? Error, string? Status, int HttpCode) DescribeFetch<T>(
+	public static (string outcome, string? error, string? wrapper, int status) DescribeFetch<T>(
 		PririDex.Infrastructure.Data.PostData<T> postData, bool payloadReturned)
 	{
 		try

@@ -185,7 +185,7 @@ public partial class SmSchichtChangeDialog : SeltavanComponentBase
                 wrapperStatus: wrapperStatus,
                 httpStatus: httpStatus,
                 lastException: dataFetcher.GetLastException(),
-                startDate: date, endDate: date,
+                rangeFrom: date, rangeTo: date,
                 userId: userId);
             // Null here means no usable reply and makes ShowAsync report a load failure; an empty
             // list means the server answered with no duty types.

@@ -505,9 +505,9 @@ public class SmSchichtplaner : SeltavanComponentBase
                         EndDate: d.EndTime.Value,
                         Code: d.Kuerzel ?? d.Schicht ?? "",
                         Name: timePrefix + d.Text,
-                        OvertimeHours: null,
-                        DisplayText: name,
-                        BackgroundColor: Win32ColorToHex(d.BackColor, d.BackColor, "#4CAF50"),
+                        Hours: null,
+                        DisplayCode: name,
+                        Color: Win32ColorToHex(d.BackColor, d.BackColor, "#4CAF50"),
                         ForeColor: Win32ColorToHex(d.ForeColor, null)));
                 }
                 newEventCount = newEvents.Count;

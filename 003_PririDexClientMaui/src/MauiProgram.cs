@@ -955,7 +955,8 @@ namespace PririDex.ClientMaui
                 LlmSetupReadinessService>();
 
             // Native Planungsfenster (zweites Desktop-Fenster) für den Client-Wechsel
-            builder.Services.AddSingleton<IPlanningViewWindowService, Components.MauiPlanningViewWindowService>();
+            // The WinUI window service (MauiPlanningViewWindowService) is not built here; the callers' own fallback stands in.
+            builder.Services.AddSingleton<IPlanningViewWindowService>(UnsupportedPlanningViewWindowService.Instance);
             builder.Services.AddHotKeys2();
             builder.Services.AddSingleton<HotkeyRegistry>();
 

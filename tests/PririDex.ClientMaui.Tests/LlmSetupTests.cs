@@ -1,0 +1,140 @@
+using System.Text.Json.Nodes;
+using PririDex.Infrastructure.LlmSetup;
+
+namespace PririDex.ClientMaui.Tests;
+
+public sealed class LlmSetupTests : IDisposable
+{
+    private static readonly Uri Server = new("http://localhost:5230/WebApi/");
+    private readonly string _profile = Path.Combine(Path.GetTempPath(), "pririDex-llm-tests-" + Guid.NewGuid().ToString("N"));
+    private readonly Machine _machine;
+
+    public LlmSetupTests()
+    {
+        _machine = new Machine(_profile);
+        Directory.CreateDirectory(_profile);
+        File.WriteAllText(_machine.ClientExecutable, string.Empty);
+    }
+
+    public void Dispose() => Directory.Delete(_profile, recursive: true);
+
+    private static LlmClientRegistrationRequest Request(string target = "PririDex:LlmApi:t1")
+        => new(Server, target, @"C:\PririDex\McpServer\PririDex.McpServer.exe");
+
+    [Fact]
+    public async Task ClaudeDesktopRegistrationAddsTheSeltavanEntryBesideTheOthers()
+    {
+        string config = Path.Combine(_machine.RoamingApplicationDataDirectory, "Claude", "claude_desktop_config.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(config)!);
+        File.WriteAllText(config, """{"mcpServers":{"other":{"command":"x.exe"}},"theme":"dark"}""");
+        var adapter = new ClaudeDesktopLlmRegistrationAdapter(_machine, _machine, _machine, new WindowsLlmAtomicFileService(), _machine);
+
+        LlmClientRegistrationResult result = await adapter.RegisterAsync(Request());
+
+        Assert.True(result.Success);
+        Assert.True(result.RestartRequired);
+        JsonNode written = JsonNode.Parse(File.ReadAllText(config))!;
+        Assert.Equal("x.exe", (string?)written["mcpServers"]!["other"]!["command"]);
+        Assert.Equal("dark", (string?)written["theme"]);
+        Assert.Equal("PririDex:LlmApi:t1", (string?)written["mcpServers"]!["seltavan"]!["args"]![3]);
+        Assert.Equal(LlmClientRegistrationState.RestartRequired, (await adapter.GetStatusAsync(Request())).State);
+        Assert.Equal(LlmClientRegistrationState.RepairRequired, (await adapter.GetStatusAsync(Request("PririDex:LlmApi:t2"))).State);
+
+        Assert.True((await adapter.UnregisterAsync(Request())).Success);
+        Assert.Null(JsonNode.Parse(File.ReadAllText(config))!["mcpServers"]!["seltavan"]);
+    }
+
+    [Fact]
+    public async Task CodexRegistrationWritesItsOwnTableAndRemovesOnlyThat()
+    {
+        var home = new WindowsCodexHomeResolver(_machine);
+        string config = Path.Combine(home.Resolve(), "config.toml");
+        Directory.CreateDirectory(Path.GetDirectoryName(config)!);
+        File.WriteAllText(config, "model = \"m\"\n\n[mcp_servers.other]\ncommand = \"x\"\n");
+        var adapter = new CodexHostLlmRegistrationAdapter(_machine, home, new WindowsCodexManagedPolicyReader(home),
+            new WindowsCodexConfigurationBackupService(), new WindowsLlmAtomicFileService(), _machine);
+
+        Assert.Equal(LlmClientRegistrationState.NotRegistered, (await adapter.GetStatusAsync(Request())).State);
+        Assert.True((await adapter.RegisterAsync(Request())).Success);
+        Assert.True((await adapter.LaunchAsync(Request())).Success);
+
+        Assert.Equal(LlmClientRegistrationState.Registered, (await adapter.GetStatusAsync(Request())).State);
+        Assert.Contains("args = [\"--server-url\", \"http://localhost:5230/WebApi/\", \"--credential-target\", \"PririDex:LlmApi:t1\"]", File.ReadAllText(config));
+
+        Assert.True((await adapter.UnregisterAsync(Request())).Success);
+        string left = File.ReadAllText(config);
+        Assert.DoesNotContain("seltavan", left);
+        Assert.Contains("[mcp_servers.other]", left);
+        Assert.Contains("model = \"m\"", left);
+    }
+
+    [Fact]
+    public async Task ReadinessRunsTheMcpRoundTripWithTheDeployedKeysTarget()
+    {
+        await new JsonLlmCredentialMetadataStore(_profile).WriteAsync(
+            new LlmCredentialMetadata(Server, 7, 3, "PririDex:LlmApi:t1", DateTimeOffset.UtcNow.AddDays(1), Guid.NewGuid()));
+        var service = new LlmSetupReadinessService(_machine, new JsonLlmCredentialMetadataStore(_profile), TimeProvider.System);
+
+        LlmReadinessReport report = await service.RunAsync(State(LlmCredentialDeploymentState.Valid), ["codex"]);
+
+        Assert.True(report.Success);
+        Assert.All(report.Items, item => Assert.Equal(LlmReadinessState.Passed, item.State));
+        Assert.Equal("PririDex:LlmApi:t1", _machine.ProbedTarget);
+    }
+
+    [Fact]
+    public async Task ReadinessStopsAtTheFirstFailedStep()
+    {
+        var service = new LlmSetupReadinessService(_machine, new JsonLlmCredentialMetadataStore(_profile), TimeProvider.System);
+
+        LlmReadinessReport report = await service.RunAsync(State(LlmCredentialDeploymentState.Expired), ["codex"]);
+
+        Assert.False(report.Success);
+        Assert.Equal([LlmReadinessState.Passed, LlmReadinessState.Failed], report.Items.Take(2).Select(item => item.State));
+        Assert.All(report.Items.Skip(2), item => Assert.Equal(LlmReadinessState.NotApplicable, item.State));
+        Assert.Null(_machine.ProbedTarget);
+    }
+
+    private static LlmSetupState State(LlmCredentialDeploymentState credential) => new(
+        true, Server, 7,
+        new LlmServerSetupStatus(LlmServerSetupState.Ready, 90, string.Empty, "ready"),
+        new LlmCredentialDeploymentStatus(credential, credential.ToString()),
+        new LlmMcpExecutableStatus(LlmMcpExecutableState.Ready, @"C:\PririDex\McpServer\PririDex.McpServer.exe", null, "ready"),
+        [new LlmClientRegistrationStatus("codex", "Codex", LlmClientRegistrationState.Registered, false, true, "registered")],
+        LlmSetupRefreshReason.Manual, DateTimeOffset.UtcNow);
+
+    /// <summary>This machine as the setup sees it: an isolated profile with one installed client.</summary>
+    private sealed class Machine(string profile) : ILlmDesktopEnvironment, IClaudeDesktopInstallationLocator, IClaudeDesktopPolicyReader,
+        ICodexHostInstallationLocator, ILlmProcessRunner, ILlmMcpReadinessProbe
+    {
+        public string ClientExecutable => Path.Combine(profile, "client.exe");
+        public string? ProbedTarget { get; private set; }
+        public string InstallationDirectory => profile;
+        public string RoamingApplicationDataDirectory => Path.Combine(profile, "Roaming");
+        public string LocalApplicationDataDirectory => Path.Combine(profile, "Local");
+        public string UserProfileDirectory => profile;
+        public string MachineName => "test";
+        public bool IsProfileIsolated => true;
+
+        public Task<LlmDiscoveredApplication> FindAsync(CancellationToken cancellationToken = default)
+            => Task.FromResult(new LlmDiscoveredApplication("claude-desktop", "Claude Desktop", ClientExecutable));
+
+        Task<CodexHostInstallations> ICodexHostInstallationLocator.FindAsync(CancellationToken cancellationToken)
+            => Task.FromResult(new CodexHostInstallations([new LlmDiscoveredApplication("codex", "Codex", ClientExecutable)]));
+
+        public Task<ClaudeDesktopLocalMcpPolicyState> GetStateAsync(CancellationToken cancellationToken = default)
+            => Task.FromResult(ClaudeDesktopLocalMcpPolicyState.Enabled);
+
+        public Task<LlmProcessResult> RunAsync(LlmProcessRequest request, CancellationToken cancellationToken = default)
+            => throw new InvalidOperationException("The setup runs no process to completion here.");
+
+        public Task<bool> StartDetachedAsync(string executablePath, CancellationToken cancellationToken = default)
+            => Task.FromResult(executablePath == ClientExecutable);
+
+        public Task<LlmMcpReadinessProbeResult> RunAsync(LlmClientRegistrationRequest request, CancellationToken cancellationToken = default)
+        {
+            ProbedTarget = request.CredentialTarget;
+            return Task.FromResult(new LlmMcpReadinessProbeResult(true, true, true, 12, 7, null, "ok"));
+        }
+    }
+}

@@ -1,5 +1,7 @@
 using System.Text.Json.Nodes;
+using PririDex.Common.Requests.Llm;
 using PririDex.Infrastructure.LlmSetup;
+using PririDex.McpIntegration;
 
 namespace PririDex.ClientMaui.Tests;
 
@@ -95,6 +97,44 @@ public sealed class LlmSetupTests : IDisposable
         Assert.Null(_machine.ProbedTarget);
     }
 
+    [Fact]
+    public async Task DeployedKeyIsStoredCheckedAndRevokedAgain()
+    {
+        var server = new Account();
+        var coordinator = Coordinator(server);
+
+        LlmCredentialDeploymentResult deployed = await coordinator.DeployAsync(30);
+
+        Assert.True(deployed.Success);
+        Assert.Equal(LlmCredentialDeploymentState.Valid, coordinator.CurrentState.Credential.State);
+        Assert.Equal("tok-1", Assert.Single(server.Stored).Value);
+        Assert.Equal(1, (await new JsonLlmCredentialMetadataStore(_profile).ReadAsync(Server, 7))!.KeyId);
+
+        LlmCredentialRemovalResult revoked = await coordinator.RevokeAsync();
+
+        Assert.True(revoked.Success);
+        Assert.Equal([1], server.Revoked);
+        Assert.Empty(server.Stored);
+        Assert.Equal(LlmCredentialDeploymentState.NotDeployed, coordinator.CurrentState.Credential.State);
+    }
+
+    [Fact]
+    public async Task KeyAnsweringForAnotherUserIsRemovedAndRevoked()
+    {
+        var server = new Account { WhoAmIUserId = 8 };
+
+        LlmCredentialDeploymentResult deployed = await Coordinator(server).DeployAsync();
+
+        Assert.False(deployed.Success);
+        Assert.False(deployed.ServerCleanupRequired);
+        Assert.Equal([1], server.Revoked);
+        Assert.Empty(server.Stored);
+        Assert.Null(await new JsonLlmCredentialMetadataStore(_profile).ReadAsync(Server, 7));
+    }
+
+    private LlmSetupCoordinator Coordinator(Account server) => new(server, server, server, server,
+        new JsonLlmCredentialMetadataStore(_profile), server, server, [], TimeProvider.System);
+
     private static LlmSetupState State(LlmCredentialDeploymentState credential) => new(
         true, Server, 7,
         new LlmServerSetupStatus(LlmServerSetupState.Ready, 90, string.Empty, "ready"),
@@ -136,5 +176,52 @@ public sealed class LlmSetupTests : IDisposable
             ProbedTarget = request.CredentialTarget;
             return Task.FromResult(new LlmMcpReadinessProbeResult(true, true, true, 12, 7, null, "ok"));
         }
+    }
+
+    /// <summary>The signed-in user 7 on a server that mints keys, and this device's credential store.</summary>
+    private sealed class Account : ILlmSetupApiClient, ILlmCredentialStore, ILlmSetupIdentityContext, ILlmDesktopIntegrationSupport,
+        ILlmClientInstallationIdProvider, ILlmMcpExecutableLocator
+    {
+        private readonly Dictionary<string, int> _keys = [];
+        public Dictionary<string, string> Stored { get; } = [];
+        public List<int> Revoked { get; } = [];
+        public int WhoAmIUserId { get; init; } = 7;
+        public Uri ServerUrl => Server;
+        public int? UserId => 7;
+        public bool IsSupported => true;
+
+        public Task<LlmSetupApiResult<LlmSetupStatusResponse>> GetSetupStatusAsync(CancellationToken cancellationToken = default)
+            => Ok(new LlmSetupStatusResponse(true, true, 90, null));
+
+        public Task<LlmSetupApiResult<IReadOnlyList<LlmApiKeyInfo>>> ListApiKeysAsync(CancellationToken cancellationToken = default)
+            => Ok<IReadOnlyList<LlmApiKeyInfo>>([]);
+
+        public Task<LlmSetupApiResult<LlmMintedApiKey>> CreateApiKeyAsync(string label, int? lifetimeDays, CancellationToken cancellationToken = default)
+        {
+            int id = _keys.Count + 1;
+            _keys["tok-" + id] = id;
+            return Ok(new LlmMintedApiKey(id, "tok-" + id, DateTime.UtcNow.AddDays(lifetimeDays ?? 90)));
+        }
+
+        public Task<LlmSetupApiResult<bool>> RevokeApiKeyAsync(int keyId, CancellationToken cancellationToken = default)
+        {
+            Revoked.Add(keyId);
+            return Ok(true);
+        }
+
+        public Task<LlmSetupApiResult<LlmWhoAmIResponse>> WhoAmIAsync(string apiKey, CancellationToken cancellationToken = default)
+            => _keys.TryGetValue(apiKey, out int id) && !Revoked.Contains(id)
+                ? Ok(new LlmWhoAmIResponse("user", WhoAmIUserId, true, "1.0", DateTime.UtcNow.AddDays(1)))
+                : Task.FromResult(new LlmSetupApiResult<LlmWhoAmIResponse>(null, LlmSetupApiFailure.InvalidApiKey, "refused"));
+
+        public string? Read(string target) => Stored.GetValueOrDefault(target);
+        public void Write(string target, string secret) => Stored[target] = secret;
+        public bool Delete(string target) => Stored.Remove(target);
+        public Task<Guid> GetInstallationIdAsync(CancellationToken cancellationToken = default) => Task.FromResult(Guid.Empty);
+
+        public Task<LlmMcpExecutableStatus> GetStatusAsync(CancellationToken cancellationToken = default)
+            => Task.FromResult(new LlmMcpExecutableStatus(LlmMcpExecutableState.Ready, "PririDex.McpServer.exe", null, "ready"));
+
+        private static Task<LlmSetupApiResult<T>> Ok<T>(T value) => Task.FromResult(new LlmSetupApiResult<T>(value, LlmSetupApiFailure.None, string.Empty));
     }
 }

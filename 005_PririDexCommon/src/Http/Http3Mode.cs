@@ -18,4 +18,5 @@ public enum Http3Mode
     AdaptiveProbing = Probing,
     AutoFallback = Enabled,
     ForcedDraft = 5,
+    ExplicitlyDisabled = ForcedOff,
 }

@@ -5,13 +5,14 @@ using System.Text;
 namespace PririDex.McpIntegration;
 
 /// <summary>
-/// Reads generic credentials from the Windows Credential Manager. Elsewhere there is no such store,
-/// so every target reads as missing.
+/// Reads, writes and deletes generic credentials in the Windows Credential Manager. Elsewhere there
+/// is no such store: every target reads as missing, nothing can be written, nothing is deleted.
 /// </summary>
 public sealed class WindowsLlmCredentialStore : ILlmCredentialStore
 {
     private const int GenericCredentialType = 1;
     private const int ErrorNotFound = 1168;
+    private const int PersistLocalMachine = 2;
 
     public string? Read(string target)
     {
@@ -50,6 +51,58 @@ public sealed class WindowsLlmCredentialStore : ILlmCredentialStore
         }
     }
 
+    public void Write(string target, string secret)
+    {
+        LlmCredentialTarget.ValidateValue(target);
+        ArgumentNullException.ThrowIfNull(secret);
+        if (!OperatingSystem.IsWindows())
+        {
+            throw new PlatformNotSupportedException("The Windows Credential Manager is only available on Windows.");
+        }
+
+        byte[] blob = Encoding.Unicode.GetBytes(secret);
+        IntPtr targetName = Marshal.StringToHGlobalUni(target);
+        IntPtr blobPointer = Marshal.AllocHGlobal(blob.Length);
+        try
+        {
+            Marshal.Copy(blob, 0, blobPointer, blob.Length);
+            var credential = new NativeCredential
+            {
+                Type = GenericCredentialType,
+                TargetName = targetName,
+                CredentialBlobSize = blob.Length,
+                CredentialBlob = blobPointer,
+                Persist = PersistLocalMachine,
+            };
+            if (!CredWrite(ref credential, 0))
+            {
+                throw new Win32Exception(Marshal.GetLastWin32Error());
+            }
+        }
+        finally
+        {
+            Marshal.FreeHGlobal(blobPointer);
+            Marshal.FreeHGlobal(targetName);
+        }
+    }
+
+    public bool Delete(string target)
+    {
+        LlmCredentialTarget.ValidateValue(target);
+        if (!OperatingSystem.IsWindows())
+        {
+            return false;
+        }
+
+        if (CredDelete(target, GenericCredentialType, 0))
+        {
+            return true;
+        }
+
+        int error = Marshal.GetLastWin32Error();
+        return error == ErrorNotFound ? false : throw new Win32Exception(error);
+    }
+
     [StructLayout(LayoutKind.Sequential)]
     private struct NativeCredential
     {
@@ -72,4 +125,10 @@ public sealed class WindowsLlmCredentialStore : ILlmCredentialStore
 
     [DllImport("advapi32.dll")]
     private static extern void CredFree(IntPtr buffer);
+
+    [DllImport("advapi32.dll", EntryPoint = "CredWriteW", CharSet = CharSet.Unicode, SetLastError = true)]
+    private static extern bool CredWrite(ref NativeCredential credential, int flags);
+
+    [DllImport("advapi32.dll", EntryPoint = "CredDeleteW", CharSet = CharSet.Unicode, SetLastError = true)]
+    private static extern bool CredDelete(string target, int type, int flags);
 }

@@ -334,6 +334,30 @@ namespace PririDex.SharedComponents.Controls
         }
 
         /// <summary>
+        /// Offers to run the update of the given objects as a background mass action and asks for
+        /// its name (default: the count and the class of the first object). Yes reports Yes with
+        /// the entered name; No reports Yes with an empty name, so the update runs in the
+        /// foreground.
+        /// </summary>
+        public async Task SubmitAsync(List<BasicObject> objects, Func<DialogResult, string, Task> callback)
+        {
+            string message = "Möchten Sie eine Massenaktion im Hintergund für " + objects.Count.ToString() + " Objekte starten?";
+            string defaultText = "Massenänderung " + objects.Count.ToString() + " Objekte";
+            ClassManager? cm = StateProvider.GetClassManager();
+            if (cm != null && objects.Count > 0)
+            {
+                Class? cls = await cm.GetClassAsync(objects[0].ClassId);
+                if (cls != null)
+                {
+                    defaultText += " (" + cls.DisplayName + ")";
+                }
+            }
+
+            await ShowMessageBoxAsync(message, MessageType.Info, MessageBoxButtons.YesNo, defaultText, null,
+                (result, inputText) => callback(DialogResult.Yes, result == DialogResult.Yes ? inputText : string.Empty));
+        }
+
+        /// <summary>
         /// A langId of -1 is passed through unchanged to the server. Any transport, status or JSON
         /// failure yields an empty string rather than an exception.
         /// </summary>

@@ -138,12 +138,10 @@ namespace PririDex.SharedComponents.Controls {
 			// its position into WindowTop through the setter.
 			builder.AddComponentParameter(16, "Top", RuntimeHelpers.TypeCheck(BoundWindowTop));
 			builder.AddComponentParameter(17, "TopChanged",
-				RuntimeHelpers.TypeCheck(EventCallback.Factory.Create<string>(this,
-				RuntimeHelpers.CreateInferredEventCallback(this, delegate(string __value) { BoundWindowTop = __value; }, BoundWindowTop))));
+				EventCallback.Factory.Create<string>(this, async (string __value) => { BoundWindowTop = __value; await WindowTopChanged.InvokeAsync(__value); }));
 			builder.AddComponentParameter(18, "Left", RuntimeHelpers.TypeCheck(BoundWindowLeft));
 			builder.AddComponentParameter(19, "LeftChanged",
-				RuntimeHelpers.TypeCheck(EventCallback.Factory.Create<string>(this,
-				RuntimeHelpers.CreateInferredEventCallback(this, delegate(string __value) { BoundWindowLeft = __value; }, BoundWindowLeft))));
+				EventCallback.Factory.Create<string>(this, async (string __value) => { BoundWindowLeft = __value; await WindowLeftChanged.InvokeAsync(__value); }));
 			builder.AddAttribute(20, "WindowTitle", (RenderFragment)(__builder2 =>
 			{
 				__builder2.OpenElement(21, "img");
@@ -297,6 +295,12 @@ namespace PririDex.SharedComponents.Controls {
 		[Parameter] public string WindowLeft { get; set; } = string.Empty;
 
 		[Parameter] public string WindowTop { get; set; } = string.Empty;
+
+		/// <summary>Reports the window's new left position when it is moved (two-way WindowLeft).</summary>
+		[Parameter] public EventCallback<string> WindowLeftChanged { get; set; }
+
+		/// <summary>Reports the window's new top position when it is moved (two-way WindowTop).</summary>
+		[Parameter] public EventCallback<string> WindowTopChanged { get; set; }
 
 		private bool _mobileMode;
 

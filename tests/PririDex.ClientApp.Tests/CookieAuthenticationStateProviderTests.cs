@@ -115,6 +115,31 @@ public class CookieAuthenticationStateProviderTests
         Assert.True(live.ShowProfileCard);
         Assert.Null(live.SetDefaults);
     }
+
+    // A view's last selection is kept for the session and saved on the server; removing it only
+    // forgets it here (leaving a view whose restore never finished must not overwrite the saved one).
+    [Fact]
+    public async Task View_selection_is_kept_saved_and_forgotten()
+    {
+        var server = new FakeServer();
+        string? saved = null;
+        server.Reply = (route, body) => { if (route == "ViewSelection/Save") saved = body; return FakeServer.Json(new ViewSelectionResponse { Enabled = true }); };
+        var provider = TestProvider.Create(server, new MemoryStorage());
+        provider.SetTokenId("tok-1");
+        var view = new PririDex.Common.DisplaySettings.ViewDialogViewIdentity { ViewName = "Kunden" };
+
+        await provider.UpsertViewSelectionAsync(view.ToSelectionSnapshot((12, 7), (3, 40)));
+
+        Assert.True(provider.TryGetViewSelection(new() { ViewName = "Kunden" }, out var kept));
+        Assert.Equal("12,7|3,40", kept.ToStorageKey());
+        Assert.Contains("tok-1", saved);
+        Assert.False(provider.TryGetViewSelection(new() { ViewName = "Lieferanten" }, out _));
+
+        await provider.RemoveViewSelectionAsync(view);
+
+        Assert.False(provider.TryGetViewSelection(view, out _));
+        Assert.Equal(["ViewSelection/Save"], server.Requests);
+    }
 }
 
 public static class TestProvider

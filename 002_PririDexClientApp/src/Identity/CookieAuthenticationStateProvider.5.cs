@@ -708,6 +708,50 @@ namespace PririDex.ClientApp.Identity
             return _databaseParameter;
         }
 
+        public DatabaseParameter GetPropertySettings()
+        {
+            return _databaseParameter;
+        }
+
+        /// <summary>
+        /// Saved view selections of this session, by view (all identity fields).
+        /// </summary>
+        private readonly System.Collections.Concurrent.ConcurrentDictionary<string, ViewSelectionSnapshot> _viewSelections = new();
+
+        private static string GetViewSelectionKey(PririDex.Common.DisplaySettings.ViewDialogViewIdentity view)
+            => JsonSerializer.Serialize(view);
+
+        public bool TryGetViewSelection(PririDex.Common.DisplaySettings.ViewDialogViewIdentity view, out ViewSelectionSnapshot selection)
+            => _viewSelections.TryGetValue(GetViewSelectionKey(view), out selection!);
+
+        /// <summary>
+        /// Keeps the selection for the view and saves it on the server; a refused or failed save
+        /// is logged, the selection stays kept for this session.
+        /// </summary>
+        public async Task UpsertViewSelectionAsync(SaveViewSelectionRequest selection)
+        {
+            _viewSelections[GetViewSelectionKey(selection.View)] = selection.Selection;
+            selection.Token = _token;
+            try
+            {
+                using var response = await GetHttpClient().PostAsJsonAsync("ViewSelection/Save", selection, PririDex.Common.Serialization.StandardSerializerOptions.GetOptions());
+                if (!response.IsSuccessStatusCode)
+                {
+                    PririDex.Common.Logging.Log4NetLogger.Warn(typeof(CookieAuthenticationStateProvider), "Saving the view selection was refused: " + (int)response.StatusCode);
+                }
+            }
+            catch (HttpRequestException)
+            {
+                PririDex.Common.Logging.Log4NetLogger.Warn(typeof(CookieAuthenticationStateProvider), "Saving the view selection failed.");
+            }
+        }
+
+        public Task RemoveViewSelectionAsync(PririDex.Common.DisplaySettings.ViewDialogViewIdentity view)
+        {
+            _viewSelections.TryRemove(GetViewSelectionKey(view), out _);
+            return Task.CompletedTask;
+        }
+
         public BaCopMapInstance GetBaCopMapping()
         {
             return _baCopMappingInstance;

@@ -11,6 +11,18 @@ public sealed class ViewDialogViewIdentity
     public int? LinkChildClassId { get; set; }
     public int? LinkObjectId { get; set; }
     public LinkViewDirection LinkDirection { get; set; }
+
+    /// <summary>The selection of this view (root row, optionally the linked row) as it is saved.</summary>
+    public SaveViewSelectionRequest ToSelectionSnapshot((int ClassId, int ObjectId) root, (int ClassId, int ObjectId)? linked = null)
+        => new()
+        {
+            View = this,
+            Selection = new ViewSelectionSnapshot
+            {
+                Root = new ViewSelectionObject { ClassId = root.ClassId, ObjectId = root.ObjectId },
+                Linked = linked is { } l ? new ViewSelectionObject { ClassId = l.ClassId, ObjectId = l.ObjectId } : null
+            }
+        };
 }
 
 public sealed class ViewDialogViewOptions

@@ -113,6 +113,14 @@ namespace PririDex.Common.Identity
         LanguageData GetLanguageData();
         LookupClassManager GetLookupClassManager();
         DatabaseParameter GetDatabaseParameter();
+        /// <summary>The settings the client holds for the user; they tell when the server last answered with them.</summary>
+        DatabaseParameter GetPropertySettings();
+        /// <summary>The last selection saved for the view in this session, if any.</summary>
+        bool TryGetViewSelection(DisplaySettings.ViewDialogViewIdentity view, out ViewSelectionSnapshot selection);
+        /// <summary>Keeps the view's selection and saves it on the server (ViewSelection/Save).</summary>
+        Task UpsertViewSelectionAsync(SaveViewSelectionRequest selection);
+        /// <summary>Forgets the view's selection for this session; the one saved on the server stays.</summary>
+        Task RemoveViewSelectionAsync(DisplaySettings.ViewDialogViewIdentity view);
         BaCopMapInstance GetBaCopMapping();
         ISyncLocalStorageService GetLocalStorage();
         Task ExecuteCommandAsync(ExecuteScriptArgs args);

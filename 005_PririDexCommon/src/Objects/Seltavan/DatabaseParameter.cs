@@ -17,6 +17,9 @@ public class DatabaseParameter
 
     public DateTime LastAccess { get; set; } = DateTime.Now;
 
+    /// <summary>When the server last read these settings rows (its LastAccess, sent with them).</summary>
+    public DateTime? GetSettingsResponseTime() => LastAccess;
+
     public const string EmptyValue = "(LEER)";
 
 

@@ -71,7 +71,7 @@ public class ProfileCardFormulaTests
         return model.CardPages[0].Controls[0].ControlRight;
     }
 
-    private static T Fake<T>(Func<MethodInfo, object?> answer) where T : class
+    internal static T Fake<T>(Func<MethodInfo, object?> answer) where T : class
     {
         var proxy = DispatchProxy.Create<T, Answering>();
         ((Answering)(object)proxy).Answer = answer;

@@ -1,0 +1,74 @@
+using Bunit;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using PririDex.Common.DisplaySettings;
+using PririDex.Common.Icons;
+using PririDex.SharedComponents.Application;
+using PririDex.Common.Identity;
+using PririDex.Common.Infrastructure;
+using PririDex.Common.Logging;
+using PririDex.Common.Objects.ProfileCard;
+using PririDex.Common.Objects.Seltavan;
+using PririDex.Infrastructure.Service;
+using PririDex.SharedComponents.DisplaySettings;
+using PririDex.SharedComponents.Loading;
+using PririDex.SharedComponents.ProfileCard;
+using PririDex.SharedComponents.ProfileCard.Model;
+using PririDex.SharedComponents.Services;
+
+namespace PririDex.SharedComponents.Tests;
+
+// The profile card page draws its controls with the values of the object the card shows.
+public class ProfileCardPageTests
+{
+    [Fact]
+    public async Task Page_shows_the_objects_values()
+    {
+        await using var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        var http = new HttpClient { BaseAddress = new Uri("http://localhost/") };
+        var state = ProfileCardFormulaTests.Fake<IAccountManagement>(m => m.Name switch
+        {
+            nameof(IAccountManagement.GetHttpClient) => http,
+            nameof(IAccountManagement.GetTokenId) => "t",
+            nameof(IAccountManagement.IsAuthenticated) => true,
+            _ => null
+        });
+        var client = ProfileCardFormulaTests.Fake<ISeltavanClientClient>(_ => null);
+        IConfiguration config = new ConfigurationBuilder().Build();
+        ctx.Services.AddSingleton(state);
+        ctx.Services.AddSingleton(client);
+        ctx.Services.AddSingleton(config);
+        ctx.Services.AddSingleton(new ThemeFactory(config));
+        ctx.Services.AddSingleton(new MemoryLogger("test"));
+        ctx.Services.AddSingleton(new MandantSelectionWindowsHandler());
+        ctx.Services.AddSingleton(new OptionsWindowHandler());
+        ctx.Services.AddSingleton(new BasicObjectManager(client));
+        ctx.Services.AddSingleton(new SplashScreenHandler());
+        ctx.Services.AddSingleton(ProfileCardFormulaTests.Fake<IImageCacheService>(_ => null));
+        ctx.Services.AddSingleton(ProfileCardFormulaTests.Fake<ISyncLocalStorageService>(_ => null));
+        ctx.Services.AddSingleton(ProfileCardFormulaTests.Fake<IHelperService>(_ => null));
+        ctx.Services.AddSingleton(ProfileCardFormulaTests.Fake<ICameraService>(_ => null));
+        ctx.Services.AddSingleton<ClipboardService>();
+        ctx.Services.AddScoped<PririDex.SharedComponents.Controls.HoverComponentJsInterop>();
+
+        var cls = new Class { Id = 10, Name = "Auftrag", Columns = [new ClassColumn { Name = "NAME", Type = 1 }, new ClassColumn { Name = "DONE", Type = 14 }, new ClassColumn { Name = "NOTE" }] };
+        var controls = new List<PcControl>
+        {
+            new() { Type = 1, Caption = "Name", Left = 5, Top = 5, Width = 80, Height = 20 },
+            new() { Type = 2, ColumnName = "NAME", Left = 100, Top = 5, Width = 150, Height = 20 },
+            new() { Type = 14, ColumnName = "DONE", Left = 100, Top = 30, Width = 150, Height = 20 },
+            new() { Type = 10, ColumnName = "NOTE", Left = 100, Top = 60, Width = 150, Height = 60 },
+        };
+        var profileCard = new PririDex.Common.Objects.ProfileCard.ProfileCard { TabPages = [new PcTabPage { Controls = controls }] };
+        var card = new ProfileCardModel(state, new ClassManager { AllClasses = [cls] }, profileCard, client, null!, 10);
+        card.ObjDataModel.SetData(new Dictionary<string, object> { ["NAME"] = "Bohrer", ["DONE"] = 1, ["NOTE"] = "eilt" });
+
+        var cut = ctx.Render<ProfileCardPage>(ps => ps.Add(p => p.CardPage, card.CardPages[0]));
+
+        Assert.Equal("Name", cut.Find("label.sm-label-text").TextContent);
+        Assert.Equal("Bohrer", cut.Find("[data-parent-id=NAME] input").GetAttribute("value"));
+        Assert.True(cut.Find("[data-parent-id=DONE] input[type=checkbox]").HasAttribute("checked"));
+        Assert.Equal("eilt", cut.Find("[data-parent-id=NOTE] textarea").GetAttribute("value"));
+    }
+}

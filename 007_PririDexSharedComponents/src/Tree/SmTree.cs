@@ -366,6 +366,8 @@ public partial class SmTree : SeltavanComponentBase, IAsyncDisposable
 
         builder.OpenElement(63, "span");
         builder.AddAttribute(64, "class", "sm-tree-item " + (!item.IsValid ? "sm-tree-item-invalid" : ""));
+        // The browser reports the focused item by this key (treeJsInterop.js findFocusedRowIndex).
+        builder.AddAttribute(65, "data-key", $"{item.ClassId},{item.ObjectId}");
 
         var imageUrl = string.Empty;
         var overlayUrl = string.Empty;

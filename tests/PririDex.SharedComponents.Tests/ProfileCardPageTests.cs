@@ -35,22 +35,7 @@ public class ProfileCardPageTests
             _ => null
         });
         var client = ProfileCardFormulaTests.Fake<ISeltavanClientClient>(_ => null);
-        IConfiguration config = new ConfigurationBuilder().Build();
-        ctx.Services.AddSingleton(state);
-        ctx.Services.AddSingleton(client);
-        ctx.Services.AddSingleton(config);
-        ctx.Services.AddSingleton(new ThemeFactory(config));
-        ctx.Services.AddSingleton(new MemoryLogger("test"));
-        ctx.Services.AddSingleton(new MandantSelectionWindowsHandler());
-        ctx.Services.AddSingleton(new OptionsWindowHandler());
-        ctx.Services.AddSingleton(new BasicObjectManager(client));
-        ctx.Services.AddSingleton(new SplashScreenHandler());
-        ctx.Services.AddSingleton(ProfileCardFormulaTests.Fake<IImageCacheService>(_ => null));
-        ctx.Services.AddSingleton(ProfileCardFormulaTests.Fake<ISyncLocalStorageService>(_ => null));
-        ctx.Services.AddSingleton(ProfileCardFormulaTests.Fake<IHelperService>(_ => null));
-        ctx.Services.AddSingleton(ProfileCardFormulaTests.Fake<ICameraService>(_ => null));
-        ctx.Services.AddSingleton<ClipboardService>();
-        ctx.Services.AddScoped<PririDex.SharedComponents.Controls.HoverComponentJsInterop>();
+        AddServices(ctx, state, client);
 
         var cls = new Class { Id = 10, Name = "Auftrag", Columns = [new ClassColumn { Name = "NAME", Type = 1 }, new ClassColumn { Name = "DONE", Type = 14 }, new ClassColumn { Name = "NOTE" }] };
         var controls = new List<PcControl>
@@ -70,5 +55,28 @@ public class ProfileCardPageTests
         Assert.Equal("Bohrer", cut.Find("[data-parent-id=NAME] input").GetAttribute("value"));
         Assert.True(cut.Find("[data-parent-id=DONE] input[type=checkbox]").HasAttribute("checked"));
         Assert.Equal("eilt", cut.Find("[data-parent-id=NOTE] textarea").GetAttribute("value"));
+    }
+
+    // The services the profile card's and the tree's components take (the client app registers the same).
+    internal static void AddServices(BunitContext ctx, IAccountManagement state, ISeltavanClientClient client)
+    {
+        IConfiguration config = new ConfigurationBuilder().Build();
+        ctx.Services.AddSingleton(state);
+        ctx.Services.AddSingleton(client);
+        ctx.Services.AddSingleton(config);
+        ctx.Services.AddSingleton(new ThemeFactory(config));
+        ctx.Services.AddSingleton(new MemoryLogger("test"));
+        ctx.Services.AddSingleton(new MandantSelectionWindowsHandler());
+        ctx.Services.AddSingleton(new OptionsWindowHandler());
+        ctx.Services.AddSingleton(new BasicObjectManager(client));
+        ctx.Services.AddSingleton(new SplashScreenHandler());
+        ctx.Services.AddSingleton(ProfileCardFormulaTests.Fake<IImageCacheService>(_ => null));
+        ctx.Services.AddSingleton(ProfileCardFormulaTests.Fake<ISyncLocalStorageService>(_ => null));
+        ctx.Services.AddSingleton(ProfileCardFormulaTests.Fake<IHelperService>(_ => null));
+        ctx.Services.AddSingleton(ProfileCardFormulaTests.Fake<ICameraService>(_ => null));
+        ctx.Services.AddSingleton<ClipboardService>();
+        ctx.Services.AddScoped<PririDex.SharedComponents.Controls.HoverComponentJsInterop>();
+        ctx.Services.AddSingleton<ViewDialogBackNavigation>();
+        ctx.Services.AddSingleton(ProfileCardFormulaTests.Fake<IViewDialogOrientationSource>(_ => null));
     }
 }

@@ -71,7 +71,9 @@ public class ProfileCardFormulaTests
         return model.CardPages[0].Controls[0].ControlRight;
     }
 
-    internal static T Fake<T>(Func<MethodInfo, object?> answer) where T : class
+    internal static T Fake<T>(Func<MethodInfo, object?> answer) where T : class => Fake<T>((m, _) => answer(m));
+
+    internal static T Fake<T>(Func<MethodInfo, object?[]?, object?> answer) where T : class
     {
         var proxy = DispatchProxy.Create<T, Answering>();
         ((Answering)(object)proxy).Answer = answer;
@@ -80,16 +82,19 @@ public class ProfileCardFormulaTests
 
     public class Answering : DispatchProxy
     {
-        public Func<MethodInfo, object?> Answer { get; set; } = _ => null;
+        public Func<MethodInfo, object?[]?, object?> Answer { get; set; } = (_, _) => null;
 
         protected override object? Invoke(MethodInfo? method, object?[]? args)
         {
-            var result = Answer(method!);
+            var result = Answer(method!, args);
             var type = method!.ReturnType;
             if (result is null && type.IsValueType && type != typeof(void))
                 return Activator.CreateInstance(type);
             if (result is null && type == typeof(Task))
                 return Task.CompletedTask;
+            if (result is null && type.IsGenericType && type.GetGenericTypeDefinition() == typeof(Task<>))
+                return typeof(Task).GetMethod(nameof(Task.FromResult))!.MakeGenericMethod(type.GetGenericArguments()[0])
+                    .Invoke(null, [null]);
             return result;
         }
     }

@@ -18,11 +18,11 @@ using PririDex.SharedComponents.Services;
 
 namespace PririDex.SharedComponents.Tests;
 
-// The profile card page draws its controls with the values of the object the card shows.
+// The profile card draws the controls of its page with the values of the object it shows.
 public class ProfileCardPageTests
 {
     [Fact]
-    public async Task Page_shows_the_objects_values()
+    public async Task Card_shows_the_objects_values()
     {
         await using var ctx = new BunitContext();
         ctx.JSInterop.Mode = JSRuntimeMode.Loose;
@@ -45,12 +45,13 @@ public class ProfileCardPageTests
             new() { Type = 14, ColumnName = "DONE", Left = 100, Top = 30, Width = 150, Height = 20 },
             new() { Type = 10, ColumnName = "NOTE", Left = 100, Top = 60, Width = 150, Height = 60 },
         };
-        var profileCard = new PririDex.Common.Objects.ProfileCard.ProfileCard { TabPages = [new PcTabPage { Controls = controls }] };
+        var profileCard = new PririDex.Common.Objects.ProfileCard.ProfileCard { TabPages = [new PcTabPage { Description = "Allgemein", Controls = controls }] };
         var card = new ProfileCardModel(state, new ClassManager { AllClasses = [cls] }, profileCard, client, null!, 10);
         card.ObjDataModel.SetData(new Dictionary<string, object> { ["NAME"] = "Bohrer", ["DONE"] = 1, ["NOTE"] = "eilt" });
 
-        var cut = ctx.Render<ProfileCardPage>(ps => ps.Add(p => p.CardPage, card.CardPages[0]));
+        var cut = ctx.Render<PririDex.SharedComponents.ProfileCard.ProfileCard>(ps => ps.Add(p => p.ProfileCardModel, card).Add(p => p.ClassId, 10));
 
+        Assert.Contains("Allgemein", cut.Markup);
         Assert.Equal("Name", cut.Find("label.sm-label-text").TextContent);
         Assert.Equal("Bohrer", cut.Find("[data-parent-id=NAME] input").GetAttribute("value"));
         Assert.True(cut.Find("[data-parent-id=DONE] input[type=checkbox]").HasAttribute("checked"));

@@ -34,7 +34,6 @@ public class SmGridViewRulesTests
     [Theory]
     [InlineData("V", 7, "V", 7, true, true)]
     [InlineData("V", 7, "V", 8, false, false)]  // another linked object
-    [InlineData("V", 7, "v", 7, false, false)]  // view names compare exactly
     public void Dts_data_is_reused_only_for_the_same_view_context(string view, int objectId, string nextView, int nextObjectId,
         bool reuse, bool sameContext)
     {

@@ -2,16 +2,16 @@ namespace PririDex.SharedComponents.Grid;
 
 /// <summary>
 /// Life cycle of a <see cref="GridExportOperation"/>: Collecting → Ready → Sent while active, then one
-/// terminal state (Completed, Failed, Cancelled). Created and Running are the states the data responder
-/// also checks for (not yet prepared / serving chunks).
+/// terminal state (Completed, Failed, Cancelled). The data responder names two of them by their role:
+/// Created (not yet prepared) is Collecting, Running (serving chunks and the selection) is Sent.
 /// </summary>
 public enum GridExportState
 {
-    Created,
     Collecting,
+    Created = Collecting,
     Ready,
     Sent,
-    Running,
+    Running = Sent,
     Completed,
     Failed,
     Cancelled

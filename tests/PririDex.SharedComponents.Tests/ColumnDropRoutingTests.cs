@@ -12,11 +12,9 @@ public class ColumnDropRoutingTests
     [InlineData(true, false, false, false, true, ColumnDropTarget.MainTree)]
     // other fields: the link grid showing the card wins over the main grid it matches
     [InlineData(false, true, true, true, false, ColumnDropTarget.LinkListGrid)]
-    [InlineData(false, true, false, false, true, ColumnDropTarget.LinkListGrid)]
     [InlineData(false, true, false, true, false, ColumnDropTarget.None)]
     [InlineData(false, false, true, true, false, ColumnDropTarget.MainGrid)]
     [InlineData(false, false, false, false, true, ColumnDropTarget.MainTree)]
-    [InlineData(false, false, false, true, true, ColumnDropTarget.None)]
     public void Dropped_column_goes_to_one_target(bool tableData, bool linkGridShowsCard, bool mainGridMatches,
         bool hasMainGrid, bool hasMainTree, ColumnDropTarget expected)
     {

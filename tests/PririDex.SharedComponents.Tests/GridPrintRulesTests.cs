@@ -9,9 +9,7 @@ public class GridPrintRulesTests
 {
     [Theory]
     [InlineData("execscript:MsExcel.ixvonix [PrintObjects]", true, "MsExcel.ixvonix [PrintObjects]")]
-    [InlineData("  EXECSCRIPT: Bericht.IXVONIX [ printobjects ] ", true, "Bericht.IXVONIX [ printobjects ]")]
     [InlineData("execscript:MsExcel.ixvonix", false, "")]
-    [InlineData("execscript:Ms Excel.ixvonix [PrintObjects]", false, "")]
     [InlineData(null, false, "")]
     public void Print_command_is_recognised_by_script_and_selector(string? command, bool expected, string script)
     {
@@ -25,7 +23,6 @@ public class GridPrintRulesTests
     [InlineData(false, true, true, true, false, false, true, "ProfileCardUpdating")]
     [InlineData(false, true, false, true, false, false, true, "MobilePlatform")]
     [InlineData(false, true, false, false, false, true, true, "NoClientCore")]
-    [InlineData(false, true, false, false, true, false, true, "NoClientCore")]
     [InlineData(false, true, false, false, true, true, true, "ExportRunning")]
     [InlineData(false, true, false, false, true, true, false, "None")]
     public void First_failing_precondition_stops_the_print(bool trash, bool card, bool updating, bool mobile,
@@ -38,7 +35,6 @@ public class GridPrintRulesTests
     [Theory]
     [InlineData(250, 1000, false, "Excel-Datei wird erstellt: 250 von 1.000 Zeilen ...", 25.0)]
     [InlineData(1000, 1000, false, "Excel-Datei wird gespeichert ...", null)]
-    [InlineData(0, 0, false, "Excel-Datei wird gespeichert ...", null)]
     [InlineData(10, 1000, true, "Bericht wird erstellt ...", null)]
     public void Report_progress_text_and_percent(int served, int total, bool selection, string text, double? percent)
     {

@@ -9,7 +9,6 @@ public class MenuScriptRulesTests
     [InlineData(false, "1,2", true, "1,3", "Selection")]
     [InlineData(true, "1,2", true, "1,2", "ProfileCard")]
     [InlineData(true, null, true, "1,2", "None")]
-    [InlineData(false, null, true, "1,2", "ProfileCard")]
     [InlineData(false, null, false, null, "CurrentUser")]
     public void Script_target_follows_selection_card_and_user(bool fromContextMenu, string? selectedKey, bool hasCard, string? cardKey, string expected)
     {

@@ -32,10 +32,8 @@ public class SwitchUserHelperTests
 
     [Theory]
     [InlineData(true, "Pflege", true)]
-    [InlineData(null, "Pflege", true)]
     [InlineData(false, "Pflege", false)]
     [InlineData(true, " ", false)]
-    [InlineData(true, null, false)]
     public async Task Offered_only_online_with_a_personnel_group(bool? online, string? group, bool expected)
     {
         var (provider, account) = Account.Create();

@@ -8,9 +8,12 @@ namespace PririDex.ClientApp.Tests;
 
 public class AppTests
 {
-    // Without a stored or entered sign-in, the app shows the login form in place of the start page.
-    [Fact]
-    public async Task Anonymous_user_gets_the_login_form()
+    // Without a sign-in the app shows the login form in place of the start page; signed in, the
+    // main layout with its menu drawer and no login form.
+    [Theory]
+    [InlineData(false, "form.sm-login-password")]
+    [InlineData(true, "#main-drawer")]
+    public async Task Sign_in_decides_between_login_form_and_main_layout(bool signedIn, string expected)
     {
         await using var ctx = new BunitContext();
         ctx.JSInterop.Mode = JSRuntimeMode.Loose;
@@ -24,8 +27,20 @@ public class AppTests
         ctx.Services.AddAuthorizationCore();
         ctx.Services.AddSingleton<AuthenticationStateProvider>(provider);
 
+        if (signedIn)
+        {
+            provider.SetTokenId(UnsignedJwt("{\"unique_name\":\"anna\",\"exp\":4102444800}"));
+        }
+
         var cut = ctx.Render<App>();
 
-        cut.WaitForAssertion(() => Assert.NotNull(cut.Find("form.sm-login-password")));
+        cut.WaitForAssertion(() => Assert.NotNull(cut.Find(expected)));
+        Assert.Equal(signedIn, cut.FindAll("form.sm-login-password").Count == 0);
+    }
+
+    private static string UnsignedJwt(string payload)
+    {
+        static string Part(string json) => Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(json)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        return Part("{\"alg\":\"none\",\"typ\":\"JWT\"}") + "." + Part(payload) + ".";
     }
 }

@@ -48,5 +48,9 @@ public static class ClientServices
         services.AddSingleton(Fake.Of<ISplashTemplateService>());
         services.AddSingleton(Fake.Of<IWaitTemplateService>());
         services.AddSingleton<ClipboardService>();
+        services.AddScoped<PririDex.SharedComponents.Grid.GridExportOperationHolder>();
+        services.AddScoped<PririDex.SharedComponents.Grid.GridSourceRegistry>();
+        services.AddSingleton(Fake.Of<IHttpClientFactory>((_, _) => new HttpClient { BaseAddress = new Uri("http://localhost/") }));
+        MudBlazor.Services.ServiceCollectionExtensions.AddMudServices(services);
     }
 }

@@ -1,0 +1,46 @@
+using Bunit;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Components.Authorization;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
+
+namespace PririDex.ClientApp.Tests;
+
+public class AppTests
+{
+    // Without a sign-in the app shows the login form in place of the start page; signed in, the
+    // main layout with its menu drawer and no login form.
+    [Theory]
+    [InlineData(false, "form.sm-login-password")]
+    [InlineData(true, "#main-drawer")]
+    public async Task Sign_in_decides_between_login_form_and_main_layout(bool signedIn, string expected)
+    {
+        await using var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        var storage = new MemoryStorage();
+        var provider = TestProvider.Create(new FakeServer(), storage);
+        ctx.Services.AddClientServices(provider, storage);
+        // The app's own authorization, not the test library's placeholder.
+        ctx.Services.RemoveAll<IAuthorizationService>();
+        ctx.Services.RemoveAll<IAuthorizationPolicyProvider>();
+        ctx.Services.RemoveAll<AuthenticationStateProvider>();
+        ctx.Services.AddAuthorizationCore();
+        ctx.Services.AddSingleton<AuthenticationStateProvider>(provider);
+
+        if (signedIn)
+        {
+            provider.SetTokenId(UnsignedJwt("{\"unique_name\":\"anna\",\"exp\":4102444800}"));
+        }
+
+        var cut = ctx.Render<App>();
+
+        cut.WaitForAssertion(() => Assert.NotNull(cut.Find(expected)));
+        Assert.Equal(signedIn, cut.FindAll("form.sm-login-password").Count == 0);
+    }
+
+    private static string UnsignedJwt(string payload)
+    {
+        static string Part(string json) => Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(json)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        return Part("{\"alg\":\"none\",\"typ\":\"JWT\"}") + "." + Part(payload) + ".";
+    }
+}

@@ -5,6 +5,7 @@ namespace PririDex.SharedComponents.Tests;
 
 // The grid's clipboard export: rows become tab-separated lines under the captions, cells that would
 // break a line are quoted; when the user is asked about all pages; the row-order column's numbers.
+// The export read by the outside program: rows in chunks, then the rows marked at export time.
 public class GridExportTests
 {
     private static SeltavanItem Row(int objectId, string name) =>
@@ -49,5 +50,23 @@ public class GridExportTests
     {
         var position = new ExportRowPosition(index, 10, allRows);
         Assert.Equal(expected, GridExportMaterializer.GetRowOrderText(sort, allRows ? 0 : index, 3, position));
+    }
+
+    [Fact]
+    public void Export_program_reads_the_rows_then_the_marked_selection()
+    {
+        var operation = new GridExportOperation("cb", new object(), null, exportId: "e1");
+        operation.SetRows(["Name"], [["Anna"], ["Bert"]], ["5,1", "5,2"], ["r1", "r2"]);
+
+        var chunk = GridExportDataResponder.Build(
+            new PririDex.Common.GridExportDataRequest { CallBackId = "cb", ExportId = "e1", Offset = 0, Count = 100 },
+            operation, DateTimeOffset.UtcNow);
+        var keys = GridExportDataResponder.SelectKeys(
+            GridExportDataResponder.ParseSelectionRequest("callbackId=cb;exportId=e1"), operation, out var rowIds);
+
+        Assert.Equal(("ok", 2), (chunk.Status, chunk.Rows.Length));
+        Assert.Equal(new[] { "Name" }, chunk.Captions);
+        Assert.Equal(new[] { "5,1", "5,2" }, keys);
+        Assert.Equal(new[] { "r1", "r2" }, rowIds);
     }
 }

@@ -8,8 +8,8 @@ namespace PririDex.ClientApp.Tests;
 
 public class AppTests
 {
-    // Without a sign-in the app shows the login form in place of the start page; signed in, the
-    // main layout with its menu drawer and no login form.
+    // Without a sign-in the app shows the login form in place of the start page; signed in (here a
+    // session restored at start), the main layout with its menu drawer, loading the user's menus.
     [Theory]
     [InlineData(false, "form.sm-login-password")]
     [InlineData(true, "#main-drawer")]
@@ -18,7 +18,8 @@ public class AppTests
         await using var ctx = new BunitContext();
         ctx.JSInterop.Mode = JSRuntimeMode.Loose;
         var storage = new MemoryStorage();
-        var provider = TestProvider.Create(new FakeServer(), storage);
+        var server = new FakeServer();
+        var provider = TestProvider.Create(server, storage);
         ctx.Services.AddClientServices(provider, storage);
         // The app's own authorization, not the test library's placeholder.
         ctx.Services.RemoveAll<IAuthorizationService>();
@@ -36,6 +37,7 @@ public class AppTests
 
         cut.WaitForAssertion(() => Assert.NotNull(cut.Find(expected)));
         Assert.Equal(signedIn, cut.FindAll("form.sm-login-password").Count == 0);
+        cut.WaitForAssertion(() => Assert.Equal(signedIn, server.Requests.Contains("Datamodel/GetAllMenus")));
     }
 
     private static string UnsignedJwt(string payload)

@@ -729,6 +729,13 @@ namespace PririDex.ClientApp.Layout
                 },
             };
 
+            // A session restored at start raises no authentication change, so its menus load here
+            // (a later sign-in loads them through the change handler).
+            if ((await AuthenticationStateProvider.GetAuthenticationStateAsync()).User.Identity?.IsAuthenticated == true)
+            {
+                await LoadMenus(false);
+            }
+
             await base.OnInitializedAsync();
         }
 

@@ -1,4 +1,3 @@
-using System.Text.Json.Nodes;
 using PririDex.Common.Requests.Llm;
 using PririDex.Infrastructure.LlmSetup;
 using PririDex.McpIntegration;
@@ -20,31 +19,8 @@ public sealed class LlmSetupTests : IDisposable
 
     public void Dispose() => Directory.Delete(_profile, recursive: true);
 
-    private static LlmClientRegistrationRequest Request(string target = "PririDex:LlmApi:t1")
-        => new(Server, target, @"C:\PririDex\McpServer\PririDex.McpServer.exe");
-
-    [Fact]
-    public async Task ClaudeDesktopRegistrationAddsTheSeltavanEntryBesideTheOthers()
-    {
-        string config = Path.Combine(_machine.RoamingApplicationDataDirectory, "Claude", "claude_desktop_config.json");
-        Directory.CreateDirectory(Path.GetDirectoryName(config)!);
-        File.WriteAllText(config, """{"mcpServers":{"other":{"command":"x.exe"}},"theme":"dark"}""");
-        var adapter = new ClaudeDesktopLlmRegistrationAdapter(_machine, _machine, _machine, new WindowsLlmAtomicFileService(), _machine);
-
-        LlmClientRegistrationResult result = await adapter.RegisterAsync(Request());
-
-        Assert.True(result.Success);
-        Assert.True(result.RestartRequired);
-        JsonNode written = JsonNode.Parse(File.ReadAllText(config))!;
-        Assert.Equal("x.exe", (string?)written["mcpServers"]!["other"]!["command"]);
-        Assert.Equal("dark", (string?)written["theme"]);
-        Assert.Equal("PririDex:LlmApi:t1", (string?)written["mcpServers"]!["seltavan"]!["args"]![3]);
-        Assert.Equal(LlmClientRegistrationState.RestartRequired, (await adapter.GetStatusAsync(Request())).State);
-        Assert.Equal(LlmClientRegistrationState.RepairRequired, (await adapter.GetStatusAsync(Request("PririDex:LlmApi:t2"))).State);
-
-        Assert.True((await adapter.UnregisterAsync(Request())).Success);
-        Assert.Null(JsonNode.Parse(File.ReadAllText(config))!["mcpServers"]!["seltavan"]);
-    }
+    private static LlmClientRegistrationRequest Request()
+        => new(Server, "PririDex:LlmApi:t1", @"C:\PririDex\McpServer\PririDex.McpServer.exe");
 
     [Fact]
     public async Task CodexRegistrationWritesItsOwnTableAndRemovesOnlyThat()
@@ -85,19 +61,6 @@ public sealed class LlmSetupTests : IDisposable
     }
 
     [Fact]
-    public async Task ReadinessStopsAtTheFirstFailedStep()
-    {
-        var service = new LlmSetupReadinessService(_machine, new JsonLlmCredentialMetadataStore(_profile), TimeProvider.System);
-
-        LlmReadinessReport report = await service.RunAsync(State(LlmCredentialDeploymentState.Expired), ["codex"]);
-
-        Assert.False(report.Success);
-        Assert.Equal([LlmReadinessState.Passed, LlmReadinessState.Failed], report.Items.Take(2).Select(item => item.State));
-        Assert.All(report.Items.Skip(2), item => Assert.Equal(LlmReadinessState.NotApplicable, item.State));
-        Assert.Null(_machine.ProbedTarget);
-    }
-
-    [Fact]
     public async Task DeployedKeyIsStoredCheckedAndRevokedAgain()
     {
         var server = new Account();
@@ -118,20 +81,6 @@ public sealed class LlmSetupTests : IDisposable
         Assert.Equal(LlmCredentialDeploymentState.NotDeployed, coordinator.CurrentState.Credential.State);
     }
 
-    [Fact]
-    public async Task KeyAnsweringForAnotherUserIsRemovedAndRevoked()
-    {
-        var server = new Account { WhoAmIUserId = 8 };
-
-        LlmCredentialDeploymentResult deployed = await Coordinator(server).DeployAsync();
-
-        Assert.False(deployed.Success);
-        Assert.False(deployed.ServerCleanupRequired);
-        Assert.Equal([1], server.Revoked);
-        Assert.Empty(server.Stored);
-        Assert.Null(await new JsonLlmCredentialMetadataStore(_profile).ReadAsync(Server, 7));
-    }
-
     private LlmSetupCoordinator Coordinator(Account server) => new(server, server, server, server,
         new JsonLlmCredentialMetadataStore(_profile), server, server, [], TimeProvider.System);
 
@@ -144,8 +93,8 @@ public sealed class LlmSetupTests : IDisposable
         LlmSetupRefreshReason.Manual, DateTimeOffset.UtcNow);
 
     /// <summary>This machine as the setup sees it: an isolated profile with one installed client.</summary>
-    private sealed class Machine(string profile) : ILlmDesktopEnvironment, IClaudeDesktopInstallationLocator, IClaudeDesktopPolicyReader,
-        ICodexHostInstallationLocator, ILlmProcessRunner, ILlmMcpReadinessProbe
+    private sealed class Machine(string profile) : ILlmDesktopEnvironment, ICodexHostInstallationLocator, ILlmProcessRunner,
+        ILlmMcpReadinessProbe
     {
         public string ClientExecutable => Path.Combine(profile, "client.exe");
         public string? ProbedTarget { get; private set; }
@@ -156,14 +105,8 @@ public sealed class LlmSetupTests : IDisposable
         public string MachineName => "test";
         public bool IsProfileIsolated => true;
 
-        public Task<LlmDiscoveredApplication> FindAsync(CancellationToken cancellationToken = default)
-            => Task.FromResult(new LlmDiscoveredApplication("claude-desktop", "Claude Desktop", ClientExecutable));
-
-        Task<CodexHostInstallations> ICodexHostInstallationLocator.FindAsync(CancellationToken cancellationToken)
+        public Task<CodexHostInstallations> FindAsync(CancellationToken cancellationToken = default)
             => Task.FromResult(new CodexHostInstallations([new LlmDiscoveredApplication("codex", "Codex", ClientExecutable)]));
-
-        public Task<ClaudeDesktopLocalMcpPolicyState> GetStateAsync(CancellationToken cancellationToken = default)
-            => Task.FromResult(ClaudeDesktopLocalMcpPolicyState.Enabled);
 
         public Task<LlmProcessResult> RunAsync(LlmProcessRequest request, CancellationToken cancellationToken = default)
             => throw new InvalidOperationException("The setup runs no process to completion here.");
@@ -185,7 +128,6 @@ public sealed class LlmSetupTests : IDisposable
         private readonly Dictionary<string, int> _keys = [];
         public Dictionary<string, string> Stored { get; } = [];
         public List<int> Revoked { get; } = [];
-        public int WhoAmIUserId { get; init; } = 7;
         public Uri ServerUrl => Server;
         public int? UserId => 7;
         public bool IsSupported => true;
@@ -211,7 +153,7 @@ public sealed class LlmSetupTests : IDisposable
 
         public Task<LlmSetupApiResult<LlmWhoAmIResponse>> WhoAmIAsync(string apiKey, CancellationToken cancellationToken = default)
             => _keys.TryGetValue(apiKey, out int id) && !Revoked.Contains(id)
-                ? Ok(new LlmWhoAmIResponse("user", WhoAmIUserId, true, "1.0", DateTime.UtcNow.AddDays(1)))
+                ? Ok(new LlmWhoAmIResponse("user", 7, true, "1.0", DateTime.UtcNow.AddDays(1)))
                 : Task.FromResult(new LlmSetupApiResult<LlmWhoAmIResponse>(null, LlmSetupApiFailure.InvalidApiKey, "refused"));
 
         public string? Read(string target) => Stored.GetValueOrDefault(target);

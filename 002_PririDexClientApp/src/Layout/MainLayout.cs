@@ -705,6 +705,8 @@ namespace PririDex.ClientApp.Layout
             }
 
             StateProvider.Notify += StateProviderOnNotify;
+            StateProvider.OnExecuteCommand += ExecuteCommandHandler;
+            StateProvider.OnViewCountChange += StateProviderOnOnViewCountChange;
 
             MenuItems = new List<MenuItem>
             {

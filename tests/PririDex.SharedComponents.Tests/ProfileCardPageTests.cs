@@ -26,14 +26,7 @@ public class ProfileCardPageTests
     {
         await using var ctx = new BunitContext();
         ctx.JSInterop.Mode = JSRuntimeMode.Loose;
-        var http = new HttpClient { BaseAddress = new Uri("http://localhost/") };
-        var state = ProfileCardFormulaTests.Fake<IAccountManagement>(m => m.Name switch
-        {
-            nameof(IAccountManagement.GetHttpClient) => http,
-            nameof(IAccountManagement.GetTokenId) => "t",
-            nameof(IAccountManagement.IsAuthenticated) => true,
-            _ => null
-        });
+        var state = SignedInState();
         var client = ProfileCardFormulaTests.Fake<ISeltavanClientClient>(_ => null);
         AddServices(ctx, state, client);
 
@@ -59,6 +52,19 @@ public class ProfileCardPageTests
     }
 
     // The services the profile card's and the tree's components take (the client app registers the same).
+    // A signed-in session whose server answers on localhost.
+    internal static IAccountManagement SignedInState()
+    {
+        var http = new HttpClient { BaseAddress = new Uri("http://localhost/") };
+        return ProfileCardFormulaTests.Fake<IAccountManagement>(m => m.Name switch
+        {
+            nameof(IAccountManagement.GetHttpClient) => http,
+            nameof(IAccountManagement.GetTokenId) => "t",
+            nameof(IAccountManagement.IsAuthenticated) => true,
+            _ => null
+        });
+    }
+
     internal static void AddServices(BunitContext ctx, IAccountManagement state, ISeltavanClientClient client)
     {
         IConfiguration config = new ConfigurationBuilder().Build();

@@ -15,14 +15,7 @@ public class TreeNotificationTests
     {
         await using var ctx = new BunitContext();
         ctx.JSInterop.Mode = JSRuntimeMode.Loose;
-        var http = new HttpClient { BaseAddress = new Uri("http://localhost/") };
-        var state = ProfileCardFormulaTests.Fake<IAccountManagement>(m => m.Name switch
-        {
-            nameof(IAccountManagement.GetHttpClient) => http,
-            nameof(IAccountManagement.GetTokenId) => "t",
-            nameof(IAccountManagement.IsAuthenticated) => true,
-            _ => null
-        });
+        var state = ProfileCardPageTests.SignedInState();
         var sent = new List<(string Method, string Content)>();
         var client = ProfileCardFormulaTests.Fake<ISeltavanClientClient>((m, a) =>
         {

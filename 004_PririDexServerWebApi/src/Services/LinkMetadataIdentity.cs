@@ -30,7 +30,7 @@ internal sealed record LinkMetadataIdentity(
 
     internal static LinkMetadataIdentity Read(IConfiguration configuration, string connectionString)
     {
-        var buildConnection = new SqlConnectionStringBuilder(connectionString);
+        var buildConnection = new DbConnectionStringBuilder { ConnectionString = connectionString };
         var databaseTarget = CreateDatabaseTarget(buildConnection);
         var serviceExe = PririDexServiceCore.GetServiceExe(configuration);
         if (string.IsNullOrWhiteSpace(serviceExe))
@@ -143,12 +143,20 @@ internal sealed record LinkMetadataIdentity(
     /// Only server and database name go into the target, so credentials and other connection
     /// options never enter the identity and do not change it.
     /// </summary>
-    private static string CreateDatabaseTarget(SqlConnectionStringBuilder source) =>
+    private static string CreateDatabaseTarget(DbConnectionStringBuilder source) =>
         new SqlConnectionStringBuilder
         {
-            DataSource = source.DataSource,
-            InitialCatalog = source.InitialCatalog
+            DataSource = Value(source, "Data Source", "Server"),
+            InitialCatalog = Value(source, "Initial Catalog", "Database")
         }.ConnectionString;
+
+    /// <summary>
+    /// The first of the keys the connection string sets: SQL Server's keyword or the name ODBC
+    /// drivers use for the same thing.
+    /// </summary>
+    private static string Value(DbConnectionStringBuilder source, params string[] keys) =>
+        keys.Select(key => source.TryGetValue(key, out var value) ? value?.ToString() : null)
+            .FirstOrDefault(value => !string.IsNullOrEmpty(value)) ?? string.Empty;
 
     internal static string GetFileIdentity(string path)
     {

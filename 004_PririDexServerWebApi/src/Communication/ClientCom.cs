@@ -57,6 +57,12 @@ public class ClientCom
         {
             UseShellExecute = false,
         };
+        // Off Windows the managed helper cannot be executed directly; dotnet runs it.
+        if (!OperatingSystem.IsWindows())
+        {
+            startInfo.FileName = "dotnet";
+            startInfo.Arguments = WindowsCommandLine.Quote(applicationPath) + " " + effectiveArguments;
+        }
 
         // The bypass flag is also passed as an environment variable, which
         // keeps inheriting to all child processes of ClientCore.

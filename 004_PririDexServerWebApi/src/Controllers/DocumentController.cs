@@ -54,7 +54,7 @@ namespace PririDex.Server.WebApi.Controllers
         {
             jobDirectory = string.Empty;
             filePath = string.Empty;
-            var dragDropRoot = Path.Combine(appPath, "Exec\\Work\\DragDrop");
+            var dragDropRoot = Path.Combine(appPath, "Exec", "Work", "DragDrop");
             var resolvedDir = Services.HelpFunctions.ResolveWithinBase(dragDropRoot, jobId);
             // The file is resolved against the already-resolved job folder, not against the drop
             // root, so the file name cannot reach a sibling job's folder.

@@ -42,11 +42,11 @@ namespace PririDex.Server.WebApi.Objects
 
             // The newer executable name wins when it exists. Otherwise the older name is returned
             // without checking it, so the result may point to a file that does not exist.
-            sReturn = Path.Combine(sAppPath, @"Exec\PririDex.ClientCore.exe");
+            sReturn = Path.Combine(sAppPath, "Exec", "PririDex.ClientCore.exe");
 
             if (!File.Exists(sReturn))
             {
-                sReturn = Path.Combine(sAppPath, @"Exec\ImportService.exe");
+                sReturn = Path.Combine(sAppPath, "Exec", "ImportService.exe");
             }
             
             return sReturn;
@@ -67,12 +67,12 @@ namespace PririDex.Server.WebApi.Objects
                 return sReturn;
             }
 
-            sReturn = Path.Combine(sAppPath, @"Exec\PririDex.ClientCore.exe.log.db.config");
+            sReturn = Path.Combine(sAppPath, "Exec", "PririDex.ClientCore.exe.log.db.config");
 
             if (!File.Exists(sReturn))
             {
                 
-                sReturn = Path.Combine(sAppPath, @"Exec\ImportService.exe.log.db.config");
+                sReturn = Path.Combine(sAppPath, "Exec", "ImportService.exe.log.db.config");
             }
 
             return sReturn;

@@ -218,8 +218,8 @@ public class HelpFunctions
             return except;
         }
 
-        var path = Path.Combine(config.GetValue<string>("SeltavanConfiguration:AppPath") ?? @".\", @"Exec\Icons\");
-        var pngpath = Path.Combine(config.GetValue<string>("SeltavanConfiguration:AppPath") ?? @".\", @"Exec\Icons_Png\");
+        var path = Path.Combine(config.GetValue<string>("SeltavanConfiguration:AppPath") ?? @".\", "Exec", "Icons");
+        var pngpath = Path.Combine(config.GetValue<string>("SeltavanConfiguration:AppPath") ?? @".\", "Exec", "Icons_Png");
         // A parameter-table IconPath is used only when that directory exists; otherwise the
         // AppPath default stays.
         var parPath = GetParameterValue(config, "IXVONIXClient", "Application", "IconPath");
@@ -263,7 +263,7 @@ public class HelpFunctions
     /// <returns>The path of the splash template.</returns>
     public static string GetSplashTemplatePath(IConfiguration config)
     {
-        var templateFile = Path.Combine(config["SeltavanConfiguration:AppPath"] ?? @".\", @"Exec\Templates\Splash\Splash.html");
+        var templateFile = Path.Combine(config["SeltavanConfiguration:AppPath"] ?? @".\", "Exec", "Templates", "Splash", "Splash.html");
 
         try
         {
@@ -293,7 +293,7 @@ public class HelpFunctions
     /// <returns>The path of the wait template.</returns>
     public static string GetWaitTemplatePath(IConfiguration config)
     {
-        return Path.Combine(config["SeltavanConfiguration:AppPath"] ?? @".\", @"Exec\Templates\Wait\Wait.html");
+        return Path.Combine(config["SeltavanConfiguration:AppPath"] ?? @".\", "Exec", "Templates", "Wait", "Wait.html");
     }
 
     /// <summary>

@@ -35,7 +35,7 @@ public sealed class PasswordResetMailRenderer
     {
         // Without the setting, templates resolve relative to the working directory.
         string root = configuration["SeltavanConfiguration:AppPath"] ?? ".\\";
-        return Path.Combine(root, @"Exec\Templates\Email");
+        return Path.Combine(root, "Exec", "Templates", "Email");
     }
 
     public RenderedMail Render(string code, int expiryMinutes)

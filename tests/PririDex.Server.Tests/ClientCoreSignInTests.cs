@@ -1,0 +1,78 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Net.Http.Json;
+using PririDex.Server.WebApi.Communication;
+
+namespace PririDex.Server.Tests;
+
+/// <summary>
+/// The server started as its own process (its singleton start-up loads the data model from the shipped
+/// schema, in a fresh PostgreSQL schema through ODBC) with AppPath's Exec folder holding the ClientCore
+/// helper as this build placed it: a sign-in of a known user reaches the helper and is refused.
+/// </summary>
+public class ClientCoreSignInTests
+{
+    private static readonly string Odbc = Environment.GetEnvironmentVariable("PRIRIX_TEST_ODBC")
+        ?? "Driver={PostgreSQL Unicode};Server=127.0.0.1;Port=5432;Database=pririx;Uid=pririx;Pwd=pririx;";
+
+    [Fact]
+    public async Task AuthenticateJwt_KnownUser_ReachesHelperAndIsRefusedForLicence()
+    {
+        string server = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../004_PririDexServerWebApi"));
+        string schema = "auth_test_" + Guid.NewGuid().ToString("N")[..8];
+        string connection = Odbc + "ConnSettings=SET search_path TO " + schema + ";";
+        await ConnectionManager.ExecuteCommandAsync(Odbc, "CREATE SCHEMA " + schema);
+        var root = Directory.CreateTempSubdirectory("pririx-auth-");
+        Process? process = null;
+        try
+        {
+            await ConnectionManager.ExecuteCommandAsync(connection, File.ReadAllText(Path.Combine(server, "Database", "schema.sql")));
+            await ConnectionManager.ExecuteCommandAsync(connection, "INSERT INTO \"USERS\" (\"OBJECT_ID\", \"LOGIN\", \"USER_LOCKED\", \"USER_PASSWORD\") VALUES (42, 'anna', 0, '')");
+            Directory.CreateDirectory(Path.Combine(root.FullName, "app"));
+            Directory.CreateSymbolicLink(Path.Combine(root.FullName, "app", "Exec"), Path.Combine(server, "Exec"));
+            string url = "http://127.0.0.1:" + FreePort();
+            var start = new ProcessStartInfo("dotnet") { WorkingDirectory = root.FullName, RedirectStandardOutput = true, RedirectStandardError = true };
+            foreach (string argument in new[] { Path.Combine(AppContext.BaseDirectory, "PririDex.Server.WebApi.dll"), "--urls", url,
+                "--KeyStore", root.CreateSubdirectory("keys").FullName, "--SeltavanConfiguration:ResourceStore", root.CreateSubdirectory("res").FullName,
+                "--SeltavanConfiguration:AppPath", Path.Combine(root.FullName, "app"), "--SeltavanConfiguration:ConnectionString", connection })
+            {
+                start.ArgumentList.Add(argument);
+            }
+            process = Process.Start(start)!;
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+
+            using var http = new HttpClient();
+            HttpResponseMessage? response = null;
+            string body = "Server startet noch.";
+            // The data model loads in the background; until then sign-in answers 401 "Server startet noch.".
+            for (var waited = Stopwatch.StartNew(); body == "Server startet noch." && waited.Elapsed < TimeSpan.FromSeconds(90); await Task.Delay(500))
+            {
+                try
+                {
+                    response = await http.PostAsJsonAsync(url + "/WebApi/AuthenticateJwt", new { username = "anna", password = "geheim" });
+                    body = await response.Content.ReadAsStringAsync();
+                }
+                catch (HttpRequestException) { }
+            }
+
+            Assert.Equal(HttpStatusCode.BadRequest, response?.StatusCode);
+            Assert.StartsWith("MSG:", body);
+        }
+        finally
+        {
+            process?.Kill(true);
+            process?.WaitForExit();
+            await ConnectionManager.ExecuteCommandAsync(Odbc, "DROP SCHEMA " + schema + " CASCADE");
+            root.Delete(true);
+        }
+    }
+
+    private static int FreePort()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        return ((IPEndPoint)listener.LocalEndpoint).Port;
+    }
+}

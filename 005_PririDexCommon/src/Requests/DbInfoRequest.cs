@@ -7,7 +7,7 @@ namespace PririDex.Common.Requests;
 /// </summary>
 public class DbInfoRequest : SeltavanApiRequest
 {
-    public DbInfo DbInfo { get; set; }
+    public DbInfo? DbInfo { get; set; }
 }
 
 public class DbInfoResponse

@@ -11,11 +11,17 @@ public sealed class SplashTemplateService : ISplashTemplateService
     private readonly TemplateCacheEngine _cacheEngine;
 
     public SplashTemplateService(IHttpClientFactory httpClientFactory)
+        : this(httpClientFactory, FileSystem.AppDataDirectory)
+    {
+    }
+
+    /// <summary>Storage under the given app data folder (a host without a MAUI platform).</summary>
+    public SplashTemplateService(IHttpClientFactory httpClientFactory, string appDataDirectory)
     {
         _cacheEngine = new TemplateCacheEngine(
             TemplateKinds.Splash,
             httpClientFactory,
-            FileSystem.AppDataDirectory,
+            appDataDirectory,
             Log);
     }
 

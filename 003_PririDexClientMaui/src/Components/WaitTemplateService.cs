@@ -11,11 +11,17 @@ public sealed class WaitTemplateService : IWaitTemplateService
     private readonly TemplateCacheEngine _cacheEngine;
 
     public WaitTemplateService(IHttpClientFactory httpClientFactory)
+        : this(httpClientFactory, FileSystem.AppDataDirectory)
+    {
+    }
+
+    /// <summary>Storage under the given app data folder (a host without a MAUI platform).</summary>
+    public WaitTemplateService(IHttpClientFactory httpClientFactory, string appDataDirectory)
     {
         _cacheEngine = new TemplateCacheEngine(
             TemplateKinds.Wait,
             httpClientFactory,
-            FileSystem.AppDataDirectory,
+            appDataDirectory,
             Log);
     }
 

@@ -399,6 +399,7 @@ namespace PririDex.ClientApp.Layout
             }
 
             _isInitialized = false;
+            await StopAutoLogoffSchedulerAsync();
             _drawerItemsLoaded = false;
             _startViewsHandled = false;
             _loginChecked = false;

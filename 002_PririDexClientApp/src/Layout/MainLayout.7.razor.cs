@@ -127,6 +127,60 @@ public partial class MainLayout : LayoutComponentBase, IAsyncDisposable
     }
 
     /// <summary>
+    /// Arms the automatic logoff of a signed-in session: the shift times of the "Schichtbuch" settings,
+    /// the decide seconds and snooze minutes of "Application"; without a valid time it stays off. A
+    /// check each second shows the dialog when a time is due; Exit, no decision, or the end of the one
+    /// snooze signs the user out.
+    /// </summary>
+    private void StartAutoLogoffScheduler()
+    {
+        string Setting(string section, string key) => DatabaseParameter.GetParameterValue(StateProvider, section, key, string.Empty);
+        string shiftTimes = string.Join(";", AutoLogoffSchedule.ShiftTimeKeys.Select(key => Setting(AutoLogoffSchedule.ShiftSection, key)));
+        if (!AutoLogoffSchedule.TryParseTimes(shiftTimes, out var times) || Interlocked.Exchange(ref _autoLogoffStarted, 1) == 1)
+            return;
+
+        _autoLogoffDecideSeconds = AutoLogoffSchedule.ParsePositiveIntOrDefault(Setting(AutoLogoffSchedule.Section, AutoLogoffSchedule.DecideTimeKey), AutoLogoffSchedule.DefaultDecideSeconds);
+        _autoLogoffSnoozeMinutes = AutoLogoffSchedule.ParsePositiveIntOrDefault(Setting(AutoLogoffSchedule.Section, AutoLogoffSchedule.SnoozeKey), AutoLogoffSchedule.DefaultSnoozeMinutes);
+        var coordinator = _autoLogoffCoordinator = new AutoLogoffCoordinator(times, TimeSpan.FromSeconds(_autoLogoffDecideSeconds), TimeSpan.FromMinutes(_autoLogoffSnoozeMinutes));
+        coordinator.Arm(DateTime.Now);
+        _autoLogoffCancellation = new CancellationTokenSource();
+        _ = RunAutoLogoffSchedulerAsync(coordinator, _autoLogoffDecideSeconds, _autoLogoffCancellation.Token);
+    }
+
+    private async Task RunAutoLogoffSchedulerAsync(AutoLogoffCoordinator coordinator, int decideSeconds, CancellationToken cancellation)
+    {
+        try
+        {
+            using var timer = new PeriodicTimer(TimeSpan.FromSeconds(1));
+            while (await timer.WaitForNextTickAsync(cancellation))
+            {
+                var result = coordinator.Check(DateTime.Now);
+                if (result == AutoLogoffCheckResult.ShowPrompt)
+                {
+                    await _autoLogoffDialog.ShowAsync(decideSeconds, async decision =>
+                    {
+                        if (decision == AutoLogoffDecision.Snooze && coordinator.TryCancelToSnooze(DateTime.Now))
+                            return;
+                        coordinator.RequestExit();
+                        await StateProvider.LogoutAsync();
+                    });
+                }
+                else if (result == AutoLogoffCheckResult.HardExit)
+                {
+                    await StateProvider.LogoutAsync();
+                }
+            }
+        }
+        catch (OperationCanceledException)
+        {
+        }
+        catch (Exception ex)
+        {
+            LogManager.GetLogger(typeof(MainLayout)).Error("The automatic-logoff scheduler failed.", ex);
+        }
+    }
+
+    /// <summary>
     /// Shutdown of the idle auto-logoff. The countdown source is swapped out atomically so that
     /// only one caller ever cancels it, and a second call finds null and skips the cancel.
     /// </summary>

@@ -1,8 +1,4 @@
 using Bunit;
-using Microsoft.AspNetCore.Authorization;
-using Microsoft.AspNetCore.Components.Authorization;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.DependencyInjection.Extensions;
 
 namespace PririDex.ClientApp.Tests;
 
@@ -20,13 +16,7 @@ public class AppTests
         var storage = new MemoryStorage();
         var server = new FakeServer();
         var provider = TestProvider.Create(server, storage);
-        ctx.Services.AddClientServices(provider, storage);
-        // The app's own authorization, not the test library's placeholder.
-        ctx.Services.RemoveAll<IAuthorizationService>();
-        ctx.Services.RemoveAll<IAuthorizationPolicyProvider>();
-        ctx.Services.RemoveAll<AuthenticationStateProvider>();
-        ctx.Services.AddAuthorizationCore();
-        ctx.Services.AddSingleton<AuthenticationStateProvider>(provider);
+        ctx.Services.AddAppServices(provider, storage);
 
         if (signedIn)
         {

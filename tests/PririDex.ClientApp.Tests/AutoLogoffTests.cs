@@ -1,9 +1,5 @@
 using System.Reflection;
 using Bunit;
-using Microsoft.AspNetCore.Authorization;
-using Microsoft.AspNetCore.Components.Authorization;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.DependencyInjection.Extensions;
 using PririDex.ClientApp.Layout;
 using PririDex.Common.Infrastructure;
 using PririDex.Common.Objects;
@@ -37,12 +33,7 @@ public class AutoLogoffTests
         ctx.JSInterop.Mode = JSRuntimeMode.Loose;
         var storage = new MemoryStorage();
         var provider = TestProvider.Create(server, storage);
-        ctx.Services.AddClientServices(provider, storage);
-        ctx.Services.RemoveAll<IAuthorizationService>();
-        ctx.Services.RemoveAll<IAuthorizationPolicyProvider>();
-        ctx.Services.RemoveAll<AuthenticationStateProvider>();
-        ctx.Services.AddAuthorizationCore();
-        ctx.Services.AddSingleton<AuthenticationStateProvider>(provider);
+        ctx.Services.AddAppServices(provider, storage);
         var cut = ctx.Render<App>();
 
         cut.Find("#sm-login-user").Change("anna");

@@ -1,6 +1,10 @@
 using Bunit;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
+using PririDex.ClientApp.Identity;
 using PririDex.Common.DisplaySettings;
 using PririDex.Common.Hotkeys;
 using PririDex.Common.Icons;
@@ -21,6 +25,18 @@ namespace PririDex.ClientApp.Tests;
 
 public static class ClientServices
 {
+    /// <summary>The services for rendering App with the real account provider and the app's own
+    /// authorization, not the test library's placeholder.</summary>
+    public static void AddAppServices(this BunitServiceProvider services, CookieAuthenticationStateProvider provider, ISyncLocalStorageService storage)
+    {
+        services.AddClientServices(provider, storage);
+        services.RemoveAll<IAuthorizationService>();
+        services.RemoveAll<IAuthorizationPolicyProvider>();
+        services.RemoveAll<AuthenticationStateProvider>();
+        services.AddAuthorizationCore();
+        services.AddSingleton<AuthenticationStateProvider>(provider);
+    }
+
     /// <summary>The services the client's components inject, as the host registers them (device and
     /// server-side ones as fakes).</summary>
     public static void AddClientServices(this BunitServiceProvider services, IAccountManagement stateProvider, ISyncLocalStorageService storage)

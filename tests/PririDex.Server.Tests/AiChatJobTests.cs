@@ -13,6 +13,7 @@ using PririDex.Common.Requests;
 using PririDex.Infrastructure.Jwt;
 using PririDex.Server.WebApi.Communication;
 using PririDex.Server.WebApi.Services.AiChat;
+using static PririDex.Server.Tests.TestDatabase;
 
 namespace PririDex.Server.Tests;
 
@@ -22,9 +23,6 @@ namespace PririDex.Server.Tests;
 /// </summary>
 public class AiChatJobTests
 {
-    private static readonly string Odbc = Environment.GetEnvironmentVariable("PRIRIX_TEST_ODBC")
-        ?? "Driver={PostgreSQL Unicode};Server=127.0.0.1;Port=5432;Database=pririx;Uid=pririx;Pwd=pririx;";
-
     [Fact]
     public async Task Chat_AnswersTwoMessagesInOneConversation_SendingTheEarlierMessageAlong()
     {

@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Net.Http.Json;
 using PririDex.Server.WebApi.Communication;
+using static PririDex.Server.Tests.TestDatabase;
 
 namespace PririDex.Server.Tests;
 
@@ -13,24 +14,18 @@ namespace PririDex.Server.Tests;
 /// </summary>
 public class ClientCoreSignInTests
 {
-    private static readonly string Odbc = Environment.GetEnvironmentVariable("PRIRIX_TEST_ODBC")
-        ?? "Driver={PostgreSQL Unicode};Server=127.0.0.1;Port=5432;Database=pririx;Uid=pririx;Pwd=pririx;";
-
     [Fact]
     public async Task AuthenticateJwt_KnownUser_ReachesHelperAndIsRefusedForLicence()
     {
-        string server = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../004_PririDexServerWebApi"));
         string schema = "auth_test_" + Guid.NewGuid().ToString("N")[..8];
-        string connection = Odbc + "ConnSettings=SET search_path TO " + schema + ";";
-        await ConnectionManager.ExecuteCommandAsync(Odbc, "CREATE SCHEMA " + schema);
+        string connection = await CreateShippedSchemaAsync(schema);
         var root = Directory.CreateTempSubdirectory("pririx-auth-");
         Process? process = null;
         try
         {
-            await ConnectionManager.ExecuteCommandAsync(connection, File.ReadAllText(Path.Combine(server, "Database", "schema.sql")));
             await ConnectionManager.ExecuteCommandAsync(connection, "INSERT INTO \"USERS\" (\"OBJECT_ID\", \"LOGIN\", \"USER_LOCKED\", \"USER_PASSWORD\") VALUES (42, 'anna', 0, '')");
             Directory.CreateDirectory(Path.Combine(root.FullName, "app"));
-            Directory.CreateSymbolicLink(Path.Combine(root.FullName, "app", "Exec"), Path.Combine(server, "Exec"));
+            Directory.CreateSymbolicLink(Path.Combine(root.FullName, "app", "Exec"), Path.Combine(ServerFolder, "Exec"));
             string url = "http://127.0.0.1:" + FreePort();
             var start = new ProcessStartInfo("dotnet") { WorkingDirectory = root.FullName, RedirectStandardOutput = true, RedirectStandardError = true };
             foreach (string argument in new[] { Path.Combine(AppContext.BaseDirectory, "PririDex.Server.WebApi.dll"), "--urls", url,

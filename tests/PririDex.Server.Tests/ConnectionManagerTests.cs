@@ -2,6 +2,7 @@ using System.Collections;
 using System.Data;
 using PririDex.Common.Enum;
 using PririDex.Server.WebApi.Communication;
+using static PririDex.Server.Tests.TestDatabase;
 
 namespace PririDex.Server.Tests;
 
@@ -11,9 +12,6 @@ namespace PririDex.Server.Tests;
 /// </summary>
 public class ConnectionManagerTests
 {
-    private static readonly string Odbc = Environment.GetEnvironmentVariable("PRIRIX_TEST_ODBC")
-        ?? "Driver={PostgreSQL Unicode};Server=127.0.0.1;Port=5432;Database=pririx;Uid=pririx;Pwd=pririx;";
-
     [Theory]
     [InlineData("Driver={PostgreSQL Unicode};Server=127.0.0.1;Database=x", Provider.ODBC)]
     [InlineData("DSN=pririx", Provider.ODBC)]

@@ -13,6 +13,7 @@ using PririDex.Infrastructure.Jwt;
 using PririDex.Server.WebApi.Communication;
 using PririDex.Server.WebApi.Controllers;
 using PririDex.Server.WebApi.Services;
+using static PririDex.Server.Tests.TestDatabase;
 
 namespace PririDex.Server.Tests;
 
@@ -22,9 +23,6 @@ namespace PririDex.Server.Tests;
 /// </summary>
 public class ControllerJobTests
 {
-    private static readonly string Odbc = Environment.GetEnvironmentVariable("PRIRIX_TEST_ODBC")
-        ?? "Driver={PostgreSQL Unicode};Server=127.0.0.1;Port=5432;Database=pririx;Uid=pririx;Pwd=pririx;";
-
     private static StaticSeltavanResourcesService Resources()
     {
         var config = new ConfigurationManager();

@@ -1,5 +1,6 @@
 using Microsoft.Extensions.Configuration;
 using PririDex.Server.WebApi.Services.PasswordReset;
+using static PririDex.Server.Tests.TestDatabase;
 
 namespace PririDex.Server.Tests;
 
@@ -67,9 +68,6 @@ public class PasswordResetTests
 /// <summary>The reset's USERS lookup against PostgreSQL through ODBC, in a schema of its own.</summary>
 public class PasswordResetUserLookupTests
 {
-    private static readonly string Odbc = Environment.GetEnvironmentVariable("PRIRIX_TEST_ODBC")
-        ?? "Driver={PostgreSQL Unicode};Server=127.0.0.1;Port=5432;Database=pririx;Uid=pririx;Pwd=pririx;";
-
     [Fact]
     public async Task Lookup_ClassifiesOwnersByEmailAndExpiresPassword()
     {

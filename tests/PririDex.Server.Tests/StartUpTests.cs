@@ -10,6 +10,7 @@ using PririDex.Infrastructure.Jwt;
 using PririDex.Server.WebApi.Communication;
 using PririDex.Server.WebApi.Controllers;
 using PririDex.Server.WebApi.Services;
+using static PririDex.Server.Tests.TestDatabase;
 
 namespace PririDex.Server.Tests;
 
@@ -20,9 +21,6 @@ namespace PririDex.Server.Tests;
 /// </summary>
 public sealed class ShippedSchemaStartUp : IAsyncLifetime
 {
-    private static readonly string Odbc = Environment.GetEnvironmentVariable("PRIRIX_TEST_ODBC")
-        ?? "Driver={PostgreSQL Unicode};Server=127.0.0.1;Port=5432;Database=pririx;Uid=pririx;Pwd=pririx;";
-    private static readonly string ServerFolder = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../004_PririDexServerWebApi"));
     private readonly string _schema = "startup_test_" + Guid.NewGuid().ToString("N")[..8];
 
     internal ConfigurationManager Config { get; } = new();
@@ -31,9 +29,7 @@ public sealed class ShippedSchemaStartUp : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        await ConnectionManager.ExecuteCommandAsync(Odbc, "CREATE SCHEMA " + _schema);
-        string connectionString = Odbc + "ConnSettings=SET search_path TO " + _schema + ";";
-        await ConnectionManager.ExecuteCommandAsync(connectionString, File.ReadAllText(Path.Combine(ServerFolder, "Database", "schema.sql")));
+        string connectionString = await CreateShippedSchemaAsync(_schema);
         Config.AddInMemoryCollection(new Dictionary<string, string?>
         {
             ["SeltavanConfiguration:ConnectionString"] = connectionString,

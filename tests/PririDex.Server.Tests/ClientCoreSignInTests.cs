@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Net;
-using System.Net.Sockets;
 using System.Net.Http.Json;
 using PririDex.Server.WebApi.Communication;
 using static PririDex.Server.Tests.TestDatabase;
@@ -24,19 +23,7 @@ public class ClientCoreSignInTests
         try
         {
             await ConnectionManager.ExecuteCommandAsync(connection, "INSERT INTO \"USERS\" (\"OBJECT_ID\", \"LOGIN\", \"USER_LOCKED\", \"USER_PASSWORD\") VALUES (42, 'anna', 0, '')");
-            Directory.CreateDirectory(Path.Combine(root.FullName, "app"));
-            Directory.CreateSymbolicLink(Path.Combine(root.FullName, "app", "Exec"), Path.Combine(ServerFolder, "Exec"));
-            string url = "http://127.0.0.1:" + FreePort();
-            var start = new ProcessStartInfo("dotnet") { WorkingDirectory = root.FullName, RedirectStandardOutput = true, RedirectStandardError = true };
-            foreach (string argument in new[] { Path.Combine(AppContext.BaseDirectory, "PririDex.Server.WebApi.dll"), "--urls", url,
-                "--KeyStore", root.CreateSubdirectory("keys").FullName, "--SeltavanConfiguration:ResourceStore", root.CreateSubdirectory("res").FullName,
-                "--SeltavanConfiguration:AppPath", Path.Combine(root.FullName, "app"), "--SeltavanConfiguration:ConnectionString", connection })
-            {
-                start.ArgumentList.Add(argument);
-            }
-            process = Process.Start(start)!;
-            process.BeginOutputReadLine();
-            process.BeginErrorReadLine();
+            process = TestServer.Start(root, connection, out string url);
 
             using var http = new HttpClient();
             HttpResponseMessage? response = null;
@@ -62,12 +49,5 @@ public class ClientCoreSignInTests
             await ConnectionManager.ExecuteCommandAsync(Odbc, "DROP SCHEMA " + schema + " CASCADE");
             root.Delete(true);
         }
-    }
-
-    private static int FreePort()
-    {
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        return ((IPEndPoint)listener.LocalEndpoint).Port;
     }
 }

@@ -150,7 +150,7 @@ public partial class CookieAuthenticationStateProvider : AuthenticationStateProv
                                                 // is not mistaken for "3,1|"; each pair is appended
                                                 // only once, while its data entry below is
                                                 // overwritten on every pass.
-                                                if (index.IndexOf($"{clsId},{objId2}|", StringComparison.Ordinal) < 0)
+                                                if (("|" + index).IndexOf($"|{clsId},{objId2}|", StringComparison.Ordinal) < 0)
                                                 {
                                                     index = $"{index}{clsId},{objId2}|";
                                                     await store.SetItemAsync("ProfileCardData$", index);

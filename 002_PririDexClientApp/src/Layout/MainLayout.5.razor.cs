@@ -426,17 +426,15 @@ public partial class MainLayout
                 ApplicationState.ProfileCard = StateProvider.ProfileCard;
             }
 
-            // List.ForEach with an async lambda yields async-void calls that are never awaited.
-            // The handler can return before every configuration change is applied, and an
-            // exception thrown inside one is not caught by the surrounding try.
-            StateProvider.ProfileCard?.Users.ForEach(async user =>
+            // Each configuration change is awaited in turn, so the handler returns only after all
+            // are applied, and an exception thrown inside one is caught by the surrounding try.
+            foreach (User user in StateProvider.ProfileCard?.Users ?? new List<User>())
                 {
                     // Ids that come back null are set to 0 first, so the later user.Id.Value read
                     // does not throw. The write is kept on the shared user object.
                     user.Id ??= 0;
                     await ApplicationLifetimeService.GetService<SessionConfigurationService>().ApplyConfigurationChangesAsync(new User(user.Id.Value, "SamWindow", user.UnlockPasswordProtectedSettings));
                 }
-            );
         }
         catch (Exception exception)
         {

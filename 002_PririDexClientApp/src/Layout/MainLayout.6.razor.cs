@@ -293,8 +293,10 @@ namespace PririDex.ClientApp.Layout
 			{
 				for (int i = 0; i < mainMenuTempHolder.Count; i++)
 				{
+					if (mainMenuTempHolder[i].MenuItem == null)
+						continue;
 					// Echtes SVG-Icon für Top-Level-Item
-					SeltavanSvgIcon? svgIcon = await MenuItem.GetSvgIconForMenuAsync(StateProvider, mainMenuTempHolder[i].MenuItem.Icon, 24);
+					SeltavanSvgIcon? svgIcon = await MenuItem.GetSvgIconForMenuAsync(StateProvider, mainMenuTempHolder[i].MenuItem!.Icon, 24);
 
 					DrawerItem dItem = new DrawerItem
 					{

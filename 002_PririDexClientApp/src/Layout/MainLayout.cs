@@ -156,10 +156,10 @@ namespace PririDex.ClientApp.Layout
                                             JsonSerializer.Serialize(hl, setting),
                                             Encoding.UTF8, "application/json");
                                         
-                                        // The response is not checked: the entry is removed from
-                                        // local storage once the post completes, whatever status
-                                        // the server returned.
-                                        await StateProvider.GetHttpClient().PostAsync(apiUrl, content);
+                                        // An entry the server does not accept stays in local
+                                        // storage and is tried again on the next call.
+                                        var response = await StateProvider.GetHttpClient().PostAsync(apiUrl, content);
+                                        if (!response.IsSuccessStatusCode) continue;
 
                                         // The key is removed as "key|", so a trailing entry
                                         // without a following separator stays in the list string

@@ -334,11 +334,15 @@ namespace PririDex.ClientMaui.Components
                 }
 
                 using Stream responseStream = await response.Content.ReadAsStreamAsync(ct);
-                using FileStream fileStream = File.Create(local);
+                string tempLocal = local + ".tmp";
 
-                // If this copy is cancelled or fails, a partial file stays behind, and the
-                // File.Exists check above will later return it as cached.
-                await responseStream.CopyToAsync(fileStream, ct);
+                // The copy goes to a temporary file that only takes the final name once it is
+                // complete, so the File.Exists check above never sees a partial file.
+                using (FileStream fileStream = File.Create(tempLocal))
+                {
+                    await responseStream.CopyToAsync(fileStream, ct);
+                }
+                File.Move(tempLocal, local, true);
 
                 return local;
             }

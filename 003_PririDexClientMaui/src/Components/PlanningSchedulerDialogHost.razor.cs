@@ -95,16 +95,22 @@ public class PlanningSchedulerDialogHost : ComponentBase
         // A dialog that is still open is resolved as Cancel before being replaced, so no earlier
         // caller waits forever.
         _completion?.TrySetResult(DialogResult.Cancel);
+        // Continuations run asynchronously, so the awaiting caller does not resume inside the
+        // click handler that completes the task.
+        var completion = new TaskCompletionSource<DialogResult>(TaskCreationOptions.RunContinuationsAsynchronously);
+        _completion = completion;
         _request = request;
         // When the text cannot be loaded, the numeric message id is shown instead of an empty
         // dialog.
-        _message = await LoadMessageAsync(request) ?? request.MessageId.ToString();
-        // Continuations run asynchronously, so the awaiting caller does not resume inside the
-        // click handler that completes the task.
-        _completion = new TaskCompletionSource<DialogResult>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var message = await LoadMessageAsync(request) ?? request.MessageId.ToString();
+        if (completion.Task.IsCompleted)
+        {
+            return await completion.Task;
+        }
+        _message = message;
         _visible = true;
         await InvokeAsync(StateHasChanged);
-        return await _completion.Task;
+        return await completion.Task;
     }
 
     private async Task<string?> LoadMessageAsync(SchedulerDialogRequest request)

@@ -113,7 +113,7 @@ internal static class StartupUpdateCheck
                 }
             }
             catch (Exception exception) when (
-                exception is HttpRequestException or OperationCanceledException or IOException)
+                exception is HttpRequestException or OperationCanceledException or IOException or JsonException)
             {
                 return new Result(Outcome.Unavailable, null, exception);
             }

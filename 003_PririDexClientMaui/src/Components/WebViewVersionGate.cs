@@ -67,7 +67,7 @@ namespace PririDex.ClientMaui.Components
                 source = "userAgent";
             }
 
-            // When neither source can be parsed the status is Unknown, not Outdated, so the caller
+            // When neither source can be parsed the status is Unknown, not TooOld, so the caller
             // decides how to treat it.
             if (major is null)
             {
@@ -81,7 +81,7 @@ namespace PririDex.ClientMaui.Components
             // The comparison is inclusive: a major version equal to the minimum counts as
             // Supported.
             var status = major.Value < minimumMajorVersion
-                ? WebViewGateStatus.Outdated
+                ? WebViewGateStatus.TooOld
                 : WebViewGateStatus.Supported;
 
             return new WebViewGateResult(status, major, source, minimumMajorVersion);

@@ -192,7 +192,8 @@ public partial class MainPage
         }
         catch (Exception)
         {
-
+            await DisplayAlertAsync("Konfiguration", "Die Konfiguration konnte nicht gespeichert werden.", "Ok");
+            return;
         }
 
         if (ConfigurationHelper.RestartAfterConfig)

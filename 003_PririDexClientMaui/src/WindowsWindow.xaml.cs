@@ -519,7 +519,7 @@ public partial class WindowsWindow : Window
 
                     try
                     {
-                        File.Copy(srcFileName, destFileName);
+                        File.Copy(srcFileName, destFileName, true);
                         File.Delete(srcFileName);
                     }
                     catch

@@ -3,6 +3,7 @@ using Microsoft.AspNetCore.Identity.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore;
 using System;
 using System.Security.Claims;
+using System.Security.Cryptography;
 using System.Threading.Tasks;
 
 namespace PririDex.Server.WebApi.Authentication
@@ -111,7 +112,8 @@ namespace PririDex.Server.WebApi.Authentication
 			};
 
 			var passwordHasher = new PasswordHasher<AppUser>();
-			var hashed = passwordHasher.HashPassword(user1, "<seed-password>");
+			// A random seed password, so that none is fixed in the source; nothing signs in with it here.
+			var hashed = passwordHasher.HashPassword(user1, Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)));
 			user1.PasswordHash = hashed;
 			var userStore = new UserStore<AppUser>(context);
 			await userStore.CreateAsync(user1);

@@ -288,38 +288,44 @@ public class ClientCom
 
     public static void AddTokenToIdentity(string token, string identity)
     {
-        if (_TokensByIdentity.ContainsKey(identity))
+        lock (_TokensByIdentity.SyncRoot)
         {
-            _TokensByIdentity[identity] = token;
-        }
-        else
-        {
-            _TokensByIdentity.Add(identity, token);
+            if (_TokensByIdentity.ContainsKey(identity))
+            {
+                _TokensByIdentity[identity] = token;
+            }
+            else
+            {
+                _TokensByIdentity.Add(identity, token);
+            }
         }
     }
 
     public static void AddToken(int usrId, string token, Authentication a)
     {
-        if (_Tokens.ContainsKey(token))
+        lock (_Tokens.SyncRoot)
         {
-            _Tokens[token] = a;
-        }
-        else
-        {
-            _Tokens.Add(token, a);
-        }
+            if (_Tokens.ContainsKey(token))
+            {
+                _Tokens[token] = a;
+            }
+            else
+            {
+                _Tokens.Add(token, a);
+            }
 
-        //BOW-668: Fuer DB-Audit-Stamps (CheckToken) brauchen wir konkret den
-        //USERS.OBJECT_ID (nicht den Login-String). Wir halten das Mapping
-        //auf dem Server-Prozess; bei Token-Rueckwechsel wird der Eintrag
-        //ueberschrieben.
-        if (_userIdByToken.ContainsKey(token))
-        {
-            _userIdByToken[token] = usrId;
-        }
-        else
-        {
-            _userIdByToken.Add(token, usrId);
+            //BOW-668: Fuer DB-Audit-Stamps (CheckToken) brauchen wir konkret den
+            //USERS.OBJECT_ID (nicht den Login-String). Wir halten das Mapping
+            //auf dem Server-Prozess; bei Token-Rueckwechsel wird der Eintrag
+            //ueberschrieben.
+            if (_userIdByToken.ContainsKey(token))
+            {
+                _userIdByToken[token] = usrId;
+            }
+            else
+            {
+                _userIdByToken.Add(token, usrId);
+            }
         }
     }
 

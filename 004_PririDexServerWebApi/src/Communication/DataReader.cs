@@ -37,7 +37,7 @@ namespace PririDex.Server.WebApi.Communication
             m_Con = con;
             m_Reader = reader;
             // Throws only after the fields are set, so the finalizer of this half-built object
-            // runs Close against a null m_Reader.
+            // still runs Close, which skips the null m_Reader.
             if (m_Reader == null) { throw new System.Exception("Reader is Null"); };
         }
 
@@ -49,11 +49,14 @@ namespace PririDex.Server.WebApi.Communication
             Close(true);
         }
         /// <summary>
-        /// Deliberately empty. Disposing does not release the inner reader, only Close or the
-        /// finalizer does, so callers have to call Close.
+        /// Closes the inner reader if it has not been closed yet.
         /// </summary>
         public void Dispose()
         {
+            if (!m_ReaderClosed)
+            {
+                Close();
+            }
         }
         /// <summary>
         /// Advances the data reader to the next result.
@@ -311,8 +314,8 @@ namespace PririDex.Server.WebApi.Communication
             // the inner reader only once.
             if (!m_ReaderClosed)
             {
-                m_Reader.Close();
-                m_Reader.Dispose();
+                m_Reader?.Close();
+                m_Reader?.Dispose();
                 m_ReaderClosed = true;
             }
 

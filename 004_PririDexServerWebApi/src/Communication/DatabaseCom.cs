@@ -189,13 +189,12 @@ namespace PririDex.Server.WebApi.Communication
                     username = a.UserClaim;
                 }
 
-                // Unlike GetUserNameAndPassword, LOGIN is compared with exact case and username is
-                // not lowered. Only the e-mail column is lowered, so a mixed-case e-mail entered
-                // by the user does not match.
+                // As in GetUserNameAndPassword, LOGIN and the e-mail are both compared in lower
+                // case, so the name is lowered for the query as well.
                 string strSQL = "SELECT * FROM \"USERS\" " +
-                                "WHERE (\"LOGIN\" = @user or lower(\"USER_EMAIL\") = @user)  AND (\"USER_LOCKED\" = 0 OR \"USER_LOCKED\" is null)";
+                                "WHERE (lower(\"LOGIN\") = @user or lower(\"USER_EMAIL\") = @user)  AND (\"USER_LOCKED\" = 0 OR \"USER_LOCKED\" is null)";
                 System.Collections.ArrayList _params = new System.Collections.ArrayList();
-                _params.Add(ConnectionManager.CreateParameter("@user", username));
+                _params.Add(ConnectionManager.CreateParameter("@user", username.ToLower()));
                 System.Collections.ArrayList alData = ConnectionManager.ReadCollection(con, provider, strSQL, _params);
                 if (alData != null && alData.Count > 0)
                 {

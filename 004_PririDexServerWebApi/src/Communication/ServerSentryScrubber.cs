@@ -12,7 +12,7 @@ namespace PririDex.Server.WebApi.Communication;
 /// Removes credentials from every Sentry payload (events, transactions, structured logs,
 /// breadcrumbs, extras, tags and spans): URL/query values, auth/cookie headers, credential tags,
 /// request bodies of credential routes, secret form fields and secret JSON properties.
-/// Any exception while scrubbing an event or transaction drops the request body entirely.
+/// Any exception while scrubbing an event drops the event; for a transaction it drops the request body entirely.
 /// </summary>
 internal static class ServerSentryScrubber
 {
@@ -68,9 +68,9 @@ internal static class ServerSentryScrubber
         }
         catch (Exception)
         {
-            // If any step throws, only the body is dropped and the partly scrubbed event is still
-            // sent; headers, tags and messages keep whatever state they reached.
+            // If any step throws, the event is dropped rather than sent partly scrubbed.
             sentryEvent.Request.Data = null;
+            return null;
         }
         return sentryEvent;
     }

@@ -416,7 +416,7 @@ namespace PririDex.Server.WebApi.Communication
 
             // The filters take parameter names right after the object-id ones, so the order of
             // these steps determines the "@P" numbers.
-            string psFilters = FiltersToParameterizedQuery(_dsRequest.Filters, ref parameter);
+            string psFilters = FiltersToParameterizedQuery(_dsRequest.Filters ?? new List<IFilterDescriptor>(), ref parameter);
             if (!string.IsNullOrEmpty(psFilters))
             {
                 selectPart = selectPart + " AND " + psFilters;
@@ -596,7 +596,15 @@ namespace PririDex.Server.WebApi.Communication
                         selectPart = selectPart.Replace("*, [ADDCOLS]", addColumnsSql);
                         // Replaces the "all objects" predicate with the join conditions and
                         // restricts the view rows to positive ids.
-                        selectPart = selectPart.Replace("[OBJECT_ID] >= 0 ", whereSql + " AND V.[OBJECT_ID] > 0");
+                        if (selectPart.Contains("[OBJECT_ID] >= 0 "))
+                        {
+                            selectPart = selectPart.Replace("[OBJECT_ID] >= 0 ", whereSql + " AND V.[OBJECT_ID] > 0");
+                        }
+                        else
+                        {
+                            selectPart = selectPart.Replace("[OBJECT_ID] = @P", "V.[OBJECT_ID] = @P").Replace(" FROM " + fromSql + " WHERE ", " FROM " + fromSql + " WHERE " + whereSql + " AND ");
+                        }
+                        selectPart = selectPart.Replace("[OBJECT_ID] IN (SELECT ", "V.[OBJECT_ID] IN (SELECT ");
                         hasAddColumns = true;
                     }
                     else

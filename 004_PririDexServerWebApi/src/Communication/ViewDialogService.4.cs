@@ -496,7 +496,7 @@ internal static partial class ViewDialogService
         {
             Outcome = MapSaveOutcome(result.Outcome),
             ErrorMessage = result.ErrorCode,
-            BaselineFingerprint = result.Outcome == ViewDialogPreparedSaveOutcome.BridgeOutcomeUnknown
+            BaselineFingerprint = result.Outcome != ViewDialogPreparedSaveOutcome.BridgeOutcomeUnknown
                 ? result.PostCommitBaselineFingerprint
                 : null,
             Capabilities = capabilities,

@@ -200,15 +200,15 @@ public class ViewSettings
 					oCol.Attributes?.Append(attr);
 
 					attr = doc.CreateAttribute("ComboFilterSort");
-					attr.Value = columns[iCol].ComboFilter ?? "0";
+					attr.Value = columns[iCol].ComboFilterSort ?? "0";
 					oCol.Attributes?.Append(attr);
 
 					attr = doc.CreateAttribute("AggFunc");
-					attr.Value = columns[iCol].ComboFilter ?? "0";
+					attr.Value = columns[iCol].AggFunc ?? "0";
 					oCol.Attributes?.Append(attr);
 
 					attr = doc.CreateAttribute("AutoSizeColumn");
-					attr.Value = columns[iCol].ComboFilter ?? "0";
+					attr.Value = columns[iCol].AutoSizeColumn ?? "0";
 					oCol.Attributes?.Append(attr);
 
 					testCols.AppendChild(oCol);

@@ -88,6 +88,7 @@ namespace PririDex.Server.WebApi.Communication
                                 if (ccClass.TableName == sTreeClassTable)
                                 {
                                     parentClass = ccClass;
+                                    linkedClass = ResolveLinkViewClass(capture, ccClass.Id, ccClass.Id, showRecycled);
                                     break;
                                 }
                             }
@@ -122,7 +123,7 @@ namespace PririDex.Server.WebApi.Communication
                                 Stopwatch variantSpan = Stopwatch.StartNew();
                                 try
                                 {
-                                    IDbConnection connection = ConnectionManager.CreateConnection(connectionString ?? string.Empty);
+                                    using IDbConnection connection = ConnectionManager.CreateConnection(connectionString ?? string.Empty);
                                     Provider provider = ConnectionManager.GetProvider();
 
                                     // asSql[i] is paired with xmlRootNodes[i] by position, so both

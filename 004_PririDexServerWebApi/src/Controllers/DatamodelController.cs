@@ -617,8 +617,10 @@ namespace PririDex.Server.WebApi.Controllers
                     }
 
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    result.StatusCode = "400";
+                    result.ErrorMessage = ex.Message;
                     // The connection is closed here and again in finally. Setting it to null keeps
                     // finally from disposing it a second time.
                     if (connection != null)
@@ -1428,7 +1430,7 @@ namespace PririDex.Server.WebApi.Controllers
                         {   // All set
                             result.Response = cachedUserData;
                             result.ResponseVersion= sVersion;
-                            result.ErrorMessage = "200";
+                            result.StatusCode = "200";
                             return Ok(result);
                         }
                     }
@@ -1440,7 +1442,7 @@ namespace PririDex.Server.WebApi.Controllers
 
                 result.Response = new GetAllMenusResponse() { User = user, Version = sVersion};
                 result.ResponseVersion = sVersion;
-                result.ErrorMessage = "200";
+                result.StatusCode = "200";
 
                 // A reply that fails to parse leaves both profiles null. The menu is then saved
                 // with empty parts instead of failing the request.
@@ -1488,14 +1490,14 @@ namespace PririDex.Server.WebApi.Controllers
                         if (dr.Data != null && dr.Data.Count == 0)
                         {
                             paramsList.Clear();
-                            paramsList.Add(ConnectionManager.CreateParameter("@1", DbType.String, user.Length, ParameterDirection.Input, "LOGIN", "VIEWEINSTELLUNGEN"));
+                            paramsList.Add(ConnectionManager.CreateParameter("@1", DbType.String, "VIEWEINSTELLUNGEN".Length, ParameterDirection.Input, "LOGIN", "VIEWEINSTELLUNGEN"));
                             dr = ConnectionManager.ReadDictionary(_iConfiguration.GetValue<string>("SeltavanConfiguration:ConnectionString"), command, paramsList);
                             if (dr.Exception == null)
                             {
                                 if (dr.Data != null && dr.Data.Count == 0)
                                 {
                                      paramsList.Clear();
-                                    paramsList.Add(ConnectionManager.CreateParameter("@1", DbType.String, user.Length, ParameterDirection.Input, "LOGIN", "IXVONIX"));
+                                    paramsList.Add(ConnectionManager.CreateParameter("@1", DbType.String, "IXVONIX".Length, ParameterDirection.Input, "LOGIN", "IXVONIX"));
                                     dr = ConnectionManager.ReadDictionary(_iConfiguration.GetValue<string>("SeltavanConfiguration:ConnectionString"), command, paramsList);
                                 }
                             }
@@ -2143,10 +2145,9 @@ namespace PririDex.Server.WebApi.Controllers
                         return Ok(result);
                     }
 
-                    // This key is read without a check. It assumes UserMenu holds an entry
-                    // whenever MainMenu does, since both are written under the same user-profile
-                    // key.
-                    tmpList = _seltavanResources.UserMenu[user];
+                    // UserMenu may lack an entry even when MainMenu has one, for example after the
+                    // list was discarded. A missing entry leaves tmpList null and forces a fetch.
+                    _seltavanResources.UserMenu.TryGetValue(user, out tmpList);
                     if (tmpList != null && version != sVersion)
                     {
                         bool clear = false;

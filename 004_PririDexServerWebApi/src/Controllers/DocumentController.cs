@@ -351,6 +351,11 @@ namespace PririDex.Server.WebApi.Controllers
             Document.GetDocumentByVault(this._logger, configuration, _hubContext, vaultPath, token, true, true,
                 ref errorMessage, ref data, ref serverPath);
 
+            if (!string.IsNullOrWhiteSpace(errorMessage))
+            {
+                return BadRequest(errorMessage);
+            }
+
             // The existing server copy is deleted and recreated from the upload; if it does not
             // exist the upload is refused, so this endpoint only replaces files, never creates
             // them.

@@ -201,11 +201,12 @@ namespace PririDex.Server.WebApi.Controllers
                   if (!System.IO.File.Exists(xmlNameClientOut + ".txt"))
                   {
                     // The executed SQL is written next to the result file, only if no such file
-                    // exists yet; write errors are ignored.
+                    // exists yet, and removed again afterwards; file errors are ignored.
                     System.IO.StreamWriter outXmlFile = new System.IO.StreamWriter(xmlNameClientOut + ".txt",false);
                     outXmlFile.Write(sqlString);
                     outXmlFile.Close();
                     outXmlFile.Dispose();
+                    System.IO.File.Delete(xmlNameClientOut + ".txt");
                   }
                 }
                 catch { }

@@ -107,6 +107,7 @@ public class ControllerJobTests
         await ConnectionManager.ExecuteCommandAsync(Odbc,
             "CREATE SCHEMA " + schema + "; CREATE TABLE " + schema + ".\"USERS\" (\"OBJECT_ID\" int, \"LOGIN\" varchar(40)); " +
             "CREATE TABLE " + schema + ".\"GO_OBJECT_LOCKS\" (\"CLASS_ID\" int, \"OBJECT_ID\" int, \"USER_ID\" int, \"TIMESTAMP\" timestamp, \"CLIENT\" varchar(40), \"OSUSER\" varchar(40)); " +
+            "CREATE TABLE " + schema + ".\"USER_GROUP\" (\"USR_OBJECT_ID\" int, \"GRP_OBJECT_ID\" int); CREATE TABLE " + schema + ".\"AUTH_GROUPS\" (\"OBJECT_ID\" int); " +
             "INSERT INTO " + schema + ".\"USERS\" VALUES (7, 'anna'), (8, 'bob'); " +
             "INSERT INTO " + schema + ".\"GO_OBJECT_LOCKS\" VALUES (5, 10, 8, '2026-12-13 10:30:00', 'PC-BOB', 'bob.os')");
         try

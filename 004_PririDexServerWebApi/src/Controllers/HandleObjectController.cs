@@ -252,6 +252,12 @@ namespace PririDex.Server.WebApi.Controllers
                 response.ErrorMessage = error;
                 return Ok(response);
             }
+            if (!IsClassReadAllowed(DatamodelService.GetClassRights(configuration, token, true), classId))
+            {
+                response.StatusCode = "403";
+                response.ErrorMessage = "Kein Zugriff.";
+                return Ok(response);
+            }
             try
             {
 
@@ -384,6 +390,10 @@ namespace PririDex.Server.WebApi.Controllers
 
                         Exception? exc = null;
                         json = ConnectionManager.ReadJson(con, provider, sql, parameters, ref columnOrderSql, ref columnTypesSql, ref exc);
+                        if (exc != null)
+                        {
+                            throw exc;
+                        }
                         querySpan?.SetMeasurement("result_chars", json.Length, MeasurementUnit.Custom("char"));
                         querySpan?.Finish(SpanStatus.Ok);
                     }
@@ -695,6 +705,10 @@ namespace PririDex.Server.WebApi.Controllers
                         ConnectionManager.CreateParameter("@1", DbType.Int32, 10, ParameterDirection.Input, "OBJECT_ID", linkedObjectId)
                     };
                 DataResult result = await ConnectionManager.ReadDictionaryAsync(connString, sql, eParameters);
+                if (result.Exception != null)
+                {
+                    throw result.Exception;
+                }
                 for (int i = 0; result.Columns != null && i < result.Columns.Count; i++)
                 {
                     columnOrderSql.Add(result.Columns[i].Name);
@@ -870,7 +884,14 @@ namespace PririDex.Server.WebApi.Controllers
                     ref error
                     );
                 XmlDocument doc = new XmlDocument();
-                doc.LoadXml(xmlResult);
+                try
+                {
+                    doc.LoadXml(xmlResult);
+                }
+                catch (Exception exc)
+                {
+                    return BadRequest(string.IsNullOrWhiteSpace(error) ? "Fehler: " + exc.Message : error);
+                }
                 XmlNodeList lstMessages = doc.SelectNodes(".//OBJECTDATA/ErrorMessage");
                 if (lstMessages != null && lstMessages.Count > 0)
                 {
@@ -880,6 +901,10 @@ namespace PririDex.Server.WebApi.Controllers
                 if (answerNode != null)
                 {
                     sql = Encoding.UTF8.GetString(Convert.FromBase64String(answerNode.InnerText));
+                }
+                else
+                {
+                    return BadRequest("Fehler: Keine SQL-Abfrage vom Client erhalten.");
                 }
                 if (!_seltavanResources.PcObjectDataSql.ContainsKey(classId))
                 {
@@ -933,6 +958,10 @@ namespace PririDex.Server.WebApi.Controllers
                         ConnectionManager.CreateParameter("@1", DbType.Int32, 10, ParameterDirection.Input, "OBJECT_ID", objectId)
                     };
                 DataResult result = await ConnectionManager.ReadDictionaryAsync(connString, sql, eParameters);
+                if (result.Exception != null)
+                {
+                    throw result.Exception;
+                }
                 for (int i = 0; result.Columns != null && i < result.Columns.Count; i++)
                 {
                     columnOrderSql.Add(result.Columns[i].Name);

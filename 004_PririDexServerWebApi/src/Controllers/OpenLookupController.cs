@@ -201,9 +201,12 @@ public class OpenLookupController : ControllerBase
                 return BadRequest(ErrorMessage);
             }
 
-            // This connection is not closed in a finally block. An exception before Close leaves
-            // it open, and the catch then returns the generic error.
+            // This connection is closed in a finally block. An exception is caught below and
+            // returns the generic error.
             IDbConnection conn = ConnectionManager.CreateConnection(configuration.GetValue<string>("SeltavanConfiguration:ConnectionString") ?? string.Empty);
+            ArrayList arrayList2 = new ArrayList();
+            try
+            {
             Provider provider = ConnectionManager.GetProvider();
 
             string tableName = string.Empty;
@@ -230,7 +233,6 @@ public class OpenLookupController : ControllerBase
                 }
             }
 
-            ArrayList arrayList2 = new ArrayList();
             if (!string.IsNullOrWhiteSpace(tableName))
             {
                 String quotedTableName = ConnectionManager.QuoteIdentifier(tableName);
@@ -244,8 +246,12 @@ public class OpenLookupController : ControllerBase
                     // Fehler bei mindestens eindeutigem Kurzzeichenschlüssel wird hier ignoriert.
                 }
             }
-            conn.Close();
-            conn.Dispose();
+            }
+            finally
+            {
+                conn.Close();
+                conn.Dispose();
+            }
 
             if (!string.IsNullOrWhiteSpace(ErrorMessage))
             {

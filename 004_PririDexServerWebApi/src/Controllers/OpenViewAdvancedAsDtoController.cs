@@ -93,6 +93,27 @@ namespace PririDex.Server.WebApi.Controllers {
             prm.Add(ConnectionManager.CreateParameter(ConnectionManager.ParameterName(1), System.Data.DbType.DateTime, 8, System.Data.ParameterDirection.Input, "CREATION_DATE", dtViewDateFrom));
             prm.Add(ConnectionManager.CreateParameter(ConnectionManager.ParameterName(2), System.Data.DbType.DateTime, 8, System.Data.ParameterDirection.Input, "MODIFICATION_DATE", dtViewDateFrom));
           }
+
+          System.Data.IDbConnection? idvDoc = null;
+          try {
+            idvDoc = ConnectionManager.CreateConnection(configuration.GetValue<string>("SeltavanConfiguration:ConnectionString") ?? string.Empty);
+            Common.Enum.Provider povDoc = ConnectionManager.GetProvider();
+
+            Exception? myexDoc = null;
+            dlTable = ConnectionManager.ReadCollection(idvDoc, povDoc, sql, prm, ref columnNames, ref columnTypes, ref myexDoc);
+            if (myexDoc != null) {
+              throw myexDoc;
+            }
+          }
+          catch (Exception ex) {
+            customError += "Fehler beim SQL: " + ex.Message;
+          }
+          finally {
+            if (idvDoc != null) {
+              idvDoc.Close();
+              idvDoc.Dispose();
+            }
+          }
         }
         else {
           string myParam = string.Empty;
@@ -272,7 +293,8 @@ namespace PririDex.Server.WebApi.Controllers {
 
         return File(m, "application/xml");
       }
-      catch {
+      catch (Exception ex) {
+        _logger.Error("OpenViewAdvancedAsDto failed for view " + viewName, ex);
         return BadRequest("Falscher Benutzername");
       }
     }

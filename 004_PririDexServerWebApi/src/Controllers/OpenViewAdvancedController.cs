@@ -660,6 +660,7 @@ namespace PririDex.Server.WebApi.Controllers
 								WriteIndented = false
 							};
 							results.Response = JsonSerializer.Deserialize<FullTextSearchResponse>(json, options);
+							results.StatusCode = "200";
 						}
 					}
 					catch (Exception ex)
@@ -1371,6 +1372,11 @@ namespace PririDex.Server.WebApi.Controllers
 				StringBuilder jsonSchema = ConnectionManager.ReadJson(con, provider, viewSQL, new ArrayList(), ref typeSchema, ref dataSchema, ref exception);
 				sw3.Stop();
 
+				if (exception != null)
+				{
+					return BadRequest(exception.Message);
+				}
+
 				var serializedData = new List<ColumnType>();
 				for (var i = 0; i < typeSchema.Count; i++)
 				{
@@ -1583,7 +1589,7 @@ namespace PririDex.Server.WebApi.Controllers
 							strView = strView + @"<COLUMNS>" + Environment.NewLine;
 							for (int y = 0; y < vs.ColumnSettings[i].Columns.Length; y++)
 							{
-								strView = strView + @"<COLUMN>" + vs.ColumnSettings[i].Columns[y] + @"</COLUMN>" + Environment.NewLine;
+								strView = strView + @"<COLUMN>" + PririDex.Common.Objects.HelpFunctions.XmlEscape(vs.ColumnSettings[i].Columns[y]) + @"</COLUMN>" + Environment.NewLine;
 							}
 							strView = strView + @"</COLUMNS>" + Environment.NewLine;
 							strView = strView + @"</ViewSettings>" + Environment.NewLine;

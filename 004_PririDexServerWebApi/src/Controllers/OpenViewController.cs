@@ -157,7 +157,11 @@ namespace PririDex.Server.WebApi.Controllers
                         }
                         if (dtDatumAb != DateTime.MinValue)
                         {
-                            sIfx = sIfx + "A" + dtDatumAb.ToString("yyyy-MM-dd") + "_";
+                            sIfx = sIfx + "A" + dtDatumAb.ToString("yyyy-MM-dd-HH-mm-ss") + "_";
+                        }
+                        else
+                        {
+                            sIfx += "N_";
                         }
 
                         DirectoryInfo dirInfo = new DirectoryInfo(sRulePath);

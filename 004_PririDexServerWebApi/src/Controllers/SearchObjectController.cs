@@ -228,6 +228,11 @@ namespace PririDex.Server.WebApi.Controllers
                     }
                 }
 
+                if (!string.IsNullOrWhiteSpace(retMessage))
+                {
+                    return BadRequest(retMessage);
+                }
+
                 // Maps class IDs to names from ResultClasses. The first child is the main class,
                 // and a missing classId attribute counts as 0.
                 Hashtable ClassList = new Hashtable();
@@ -337,7 +342,7 @@ namespace PririDex.Server.WebApi.Controllers
             else
             {
                 // Reached only when retMessage was already set before the SQL step. SQL errors
-                // raised inside that step still return Ok with whatever rows were read.
+                // raised inside that step are returned as BadRequest right after it.
                 return BadRequest(retMessage);
             }
         }

@@ -8,6 +8,7 @@ public class IXVONIXClientHub : Hub
 {
     private static readonly ConcurrentDictionary<string, string> Connections = new(); //Connection to Token
     private static readonly ConcurrentDictionary<string, string> Responses = new(); //ResponseId to Xml
+    private static readonly ConcurrentDictionary<string, string> PendingResponses = new(); //ResponseId to Token
 
     public override async Task OnConnectedAsync()
     {
@@ -82,7 +83,9 @@ public class IXVONIXClientHub : Hub
         {
             string responseId = Guid.NewGuid().ToString();
             DateTime startTime = DateTime.Now;
-            await hub.Clients.All.SendAsync("HandleXMLData", tokenId, responseId, xmlData);
+            PendingResponses.TryAdd(responseId, tokenId);
+            var connectionIds = Connections.Where(x => x.Value == tokenId).Select(x => x.Key).ToList();
+            await hub.Clients.Clients(connectionIds).SendAsync("HandleXMLData", tokenId, responseId, xmlData);
             while (!Responses.ContainsKey(responseId))
             {
                 await Task.Delay(100);
@@ -91,6 +94,7 @@ public class IXVONIXClientHub : Hub
                     break;
                 }
             }
+            PendingResponses.TryRemove(responseId, out _);
             if (Responses.ContainsKey(responseId))
             {
                 string response = Responses[responseId];
@@ -116,7 +120,10 @@ public class IXVONIXClientHub : Hub
 
     public Task HandleXMLDataResult(string responseId, string xmlData)
     {
-        if (!Responses.ContainsKey(responseId))
+        if (!Responses.ContainsKey(responseId)
+            && PendingResponses.TryGetValue(responseId, out var expectedToken)
+            && Connections.TryGetValue(Context.ConnectionId, out var callerToken)
+            && callerToken == expectedToken)
         {
             Responses.TryAdd(responseId, xmlData);
         }

@@ -302,10 +302,9 @@ namespace PririDex.Server.WebApi.Objects
 
                         if (nodeError != null)
                         {
-                            // Value of an element node is null, so this sets sError to "" rather
-                            // than the message text. The message is still returned through the
-                            // ErrorMessage key below.
-                            sError = nodeError.Value ?? string.Empty;
+                            // The message text is read from the element's inner text. The message
+                            // is also returned through the ErrorMessage key below.
+                            sError = nodeError.InnerText ?? string.Empty;
                         }
 
                         liste.Clear();

@@ -40,17 +40,21 @@ public class HeartBeatService(IHubContext<SeltavanClientHub, ISeltavanClientClie
     /// </summary>
     /// <param name = "cancellationToken">The CancellationToken object.</param>
     /// <returns>The Task object.</returns>
-    public async Task StartedAsync(CancellationToken cancellationToken)
+    public Task StartedAsync(CancellationToken cancellationToken)
     {
-        // The loop ends once stopping begins or the token is cancelled; Task.Delay throws on
-        // cancellation, so the loop is usually left by that exception.
-        while (_stopServices == false && cancellationToken.IsCancellationRequested == false)
+        _ = Task.Run(async () =>
         {
-            // The wait comes first, so the first heartbeat goes out two minutes after start, not
-            // at start.
-            await Task.Delay(new TimeSpan(0, 2, 0), cancellationToken);
-            await _hubContext.Clients.All.ReceiveHeartBeatFromServer();
-        }
+            // The loop ends once stopping begins or the token is cancelled; Task.Delay throws on
+            // cancellation, so the loop is usually left by that exception.
+            while (_stopServices == false && cancellationToken.IsCancellationRequested == false)
+            {
+                // The wait comes first, so the first heartbeat goes out two minutes after start, not
+                // at start.
+                await Task.Delay(new TimeSpan(0, 2, 0), cancellationToken);
+                await _hubContext.Clients.All.ReceiveHeartBeatFromServer();
+            }
+        }, CancellationToken.None);
+        return Task.CompletedTask;
     }
 
     /// <summary>

@@ -231,9 +231,13 @@ public class GridViewSettings
             // exists.
             if (HasHashTableData(sColumn) && data.Count > 0)
             {
+                string sName = sColumn;
+                int nIndex = 0;
+                int nClassId = 0;
+                GridViewSettings.ExtractColumn(ref sName, ref nIndex, ref nClassId);
                 for (var i = 0; i < _arColumns.Count; i++)
                 {
-                    if (_arColumns[i].ColName == sColumn && _arColumns[i].ClassId == clsId)
+                    if (_arColumns[i].ColName == sName && _arColumns[i].ClassId == clsId)
                     {
                         _arColumns[i].SetData((Hashtable)data[0]);
                         break;
@@ -374,7 +378,8 @@ public class GridViewSettings
         else
         {
             _arColumns.Insert(idx, xmlCol);
-            xmlCol.Index = idx;
+            for (int n = idx; n < _arColumns.Count; n++)
+                _arColumns[n].Index = n;
         }
         if (data != null)
         {

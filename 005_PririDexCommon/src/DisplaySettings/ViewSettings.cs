@@ -583,9 +583,11 @@ namespace PririDex.Common.DisplaySettings
                     }
                 }
                 // Reached when no View matched or when the document was reset for a version
-                // mismatch. A new View is appended to the current document.
+                // mismatch. A new document is started with a new View as its root.
                 if (node == null)
                 {
+                    _isNew = true;
+                    _xmlDoc = new XmlDocument();
                     node = _xmlDoc.CreateNode(XmlNodeType.Element, "View", "");
                     XmlAttribute attr = _xmlDoc.CreateAttribute("Viewname");
                     attr.Value = _ViewName;
@@ -1024,10 +1026,10 @@ namespace PririDex.Common.DisplaySettings
                 }
                 ArrayList alKeys = new ArrayList(ht.Keys);
                 alKeys.Sort();
-                // The keys are sorted ascending by time, and every entry from index 48 on is
-                // removed, so at most 48 dated entries remain before the new one. E.g. with 50
-                // entries, indexes 48 and 49 go.
-                for (int n = 48; n < alKeys.Count; n++)
+                // The keys are sorted ascending by time, and the oldest entries are removed, so
+                // at most 48 dated entries remain before the new one. E.g. with 50 entries,
+                // indexes 0 and 1 go.
+                for (int n = 0; n < alKeys.Count - 48; n++)
                 {
                     XmlNode node = (XmlNode)ht[alKeys[n]];
                     node.ParentNode?.RemoveChild(node);

@@ -48,6 +48,12 @@ namespace PririDex.Common.Grid
             // Writers of the same view are serialized; readers go straight to the dictionary
             // without waiting.
             await sem.WaitAsync().ConfigureAwait(false);
+            while (!_locks.TryGetValue(viewName, out var current) || !ReferenceEquals(current, sem))
+            {
+                sem.Release();
+                sem = GetLock(viewName);
+                await sem.WaitAsync().ConfigureAwait(false);
+            }
             try
             {
                 var entry = new ViewCacheEntry
@@ -94,11 +100,11 @@ namespace PririDex.Common.Grid
 
             var removed = _cache.TryRemove(viewName, out _);
 
-            // Don't dispose the lock while another thread holds it
-            if (_locks.TryGetValue(viewName, out var sem) && sem.CurrentCount == 1)
+            // Only drop the lock while no other thread holds it
+            if (_locks.TryGetValue(viewName, out var sem) && sem.Wait(0))
             {
-                _locks.TryRemove(viewName, out _);
-                sem.Dispose();
+                _locks.TryRemove(new KeyValuePair<string, SemaphoreSlim>(viewName, sem));
+                sem.Release();
             }
 
             return removed;
@@ -106,11 +112,10 @@ namespace PririDex.Common.Grid
 
         public void Clear()
         {
-            // Each lock is removed before it is disposed, so a later GetLock creates a fresh one.
+            // Each lock is removed, so a later GetLock creates a fresh one.
             foreach (var kv in _locks)
             {
-                if (_locks.TryRemove(kv.Key, out var sem))
-                    sem.Dispose();
+                _locks.TryRemove(kv.Key, out _);
             }
 
             _cache.Clear();

@@ -839,7 +839,7 @@ public partial class GridViewColumn
                             var colName = XmlConvert.DecodeName(att["colname"].Value);
                             var orderStr = att["sortorder"].Value;
                             //DescendSortOrder = '2'
-                            System.ComponentModel.ListSortDirection direction =
+                            System.ComponentModel.ListSortDirection direction = orderStr == "1" ? System.ComponentModel.ListSortDirection.Ascending :
                                 (System.ComponentModel.ListSortDirection)System.Enum.Parse(typeof(System.ComponentModel.ListSortDirection), orderStr);
                             // Enum.Parse on "2" gives an undefined ListSortDirection value,
                             // because the enum holds only 0 and 1. It is mapped to Descending
@@ -866,7 +866,7 @@ public partial class GridViewColumn
                                 var colName = XmlConvert.DecodeName(att["colname"].Value);
                                 var orderStr = att["sortorder"].Value;
                                 //DescendSortOrder = '2'
-                                System.ComponentModel.ListSortDirection direction =
+                                System.ComponentModel.ListSortDirection direction = orderStr == "1" ? System.ComponentModel.ListSortDirection.Ascending :
                                     (System.ComponentModel.ListSortDirection)System.Enum.Parse(typeof(System.ComponentModel.ListSortDirection), orderStr);
                                 if (orderStr == "2")
                                 {

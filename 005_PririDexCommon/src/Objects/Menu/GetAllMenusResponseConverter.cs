@@ -30,11 +30,12 @@ namespace PririDex.Common.Objects.Menu
 					else
 					{
 						reader.Skip();
+						continue;
 					}
 				}
 
-				// Stops at the first EndObject seen, because skipped nested values are consumed by
-				// Skip and never reach this check.
+				// Stops at the first EndObject seen, because the loop continues past skipped values,
+				// so their closing tokens never reach this check.
 				if (reader.TokenType == JsonTokenType.EndObject)
 				{
 					break;

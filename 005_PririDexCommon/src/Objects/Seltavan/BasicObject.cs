@@ -217,9 +217,9 @@ namespace PririDex.Common.Objects.Seltavan
                             parts = scriptMessage.Script.Substring(8).Split("|");
                         }
 
-                        // GenericAddObject reads parts[4] through parts[6]. This check only
-                        // ensures there are at least 3 parts.
-                        if (parts.Length > 2 && parts[1] == "AddObject")
+                        // GenericAddObject reads parts[4] through parts[6]. This check
+                        // ensures there are at least 7 parts.
+                        if (parts.Length > 6 && parts[1] == "AddObject")
                         {
                             await GenericAddObject(scriptMessage, s, parts);
                             return string.Empty;

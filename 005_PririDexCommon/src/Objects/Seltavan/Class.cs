@@ -80,6 +80,7 @@ namespace PririDex.Common.Objects.Seltavan
         public async Task<List<Class>> GetHierarchyChildClassesAsync(ClassManager? cm, bool drillDown = false)
         {
             var childClasses = new List<Class>();
+            if (cm == null) return childClasses;
             for (int i = 0; i < HierarchyChildClassIds.Count; i++)
             {
                 var childClass = await cm.GetClassAsync(HierarchyChildClassIds[i]);

@@ -29,7 +29,7 @@ public class ClassManagerConverter : JsonConverter<ClassManager>
 
             // Returns at the first EndObject seen, which closes the ClassManager object itself
             // because nested values were skipped whole.
-            if (reader.TokenType == JsonTokenType.EndObject)
+            else if (reader.TokenType == JsonTokenType.EndObject)
                 return ret;
         }
 

@@ -41,8 +41,8 @@ namespace PririDex.Common.Objects {
             if (!string.IsNullOrEmpty(this.DialogClass)) {
                 if (this.ContainsKey("LINKED_OBJECT_ID")) {
                     if (this["LINKED_OBJECT_ID"] != null) {
-                        int classId = GetClassId();
                         try {
+                            int classId = Convert.ToInt32(this["LINKED_CLASS_ID"].ToString());
                             // Errors while looking up the class are swallowed, leaving the
                             // OBJECT_ID result in place.
                             if (_cm != null) {

@@ -214,7 +214,7 @@ public static class PasswordChangeLogRedactor
     /// </summary>
     private static readonly Regex CredentialMarker = new Regex(
         @"<\s*/?\s*(?:[\p{L}_][\w.-]*:)?(?:Password|OPassword|NPassword|OldPassword|NewPassword|CheckOPassword|ChangePassword|StandbyClaim)(?=[\s>/&]|$)" +
-        @"|""(?:Old|New)?Password""\s*:",
+        @"|""(?:Old|New)?Password\\*""\s*:",
         RegexOptions.IgnoreCase | RegexOptions.CultureInvariant, TimeSpan.FromSeconds(1));
 
     private static readonly Regex EscapeSequence = new Regex(

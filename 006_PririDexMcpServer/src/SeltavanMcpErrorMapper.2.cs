@@ -12,7 +12,7 @@ static class SeltavanMcpErrorMapper
         var serverMessage = TryGetMessage(response.Payload) ?? response.StatusDescription;
         // Only 401, 403, 404 and 5xx get setup guidance; any other status (for example 400) passes
         // the server's message through unchanged, so validation errors reach the agent verbatim.
-        var message = response.StatusCode switch
+        var message = (int)response.StatusCode switch
         {
             401 => $"Seltavan authentication failed. Verify SELTAVAN_INTEGRATION_KEY and SELTAVAN_SERVER_URL. Server said: {serverMessage}",
             403 => $"Seltavan authorization denied. Verify the configured integration key is active, enabled, and authorized for this resource/action. Server said: {serverMessage}",
@@ -47,7 +47,7 @@ static class SeltavanMcpErrorMapper
     /// startup rather than going to an agent.
     /// </summary>
     internal static string DescribeStartupFailure(SeltavanLlmApiResponse response) =>
-        response.StatusCode switch
+        (int)response.StatusCode switch
         {
             401 => "Seltavan authentication failed. Verify SELTAVAN_INTEGRATION_KEY and SELTAVAN_SERVER_URL.",
             403 => "Seltavan startup probe was denied. Verify the configured integration key is active, enabled, and authorized before exposing this MCP server to an agent.",

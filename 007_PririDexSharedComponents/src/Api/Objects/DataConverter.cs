@@ -178,6 +178,11 @@ namespace PririDex.SharedComponents.Api.Objects
 						{
 							for (int i = 0; i < tb.Rows.Count; i++) 
 							{
+								// Rows of other classes have no object id in this class's column.
+								if (tb.Rows[i][colOid] == DBNull.Value)
+								{
+									continue;
+								}
 								PririDex.SharedComponents.ProfileCard.Model.LookupComboItemModel c = new ProfileCard.Model.LookupComboItemModel();
 								c.Id = int.Parse(tb.Rows[i][colOid].ToString() ?? "0");
 								if (tb.Rows[i][colD] != DBNull.Value)

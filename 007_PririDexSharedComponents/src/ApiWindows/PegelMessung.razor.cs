@@ -278,7 +278,7 @@ public class PegelMessung : SeltavanComponentBase
                     if (lastMeassuraments.Count > 0)
                     {
                         _messageCallBack.PastValues = new List<List<string>>();
-                        foreach (var pegelMessungWindowMessage in lastMeassuraments)
+                        foreach (var pegelMessungWindowMessage in lastMeassuraments.GetRange(Math.Max(0, lastMeassuraments.Count - 12), Math.Min(12, lastMeassuraments.Count)))
                         {
                             // Each past value has the form [date, level]. Null fields become empty
                             // strings, so the list box never shows null.
@@ -293,9 +293,8 @@ public class PegelMessung : SeltavanComponentBase
             }
             if (_messageCallBack.PastValues != null)
             {
-                // No more than twelve earlier readings are listed. They appear in stored order,
-                // and with offline storage that order is oldest first, so beyond twelve the newest
-                // readings are left out.
+                // No more than twelve earlier readings are listed. They appear in stored order;
+                // with offline storage only the twelve newest readings are taken, oldest first.
                 for (int i = 0; i < _messageCallBack.PastValues.Count && i < 12; i++)
                 {
                     // Entries with fewer than two elements lack either the date or the level and

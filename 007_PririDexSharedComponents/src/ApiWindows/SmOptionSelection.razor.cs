@@ -297,7 +297,8 @@ public class SmOptionSelection : Core.SeltavanComponentBase, IAsyncDisposable
     {
         // Without a CallBackId there is nowhere to reply, so nothing is sent and the request stays
         // held.
-        if (_message == null || string.IsNullOrWhiteSpace(_message.CallBackId))
+        OptionSelectionWindowMessage? message = _message;
+        if (message == null || string.IsNullOrWhiteSpace(message.CallBackId))
             return;
 
         SeltavanClientInfo? clientInfo = await SeltavanClient.GetSeltavanClient();
@@ -309,23 +310,26 @@ public class SmOptionSelection : Core.SeltavanComponentBase, IAsyncDisposable
         SeltavanClientHeader header = new()
         {
             Recipient = clientInfo.ClientId,
-            Method = $"OptionSelectionWindowResult{_message.CallBackId}"
+            Method = $"OptionSelectionWindowResult{message.CallBackId}"
         };
 
         // The whole request object goes back, with only SelectedIndex changed.
-        _message.SelectedIndex = selectedIndex;
+        message.SelectedIndex = selectedIndex;
         JsonSerializerOptions serializerOptions = new()
         {
             WriteIndented = true,
             Converters = { new TypeConverter() }
         };
 
-        string requestJson = JsonSerializer.Serialize(_message, serializerOptions);
+        string requestJson = JsonSerializer.Serialize(message, serializerOptions);
         await SeltavanClient.CallMethodAsync(header, requestJson);
         // Clears state only after a send; if the client info is missing, the request is kept and
         // the hidden window could still hold it.
-        _message = null;
-        _selectedIndex = -1;
+        if (ReferenceEquals(_message, message))
+        {
+            _message = null;
+            _selectedIndex = -1;
+        }
     }
 
     private async Task OnAcceptClickHandler(MouseEventArgs e)

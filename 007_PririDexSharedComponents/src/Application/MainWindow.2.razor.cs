@@ -181,7 +181,7 @@ namespace PririDex.SharedComponents.Application
             // Only tabs whose title starts with "Einzel" close on request. Other tabs ignore the
             // request.
             if (a.Title.StartsWith("Einzel"))
-                await CloseViewButton(a.Title, null);
+                await CloseViewButton(a.Id, null);
         }
 
         private static string GetDockButtonClass(MyTabModel? t)
@@ -257,10 +257,10 @@ namespace PririDex.SharedComponents.Application
                         __builder3.AddComponentParameter(183, "Icon", Telerik.SvgIcons.SvgIcon.X);
                         __builder3.AddComponentParameter(184, "Enabled", _tabsLock.CurrentCount > 0);
                         __builder3.AddComponentParameter(185, "FillMode", "flat");
-                        // The title is captured when rendering, and the close and dock actions
-                        // find their tab by title. With duplicate titles, the first matching tab
-                        // is acted on.
-                        __builder3.AddComponentParameter(186, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, args => CloseViewButton(title, args)));
+                        // The id and title are captured when rendering. The close action finds
+                        // its tab by id, the dock action by title; with duplicate titles, the
+                        // first matching tab is docked.
+                        __builder3.AddComponentParameter(186, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, args => CloseViewButton(tabId, args)));
                         __builder3.CloseComponent();
                         __builder3.AddMarkupContent(187, "\r\n                        ");
                         __builder3.OpenComponent<TelerikButton>(188);
@@ -642,8 +642,8 @@ namespace PririDex.SharedComponents.Application
                 await this._tabsLock.WaitAsync();
                 try
                 {
-                    int index = -1;
-                    for (int i = 0; i < this.Tabs.Count; i++)
+                    int index = this.Tabs.FindIndex(t => t.Id == ts);
+                    for (int i = 0; index < 0 && i < this.Tabs.Count; i++)
                     {
                         if (this.Tabs[i].Title == ts)
                         {

@@ -217,11 +217,11 @@ public partial class SeltavanView : SeltavanComponentBase
                                 {
                                     if (ProfileCardModel != null)
                                     {
-                                        // currentClassId, not ClassId, is used here, so all three
-                                        // controls point at the class the selection started with.
-                                        Grid?.SetCurrentObject(currentClassId, lst[0].ObjectId);
-                                        LinkListControl?.SetCurrentObject(currentClassId, lst[0].ObjectId);
-                                        await ProfileCardModel.DisplayObjectDataAsync(currentClassId, lst[0].ObjectId, int.MinValue, int.MinValue);
+                                        // ClassId, set by SetCurrentProfileCard, is used here, so all
+                                        // three controls point at the class of the new selection.
+                                        Grid?.SetCurrentObject(ClassId, lst[0].ObjectId);
+                                        LinkListControl?.SetCurrentObject(ClassId, lst[0].ObjectId);
+                                        await ProfileCardModel.DisplayObjectDataAsync(ClassId, lst[0].ObjectId, int.MinValue, int.MinValue);
                                     }
 
                                     // Drop stale work once a newer selection has arrived.

@@ -235,6 +235,9 @@ namespace PririDex.SharedComponents.Application
             await CaptureSavedViewSelectionAsync();
             await CompletePendingSavedSelectionRestoreAsync();
             // Clearing the view stops any later capture or restore for the previous view.
+            _savedSelectionGeneration++;
+            _savedSelectionCancellation?.Cancel();
+            _savedSelectionCancellation = null;
             _savedSelectionView = null;
             _savedSelectionCanCapture = false;
             _savedSelectionPending = false;

@@ -166,8 +166,9 @@ namespace PririDex.SharedComponents.Barcode
         /// </summary>
         private async Task<string> ShowBarcodeScanner(string sender, string message)
         {
-            // Deserializing and queueing run on a worker thread, so IsVisible is set again and the
-            // render is requested through InvokeAsync below.
+            // Deserializing runs on a worker thread, so the request is queued, IsVisible is set
+            // again and the render is requested through InvokeAsync below.
+            ShowBarcodeScannerMessage req = null;
             var result = await Task.Run(() =>
             {
                 string windowId = string.Empty;
@@ -178,18 +179,16 @@ namespace PririDex.SharedComponents.Barcode
                 };
                 // A null result adds nothing to the queue and returns an empty window id, so the
                 // window stays closed.
-                ShowBarcodeScannerMessage req = JsonSerializer.Deserialize<ShowBarcodeScannerMessage>(message, options);
+                req = JsonSerializer.Deserialize<ShowBarcodeScannerMessage>(message, options);
                 if (req != null)
                 {
-                    _message.Add(req);
                     if (req.WindowId != null)
                     {
                         windowId = req.WindowId;
                     }
                 }
-                // A request without a window id is still queued but does not open the window; if
-                // the window is opened later, its reply is dropped in SendCancelMessage and
-                // SendOkMessage because they need a window id.
+                // A request without a window id is not queued and does not open the window,
+                // because SendCancelMessage and SendOkMessage need a window id to reply.
                 if (!string.IsNullOrWhiteSpace(windowId))
                 {
                     IsVisible = true;
@@ -198,6 +197,7 @@ namespace PririDex.SharedComponents.Barcode
             });
             if (!string.IsNullOrWhiteSpace(result))
             {
+                await InvokeAsync(() => _message.Add(req));
                 IsVisible = true;
                 await InvokeAsync(StateHasChanged);
             }

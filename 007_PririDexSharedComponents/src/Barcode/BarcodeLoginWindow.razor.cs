@@ -150,6 +150,8 @@ public class BarcodeLoginWindow : ComponentBase
     [Parameter]
     public bool IsVisible { get; set; }
     [Parameter]
+    public EventCallback<bool> IsVisibleChanged { get; set; }
+    [Parameter]
     public EventCallback<LoginReceivedEventArgs> OnLoginReceived { get; set; }
 
     [Inject]
@@ -191,6 +193,7 @@ public class BarcodeLoginWindow : ComponentBase
         // Setting the field and re-rendering drops the scanner from the tree, which stops the
         // camera.
         IsVisible = false;
+        await IsVisibleChanged.InvokeAsync(IsVisible);
         await InvokeAsync(StateHasChanged);
     }
 

@@ -61,9 +61,9 @@ namespace PririDex.SharedComponents.Controls
         protected override void BuildRenderTree(RenderTreeBuilder builder)
         {
             // SortedAndFiltered is recomputed on each access, so filtering and sorting run again
-            // here and once more in the row loop. An empty result, including a search with no
-            // match, replaces the whole control with the message, search box included.
-            if (SortedAndFiltered == null || !SortedAndFiltered.Any())
+            // here and once more in the row loop. An empty result without a search term replaces
+            // the whole control with the message; with a search term the search box stays visible.
+            if ((SortedAndFiltered == null || !SortedAndFiltered.Any()) && string.IsNullOrWhiteSpace(_search))
             {
                 builder.AddMarkupContent(0, "<div class=\"text-muted\">Keine Aufgaben vorhanden.</div>");
                 return;

@@ -209,21 +209,34 @@ namespace PririDex.SharedComponents.Controls
         }
 
         /// <summary>
-        /// True when any single identity value matches, not all of them. For {A=1, B=2}, a row with
-        /// A="1" and B="9" still matches.
+        /// True when every identity value matches, not just one of them. For {A=1, B=2}, a row with
+        /// A="1" and B="9" does not match.
         /// </summary>
         public bool MatchesIdentity(IReadOnlyDictionary<string, object?> identityValues)
         {
             ArgumentNullException.ThrowIfNull(identityValues);
 
+            var allMatch = identityValues.Count > 0;
             foreach (var (name, expected) in identityValues)
             {
                 var actual = Convert.ToString(expected, CultureInfo.InvariantCulture);
-                if (IdentityValues.TryGetValue(name, out var rowActual) &&
-                    string.Equals(actual, rowActual, StringComparison.Ordinal))
+                if (!IdentityValues.TryGetValue(name, out var rowActual) ||
+                    !string.Equals(actual, rowActual, StringComparison.Ordinal))
                 {
-                    return true;
+                    allMatch = false;
+                    break;
                 }
+            }
+
+            if (allMatch)
+            {
+                return true;
+            }
+
+            // A row with identity values is matched by them alone.
+            if (IdentityValues.Count > 0)
+            {
+                return false;
             }
 
             // Fallback: compare the expected values against the Nummer column.

@@ -198,8 +198,8 @@ public partial class CoButton
 
     public void UpdateUi()
     {
-        // Width goes in without a unit, while Height gets "px" appended.
-        ControlStyle = $"width:{Width}; height:{Height}px; margin: 0px;";
+        // Width and Height both get "px" appended.
+        ControlStyle = $"width:{Width}px; height:{Height}px; margin: 0px;";
         this.StateHasChanged();
     }
 }

@@ -40,9 +40,9 @@ public sealed class SentryFeedbackErrorBoundary : ErrorBoundary
             SentrySdk.CaptureFeedback(
                 new SentryFeedback(
                     $"Automatisch erzeugtes Feedback: unbehandelte Exception in MainLayout: {typeName}: {exception.Message}",
-                    sentryUserName,
                     sentryUserEmail,
-                    "errorboundary",
+                    sentryUserName,
+                    null,
                     null,
                     errorId),
                 scope => scope.SetTag("feedback.source", "errorboundary"));

@@ -193,6 +193,8 @@ namespace PririDex.SharedComponents.Controls
         {
             // Unregisters the callback registered on first render, so pushes after disposal no
             // longer reach this instance.
+            ConfigurationHelper.DownloadSucceeded -= ConfigurationHelperOnDownloadSucceeded;
+
             await SeltavanClient.UnRegisterCallBackMethod("DownloadFile");
 
             if (_module != null)

@@ -38,11 +38,9 @@ namespace PririDex.SharedComponents.Controls
         /// </summary>
         private async Task Initialize()
         {
-            if(!_interactRoot.IsValueCreated)
-                await _interactRoot.Value;
+            await _interactRoot.Value;
             
-            if(!_interactBl.IsValueCreated)
-                await _interactBl.Value;
+            await _interactBl.Value;
         }
 
         public async Task RegisterDragAndDrop(DotNetObjectReference<HoverComponent> dotNetRef, string className)

@@ -235,6 +235,13 @@ public class NetworkInfo : SeltavanComponentBase
 
 	protected override async ValueTask DisposeAsyncCore(bool disposing)
 	{
+		if (disposing && _countDownTimer != null)
+		{
+			_countDownTimer.Elapsed -= CountDownTimerOnElapsed;
+			_countDownTimer.Dispose();
+			_countDownTimer = null;
+		}
+
 		if (disposing && _moduleTask is not null)
 		{
 			// Awaiting the value only when it was already created keeps disposal from starting a

@@ -395,6 +395,7 @@ public partial class PhotoSelection : ComponentBase, IAsyncDisposable
                 // JSON result itself.
                 if (!string.IsNullOrEmpty(ConfigurationHelper.TempPath))
                 {
+                    _uploadFailed = false;
                     int itemIdx = 0;
                     List<Task> taskList = new List<Task>();
 
@@ -404,9 +405,11 @@ public partial class PhotoSelection : ComponentBase, IAsyncDisposable
                         if (file.Content != null)
                         {
                             // Only the bare file name is used, so the temp file always lands
-                            // directly in the temp folder.
+                            // in its own new subfolder of the temp folder.
                             string sTempName = GetTempFolderFileName(file.FileName);
-                            string sNewFileName = Path.Combine(ConfigurationHelper.TempPath, sTempName);
+                            string sTempDir = Path.Combine(ConfigurationHelper.TempPath, Guid.NewGuid().ToString("N"));
+                            Directory.CreateDirectory(sTempDir);
+                            string sNewFileName = Path.Combine(sTempDir, sTempName);
                             using (StreamWriter sw = new StreamWriter(sNewFileName))
                             {
                                 await sw.BaseStream.WriteAsync(file.Content, 0, file.Content.Length);
@@ -437,12 +440,14 @@ public partial class PhotoSelection : ComponentBase, IAsyncDisposable
                     // refer to documents that have already been posted.
                     if (taskList.Count > 0)
                         await Task.WhenAll(taskList.ToArray());
-                    uploadSpan.Finish(SpanStatus.Ok);
+                    uploadSpan.Finish(_uploadFailed ? SpanStatus.InternalError : SpanStatus.Ok);
 
                     // The progress entries belong to this batch only. Clearing them brings back
                     // the loader for the next request.
                     _progress.Clear();
                     await InvokeAsync(StateHasChanged);
+                    if (_uploadFailed)
+                        throw new InvalidOperationException("Die Datei konnte nicht auf dem Server gespeichert werden.");
                 }
 
                 SeltavanClientHeader header = new SeltavanClientHeader
@@ -537,10 +542,14 @@ public partial class PhotoSelection : ComponentBase, IAsyncDisposable
                 await Task.Delay(1000, token);
 
                 response = await StateProvider.GetHttpClient().PostAsync(sUrl, content, token);
+                requestSuccess = response.IsSuccessStatusCode;
             }
+            if (!requestSuccess)
+                _uploadFailed = true;
         }
         catch (Exception e)
         {
+            _uploadFailed = true;
             if (StateProvider.GetMessageBoxHandler() is SmMessageBox messageBox)
             {
                 string message = "The requested file could not be read, typically due to permission problems that have occurred after a reference to a file was acquired";
@@ -639,10 +648,14 @@ public partial class PhotoSelection : ComponentBase, IAsyncDisposable
             // Reaching here with the token cancelled and the upload still running means the
             // two-minute cap was hit.
             if (linkedToken.IsCancellationRequested && !uploadTask.IsCompleted)
+            {
+                _uploadFailed = true;
                 SentrySdk.CaptureMessage($"Upload timed out for job {jobId} — ProgressTracker exceeded 2 min", SentryLevel.Error);
+            }
         }
         catch (OperationCanceledException)
         {
+            _uploadFailed = true;
             SentrySdk.AddBreadcrumb("Upload cancelled/timed out", "upload", null, null, BreadcrumbLevel.Warning);
         }
         catch (Exception e)
@@ -932,6 +945,16 @@ public partial class PhotoSelection : ComponentBase, IAsyncDisposable
             catch
             {
                 // ignored
+                if (token.IsCancellationRequested)
+                    break;
+                try
+                {
+                    await Task.Delay(1000, token);
+                }
+                catch (OperationCanceledException)
+                {
+                    break;
+                }
             }
 
         } while (response == null);
@@ -1010,6 +1033,8 @@ public partial class PhotoSelection : ComponentBase, IAsyncDisposable
     [Microsoft.AspNetCore.Components.Inject] private IJSRuntime Js { get; set; }
 
     private ConcurrentDictionary<int, UploadProgressInfo> _progress = new();
+
+    private volatile bool _uploadFailed;
 
     private List<string> AllowedExtensions { get; set; } = new List<string> { ".docx", ".pdf", "*.png", "*.jpg" };
     /// <summary>

@@ -19,10 +19,12 @@ internal static class PhotoSelectionRequests
             return false;
         }
 
-        if (Interlocked.CompareExchange(
+        var currentWindowId = Volatile.Read(ref pendingWindowId);
+        if (!string.Equals(currentWindowId, localWindowId, StringComparison.Ordinal)
+            || !ReferenceEquals(Interlocked.CompareExchange(
                 ref pendingWindowId,
                 null,
-                localWindowId) != localWindowId)
+                currentWindowId), currentWindowId))
         {
             windowId = string.Empty;
             return false;

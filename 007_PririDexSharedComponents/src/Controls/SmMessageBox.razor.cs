@@ -270,7 +270,10 @@ namespace PririDex.SharedComponents.Controls
             await InvokeAsync(() =>
             {
                 // A new server question invalidates any stale continuation from a previous one.
-                _callbackSlot.Replace(null, null);
+                if (!string.IsNullOrWhiteSpace(objKey))
+                {
+                    _callbackSlot.Replace(null, null);
+                }
 
                 // The WindowId doubles as the dialog key, so overlapping server questions
                 // stay distinguishable.

@@ -111,7 +111,11 @@ public class SmMutationObserver : SeltavanComponentBase
             if (!string.IsNullOrEmpty(obsId))
             {
                 _callBacks.TryRemove(obsId, out _);
-                RemoveObserver(callBack);
+                _messages.TryRemove(obsId, out _);
+                if (_observers.TryRemove(obsId, out var jsObserver))
+                {
+                    _ = jsObserver.InvokeVoidAsync("removeControl");
+                }
             }
         }
     }
@@ -210,6 +214,9 @@ public class SmMutationObserver : SeltavanComponentBase
                 await _moduleTask.DisposeAsync();
                 _moduleTask = null;
             }
+
+            _objRef?.Dispose();
+            _objRef = null;
         }
 
         await base.DisposeAsyncCore(disposing);

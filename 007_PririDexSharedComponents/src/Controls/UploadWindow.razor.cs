@@ -624,17 +624,17 @@ namespace PririDex.SharedComponents.Controls {
 				{ new StreamContent(stream), "file", fileName }
 			};
 			try {
-				var response = await StateProvider.GetHttpClient().PostAsync(baseAddress, content, token);
+				using var response = await StateProvider.GetHttpClient().PostAsync(baseAddress, content, token);
 			} catch {
 			}
 		}
 		// Gets file progress
 		private async Task ProgressTracker(string jobId, int itemIdx, IBrowserFile? file, SeltavanFile? seltavanFile, CancellationTokenSource uploadCancellation) {
 			var token = uploadCancellation.Token;
+			Stream? stream = null;
 			try {
 				var step = 0;
 				var uploadInfo = new UploadProgressInfo();
-				Stream? stream = null;
 				string? fileName;
 				string? tempFileName;
 				if (file != null) {
@@ -714,6 +714,10 @@ namespace PririDex.SharedComponents.Controls {
 				}
 			} catch(System.Exception e) {
 				Log4NetLogger.Debug(typeof(UploadWindow), "ProgressTracker failed", e);
+			} finally {
+				// The stream is the only resource the multipart content holds, so releasing it
+				// here frees the upload's file handle once the tracker is done reading Position.
+				stream?.Dispose();
 			}
 		}
 

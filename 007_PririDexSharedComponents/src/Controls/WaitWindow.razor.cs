@@ -73,7 +73,7 @@ public class WaitWindow : WaitWindowBase
     private IJSRuntime Js { get; set; }
 
     [Parameter]
-    public TimeSpan Delay { get; set; } = TimeSpan.FromMicroseconds(750);
+    public TimeSpan Delay { get; set; } = TimeSpan.FromMilliseconds(750);
 
     [Parameter]
     public TimeSpan DelayButton { get; set; } = TimeSpan.FromSeconds(7);

@@ -45,8 +45,8 @@ namespace PririDex.SharedComponents.DisplaySettings.Columns
             }
             else if (dateTimeSetting == "Benutzerdefiniert")
             {
-                // Every choice from here down to "Format:mm:ss" yields the fallback pattern, not
-                // the pattern its name spells out.
+                // This choice, "Jahre" and "Monate" yield the fallback pattern; each "Format:"
+                // choice below yields the pattern its name spells out.
                 sPattern = FallbackPattern;
             }
             else if (dateTimeSetting == "Jahre")
@@ -59,99 +59,99 @@ namespace PririDex.SharedComponents.DisplaySettings.Columns
             }
             else if (dateTimeSetting == "Format:ddd dd.MM.yyyy HH:mm:ss")
             {
-                sPattern = FallbackPattern;
+                sPattern = dateTimeSetting.Substring("Format:".Length);
             }
             else if (dateTimeSetting == "Format:ddd dd.MM.yyyy HH:mm")
             {
-                sPattern = FallbackPattern;
+                sPattern = dateTimeSetting.Substring("Format:".Length);
             }
             else if (dateTimeSetting == "Format:ddd dd.MM.yy HH:mm:ss")
             {
-                sPattern = FallbackPattern;
+                sPattern = dateTimeSetting.Substring("Format:".Length);
             }
             else if (dateTimeSetting == "Format:ddd dd.MM.yy HH:mm")
             {
-                sPattern = FallbackPattern;
+                sPattern = dateTimeSetting.Substring("Format:".Length);
             }
             else if (dateTimeSetting == "Format:dddd dd.MM.yyyy HH:mm:ss")
             {
-                sPattern = FallbackPattern;
+                sPattern = dateTimeSetting.Substring("Format:".Length);
             }
             else if (dateTimeSetting == "Format:dddd dd.MM.yyyy HH:mm")
             {
-                sPattern = FallbackPattern;
+                sPattern = dateTimeSetting.Substring("Format:".Length);
             }
             else if (dateTimeSetting == "Format:dd.MM.yyyy HH:mm:ss")
             {
-                sPattern = FallbackPattern;
+                sPattern = dateTimeSetting.Substring("Format:".Length);
             }
             else if (dateTimeSetting == "Format:dd.MM.yyyy HH:mm")
             {
-                sPattern = FallbackPattern;
+                sPattern = dateTimeSetting.Substring("Format:".Length);
             }
             else if (dateTimeSetting == "Format:dd.MM.yy HH:mm:ss")
             {
-                sPattern = FallbackPattern;
+                sPattern = dateTimeSetting.Substring("Format:".Length);
             }
             else if (dateTimeSetting == "Format:dd.MM.yy HH:mm")
             {
-                sPattern = FallbackPattern;
+                sPattern = dateTimeSetting.Substring("Format:".Length);
             }
             else if (dateTimeSetting == "Format:ddd dd.MM.yyyy")
             {
-                sPattern = FallbackPattern;
+                sPattern = dateTimeSetting.Substring("Format:".Length);
             }
             else if (dateTimeSetting == "Format:dddd dd.MM.yyyy")
             {
-                sPattern = FallbackPattern;
+                sPattern = dateTimeSetting.Substring("Format:".Length);
             }
             else if (dateTimeSetting == "Format:dd.MM.yyyy")
             {
-                sPattern = FallbackPattern;
+                sPattern = dateTimeSetting.Substring("Format:".Length);
             }
             else if (dateTimeSetting == "Format:ddd dd.MM.yy")
             {
-                sPattern = FallbackPattern;
+                sPattern = dateTimeSetting.Substring("Format:".Length);
             }
             else if (dateTimeSetting == "Format:dddd dd.MM.yy")
             {
-                sPattern = FallbackPattern;
+                sPattern = dateTimeSetting.Substring("Format:".Length);
             }
             else if (dateTimeSetting == "Format:dd.MM.yy")
             {
-                sPattern = FallbackPattern;
+                sPattern = dateTimeSetting.Substring("Format:".Length);
             }
             else if (dateTimeSetting == "Format:yyyy")
             {
-                sPattern = FallbackPattern;
+                sPattern = dateTimeSetting.Substring("Format:".Length);
             }
             else if (dateTimeSetting == "Format:MMMM")
             {
-                sPattern = FallbackPattern;
+                sPattern = dateTimeSetting.Substring("Format:".Length);
             }
             else if (dateTimeSetting == "Format:MMM")
             {
-                sPattern = FallbackPattern;
+                sPattern = dateTimeSetting.Substring("Format:".Length);
             }
             else if (dateTimeSetting == "Format:dddd")
             {
-                sPattern = FallbackPattern;
+                sPattern = dateTimeSetting.Substring("Format:".Length);
             }
             else if (dateTimeSetting == "Format:ddd")
             {
-                sPattern = FallbackPattern;
+                sPattern = dateTimeSetting.Substring("Format:".Length);
             }
             else if (dateTimeSetting == "Format:HH:mm:ss")
             {
-                sPattern = FallbackPattern;
+                sPattern = dateTimeSetting.Substring("Format:".Length);
             }
             else if (dateTimeSetting == "Format:HH:mm")
             {
-                sPattern = FallbackPattern;
+                sPattern = dateTimeSetting.Substring("Format:".Length);
             }
             else if (dateTimeSetting == "Format:mm:ss")
             {
-                sPattern = FallbackPattern;
+                sPattern = dateTimeSetting.Substring("Format:".Length);
             }
             else if (dateTimeSetting == "Kalenderwoche")
             {

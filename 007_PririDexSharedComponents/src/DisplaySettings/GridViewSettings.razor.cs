@@ -1328,15 +1328,16 @@ public class GridViewSettings : ComponentBase, IDisposable
     }
 
     /// <summary>
-    /// Compares against the same null defaults as BindViewProperties. Returning an option to its
+    /// Compares against the same null defaults as BindViewProperties, except that a null filter,
+    /// grouping or grid-filter value never matches. Returning an option to its
     /// loaded value removes it from the change set, so it is not written. Names not listed here
     /// count as unchanged.
     /// </summary>
     private bool MatchesLoadedEffectiveValue(string propertyName) => propertyName switch
     {
-        nameof(ViewSettings.ShowFilter) => ViewProperty.ShowFilter == (_loadedViewOptions!.ShowFilter ?? false),
-        nameof(ViewSettings.ShowGrouping) => ViewProperty.ShowGrouping == (_loadedViewOptions!.ShowGrouping ?? false),
-        nameof(ViewSettings.ShowGridFilter) => ViewProperty.ShowGridFilter == (_loadedViewOptions!.ShowGridFilter ?? false),
+        nameof(ViewSettings.ShowFilter) => ViewProperty.ShowFilter == _loadedViewOptions!.ShowFilter,
+        nameof(ViewSettings.ShowGrouping) => ViewProperty.ShowGrouping == _loadedViewOptions!.ShowGrouping,
+        nameof(ViewSettings.ShowGridFilter) => ViewProperty.ShowGridFilter == _loadedViewOptions!.ShowGridFilter,
         nameof(ViewSettings.ShowParentInLinkList) => ViewProperty.ShowParentInLinkList == (_loadedViewOptions!.ShowParentInLinkList ?? false),
         nameof(ViewSettings.ShowClassIcons) => ViewProperty.ShowClassIcons == (_loadedViewOptions!.ShowClassIcons ?? true),
         nameof(ViewSettings.ShowDocStatus) => ViewProperty.ShowDocStatus == (_loadedViewOptions!.ShowDocStatus ?? true),
@@ -1445,6 +1446,10 @@ public class GridViewSettings : ComponentBase, IDisposable
             {
                 var gvc = _columns[selectedItems[0].ColumnId];
                 var c = await cm.GetClassAsync(gvc.ClassId);
+                if (_isDisposed || IsDispatching || selectionGeneration != _selectionGeneration)
+                {
+                    return;
+                }
 
                 if (null != c)
                 {
@@ -1777,8 +1782,8 @@ public class GridViewSettings : ComponentBase, IDisposable
     }
 
     /// <summary>
-    /// Removes items that match by class id and column name, not by reference. It then inserts only
-    /// the first payload item at an index, or appends every payload item when no index is given.
+    /// Removes items that match by class id and column name, not by reference. It then inserts every
+    /// payload item at an index, or appends every payload item when no index is given.
     /// </summary>
     private (IEnumerable<GridColumnModel>, IEnumerable<GridColumnModel>) Transfer(IEnumerable<GridColumnModel> origin, IEnumerable<GridColumnModel> destination, IEnumerable<GridColumnModel> payload, int? destinationIndex = -1)
     {
@@ -1801,7 +1806,7 @@ public class GridViewSettings : ComponentBase, IDisposable
 
         if (destinationIndex is > -1)
         {
-            targetCol.Insert((int)destinationIndex, payloadCol[0]);
+            targetCol.InsertRange((int)destinationIndex, payloadCol);
         }
         else
         {

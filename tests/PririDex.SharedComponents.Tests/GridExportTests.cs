@@ -43,8 +43,8 @@ public class GridExportTests
     [Theory]
     [InlineData(GridSortDirection.None, 0, false, "")]
     [InlineData(GridSortDirection.Ascending, 0, false, "1")]
-    [InlineData(GridSortDirection.Descending, 0, false, "2")]       // page of 3 rows counts down to 0
-    [InlineData(GridSortDirection.Descending, 9, true, "0")]        // all rows: last of 10 is 0
+    [InlineData(GridSortDirection.Descending, 0, false, "3")]       // page of 3 rows counts down to 1
+    [InlineData(GridSortDirection.Descending, 9, true, "1")]        // all rows: last of 10 is 1
     [InlineData(GridSortDirection.Ascending, -1, false, "")]        // row not on the page
     public void Row_order_numbers_follow_the_sort(GridSortDirection sort, int index, bool allRows, string expected)
     {

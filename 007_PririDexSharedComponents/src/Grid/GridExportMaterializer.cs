@@ -188,8 +188,8 @@ internal static class GridExportMaterializer
 		if (index < 0)
 			return string.Empty;
 		int order = index + 1;
-		// Descending counts down to zero: with count 5, index 0 gives 4 and index 4 gives 0.
-		return (sort == GridSortDirection.Descending ? count - order : order).ToString();
+		// Descending counts down to one: with count 5, index 0 gives 5 and index 4 gives 1.
+		return (sort == GridSortDirection.Descending ? count - index : order).ToString();
 	}
 
 	internal static DataSourceRequest ClonePage(DataSourceRequest source, int page, int pageSize)

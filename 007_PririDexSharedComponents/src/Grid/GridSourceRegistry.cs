@@ -171,6 +171,11 @@ public sealed class GridSourceRegistry
             _holder.Cancel(registration.Operation);
         }
 
+        if (registration.LegacyJobTicket is { } ticket)
+        {
+            _holder.MarkLegacyJobEnded(ticket);
+        }
+
         registration.Detach?.Invoke();
     }
 

@@ -161,13 +161,14 @@ public class GridUniversalSearchBox : TableSearchBox
             searchCol = "on_selected_column:";
         }
 
-        // Text that already carries the prefix gets the column marker inserted after every
-        // occurrence of "smart_search:", instead of gaining a second prefix.
+        // Text that already carries the prefix and a column marker is kept as is; text with the
+        // prefix but no marker gets the column marker inserted after every occurrence of
+        // "smart_search:", instead of gaining a second prefix.
         if (!txt.StartsWith("smart_search:"))
         {
             txt = "smart_search:" + searchCol + txt;
         }
-        else
+        else if (!txt.StartsWith("smart_search:on_any_column:") && !txt.StartsWith("smart_search:on_selected_column:"))
         {
             txt = txt.Replace("smart_search:", "smart_search:" + searchCol);
         }

@@ -19,7 +19,7 @@ namespace PririDex.SharedComponents.Grid;
 /// Renders nothing itself and replaces the text of the pager element matched by Selector through a
 /// JS module.
 /// </summary>
-public class PagerTextWatcher : ComponentBase
+public class PagerTextWatcher : ComponentBase, IAsyncDisposable
 {
     [Parameter]
     public string Selector { get; set; } = ".k-pager-info";

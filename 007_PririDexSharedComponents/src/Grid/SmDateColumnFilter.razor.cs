@@ -375,11 +375,11 @@ namespace PririDex.SharedComponents.Grid
                 // would otherwise light up a day toggle too.
                 if (!_currentWeek && !_lastWeek && !_nextWeek && !_currentMonth && !_nextMonth && !_lastMonth && !_currentYear && !_lastYear && !_nextYear)
                 {
-                    _todaySelected = CheckFilter(Grid.GetState(), DateTime.Now.Date);
-                    _yesterdaySelected = CheckFilter(Grid.GetState(), DateTime.Now.Date.AddDays(-1));
-                    _tomorrowSelected = CheckFilter(Grid.GetState(), DateTime.Now.Date.AddDays(1));
-                    // Last 7 days is recognised by its start date alone, seven days before today.
-                    _last7Days = CheckFilter(Grid.GetState(), DateTime.Now.Date.AddDays(-7));
+                    _todaySelected = CheckRange(Grid.GetState().FilterDescriptors, DateTime.Now.Date, DateTime.Now.Date);
+                    _yesterdaySelected = CheckRange(Grid.GetState().FilterDescriptors, DateTime.Now.Date.AddDays(-1), DateTime.Now.Date.AddDays(-1));
+                    _tomorrowSelected = CheckRange(Grid.GetState().FilterDescriptors, DateTime.Now.Date.AddDays(1), DateTime.Now.Date.AddDays(1));
+                    // Last 7 days is recognised by a range from seven days before today to today.
+                    _last7Days = CheckRange(Grid.GetState().FilterDescriptors, DateTime.Now.Date.AddDays(-7), DateTime.Now.Date);
                 }
             }
 
@@ -412,6 +412,27 @@ namespace PririDex.SharedComponents.Grid
             // ShowFilter can be called from outside the render context, so the re-render is
             // dispatched through InvokeAsync.
             await InvokeAsync(StateHasChanged);
+        }
+
+        private bool CheckRange(IEnumerable<IFilterDescriptor> descriptors, DateTime start, DateTime end)
+        {
+            bool hasStart = false;
+            bool hasEnd = false;
+            foreach (IFilterDescriptor descriptor in descriptors)
+            {
+                if (descriptor is FilterDescriptor fd && fd.Member == _Column.FieldName && fd.Value is DateTime value)
+                {
+                    if (fd.Operator == FilterOperator.IsGreaterThanOrEqualTo)
+                        hasStart |= value.Date == start.Date;
+                    else
+                        hasEnd |= value.Date == end.Date;
+                }
+                else if (descriptor is CompositeFilterDescriptor child && CheckRange(child.FilterDescriptors, start, end))
+                {
+                    return true;
+                }
+            }
+            return hasStart && hasEnd;
         }
 
         private string GetThemeColorFilter()
@@ -1017,6 +1038,7 @@ namespace PririDex.SharedComponents.Grid
         {
             StartValue = DateTime.Now.Date;
             EndValue = DateTime.Now.Date;
+            await CloseWindow(args);
         }
 
         /// <summary>

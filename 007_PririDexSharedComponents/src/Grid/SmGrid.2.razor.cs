@@ -580,7 +580,7 @@ namespace PririDex.SharedComponents.Grid
                     result = [
                         null,
                         selectedItems[0],
-                        CurrentGridData[CurrentGridData.IndexOf(selectedItems[0])+1]
+                        CurrentGridData.Count > 1 ? CurrentGridData[CurrentGridData.IndexOf(selectedItems[0])+1] : null
                     ];
 
                 }

@@ -589,9 +589,16 @@ namespace PririDex.SharedComponents.Grid
 				{
 					// The script-side dispose must run before the reference is released, because
 					// it cannot be called afterwards.
-					await _dropZoneInstance.InvokeVoidAsync("dispose");
-					await _dropZoneInstance.DisposeAsync();
-					_dropZoneInstance = null;
+					try
+					{
+						await _dropZoneInstance.InvokeVoidAsync("dispose");
+						await _dropZoneInstance.DisposeAsync();
+					}
+					catch { }
+					finally
+					{
+						_dropZoneInstance = null;
+					}
 				}
 
 				// Dispose pending group-restore background task + cancellation token

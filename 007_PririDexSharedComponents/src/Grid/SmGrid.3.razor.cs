@@ -300,6 +300,7 @@ public partial class SmGrid : SeltavanComponentBase, IAsyncDisposable
         // The turn is taken before the view parameters are captured. Everything below, including
         // the second enqueue, runs while earlier settings row writes are already finished.
         var releaseWrite = await AcquireSettingsRowTurnAsync();
+        Task<bool>? followUpWrite = null;
 
         try
         {
@@ -317,7 +318,7 @@ public partial class SmGrid : SeltavanComponentBase, IAsyncDisposable
                 childClass, showRecycled);
 
             // A view setup that completed while waiting for the write has written its own settings row, so no timestamp correction is needed.
-            await EnqueueSettingsRowWriteAsync(async () =>
+            followUpWrite = EnqueueSettingsRowWriteAsync(async () =>
             {
                 if (!IsTrashView)
                 {
@@ -344,6 +345,11 @@ public partial class SmGrid : SeltavanComponentBase, IAsyncDisposable
             // The release is in a finally block. A failing save must still unblock the write
             // chain, or every later settings row write would wait forever.
             releaseWrite();
+        }
+
+        if (followUpWrite != null)
+        {
+            await followUpWrite;
         }
     }
 

@@ -527,6 +527,8 @@ namespace PririDex.SharedComponents.Grid
                         {
                             await _fetchDataLoadWindow.EndLoadAsync();
                         }
+
+                        _isLoadingItems = false;
                     }
                 }
 

@@ -365,7 +365,8 @@ namespace PririDex.SharedComponents.Grid
 
                     if (IsCurrentRead())
                     {
-                        args.Data = CurrentGridData;
+                        // Grouped results hold group objects, which the grid renders itself.
+                        args.Data = args.Request.Groups?.Count > 0 ? result.Data : CurrentGridData;
                         args.Total = result.Total;
                         args.AggregateResults = result.AggregateResults;
                         CompleteRead(args.Data != null,

@@ -48,11 +48,17 @@ public partial class SmGrid : SeltavanComponentBase, IAsyncDisposable
 
         // The Cancel button or a cancelled token completes the task as canceled, so awaiting it
         // throws to the caller instead of returning a DialogResult.
-        var result = await answer.Task.ConfigureAwait(true);
-
-        // The box is closed only if it still belongs to this question, so a box opened by someone
-        // else in the meantime stays open.
-        await messageBoxHandler.CloseIfOwnedAsync(onHide).ConfigureAwait(true);
+        DialogResult result;
+        try
+        {
+            result = await answer.Task.ConfigureAwait(true);
+        }
+        finally
+        {
+            // The box is closed only if it still belongs to this question, so a box opened by someone
+            // else in the meantime stays open.
+            await messageBoxHandler.CloseIfOwnedAsync(onHide).ConfigureAwait(true);
+        }
 
         return result;
     }

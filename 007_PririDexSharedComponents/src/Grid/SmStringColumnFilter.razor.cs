@@ -873,7 +873,7 @@ public class SmStringColumnFilter : ComponentBase
                 result = new List<SeltavanItem>();
                 foreach (AggregateFunctionsGroup group in respGroup)
                 {
-                    result.AddRange(group.Items.Cast<SeltavanItem>().ToList());
+                    AddGroupItems(group.Items, result);
                 }
             }
             else
@@ -966,12 +966,31 @@ public class SmStringColumnFilter : ComponentBase
     }
 
     /// <summary>
+    /// Walks nested groups down to their rows and adds the rows to the result.
+    /// </summary>
+    private static void AddGroupItems(IEnumerable items, List<SeltavanItem> result)
+    {
+        foreach (object item in items)
+        {
+            if (item is AggregateFunctionsGroup subGroup)
+            {
+                AddGroupItems(subGroup.Items, result);
+            }
+            else
+            {
+                result.Add((SeltavanItem)item);
+            }
+        }
+    }
+
+    /// <summary>
     /// The distinct values are computed under the same filters and search text the grid currently
-    /// applies, including this column's own filter.
+    /// applies, excluding this column's own filter.
     /// </summary>
     private List<IFilterDescriptor> BuildDistinctValueFilters(GridState<SeltavanItem> gridState)
     {
         List<IFilterDescriptor> filters = gridState.FilterDescriptors?.ToList() ?? new List<IFilterDescriptor>();
+        filters.RemoveAll(f => FindOwnColumnFilter(new[] { f }) != null);
         if (gridState.SearchFilter is not null)
         {
             filters.Add(gridState.SearchFilter);

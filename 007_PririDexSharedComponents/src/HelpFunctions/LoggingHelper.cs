@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using Microsoft.Extensions.Logging;
 using PririDex.Common.BaCop;
 using PririDex.Common.Identity;
@@ -14,8 +15,8 @@ public abstract class LoggingHelper
 	/// <summary>
 	/// These static maps are keyed by the GUID-prefixed text and shared by all callers.
 	/// </summary>
-	private static Dictionary<string, DateTime> _dateTimes = [];
-	private static Dictionary<string, BaCopTask> _baCopTasks = [];
+	private static ConcurrentDictionary<string, DateTime> _dateTimes = new();
+	private static ConcurrentDictionary<string, BaCopTask> _baCopTasks = new();
 
 	public static async Task StartLoggerAsync(MemoryLogger logger, IAccountManagement stateProvider, ISeltavanClientClient client, string text, string[] selectors)
 	{
@@ -54,10 +55,10 @@ public abstract class LoggingHelper
 
 		// Only stops tasks that EndLoggerAsync has not already removed. A later end message then
 		// finds no start time and shows no duration.
-		if (_baCopTasks.Remove(text, out var baCopTask))
+		if (_baCopTasks.TryRemove(text, out var baCopTask))
 		{
 			baCopTask.Stop();
-			_dateTimes.Remove(text, out _);
+			_dateTimes.TryRemove(text, out _);
 		}
 	}
 
@@ -72,12 +73,12 @@ public abstract class LoggingHelper
 
 		logger.EndAction(text);
 
-		if (_baCopTasks.Remove(text, out var baCopTask))
+		if (_baCopTasks.TryRemove(text, out var baCopTask))
 		{
 			baCopTask.Stop();
 		}
 
-		if (_dateTimes.Remove(text, out var dateTime))
+		if (_dateTimes.TryRemove(text, out var dateTime))
 		{
 			if (text.IndexOf("|", StringComparison.Ordinal) > -1)
 				text = text.Split("|")[1];

@@ -22,6 +22,10 @@ public class SeltavanLookupImage : ComponentBase
 {
 	private string _svgContent;
 
+	private int _resolvedClassId;
+
+	private string _resolvedLookupValue;
+
 	// Lookup als Quelle
 	[Parameter]
 	[EditorRequired]
@@ -88,6 +92,14 @@ public class SeltavanLookupImage : ComponentBase
 
 	protected override async Task OnParametersSetAsync()
 	{
+		if (ClassId != _resolvedClassId || LookupValue != _resolvedLookupValue)
+		{
+			_resolvedClassId = ClassId;
+			_resolvedLookupValue = LookupValue;
+			SvgFilePath = null;
+			_svgContent = null;
+		}
+
 		// 1) Lookup auflösen (falls SvgFilePath nicht vorbelegt)
 		if (string.IsNullOrEmpty(SvgFilePath))
 		{

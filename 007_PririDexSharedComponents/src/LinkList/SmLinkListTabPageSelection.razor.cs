@@ -296,14 +296,13 @@ namespace PririDex.SharedComponents.LinkList
         }
 
         /// <summary>
-        /// Drops the callback so buttons do nothing, and empties the list. The window is left
-        /// visible, which makes the content fall back to the loading spinner.
+        /// Drops the callback so buttons do nothing, and empties the list. The window is hidden.
         /// </summary>
         public void Unregister()
         {
             _resultCallBack = null;
             _tabItems.Clear();
-            if (_baseWindow != null) _baseWindow.IsVisible = true;
+            if (_baseWindow != null) _baseWindow.IsVisible = false;
         }
 
 

@@ -74,9 +74,8 @@ public class SplashScreenHandler
             if (_progressVisible != value)
             {
                 _progressVisible = value;
-                // Passes the new visibility, unlike the other setters, which pass the loading
-                // flag.
-                OnChange?.Invoke(_progressVisible);
+                // Passes the loading flag, like the other setters.
+                OnChange?.Invoke(_isLoading);
             }
         }
     }

@@ -58,10 +58,10 @@ public class CenterMenuBar : SeltavanComponentBase
                 {
                     return (RenderFragment)delegate (Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder2)
                     {
-                        var text = context.Title;
+                        var text = System.Net.WebUtility.HtmlEncode(context.Title);
                         // Tooltip titles are rendered as raw markup so that line breaks in the
-                        // command text show as <br>. Any other markup in the text is rendered as
-                        // HTML too.
+                        // command text show as <br>. Any other markup in the text is encoded and
+                        // shown as plain text.
                         text = text.Replace(Environment.NewLine, "<br>");
                         __builder2.AddContent(7, (MarkupString)text);
                     };

@@ -278,9 +278,11 @@ namespace PririDex.SharedComponents.NavBar
                         // The URL is built without the cache so the remote address is the cache
                         // key. Passing imgCache would turn it into the local virtual-host URL.
                         string iconUrl = GetImageUrl(null, appSate, iconSize, mnu.Icon);
-                        // imgCache is dereferenced here with no null check, so a null cache throws
-                        // as soon as one visible entry has an icon.
-                        await imgCache.EnsureCachedAsync(iconUrl, TimeSpan.FromDays(7));
+                        // Without a cache there is nothing to store, so the entry is skipped.
+                        if (imgCache is not null)
+                        {
+                            await imgCache.EnsureCachedAsync(iconUrl, TimeSpan.FromDays(7));
+                        }
                     }
                 }
             }
@@ -317,10 +319,9 @@ namespace PririDex.SharedComponents.NavBar
                     if (lst[i].Children.Count > 0)
                     {
                         sb.Append(Environment.NewLine);
-                        // Child levels drop imageClass into the default size of 16 and pass no
-                        // rootOnly, so nested entries always use 16px class names and styles
-                        // whatever iconSize the root used.
-                        sb.Append(GetImageCssForMenus(imgCache, appSate, lst[i].Children, imageClass));
+                        // Child levels pass the caller's iconSize and no rootOnly, so nested entries
+                        // use the same size in class names and styles as the root.
+                        sb.Append(GetImageCssForMenus(imgCache, appSate, lst[i].Children, imageClass, iconSize));
                         sb.Append(Environment.NewLine);
                     }
                 }

@@ -270,6 +270,7 @@ namespace PririDex.SharedComponents.ProfileCard.Model
                 _basicObject = _bom.GetBasicObject(ClassId, ObjectId);
                 if (null != _basicObject)
                 {
+                    _basicObject.ObjectChanged -= NotifyObjectChanged;
                     _basicObject.ObjectChanged += NotifyObjectChanged;
                 }
             }
@@ -860,7 +861,13 @@ namespace PririDex.SharedComponents.ProfileCard.Model
                             // Pending edits belong to the previous object, so delivery is reset
                             // before switching.
                             if (!ReferenceEquals(nextObject, _basicObject))
+                            {
                                 ResetValueDelivery();
+                                if (_basicObject != null)
+                                    _basicObject.ObjectChanged -= NotifyObjectChanged;
+                                if (nextObject != null)
+                                    nextObject.ObjectChanged += NotifyObjectChanged;
+                            }
                             _basicObject = nextObject;
                         }
                     }

@@ -236,8 +236,8 @@ namespace PririDex.SharedComponents.ProfileCard.PcControls
                 if (_controlValue != null && GetControlRight() == Common.Objects.ProfileCard.PcRightType.Required)
                 {
                     // The empty string counts as missing like null; ControlValueString is null for
-                    // negative integer values, so -1 passes this test as not null and not "".
-                    if (_controlValue.Value == null || this.ControlValueString == "")
+                    // negative integer values, so -1 also counts as missing.
+                    if (_controlValue.Value == null || string.IsNullOrEmpty(this.ControlValueString))
                     {
                         ShowRequiredError = true;
                         ControlModel.IsRequired = true;

@@ -165,7 +165,7 @@ namespace PririDex.SharedComponents.ProfileCard.PcControls
 
             // The hover target is only rendered for controls bound to a column, and it is what
             // lets a column be dropped onto the control.
-            if (!string.IsNullOrEmpty(ControlModel.Control.ColumnName))
+            if (!string.IsNullOrEmpty(ControlModel?.Control?.ColumnName))
             {
                 // The sequence numbers start at 121 so they don't overlap the 40 to 120 used in
                 // BuildPickerContent.
@@ -478,6 +478,7 @@ namespace PririDex.SharedComponents.ProfileCard.PcControls
                 // Any character other than 'F' turns that style on. For example, "TFFT" gives bold
                 // with underline. A flag part shorter than four characters keeps the previous
                 // styles.
+                infos[3] = infos[3].Trim();
                 if (infos[3].Length >= 4)
                 {
                     FontWeight = infos[3][0] != 'F' ? "bold" : "normal";

@@ -174,6 +174,9 @@ namespace PririDex.SharedComponents.ProfileCard.PcControls
 
             string? base64Icon = await LocalStorage.GetItemAsync<string?>(storangeKey);
 
+            if (base64Icon != null && base64Icon.Contains('$'))
+                base64Icon = base64Icon.Substring(base64Icon.LastIndexOf('$') + 1);
+
             List<string> result = new List<string>();
 
             string url = string.Empty;
@@ -244,7 +247,7 @@ namespace PririDex.SharedComponents.ProfileCard.PcControls
                 await stream.DisposeAsync();
 
             // The stored value is prefixed with "type$", while the value returned is the bare
-            // base64. A cached hit read back from storage therefore already carries that prefix.
+            // base64. A cached hit read back from storage has that prefix removed when it is read.
             if (!string.IsNullOrEmpty(base64Icon) && !string.IsNullOrEmpty(storangeKey))
                 await LocalStorage.SetItemAsync(storangeKey, dataType + "$" + base64Icon);
 

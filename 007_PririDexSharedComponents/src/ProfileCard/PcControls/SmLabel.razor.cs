@@ -134,11 +134,11 @@ public class SmLabel : SmBaseControl, IAsyncDisposable
     private string GetAlignName()
     {
         var alignment = "left";
-        if (ControlModel!.Control!.TextAlign == 1)
+        if (ControlModel?.Control?.TextAlign == 1)
         {
             alignment = "center";
         }
-        else if (ControlModel!.Control!.TextAlign == 2)
+        else if (ControlModel?.Control?.TextAlign == 2)
         {
             alignment = "right";
         }

@@ -277,9 +277,11 @@ __builder.CloseElement();
                             });
 
                         // The read waits, polling every 100 ms, until the script has delivered
-                        // items or the control is disposed. Only then are the fresh Items filtered
-                        // below.
-                        while (_requestedLookupItems && !_disposed)
+                        // items, no script of this page runs any more, or the control is disposed.
+                        // The command may return before the page's script ends, and a script that
+                        // has ended without delivering items delivers none later. Only then are
+                        // the current Items filtered below.
+                        while (_requestedLookupItems && !_disposed && ControlModel.ProfileCardPage.ScriptActivity.IsRunning)
                         {
                             await Task.Delay(100);
                             await Task.Yield();

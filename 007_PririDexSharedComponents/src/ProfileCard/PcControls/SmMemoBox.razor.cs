@@ -301,6 +301,7 @@ namespace PririDex.SharedComponents.ProfileCard.PcControls
                 // fails here after face and size are already set.
                 this.Color = PcHelpFunctions.HexConverter(ColorTranslator.FromWin32(Convert.ToInt32(tmp[2])));
                 //----------Attibutes abarbeiten-------------
+                tmp[3] = tmp[3].Trim();
                 if (tmp[3].Length >= 4) {
                     //---------Bold------------
                     FontWeight = tmp[3][0] == 'F' ? "normal" : "bold";

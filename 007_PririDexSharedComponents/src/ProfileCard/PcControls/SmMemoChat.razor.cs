@@ -217,10 +217,10 @@ public class SmMemoChat : ComponentBase
                 _chatText = string.Empty;
             }
 
-            // The callback gets the full memo value, not the chat text. Parents therefore see the
-            // merged log after every keystroke.
+            // The callback gets the pending chat text. Parents therefore see the entry text
+            // after every keystroke.
             if (ChatTextChanged.HasDelegate)
-                ChatTextChanged.InvokeAsync(_value);
+                ChatTextChanged.InvokeAsync(_chatText);
         }
     }
     /// <summary>
@@ -310,7 +310,7 @@ public class SmMemoChat : ComponentBase
             }
 
             if (ChatTextChanged.HasDelegate)
-                ChatTextChanged.InvokeAsync(_value);
+                ChatTextChanged.InvokeAsync(_chatText);
         }
     }
 

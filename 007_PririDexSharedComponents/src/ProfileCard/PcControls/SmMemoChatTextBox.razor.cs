@@ -195,15 +195,19 @@ public class SmMemoChatTextBox : SeltavanComponentBase
             Text = _memoText
         };
         var options = StandardSerializerOptions.GetOptions();
+        var sentText = request.Text;
         // The request goes to the server endpoint with the session token. The call is awaited on
         // the component's context, so later speech events are handled only after it returns.
         var response = await postData.PostDataObject("Ai/CleanupText", StateProvider.GetHttpClient(), request, typeof(CleanupTextRequest), options);
         // A cleaned result replaces both buffers, so dictation that continues afterwards appends
-        // to the cleaned text, not to the raw transcript.
+        // to the cleaned text, not to the raw transcript. Text that changed while the call ran is kept.
         if (response != null && !string.IsNullOrEmpty(response.CleanedText))
         {
-            _memoText = response.CleanedText;
-            _finalizedSpeechText = response.CleanedText;
+            if (_memoText == sentText && _finalizedSpeechText == sentText)
+            {
+                _memoText = response.CleanedText;
+                _finalizedSpeechText = response.CleanedText;
+            }
         }
         else
         {

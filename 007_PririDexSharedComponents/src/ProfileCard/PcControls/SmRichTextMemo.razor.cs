@@ -380,6 +380,7 @@ namespace PririDex.SharedComponents.ProfileCard.PcControls
             // opened or created in this session is left untouched on the server.
             if (File.Exists(destFileName))
             {
+                bool uploaded = false;
                 try
                 {
                     // The stream must stay open until PostAsync has read it, so it is disposed
@@ -402,9 +403,9 @@ namespace PririDex.SharedComponents.ProfileCard.PcControls
                     {
                         var msg = await StateProvider.GetHttpClient().PostAsync(sUrl, content);
                         ProfileCardTelemetry.Tag(uploadSpan, "http.status_code", ((int)msg.StatusCode).ToString());
-                        // A non-success status is recorded only as a breadcrumb; the local file is
-                        // still deleted afterwards, so edits from a failed upload are not kept
-                        // locally.
+                        uploaded = msg.IsSuccessStatusCode;
+                        // A non-success status is recorded as a breadcrumb; the local file is
+                        // then kept, so edits from a failed upload are not lost.
                         if (!msg.IsSuccessStatusCode)
                         {
                             var sError = await msg.Content.ReadAsStringAsync();
@@ -426,10 +427,13 @@ namespace PririDex.SharedComponents.ProfileCard.PcControls
                 // cleaning
                 try
                 {
-                    // The working copy is removed after every upload attempt, successful or not,
-                    // so the next OpenDocument fetches the server version again instead of reusing
-                    // a stale local file.
-                    File.Delete(destFileName);
+                    // The working copy is removed after a successful upload, so the next
+                    // OpenDocument fetches the server version again instead of reusing a stale
+                    // local file; after a failed upload it is kept so the edits are not lost.
+                    if (uploaded)
+                    {
+                        File.Delete(destFileName);
+                    }
                 }
                 catch
                 {
@@ -718,7 +722,7 @@ namespace PririDex.SharedComponents.ProfileCard.PcControls
 
             // 2. Build the query string (new format from 26.0.0)
             string origFileParam = originalFile ? "1" : "0";
-            string requestUrl = $"{baseUrl}Document/GetDocumentByVaultPath/{base64Path}" +
+            string requestUrl = $"{baseUrl}Document/GetDocumentByVaultPath/{Uri.EscapeDataString(base64Path)}" +
                                 $"?token={Uri.EscapeDataString(token)}" +
                                 $"&origFile={origFileParam}";
 

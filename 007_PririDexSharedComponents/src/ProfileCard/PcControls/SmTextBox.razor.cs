@@ -341,6 +341,7 @@ namespace PririDex.SharedComponents.ProfileCard.PcControls
                 // Any character other than 'F' counts as set. With fewer than four characters the
                 // weight, style and decoration keep their previous values, which may come from an
                 // earlier call rather than the defaults.
+                result[3] = result[3].Trim();
                 if (result[3].Length >= 4)
                 {
                     if (result[3][0] != 'F')

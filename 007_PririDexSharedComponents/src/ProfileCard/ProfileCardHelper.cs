@@ -29,8 +29,8 @@ public abstract class ProfileCardHelper
     public static Task<List<LookupComboItemModel>?> GetLookupListAsync(IAccountManagement stateProvider, int classId)
     {
         // The Lazy with ExecutionAndPublication makes concurrent callers for the same classId
-        // share one load task. The cached task is never evicted, so a null result or a faulted
-        // task stays cached for that classId until the process restarts. Only the first caller's
+        // share one load task. A failed fetch or a faulted task is evicted so a later call reloads;
+        // other results stay cached for that classId until the process restarts. Only the first caller's
         // stateProvider and token are used for the load.
         return _lookupTables.GetOrAdd(classId, id => new Lazy<Task<List<LookupComboItemModel>?>>(
             () => LoadLookupListAsync(stateProvider, id),
@@ -84,12 +84,15 @@ public abstract class ProfileCardHelper
             try
             {
                 using var msg = await LookupRequestGate.GetAsync(stateProvider.GetHttpClient(), url);
+                if (!msg.IsSuccessStatusCode)
+                    _lookupTables.TryRemove(classId, out _);
                 data = msg.IsSuccessStatusCode
                     ? await msg.Content.ReadFromJsonAsync<SeltavanObjects>()
                     : null;
             }
             catch
             {
+                _lookupTables.TryRemove(classId, out _);
                 data = null;
             }
 
@@ -114,8 +117,8 @@ public abstract class ProfileCardHelper
         catch (Exception ex)
         {
             lookupSpan.Finish(ex);
-            // Rethrowing faults the cached task, so every later caller for this classId gets the
-            // same exception.
+            // The faulted task is evicted so a later caller for this classId loads again.
+            _lookupTables.TryRemove(classId, out _);
             throw;
         }
         finally

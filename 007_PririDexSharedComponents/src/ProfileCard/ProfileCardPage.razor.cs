@@ -602,6 +602,11 @@ public partial class ProfileCardPage : ComponentBase, IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         OptionsWindowHandling.OnChange -= OptionsWindowOnChange;
+        if (_cardPage is not null)
+        {
+            _cardPage.PropertyChanged -= ControlOnPropertyChanged;
+            _cardPage = null;
+        }
         CardPage = null;
         ProfileCardControl = null;
         TabRef = null;

@@ -1056,10 +1056,16 @@ public class Scheduler : SeltavanComponentBase, IDragDropTarget
             // columns of the class are skipped there.
             fields = $"{fields};{_startDateField};{_endDateField};{_resourceField};CN_PLANUNG";
 
-            // The clearing update is not awaited on the server. The appointment leaves the local
-            // list straight away.
-            await UpdateAppointment(appointmentDto, false, fields);
-            Appointments.Remove(appointmentDto);
+            // The clearing update waits for the server. The appointment leaves the local list only
+            // once the server has stored the change.
+            try
+            {
+                await UpdateAppointment(appointmentDto, true, fields);
+                Appointments.Remove(appointmentDto);
+            }
+            catch (Exception)
+            {
+            }
         }
 
         if (SchedulerRef is not null) SchedulerRef.Rebind();
@@ -1074,12 +1080,22 @@ public class Scheduler : SeltavanComponentBase, IDragDropTarget
             var appointments = Appointments.FirstOrDefault(a => a.Id == itm.Id);
             if (appointments != null)
             {
+                var (previousStart, previousEnd, previousRoomId) = (appointments.Start, appointments.End, appointments.RoomId);
                 appointments.Start = itm.Start;
                 appointments.End = itm.End;
                 appointments.RoomId = itm.RoomId;
                 // Only start, end and resource are copied from the edited item. The title stays as
-                // built from the record.
-                await UpdateAppointment(appointments);
+                // built from the record. The save waits for the server, and a failed save puts the
+                // appointment back in its previous slot.
+                try
+                {
+                    await UpdateAppointment(appointments, waitForUpdate: true);
+                }
+                catch
+                {
+                    (appointments.Start, appointments.End, appointments.RoomId) = (previousStart, previousEnd, previousRoomId);
+                    throw;
+                }
             }
         }
         catch (Exception)
@@ -1175,7 +1191,8 @@ public class Scheduler : SeltavanComponentBase, IDragDropTarget
             // and this method returns before the server answers.
             if (waitForUpdate)
             {
-                await StateProvider.GetHttpClient().PostAsync(uri, content);
+                var response = await StateProvider.GetHttpClient().PostAsync(uri, content);
+                response.EnsureSuccessStatusCode();
             }
             else
             {
@@ -1184,7 +1201,7 @@ public class Scheduler : SeltavanComponentBase, IDragDropTarget
             }
 
         }
-        catch
+        catch when (!waitForUpdate)
         {
         }
     }
@@ -1357,6 +1374,7 @@ public class Scheduler : SeltavanComponentBase, IDragDropTarget
             {
                 // The dragged item keeps its duration. For example, 09:00–11:00 dropped on a 14:00
                 // slot becomes 14:00–16:00.
+                var (previousStart, previousEnd, previousRoomId) = (appointment.Start, appointment.End, appointment.RoomId);
                 var timeDifference = appointment.End - appointment.Start ;
                 appointment.Start = timeSlotObject.Start;
                 appointment.End = timeSlotObject.Start.Add(timeDifference);
@@ -1372,10 +1390,19 @@ public class Scheduler : SeltavanComponentBase, IDragDropTarget
                     }
                 }
 
-                // The local view is rebound first, so the move shows at once. The save then runs
-                // through the default non-waiting update.
+                // The local view is rebound first, so the move shows at once. The save then waits
+                // for the server, and a failed save puts the appointment back in its previous slot.
                 SchedulerRef.Rebind();
-                await UpdateAppointment(appointment);
+                try
+                {
+                    await UpdateAppointment(appointment, waitForUpdate: true);
+                }
+                catch
+                {
+                    (appointment.Start, appointment.End, appointment.RoomId) = (previousStart, previousEnd, previousRoomId);
+                    SchedulerRef?.Rebind();
+                    throw;
+                }
 
                 return;
             }

@@ -646,6 +646,11 @@ public class SmSchichtplaner : SeltavanComponentBase
         // then reload that window.
         var rangeStart = slot.Start.AddDays(-7);
         var rangeEnd = slot.End.AddDays(7);
+        // Wait until no load is running, so no earlier response can merge the removed cards back.
+        while (!_loadChain.IsCompleted)
+        {
+            try { await _loadChain; } catch { /* a failed load must not abort this reload */ }
+        }
         // aze_ids are dropped before RemoveAll so the map holds no entries for removed cards.
         foreach (var e in _events)
         {

@@ -30,6 +30,7 @@ public partial class ClassTree : SeltavanComponentBase ,IAsyncDisposable
     #region variables
     #region private
     private TelerikTreeView? _treeView;
+    private bool _isBuildingTree;
     #endregion
     #endregion
 
@@ -119,18 +120,26 @@ public partial class ClassTree : SeltavanComponentBase ,IAsyncDisposable
     /// </summary>
     protected override async Task OnAfterRenderSafeAsync(bool firstRender)
     {
-        if (HierarchicalData.Count == 0)
+        if (HierarchicalData.Count == 0 && !_isBuildingTree)
         {
             var cm = StateProvider.GetClassManager();
             if (cm != null)
             {
                 var lst = cm.GetSuperClasses();
             
-                foreach (var baseItem in lst)
+                _isBuildingTree = true;
+                try
                 {
-                    if(baseItem.Type == 1){
-                        await AddItemToData(null,baseItem,cm);
+                    foreach (var baseItem in lst)
+                    {
+                        if(baseItem.Type == 1){
+                            await AddItemToData(null,baseItem,cm);
+                        }
                     }
+                }
+                finally
+                {
+                    _isBuildingTree = false;
                 }
                 // The data is filled outside the render cycle, so a render is requested
                 // explicitly.

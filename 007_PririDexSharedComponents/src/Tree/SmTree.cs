@@ -75,8 +75,6 @@ public partial class SmTree : SeltavanComponentBase, IAsyncDisposable
 
     private TreeDisplayRequest? _activeDisplayRequest;
 
-    private UpdateViewRequest? _updateViewRequest;
-
     //the Javascript method that serves one request for several node paths
     private const string BatchMethod = "GetChildsBatch";
 

@@ -250,6 +250,8 @@ public partial class SmTree : SeltavanComponentBase, IAsyncDisposable
         return item =>
             weak.TryGetTarget(out var t) ? t.OnContextMenuClick(item) : Task.CompletedTask;
     }
+    private readonly System.Collections.Concurrent.ConcurrentQueue<UpdateViewRequest> _queuedUpdateViewRequests = new();
+
     public string ViewName => _viewName;
 
     private ViewDialogViewIdentity? CreateDialogIdentity(string viewName)
@@ -824,7 +826,11 @@ public partial class SmTree : SeltavanComponentBase, IAsyncDisposable
             JsonSerializerOptions serializerOptions = StandardSerializerOptions.GetOptions();
             // The request is only stored here. It is applied in OnAfterRenderSafeAsync on the
             // render thread.
-            _updateViewRequest = JsonSerializer.Deserialize<UpdateViewRequest>(command, serializerOptions);
+            UpdateViewRequest? queuedRequest = JsonSerializer.Deserialize<UpdateViewRequest>(command, serializerOptions);
+            if (queuedRequest is not null)
+            {
+                _queuedUpdateViewRequests.Enqueue(queuedRequest);
+            }
             _ = InvokeAsync(StateHasChanged);
             await Task.CompletedTask;
         }
@@ -871,7 +877,7 @@ public partial class SmTree : SeltavanComponentBase, IAsyncDisposable
                 
                 await ExecuteCommand(sender, command);
                 // The one-second gap lets each stored request be applied by a render before the
-                // next one overwrites _updateViewRequest.
+                // next one is queued.
                 await Task.Delay(new TimeSpan(0, 0, 1));
             }
         }
@@ -983,11 +989,9 @@ public partial class SmTree : SeltavanComponentBase, IAsyncDisposable
             _itemToExpand = null;
             await HandleVirtualCall(call, item, null);
         }
-        if (_updateViewRequest is not null)
+        while (_queuedUpdateViewRequests.TryDequeue(out UpdateViewRequest? queuedUpdateViewRequest))
         {
-            UpdateViewRequest updateViewRequest = _updateViewRequest;
-            _updateViewRequest = null;
-            await RefreshCommand(updateViewRequest);
+            await RefreshCommand(queuedUpdateViewRequest);
         }
         if (ShouldScroll)
         {

@@ -87,8 +87,6 @@ namespace PririDex.SharedComponents.Viewer
         public async Task LoadDocument(string url)
         {
             Url = url;
-            IsLoading = true;
-            await InvokeAsync(StateHasChanged);
             if (string.IsNullOrEmpty(url))
             {
                 // Empty url means the document is addressed by ClassId and ObjectId; either being
@@ -104,11 +102,14 @@ namespace PririDex.SharedComponents.Viewer
                 url = Convert.ToBase64String(Encoding.UTF8.GetBytes(url));
                 Url = StateProvider.GetHttpClient().BaseAddress?.ToString() + "Document/GetDocumentByVaultPath/" + Uri.EscapeDataString(url) + "?token=" + Uri.EscapeDataString(StateProvider.GetTokenId());
             }
+            bool wasInitialized = _isInitialized;
+            IsLoading = true;
+            await InvokeAsync(StateHasChanged);
 
             // InitializeViewer returns true only on the first successful setup, which already
             // loads Url. Only when the viewer was set up earlier does the document have to be
             // loaded explicitly, so the same Url is never sent twice.
-            if (!await InitializeViewer() && PdfViewerJsInterop is not null)
+            if (!await InitializeViewer() && wasInitialized && PdfViewerJsInterop is not null)
             {
                 await PdfViewerJsInterop.SetSearchWordsAsync(SearchWords);
                 await PdfViewerJsInterop.LoadDocumentAsync(_objRef, Id, _scale, _rotation, Url);

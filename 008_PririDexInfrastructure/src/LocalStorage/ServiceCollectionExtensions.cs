@@ -41,6 +41,7 @@ public static class ServiceCollectionExtensions
             configure?.Invoke(opts);
 
             services.TryAddSingleton(opts);
+            services.TryAddSingleton<IOptions<LocalStorageOptions>>(Microsoft.Extensions.Options.Options.Create(opts));
 
             // The converter is added after registration; this works because the same options
             // instance is shared.

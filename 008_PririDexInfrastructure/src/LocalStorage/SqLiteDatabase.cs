@@ -10,6 +10,7 @@ namespace PririDex.Infrastructure.LocalStorage
     {
         private readonly string _connectionString;
         private int _schemaEnsured;
+        private readonly object _schemaLock = new object();
 
         /// <summary>
         /// An empty file name falls back to the default name in the two-argument constructor.
@@ -46,9 +47,12 @@ namespace PririDex.Infrastructure.LocalStorage
 
         private void EnsureSchemaOnce(SqliteConnection conn)
         {
-            // Schema creation runs once per instance, on the first connection opened, even across
-            // threads.
-            if (Interlocked.CompareExchange(ref this._schemaEnsured, 1, 0) != 0) return;
+            // Schema creation completes once per instance, even across threads; a failed attempt is
+            // repeated on the next connection opened.
+            if (Volatile.Read(ref this._schemaEnsured) != 0) return;
+            lock (this._schemaLock)
+            {
+            if (this._schemaEnsured != 0) return;
             using var cmd = conn.CreateCommand();
             // KeyName is indexed but not unique, so duplicate key names are possible at the table
             // level.
@@ -59,6 +63,8 @@ namespace PririDex.Infrastructure.LocalStorage
 				);
 				CREATE INDEX IF NOT EXISTS IX_KeyStoreItem_KeyName ON KeyStoreItem(KeyName);";
             cmd.ExecuteNonQuery();
+            Volatile.Write(ref this._schemaEnsured, 1);
+            }
         }
     }
 }

@@ -101,6 +101,7 @@ public class SeltavanClientClient : ISeltavanClientClient
         }
         if (_connection is not null)
         {
+            _closed = true;
             await _connection.StopAsync();
             await _connection.DisposeAsync();
 
@@ -568,7 +569,7 @@ public class SeltavanClientClient : ISeltavanClientClient
                 }
                 catch (Exception ex)
                 {
-                    Log.Warn($"Fresh reconnect attempt {attempt} failed ({sw.Elapsed.TotalSeconds:F0}s elapsed): {ex.Message}");
+                    Log.Warn($"Fresh reconnect attempt {attempt} failed ({sw.Elapsed.TotalSeconds:F0}s elapsed): {RedactToken(ex.Message)}");
                 }
             }
             return false;

@@ -12,7 +12,7 @@ namespace PririDex.Server.WebApi.Communication;
 /// Removes credentials from every Sentry payload (events, transactions, structured logs,
 /// breadcrumbs, extras, tags and spans): URL/query values, auth/cookie headers, credential tags,
 /// request bodies of credential routes, secret form fields and secret JSON properties.
-/// Any exception while scrubbing an event drops the event; for a transaction it drops the request body entirely.
+/// Any exception while scrubbing an event or transaction drops it entirely.
 /// </summary>
 internal static class ServerSentryScrubber
 {
@@ -76,7 +76,7 @@ internal static class ServerSentryScrubber
     }
 
     /// <summary>Scrubs a transaction the same way.</summary>
-    public static SentryTransaction ScrubTransaction(SentryTransaction transaction)
+    public static SentryTransaction? ScrubTransaction(SentryTransaction transaction)
     {
         try
         {
@@ -92,9 +92,10 @@ internal static class ServerSentryScrubber
         }
         catch (Exception)
         {
-            // Same fallback as for events: a failure mid-scrub clears only the body, and the
-            // transaction is still returned.
+            // Same fallback as for events: the transaction is dropped rather than sent partly
+            // scrubbed.
             transaction.Request.Data = null;
+            return null;
         }
         return transaction;
     }

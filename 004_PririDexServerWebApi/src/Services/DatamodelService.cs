@@ -739,6 +739,7 @@ namespace PririDex.Server.WebApi.Services
 										streamwriter1.Write(sqlResult);
 										streamwriter1.Close();
 										streamwriter1.Dispose();
+										System.IO.File.Delete(FPout_Xml + ".txt");
 									}
 								}
 								catch

@@ -68,7 +68,7 @@ public class IXVONIXClientHub : Hub
                 }
                 foreach (string token in tokens)
                 {
-                    await hub.Clients.All.SendAsync("HandleXMLData", token, string.Empty, "<ENDAPP></ENDAPP>");
+                    await hub.Clients.Clients(Connections.Where(x => x.Value == token).Select(x => x.Key).ToList()).SendAsync("HandleXMLData", token, string.Empty, "<ENDAPP></ENDAPP>");
                 }
             }
             catch

@@ -601,7 +601,14 @@ namespace PririDex.Server.WebApi.Controllers
                     ref error
                     );
                 XmlDocument doc = new XmlDocument();
-                doc.LoadXml(xmlResult);
+                try
+                {
+                    doc.LoadXml(xmlResult);
+                }
+                catch (Exception exc)
+                {
+                    return BadRequest(string.IsNullOrWhiteSpace(error) ? "Fehler: " + exc.Message : error);
+                }
                 XmlNodeList lstMessages = doc.SelectNodes(".//OBJECTDATA/ErrorMessage");
                 if (lstMessages != null && lstMessages.Count > 0)
                 {
@@ -611,6 +618,10 @@ namespace PririDex.Server.WebApi.Controllers
                 if (answerNode != null)
                 {
                     sql = Encoding.UTF8.GetString(Convert.FromBase64String(answerNode.InnerText));
+                }
+                else
+                {
+                    return BadRequest("Fehler: Keine SQL-Abfrage vom Client erhalten.");
                 }
                 if (!_seltavanResources.PcObjectDataSql.ContainsKey(lnkClassId))
                 {
@@ -1141,7 +1152,14 @@ namespace PririDex.Server.WebApi.Controllers
                     ref error
                     );
                 XmlDocument doc = new XmlDocument();
-                doc.LoadXml(xmlResult);
+                try
+                {
+                    doc.LoadXml(xmlResult);
+                }
+                catch (Exception exc)
+                {
+                    return BadRequest(string.IsNullOrWhiteSpace(error) ? "Fehler: " + exc.Message : error);
+                }
                 XmlNodeList lstMessages = doc.SelectNodes(".//OBJECTDATA/ErrorMessage");
                 if (lstMessages != null && lstMessages.Count > 0)
                 {
@@ -1151,6 +1169,10 @@ namespace PririDex.Server.WebApi.Controllers
                 if (answerNode != null)
                 {
                     sql = Encoding.UTF8.GetString(Convert.FromBase64String(answerNode.InnerText));
+                }
+                else
+                {
+                    return BadRequest("Fehler: Keine SQL-Abfrage vom Client erhalten.");
                 }
                 if (!_seltavanResources.PcObjectDataSql.ContainsKey(classId))
                 {
@@ -1207,6 +1229,10 @@ namespace PririDex.Server.WebApi.Controllers
                         ConnectionManager.CreateParameter("@1", DbType.Int32, 10, ParameterDirection.Input, "OBJECT_ID", id)
                     };
                     DataResult result = await ConnectionManager.ReadDictionaryAsync(connString, sql, eParameters);
+                    if (result.Exception != null)
+                    {
+                        throw result.Exception;
+                    }
                     for (int i = 0; result.Columns != null && i < result.Columns.Count; i++)
                     {
                         bool doAdd = false;

@@ -9,12 +9,14 @@ namespace PririDex.Server.Tests;
 /// <summary>
 /// The server started as its own process (its singleton start-up loads the data model from the shipped
 /// schema, in a fresh PostgreSQL schema through ODBC) with AppPath's Exec folder holding the ClientCore
-/// helper as this build placed it: a sign-in of a known user reaches the helper and is refused.
+/// helper as this build placed it: a sign-in of a known user, its login in any case, reaches the helper and is refused.
 /// </summary>
 public class ClientCoreSignInTests
 {
-    [Fact]
-    public async Task AuthenticateJwt_KnownUser_ReachesHelperAndIsRefusedForLicence()
+    [Theory]
+    [InlineData("anna")]
+    [InlineData("Anna")]
+    public async Task AuthenticateJwt_KnownUser_ReachesHelperAndIsRefusedForLicence(string userName)
     {
         string schema = "auth_test_" + Guid.NewGuid().ToString("N")[..8];
         string connection = await CreateShippedSchemaAsync(schema);
@@ -33,7 +35,7 @@ public class ClientCoreSignInTests
             {
                 try
                 {
-                    response = await http.PostAsJsonAsync(url + "/WebApi/AuthenticateJwt", new { username = "anna", password = "geheim" });
+                    response = await http.PostAsJsonAsync(url + "/WebApi/AuthenticateJwt", new { username = userName, password = "geheim" });
                     body = await response.Content.ReadAsStringAsync();
                 }
                 catch (HttpRequestException) { }

@@ -234,40 +234,42 @@ public class ClientCom
             return null;
         }
         TcpXMLClientHandler tcpXMLClientHandler = new TcpXMLClientHandler(port);
-        // An existing handler and lock for the same token are disposed and replaced, so each token
-        // has at most one handler and one semaphore. The Hashtables are not synchronized for
-        // concurrent writers.
-        if (_clientTokens.ContainsKey(token))
+        lock (_clientTokens.SyncRoot)
         {
-            TcpXMLClientHandler tcpXMLClientHandler2 = (TcpXMLClientHandler)_clientTokens[token];
-            _clientTokens.Remove(token);
-			tcpXMLClientHandler2?.Dispose();
-        }
-        if (_clientTokenLocks.ContainsKey(token))
-        {
-			SemaphoreSlim? s = (SemaphoreSlim)_clientTokenLocks[token];
-			try
-			{
-				// Release can throw SemaphoreFullException if no one holds the lock; the empty
-				// catch then skips Dispose as well.
-				s?.Release();
-                s?.Dispose(); 
+            // An existing handler and lock for the same token are disposed and replaced, so each token
+            // has at most one handler and one semaphore.
+            if (_clientTokens.ContainsKey(token))
+            {
+                TcpXMLClientHandler tcpXMLClientHandler2 = (TcpXMLClientHandler)_clientTokens[token];
+                _clientTokens.Remove(token);
+				tcpXMLClientHandler2?.Dispose();
+            }
+            if (_clientTokenLocks.ContainsKey(token))
+            {
+				SemaphoreSlim? s = (SemaphoreSlim)_clientTokenLocks[token];
+				try
+				{
+					// Release can throw SemaphoreFullException if no one holds the lock; the empty
+					// catch then skips Dispose as well.
+					s?.Release();
+                    s?.Dispose(); 
+				}
+				catch
+				{
+				}
+				_clientTokenLocks.Remove(token);
 			}
-			catch
-			{
-			}
-			_clientTokenLocks.Remove(token);
-		}
-		_clientTokenLocks.Add(token, new SemaphoreSlim(1, 1));
-        _clientTokens.Add(token, tcpXMLClientHandler);
-        // Login credentials are kept in memory per token so a reconnect can sign the session in
-        // again.
-        string[] value = new string[2] { username, password };
-        if (_clientReconnectTokens.ContainsKey(token))
-        {
-            _clientReconnectTokens.Remove(token);
+			_clientTokenLocks.Add(token, new SemaphoreSlim(1, 1));
+            _clientTokens.Add(token, tcpXMLClientHandler);
+            // Login credentials are kept in memory per token so a reconnect can sign the session in
+            // again.
+            string[] value = new string[2] { username, password };
+            if (_clientReconnectTokens.ContainsKey(token))
+            {
+                _clientReconnectTokens.Remove(token);
+            }
+            _clientReconnectTokens.Add(token, value);
         }
-        _clientReconnectTokens.Add(token, value);
         return tcpXMLClientHandler;
     }
 

@@ -1,7 +1,0 @@
-using Microsoft.AspNetCore.Components;
-
-namespace PririDex.Server.Components.Pages
-{
-    [Route("/")]
-    public partial class Download : ComponentBase { }
-}

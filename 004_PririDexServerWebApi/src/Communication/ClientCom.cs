@@ -316,7 +316,7 @@ public class ClientCom
                 _Tokens.Add(token, a);
             }
 
-            //BOW-668: Fuer DB-Audit-Stamps (CheckToken) brauchen wir konkret den
+            //Fuer DB-Audit-Stamps (CheckToken) brauchen wir konkret den
             //USERS.OBJECT_ID (nicht den Login-String). Wir halten das Mapping
             //auf dem Server-Prozess; bei Token-Rueckwechsel wird der Eintrag
             //ueberschrieben.
@@ -373,7 +373,7 @@ public class ClientCom
                 result = true;
                 userName = TokenHelper.ReadUserFromToken(token) ?? "";
                 ThreadContext.Properties["dbuser"] = userName;
-                //BOW-668: User-ID parallel setzen, damit CheckToken-Caller
+                //User-ID parallel setzen, damit CheckToken-Caller
                 //einen numerischen Wert bekommen.
                 userId = TokenHelper.ReadUserIdFromToken(token);
                 EnrichSentryScopeForJwt(config, token, userName, userId);
@@ -482,7 +482,7 @@ public class ClientCom
                 }
 
                 string sResultData = string.Empty;
-                // BOW-551 (D): a live legacy client may acknowledge the delivered
+                // A live legacy client may acknowledge the delivered
                 // envelope with the failure marker instead of a result. That is
                 // surfaced as a typed failure instead of waiting out the whole
                 // timeout and reporting "no client or no data".
@@ -681,7 +681,7 @@ public class ClientCom
     }
 
     /// <summary>
-    /// BOW-551 (D): the command name is the local name of the root
+    /// The command name is the local name of the root
     /// element of the request document, e.g. "Login" for
     /// &lt;Login DisplayName="..." /&gt;. Used to make handler failures
     /// identifiable in the Server log; never for validation decisions.
@@ -1625,13 +1625,13 @@ public class ClientCom
 
 	private static Hashtable _TokensByIdentity = new Hashtable();
 
-    //BOW-668: Pro Session das USERS.OBJECT_ID halten.
+    //Pro Session das USERS.OBJECT_ID halten.
     private static Dictionary<string, int> _userIdByToken = new Dictionary<string, int>();
 
 	private static ConcurrentDictionary<string, string> _signalRConnectionIdsByToken = new ConcurrentDictionary<string, string>();
 
     /// <summary>
-    /// BOW-551 (D): thrown when the client answers a request with the failure
+    /// Thrown when the client answers a request with the failure
     /// marker instead of a result document.
     /// </summary>
     internal sealed class HandlerFailedException : InvalidOperationException

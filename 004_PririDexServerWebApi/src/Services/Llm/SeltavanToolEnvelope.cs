@@ -3,7 +3,6 @@ using System.Text.Json;
 
 namespace PririDex.Server.WebApi.Services.Llm
 {
-    // swr:SWR-AD-003
     /// <summary>
     /// Immutable, serializable record of one tool invocation. The <see cref="Origin"/> is the single
     /// artifact binding every value in <see cref="ArgumentsJson"/> to a verified artifact surface and

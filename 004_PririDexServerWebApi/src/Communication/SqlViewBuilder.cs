@@ -544,17 +544,17 @@ namespace PririDex.Server.WebApi.Communication
                                                 // distinct number. The dictionary keeps one alias
                                                 // per table even when several columns come from it.
                                                 addedFromNames.Add(tbl.TableName, fromSql.Length + 1); 
-                                                fromSql += ConnectionManager.QuoteIdentifier(tbl.TableName) + " AS T" + addedFromNames[tbl.TableName.ToString()] + ", ";
-                                                whereSql = whereSql + " V.[OBJECT_ID] = T" + addedFromNames[tbl.TableName.ToString()] + ".[OBJECT_ID] AND ";
+                                                fromSql += ConnectionManager.QuoteIdentifier(tbl.TableName) + " AS T" + addedFromNames[tbl.TableName] + ", ";
+                                                whereSql = whereSql + " V.[OBJECT_ID] = T" + addedFromNames[tbl.TableName] + ".[OBJECT_ID] AND ";
                                             }
                                             if (usersTable && !fromSql.Contains("USERS"))
                                             {
                                                 addedFromNames.Add("USERS", fromSql.Length + 1);
                                                 fromSql = fromSql + "[USERS] AS U, ";
-                                                whereSql = whereSql + "T" + addedFromNames[tbl.TableName.ToString()] + "." + ConnectionManager.QuoteIdentifier(addColumnName) + " = U.[OBJECT_ID] AND ";
+                                                whereSql = whereSql + "T" + addedFromNames[tbl.TableName] + "." + ConnectionManager.QuoteIdentifier(addColumnName) + " = U.[OBJECT_ID] AND ";
                                                 addColumnsSql = addColumnsSql + "U.[LOGIN], ";
                                             }
-                                            addColumnsSql = addColumnsSql + "T" + addedFromNames[tbl.TableName.ToString()] + "." + ConnectionManager.QuoteIdentifier(addColumnName) + ", ";
+                                            addColumnsSql = addColumnsSql + "T" + addedFromNames[tbl.TableName] + "." + ConnectionManager.QuoteIdentifier(addColumnName) + ", ";
                                             addedCol = true;
                                             // Only the first table that has the column is used,
                                             // and each requested column is added at most once.

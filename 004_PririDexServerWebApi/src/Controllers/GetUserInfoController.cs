@@ -224,7 +224,7 @@ namespace PririDex.Server.WebApi.Controllers
                 XmlNode child = xnResultClasses.ChildNodes[i];
                 // Unlike the link view, a class node without a classId attribute throws here and
                 // ends as "Falscher Benutzername".
-                int classId = int.Parse(child.Attributes["classId"].InnerText.ToString());
+                int classId = int.Parse(child.Attributes["classId"].InnerText);
                 string className = child.InnerText;
                 if (i == 0)
                   viewClassId = classId;

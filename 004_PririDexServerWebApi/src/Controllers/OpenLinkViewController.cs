@@ -197,7 +197,7 @@ public class OpenLinkViewController : ControllerBase
                             for (int i = 0; i < xmlNode_ResultClasses.ChildNodes.Count; i++)
                             {
                                 XmlNode xmlNodeClass = xmlNode_ResultClasses.ChildNodes[i];
-                                int iClsId = int.Parse(xmlNodeClass.Attributes["classId"].InnerText.ToString());
+                                int iClsId = int.Parse(xmlNodeClass.Attributes["classId"].InnerText);
                                 String sName = xmlNodeClass.InnerText;
                                 if (i == 0)
                                 {

@@ -224,7 +224,7 @@ namespace PririDex.Server.WebApi.Controllers {
                 XmlNode xResultClasses = resultClasses.ChildNodes[i];
                 // Each child must carry a numeric classId attribute. A missing or non-numeric one
                 // throws and ends in the outer catch.
-                int cl = int.Parse(xResultClasses.Attributes["classId"].InnerText.ToString());
+                int cl = int.Parse(xResultClasses.Attributes["classId"].InnerText);
                 string? result = xResultClasses.InnerText;
 
                 // When a class id appears more than once, the first entry is kept and later ones

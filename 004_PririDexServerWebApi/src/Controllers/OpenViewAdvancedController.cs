@@ -1681,7 +1681,7 @@ namespace PririDex.Server.WebApi.Controllers
 
 								XmlNode? resultClass = resultClasses.ChildNodes[i];
 
-								int cId = int.Parse(resultClass.Attributes["classId"].InnerText.ToString());
+								int cId = int.Parse(resultClass.Attributes["classId"].InnerText);
 								string rcName = resultClass.InnerText;
 
 								if (i == 0)

@@ -335,7 +335,7 @@ namespace PririDex.Server.WebApi.Controllers
                             for (int i = 0; i < xmlClasses.ChildNodes.Count; i++)
                             {
                                 XmlNode node = xmlClasses.ChildNodes[i];
-                                int classIdXml = int.Parse(node.Attributes["classId"].InnerText.ToString());
+                                int classIdXml = int.Parse(node.Attributes["classId"].InnerText);
                                 string classNameXml = node.InnerText;
                                 if (i == 0)
                                 {

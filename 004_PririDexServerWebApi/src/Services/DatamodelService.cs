@@ -762,7 +762,7 @@ namespace PririDex.Server.WebApi.Services
 								var idAttribute = mnode?.Attributes?["classId"];
 								if (mnode != null && idAttribute != null)
 								{
-									int ClassId = int.Parse(idAttribute.InnerText.ToString());
+									int ClassId = int.Parse(idAttribute.InnerText);
 									var value = mnode.InnerText;
 									// The first class in ResultClasses is the default class, used
 									// for columns without a matching "_<classId>" suffix.

@@ -7,12 +7,12 @@ namespace PririDex.Server.WebApi.Services;
 /// <summary>
 /// Defines the HeartBeatService class.
 /// </summary>
-public class HeartBeatService(IHubContext<SeltavanClientHub, ISeltavanClientClient> ixvonixClientHub) : IHostedLifecycleService
+public class HeartBeatService(IHubContext<SeltavanClientHub, ISeltavanClientClient> seltavanClientHub) : IHostedLifecycleService
 {
     /// <summary>
     /// Pushes a heartbeat to every connected client every two minutes while the host runs.
     /// </summary>
-    private readonly IHubContext<SeltavanClientHub, ISeltavanClientClient> _hubContext = ixvonixClientHub;
+    private readonly IHubContext<SeltavanClientHub, ISeltavanClientClient> _hubContext = seltavanClientHub;
     private bool _stopServices = false;
 
     /// <summary>

@@ -111,9 +111,9 @@ public class OpenLookupController : ControllerBase
                             // The icon is keyed by the text after the last '_'. For example,
                             // "LKP_Status_OK" gives "OK", which is matched against TDM_NAME. For
                             // duplicate suffixes the first row wins, because of TryAdd.
-                            String[] keyElemets = (iconTableData.Data[i]["GO_KEY"].ToString() ?? "").Split("_");
+                            String[] keyElements = (iconTableData.Data[i]["GO_KEY"].ToString() ?? "").Split("_");
                             String svgContentForKey = iconTableData.Data[i]["GO_ICON"].ToString() ?? "";
-                            svgContent.TryAdd(keyElemets[keyElemets.Length - 1], svgContentForKey);
+                            svgContent.TryAdd(keyElements[keyElements.Length - 1], svgContentForKey);
                         }
                     }
                 }

@@ -1100,13 +1100,15 @@ public partial class MainPageWindows : ContentPage
         // Write the API configuration into appsettings.json
         try
         {
-            // An address that is not a valid URI skips writing the configuration, but the restart
-            // handling below still runs.
+            // An address that is not a valid URI skips writing the configuration and the restart
+            // handling below.
             var endpointUrl = new Uri(e);
             await WriteConfiguration(stateManagement, endpointUrl);
         }
         catch
         {
+            await DisplayAlertAsync("Konfiguration", "Die Konfiguration konnte nicht gespeichert werden.", "Ok");
+            return;
         }
 
         if (!ConfigurationHelper.RestartAfterConfig)

@@ -71,6 +71,15 @@ public class StartupUpdateCheckTests
     }
 
     [Fact]
+    public void SuccessWithAnHtmlPageIsUnavailable()
+    {
+        StartupUpdateCheck.Result result = Run(Answer(HttpStatusCode.OK, "<html><body>Wartung</body></html>"));
+
+        Assert.Equal(StartupUpdateCheck.Outcome.Unavailable, result.Kind);
+        Assert.IsAssignableFrom<System.Text.Json.JsonException>(result.Failure);
+    }
+
+    [Fact]
     public void AnswerSlowerThanTheBudgetIsUnavailable()
     {
         var handler = new FakeHandler((_, token) =>

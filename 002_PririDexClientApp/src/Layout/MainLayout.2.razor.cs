@@ -1,8 +1,0 @@
-
-using MudBlazor;
-
-using PririDex.Infrastructure.Service;
-using PririDex.SharedComponents.Controls;
-using PririDex.SharedComponents.DisplaySettings;
-
-namespace PririDex.ClientApp.Layout;

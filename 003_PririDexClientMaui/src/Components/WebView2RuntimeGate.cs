@@ -8,8 +8,7 @@ public enum WebViewGateStatus
 {
     Unknown,
     Supported,
-    TooOld,
-    Outdated = TooOld
+    TooOld
 }
 
 /// <summary>

@@ -21,7 +21,7 @@ public class StartupUpdateCheckTests
 
     private static StartupUpdateCheck.Result Run(FakeHandler handler, string apiAddress = "http://localhost:5230/WebApi/",
         bool requiresConfiguration = false, TimeSpan? budget = null)
-        => StartupUpdateCheck.Run(new HttpClient(handler), apiAddress, requiresConfiguration, "1.0.0.1", budget ?? TimeSpan.FromSeconds(5));
+        => StartupUpdateCheck.Run(new HttpClient(handler), apiAddress, requiresConfiguration, "1.0.0.1", budget ?? StartupUpdateCheck.Budget);
 
     private static FakeHandler Answer(HttpStatusCode status, string body)
         => new((_, _) => new HttpResponseMessage(status) { Content = new StringContent(body) });

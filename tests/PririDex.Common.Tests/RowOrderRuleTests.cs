@@ -1,4 +1,6 @@
+using System.ComponentModel;
 using PririDex.Common.Database;
+using PririDex.Common.Objects;
 
 namespace PririDex.Common.Tests;
 
@@ -34,6 +36,17 @@ public class RowOrderRuleTests
     public void NumberTextColumnsOrderByTheirNumber()
     {
         Assert.Equal(["999", "1.234,5", "12.000"], Order(["12.000", "999", "1.234,5"], "ASC", naturalSort: false, numericDotDecimal: false));
+    }
+
+    [Fact]
+    public void SavedAscendingGroupStaysAscending()
+    {
+        var xml = "<Views><View Viewname=\"V\"><GridViewSettings FilterAndGroup=\"&lt;root&gt;&lt;groups&gt;"
+            + "&lt;groupelement colname=&quot;NAME&quot; sortorder=&quot;1&quot;/&gt;&lt;/groups&gt;&lt;/root&gt;\"/></View></Views>";
+
+        var group = Assert.Single(GridViewColumn.ExtractFilterAndGroupFromXml(xml, "V", false).Grouping);
+
+        Assert.Equal(ListSortDirection.Ascending, group.SortOrder);
     }
 
     [Fact]

@@ -62,6 +62,14 @@ public class WireConverterRuleTests
         Assert.Equal(((int)expected).ToString(CultureInfo.InvariantCulture), JsonSerializer.Serialize(expected, options));
     }
 
+    [Fact]
+    public void PasswordInsideAStringPayloadIsNotLogged()
+    {
+        var logged = PasswordChangeLogRedactor.Redact("SaveSettings", "{\"data\":\"{\\\"Password\\\":\\\"geheim\\\"}\"}");
+
+        Assert.DoesNotContain("geheim", logged);
+    }
+
     private static ViewDialogSnapshotRecord Record(string key, params (string Name, object Value)[] fields) =>
         new(key, true, [new ViewDialogSnapshotRow(fields.Select(field => new ViewDialogSnapshotField(field.Name, field.Value)))]);
 

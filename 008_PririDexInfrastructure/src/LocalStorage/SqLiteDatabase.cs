@@ -21,7 +21,7 @@ namespace PririDex.Infrastructure.LocalStorage
 
         public SqLiteDatabase(string path, string fileName)
         {
-            if (String.IsNullOrWhiteSpace(fileName)) fileName = "SQLiteDB.db";
+            if (String.IsNullOrWhiteSpace(fileName)) fileName = DbConstants.DatabaseFilename;
 
             // An empty path keeps the database in the working directory; no directory is created.
             if (!String.IsNullOrEmpty(path))

@@ -43,8 +43,8 @@ namespace PririDex.Infrastructure.LocalStorage
 			{
 				// The profile name is inserted before the extension; for example "abc" gives
 				// "SQLiteDB_abc.db".
-				string dbName = Path.GetFileNameWithoutExtension("SQLiteDB.db") + "_" + e;
-				dbName += Path.GetExtension("SQLiteDB.db");
+				string dbName = Path.GetFileNameWithoutExtension(DbConstants.DatabaseFilename) + "_" + e;
+				dbName += Path.GetExtension(DbConstants.DatabaseFilename);
 
 				// Only connections opened after this point use the new file; open connections and
 				// batches keep the previous one.

@@ -60,13 +60,10 @@ public class LocalDbStorageServiceNew : ISyncLocalStorageService
             // serializer.
             if(typeof(T) == typeof(string))
             {
-                var retVal = Convert.ChangeType(keyMatch.Data, typeof(T));
-                return ((T?)retVal);
+                return (T?)Convert.ChangeType(keyMatch.Data, typeof(T));
             }
 
-            var desrializedValue = this._serializer.Deserialize<T>(keyMatch.Data);
-
-            return desrializedValue;
+            return this._serializer.Deserialize<T>(keyMatch.Data);
         }
         catch
         {

@@ -851,7 +851,7 @@ namespace PririDex.Common.Models.DisplaySettings
             // "(LEER)", compared without case, marks a deliberately empty setting and is treated
             // like no value.
             if (new string[] { "auto", "default-main" }.Contains(this.Theme) && !string.IsNullOrWhiteSpace(this.RequiredFieldColor)
-                && this.RequiredFieldColor.ToUpper() != "(LEER)" && IsCssValue(this.RequiredFieldColor))
+                && this.RequiredFieldColor.ToUpper() != DatabaseParameter.EmptyValue && IsCssValue(this.RequiredFieldColor))
                 return RequiredFieldColor;
             return result;
         }
@@ -861,7 +861,7 @@ namespace PririDex.Common.Models.DisplaySettings
             Color ccolor = System.Drawing.ColorTranslator.FromWin32(13816575);
             string result = string.Empty;
             if (new string[] { "auto", "default-main" }.Contains(this.Theme) && !string.IsNullOrWhiteSpace(this.NonEditFieldColor)
-                && this.NonEditFieldColor.ToUpper() != "(LEER)" && IsCssValue(this.NonEditFieldColor))
+                && this.NonEditFieldColor.ToUpper() != DatabaseParameter.EmptyValue && IsCssValue(this.NonEditFieldColor))
                 return NonEditFieldColor;
             return result;
         }
@@ -873,7 +873,7 @@ namespace PririDex.Common.Models.DisplaySettings
         public string GetProfileCardReadonlyColor(ThemeFactory themeFactory)
         {
             if (new string[] { "auto", "default-main" }.Contains(this.Theme) && !string.IsNullOrWhiteSpace(this.ReadOnlyFieldColor)
-                && this.ReadOnlyFieldColor.ToUpper() != "(LEER)" && IsCssValue(this.ReadOnlyFieldColor))
+                && this.ReadOnlyFieldColor.ToUpper() != DatabaseParameter.EmptyValue && IsCssValue(this.ReadOnlyFieldColor))
                 return ReadOnlyFieldColor;
             for (int i = 0; i < themeFactory.Themes.Count; i++)
             {
@@ -889,7 +889,7 @@ namespace PririDex.Common.Models.DisplaySettings
             // A user colour is accepted only for the standard themes; a value that fails the CSS
             // check falls through to the theme or the default.
             if (new string[] { "auto", "default-main" }.Contains(this.Theme) && !string.IsNullOrWhiteSpace(this.ProfileCardColor1)
-                && this.ProfileCardColor1.ToUpper() != "(LEER)" && IsCssValue(this.ProfileCardColor1))
+                && this.ProfileCardColor1.ToUpper() != DatabaseParameter.EmptyValue && IsCssValue(this.ProfileCardColor1))
                 return ProfileCardColor1;
             else
                 result = "#DEE9F5";
@@ -904,7 +904,7 @@ namespace PririDex.Common.Models.DisplaySettings
         public string GetProfileCardGradientTo(ThemeFactory themeFactory)
         {
             if (new string[] { "auto", "default-main" }.Contains(this.Theme) && !string.IsNullOrWhiteSpace(this.ProfileCardColor2)
-                && this.ProfileCardColor2.ToUpper() != "(LEER)" && IsCssValue(this.ProfileCardColor2))
+                && this.ProfileCardColor2.ToUpper() != DatabaseParameter.EmptyValue && IsCssValue(this.ProfileCardColor2))
                 return ProfileCardColor2;
             for (int i = 0; i < themeFactory.Themes.Count; i++)
             {

@@ -193,7 +193,7 @@ namespace PririDex.Common.Models.DisplaySettings
         /// Hauptfarbe des Themes
         /// </summary>
         [Display(Description = "#IXVONIXClient,WEB,PrimaryColor#COLOR#")]
-        public string PrimaryColor { get; set; } = "#073285";
+        public string PrimaryColor { get; set; } = ThemeColorPolicy.DefaultPrimary;
 
         /// <summary>
         /// Hintergrundfarbe Kopfleiste (Auto-Theme)
@@ -364,7 +364,7 @@ namespace PririDex.Common.Models.DisplaySettings
             string result = string.Empty;
 
             // An empty primary colour falls back to the same value as the property initialiser.
-            var primaryColor = string.IsNullOrEmpty(this.PrimaryColor) ? "#073285" : this.PrimaryColor;
+            var primaryColor = string.IsNullOrEmpty(this.PrimaryColor) ? ThemeColorPolicy.DefaultPrimary : this.PrimaryColor;
             result += Environment.NewLine;
             result += "	:root {" + Environment.NewLine;
             result += "		--sm-main-header: " + this.GetMainHeaderHeight(themeFactory, state) + ";" + Environment.NewLine;

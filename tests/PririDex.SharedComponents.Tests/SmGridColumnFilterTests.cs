@@ -44,6 +44,68 @@ public class SmGridColumnFilterTests : BunitContext
         Assert.True(cut.Instance.FilterSet);
     }
 
+    [Fact]
+    public async Task Reopened_column_filter_still_lists_the_values_it_filters_out()
+    {
+        var cut = RenderGridWithNames();
+        await cut.Find("th button.k-grid-filter-menu").ClickAsync(new MouseEventArgs { ClientX = 100, ClientY = 50 });
+        await cut.FindAll("label.k-checkbox-label").Single(l => l.TextContent.Contains("Anna")).QuerySelector("input")!
+            .ChangeAsync(new ChangeEventArgs { Value = true });
+        await cut.FindAll("button.sm-dialog-buttons").Single(b => b.TextContent.Contains("Ok")).ClickAsync(new MouseEventArgs());
+
+        await cut.Find("th button.k-grid-filter-menu").ClickAsync(new MouseEventArgs { ClientX = 100, ClientY = 50 });
+        var values = cut.FindAll("label.k-checkbox-label").Select(l => l.TextContent.Trim()).ToList();
+        Assert.Equal(new[] { "Alle auswählen", "Anna", "Bert" }, values);
+    }
+
+    [Fact]
+    public async Task Local_grid_grouped_by_a_column_shows_its_rows_under_the_groups()
+    {
+        var cut = RenderGridWithNames();
+        await GroupByAsync(cut, "K5_NAME");
+
+        Assert.Equal(2, cut.FindAll("tr.k-grouping-row").Count);
+        Assert.Equal(3, cut.FindAll("tr.k-master-row").Count);
+    }
+
+    [Fact]
+    public async Task Column_filter_opens_on_a_local_grid_grouped_by_two_columns()
+    {
+        var cut = RenderGridWithNames();
+        await GroupByAsync(cut, "K5_NAME", "K5_CITY");
+
+        await cut.Find("th button.k-grid-filter-menu").ClickAsync(new MouseEventArgs { ClientX = 100, ClientY = 50 });
+        var values = cut.FindAll("label.k-checkbox-label").Select(l => l.TextContent.Trim()).ToList();
+        Assert.Equal(new[] { "Alle auswählen", "Anna", "Bert" }, values);
+    }
+
+    private static async Task GroupByAsync(IRenderedComponent<SmGrid> cut, params string[] members)
+    {
+        // The load marks the grid ready and its first state set; here that is done where the load does it.
+        Set(cut.Instance, "ReadyToRumble", true);
+        typeof(SmGrid).GetField("_initialStateSet", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(cut.Instance, true);
+        var grid = (TelerikGrid<SeltavanItem>)typeof(SmGrid).GetProperty("Grid", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(cut.Instance)!;
+        var state = grid.GetState();
+        state.GroupDescriptors = members.Select(m => new GroupDescriptor { Member = m }).ToList();
+        await cut.InvokeAsync(() => grid.SetStateAsync(state));
+    }
+
+    private IRenderedComponent<SmGrid> RenderGridWithNames()
+    {
+        JSInterop.Mode = JSRuntimeMode.Loose;
+        Services.AddFallbackServiceProvider(new DefaultServices());
+        var cut = Render<SmGrid>(p => p.Add(g => g.Id, "g1"));
+        var view = new SeltavanView { ViewName = "V" };
+        view.ColumnSettings.Add(new ColumnSetting("NAME", "Name", typeof(string)) { ClassId = 5 });
+        view.ColumnSettings.Add(new ColumnSetting("CITY", "Ort", typeof(string)) { ClassId = 5 });
+        Set(cut.Instance, "View", view);
+        Set(cut.Instance, "GridDataEx", new[] { ("Anna", "Bonn"), ("Bert", "Köln"), ("Anna", "Köln") }
+            .Select((row, i) => new SeltavanItem(null!) { ["CLASS_ID"] = 5, ["OBJECT_ID"] = i + 1, ["K5_NAME"] = row.Item1, ["K5_CITY"] = row.Item2 })
+            .ToList());
+        cut.Render();
+        return cut;
+    }
+
     private static void Set(SmGrid grid, string property, object value) =>
         typeof(SmGrid).GetProperty(property, BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(grid, value);
 

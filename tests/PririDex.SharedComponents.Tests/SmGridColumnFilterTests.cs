@@ -79,6 +79,26 @@ public class SmGridColumnFilterTests : BunitContext
         Assert.Equal(new[] { "Alle auswählen", "Anna", "Bert" }, values);
     }
 
+    [Fact]
+    public async Task Reopened_date_filter_keeps_a_range_that_ends_today()
+    {
+        var cut = RenderGridWithNames();
+        var grid = (TelerikGrid<SeltavanItem>)typeof(SmGrid).GetProperty("Grid", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(cut.Instance)!;
+        var state = grid.GetState();
+        var range = new CompositeFilterDescriptor { LogicalOperator = FilterCompositionLogicalOperator.And };
+        range.FilterDescriptors.Add(new FilterDescriptor("K5_D_DAY", FilterOperator.IsGreaterThanOrEqualTo, DateTime.Today.AddDays(-3)));
+        range.FilterDescriptors.Add(new FilterDescriptor("K5_D_DAY", FilterOperator.IsLessThanOrEqualTo, DateTime.Today.AddDays(1).AddMinutes(-1)));
+        state.FilterDescriptors = [range];
+        await cut.InvokeAsync(() => grid.SetStateAsync(state));
+
+        await cut.FindAll("th button.k-grid-filter-menu")[2].ClickAsync(new MouseEventArgs { ClientX = 100, ClientY = 50 });
+        await cut.FindAll("button.sm-dialog-buttons").Single(b => b.TextContent.Contains("Ok")).ClickAsync(new MouseEventArgs());
+
+        var start = grid.GetState().FilterDescriptors.OfType<CompositeFilterDescriptor>().SelectMany(c => c.FilterDescriptors)
+            .OfType<FilterDescriptor>().Single(f => f.Operator == FilterOperator.IsGreaterThanOrEqualTo);
+        Assert.Equal(DateTime.Today.AddDays(-3), start.Value);
+    }
+
     private static async Task GroupByAsync(IRenderedComponent<SmGrid> cut, params string[] members)
     {
         // The load marks the grid ready and its first state set; here that is done where the load does it.
@@ -98,9 +118,10 @@ public class SmGridColumnFilterTests : BunitContext
         var view = new SeltavanView { ViewName = "V" };
         view.ColumnSettings.Add(new ColumnSetting("NAME", "Name", typeof(string)) { ClassId = 5 });
         view.ColumnSettings.Add(new ColumnSetting("CITY", "Ort", typeof(string)) { ClassId = 5 });
+        view.ColumnSettings.Add(new ColumnSetting("DAY", "Tag", typeof(DateTime)) { ClassId = 5 });
         Set(cut.Instance, "View", view);
         Set(cut.Instance, "GridDataEx", new[] { ("Anna", "Bonn"), ("Bert", "Köln"), ("Anna", "Köln") }
-            .Select((row, i) => new SeltavanItem(null!) { ["CLASS_ID"] = 5, ["OBJECT_ID"] = i + 1, ["K5_NAME"] = row.Item1, ["K5_CITY"] = row.Item2 })
+            .Select((row, i) => new SeltavanItem(null!) { ["CLASS_ID"] = 5, ["OBJECT_ID"] = i + 1, ["K5_NAME"] = row.Item1, ["K5_CITY"] = row.Item2, ["K5_D_DAY"] = DateTime.Today })
             .ToList());
         cut.Render();
         return cut;

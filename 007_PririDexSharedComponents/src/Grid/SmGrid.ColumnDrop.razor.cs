@@ -67,10 +67,10 @@ public partial class SmGrid : SeltavanComponentBase, IAsyncDisposable
     /// Drag-and-drop from the column selector popup onto the grid header.
     ///
     /// Workflow:
-    /// 1. Loads the current view settings and invokes <c>DroppedColumnResolver.FindDroppedColumn</c> to locate the column (CPA653, Req. 1.4).
-    /// 2. Inserts it at the drop position in the column list (CPA653, Req. 1.2/1.3).
+    /// 1. Loads the current view settings and invokes <c>DroppedColumnResolver.FindDroppedColumn</c> to locate the column.
+    /// 2. Inserts it at the drop position in the column list.
     /// 3. Persists via <c>SmGridHelper.SaveViewSettingsAsync</c> and refreshes the grid.
-    /// 4. Shows a message box notification if the refresh fails (CPA653, Req. 1.8).
+    /// 4. Shows a message box notification if the refresh fails.
     /// </summary>
     private async Task OnColumnDropped(ColumnDroppedEventArgs e)
     {
@@ -204,7 +204,7 @@ public partial class SmGrid : SeltavanComponentBase, IAsyncDisposable
             usedColumns[i].Index = i;
         }
 
-        // Persist the new column layout (CPA653, Req. 1.2/1.3).
+        // Persist the new column layout.
         await SmGridHelper.SaveViewSettingsAsync(StateProvider, ViewName, ViewName.IndexOf("(LL-", StringComparison.Ordinal) > 0, usedColumns);
 
         bool refreshFailed = false;
@@ -219,7 +219,7 @@ public partial class SmGrid : SeltavanComponentBase, IAsyncDisposable
             refreshFailed = true;
         }
 
-        // Notify the user when the grid could not be refreshed (CPA653, Req. 1.8).
+        // Notify the user when the grid could not be refreshed.
         if (refreshFailed && StateProvider.GetMessageBoxHandler() is SmMessageBox messageBoxHandler)
         {
             await messageBoxHandler.ShowMessageBoxAsync("Die Ansicht konnte nach dem Hinzufügen der Spalte nicht aktualisiert werden.",

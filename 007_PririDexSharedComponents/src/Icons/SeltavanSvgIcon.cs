@@ -12,7 +12,7 @@ namespace PririDex.SharedComponents.Icons
     /// </summary>
     public class SeltavanSvgIcon : SvgIconBase
     {
-        private readonly string tmp;
+        private readonly string _svgClassName;
         private string _svgContent;
         /// <summary>
         /// Static, so every instance looks icons up in the same catalogue set through
@@ -22,7 +22,7 @@ namespace PririDex.SharedComponents.Icons
 
         public SeltavanSvgIcon(string svgClassName)
         {
-            tmp = svgClassName;
+            _svgClassName = svgClassName;
         }
 
         public static void SetSvgIconsXml(XmlDocument? doc)
@@ -93,7 +93,7 @@ namespace PririDex.SharedComponents.Icons
                         _svgContent = await result.Content.ReadAsStringAsync();
                         _svgContent = UpdateSvgContent(_svgContent);
                         Content = _svgContent;
-                        Name = tmp;
+                        Name = _svgClassName;
                         ViewBox = "0 0 32 32";
                     }
                     else
@@ -112,7 +112,7 @@ namespace PririDex.SharedComponents.Icons
                     // unchanged.
                     _svgContent = UpdateSvgContent(content);
                     Content = _svgContent;
-                    Name = tmp;
+                    Name = _svgClassName;
                     ViewBox = "0 0 32 32";
                 }
             }

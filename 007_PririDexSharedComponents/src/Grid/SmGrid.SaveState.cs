@@ -284,7 +284,7 @@ namespace PririDex.SharedComponents.Grid
                 List<GridViewColumn> columns = _gridViewColumns;
                 bool saveColumns = ViewSettings?.AutoSizeGrid != true;
 
-                bool persisted = await EnqueueSettingsRowWriteAsync(() => UpdateViewGridSatetAsync(columns, state, viewName, linkSettings, saveColumns));
+                bool persisted = await EnqueueSettingsRowWriteAsync(() => UpdateViewGridStateAsync(columns, state, viewName, linkSettings, saveColumns));
 
                 // Records the snapshot only when the write succeeded and the same view is still
                 // active. Otherwise the next save for the new view would be compared against the

@@ -163,7 +163,7 @@ public partial class SmGrid : SeltavanComponentBase, IAsyncDisposable
     /// Writes the grid state of a view and, with saveColumns, its columns. True only when every write
     /// succeeded.
     /// </summary>
-    private async Task<bool> UpdateViewGridSatetAsync(List<GridViewColumn> columns, GridState? state, string? viewName,
+    private async Task<bool> UpdateViewGridStateAsync(List<GridViewColumn> columns, GridState? state, string? viewName,
         bool linkSettings, bool saveColumns)
     {
         if (string.IsNullOrEmpty(viewName))

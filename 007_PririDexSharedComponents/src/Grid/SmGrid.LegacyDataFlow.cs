@@ -303,7 +303,7 @@ namespace PririDex.SharedComponents.Grid
 
         #region DataStreamProcessing
 
-        private async Task ExcecuteGetDataFlow(GridReadEventArgs args)
+        private async Task ExecuteGetDataFlow(GridReadEventArgs args)
         {
             if (View == null) return;
             if (Grid == null) return;

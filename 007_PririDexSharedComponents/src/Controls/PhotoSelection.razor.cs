@@ -535,6 +535,7 @@ public partial class PhotoSelection : ComponentBase, IAsyncDisposable
             bool requestSuccess = false;
             var response = await StateProvider.GetHttpClient().PostAsync(sUrl, content, token);
             requestSuccess = response.IsSuccessStatusCode;
+            response.Dispose();
 
             // A failed status is retried exactly once, after one second.
             if (!requestSuccess)
@@ -543,6 +544,7 @@ public partial class PhotoSelection : ComponentBase, IAsyncDisposable
 
                 response = await StateProvider.GetHttpClient().PostAsync(sUrl, content, token);
                 requestSuccess = response.IsSuccessStatusCode;
+                response.Dispose();
             }
             if (!requestSuccess)
                 _uploadFailed = true;
@@ -569,11 +571,11 @@ public partial class PhotoSelection : ComponentBase, IAsyncDisposable
         // also follows the caller's token.
         uploadTimeout.CancelAfter(TimeSpan.FromMinutes(2));
         var linkedToken = uploadTimeout.Token;
+        Stream? fileStream = null;
 
         try
         {
             int i = 0;
-            Stream? fileStream = null;
             // only file path handling
             string strFileName;
             if (seltavanFile != null && !string.IsNullOrEmpty(seltavanFile.FilePath))
@@ -661,6 +663,10 @@ public partial class PhotoSelection : ComponentBase, IAsyncDisposable
         catch (Exception e)
         {
             SentrySdk.CaptureException(e);
+        }
+        finally
+        {
+            fileStream?.Dispose();
         }
     }
 
@@ -1013,6 +1019,9 @@ public partial class PhotoSelection : ComponentBase, IAsyncDisposable
             await _moduleTaskFolder.DisposeAsync();
             _moduleTaskFolder = null;
         }
+
+        _fileSelectionRef?.Dispose();
+        _fileSelectionRef = null;
     }
 
     [Microsoft.AspNetCore.Components.Inject] private IAccountManagement StateProvider { get; set; }

@@ -392,6 +392,9 @@ namespace PririDex.SharedComponents.Controls
                 await _moduleTaskFolder.DisposeAsync();
                 _moduleTaskFolder = null;
             }
+
+            _fileSelectionRef?.Dispose();
+            _fileSelectionRef = null;
         }
     }
 }

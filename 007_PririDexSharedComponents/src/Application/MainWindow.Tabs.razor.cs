@@ -473,7 +473,7 @@ namespace PririDex.SharedComponents.Application
                             // the empty string.
                             if (!args.Vars.ContainsKey(requestValue.Key ?? string.Empty))
                             {
-                                args.Vars.Add(requestValue.Key ?? string.Empty, (object)(requestValue.Value ?? string.Empty));
+                                args.Vars.Add(requestValue.Key ?? string.Empty, requestValue.Value ?? string.Empty);
                             }
 
                         }

@@ -153,7 +153,7 @@ public partial class MainWindow : ComponentBase, IDisposable
             __builder.AddAttribute(54, "style", this.Tabs[i].GetDisplayStyle());
             // The key is prefixed with "Div-" so that it does not collide with the "SeltavanView-"
             // key of the child that carries the same id.
-            __builder.SetKey((object)("Div-" + id));
+            __builder.SetKey("Div-" + id);
             // This check is always true inside the loop and does not change what is rendered.
             if (i < this.Tabs.Count)
             {
@@ -190,7 +190,7 @@ public partial class MainWindow : ComponentBase, IDisposable
                         __builder2.AddComponentParameter(67, "IsPlaner", TypeCheck<bool>(true));
                         __builder2.AddComponentParameter(68, "IsTrashView", TypeCheck<bool>(this.Tabs[i].IsTrashView));
                         __builder2.AddComponentParameter(69, "TrashClassId", TypeCheck<int>(this.Tabs[i].TrashClassId));
-                        __builder2.SetKey((object)("SeltavanView-" + id));
+                        __builder2.SetKey("SeltavanView-" + id);
                         // The captured view reference is stored on the tab model, which gives
                         // tab-level code access to the live SeltavanView. It is reassigned on every
                         // render that recreates the component.
@@ -209,7 +209,7 @@ public partial class MainWindow : ComponentBase, IDisposable
                         __builder2.AddComponentParameter(78, "RequestClose", TypeCheck<EventCallback<string>>(EventCallback.Factory.Create<string>(this, (Func<Task>)(() => RequestClose(Tabs[i])))));
                         __builder2.AddComponentParameter(79, "IsTrashView", TypeCheck<bool>(this.Tabs[i].IsTrashView));
                         __builder2.AddComponentParameter(80, "TrashClassId", TypeCheck<int>(this.Tabs[i].TrashClassId));
-                        __builder2.SetKey((object)("SeltavanView-" + id));
+                        __builder2.SetKey("SeltavanView-" + id);
                         __builder2.AddComponentReferenceCapture(81, ((object __value) => this.Tabs[i].View = (SeltavanView)__value));
                         __builder2.CloseComponent();
                     }
@@ -225,7 +225,7 @@ public partial class MainWindow : ComponentBase, IDisposable
                         __builder2.AddComponentParameter(89, "RequestClose", TypeCheck<EventCallback<string>>(EventCallback.Factory.Create<string>(this, (Func<Task>)(() => RequestClose(Tabs[i])))));
                         __builder2.AddComponentParameter(90, "IsTrashView", TypeCheck<bool>(this.Tabs[i].IsTrashView));
                         __builder2.AddComponentParameter(91, "TrashClassId", TypeCheck<int>(this.Tabs[i].TrashClassId));
-                        __builder2.SetKey((object)("SeltavanView-" + id));
+                        __builder2.SetKey("SeltavanView-" + id);
                         __builder2.AddComponentReferenceCapture(92, ((object __value) => this.Tabs[i].View = (SeltavanView)__value));
                         __builder2.CloseComponent();
                     }
@@ -245,7 +245,7 @@ public partial class MainWindow : ComponentBase, IDisposable
                         __builder2.AddComponentParameter(101, "RequestClose", TypeCheck<EventCallback<string>>(EventCallback.Factory.Create<string>(this, (Func<Task>)(() => RequestClose(Tabs[i])))));
                         __builder2.AddComponentParameter(102, "IsTrashView", TypeCheck<bool>(this.Tabs[i].IsTrashView));
                         __builder2.AddComponentParameter(103, "TrashClassId", TypeCheck<int>(this.Tabs[i].TrashClassId));
-                        __builder2.SetKey((object)("SeltavanView-" + id));
+                        __builder2.SetKey("SeltavanView-" + id);
                         __builder2.AddComponentReferenceCapture(104, ((object __value) => this.Tabs[i].View = (SeltavanView)__value));
                         __builder2.CloseComponent();
                     }

@@ -86,8 +86,8 @@ public class GotoObjectWindow : SeltavanComponentBase
         __builder.AddAttribute(2, "class", "Sm-GotoObjectWindow");
         __builder.OpenComponent<SmModalWindow>(3);
         __builder.AddComponentParameter(4, "WindowTitle", (object)"Gehe zu Objekt");
-        __builder.AddComponentParameter(5, "AllowCloseWindow", (object)(true));
-        __builder.AddComponentParameter(6, "Width", (object)(360));
+        __builder.AddComponentParameter(5, "AllowCloseWindow", true);
+        __builder.AddComponentParameter(6, "Width", 360);
         __builder.AddAttribute(7, "WindowContent", (RenderFragment)((__builder2) =>
         {
             // The content is only built while the window is visible, so hidden dialogs keep no
@@ -101,9 +101,9 @@ public class GotoObjectWindow : SeltavanComponentBase
                 __builder2.AddAttribute(11, "style", "margin-bottom: 12px;");
                 __builder2.AddMarkupContent(12, "<label for=\"goto-object-class-id\" style=\"display: block; margin-bottom: 4px;\">Klassen-Id</label>\r\n                        ");
                 __builder2.OpenComponent<Telerik.Blazor.Components.TelerikTextBox>(13);
-                __builder2.AddComponentParameter(14, "Id", (object)("goto-object-class-id"));
-                __builder2.AddComponentParameter(15, "Width", (object)("100%"));
-                __builder2.AddComponentParameter(16, "Value", (object)(_classIdText));
+                __builder2.AddComponentParameter(14, "Id", "goto-object-class-id");
+                __builder2.AddComponentParameter(15, "Width", "100%");
+                __builder2.AddComponentParameter(16, "Value", _classIdText);
                 // Two-way binding: each keystroke or change writes straight into _classIdText,
                 // which OnAcceptClickHandler later parses.
                 __builder2.AddComponentParameter(17, "ValueChanged", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<string>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback(this, __value => _classIdText = __value, _classIdText)));
@@ -123,9 +123,9 @@ public class GotoObjectWindow : SeltavanComponentBase
                 __builder2.OpenElement(23, "div");
                 __builder2.AddMarkupContent(24, "<label for=\"goto-object-object-id\" style=\"display: block; margin-bottom: 4px;\">Objekt-Id</label>\r\n                        ");
                 __builder2.OpenComponent<Telerik.Blazor.Components.TelerikTextBox>(25);
-                __builder2.AddComponentParameter(26, "Id", (object)("goto-object-object-id"));
-                __builder2.AddComponentParameter(27, "Width", (object)("100%"));
-                __builder2.AddComponentParameter(28, "Value", (object)(_objectIdText));
+                __builder2.AddComponentParameter(26, "Id", "goto-object-object-id");
+                __builder2.AddComponentParameter(27, "Width", "100%");
+                __builder2.AddComponentParameter(28, "Value", _objectIdText);
                 __builder2.AddComponentParameter(29, "ValueChanged", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<string>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback(this, __value => _objectIdText = __value, _objectIdText)));
                 __builder2.AddComponentParameter(30, "ValueExpression", (object)(global::System.Linq.Expressions.Expression<global::System.Func<global::System.String>>)(() => _objectIdText));
                 __builder2.CloseComponent();
@@ -149,12 +149,12 @@ public class GotoObjectWindow : SeltavanComponentBase
                 __builder2.OpenElement(37, "div");
                 __builder2.AddAttribute(38, "style", "margin-right: 10px;");
                 __builder2.OpenComponent<PririDex.SharedComponents.Controls.CoButton>(39);
-                __builder2.AddComponentParameter(40, "Caption", (object)("Ok"));
-                __builder2.AddComponentParameter(41, "ImageFile", (object)("check.ico"));
-                __builder2.AddComponentParameter(42, "Width", (object)(150));
-                __builder2.AddComponentParameter(43, "Height", (object)(32));
-                __builder2.AddComponentParameter(44, "ButtonIconPosition", (object)(PririDex.SharedComponents.ProfileCard.Settings.IconPosition.Left));
-                __builder2.AddComponentParameter(45, "ButtonTextPosition", (object)(PririDex.SharedComponents.ProfileCard.Settings.TextPosition.Center));
+                __builder2.AddComponentParameter(40, "Caption", "Ok");
+                __builder2.AddComponentParameter(41, "ImageFile", "check.ico");
+                __builder2.AddComponentParameter(42, "Width", 150);
+                __builder2.AddComponentParameter(43, "Height", 32);
+                __builder2.AddComponentParameter(44, "ButtonIconPosition", PririDex.SharedComponents.ProfileCard.Settings.IconPosition.Left);
+                __builder2.AddComponentParameter(45, "ButtonTextPosition", PririDex.SharedComponents.ProfileCard.Settings.TextPosition.Center);
                 __builder2.AddComponentParameter(46, "OnClick", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, OnAcceptClickHandler));
                 __builder2.CloseComponent();
                 __builder2.CloseElement();
@@ -162,12 +162,12 @@ public class GotoObjectWindow : SeltavanComponentBase
                 __builder2.OpenElement(48, "div");
                 __builder2.AddAttribute(49, "style", "margin-right: 10px;");
                 __builder2.OpenComponent<PririDex.SharedComponents.Controls.CoButton>(50);
-                __builder2.AddComponentParameter(51, "Caption", (object)("Abbrechen"));
-                __builder2.AddComponentParameter(52, "ImageFile", (object)("forbidden.ico"));
-                __builder2.AddComponentParameter(53, "Width", (object)(150));
-                __builder2.AddComponentParameter(54, "Height", (object)(32));
-                __builder2.AddComponentParameter(55, "ButtonIconPosition", (object)(PririDex.SharedComponents.ProfileCard.Settings.IconPosition.Left));
-                __builder2.AddComponentParameter(56, "ButtonTextPosition", (object)(PririDex.SharedComponents.ProfileCard.Settings.TextPosition.Center));
+                __builder2.AddComponentParameter(51, "Caption", "Abbrechen");
+                __builder2.AddComponentParameter(52, "ImageFile", "forbidden.ico");
+                __builder2.AddComponentParameter(53, "Width", 150);
+                __builder2.AddComponentParameter(54, "Height", 32);
+                __builder2.AddComponentParameter(55, "ButtonIconPosition", PririDex.SharedComponents.ProfileCard.Settings.IconPosition.Left);
+                __builder2.AddComponentParameter(56, "ButtonTextPosition", PririDex.SharedComponents.ProfileCard.Settings.TextPosition.Center);
                 __builder2.AddComponentParameter(57, "OnClick", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, OnCancelClickHandler));
                 __builder2.CloseComponent();
                 __builder2.CloseElement();

@@ -91,10 +91,10 @@ public class HotkeyCheatSheetWindow : SeltavanComponentBase
         // variables without a separate stylesheet.
         __builder.AddMarkupContent(3, "<style>\r\n        .sm-hotkey-group-title {\r\n            font-weight: 600;\r\n            margin: 10px 0 4px 0;\r\n            padding-bottom: 2px;\r\n            border-bottom: 1px solid var(--kendo-color-border-alt);\r\n        }\r\n\r\n        .sm-hotkey-row {\r\n            display: flex;\r\n            align-items: center;\r\n            gap: 8px;\r\n            padding: 3px 2px;\r\n        }\r\n\r\n        .sm-hotkey-row .sm-hotkey-text {\r\n            flex: 1 1 auto;\r\n            overflow: hidden;\r\n            text-overflow: ellipsis;\r\n            white-space: nowrap;\r\n        }\r\n\r\n        .sm-hotkey-icon {\r\n            flex: 0 0 16px;\r\n            width: 16px;\r\n            height: 16px;\r\n        }\r\n\r\n        .sm-hotkey-keys {\r\n            flex: 0 0 auto;\r\n            white-space: nowrap;\r\n        }\r\n\r\n        .sm-hotkey-keys kbd {\r\n            display: inline-block;\r\n            min-width: 18px;\r\n            padding: 1px 6px;\r\n            border: 1px solid var(--kendo-color-border-alt);\r\n            border-bottom-width: 2px;\r\n            border-radius: 4px;\r\n            background: var(--kendo-color-base);\r\n            color: var(--kendo-color-on-base);\r\n            font-family: inherit;\r\n            font-size: 0.85em;\r\n            text-align: center;\r\n        }\r\n    </style>\r\n\r\n    ");
         __builder.OpenComponent<SmModalWindow>(4);
-        __builder.AddComponentParameter(5, "WindowTitle", (object)("Tastenkürzel"));
-        __builder.AddComponentParameter(6, "AllowCloseWindow", (object)(true));
-        __builder.AddComponentParameter(7, "Width", (object)(520));
-        __builder.AddComponentParameter(8, "HeightWeb", (object)("70%"));
+        __builder.AddComponentParameter(5, "WindowTitle", "Tastenkürzel");
+        __builder.AddComponentParameter(6, "AllowCloseWindow", true);
+        __builder.AddComponentParameter(7, "Width", 520);
+        __builder.AddComponentParameter(8, "HeightWeb", "70%");
         __builder.AddAttribute(9, "WindowContent", (RenderFragment)((__builder2) =>
         {
             __builder2.OpenElement(10, "div");
@@ -137,9 +137,9 @@ public class HotkeyCheatSheetWindow : SeltavanComponentBase
                                 if (NavBar.MenuLoader.UseSvgIcons)
                                 {
                                     __builder2.OpenComponent<PririDex.SharedComponents.Icons.SeltavanImage>(20);
-                                    __builder2.AddComponentParameter(21, "SvgFilePath", (object)(item.MenuObject.Icon));
-                                    __builder2.AddComponentParameter(22, "Width", (object)("16"));
-                                    __builder2.AddComponentParameter(23, "Height", (object)("16"));
+                                    __builder2.AddComponentParameter(21, "SvgFilePath", item.MenuObject.Icon);
+                                    __builder2.AddComponentParameter(22, "Width", "16");
+                                    __builder2.AddComponentParameter(23, "Height", "16");
                                     __builder2.CloseComponent();
                                 }
                                 else
@@ -191,12 +191,12 @@ public class HotkeyCheatSheetWindow : SeltavanComponentBase
             __builder2.OpenElement(43, "div");
             __builder2.AddAttribute(44, "style", "margin-right: 10px;");
             __builder2.OpenComponent<PririDex.SharedComponents.Controls.CoButton>(45);
-            __builder2.AddComponentParameter(46, "Caption", (object)("Schließen"));
-            __builder2.AddComponentParameter(47, "ImageFile", (object)("check.ico"));
-            __builder2.AddComponentParameter(48, "Width", (object)(150));
-            __builder2.AddComponentParameter(49, "Height", (object)(32));
-            __builder2.AddComponentParameter(50, "ButtonIconPosition", (object)(PririDex.SharedComponents.ProfileCard.Settings.IconPosition.Left));
-            __builder2.AddComponentParameter(51, "ButtonTextPosition", (object)(PririDex.SharedComponents.ProfileCard.Settings.TextPosition.Center));
+            __builder2.AddComponentParameter(46, "Caption", "Schließen");
+            __builder2.AddComponentParameter(47, "ImageFile", "check.ico");
+            __builder2.AddComponentParameter(48, "Width", 150);
+            __builder2.AddComponentParameter(49, "Height", 32);
+            __builder2.AddComponentParameter(50, "ButtonIconPosition", PririDex.SharedComponents.ProfileCard.Settings.IconPosition.Left);
+            __builder2.AddComponentParameter(51, "ButtonTextPosition", PririDex.SharedComponents.ProfileCard.Settings.TextPosition.Center);
             __builder2.AddComponentParameter(52, "OnClick", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Action<Microsoft.AspNetCore.Components.Web.MouseEventArgs>>(OnCloseClickHandler)));
             __builder2.CloseComponent();
             __builder2.CloseElement();

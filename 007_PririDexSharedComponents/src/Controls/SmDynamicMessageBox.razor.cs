@@ -64,9 +64,9 @@ public class SmDynamicMessageBox : SeltavanComponentBase, IAsyncDisposable
         __builder.AddComponentParameter(5, "WindowIcon", (object)(GetMessageIcon()));
         // The window cannot be closed from its frame, so the dialog only closes through a button,
         // CloseWindow or the countdown logic.
-        __builder.AddComponentParameter(6, "AllowCloseWindow", (object)(false));
-        __builder.AddComponentParameter(7, "Width", (object)(400));
-        __builder.AddComponentParameter(8, "Topmost", (object)(true));
+        __builder.AddComponentParameter(6, "AllowCloseWindow", false);
+        __builder.AddComponentParameter(7, "Width", 400);
+        __builder.AddComponentParameter(8, "Topmost", true);
         __builder.AddAttribute(9, "WindowContent", (RenderFragment)((__builder2) =>
         {
             // _baseWindow is set by the reference capture only after the first render. Until then

@@ -615,8 +615,7 @@ public partial class PhotoSelection : ComponentBase, IAsyncDisposable
                 // always one bar per file.
                 if(_progress.ContainsKey(itemIdx))
                 {
-                    UploadProgressInfo? o;
-                    _progress.TryRemove(itemIdx, out o);
+                    _progress.TryRemove(itemIdx, out _);
                     _progress.TryAdd(itemIdx, currentProgress);
                 }
                 else
@@ -634,8 +633,7 @@ public partial class PhotoSelection : ComponentBase, IAsyncDisposable
                         { Progress = 100, FileName = strFileName };
                     if(_progress.ContainsKey(itemIdx))
                     {
-                        UploadProgressInfo? o;
-                        _progress.TryRemove(itemIdx, out o);
+                        _progress.TryRemove(itemIdx, out _);
                         _progress.TryAdd(itemIdx, currentProgress);
                         break;
                     }

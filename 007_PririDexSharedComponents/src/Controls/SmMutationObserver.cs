@@ -74,7 +74,7 @@ public class SmMutationObserver : SeltavanComponentBase
         {
             // The observer is removed before the callback runs, so a second report of the same id
             // from JavaScript is not dispatched again.
-            _observers.TryRemove(observerId, out var pp);
+            _observers.TryRemove(observerId, out _);
             jsObserver.InvokeVoidAsync("removeControl");
             
             if (_callBacks.Remove(observerId, out var callBack))

@@ -670,10 +670,9 @@ namespace PririDex.SharedComponents.Controls {
 					// 25. The entry just stored shows the previous tick's value, and the first
 					// tick shows 1.
 					step = (int)Math.Round(100.0 * stream.Position / stream.Length);
-					UploadProgressInfo trash;
 
 					if (_progress.ContainsKey(itemIdx)) {
-						_progress.TryRemove(itemIdx, out trash);
+						_progress.TryRemove(itemIdx, out _);
 						_progress.TryAdd(itemIdx, uploadInfo);
 					} else {
 						_progress.TryAdd(itemIdx, uploadInfo);
@@ -691,7 +690,7 @@ namespace PririDex.SharedComponents.Controls {
 							FileName = fileName
 						};
 						if (_progress.ContainsKey(itemIdx)) {
-							_progress.TryRemove(itemIdx, out trash);
+							_progress.TryRemove(itemIdx, out _);
 							_progress.TryAdd(itemIdx, uploadInfo);
 						} else {
 							_progress.TryAdd(itemIdx, uploadInfo);

@@ -634,7 +634,7 @@ namespace PririDex.SharedComponents.Application
                 await this.InvokeAsync(this.StateHasChanged);
             }
 
-            public async Task CloseViewButton(string ts, MouseEventArgs? args = null)
+            public async Task CloseViewButton(string tabIdOrTitle, MouseEventArgs? args = null)
             {
                 // Only one close or dock action on the tab list runs at a time. While the lock is
                 // held, the close buttons render disabled, because their Enabled value reads
@@ -642,10 +642,10 @@ namespace PririDex.SharedComponents.Application
                 await this._tabsLock.WaitAsync();
                 try
                 {
-                    int index = this.Tabs.FindIndex(t => t.Id == ts);
+                    int index = this.Tabs.FindIndex(t => t.Id == tabIdOrTitle);
                     for (int i = 0; index < 0 && i < this.Tabs.Count; i++)
                     {
-                        if (this.Tabs[i].Title == ts)
+                        if (this.Tabs[i].Title == tabIdOrTitle)
                         {
                             index = i;
                             break;
@@ -675,7 +675,7 @@ namespace PririDex.SharedComponents.Application
                                     // callback calls CloseViewButton again once the save succeeds,
                                     // and that is why the method returns while still holding the
                                     // lock only until the finally block releases it.
-                                    await this.AskForSave(tabToClose, ts);
+                                    await this.AskForSave(tabToClose, tabIdOrTitle);
                                     return;
                                 }
 
@@ -746,7 +746,7 @@ namespace PririDex.SharedComponents.Application
                 }
             }
 
-            private async Task AskForSave(MyTabModel tab, string ts)
+            private async Task AskForSave(MyTabModel tab, string tabIdOrTitle)
             {
                 if (this.StateProvider.GetMessageBoxHandler() is SmMessageBox sm)
                 {
@@ -754,12 +754,12 @@ namespace PririDex.SharedComponents.Application
                         null,
                         async dialogResult =>
                         {
-                            await this.AskForSave(dialogResult, tab, ts);
+                            await this.AskForSave(dialogResult, tab, tabIdOrTitle);
                         });
                 }
             }
 
-            private async Task AskForSave(DialogResult result, MyTabModel tab, string ts)
+            private async Task AskForSave(DialogResult result, MyTabModel tab, string tabIdOrTitle)
             {
                 if ((result == DialogResult.Yes || result == DialogResult.No) && tab.View != null)
                 {
@@ -769,13 +769,13 @@ namespace PririDex.SharedComponents.Application
                     switch (await tab.View.SaveObjectAsync(result == DialogResult.No))
                     {
                         case true:
-                            await this.CloseViewButton(ts, null);
+                            await this.CloseViewButton(tabIdOrTitle, null);
                             break;
                     }
                 }
             }
 
-            public async Task ShowDockButton(string ts, MouseEventArgs args)
+            public async Task ShowDockButton(string title, MouseEventArgs args)
             {
                 await this._tabsLock.WaitAsync();
                 try
@@ -783,7 +783,7 @@ namespace PririDex.SharedComponents.Application
                     int index = -1;
                     for (int i = 0; i < this.Tabs.Count; i++)
                     {
-                        if (this.Tabs[i].Title == ts)
+                        if (this.Tabs[i].Title == title)
                         {
                             index = i;
                             break;

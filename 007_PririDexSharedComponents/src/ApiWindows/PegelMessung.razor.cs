@@ -274,11 +274,11 @@ public class PegelMessung : SeltavanComponentBase
                 {
                     // Readings for one object are stored under "Messungen" followed by the object
                     // key. For example, object key "A7" uses the storage key "MessungenA7".
-                    var lastMeassuraments = await storage.GetItemAsync<List<PegelMessungWindowMessage>>("Messungen" + _messageCallBack.ObjectKey) ?? [];
-                    if (lastMeassuraments.Count > 0)
+                    var lastMeasurements = await storage.GetItemAsync<List<PegelMessungWindowMessage>>("Messungen" + _messageCallBack.ObjectKey) ?? [];
+                    if (lastMeasurements.Count > 0)
                     {
                         _messageCallBack.PastValues = new List<List<string>>();
-                        foreach (var pegelMessungWindowMessage in lastMeassuraments.GetRange(Math.Max(0, lastMeassuraments.Count - 12), Math.Min(12, lastMeassuraments.Count)))
+                        foreach (var pegelMessungWindowMessage in lastMeasurements.GetRange(Math.Max(0, lastMeasurements.Count - 12), Math.Min(12, lastMeasurements.Count)))
                         {
                             // Each past value has the form [date, level]. Null fields become empty
                             // strings, so the list box never shows null.
@@ -365,12 +365,12 @@ public class PegelMessung : SeltavanComponentBase
                     // The saved reading is stamped with local time in the same "dd.MM.yyyy HH:mm"
                     // form that the list box shows as its date.
                     _messageCallBack.PegelDatum = DateTime.Now.ToString("dd.MM.yyyy HH:mm");
-                    var lastMeassuraments = await storage.GetItemAsync<List<PegelMessungWindowMessage>>("Messungen" + _messageCallBack.ObjectKey) ?? [];
+                    var lastMeasurements = await storage.GetItemAsync<List<PegelMessungWindowMessage>>("Messungen" + _messageCallBack.ObjectKey) ?? [];
                     // The new reading is appended to the end, so stored readings stay in
                     // chronological order. The per-object list grows without limit; the
                     // twelve-entry cap applies only when displaying.
-                    lastMeassuraments.Add(_messageCallBack);
-                    await storage.SetItemAsync("Messungen" + _messageCallBack.ObjectKey, lastMeassuraments);
+                    lastMeasurements.Add(_messageCallBack);
+                    await storage.SetItemAsync("Messungen" + _messageCallBack.ObjectKey, lastMeasurements);
                 }
                 // The offline path returns before any client call, so the message is cleared and
                 // the window hidden here.

@@ -90,7 +90,7 @@ namespace PririDex.SharedComponents.Application
 
             var viewSplitterState = new ViewSplitterState
             {
-                VerticalView = _isVertialSplitter,
+                VerticalView = _isVerticalSplitter,
                 IsLinkListCollapsed = IsLinkListCollapsed,
                 IsMainViewCollapsed = IsMainViewCollapsed,
                 IsProfileCardCollapsed = IsProfileCardCollapsed,

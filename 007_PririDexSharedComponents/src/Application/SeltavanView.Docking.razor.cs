@@ -537,7 +537,7 @@ public partial class SeltavanView : SeltavanComponentBase
         {
             await LoadDockState(modeName, ViewName);
         }
-        else if (modeName == "std.TileVertically" && !_isVertialSplitter)
+        else if (modeName == "std.TileVertically" && !_isVerticalSplitter)
         {
             await StateProvider.ChangeViewCountAsync("Ansicht wird gewechselt ...", -4);
             // Clearing the token before the re-render detaches the pending loads from any
@@ -550,7 +550,7 @@ public partial class SeltavanView : SeltavanComponentBase
                 IsLinkListCollapsed = false;
                 IsProfileCardCollapsed = ForceProfileCardCollapsed;
                 IsMainViewCollapsed = false;
-                _isVertialSplitter = true;
+                _isVerticalSplitter = true;
 
                 ProfileCardModel?.Dispose();
                 ProfileCardModel = null;
@@ -571,7 +571,7 @@ public partial class SeltavanView : SeltavanComponentBase
                 await InvokeAsync(StateHasChanged);
             }
         }
-        else if (modeName == "std.TileHorizontally" && _isVertialSplitter)
+        else if (modeName == "std.TileHorizontally" && _isVerticalSplitter)
         {
             await StateProvider.ChangeViewCountAsync("Ansicht wird gewechselt ...", -4);
             _cancellation = null;
@@ -581,7 +581,7 @@ public partial class SeltavanView : SeltavanComponentBase
                 IsLinkListCollapsed = false;
                 IsProfileCardCollapsed = ForceProfileCardCollapsed;
                 IsMainViewCollapsed = false;
-                _isVertialSplitter = false;
+                _isVerticalSplitter = false;
 
                 ProfileCardModel?.Dispose();
                 ProfileCardModel = null;

@@ -291,7 +291,7 @@ namespace PririDex.SharedComponents.Application
 );
                     __builder2.CloseComponent();
                 }
-                else if (_isVertialSplitter)
+                else if (_isVerticalSplitter)
                 {
                     __builder2.OpenComponent<Telerik.Blazor.Components.TelerikSplitter>(125);
                     __builder2.AddComponentParameter(126, "Orientation", Telerik.Blazor.SplitterOrientation.Horizontal);

@@ -79,7 +79,7 @@ public partial class SeltavanView : SeltavanComponentBase
 	[Inject]
 	private IJSRuntime Js { get; set; }
 
-	private bool _isVertialSplitter = true;
+	private bool _isVerticalSplitter = true;
 	private string _dockKey = Guid.NewGuid().ToString();
 	private System.Timers.Timer _refreshTimer = new(200);
 	private string _mainGrid = Guid.NewGuid().ToString();

@@ -353,7 +353,7 @@ namespace PririDex.SharedComponents.Application
                         IsProfileCardCollapsed = ForceProfileCardCollapsed || (state.IsProfileCardCollapsed == true);
                         IsMainViewCollapsed = (state.IsMainViewCollapsed == true);
                         IsLinkListCollapsed = state.IsLinkListCollapsed == true;
-                        _isVertialSplitter = state.VerticalView ?? true;
+                        _isVerticalSplitter = state.VerticalView ?? true;
 
                         // Returning here still runs the finally block, so the view is marked
                         // loaded with only the collapsed flags applied.
@@ -412,7 +412,7 @@ namespace PririDex.SharedComponents.Application
                         {
                             await InvokeAsync(StateHasChanged);
                             bool collapsed = IsMainViewCollapsed;
-                            if (!collapsed && _isVertialSplitter && VerticalSplitter != null)
+                            if (!collapsed && _isVerticalSplitter && VerticalSplitter != null)
                             {
                                 try
                                 {

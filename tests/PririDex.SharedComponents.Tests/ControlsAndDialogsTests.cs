@@ -21,7 +21,7 @@ using PririDex.SharedComponents.Services;
 namespace PririDex.SharedComponents.Tests;
 
 // Controls, dialogs and converters of the UI part: cart rows, photo requests, lookup items,
-// the task table and the barcode scanner window.
+// the task table, the barcode scanner window and the button.
 public class ControlsAndDialogsTests
 {
     [Fact]
@@ -95,6 +95,15 @@ public class ControlsAndDialogsTests
 
         Assert.Equal("w1", reply);
         Assert.DoesNotContain(client.Sent, m => m.Method == "ShowBarcodeScannerResult");
+    }
+
+    [Fact]
+    public async Task Button_takes_its_width_in_pixels()
+    {
+        await using var ctx = NewContext(new HostClient());
+        var button = ctx.Render<CoButton>(p => p.Add(b => b.Width, 150).Add(b => b.Height, 32));
+
+        Assert.Contains("width:150px;", button.Find("div").GetAttribute("style"));
     }
 
     private static BunitContext NewContext(HostClient client)

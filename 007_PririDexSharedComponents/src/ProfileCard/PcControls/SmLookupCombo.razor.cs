@@ -491,6 +491,7 @@ __builder.CloseElement();
                 // In the flag string, positions 0 to 3 are bold, italic, strikeout and underline,
                 // and 'F' means off. Fewer than four flags keep the earlier weight, style and
                 // decoration.
+                sFont[3] = sFont[3].Trim();
                 if (sFont[3].Length >= 4) {
                     FontWeight = sFont[3][0] == 'F' ? "normal" : "bold";
                     FontStyle = sFont[3][1] == 'F' ? "normal" : "italic";

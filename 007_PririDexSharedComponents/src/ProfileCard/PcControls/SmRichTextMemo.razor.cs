@@ -828,6 +828,7 @@ namespace PririDex.SharedComponents.ProfileCard.PcControls
                 // The flag string needs at least four characters: bold, italic, strikeout,
                 // underline in that order, where 'F' turns a flag off and any other character
                 // turns it on.
+                sInput[3] = sInput[3].Trim();
                 if (sInput[3].Length >= 4)
                 {
                     if (sInput[3][0] != 'F')

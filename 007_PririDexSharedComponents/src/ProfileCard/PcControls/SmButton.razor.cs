@@ -758,6 +758,7 @@ public class SmButton : SmBaseControl, IDisposable
             // The flag string has at least four characters; any character other than 'F' switches
             // the style on. Index 0 sets bold, index 1 italic, index 2 line-through and index 3
             // underline. A shorter flag string keeps the earlier values.
+            font[3] = font[3].Trim();
             if (font[3].Length >= 4)
             {
                 if (font[3][0] != 'F')

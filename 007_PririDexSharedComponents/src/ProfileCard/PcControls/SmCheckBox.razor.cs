@@ -279,6 +279,7 @@ public class SmCheckBox : SmBaseValueControl, IDisposable
             // off and any other character means on. For example, "TFFT" gives bold and underlined
             // text. A flag string shorter than four characters leaves all three style values as
             // they were.
+            result[3] = result[3].Trim();
             if (result[3].Length >= 4)
             {
                 if (result[3][0] != 'F')

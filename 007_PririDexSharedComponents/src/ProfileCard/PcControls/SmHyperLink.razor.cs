@@ -191,6 +191,7 @@ public partial class SmHyperLink : IDisposable
 
             // Each of the first four flag characters turns a style on unless it is 'F': bold,
             // italic, strikeout, underline. For example "TFFT" gives bold with underline.
+            tokens[3] = tokens[3].Trim();
             if (tokens[3].Length >= 4)
             {
                 if (tokens[3][0] != 'F')

@@ -583,6 +583,7 @@ namespace PririDex.SharedComponents.ProfileCard.PcControls
                     // underline. Any character other than 'F' turns the style on, so "TFFT" gives
                     // bold with underline. A flag string shorter than four characters leaves
                     // weight, style and decoration unchanged.
+                    fontSplit[3] = fontSplit[3].Trim();
                     if (fontSplit[3].Length >= 4)
                     {
                         if (fontSplit[3][0] != 'F')

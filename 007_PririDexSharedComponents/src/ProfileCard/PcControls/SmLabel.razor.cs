@@ -211,6 +211,7 @@ public class SmLabel : SmBaseControl, IAsyncDisposable
             // "TFFT" means bold with underline. Position 0 is bold, 1 italic, 2 strike-through and
             // 3 underline. A flag string shorter than four characters keeps the earlier weight,
             // style and decoration.
+            fonts[3] = fonts[3].Trim();
             if (fonts[3].Length >= 4)
             {
                 if (fonts[3][0] != 'F')

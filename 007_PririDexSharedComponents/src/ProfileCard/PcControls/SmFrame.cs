@@ -132,6 +132,7 @@ namespace PririDex.SharedComponents.ProfileCard.PcControls
                 // character means on. Position 0 is bold, 1 is italic, 2 is strikeout and 3 is
                 // underline. For example, "TFFT" gives bold and underline. Strings shorter than
                 // four characters keep the previous style values.
+                splits[3] = splits[3].Trim();
                 if (splits[3].Length >= 4)
                 {
                     if (splits[3][0] != 'F')

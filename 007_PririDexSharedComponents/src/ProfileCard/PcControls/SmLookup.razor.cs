@@ -354,6 +354,7 @@ namespace PririDex.SharedComponents.ProfileCard.PcControls
                 // The flag positions are 0 = bold, 1 = italic, 2 = strike-through, 3 = underline.
                 // Any character other than 'F' counts as set. A flag string shorter than 4
                 // characters keeps the previous weight, style and decoration.
+                font[3] = font[3].Trim();
                 if (font[3].Length >= 4)
                 {
                     if (font[3][0] != 'F') this.FontWeight = "bold";

@@ -187,8 +187,9 @@ namespace PririDex.SharedComponents.ProfileCard
         private static RenderFragment RenderTooltip(TooltipTemplateContext context) => builder =>
         {
             // Line breaks in a title become <br> and the text is rendered as raw markup, so a
-            // title shows as several lines.
-            var title = context.Title.Replace(Environment.NewLine, "<br>");
+            // title shows as several lines. Any other markup in the title is encoded and shown as
+            // plain text.
+            var title = System.Net.WebUtility.HtmlEncode(context.Title).Replace(Environment.NewLine, "<br>");
             builder.AddContent(0, (MarkupString)title);
         };
 

@@ -51,6 +51,76 @@ public class ProfileCardPageTests
         Assert.Equal("eilt", cut.Find("[data-parent-id=NOTE] textarea").GetAttribute("value"));
     }
 
+    [Fact]
+    public async Task Font_setting_with_blanks_after_the_commas_keeps_its_flags()
+    {
+        await using var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        var state = SignedInState();
+        var client = ProfileCardFormulaTests.Fake<ISeltavanClientClient>(_ => null);
+        AddServices(ctx, state, client);
+
+        var cls = new Class { Id = 10, Name = "Auftrag", Columns = [new ClassColumn { Name = "NAME", Type = 1 }] };
+        var controls = new List<PcControl> { new() { Type = 2, ColumnName = "NAME", Font = "Tahoma, 8.25, 0, FTFF", Left = 100, Top = 5, Width = 150, Height = 20 } };
+        var profileCard = new PririDex.Common.Objects.ProfileCard.ProfileCard { TabPages = [new PcTabPage { Description = "Allgemein", Controls = controls }] };
+        var card = new ProfileCardModel(state, new ClassManager { AllClasses = [cls] }, profileCard, client, null!, 10);
+        card.ObjDataModel.SetData(new Dictionary<string, object> { ["NAME"] = "Bohrer" });
+
+        var cut = ctx.Render<PririDex.SharedComponents.ProfileCard.ProfileCard>(ps => ps.Add(p => p.ProfileCardModel, card).Add(p => p.ClassId, 10));
+
+        Assert.Contains("font-weight: normal", cut.Markup);
+        Assert.Contains("font-style: italic", cut.Markup);
+    }
+
+    [Fact]
+    public async Task Memo_chat_reports_the_typed_entry_as_its_chat_text()
+    {
+        await using var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        var state = SignedInState();
+        AddServices(ctx, state, ProfileCardFormulaTests.Fake<ISeltavanClientClient>(_ => null));
+        var reported = new List<string>();
+
+        var cut = ctx.Render<PririDex.SharedComponents.ProfileCard.PcControls.SmMemoChat>(ps => ps
+            .Add(p => p.Value, "Montag: Termin bestätigt")
+            .Add(p => p.IsInUpdateMode, true)
+            .Add(p => p.ShowButton, true)
+            .Add(p => p.ChatTextChanged, text => reported.Add(text)));
+        cut.FindAll("textarea")[1].Input("Dienstag: verschoben");
+
+        Assert.Equal("Dienstag: verschoben", reported.Last());
+    }
+
+    [Fact]
+    public async Task Lookup_list_that_failed_to_load_is_loaded_again()
+    {
+        var calls = 0;
+        var http = new HttpClient(new Answer(() => ++calls == 1
+            ? new HttpResponseMessage(System.Net.HttpStatusCode.ServiceUnavailable)
+            : new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new StringContent("{\"objects\":[]}") }))
+        {
+            BaseAddress = new Uri("http://localhost/")
+        };
+        var classes = new ClassManager { AllClasses = [new Class { Id = 4711, Name = "Farbe" }] };
+        var state = ProfileCardFormulaTests.Fake<IAccountManagement>(m => m.Name switch
+        {
+            nameof(IAccountManagement.GetHttpClient) => http,
+            nameof(IAccountManagement.GetTokenId) => "t",
+            nameof(IAccountManagement.GetClassManager) => classes,
+            _ => null
+        });
+
+        Assert.Null(await ProfileCardHelper.GetLookupListAsync(state, 4711));
+        await ProfileCardHelper.GetLookupListAsync(state, 4711);
+
+        Assert.Equal(2, calls);
+    }
+
+    private sealed class Answer(Func<HttpResponseMessage> reply) : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) => Task.FromResult(reply());
+    }
+
     // The services the profile card's and the tree's components take (the client app registers the same).
     // A signed-in session whose server answers on localhost.
     internal static IAccountManagement SignedInState()

@@ -1,3 +1,5 @@
+using Bunit;
+using PririDex.Common.Infrastructure;
 using PririDex.Common.Objects.Seltavan;
 using PririDex.Common.Objects.Views;
 using PririDex.Common.Requests;
@@ -26,5 +28,21 @@ public class LinkListTabPagesTests
 
         Assert.Equal(applied, tab.TryUpdateRuntimeGridViewContext(view));
         Assert.Equal(kept, tab.RuntimeGridViewKey);
+    }
+
+    // The link list lets go of its picker when it goes; a picker that was closed stays closed.
+    [Fact]
+    public async Task Closed_link_picker_stays_closed_when_its_owner_lets_go()
+    {
+        await using var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        ProfileCardPageTests.AddServices(ctx, ProfileCardPageTests.SignedInState(), ProfileCardFormulaTests.Fake<ISeltavanClientClient>(_ => null));
+        var cut = ctx.Render<SmLinkListTabPageSelection>();
+
+        cut.Instance.Unregister();
+        cut.Render();
+
+        Assert.False(cut.Instance.IsVisible());
+        Assert.DoesNotContain("Links werden geladen", cut.Markup);
     }
 }

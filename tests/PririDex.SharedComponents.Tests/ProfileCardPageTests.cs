@@ -73,6 +73,39 @@ public class ProfileCardPageTests
     }
 
     [Fact]
+    public async Task Required_id_field_left_at_no_selection_counts_as_missing()
+    {
+        await using var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        var user = new User { Groups = [new Group { Id = 1 }] };
+        var http = new HttpClient { BaseAddress = new Uri("http://localhost/") };
+        var state = ProfileCardFormulaTests.Fake<IAccountManagement>(m => m.Name switch
+        {
+            nameof(IAccountManagement.GetHttpClient) => http,
+            nameof(IAccountManagement.GetTokenId) => "t",
+            nameof(IAccountManagement.IsAuthenticated) => true,
+            nameof(IAccountManagement.GetUser) => user,
+            _ => null
+        });
+        var client = ProfileCardFormulaTests.Fake<ISeltavanClientClient>(_ => null);
+        AddServices(ctx, state, client);
+
+        var cls = new Class { Id = 10, Name = "Auftrag", Columns = [new ClassColumn { Name = "KUNDE_ID", Type = 2 }] };
+        var required = new PcGroupRight { GroupId = 1, ControlRights = [new PcControlRight { Right = PcRightType.Required }] };
+        var controls = new List<PcControl> { new() { Type = 2, ColumnName = "KUNDE_ID", GroupRights = [required], Left = 100, Top = 5, Width = 150, Height = 20 } };
+        var profileCard = new PririDex.Common.Objects.ProfileCard.ProfileCard { TabPages = [new PcTabPage { Description = "Allgemein", Controls = controls }] };
+        var card = new ProfileCardModel(state, new ClassManager { AllClasses = [cls] }, profileCard, client, null!, 10);
+        card.ObjDataModel.SetData(new Dictionary<string, object> { ["KUNDE_ID"] = -1 });
+        var cut = ctx.Render<PririDex.SharedComponents.ProfileCard.ProfileCard>(ps => ps.Add(p => p.ProfileCardModel, card).Add(p => p.ClassId, 10));
+
+        Assert.True(await cut.InvokeAsync(() =>
+        {
+            card.ObjDataModel.SetUpdateMode(true);
+            return card.ObjDataModel.CheckRequiredFields();
+        }));
+    }
+
+    [Fact]
     public async Task Memo_chat_reports_the_typed_entry_as_its_chat_text()
     {
         await using var ctx = new BunitContext();

@@ -147,7 +147,7 @@ public partial class ProfileCardPage : ComponentBase, IAsyncDisposable
         __builder.CloseElement();
         // Without a page, or once disposed, only the style element is rendered and no controls are
         // drawn.
-        if ((object)(CardPage) is not null && !_disposed && !_disposing)
+        if (CardPage is not null && !_disposed && !_disposing)
         {
             __builder.OpenElement(6, "div");
             __builder.AddAttribute(7, "class", "sm-profilecard-page");
@@ -436,7 +436,7 @@ public partial class ProfileCardPage : ComponentBase, IAsyncDisposable
         // The request list is built once per instance, from the first render that has a CardPage.
         // Controls added to CardPage.Controls later are not part of it. The "VBTN" + Guid callback
         // name is unique to this page instance, so the client's answers reach only this component.
-        if ((object)(CardPage) is not null && (object)(_bvReq) is null)
+        if (CardPage is not null && _bvReq is null)
         {
             _bvReq = new ButtonViewRequests()
             {
@@ -445,11 +445,11 @@ public partial class ProfileCardPage : ComponentBase, IAsyncDisposable
             };
             foreach (var control in CardPage.Controls)
             {
-                if ((object)(control) is not null)
+                if (control is not null)
                 {
                     // Only controls flagged ExecGenericOnDisplay get a count request. All others
                     // keep their ViewCount as it is.
-                    if ((object)(control.Control) is not null && control.Control.ExecGenericOnDisplay)
+                    if (control.Control is not null && control.Control.ExecGenericOnDisplay)
                     {
                         string Generic = control.Control.GenericEnter;
                         // Everything up to and including the first "|" is removed. For example,
@@ -502,7 +502,7 @@ public partial class ProfileCardPage : ComponentBase, IAsyncDisposable
     {
         // Nothing is sent when no control asked for counts or when the callback is not registered,
         // because an answer could not be routed back.
-        if ((object)(_bvReq) is not null && _bvReq.Requests is not null && _bvReq.Requests.Count > 0 && _clientRegistered)
+        if (_bvReq is not null && _bvReq.Requests is not null && _bvReq.Requests.Count > 0 && _clientRegistered)
         {
             // The request goes out as compact JSON, using the same TypeConverter that
             // UpdateWindowMessage uses to read the answer.
@@ -530,15 +530,15 @@ public partial class ProfileCardPage : ComponentBase, IAsyncDisposable
             Converters = { new TypeConverter() }
         };
         var resp = System.Text.Json.JsonSerializer.Deserialize<ButtonViewRequests>(showMessageBoxMessage, jsonOptions);
-        if ((object)resp is not null && resp.Requests is not null && resp.Requests.Count > 0 && (object)(CardPage) is not null)
+        if (resp is not null && resp.Requests is not null && resp.Requests.Count > 0 && CardPage is not null)
         {
             for (int i = 0; i < resp.Requests.Count; i++)
             {
                 foreach (var control in CardPage.Controls)
                 {
-                    if ((object)(control) is not null)
+                    if (control is not null)
                     {
-                        if ((object)(control.Control) is not null && control.Control.ExecGenericOnDisplay)
+                        if (control.Control is not null && control.Control.ExecGenericOnDisplay)
                         {
                             // Only the first control with a matching Id is updated for each
                             // answer, because of the break that follows.
@@ -581,7 +581,7 @@ public partial class ProfileCardPage : ComponentBase, IAsyncDisposable
     {
         // Double-click is forwarded only when the card has a data model, and null is passed as the
         // argument.
-        if ((object)(CardPage) is not null && (object)(CardPage.ProfileCard) is not null && CardPage.ProfileCard.ObjDataModel is not null)
+        if (CardPage is not null && CardPage.ProfileCard is not null && CardPage.ProfileCard.ObjDataModel is not null)
         {
             await CardPage.ProfileCard.ObjDataModel.OnDoubleClick(null);
         }

@@ -119,9 +119,9 @@ namespace PririDex.SharedComponents.NavBar
         {
             await Task.CompletedTask;
         }
-        public static string GetImageUrlAsCss(IImageCacheService imgCache, IAccountManagement appSate, int iconSize, string iconName)
+        public static string GetImageUrlAsCss(IImageCacheService imgCache, IAccountManagement appState, int iconSize, string iconName)
         {
-            string iconUrl = GetImageUrl(imgCache, appSate, iconSize, iconName);
+            string iconUrl = GetImageUrl(imgCache, appState, iconSize, iconName);
             if (string.IsNullOrWhiteSpace(iconUrl))
             {
                 return string.Empty;
@@ -131,17 +131,17 @@ namespace PririDex.SharedComponents.NavBar
         }
 
         public static string GetLookupImageUrl(IImageCacheService? imgCache,
-                                               IAccountManagement appSate,
+                                               IAccountManagement appState,
                                                int iconSize,
                                                int lookupClassId,
                                                bool byLookupKey,
                                                string lookupValue)
         {
-            if (!appSate.IsAuthenticated())
+            if (!appState.IsAuthenticated())
             {
                 return string.Empty;
             }
-            if (string.IsNullOrWhiteSpace(appSate.GetTokenId()))
+            if (string.IsNullOrWhiteSpace(appState.GetTokenId()))
             {
                 return string.Empty;
             }
@@ -150,7 +150,7 @@ namespace PririDex.SharedComponents.NavBar
             {
                 return string.Empty;
             }
-            HttpClient httpClient = appSate.GetHttpClient();
+            HttpClient httpClient = appState.GetHttpClient();
             string iconUrl;
             if (byLookupKey)
             {
@@ -212,7 +212,7 @@ namespace PririDex.SharedComponents.NavBar
             return iconUrl;
         }
 
-        public static string GetImageUrl(IImageCacheService? imgCache, IAccountManagement appSate, int iconSize, string iconName)
+        public static string GetImageUrl(IImageCacheService? imgCache, IAccountManagement appState, int iconSize, string iconName)
         {
             if (string.IsNullOrWhiteSpace(iconName))
             {
@@ -221,7 +221,7 @@ namespace PririDex.SharedComponents.NavBar
                 iconName = "bullet_ball_glass_grey.ico";
             }
             iconName = CheckIconName(iconName);
-            HttpClient httpClient = appSate.GetHttpClient();
+            HttpClient httpClient = appState.GetHttpClient();
             // iconName has already been escaped by CheckIconName, so it is not escaped again here.
             string iconUrl = $"{httpClient.BaseAddress}Datamodel/GetIcon/{iconSize}?name={iconName}";
             if (imgCache is not null && imgCache.HasLocalFile(iconUrl))
@@ -230,13 +230,13 @@ namespace PririDex.SharedComponents.NavBar
             }
             return iconUrl;
         }
-        public static string GetSpecialImageUrl(IImageCacheService? imgCache, IAccountManagement appSate, int iconSize, string iconName)
+        public static string GetSpecialImageUrl(IImageCacheService? imgCache, IAccountManagement appState, int iconSize, string iconName)
         {
-            if (!appSate.IsAuthenticated())
+            if (!appState.IsAuthenticated())
             {
                 return string.Empty;
             }
-            if (string.IsNullOrWhiteSpace(appSate.GetTokenId()))
+            if (string.IsNullOrWhiteSpace(appState.GetTokenId()))
             {
                 return string.Empty;
             }
@@ -245,10 +245,10 @@ namespace PririDex.SharedComponents.NavBar
                 // A blank name falls back to the normal icon endpoint, not the image endpoint, so
                 // the iconSize still applies.
                 iconName = "bullet_ball_glass_grey.ico";
-                return GetImageUrl(imgCache, appSate, iconSize, iconName);
+                return GetImageUrl(imgCache, appState, iconSize, iconName);
             }
             iconName = CheckIconName(iconName);
-            HttpClient httpClient = appSate.GetHttpClient();
+            HttpClient httpClient = appState.GetHttpClient();
             string iconUrl = $"{httpClient.BaseAddress}Datamodel/GetImage?name={iconName}";
 
             if (imgCache is not null && imgCache.HasLocalFile(iconUrl))
@@ -267,7 +267,7 @@ namespace PririDex.SharedComponents.NavBar
             return imageClass + iconSize.ToString() + "-" + mnu.ObjectID.ToString();
 
         }
-        public static async Task CacheImagesForMenus(IImageCacheService? imgCache, IAccountManagement appSate, List<MenuObject> lst, int iconSize = 16)
+        public static async Task CacheImagesForMenus(IImageCacheService? imgCache, IAccountManagement appState, List<MenuObject> lst, int iconSize = 16)
         {
             if (lst.Count == 0) return;
             foreach (MenuObject mnu in lst)
@@ -277,7 +277,7 @@ namespace PririDex.SharedComponents.NavBar
                     {
                         // The URL is built without the cache so the remote address is the cache
                         // key. Passing imgCache would turn it into the local virtual-host URL.
-                        string iconUrl = GetImageUrl(null, appSate, iconSize, mnu.Icon);
+                        string iconUrl = GetImageUrl(null, appState, iconSize, mnu.Icon);
                         // Without a cache there is nothing to store, so the entry is skipped.
                         if (imgCache is not null)
                         {
@@ -290,11 +290,11 @@ namespace PririDex.SharedComponents.NavBar
             {
                 if (mnu.Children.Count > 0)
                 {
-                    await CacheImagesForMenus(imgCache, appSate, mnu.Children, iconSize);
+                    await CacheImagesForMenus(imgCache, appState, mnu.Children, iconSize);
                 }
             }
         }
-        public static string GetImageCssForMenus(IImageCacheService? imgCache, IAccountManagement appSate, List<MenuObject> lst, string imageClass, int iconSize = 16, bool rootOnly = false)
+        public static string GetImageCssForMenus(IImageCacheService? imgCache, IAccountManagement appState, List<MenuObject> lst, string imageClass, int iconSize = 16, bool rootOnly = false)
         {
             string imageCss = string.Empty;
             if (lst.Count <= 0) return imageCss;
@@ -308,7 +308,7 @@ namespace PririDex.SharedComponents.NavBar
                     // The class name must match GetImageCssForMenuItem's output in markup. An
                     // entry with an empty or blank URL still gets a rule, with an empty
                     // background-image.
-                    sb.Append(GetImageContextCss(GetImageUrlAsCss(imgCache, appSate, iconSize, lst[i].Icon), GetImageCssForMenuItem(lst[i], imageClass, iconSize), iconSize));
+                    sb.Append(GetImageContextCss(GetImageUrlAsCss(imgCache, appState, iconSize, lst[i].Icon), GetImageCssForMenuItem(lst[i], imageClass, iconSize), iconSize));
                     sb.Append(Environment.NewLine);
                 }
             }
@@ -321,7 +321,7 @@ namespace PririDex.SharedComponents.NavBar
                         sb.Append(Environment.NewLine);
                         // Child levels pass the caller's iconSize and no rootOnly, so nested entries
                         // use the same size in class names and styles as the root.
-                        sb.Append(GetImageCssForMenus(imgCache, appSate, lst[i].Children, imageClass, iconSize));
+                        sb.Append(GetImageCssForMenus(imgCache, appState, lst[i].Children, imageClass, iconSize));
                         sb.Append(Environment.NewLine);
                     }
                 }
@@ -331,18 +331,18 @@ namespace PririDex.SharedComponents.NavBar
 
 
 
-        public static async Task<List<MenuObject>?> GetMainMenu(IAccountManagement appSate, bool onlyLocalData = false)
+        public static async Task<List<MenuObject>?> GetMainMenu(IAccountManagement appState, bool onlyLocalData = false)
         {
-            if (!appSate.IsAuthenticated())
+            if (!appState.IsAuthenticated())
             {
                 return null;
             }
-            if (string.IsNullOrWhiteSpace(appSate.GetTokenId()))
+            if (string.IsNullOrWhiteSpace(appState.GetTokenId()))
             {
                 return null;
             }
 
-            string tokenKey = appSate.GetTokenId();
+            string tokenKey = appState.GetTokenId();
             // The guard above already returns for a blank token, so this fallback is never reached
             // while that check stays.
             if (string.IsNullOrEmpty(tokenKey))
@@ -352,42 +352,42 @@ namespace PririDex.SharedComponents.NavBar
             // "{Version}" stays literal here. It looks like a placeholder for FetchData to fill
             // with the cached version, so it must not be URL-encoded or interpolated.
             string fetchString = "Datamodel/GetMainMenu?version={Version}&token=" + HttpUtility.UrlEncode(tokenKey);
-            List<MenuObject>? data = await new FetchData<List<MenuObject>>("MMainMenuItems").FetchDataObjectGet(fetchString, appSate.GetLocalStorage(), appSate.GetHttpClient(), onlyLocalData);
+            List<MenuObject>? data = await new FetchData<List<MenuObject>>("MMainMenuItems").FetchDataObjectGet(fetchString, appState.GetLocalStorage(), appState.GetHttpClient(), onlyLocalData);
             return data;
         }
-        public static async Task<List<MenuObject>?> GetContextMenu(IAccountManagement appSate, bool onlyLocalData = false)
+        public static async Task<List<MenuObject>?> GetContextMenu(IAccountManagement appState, bool onlyLocalData = false)
         {
-            if (!appSate.IsAuthenticated())
+            if (!appState.IsAuthenticated())
             {
                 return null;
             }
-            if (string.IsNullOrWhiteSpace(appSate.GetTokenId()))
+            if (string.IsNullOrWhiteSpace(appState.GetTokenId()))
             {
                 return null;
             }
-            HttpClient httpClient = appSate.GetHttpClient();
-            string tokenKey = appSate.GetTokenId();
+            HttpClient httpClient = appState.GetHttpClient();
+            string tokenKey = appState.GetTokenId();
             if (string.IsNullOrEmpty(tokenKey))
             {
                 tokenKey = "APIKEY";
             }
             string fetchString = "Datamodel/GetContextMenus?version={Version}&token=" + HttpUtility.UrlEncode(tokenKey);
-            List<MenuObject>? data = await new FetchData<List<MenuObject>>("ContextMenuItems").FetchDataObjectGet(fetchString, appSate.GetLocalStorage(), appSate.GetHttpClient(), onlyLocalData);
+            List<MenuObject>? data = await new FetchData<List<MenuObject>>("ContextMenuItems").FetchDataObjectGet(fetchString, appState.GetLocalStorage(), appState.GetHttpClient(), onlyLocalData);
             return data;
         }
-        public static async Task<List<MenuObject>?> GetCenterMenu(IAccountManagement appSate, string? profileName = null, bool onlyLocalData = false)
+        public static async Task<List<MenuObject>?> GetCenterMenu(IAccountManagement appState, string? profileName = null, bool onlyLocalData = false)
         {
-            if (!appSate.IsAuthenticated())
+            if (!appState.IsAuthenticated())
             {
                 return null;
             }
-            if (string.IsNullOrWhiteSpace(appSate.GetTokenId()))
+            if (string.IsNullOrWhiteSpace(appState.GetTokenId()))
             {
                 return null;
             }
-            HttpClient httpClient = appSate.GetHttpClient();
+            HttpClient httpClient = appState.GetHttpClient();
 
-            string tokenKey = appSate.GetTokenId();
+            string tokenKey = appState.GetTokenId();
             if (string.IsNullOrEmpty(tokenKey))
             {
                 tokenKey = "APIKEY";
@@ -401,56 +401,56 @@ namespace PririDex.SharedComponents.NavBar
                 // profiles don't overwrite each other.
                 cacheName += "_" + profileName;
             }
-            List<MenuObject>? data = await new FetchData<List<MenuObject>>(cacheName).FetchDataObjectGet(fetchString, appSate.GetLocalStorage(), appSate.GetHttpClient(), onlyLocalData);
+            List<MenuObject>? data = await new FetchData<List<MenuObject>>(cacheName).FetchDataObjectGet(fetchString, appState.GetLocalStorage(), appState.GetHttpClient(), onlyLocalData);
             return data;
         }
-        public static async Task<List<MainMenuItem>?> GetMainMenuCards(IAccountManagement appSate, bool onlyLocalData = false)
+        public static async Task<List<MainMenuItem>?> GetMainMenuCards(IAccountManagement appState, bool onlyLocalData = false)
         {
-            if (!appSate.IsAuthenticated())
+            if (!appState.IsAuthenticated())
             {
                 return null;
             }
-            if (string.IsNullOrWhiteSpace(appSate.GetTokenId()))
+            if (string.IsNullOrWhiteSpace(appState.GetTokenId()))
             {
                 return null;
             }
-            HttpClient httpClient = appSate.GetHttpClient();
+            HttpClient httpClient = appState.GetHttpClient();
             string cacheName = "MainMenuCard";
             // The profile is fixed, and unlike the other menus there is no fallback token here, so
             // the guard above is what keeps the token non-empty.
-            string fetchString = "Datamodel/GetMenu?version={Version}&profileName=MobileProfil&token=" + HttpUtility.UrlEncode(appSate.GetTokenId());
-            List<MainMenuItem>? data = await new FetchData<List<MainMenuItem>>(cacheName).FetchDataObjectGet(fetchString, appSate.GetLocalStorage(), httpClient, onlyLocalData);
+            string fetchString = "Datamodel/GetMenu?version={Version}&profileName=MobileProfil&token=" + HttpUtility.UrlEncode(appState.GetTokenId());
+            List<MainMenuItem>? data = await new FetchData<List<MainMenuItem>>(cacheName).FetchDataObjectGet(fetchString, appState.GetLocalStorage(), httpClient, onlyLocalData);
             return data;
         }
 
 
 
-        public static async Task<MenuManager?> GetDrawerItems(IAccountManagement appSate)
+        public static async Task<MenuManager?> GetDrawerItems(IAccountManagement appState)
         {
-            if (!appSate.IsAuthenticated())
+            if (!appState.IsAuthenticated())
             {
                 return null;
             }
-            if (string.IsNullOrWhiteSpace(appSate.GetTokenId()))
+            if (string.IsNullOrWhiteSpace(appState.GetTokenId()))
             {
                 return null;
             }
-            HttpClient httpClient = appSate.GetHttpClient();
-            string drawerItemsKey = await appSate.GetLocalStorage().GetItemAsync<string>("rootDrawerItemsKey");
+            HttpClient httpClient = appState.GetHttpClient();
+            string drawerItemsKey = await appState.GetLocalStorage().GetItemAsync<string>("rootDrawerItemsKey");
             if (string.IsNullOrWhiteSpace(drawerItemsKey))
             {
                 // A random key never equals a server key, so the server is never told the client
                 // already has a current copy.
                 drawerItemsKey = Guid.NewGuid().ToString(); // wenn nicht vorhanden - einfach irgendwas verwenden 
             }
-            string tokenKey = appSate.GetTokenId();
+            string tokenKey = appState.GetTokenId();
             if (string.IsNullOrEmpty(tokenKey))
             {
                 tokenKey = "APIKEY";
             }
             // The stored copy is the fallback. It is returned as is when the request fails, throws
             // or gets a non-success status.
-            MenuManager? data = await appSate.GetLocalStorage().GetItemAsync<MenuManager>("rootDrawerItems");
+            MenuManager? data = await appState.GetLocalStorage().GetItemAsync<MenuManager>("rootDrawerItems");
             // The stored key goes out as the version, so the server can tell whether the client's
             // copy is current.
             string fetchString = httpClient.BaseAddress?.ToString() + "Datamodel/MenuManager?version=" + HttpUtility.UrlEncode(drawerItemsKey) + "&token=" + HttpUtility.UrlEncode(tokenKey);
@@ -471,8 +471,8 @@ namespace PririDex.SharedComponents.NavBar
                 // so a first load always gets saved.
                 if (string.IsNullOrWhiteSpace(drawerItemsKey) || data.Key != drawerItemsKey)
                 {
-                    await appSate.GetLocalStorage().SetItemAsync<MenuManager>("rootDrawerItems", data);
-                    await appSate.GetLocalStorage().SetItemAsync<string>("rootDrawerItemsKey", data.Key);
+                    await appState.GetLocalStorage().SetItemAsync<MenuManager>("rootDrawerItems", data);
+                    await appState.GetLocalStorage().SetItemAsync<string>("rootDrawerItemsKey", data.Key);
 
                 }
             }

@@ -170,9 +170,9 @@ namespace PririDex.SharedComponents.ProfileCard.PcControls
             Stream? stream = null;
 
             // Example: "camera.ico" gives the key "camera.ico,16XIMG".
-            string storangeKey = name + "," + iconSize.ToString() + "XIMG";
+            string storageKey = name + "," + iconSize.ToString() + "XIMG";
 
-            string? base64Icon = await LocalStorage.GetItemAsync<string?>(storangeKey);
+            string? base64Icon = await LocalStorage.GetItemAsync<string?>(storageKey);
 
             if (base64Icon != null && base64Icon.Contains('$'))
                 base64Icon = base64Icon.Substring(base64Icon.LastIndexOf('$') + 1);
@@ -248,8 +248,8 @@ namespace PririDex.SharedComponents.ProfileCard.PcControls
 
             // The stored value is prefixed with "type$", while the value returned is the bare
             // base64. A cached hit read back from storage has that prefix removed when it is read.
-            if (!string.IsNullOrEmpty(base64Icon) && !string.IsNullOrEmpty(storangeKey))
-                await LocalStorage.SetItemAsync(storangeKey, dataType + "$" + base64Icon);
+            if (!string.IsNullOrEmpty(base64Icon) && !string.IsNullOrEmpty(storageKey))
+                await LocalStorage.SetItemAsync(storageKey, dataType + "$" + base64Icon);
 
             result.Add(base64Icon ?? string.Empty);
 

@@ -47,7 +47,7 @@ public class SmLabel : SmBaseControl, IAsyncDisposable
     private string TextDecorationLine { get; set; } = "none";
     private ElementReference? BaseControl { get; set; }
     [Parameter] public int ZIndex { get; set; } = 1;
-    private IJSObjectReference? _moduleTaskFolder;
+    private IJSObjectReference? _labelModule;
 
     protected override async Task OnAfterRenderSafeAsync(bool firstRender)
     {
@@ -55,12 +55,12 @@ public class SmLabel : SmBaseControl, IAsyncDisposable
         {
             // The JS module is imported once per component instance on the first render, because
             // the container element with id Id + "C" only exists after rendering.
-            _moduleTaskFolder = await jSRuntime!.InvokeAsync<IJSObjectReference>("import", "./_content/PririDex.SharedComponents/smLabel.js");
-            if (_moduleTaskFolder != null)
+            _labelModule = await jSRuntime!.InvokeAsync<IJSObjectReference>("import", "./_content/PririDex.SharedComponents/smLabel.js");
+            if (_labelModule != null)
             {
                 // The script receives the container id and the per-instance class so it can switch
                 // between the .center and .top classes defined in the style block.
-                await _moduleTaskFolder.InvokeVoidAsync("detectOverflow", Id + "C", StyleId);
+                await _labelModule.InvokeVoidAsync("detectOverflow", Id + "C", StyleId);
             }
         }
     }
@@ -284,10 +284,10 @@ public class SmLabel : SmBaseControl, IAsyncDisposable
     protected override async ValueTask DisposeAsyncCore(bool disposing)
     {
         UpdateUi -= UpdateUiHandler;
-        if (_moduleTaskFolder != null)
+        if (_labelModule != null)
         {
-            await _moduleTaskFolder.DisposeAsync();
-            _moduleTaskFolder = null;
+            await _labelModule.DisposeAsync();
+            _labelModule = null;
         }
         // Base cleanup runs last, after the event is removed and the JS module is released.
         await base.DisposeAsyncCore(disposing);

@@ -730,15 +730,15 @@ public class SmButton : SmBaseControl, IDisposable
                 }
             }
 
-            if (ControlModel.Control.TextAlign == 0)
+            if (ControlModel.Control.TextAlign == (int)TextAlign.Left)
             {
                 ButtonTextPosition = TextPosition.Left;
             }
-            else if (ControlModel.Control.TextAlign == 1)
+            else if (ControlModel.Control.TextAlign == (int)TextAlign.Center)
             {
                 ButtonTextPosition = TextPosition.Center;
             }
-            else if (ControlModel.Control.TextAlign == 2)
+            else if (ControlModel.Control.TextAlign == (int)TextAlign.Right)
             {
                 ButtonTextPosition = TextPosition.Right;
             }

@@ -318,7 +318,7 @@ namespace PririDex.SharedComponents.ProfileCard.PcControls
         {
             // TextAlign 1 centres the text and 2 right-aligns it. Any other value leaves the
             // default alignment.
-            return $"{StyleId} {(ControlModel.Control.TextAlign == 1 ? "centered-textbox" : ControlModel.Control.TextAlign == 2 ? "right-textbox" : "")}";
+            return $"{StyleId} {(ControlModel.Control.TextAlign == (int)TextAlign.Center ? "centered-textbox" : ControlModel.Control.TextAlign == (int)TextAlign.Right ? "right-textbox" : "")}";
         }
 
         /// <summary>

@@ -14,6 +14,7 @@ using PririDex.SharedComponents.Services;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.JSInterop;
+using PririDex.SharedComponents.ProfileCard.Settings;
 
 namespace PririDex.SharedComponents.ProfileCard.PcControls;
 
@@ -134,11 +135,11 @@ public class SmLabel : SmBaseControl, IAsyncDisposable
     private string GetAlignName()
     {
         var alignment = "left";
-        if (ControlModel?.Control?.TextAlign == 1)
+        if (ControlModel?.Control?.TextAlign == (int)TextAlign.Center)
         {
             alignment = "center";
         }
-        else if (ControlModel?.Control?.TextAlign == 2)
+        else if (ControlModel?.Control?.TextAlign == (int)TextAlign.Right)
         {
             alignment = "right";
         }

@@ -27,6 +27,7 @@ using PririDex.SharedComponents.NavBar;
 using PririDex.SharedComponents.ProfileCard.Model;
 using Exception = System.Exception;
 using static PririDex.Common.Objects.ProfileCard.PcHelpFunctions;
+using PririDex.SharedComponents.ProfileCard.Settings;
 
 namespace PririDex.SharedComponents.ProfileCard.PcControls
 {
@@ -136,8 +137,8 @@ namespace PririDex.SharedComponents.ProfileCard.PcControls
             string alignmentClass = "";
             // TextAlign 1 centres the text and 2 right-aligns it. Any other value keeps left
             // alignment. The class names match the rules in the markup's style block.
-            if (this.ControlModel.Control.TextAlign == 1) alignmentClass = "centered-textbox";
-            if (this.ControlModel.Control.TextAlign == 2) alignmentClass = "right-textbox";
+            if (this.ControlModel.Control.TextAlign == (int)TextAlign.Center) alignmentClass = "centered-textbox";
+            if (this.ControlModel.Control.TextAlign == (int)TextAlign.Right) alignmentClass = "right-textbox";
             
             return this.StyleId + " " + alignmentClass;
         }

@@ -13,6 +13,7 @@ using PririDex.Common.Objects;
 using PririDex.SharedComponents.Api.Objects;
 using System.Web;
 using SmControls = PririDex.SharedComponents.Controls;
+using PririDex.SharedComponents.ProfileCard.Settings;
 
 namespace PririDex.SharedComponents.ProfileCard.PcControls
 {
@@ -300,7 +301,7 @@ __builder.CloseElement();
             // TextAlign 1 centres and 2 right-aligns; any other value adds no class. ReadOnlyText
             // is trimmed and upper-cased first, so " true" gives readonly-lookup.
             return StyleId + " " + 
-                   (ControlModel.Control.TextAlign == 1 ? "centered-textbox" : ControlModel.Control.TextAlign == 2 ? "right-textbox" : "") + " " + 
+                   (ControlModel.Control.TextAlign == (int)TextAlign.Center ? "centered-textbox" : ControlModel.Control.TextAlign == (int)TextAlign.Right ? "right-textbox" : "") + " " + 
                    (ControlModel.Control.ReadOnlyText.Trim().ToUpper().StartsWith("T") ? "readonly-lookup" : "");
         }
         private string GetControlVisibility(bool isTextBox) {

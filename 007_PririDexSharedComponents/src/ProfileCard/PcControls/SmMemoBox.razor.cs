@@ -14,6 +14,7 @@ using PririDex.SharedComponents.Services;
 using PririDex.SharedComponents.Controls;
 using Telerik.Blazor.Components;
 using System.Drawing;
+using PririDex.SharedComponents.ProfileCard.Settings;
 
 namespace PririDex.SharedComponents.ProfileCard.PcControls
 {
@@ -277,7 +278,7 @@ namespace PririDex.SharedComponents.ProfileCard.PcControls
             // TextAlign 1 centres the text and 2 right-aligns it. Other values add no alignment
             // class, so the text is left-aligned. These class names match the rules scoped under
             // StyleId in the style block.
-            return StyleId + " " + (ControlModel.Control.TextAlign == 1 ? "centered-textbox" : ControlModel.Control.TextAlign == 2 ? "right-textbox" : "");
+            return StyleId + " " + (ControlModel.Control.TextAlign == (int)TextAlign.Center ? "centered-textbox" : ControlModel.Control.TextAlign == (int)TextAlign.Right ? "right-textbox" : "");
         }
 
         private async Task ColumnDroppedAsync(ColumnDroppedEventArgs args) {

@@ -271,8 +271,8 @@ namespace PririDex.SharedComponents.ProfileCard.PcControls
         {
             // TextAlign 1 centers and 2 right-aligns. Any other value keeps the default left
             // alignment.
-            var alignClass = ControlModel.Control.TextAlign == 1 ? "centered-textbox" :
-                             ControlModel.Control.TextAlign == 2 ? "right-textbox" : "";
+            var alignClass = ControlModel.Control.TextAlign == (int)TextAlign.Center ? "centered-textbox" :
+                             ControlModel.Control.TextAlign == (int)TextAlign.Right ? "right-textbox" : "";
             return $"{StyleId} {alignClass}";
         }
 

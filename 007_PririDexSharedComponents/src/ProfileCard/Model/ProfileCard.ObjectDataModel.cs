@@ -1408,10 +1408,10 @@ namespace PririDex.SharedComponents.ProfileCard.Model
                 result.ClassColumn = column;
             }
 
-            // For type 13 the projected display column is linked to the reference control.
-            // Example: RefClassId 7, projection 2, column NAME gives "PROJ_7_2_NAME"; without
-            // projection "PROJ_7_NAME_DEFAULT".
-            if (control.Type == 13)
+            // For a lookup combo with object the projected display column is linked to the
+            // reference control. Example: RefClassId 7, projection 2, column NAME gives
+            // "PROJ_7_2_NAME"; without projection "PROJ_7_NAME_DEFAULT".
+            if (control.Type == (int)Common.Objects.ProfileCard.Enum.ControlType.LookupComboWithObject)
             {
                 if (c != null)
                 {

@@ -69,7 +69,7 @@ internal static partial class ViewDialogService
         // The extractor takes the whole document as base64, so the same bytes are re-encoded here.
         // Columns are ordered by their stored Index and then renumbered contiguously, so stored
         // indexes 3, 7, 9 become 0, 1, 2. OrderBy is stable, so equal indexes keep document order.
-        var columns = GridViewColumn.ExtractGidViewColumnsFromBase64(Convert.ToBase64String(selectedXml), responseViewName, false)
+        var columns = GridViewColumn.ExtractGridViewColumnsFromBase64(Convert.ToBase64String(selectedXml), responseViewName, false)
             .OrderBy(column => column.Index).ToList();
         for (var index = 0; index < columns.Count; index++)
         {

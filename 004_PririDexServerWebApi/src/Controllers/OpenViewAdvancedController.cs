@@ -988,7 +988,7 @@ namespace PririDex.Server.WebApi.Controllers
 					{
 						if (openViewAdvancedJsonRequest.ViewSettings == null || openViewAdvancedJsonRequest.ViewSettings.Count <= 0)
 						{
-							openViewAdvancedJsonRequest.ViewSettings = GridViewColumn.ExtractGidViewColumnsFromBase64(viewInformation.ViewSettings, openViewAdvancedJsonRequest.ViewName, openViewAdvancedJsonRequest.IsMobile ?? false);
+							openViewAdvancedJsonRequest.ViewSettings = GridViewColumn.ExtractGridViewColumnsFromBase64(viewInformation.ViewSettings, openViewAdvancedJsonRequest.ViewName, openViewAdvancedJsonRequest.IsMobile ?? false);
 						}
 					}
 
@@ -1281,7 +1281,7 @@ namespace PririDex.Server.WebApi.Controllers
 				List<GridViewColumn>? columnsettings = openViewAdvancedJsonRequest.ViewSettings;
 				if (viewInformation != null && !string.IsNullOrWhiteSpace(viewInformation.ViewSettings) && !string.IsNullOrWhiteSpace(openViewAdvancedJsonRequest.ViewName))
 				{
-					columnsettings = GridViewColumn.ExtractGidViewColumnsFromBase64(viewInformation.ViewSettings, openViewAdvancedJsonRequest.ViewName, openViewAdvancedJsonRequest.IsMobile ?? false);
+					columnsettings = GridViewColumn.ExtractGridViewColumnsFromBase64(viewInformation.ViewSettings, openViewAdvancedJsonRequest.ViewName, openViewAdvancedJsonRequest.IsMobile ?? false);
 					openViewAdvancedJsonRequest.ViewSettings = columnsettings;
 				}
 

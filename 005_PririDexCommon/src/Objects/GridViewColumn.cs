@@ -523,17 +523,17 @@ public partial class GridViewColumn
         return ExtractViewSettingsFromXml(xml, viewName, isMobile);
     }
 
-    public static void ExtractGidViewSettingsFromBase64(string base64, string viewName, bool isMobile)
+    public static void ExtractGridViewSettingsFromBase64(string base64, string viewName, bool isMobile)
     {
         var xml = System.Text.Encoding.UTF8.GetString(System.Convert.FromBase64String(base64));
-        ExtractGidViewSettingsFromXml(xml, viewName, isMobile);
+        ExtractGridViewSettingsFromXml(xml, viewName, isMobile);
     }
 
     /// <summary>
     /// Resolves the view the same way as the public readers, but always returns an empty,
     /// de-duplicated list.
     /// </summary>
-    private static List<GridViewColumn> ExtractGidViewSettingsFromXml(string xml, string viewName, bool isMobile)
+    private static List<GridViewColumn> ExtractGridViewSettingsFromXml(string xml, string viewName, bool isMobile)
     {
         string originalViewName = viewName;
 
@@ -570,7 +570,7 @@ public partial class GridViewColumn
                 // mobile fallback is not reached.
                 if (isMobile && nl is null)
                 {
-                    return ExtractGidViewSettingsFromXml(xml, originalViewName, false);
+                    return ExtractGridViewSettingsFromXml(xml, originalViewName, false);
                 }
 
                 nl = doc.DocumentElement.SelectNodes("/Views/View[@Viewname=" + HelpFunctions.XPathLiteral(viewName) + "]/ViewSettings");
@@ -585,10 +585,10 @@ public partial class GridViewColumn
         return CheckDblColumns(tmpCols);
     }
 
-    public static List<GridViewColumn> ExtractGidViewColumnsFromBase64(string base64, string viewName, bool isMobile)
+    public static List<GridViewColumn> ExtractGridViewColumnsFromBase64(string base64, string viewName, bool isMobile)
     {
         var xml = System.Text.Encoding.UTF8.GetString(System.Convert.FromBase64String(base64));
-        return ExtractGidViewColumnsFromXml(xml, viewName, isMobile);
+        return ExtractGridViewColumnsFromXml(xml, viewName, isMobile);
     }
 
     public static FilterAndGroups.GridState ExtractFilterAndGroupFromBase64(string base64, string viewName, bool isMobile)
@@ -1092,7 +1092,7 @@ public partial class GridViewColumn
     /// WebGridViewSettings, and older ones as GridViewColumn nodes. The result has no duplicate
     /// ColName, ClassId and DateTimeFormat combinations.
     /// </summary>
-    private static List<GridViewColumn> ExtractGidViewColumnsFromXml(string xml, string viewName, bool mobile)
+    private static List<GridViewColumn> ExtractGridViewColumnsFromXml(string xml, string viewName, bool mobile)
     {
         var originalViewName = GetCanonicalSettingsResponseViewName(viewName, mobile: false);
         viewName = GetCanonicalSettingsResponseViewName(viewName, mobile);
@@ -1124,7 +1124,7 @@ public partial class GridViewColumn
                         // A mobile request with no view stored under the mobile name falls back to
                         // the desktop name; the recursive call passes false, so it cannot recurse
                         // again.
-                        return ExtractGidViewColumnsFromXml(xml, originalViewName, false);
+                        return ExtractGridViewColumnsFromXml(xml, originalViewName, false);
                     }
                 }
 
@@ -1174,7 +1174,7 @@ public partial class GridViewColumn
                         XmlNodeList testNodes = doc.DocumentElement.SelectNodes("/Views/View[@Viewname=" + HelpFunctions.XPathLiteral(viewName) + "]/GridViewSettings/Columns/GridViewColumn");
                         if (testNodes is null || testNodes.Count == 0)
                         {
-                            return ExtractGidViewColumnsFromXml(xml, originalViewName, false);
+                            return ExtractGridViewColumnsFromXml(xml, originalViewName, false);
                         }
                     }
                 }
@@ -1183,7 +1183,7 @@ public partial class GridViewColumn
                     XmlNodeList testNodes = doc.DocumentElement.SelectNodes("/Views/View[@Viewname=" + HelpFunctions.XPathLiteral(viewName) + "]/GridViewSettings/Columns/GridViewColumn");
                     if (testNodes is null || testNodes.Count == 0)
                     {
-                        return ExtractGidViewColumnsFromXml(xml, originalViewName, false);
+                        return ExtractGridViewColumnsFromXml(xml, originalViewName, false);
                     }
                 }
 

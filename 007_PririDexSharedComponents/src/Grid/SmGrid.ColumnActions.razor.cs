@@ -375,7 +375,7 @@ public partial class SmGrid : SeltavanComponentBase, IAsyncDisposable
                 return false;
             }
 
-            var columns = GridViewColumn.ExtractGidViewColumnsFromBase64(csr.ViewSettings, viewName,
+            var columns = GridViewColumn.ExtractGridViewColumnsFromBase64(csr.ViewSettings, viewName,
                 this.StateProvider.DeviceMode == DeviceClass.Smartphone ||
                 this.StateProvider.DeviceMode == DeviceClass.Tablet);
 

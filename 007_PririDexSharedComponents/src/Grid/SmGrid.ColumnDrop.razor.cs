@@ -86,7 +86,7 @@ public partial class SmGrid : SeltavanComponentBase, IAsyncDisposable
         _viewQueryResponse = viewQueryResponse;
 
         bool isMobileDevice = StateProvider.DeviceMode is DeviceClass.Tablet or DeviceClass.Mobile;
-        List<GridViewColumn> usedColumns = GridViewColumn.ExtractGidViewColumnsFromBase64(viewQueryResponse.ViewSettings, ViewName, isMobileDevice);
+        List<GridViewColumn> usedColumns = GridViewColumn.ExtractGridViewColumnsFromBase64(viewQueryResponse.ViewSettings, ViewName, isMobileDevice);
         List<GridViewColumn> unusedColumns = [];
         GridViewColumnResult relationTraversalResult = new()
         {

@@ -31,7 +31,7 @@ public partial class SmGrid
         _viewQueryResponse = viewQueryResponse;
         DeviceClass deviceMode = StateProvider.DeviceMode;
         bool isMobile = deviceMode is DeviceClass.Phone or DeviceClass.Tablet;
-        List<GridViewColumn> columns = GridViewColumn.ExtractGidViewColumnsFromBase64(viewQueryResponse.ViewSettings, ViewName, isMobile);
+        List<GridViewColumn> columns = GridViewColumn.ExtractGridViewColumnsFromBase64(viewQueryResponse.ViewSettings, ViewName, isMobile);
 
         int insertIndex = e.ColumnIndex.GetValueOrDefault(-1);
         if (insertIndex < 0)

@@ -1249,7 +1249,7 @@ public abstract class SmGridHelper
 		GetViewQueryResponse? viewQueryResponse = await GetGridViewSettingsAsync(stateProvider, viewName, string.IsNullOrWhiteSpace(viewQuery), viewQuery, parentClass, childClass, objectId, cancelToken, showRecycled, direction, runtimeViewKey, notificationOwnerClientId);
 		if (viewQueryResponse != null && !string.IsNullOrWhiteSpace(viewQueryResponse.ViewSettings))
 		{
-			columns = GridViewColumn.ExtractGidViewColumnsFromBase64(viewQueryResponse.ViewSettings, viewName, stateProvider.DeviceMode is DeviceClass.Phone or DeviceClass.Tablet);
+			columns = GridViewColumn.ExtractGridViewColumnsFromBase64(viewQueryResponse.ViewSettings, viewName, stateProvider.DeviceMode is DeviceClass.Phone or DeviceClass.Tablet);
 			response.GridState = GridViewColumn.ExtractFilterAndGroupFromBase64(viewQueryResponse.ViewSettings, viewName, stateProvider.DeviceMode is DeviceClass.Phone or DeviceClass.Tablet);
 			bool mobileViewSettings = stateProvider.DeviceMode is DeviceClass.Phone or DeviceClass.Tablet;
 			ViewSettingsData? persistedViewSettings = ExtractViewSettingsFromBase64(viewQueryResponse.ViewSettings, viewName, mobileViewSettings);

@@ -1,7 +1,10 @@
 using System.Globalization;
 using System.Text.Json;
 using PririDex.Common.DisplaySettings;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 using PririDex.Common.Infrastructure;
+using PririDex.Common.Logging;
 using PririDex.Common.Objects.Grid;
 using PririDex.Common.Serialization;
 
@@ -68,6 +71,16 @@ public class WireConverterRuleTests
         var logged = PasswordChangeLogRedactor.Redact("SaveSettings", "{\"data\":\"{\\\"Password\\\":\\\"geheim\\\"}\"}");
 
         Assert.DoesNotContain("geheim", logged);
+    }
+
+    [Fact]
+    public void MemoryLoggerCanBeAddedAtStartup()
+    {
+        var services = new ServiceCollection();
+
+        services.AddLogging(builder => builder.AddMemoryLogger());
+
+        Assert.Equal("Logger", services.BuildServiceProvider().GetRequiredService<MemoryLoggerConfiguration>().Name);
     }
 
     private static ViewDialogSnapshotRecord Record(string key, params (string Name, object Value)[] fields) =>

@@ -12,7 +12,7 @@ public static class MemoryLoggerExtension
     {
         builder.AddConfiguration();
 
-        builder.Services.AddSingleton<MemoryLoggerConfiguration>();
+        builder.Services.AddSingleton(c => MemoryLoggerConfigurationFactory.GetInstance().GetLoggerConfiguration("Logger"));
 
         builder.Services.TryAddEnumerable(ServiceDescriptor
             .Singleton<ILoggerProvider, MemoryLoggerProvider>());

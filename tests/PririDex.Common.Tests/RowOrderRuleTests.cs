@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using System.Xml;
 using PririDex.Common.Database;
 using PririDex.Common.Objects;
 
@@ -47,6 +48,20 @@ public class RowOrderRuleTests
         var group = Assert.Single(GridViewColumn.ExtractFilterAndGroupFromXml(xml, "V", false).Grouping);
 
         Assert.Equal(ListSortDirection.Ascending, group.SortOrder);
+    }
+
+    [Fact]
+    public void RemovedColumnLeavesTheXmlAndTheListAlike()
+    {
+        var document = new XmlDocument();
+        document.LoadXml("<GridViewSettings><Columns><GridViewColumn Index=\"0\" ColName=\"A\"/><GridViewColumn Index=\"1\" ColName=\"B\"/></Columns></GridViewSettings>");
+        var settings = new DisplaySettings.GridViewSettings(document.DocumentElement!);
+
+        settings.AddGridViewColumn(0).ColName = "C";
+        settings.RemoveGridViewColumn(0);
+
+        Assert.Equal(["A", "B"], settings.Columns.Select(column => column.ColName));
+        Assert.Equal(["A", "B"], document.SelectNodes("//GridViewColumn")!.Cast<XmlElement>().Select(node => node.GetAttribute("ColName")));
     }
 
     [Fact]

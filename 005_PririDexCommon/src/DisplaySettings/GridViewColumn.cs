@@ -11,6 +11,7 @@ namespace PririDex.Common.DisplaySettings;
 public class GridViewColumn
 {
     XmlNode _xmlColumn = null;
+    internal XmlNode XmlNode => _xmlColumn;
     public Boolean ClassNameChanged = false;
     Hashtable mData = new Hashtable();
 

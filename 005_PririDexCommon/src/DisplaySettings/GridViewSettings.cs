@@ -397,12 +397,12 @@ public class GridViewSettings
             for (int i = 0; i < _xmlColumns.ChildNodes.Count; i++)
             {
                 XmlNode tempNode = _xmlColumns.ChildNodes[i];
-                // i counts every child node, not just GridViewColumn nodes, and the same i is used
-                // to remove from _arColumns.
-                if (tempNode != null && tempNode.Name == "GridViewColumn" && i == idx)
+                // idx is the list position; the node removed is the one that column wraps, wherever
+                // it sits among the child nodes.
+                if (tempNode != null && tempNode.Name == "GridViewColumn" && idx < _arColumns.Count && tempNode == _arColumns[idx].XmlNode)
                 {
                     _xmlColumns.RemoveChild(tempNode);
-                    _arColumns.RemoveAt(i);
+                    _arColumns.RemoveAt(idx);
                     break;
                 }
             }

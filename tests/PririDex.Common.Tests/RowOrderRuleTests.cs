@@ -65,6 +65,19 @@ public class RowOrderRuleTests
     }
 
     [Fact]
+    public void ColumnAddedAfterARemovalIsKept()
+    {
+        var document = new XmlDocument();
+        document.LoadXml("<GridViewSettings><Columns><GridViewColumn Index=\"0\" ColName=\"A\"/><GridViewColumn Index=\"1\" ColName=\"B\"/><GridViewColumn Index=\"2\" ColName=\"C\"/></Columns></GridViewSettings>");
+        var settings = new DisplaySettings.GridViewSettings(document.DocumentElement!);
+
+        settings.RemoveGridViewColumn(0);
+        settings.AddGridViewColumn().ColName = "D";
+
+        Assert.Equal(3, settings.GetColumnData().Count);
+    }
+
+    [Fact]
     public void LaterColumnsDecideTies()
     {
         var rows = new List<Dictionary<string, object>>

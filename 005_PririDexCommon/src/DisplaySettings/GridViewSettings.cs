@@ -403,6 +403,8 @@ public class GridViewSettings
                 {
                     _xmlColumns.RemoveChild(tempNode);
                     _arColumns.RemoveAt(idx);
+                    for (int n = idx; n < _arColumns.Count; n++)
+                        _arColumns[n].Index = n;
                     break;
                 }
             }

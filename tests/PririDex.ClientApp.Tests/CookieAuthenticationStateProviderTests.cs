@@ -31,6 +31,27 @@ public class CookieAuthenticationStateProviderTests
         Assert.Equal("tok-1", await storage.GetItemAsync<string>("JwtToken"));
     }
 
+    // A sign-in by a redeemed password reset code with "remember me" keeps the new token in storage,
+    // where the next start looks for it, as a password sign-in does.
+    [Fact]
+    public async Task Password_reset_login_remembers_the_new_token()
+    {
+        string token = new System.IdentityModel.Tokens.Jwt.JwtSecurityTokenHandler().WriteToken(new System.IdentityModel.Tokens.Jwt.JwtSecurityToken(
+            claims: [new System.Security.Claims.Claim(System.IdentityModel.Tokens.Jwt.JwtRegisteredClaimNames.UniqueName, "anna")]));
+        var server = new FakeServer();
+        server.Reply = (route, _) => route == "PasswordReset/Redeem" ? FakeServer.Json(new AuthenticationToken { Token = token }) : null;
+        var storage = new MemoryStorage();
+        await storage.SetItemAsync("JwtToken", "old-token");
+        var provider = TestProvider.Create(server, storage);
+
+        var result = await provider.LoginWithPasswordResetAsync("anna@example.invalid", "123456", true);
+
+        Assert.True(result.Succeeded);
+        Assert.Equal(token, provider.GetTokenId());
+        Assert.Equal(token, await storage.GetItemAsync<string>("JwtToken"));
+        Assert.Equal("anna", await storage.GetItemAsync<string>("lastUser"));
+    }
+
     // A refused sign-in shows the server's text; an answer without token and a dead line are no sign-in either.
     [Theory]
     [InlineData(HttpStatusCode.Unauthorized, "Benutzer oder Kennwort falsch", "Benutzer oder Kennwort falsch")]

@@ -283,6 +283,11 @@ namespace PririDex.ClientApp.Identity
                         await _localStorage.SetItemAsync("lastUser", user);
                     }
 
+                    if (persistencePolicy.PersistToken)
+                    {
+                        await _localStorage.SetItemAsync("JwtToken", token);
+                    }
+
                     if (!await InitializeSeltavanClientAsync(_token, authenticationGeneration, true))
                     {
                         return new FormResult { Succeeded = false, ErrorList = [LoginSupersededMessage] };

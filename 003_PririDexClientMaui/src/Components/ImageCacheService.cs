@@ -73,14 +73,14 @@ namespace PririDex.ClientMaui.Components
                 _lkpMngr = lkpMngr;
 
                 // A "FILE:" prefix means the archive is already at that local path. The prefix of
-                // five characters is cut off, and the download is skipped.
+                // five characters is cut off, the download is skipped, and that archive is extracted.
                 if(url.StartsWith("FILE:"))
                 {
                     _imagesCached = true;
                     url = url.Substring(5);
                 }
 
-                string targetFilePath = Path.Combine(_dir, "AllIcons.bin");
+                string targetFilePath = _imagesCached ? url : Path.Combine(_dir, "AllIcons.bin");
                 string targetFileHashPath = Path.Combine(_dir, "AllIcons.bin.hash");
 
 

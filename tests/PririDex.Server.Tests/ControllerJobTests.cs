@@ -18,7 +18,7 @@ using static PririDex.Server.Tests.TestDatabase;
 namespace PririDex.Server.Tests;
 
 /// <summary>
-/// OpenLookupController, GridRowPositionController and HandleObjectController's lock query on the
+/// OpenLookupController, GridRowPositionController, OpenViewController's error answer and HandleObjectController's lock query on the
 /// server's shared resources (the singleton, started without a model; tests put their classes into it).
 /// </summary>
 public class ControllerJobTests
@@ -98,6 +98,24 @@ public class ControllerJobTests
         Assert.Equal((status, reason), (result!.StatusCode ?? 200, ((LocateGridRowResponse)result.Value!).Reason));
         request.Token = token[..^5];
         Assert.IsType<UnauthorizedObjectResult>((await controller.Locate(request, CancellationToken.None)).Result);
+    }
+
+    [Fact]
+    public async Task OpenView_AnswersADatabaseErrorWithItsOwnMessage()
+    {
+        string schema = "openview_test_" + Guid.NewGuid().ToString("N")[..8];
+        await ConnectionManager.ExecuteCommandAsync(Odbc, "CREATE SCHEMA " + schema);
+        try
+        {
+            var (config, token) = Session(Odbc + "ConnSettings=SET search_path TO " + schema + ";");
+
+            var result = Assert.IsType<BadRequestObjectResult>(new OpenViewController(config).OpenView("Alle KKS", "", "-1", "-1", token));
+            Assert.Contains("tn_documentation", (string)result.Value!, StringComparison.OrdinalIgnoreCase);
+        }
+        finally
+        {
+            await ConnectionManager.ExecuteCommandAsync(Odbc, "DROP SCHEMA " + schema + " CASCADE");
+        }
     }
 
     [Fact]

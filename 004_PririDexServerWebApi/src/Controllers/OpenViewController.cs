@@ -434,10 +434,10 @@ namespace PririDex.Server.WebApi.Controllers
 
                 return Ok(rcResult);
             }
-            catch
+            catch (Exception ex)
             {
-                // Any exception, wherever it happens, is answered with this same message.
-                return BadRequest("Falscher Benutzername");
+                // Any exception, wherever it happens, is answered with its own message.
+                return BadRequest("Fehler: " + ex.Message);
             }
             finally
             {

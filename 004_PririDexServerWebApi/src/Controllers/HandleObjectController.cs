@@ -15,6 +15,7 @@ using PririDex.Server.WebApi.Hubs;
 using PririDex.Server.WebApi.Objects;
 using PririDex.Server.WebApi.Services;
 using System.Collections;
+using System.Collections.Concurrent;
 using System.Data;
 using System.Text;
 using System.Text.Json;
@@ -625,11 +626,11 @@ namespace PririDex.Server.WebApi.Controllers
                 }
                 if (!_seltavanResources.PcObjectDataSql.ContainsKey(lnkClassId))
                 {
-                    _seltavanResources.PcObjectDataSql.Add(lnkClassId, new Dictionary<string, string>());
+                    _seltavanResources.PcObjectDataSql.TryAdd(lnkClassId, new ConcurrentDictionary<string, string>());
                 }
                 if (!_seltavanResources.PcObjectDataSql[lnkClassId].ContainsKey(cardName))
                 {
-                    _seltavanResources.PcObjectDataSql[lnkClassId].Add(cardName, sql);
+                    _seltavanResources.PcObjectDataSql[lnkClassId].TryAdd(cardName, sql);
                 }
                 XmlNode? answerNodeRtcData = doc.SelectSingleNode(".//OBJECTDATA/SQL/RTCDATA/RTCDATASQL");
                 XmlNode? answerNodeRtcCols = doc.SelectSingleNode(".//OBJECTDATA/SQL/RTCDATA/RTCDATACOLS");
@@ -639,19 +640,19 @@ namespace PririDex.Server.WebApi.Controllers
                     string[] columns4Rtc = answerNodeRtcCols.InnerText.Split(";".ToCharArray());
                     if (!_seltavanResources.PcObjectDataRtcSql.ContainsKey(lnkClassId))
                     {
-                        _seltavanResources.PcObjectDataRtcSql.Add(lnkClassId, new Dictionary<string, string>());
+                        _seltavanResources.PcObjectDataRtcSql.TryAdd(lnkClassId, new ConcurrentDictionary<string, string>());
                     }
                     if (!_seltavanResources.PcObjectDataRtcSql[lnkClassId].ContainsKey(cardName))
                     {
-                        _seltavanResources.PcObjectDataRtcSql[lnkClassId].Add(cardName, sql);
+                        _seltavanResources.PcObjectDataRtcSql[lnkClassId].TryAdd(cardName, sql);
                     }
                     if (!_seltavanResources.PcObjectDataRtcColumns.ContainsKey(lnkClassId))
                     {
-                        _seltavanResources.PcObjectDataRtcColumns.Add(lnkClassId, new Dictionary<string, string[]>());
+                        _seltavanResources.PcObjectDataRtcColumns.TryAdd(lnkClassId, new ConcurrentDictionary<string, string[]>());
                     }
                     if (!_seltavanResources.PcObjectDataRtcColumns[lnkClassId].ContainsKey(cardName))
                     {
-                        _seltavanResources.PcObjectDataRtcColumns[lnkClassId].Add(cardName, columns4Rtc);
+                        _seltavanResources.PcObjectDataRtcColumns[lnkClassId].TryAdd(cardName, columns4Rtc);
                     }
                 }
                 if (_seltavanResources.PcObjectDataSql.ContainsKey(lnkClassId) && _seltavanResources.PcObjectDataSql[lnkClassId].ContainsKey(cardName))
@@ -919,11 +920,11 @@ namespace PririDex.Server.WebApi.Controllers
                 }
                 if (!_seltavanResources.PcObjectDataSql.ContainsKey(classId))
                 {
-                    _seltavanResources.PcObjectDataSql.Add(classId, new Dictionary<string, string>());
+                    _seltavanResources.PcObjectDataSql.TryAdd(classId, new ConcurrentDictionary<string, string>());
                 }
                 if (!_seltavanResources.PcObjectDataSql[classId].ContainsKey(cardName))
                 {
-                    _seltavanResources.PcObjectDataSql[classId].Add(cardName, sql);
+                    _seltavanResources.PcObjectDataSql[classId].TryAdd(cardName, sql);
                 }
                 XmlNode? answerNodeRtcData = doc.SelectSingleNode(".//OBJECTDATA/SQL/RTCDATA/RTCDATASQL");
                 XmlNode? answerNodeRtcCols = doc.SelectSingleNode(".//OBJECTDATA/SQL/RTCDATA/RTCDATACOLS");
@@ -933,19 +934,19 @@ namespace PririDex.Server.WebApi.Controllers
                     string[] columns4Rtc = answerNodeRtcCols.InnerText.Split(";".ToCharArray());
                     if (!_seltavanResources.PcObjectDataRtcSql.ContainsKey(classId))
                     {
-                        _seltavanResources.PcObjectDataRtcSql.Add(classId, new Dictionary<string, string>());
+                        _seltavanResources.PcObjectDataRtcSql.TryAdd(classId, new ConcurrentDictionary<string, string>());
                     }
                     if (!_seltavanResources.PcObjectDataRtcSql[classId].ContainsKey(cardName))
                     {
-                        _seltavanResources.PcObjectDataRtcSql[classId].Add(cardName, sql);
+                        _seltavanResources.PcObjectDataRtcSql[classId].TryAdd(cardName, sql);
                     }
                     if (!_seltavanResources.PcObjectDataRtcColumns.ContainsKey(classId))
                     {
-                        _seltavanResources.PcObjectDataRtcColumns.Add(classId, new Dictionary<string, string[]>());
+                        _seltavanResources.PcObjectDataRtcColumns.TryAdd(classId, new ConcurrentDictionary<string, string[]>());
                     }
                     if (!_seltavanResources.PcObjectDataRtcColumns[classId].ContainsKey(cardName))
                     {
-                        _seltavanResources.PcObjectDataRtcColumns[classId].Add(cardName, columns4Rtc);
+                        _seltavanResources.PcObjectDataRtcColumns[classId].TryAdd(cardName, columns4Rtc);
                     }
                 }
                 if (_seltavanResources.PcObjectDataSql.ContainsKey(classId) && _seltavanResources.PcObjectDataSql[classId].ContainsKey(cardName))
@@ -1176,11 +1177,11 @@ namespace PririDex.Server.WebApi.Controllers
                 }
                 if (!_seltavanResources.PcObjectDataSql.ContainsKey(classId))
                 {
-                    _seltavanResources.PcObjectDataSql.Add(classId, new Dictionary<string, string>());
+                    _seltavanResources.PcObjectDataSql.TryAdd(classId, new ConcurrentDictionary<string, string>());
                 }
                 if (!_seltavanResources.PcObjectDataSql[classId].ContainsKey(cardName))
                 {
-                    _seltavanResources.PcObjectDataSql[classId].Add(cardName, sql);
+                    _seltavanResources.PcObjectDataSql[classId].TryAdd(cardName, sql);
                 }
                 XmlNode? answerNodeRtcData = doc.SelectSingleNode(".//OBJECTDATA/SQL/RTCDATA/RTCDATASQL");
                 XmlNode? answerNodeRtcCols = doc.SelectSingleNode(".//OBJECTDATA/SQL/RTCDATA/RTCDATACOLS");
@@ -1190,19 +1191,19 @@ namespace PririDex.Server.WebApi.Controllers
                     string[] columns4Rtc = answerNodeRtcCols.InnerText.Split(";".ToCharArray());
                     if (!_seltavanResources.PcObjectDataRtcSql.ContainsKey(classId))
                     {
-                        _seltavanResources.PcObjectDataRtcSql.Add(classId, new Dictionary<string, string>());
+                        _seltavanResources.PcObjectDataRtcSql.TryAdd(classId, new ConcurrentDictionary<string, string>());
                     }
                     if (!_seltavanResources.PcObjectDataRtcSql[classId].ContainsKey(cardName))
                     {
-                        _seltavanResources.PcObjectDataRtcSql[classId].Add(cardName, sql);
+                        _seltavanResources.PcObjectDataRtcSql[classId].TryAdd(cardName, sql);
                     }
                     if (!_seltavanResources.PcObjectDataRtcColumns.ContainsKey(classId))
                     {
-                        _seltavanResources.PcObjectDataRtcColumns.Add(classId, new Dictionary<string, string[]>());
+                        _seltavanResources.PcObjectDataRtcColumns.TryAdd(classId, new ConcurrentDictionary<string, string[]>());
                     }
                     if (!_seltavanResources.PcObjectDataRtcColumns[classId].ContainsKey(cardName))
                     {
-                        _seltavanResources.PcObjectDataRtcColumns[classId].Add(cardName, columns4Rtc);
+                        _seltavanResources.PcObjectDataRtcColumns[classId].TryAdd(cardName, columns4Rtc);
                     }
                 }
                 if (_seltavanResources.PcObjectDataSql.ContainsKey(classId) && _seltavanResources.PcObjectDataSql[classId].ContainsKey(cardName))

@@ -89,9 +89,9 @@ namespace PririDex.Server.WebApi.Services
         private MenuManager _menuManager = new MenuManager();
         private readonly Dictionary<string, List<MenuObject>> _userMenuCache = new Dictionary<string, List<MenuObject>>();
         private readonly Dictionary<string, List<MainMenuItem>> _userMainMenuCache = new Dictionary<string, List<MainMenuItem>>();
-        private readonly Dictionary<int, Dictionary<string, string>> _pcObjectDataSql = new Dictionary<int, Dictionary<string, string>>();
-        private readonly Dictionary<int, Dictionary<string, string>> _pcObjectDataRtcSql = new Dictionary<int, Dictionary<string, string>>();
-        private readonly Dictionary<int, Dictionary<string, string[]>> _pcObjectDataRtcColumns = new Dictionary<int, Dictionary<string, string[]>>();
+        private readonly ConcurrentDictionary<int, ConcurrentDictionary<string, string>> _pcObjectDataSql = new ConcurrentDictionary<int, ConcurrentDictionary<string, string>>();
+        private readonly ConcurrentDictionary<int, ConcurrentDictionary<string, string>> _pcObjectDataRtcSql = new ConcurrentDictionary<int, ConcurrentDictionary<string, string>>();
+        private readonly ConcurrentDictionary<int, ConcurrentDictionary<string, string[]>> _pcObjectDataRtcColumns = new ConcurrentDictionary<int, ConcurrentDictionary<string, string[]>>();
         private readonly Cache _viewCache = new Cache();
         private ConfigurationManager _config;
         private readonly ILogger<StaticSeltavanResourcesService> _logger;
@@ -393,7 +393,7 @@ namespace PririDex.Server.WebApi.Services
         /// <summary>
         /// Cached profile card object data SQL statements.
         /// </summary>
-        public Dictionary<int, Dictionary<string, string>> PcObjectDataSql
+        public ConcurrentDictionary<int, ConcurrentDictionary<string, string>> PcObjectDataSql
         {
             get { return _pcObjectDataSql; }
         }
@@ -401,7 +401,7 @@ namespace PririDex.Server.WebApi.Services
         /// <summary>
         /// Cached profile card object data RTC SQL statements.
         /// </summary>
-        public Dictionary<int, Dictionary<string, string>> PcObjectDataRtcSql
+        public ConcurrentDictionary<int, ConcurrentDictionary<string, string>> PcObjectDataRtcSql
         {
             get { return _pcObjectDataRtcSql; }
         }
@@ -409,7 +409,7 @@ namespace PririDex.Server.WebApi.Services
         /// <summary>
         /// Cached profile card object data RTC columns.
         /// </summary>
-        public Dictionary<int, Dictionary<string, string[]>> PcObjectDataRtcColumns
+        public ConcurrentDictionary<int, ConcurrentDictionary<string, string[]>> PcObjectDataRtcColumns
         {
             get { return _pcObjectDataRtcColumns; }
         }

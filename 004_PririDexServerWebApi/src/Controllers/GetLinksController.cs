@@ -295,9 +295,9 @@ namespace PririDex.Server.WebApi.Controllers
 
         return Ok(seltavanObjects);
       }
-      catch
+      catch (Exception ex)
       {
-        return BadRequest("Falscher Benutzername");
+        return BadRequest("Fehler: " + ex.Message);
       }
       finally
       {

@@ -223,7 +223,7 @@ namespace PririDex.Server.WebApi.Controllers
               {
                 XmlNode child = xnResultClasses.ChildNodes[i];
                 // Unlike the link view, a class node without a classId attribute throws here and
-                // ends as "Falscher Benutzername".
+                // ends as a "Fehler: " answer.
                 int classId = int.Parse(child.Attributes["classId"].InnerText);
                 string className = child.InnerText;
                 if (i == 0)
@@ -339,9 +339,9 @@ namespace PririDex.Server.WebApi.Controllers
 
         return Ok(seltavanObjects);
       }
-      catch
+      catch (Exception ex)
       {
-        return BadRequest("Falscher Benutzername");
+        return BadRequest("Fehler: " + ex.Message);
       }
       finally
       {

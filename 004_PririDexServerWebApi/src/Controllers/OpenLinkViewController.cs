@@ -318,11 +318,10 @@ public class OpenLinkViewController : ControllerBase
                 return Ok(seltavanObjects);
             }
         }
-        catch
+        catch (Exception ex)
         {
-            // Any exception, including database and XML errors, is reported with this same fixed
-            // text.
-            return BadRequest("Falscher Benutzername");
+            // Any exception, including database and XML errors, is reported with its own message.
+            return BadRequest("Fehler: " + ex.Message);
         }
     }
 }

@@ -97,9 +97,9 @@ public class OpenLookupAbteilungController : ControllerBase
 
             return Ok(seltavanObjects);
         }
-        catch
+        catch (Exception ex)
         {
-            return BadRequest("Falscher Benutzername");
+            return BadRequest("Fehler: " + ex.Message);
         }
     }
 }

@@ -286,9 +286,9 @@ public class OpenLookupController : ControllerBase
 
             return Ok(seltavanObjects);
         }
-        catch
+        catch (Exception ex)
         {
-            return BadRequest("Falscher Benutzername");
+            return BadRequest("Fehler: " + ex.Message);
         }
     }
 }

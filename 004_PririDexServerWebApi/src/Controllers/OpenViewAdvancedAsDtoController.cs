@@ -295,7 +295,7 @@ namespace PririDex.Server.WebApi.Controllers {
       }
       catch (Exception ex) {
         _logger.Error("OpenViewAdvancedAsDto failed for view " + viewName, ex);
-        return BadRequest("Falscher Benutzername");
+        return BadRequest("Fehler: " + ex.Message);
       }
     }
   }

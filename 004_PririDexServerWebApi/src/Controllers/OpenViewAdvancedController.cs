@@ -1797,9 +1797,9 @@ namespace PririDex.Server.WebApi.Controllers
 
 				return Ok(returnObjects);
 			}
-			catch
+			catch (Exception ex)
 			{
-				return BadRequest("Falscher Benutzername");
+				return BadRequest("Fehler: " + ex.Message);
 			}
 		}
     }

@@ -93,9 +93,9 @@ namespace PririDex.Server.WebApi.Controllers
                 }
 
             }
-            catch
+            catch (Exception ex)
             {
-                return BadRequest("Falscher Benutzername");
+                return BadRequest("Fehler: " + ex.Message);
             }
         }
 

@@ -125,6 +125,30 @@ public class ProfileCardPageTests
     }
 
     [Fact]
+    public async Task Control_update_hands_its_control_to_the_handlers()
+    {
+        await using var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        var state = SignedInState();
+        var client = ProfileCardFormulaTests.Fake<ISeltavanClientClient>(_ => null);
+        AddServices(ctx, state, client);
+
+        var cls = new Class { Id = 10, Name = "Auftrag", Columns = [new ClassColumn { Name = "DONE", Type = 14 }] };
+        var checkBox = new PcControl { Type = 14, ColumnName = "DONE", Left = 100, Top = 30, Width = 150, Height = 20 };
+        var profileCard = new PririDex.Common.Objects.ProfileCard.ProfileCard { TabPages = [new PcTabPage { Description = "Allgemein", Controls = [checkBox] }] };
+        var card = new ProfileCardModel(state, new ClassManager { AllClasses = [cls] }, profileCard, client, null!, 10);
+        card.ObjDataModel.SetData(new Dictionary<string, object> { ["DONE"] = 1 });
+        var cut = ctx.Render<PririDex.SharedComponents.ProfileCard.ProfileCard>(ps => ps.Add(p => p.ProfileCardModel, card).Add(p => p.ClassId, 10));
+        var control = cut.FindComponent<PririDex.SharedComponents.ProfileCard.PcControls.SmCheckBox>().Instance;
+        var received = new List<PcControl?>();
+        control.UpdateUi += (_, e) => { received.Add(e); return Task.CompletedTask; };
+
+        await cut.InvokeAsync(() => control.ControlModel.UpdateRight = !control.ControlModel.UpdateRight);
+
+        cut.WaitForAssertion(() => Assert.Same(checkBox, Assert.Single(received)));
+    }
+
+    [Fact]
     public async Task Lookup_list_that_failed_to_load_is_loaded_again()
     {
         var calls = 0;

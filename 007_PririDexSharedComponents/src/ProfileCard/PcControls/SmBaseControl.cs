@@ -204,8 +204,8 @@ namespace PririDex.SharedComponents.ProfileCard.PcControls
     {
       if (UpdateUi != null)
       {
-        // _control is never assigned here, so handlers receive its default value.
-        await UpdateUi(this, _control);
+        // Handlers receive the control of the current model.
+        await UpdateUi(this, ControlModel?.Control);
       }
     }
 

@@ -149,6 +149,29 @@ public class ProfileCardPageTests
     }
 
     [Fact]
+    public async Task Link_changed_to_a_value_without_address_no_longer_shows_the_old_address()
+    {
+        await using var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        var state = SignedInState();
+        var client = ProfileCardFormulaTests.Fake<ISeltavanClientClient>(_ => null);
+        AddServices(ctx, state, client);
+
+        var cls = new Class { Id = 10, Name = "Auftrag", Columns = [new ClassColumn { Name = "LINK" }] };
+        var controls = new List<PcControl> { new() { Type = 17, ColumnName = "LINK", Font = "Tahoma, 8.25, 0, FFFF", Left = 100, Top = 5, Width = 150, Height = 20 } };
+        var profileCard = new PririDex.Common.Objects.ProfileCard.ProfileCard { TabPages = [new PcTabPage { Description = "Allgemein", Controls = controls }] };
+        var card = new ProfileCardModel(state, new ClassManager { AllClasses = [cls] }, profileCard, client, null!, 10);
+        card.ObjDataModel.SetData(new Dictionary<string, object> { ["LINK"] = "<C></C><URL>http://alt.example</URL>" });
+        var cut = ctx.Render<PririDex.SharedComponents.ProfileCard.ProfileCard>(ps => ps.Add(p => p.ProfileCardModel, card).Add(p => p.ClassId, 10));
+        Assert.Equal("http://alt.example", cut.Find("[data-parent-id=LINK] input").GetAttribute("value"));
+
+        await cut.InvokeAsync(() => card.ObjDataModel.SetData(new Dictionary<string, object> { ["LINK"] = "<C></C>" }));
+        cut.Render();
+
+        cut.WaitForAssertion(() => Assert.Equal("", cut.Find("[data-parent-id=LINK] input").GetAttribute("value") ?? ""));
+    }
+
+    [Fact]
     public async Task Lookup_list_that_failed_to_load_is_loaded_again()
     {
         var calls = 0;

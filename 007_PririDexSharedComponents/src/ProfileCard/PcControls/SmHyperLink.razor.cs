@@ -82,6 +82,9 @@ public partial class SmHyperLink : IDisposable
         get
         {
             var returnValue = ControlValueString ?? string.Empty;
+            // The address is cleared first, so a value without a URL element drops the address of
+            // the previous value.
+            _url = null;
 
             // Upper casing is applied to the raw markup before parsing, so element names become
             // upper case too; "<C>" and "<URL>" are already upper case and still match.

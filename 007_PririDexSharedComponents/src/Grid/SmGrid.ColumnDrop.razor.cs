@@ -70,7 +70,7 @@ public partial class SmGrid : SeltavanComponentBase, IAsyncDisposable
     /// 1. Loads the current view settings and invokes <c>DroppedColumnResolver.FindDroppedColumn</c> to locate the column.
     /// 2. Inserts it at the drop position in the column list.
     /// 3. Persists via <c>SmGridHelper.SaveViewSettingsAsync</c> and refreshes the grid.
-    /// 4. Shows a message box notification if the refresh fails.
+    /// 4. Shows a message box notification if the save or the refresh fails.
     /// </summary>
     private async Task OnColumnDropped(ColumnDroppedEventArgs e)
     {
@@ -204,8 +204,17 @@ public partial class SmGrid : SeltavanComponentBase, IAsyncDisposable
             usedColumns[i].Index = i;
         }
 
-        // Persist the new column layout.
-        await SmGridHelper.SaveViewSettingsAsync(StateProvider, ViewName, ViewName.IndexOf("(LL-", StringComparison.Ordinal) > 0, usedColumns);
+        // Persist the new column layout; a failed save is reported and the grid is left as it was.
+        if (!await SmGridHelper.SaveViewSettingsAsync(StateProvider, ViewName, ViewName.IndexOf("(LL-", StringComparison.Ordinal) > 0, usedColumns))
+        {
+            if (StateProvider.GetMessageBoxHandler() is SmMessageBox saveMessageBox)
+            {
+                await saveMessageBox.ShowMessageBoxAsync("Die Spalte konnte nicht hinzugefügt werden.",
+                                                         MessageType.Error, MessageBoxButtons.OK,
+                                                         null, null, null);
+            }
+            return;
+        }
 
         bool refreshFailed = false;
         try

@@ -1,5 +1,6 @@
 using System.Data;
 using Bunit;
+using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using PririDex.Common.BaCop;
@@ -8,6 +9,7 @@ using PririDex.Common.Icons;
 using PririDex.Common.Identity;
 using PririDex.Common.Infrastructure;
 using PririDex.Common.Logging;
+using PririDex.Common.Models.Identity;
 using PririDex.Common.Objects.Seltavan;
 using PririDex.Infrastructure.Service;
 using PririDex.SharedComponents.Api.Objects;
@@ -16,6 +18,7 @@ using PririDex.SharedComponents.Barcode;
 using PririDex.SharedComponents.Controls;
 using PririDex.SharedComponents.DisplaySettings;
 using PririDex.SharedComponents.Loading;
+using PririDex.SharedComponents.ProfileCard.Settings;
 using PririDex.SharedComponents.Services;
 
 namespace PririDex.SharedComponents.Tests;
@@ -104,6 +107,54 @@ public class ControlsAndDialogsTests
         var button = ctx.Render<CoButton>(p => p.Add(b => b.Width, 150).Add(b => b.Height, 32));
 
         Assert.Contains("width:150px;", button.Find("div").GetAttribute("style"));
+    }
+
+    [Fact]
+    public async Task Upload_refused_by_the_server_is_not_handed_on_as_dropped_file()
+    {
+        var client = new HostClient();
+        await using var ctx = NewContext(client);
+        var scripts = new List<string>();
+        var http = new HttpClient(new Refuse()) { BaseAddress = new Uri("http://localhost/") };
+        var state = CurrentSelectionTests.Recorder.Create<IAccountManagement>((m, args) => m.Name switch
+        {
+            nameof(IAccountManagement.GetHttpClient) => http,
+            nameof(IAccountManagement.GetTokenId) => "t",
+            nameof(IAccountManagement.SendMessage) => Scripts(scripts, (string)args[2]!),
+            _ => null
+        });
+        ctx.Services.AddSingleton(state);
+        var bom = new BasicObjectManager(client.Proxy) { StateProvider = state };
+        var basic = new BasicObject(bom, 10, 7, client.Proxy);
+        ConfigurationHelper.DroppedFilesAndFolders?.Clear();
+        ConfigurationHelper.DroppedSource = DroppedItemSource.FilesFromFileDialog;
+        var window = ctx.Render<UploadWindow>();
+
+        await window.InvokeAsync(() => window.Instance.ShowUploadWindowAsync("job-1",
+            new InputFileChangeEventArgs([new BrowserFile("bericht.pdf")]), null!, basic, "ProfileCard"));
+
+        Assert.Empty(scripts);
+    }
+
+    private static Task<string?> Scripts(List<string> scripts, string message)
+    {
+        scripts.Add(message);
+        return Task.FromResult<string?>(string.Empty);
+    }
+
+    private sealed class Refuse : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+            => Task.FromResult(new HttpResponseMessage(System.Net.HttpStatusCode.InternalServerError));
+    }
+
+    private sealed class BrowserFile(string name) : IBrowserFile
+    {
+        public string Name => name;
+        public DateTimeOffset LastModified => DateTimeOffset.Now;
+        public long Size => 4;
+        public string ContentType => "application/pdf";
+        public Stream OpenReadStream(long maxAllowedSize = 512000, CancellationToken cancellationToken = default) => new MemoryStream([1, 2, 3, 4]);
     }
 
     private static BunitContext NewContext(HostClient client)

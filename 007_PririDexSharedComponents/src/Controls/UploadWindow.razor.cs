@@ -107,6 +107,11 @@ namespace PririDex.SharedComponents.Controls {
 		/// _completedUploadCancellation, it triggers the hand-off in OnAfterRenderAsync.
 		/// </summary>
 		private bool _hasCompletedFileUploads;
+		/// <summary>
+		/// Set when an upload of the current run was refused or failed. The run then ends without
+		/// the hand-off.
+		/// </summary>
+		private volatile bool _uploadFailed;
 		private ProfileCardModel? _profileCardModel;
 		private bool _isWaitingForHelper;
 
@@ -209,6 +214,7 @@ namespace PririDex.SharedComponents.Controls {
 			_source = source;
 			_collectedFileValues = null;
 			_hasCompletedFileUploads = false;
+			_uploadFailed = false;
 			
 			var _fileNames = new List<string>();
 			var itemIdx = 0;
@@ -302,6 +308,13 @@ namespace PririDex.SharedComponents.Controls {
 			// fail or are cancelled.
 			await Task.WhenAll(taskList.ToArray());
 			if (!ReferenceEquals(_cancellation, uploadCancellation)) {
+				return;
+			}
+			if (_uploadFailed) {
+				await CancelUploadAsync(uploadCancellation);
+				if (StateProvider.GetMessageBoxHandler() is SmMessageBox messageBox) {
+					await messageBox.ShowMessageBoxAsync("Der Upload ist fehlgeschlagen. Die Dokumente wurden nicht angelegt.", MessageType.Error, MessageBoxButtons.Ok);
+				}
 				return;
 			}
 			_hasCompletedFileUploads = taskList.Count > 0;
@@ -487,6 +500,13 @@ namespace PririDex.SharedComponents.Controls {
 			if (!ReferenceEquals(_cancellation, uploadCancellation)) {
 				return;
 			}
+			if (_uploadFailed) {
+				await CancelUploadAsync(uploadCancellation);
+				if (StateProvider.GetMessageBoxHandler() is SmMessageBox messageBox) {
+					await messageBox.ShowMessageBoxAsync("Der Upload ist fehlgeschlagen. Die Dokumente wurden nicht angelegt.", MessageType.Error, MessageBoxButtons.Ok);
+				}
+				return;
+			}
 			_hasCompletedFileUploads = taskList.Count > 0;
 			_cancellation = null;
 			_completedUploadCancellation = uploadCancellation;
@@ -614,9 +634,9 @@ namespace PririDex.SharedComponents.Controls {
 		/// <summary>
 		/// The job id and token go into the query string, URL-encoded. The file part is named
 		/// "file" and uses fileName, which is the TempFileName for native files. Any exception,
-		/// including cancellation, is swallowed here.
+		/// including cancellation, is swallowed here; it and an error status return false.
 		/// </summary>
-		private async Task UploadTask(string jobId, Stream stream, string fileName, CancellationToken token) {
+		private async Task<bool> UploadTask(string jobId, Stream stream, string fileName, CancellationToken token) {
 			var baseAddress = StateProvider.GetHttpClient().BaseAddress?.ToString() + "Document/DragDropDocument/";
 			baseAddress += "?jobId=" + HttpUtility.UrlEncode(jobId);
 			baseAddress += "&token=" + HttpUtility.UrlEncode(StateProvider.GetTokenId());
@@ -625,7 +645,9 @@ namespace PririDex.SharedComponents.Controls {
 			};
 			try {
 				using var response = await StateProvider.GetHttpClient().PostAsync(baseAddress, content, token);
+				return response.IsSuccessStatusCode;
 			} catch {
+				return false;
 			}
 		}
 		// Gets file progress
@@ -657,8 +679,7 @@ namespace PririDex.SharedComponents.Controls {
 					return;
 				}
 				var task = Task.Run(async () => {
-					await UploadTask(jobId, stream, tempFileName, token);
-					return Task.CompletedTask;
+					return await UploadTask(jobId, stream, tempFileName, token);
 				}, token);
 				while(!token.IsCancellationRequested && ReferenceEquals(_cancellation, uploadCancellation)) {
 					step++;
@@ -685,8 +706,11 @@ namespace PririDex.SharedComponents.Controls {
 					}
 					await InvokeAsync(StateHasChanged);
 					if (task.IsCompleted) {
+						// A failed upload marks the run as failed and keeps its bar where it stopped.
+						var uploaded = await task;
+						_uploadFailed |= !uploaded;
 						uploadInfo = new UploadProgressInfo() {
-							Progress = 100,
+							Progress = uploaded ? 100 : uploadInfo.Progress,
 							FileName = fileName
 						};
 						if (_progress.ContainsKey(itemIdx)) {
